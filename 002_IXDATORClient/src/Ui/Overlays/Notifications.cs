@@ -1,0 +1,99 @@
+using System.Diagnostics;
+using IXDATOR.Client.Ui.Shared;
+using IXDATOR.Data;
+using IXDATOR.Ui.Controls;
+using RalnoNia;
+
+namespace IXDATOR.Client.Ui.Overlays;
+
+internal static class Notifications
+{
+  public static void Draw(Gui gui, List<Notification> notifications, ClientState clientState)
+  {
+    using var __ = Systrace.BeginEvent("DrawNotifications");
+
+    _ = notifications.RemoveAll(x => Stopwatch.GetElapsedTime(x.TimeStamp).TotalSeconds > 4);
+
+    if (notifications.Count > 0)
+    {
+      _ = Drawing.RequestFrameIn(gui, 4 - (float)Stopwatch.GetElapsedTime(notifications[0].TimeStamp).TotalSeconds);
+    }
+
+    using var animation = gui.Node()
+      .PositionRelativeToParent(visibleAnchor: 1, parentAnchor: 1, pivotAnchor: 1, selfAnchor: 1)
+      .Gap(10)
+      .SelfOffset(new Vector2(-20))
+      .Enter();
+
+    gui.SetZIndex(ref ZIndexes.Menu);
+
+    var removeIndex = -1;
+    for (var i = 0; i < notifications.Count; i++)
+    {
+      var notification = notifications[i];
+
+      using var n = gui.Node()
+        .Width(400)
+        .Padding(13, 11)
+        .Gap(9)
+        .FlowX()
+        .SelfOffsetX(Offset.Percentage(1))
+        .Enter();
+      using var dataAndStateScope = gui.EnterDataAndStateScope(notification.NotificationId);
+
+      ref var button = ref gui.CurrentNode.GetInteractable();
+      if (button.OnClick())
+      {
+        clientState.Workspace.Focused.OpenPanelInNewTab(
+          panel: new Panels.TextPanel("Stacktrace", notification.Detail),
+          true);
+      }
+
+      ref var x = ref gui.Storage.GetFloat();
+      gui.LinearLerp(ref x, 1, 0.25f);
+      gui.CurrentNode.LerpSelfOffsetX(0, x);
+      gui.SetBlendColor(new PgColor(1, 1, 1, x));
+
+      gui.SetTextColor(IXDATOR.Ui.Colors.Gray13);
+      gui.DrawSdBackgroundRect(radius: 8).SolidColor(IXDATOR.Ui.Colors.Gray2);
+      gui.DrawIcon(notification.Icon);
+
+      using (gui.Node().Enter())
+      {
+        gui.SetTextFont(IXDATOR.Ui.Fonts.FontMedium);
+        gui.DrawText(notification.Title);
+        gui.SetTextFont(IXDATOR.Ui.Fonts.FontRegular);
+        gui.DrawText(notification.Description);
+      }
+
+      using (gui.Node().Width(Size.Expand()).Enter())
+      {
+      }
+
+      using (gui.Node(14).Enter())
+      {
+        var buttonRect = gui.CurrentNode.Rect;
+        using (gui.Node(25, 25).PositionRelativeToParent(0.5f, 0.5f).Enter())
+        {
+          ref var btn = ref gui.CurrentNode.GetInteractable();
+          if (btn.OnClick())
+          {
+            removeIndex = i;
+          }
+
+          if (btn.OnHover())
+          {
+            gui.DrawSdRect(buttonRect, 2).SolidColor(IXDATOR.Ui.Colors.Gray3);
+          }
+        }
+
+        gui.DrawCross(gui.CurrentNode.Rect.Center, 10, color: IXDATOR.Ui.Colors.Gray6);
+      }
+    }
+
+    if (removeIndex != -1)
+    {
+      notifications.RemoveAt(removeIndex);
+    }
+  }
+}

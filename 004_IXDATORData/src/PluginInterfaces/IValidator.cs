@@ -1,0 +1,9 @@
+using IXDATOR.Data.Model;
+
+namespace IXDATOR.Data.PluginInterfaces
+{
+    public interface IValidator<in T> where T : ITransactionObject
+    {
+        public IEnumerable<ValidationMessage> Validate(T obj);
+    }
+}

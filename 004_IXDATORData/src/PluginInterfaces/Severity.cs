@@ -1,0 +1,8 @@
+namespace IXDATOR.Data.PluginInterfaces;
+
+public enum Severity
+{
+    Info,
+    Warning,
+    Error,
+}

@@ -1,0 +1,5 @@
+namespace IXDATOR.Ui;
+
+public class PluginConfigureContext
+{
+}

@@ -1,0 +1,3 @@
+namespace IXDATOR.Core.Rpc;
+
+internal delegate void AfterDelegate(ref ResponseMetaData metaData);

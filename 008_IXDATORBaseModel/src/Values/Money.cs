@@ -1,0 +1,9 @@
+using IXDATOR.Data.Model;
+
+namespace IXDATOR.BaseModel.Values;
+
+public struct Money
+{
+    public decimal Amount;
+    public CurrencyCode Currency;
+}

@@ -1,0 +1,43 @@
+/*
+ * Describes how glyph positions are mapped when placing text. Kind says which mapping is in use,
+ * and only the fields that go with that kind are set. Identity needs nothing else, and Affine uses
+ * the matrix. Custom calls CustomMap with a point and CustomState. CustomMatrix calls
+ * CustomMatrixMap with two vectors and CustomState and gets back a matrix.
+ */
+using System.Numerics;
+using RalnoNia.Debugging;
+
+namespace RalnoNia;
+
+public struct GlyphEmit
+{
+    public Matrix4x4 Affine;
+    public unsafe delegate*<Vector2, void*, Vector2> CustomMap;
+    public unsafe delegate*<Vector2, Vector2, void*, Matrix4x4> CustomMatrixMap;
+    public unsafe void* CustomState;
+    /// <summary>
+    /// Holds the default value, Identity, unless a factory sets it. It is the only reliable way to
+    /// tell which of the fields above are meaningful.
+    /// </summary>
+    public GlyphEmitKind Kind;
+
+    public static GlyphEmit Identity()
+    {
+        return new GlyphEmit { Kind = GlyphEmitKind.Identity };
+    }
+
+    public static GlyphEmit FromAffine(Matrix4x4 m)
+    {
+        return new GlyphEmit { Kind = GlyphEmitKind.Affine, Affine = m };
+    }
+
+    public static unsafe GlyphEmit FromCustom(delegate*<Vector2, void*, Vector2> map, void* state)
+    {
+        return new GlyphEmit { Kind = GlyphEmitKind.Custom, CustomMap = map, CustomState = state };
+    }
+
+    public static unsafe GlyphEmit FromCustomMatrix(delegate*<Vector2, Vector2, void*, Matrix4x4> map, void* state)
+    {
+        return new GlyphEmit { Kind = GlyphEmitKind.CustomMatrix, CustomMatrixMap = map, CustomState = state };
+    }
+}

@@ -1,0 +1,6 @@
+namespace RalnoNia.Memory;
+
+public struct ScratchArenaPos
+{
+    public long PushedByteCount;
+}

@@ -1,0 +1,6 @@
+namespace RalnoNia.PlatformLayer.Optional.Debugger
+{
+    public partial struct MemoryDebugger
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace RalnoNia.PlatformLayer.Optional;
+
+public struct PgBackendRenderTargetArgs
+{
+    public required int ImageCount;
+    public bool EnableDirtyTileMaps;
+    public bool DisableRenderEffects;
+}

@@ -1,0 +1,8 @@
+namespace RalnoNia;
+
+#region StyleSheet
+
+public partial struct StyleSheet : IDisposable
+{
+}
+#endregion

@@ -1,0 +1,16 @@
+/*
+ * Opens separate readers over the context's layout and visual property delta lists, so layout and
+ * painting each walk only their own changes.
+ */
+using System.Runtime.CompilerServices;
+using RalnoNia.Text;
+
+namespace RalnoNia;
+
+public partial struct TextPipelineContext
+{
+    [MethodImpl(MethodImplOptions.AggressiveInlining)]
+    public TextLayoutPropertyDeltaReader CreateLayoutPropertyReader() => TextLayoutPropertyDeltaReader.Create(LayoutPropertyDeltas);
+    [MethodImpl(MethodImplOptions.AggressiveInlining)]
+    public TextVisualPropertyDeltaReader CreateVisualPropertyReader() => TextVisualPropertyDeltaReader.Create(VisualPropertyDeltas);
+}
