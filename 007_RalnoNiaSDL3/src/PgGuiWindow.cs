@@ -42,7 +42,7 @@ public class HiddenWindow : IDisposable
         var cmdBuf = SDL.AcquireGPUCommandBuffer(PgSdlDevice.Instance.Handle);
         using var scratch = ScratchArena.Get();
         var rctx = new PgSdlRenderer.RenderContextManager(cmdBuf, 1f, scratch);
-        var rt = new PgSdlRenderTarget(Handle, SDL.GPUSampleCount.SampleCount1);
+        var rt = new PgSdlRenderTarget(Handle, SDL.GPUSampleCount.Index1);
 
         if (!rctx.AcquireRenderTarget(rt))
         {

@@ -300,7 +300,7 @@ public class PgSdlDevice
             PgDebug.Panic("Failed to create texture with error: " + SDL.GetError());
         }
         nint samplerHandle = 0;
-        if (texture->SampleCount == SDL.GPUSampleCount.SampleCount1 && usage.HasFlag(SDL.GPUTextureUsageFlags.Sampler))
+        if (texture->SampleCount == SDL.GPUSampleCount.Index1 && usage.HasFlag(SDL.GPUTextureUsageFlags.Sampler))
         {
             SDL.GPUFilter magMinFilter = texture->TextureFiltering switch
             {

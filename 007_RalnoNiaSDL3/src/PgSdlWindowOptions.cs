@@ -20,7 +20,7 @@ public struct PgSdlWindowOptions
         Width = 1280;
         Height = 800;
         Resizable = true;
-        MsaaSampleCount = SDL.GPUSampleCount.Count4;
+        MsaaSampleCount = SDL.GPUSampleCount.Index4;
         PresentMode = SDL.GPUPresentMode.Immediate;
         SwapchainComposition = SDL.GPUSwapchainComposition.SDR;
     }

@@ -381,9 +381,11 @@ public static partial class SDL3Platform
     private static extern unsafe byte* SDL_GetClipboardText();
 
     [DllImport("SDL3")]
+    [return: MarshalAs(UnmanagedType.U1)]
     private static extern unsafe bool SDL_SetClipboardText(byte* text);
 
     [DllImport("SDL3")]
+    [return: MarshalAs(UnmanagedType.U1)]
     private static extern bool SDL_HasClipboardText();
 
     [DllImport("SDL3")]
