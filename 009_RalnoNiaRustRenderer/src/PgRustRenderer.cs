@@ -2,6 +2,7 @@ using System;
 using System.Runtime.InteropServices;
 using System.Numerics;
 using RalnoNia;
+using RalnoNia.Debugging;
 using RalnoNia.Memory;
 using RalnoNia.PlatformLayer;
 using RalnoNia.PlatformLayer.Optional;
@@ -20,7 +21,7 @@ public sealed unsafe partial class PgRustRenderer : IDisposable
     public static PgRustRenderer Create(
         int threads,
         delegate*<void*, PgTexture, PgRustTexture*, bool> resolveTexture,
-        void* resolveTextureUserData)
+        void* resolveTextureUserData = null)
     {
         var renderer = new PgRustRenderer { Native = PgRustNative.Create(threads) };
         var recorder = (PgRustRecorder*)NativeMemory.AllocZeroed((nuint)sizeof(PgRustRecorder));
@@ -51,14 +52,14 @@ public sealed unsafe partial class PgRustRenderer : IDisposable
         return renderer;
     }
 
-    public bool Render(ReadOnlySpan<FrameDataSwapBuffer> frameBuffers, int width, int height,
-        float uiScale, byte* output, int stride, bool bgra, Vector2 renderTargetOrigin = default)
+    public bool Render(FrameDataSwapBuffer frameBuffer, int width, int height,
+        float uiScale, byte* output, int stride, bool bgra = true, bool log = false, Vector2 renderTargetOrigin = default)
     {
         using var scratch = ScratchArena.Get();
         FrameVersion++;
         Target.Update(width, height, uiScale, renderTargetOrigin);
         var frame = Core.CreateFrame(new PgFrameArgs { Scratch = scratch, FrameVersion = FrameVersion });
-        frame.PrepareAndUpload(frameBuffers, [Target], Recorder, default);
+        frame.PrepareAndUpload(new ReadOnlySpan<FrameDataSwapBuffer>(in frameBuffer), [Target], Recorder, default);
         if (!frame.NeedsRender(Target)) return false;
         var tileMap = frame.ComputeDrawDirtyTileMap(Target, 0);
         var recorder = Recorder;
@@ -82,7 +83,9 @@ public sealed unsafe partial class PgRustRenderer : IDisposable
                     Width = width, Height = height, Clear = tileMap.DirtyBits == ulong.MaxValue ? 1u : 0u,
                     ClearColor = 0
                 };
-                PgRustNative.Render(Native, f, output, stride, bgra ? 1 : 0);
+                var status = PgRustNative.Render(Native, f, output, stride, bgra ? 1 : 0);
+                if (log && status != 0)
+                    Issues.LogError($"CPU renderer failed on a {width}x{height} frame (status {status}).");
             }
         }
         frame.MarkCompleted();
@@ -102,6 +105,25 @@ public sealed unsafe partial class PgRustRenderer : IDisposable
         Recorder->TextureHandles.Dispose();
         NativeMemory.Free(Recorder);
         Recorder = null;
+    }
+
+    private static void SetFragmentUniforms(void* userData, PgVertexFragmentShaderRenderer.FragmentUniformData* uniforms)
+    {
+        ((PgRustRecorder*)userData)->Uniforms = *uniforms;
+    }
+
+    /// <summary>Index of the texture in this frame's texture table, resolved once per frame; -1 if it can't be resolved.</summary>
+    private static int ResolveTextureIndex(PgRustRecorder* r, PgTexture texture)
+    {
+        for (var i = 0; i < r->TextureHandles.Count; i++)
+            if (r->TextureHandles[i] == texture.Handle)
+                return i;
+        PgRustTexture resolved;
+        if (r->ResolveTexture == null || !r->ResolveTexture(r->ResolveTextureUserData, texture, &resolved))
+            return -1;
+        r->Textures.Add(resolved);
+        r->TextureHandles.Add(texture.Handle);
+        return (int)r->TextureHandles.Count - 1;
     }
 
     private static void SetScissorRect(void* userData, int x, int y, int width, int height)
