@@ -33,7 +33,7 @@ internal static class Validator
     List<(RootEntity Obj, List<ValidationMessage> Findings)> reconcileQueue = [];
     foreach (Guid objId in session.EnumerateChangedObjs())
     {
-      if (!session.TryGetObjFromGuid(objId, out RootEntity? obj) 
+      if (!session.TryGetObjFromGuid(objId, out RootEntity obj) 
       || session.GetTypId(objId) == Validation.TypId)
         continue;
       ValidateObj(obj, errorsOfChangedObj);
@@ -106,7 +106,7 @@ internal static class Validator
       if (!covered.Add(key))
         continue;
       Validation.SeverityEnum severity = ToSeverityEnum(message.Severity);
-      if (existed.Remove(key, out Validation? existing))
+      if (existed.Remove(key, out Validation existing))
       {
         // Each property is assigned only when it differs, so an unchanged finding causes no write.
         if (existing.Message != message.Message)
