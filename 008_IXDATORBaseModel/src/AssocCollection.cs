@@ -1,7 +1,6 @@
 /*
  * The objects linked through a multiple reference field, read through the session on each
- * enumeration. The ids are taken first, so the caller may delete or unlink objects while it walks
- * them.
+ * enumeration: every linked id comes back as a T handle on the same session.
  */
 using System.Collections;
 using IXDATOR.Data;
@@ -28,19 +27,12 @@ public readonly struct AssocCollection<T> : IEnumerable<T>
         this.otherFldId = otherFldId;
     }
 
-    public IEnumerator<T> GetEnumerator()
+    public AssoCollectionEnumerator<T> GetEnumerator()
     {
-        List<Guid> targets = [];
-        foreach (var aso in dbSession.EnumerateAso(objId, fldId))
-        {
-            targets.Add(aso.ObjId);
-        }
-
-        foreach (Guid target in targets)
-        {
-            yield return new T { DbSession = dbSession, ObjId = target };
-        }
+        return new AssoCollectionEnumerator<T>(dbSession, dbSession.EnumerateAso(objId, fldId).GetEnumerator());
     }
+
+    IEnumerator<T> IEnumerable<T>.GetEnumerator() => GetEnumerator();
 
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }
