@@ -65,3 +65,20 @@ public partial struct DragAndDrop {
         gui.DragAndDrop.InternalData.PassesSincePayloadWasSet++;
     }
 }
+
+public partial struct DragAndDrop
+{
+    public const int InlineDataSize = 256;
+
+    public Gui Gui;
+    public DragAndDropData InternalData;
+
+    public unsafe struct DragAndDropData
+    {
+        public TagId Id;
+        public nint DataTypeId;
+        public PayloadState PayloadState;
+        public int PassesSincePayloadWasSet;
+        public fixed byte InlineData[InlineDataSize];
+    }
+}

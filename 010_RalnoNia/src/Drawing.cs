@@ -104,7 +104,7 @@ namespace RalnoNia
             return quads;
         }
 
-        public static void RequestPass(this Gui gui, string reason, bool markLayoutDirty)
+        public static void RequestPass(this Gui gui, string reason, bool markLayoutDirty = true)
         {
             gui.State.ServeFrame = false;
             gui.State.RequestPassLog.Add(gui, reason);

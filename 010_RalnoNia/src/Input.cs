@@ -266,6 +266,32 @@ public unsafe struct PhysicalKeyboardKeys
 
 	[FieldOffset(0)]
 	public fixed ulong Data[DataLength];
+
+	public bool Contains(Key key)
+	{
+		var bit = (int)key;
+		return (uint)bit < DataLength * 64 && (Data[bit >> 6] & (1UL << (bit & 63))) != 0;
+	}
+
+	public void Add(Key key)
+	{
+		var bit = (int)key;
+		if ((uint)bit < DataLength * 64) Data[bit >> 6] |= 1UL << (bit & 63);
+	}
+
+	public readonly PhysicalKeyboardKeys Union(PhysicalKeyboardKeys other)
+	{
+		var result = this;
+		for (var i = 0; i < DataLength; i++) result.Data[i] |= other.Data[i];
+		return result;
+	}
+
+	public readonly PhysicalKeyboardKeys Except(PhysicalKeyboardKeys other)
+	{
+		var result = this;
+		for (var i = 0; i < DataLength; i++) result.Data[i] &= ~other.Data[i];
+		return result;
+	}
 }
 
 public struct PinchArgs

@@ -119,3 +119,13 @@ public partial struct InputDevices {
         }
     }
 }
+
+public partial struct InputDevices
+{
+    public Gui Gui;
+    public Keyboard Keyboard;
+    public TextInputDevice TextInput;
+    public Mouse Mouse;
+    public TouchSurface Touch;
+    public Joysticks Joysticks;
+}

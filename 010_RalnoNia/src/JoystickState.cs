@@ -263,3 +263,13 @@ public partial struct Joysticks {
         return JoystickHat.None;
     }
 }
+
+public partial struct Joysticks {
+    public ArenaList<DeviceInput> CurrentInput;
+    public ArenaList<DeviceInput> NewInput;
+    public JoystickInputQueue InputQueue;
+
+    public partial struct JoystickInputQueue {
+        public ArenaList<DeviceInput> QueuedInputs;
+    }
+}

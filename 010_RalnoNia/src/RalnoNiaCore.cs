@@ -9,7 +9,7 @@ using RalnoNia.Debugging;
 
 namespace RalnoNia;
 
-public static class RalnoNiaCore
+public static partial class RalnoNiaCore
 {
     public static int isInitialized = 0;
     public static long nextGuiId;

@@ -62,3 +62,10 @@ public partial struct TextInputDevice {
         InputBytes.AddRange(text.Bytes);
     }
 }
+
+public partial struct TextInputDevice {
+    public ArenaList<byte> InputBytes;
+    public StringView InputString;
+    public bool HasPendingInput;
+    public TextEncoding PendingInputEncoding;
+}

@@ -1,5 +1,4 @@
 using System.Numerics;
-using RalnoNia.Input;
 
 namespace RalnoNia.Internal;
 
@@ -56,4 +55,10 @@ public partial struct InputSystem
     {
         Devices.ProcessQueuedInputAndAdvanceFrame(out hasChanges);
     }
+}
+
+public partial struct InputSystem
+{
+    public InputDevices Devices;
+    public bool HasServedInputDeltaThisFrame;
 }

@@ -721,7 +721,7 @@ public unsafe partial struct InteractableSystem
         // Notify that the visibility has changed for the current frame.
         if (context.IsVisible != e->State.WasVisible)
         {
-            AddPresentFlagToInteractable(ref context, e, context.IsVisible ? Interactions.Visible : Interactions.Invisible);
+            AddPresentFlagToInteractable(ref context, e, context.IsVisible ? Interactions.BecomeVisible : Interactions.BecomeInvisible);
             e->State.WasVisible = context.IsVisible;
             context.VisibilityWasToggled = true;
         }

@@ -29,6 +29,7 @@ public unsafe struct RedBlackTree<T> where T : unmanaged, IComparable<T>
     {
         public bool IsFirst;
         public Node* Node;
+        public Node* Current => Node;
 
         /// <summary>
         /// Starts at the leftmost node, which holds the smallest value; for an empty tree Node
@@ -91,6 +92,14 @@ public unsafe struct RedBlackTree<T> where T : unmanaged, IComparable<T>
 
     public Node* Root;
     public int Count;
+
+    /// <summary>
+    /// Pointer-sized storage, so that a type can hold a tree of itself inline.
+    /// </summary>
+    public struct StorageColorBit
+    {
+        nint Value;
+    }
 
     public Iterator GetEnumerator() => new(Root);
 

@@ -9,11 +9,6 @@ using System.Runtime.InteropServices;
 
 namespace RalnoNia.Internal;
 
-/// <summary>
-/// Parent is null at the root, which ends both walks in CreateNew.
-/// </summary>
-public unsafe record struct ZIndexNode(int ZIndex, ZIndexNode* Parent);
-
 [StructLayout(LayoutKind.Sequential)]
 public unsafe struct ZIndexId : IEquatable<ZIndexId>, IComparable<ZIndexId>
 {
