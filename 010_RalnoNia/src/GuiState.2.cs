@@ -152,12 +152,12 @@ public unsafe partial struct GuiState
 		Cursor = PgCursor.Pointer;
 		TextInputActive = false;
 		RequestPassLog = default;
-		TextSizeStack.Clear();
-		TextColorStack.Clear();
-		ZIndexStack.Clear();
-		ClipAreaStack.Clear();
+		TextSizeStack.Reset();
+		TextColorStack.Reset();
+		ZIndexStack.Reset();
+		ClipAreaStack.Reset();
 
-		Snapshots.Clear();
+		Snapshots.Reset();
 		SnapshotDataBuffer.Reset();
 		Snapshots.Add(default);
 		CurrentSnapshotIndex = 0;
