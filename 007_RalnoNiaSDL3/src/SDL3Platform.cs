@@ -9,7 +9,6 @@ using RalnoNia.Memory;
 using RalnoNia.Painting;
 using RalnoNia.PlatformLayer;
 using RalnoNia.RustRenderer;
-using RalnoNia.Styling;
 using RalnoNia.PlatformLayer.Optional.Text;
 using SDL3;
 

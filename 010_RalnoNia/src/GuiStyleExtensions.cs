@@ -10,7 +10,6 @@
  * bump the owning style's version after every write.
  */
 using System.Numerics;
-using RalnoNia.Themes;
 
 namespace RalnoNia;
 

@@ -60,6 +60,7 @@ public struct ContentSizeParameters
 
 public enum ContextVariableFlags : ulong
 {
+	None = 0,
 	Width = 1 << 0,
 	Height = 1 << 1,
 	ContentWidth = 1 << 2,

@@ -1,4 +1,6 @@
 using System.Numerics;
+using RalnoNia.Internal;
+using RalnoNia.Memory;
 
 namespace RalnoNia;
 

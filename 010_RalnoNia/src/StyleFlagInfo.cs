@@ -204,8 +204,8 @@ namespace RalnoNia {
       StyleFlags.ZIndex => BytesPerSlot,
 
       // Typography
-      StyleFlags.TextFont => BytesPerSlot,
-      StyleFlags.TextSize => BytesPerSlot,
+      StyleFlags.Font => BytesPerSlot,
+      StyleFlags.FontSize => BytesPerSlot,
       StyleFlags.TextColor => 2*BytesPerSlot,
       StyleFlags.BlendColor => 2*BytesPerSlot,
       StyleFlags.TextAlign => BytesPerSlot,

@@ -8,6 +8,7 @@ namespace RalnoNia;
 [Flags]
 public enum StyleFlags : ulong
 {
+    None                 = 0,
     ZIndex               = 1uL << 0,
     Font                 = 1uL << 1,
     FontSize             = 1uL << 2,

@@ -8,8 +8,8 @@ using RalnoNia;
 using RalnoNia.Internal;
 using RalnoNia.Memory;
 using RalnoNia.Text;
-using static RalnoNia.InstructionType;
-using static RalnoNia.VariableDataType;
+using static RalnoNia.Internal.Instructions.OpCode;
+using static RalnoNia.StyleVariableDataType;
 
 namespace RalnoNia;
 

@@ -1,4 +1,3 @@
-using RalnoNia.Mathematics;
 using RalnoNia.Memory;
 using System.Collections.Frozen;
 using System.Collections.Immutable;
@@ -80,7 +79,7 @@ partial struct StyleSheet
 
             if (r.GetExprType() == StyleVariableDataType.Bool) // clip_content: true | false;
             {
-                value = r.ConstantData.Boolean ? ClipContentMode.On : ClipContentMode.None;
+                value = r.ConstantData.Boolean ? ClipContentMode.ClipIfContentOverflow : ClipContentMode.None;
                 return true;
             }
             if (r.GetExprType() == StyleVariableDataType.Keyword) // clip_content: forced; 

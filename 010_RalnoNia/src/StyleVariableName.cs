@@ -25,12 +25,14 @@ public partial struct StyleVariable
     /// picking a payload field.
     /// </summary>
     [FieldOffset(8)]
-    public StyleVariableType Type;
+    public StyleVariableDataType Type;
 
     /// <summary>
     /// Every payload field starts at offset 16, so writing one overwrites the others; Vector4 is
     /// the widest, which makes the payload 16 bytes.
     /// </summary>
+    [FieldOffset(16)]
+    public StyleSheet.Parser.ExpressionNode.Data_Constant Constant;
     [FieldOffset(16)]
     public float Float;
     [FieldOffset(16)]
@@ -64,17 +66,17 @@ public partial struct StyleVariable
     /// Each factory starts from a zeroed struct, so the bytes past a small payload such as Bool or
     /// Int stay zero.
     /// </summary>
-    public static StyleVariable CreateFloat(TagId id, float value) => new StyleVariable { Type = StyleVariableType.Float, Id = id, Float = value };
-    public static StyleVariable CreateInt(TagId id, int value) => new StyleVariable { Type = StyleVariableType.Int, Id = id, Int = value };
-    public static StyleVariable CreateBool(TagId id, bool value) => new StyleVariable { Type = StyleVariableType.Bool, Id = id, Bool = value };
-    public static StyleVariable CreateColor(TagId id, PgColor value) => new StyleVariable { Type = StyleVariableType.Color, Id = id, Color = value };
-    public static StyleVariable CreateVector2(TagId id, Vector2 value) => new StyleVariable { Type = StyleVariableType.Vector2, Id = id, Vector2 = value };
-    public static StyleVariable CreateVector3(TagId id, Vector3 value) => new StyleVariable { Type = StyleVariableType.Vector3, Id = id, Vector3 = value };
-    public static StyleVariable CreateVector4(TagId id, Vector4 value) => new StyleVariable { Type = StyleVariableType.Vector4, Id = id, Vector4 = value };
-    public static StyleVariable CreatePixels(TagId id, float value) => new StyleVariable { Type = StyleVariableType.Pixels, Id = id, Pixels = value };
-    public static StyleVariable CreatePercent(TagId id, float value) => new StyleVariable { Type = StyleVariableType.Percent, Id = id, Percent = value };
-    public static StyleVariable CreateExpand(TagId id, float value) => new StyleVariable { Type = StyleVariableType.Expand, Id = id, Expand = value };
-    public static StyleVariable CreateRatio(TagId id, float value) => new StyleVariable { Type = StyleVariableType.Ratio, Id = id, Ratio = value };
+    public static StyleVariable CreateFloat(TagId id, float value) => new StyleVariable { Type = StyleVariableDataType.Float, Id = id, Float = value };
+    public static StyleVariable CreateInt(TagId id, int value) => new StyleVariable { Type = StyleVariableDataType.Int, Id = id, Int = value };
+    public static StyleVariable CreateBool(TagId id, bool value) => new StyleVariable { Type = StyleVariableDataType.Bool, Id = id, Bool = value };
+    public static StyleVariable CreateColor(TagId id, PgColor value) => new StyleVariable { Type = StyleVariableDataType.Color, Id = id, Color = value };
+    public static StyleVariable CreateVector2(TagId id, Vector2 value) => new StyleVariable { Type = StyleVariableDataType.Vector2, Id = id, Vector2 = value };
+    public static StyleVariable CreateVector3(TagId id, Vector3 value) => new StyleVariable { Type = StyleVariableDataType.Vector3, Id = id, Vector3 = value };
+    public static StyleVariable CreateVector4(TagId id, Vector4 value) => new StyleVariable { Type = StyleVariableDataType.Vector4, Id = id, Vector4 = value };
+    public static StyleVariable CreatePixels(TagId id, float value) => new StyleVariable { Type = StyleVariableDataType.Pixels, Id = id, Pixels = value };
+    public static StyleVariable CreatePercent(TagId id, float value) => new StyleVariable { Type = StyleVariableDataType.Percent, Id = id, Percent = value };
+    public static StyleVariable CreateExpand(TagId id, float value) => new StyleVariable { Type = StyleVariableDataType.Expand, Id = id, Expand = value };
+    public static StyleVariable CreateRatio(TagId id, float value) => new StyleVariable { Type = StyleVariableDataType.Ratio, Id = id, Ratio = value };
     
     /// <summary>
     /// Tuple conversions let callers write (id, value) wherever a StyleVariable is expected; the

@@ -1,6 +1,5 @@
 using System.Runtime.CompilerServices;
 using RalnoNia.Debugging;
-using RalnoNia.Graphics;
 using RalnoNia.Memory;
 
 namespace RalnoNia.Internal;

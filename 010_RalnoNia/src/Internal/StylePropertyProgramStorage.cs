@@ -139,7 +139,7 @@ public unsafe partial struct StylePropertyProgramStorage
     public static ContextVariableFlags GetDisallowedContextDependencies(StyleFlags property)
     {
         if ((property & StyleFlags.LayoutProperties) != 0)
-            return ContextVariableFlags.Rect | ContextVariableFlags.ClientRect | ContextVariableFlags.ContentRect | ContextVariableFlags.ChildrenContentRect;
+            return ContextVariableFlags.Width | ContextVariableFlags.Height | ContextVariableFlags.ContentWidth | ContextVariableFlags.ContentHeight;
         return ContextVariableFlags.None;
     }
     
@@ -159,7 +159,7 @@ public unsafe partial struct StylePropertyProgramStorage
             case StyleFlags.ScalePivot:                 SetValue(style, modifier, item->Property, EvaluateVector2(ref programContext, ref item->Program, item->ExpressionType)); break;
             case StyleFlags.Rotation:                   SetValue(style, modifier, item->Property, EvaluateFloat(ref programContext, ref item->Program, item->ExpressionType)); break;
             case StyleFlags.RotationPivot:              SetValue(style, modifier, item->Property, EvaluateVector2(ref programContext, ref item->Program, item->ExpressionType)); break;
-            case StyleFlags.ClipContent:                SetValue(style, modifier, item->Property, (EvaluateBool(ref programContext, ref item->Program, item->ExpressionType) ? ClipContentMode.Enabled : ClipContentMode.Disabled)); break;
+            case StyleFlags.ClipContent:                SetValue(style, modifier, item->Property, (EvaluateBool(ref programContext, ref item->Program, item->ExpressionType) ? ClipContentMode.ClipIfContentOverflow : ClipContentMode.None)); break;
             case StyleFlags.Width:                      SetValue(style, modifier, item->Property, EvaluateSize(ref programContext, ref item->Program, item->ExpressionType)); break;
             case StyleFlags.Height:                     SetValue(style, modifier, item->Property, EvaluateSize(ref programContext, ref item->Program, item->ExpressionType)); break;
             case StyleFlags.MinWidth:                   SetValue(style, modifier, item->Property, EvaluateSize(ref programContext, ref item->Program, item->ExpressionType)); break;
