@@ -65,14 +65,6 @@ public unsafe partial struct EnteredLayoutNodeScope
 	}
 }
 
-public unsafe partial struct EnteredLayoutNodeScopeStyle
-{
-	public EnteredLayoutNodeScope LayoutNodeScope;
-	public float ContentPercentage;
-	public Interactable Interactable;
-	public GuiStyleData* Style;
-}
-
 public struct StateScope : IDisposable
 {
 	public Gui Gui;
