@@ -168,7 +168,7 @@ internal static class ModelMigrations
     static void Apply(DbEnvironment environment, string modelKey, MigrationStep step)
     {
         // All writes of one step go through this session and become durable together at Commit.
-        using var session = new DbSession(environment, Guid.Empty, isVariableAccess: false, isSchemaLocked: false);
+        using var session = new DbSession(environment, Guid.Empty, readOnly: false, onClient: false);
 
         int filled = 0;
 

@@ -155,7 +155,7 @@ internal static partial class ModelStore
     public static string ActiveModelKeyOrDefault(DbEnvironment environment) => ReadActiveModelKey(environment) ?? "LocalModel";
 
     private static byte[] HashOf(ModelData document) =>
-        SHA256.HashData(Encoding.UTF8.GetBytes(ModelJson.SerializeModel(document, indented: false)));
+        SHA256.HashData(Encoding.UTF8.GetBytes(ModelJson.SerializeModel(document, writeIndented: false)));
 
     private static StoredModel Read(DbEnvironment environment)
     {

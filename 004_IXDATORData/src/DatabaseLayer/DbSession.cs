@@ -965,7 +965,7 @@ public sealed partial class DbSession : IDisposable
     /// Enumerates all objects and their types in the database.
     /// </summary>
     /// <returns></returns>
-    internal IEnumerable<(Guid id, Guid typId)> EnumerateObjs()
+    internal IEnumerable<(Guid ObjId, Guid TypId)> EnumerateObjs()
     {
         Span<byte> prefixLow = stackalloc byte[1] { 0x00 };
         if (Cursor.SetRange(prefixLow) == ResultCode.Success)
@@ -992,7 +992,7 @@ public sealed partial class DbSession : IDisposable
 
     public T? GetObjFromGuid<T>(Guid objId) where T : struct, ITransactionObject
     {
-        if (TryGetObjFromGuid(objId, out var t))
+        if (TryGetObjFromGuid<T>(objId, out var t))
         {
             return t;
         }

@@ -22,3 +22,11 @@ internal enum JsonDumpIssueSeverity
     Warning,
     Error
 }
+
+/// <summary>
+/// A problem found in a dump: the object it was found on, if any, and the property (a field's full key, or an object id).
+/// </summary>
+internal sealed record JsonDumpIssue(JsonDumpIssueSeverity Severity, Guid ObjId, string? Key, string Message)
+{
+    public override string ToString() => $"{Severity}: {(ObjId == Guid.Empty ? "" : ObjId + " ")}{(Key is null ? "" : Key + " ")}{Message}";
+}

@@ -77,6 +77,54 @@ public sealed class EntityDefinition : IModelItem, IHasId
         return Parent?.GetFieldWithKey(key);
     }
 
+    /// <summary>
+    /// This entity, then its parent, up to the root.
+    /// </summary>
+    public
+    ImmutableArray<EntityDefinition> GetInheritanceChain()
+    {
+        if (inheritanceChainCached is { } cached) return cached;
+        var chain = ImmutableArray.CreateBuilder<EntityDefinition>();
+        for (var node = this; node is not null; node = node.Parent) chain.Add(node);
+        return (inheritanceChainCached = chain.ToImmutable()).Value;
+    }
+
+    /// <summary>
+    /// The fields of this entity and the ones it inherits, the root's first.
+    /// </summary>
+    public
+    ImmutableArray<FieldDefinition> GetAllFieldDefinitions()
+        => allFieldDefinitionsCached ??= [.. GetInheritanceChain().Reverse().SelectMany(x => x.FieldDefinitions)];
+
+    public
+    ImmutableArray<ReferenceField> GetAllReferenceFields()
+        => allReferenceFieldsCached ??= [.. GetInheritanceChain().Reverse().SelectMany(x => x.ReferenceFields)];
+
+    public
+    ImmutableArray<IField> GetAllFields()
+        => allFieldsCached ??= [.. GetAllFieldDefinitions().Cast<IField>(), .. GetAllReferenceFields()];
+
+    /// <summary>
+    /// The concrete entities an object of this type can be created as.
+    /// </summary>
+    public
+    ImmutableArray<EntityDefinition> GetCreatableTypes()
+    {
+        if (creatableCached is { } cached) return cached;
+        var into = ImmutableArray.CreateBuilder<EntityDefinition>();
+        CollectConcrete(this, into);
+        return (creatableCached = into.ToImmutable()).Value;
+    }
+
+    /// <summary>
+    /// The trees an object of this type can be the root of.
+    /// </summary>
+    public
+    ImmutableArray<TreeDefinition> GetTrees()
+        => treesCached ??= Model is null
+            ? []
+            : [.. Model.Collection.Models.SelectMany(x => x.Trees).Where(x => x.RootEntity is not null && IsSubtypeOf(x.RootEntity))];
+
     public override String ToString() => Name;
 
     /// <summary>

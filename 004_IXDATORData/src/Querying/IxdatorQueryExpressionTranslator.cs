@@ -15,7 +15,7 @@ static class IxdatorQueryExpressionTranslator
 
     public static QueryOp Sort(string methodName, LambdaExpression lambda)
     {
-        var direction = methodName.EndsWith("Descending", StringComparison.Ordinal) ? Dir.desc : Dir.asc;
+        var direction = methodName.EndsWith("Descending", StringComparison.Ordinal) ? Dir.Descending : Dir.Ascending;
         return new SortOp(lambda.Parameters[0].Name ?? "x", SimpleMember(lambda), direction);
     }
 
