@@ -188,8 +188,8 @@ internal static class Validator
     }
     foreach (ReferenceField fld in entity.ReferenceFields)
     {
-      // Only RefType.One references must have a target.
-      if (fld.RefType == RefType.One)
+      // Only RefType.SingleMandatory references must have a target.
+      if (fld.RefType == RefType.SingleMandatory)
       {
         if (session.GetSingleAsoValue(obj.ObjId, fld.Id) is null)
           ReportError("BaseModel.Mandatory", fld.Name + " is mandatory", obj.ObjId, fld.Id);

@@ -380,8 +380,8 @@ internal sealed class ModelDraft
             return ModelEdits.AddReference(model, new ReferenceData
             {
                 Id = id,
-                Source = new ReferenceFieldData { Id = Guid.NewGuid(), Name = target.Name, Key = sourceKey, EntityRef = new ModelItemRef<EntityDefinition>(source.FullKey), RefType = RefType.Child },
-                Target = new ReferenceFieldData { Id = Guid.NewGuid(), Name = source.Name, Key = targetKey, EntityRef = new ModelItemRef<EntityDefinition>(target.FullKey), RefType = RefType.Parent }
+                Source = new ReferenceFieldData { Id = Guid.NewGuid(), Name = target.Name, Key = sourceKey, EntityRef = new ModelItemRef<EntityDefinition>(source.FullKey), RefType = RefType.Multiple },
+                Target = new ReferenceFieldData { Id = Guid.NewGuid(), Name = source.Name, Key = targetKey, EntityRef = new ModelItemRef<EntityDefinition>(target.FullKey), RefType = RefType.SingleOptional }
             });
         });
         return id;

@@ -57,7 +57,7 @@ namespace IXDATOR.Client.Session
                          new FieldCriterion()
                          {
                              FieldId = Setting.Fields.Key,
-                             Filter = new StringSearchFilter() { Type = StringMatchType.Equal, Value = key }
+                             Filter = new StringSearchFilter() { Type = StringMatchType.Exact, Value = key }
                          }, int.MaxValue))
             {
                 if (sett.User?.ObjId != _clientState.UserId) continue;

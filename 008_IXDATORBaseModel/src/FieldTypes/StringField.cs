@@ -37,11 +37,11 @@ class StringField : IFieldType, IIndexedFieldType, ISearchableFieldType
         {
             case StringMatchType.Exact:
                 return index.Exact(WriteKey(IndexKeyKind.Forward, query.AsSpan(), key), Containment(addResult));
-            case StringMatchType.Start:
+            case StringMatchType.Prefix:
                 return index.Prefix(WriteKey(IndexKeyKind.Forward, query.AsSpan(), key), Containment(addResult));
-            case StringMatchType.EndsWith:
+            case StringMatchType.Postfix:
                 return index.Prefix(WriteKey(IndexKeyKind.Reverse, query.AsSpan(), key), Containment(addResult));
-            case StringMatchType.Contains:
+            case StringMatchType.Substring:
             {
                 var candidates = new HashSet<Guid>(); var next = new HashSet<Guid>();
                 for (var i = 0; i + 3 <= query.Length; i++)

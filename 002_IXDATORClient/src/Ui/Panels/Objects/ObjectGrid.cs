@@ -267,14 +267,14 @@ static class ObjectGrid
                                 {
                                     var val = config.Sorts[idx];
 
-                                    if (val.Direction == Dir.Asc)
+                                    if (val.Direction == Dir.Ascending)
                                     {
                                         config.Sorts[idx] = val with
                                         {
-                                            Direction = Dir.Desc,
+                                            Direction = Dir.Descending,
                                         };
                                     }
-                                    else if (val.Direction == Dir.Desc)
+                                    else if (val.Direction == Dir.Descending)
                                     {
                                         // Removes entry idx by copying every other entry into an
                                         // array one shorter, keeping the remaining sorts in their
@@ -300,7 +300,7 @@ static class ObjectGrid
                                     config.Sorts = config.Sorts.Add(new ObjectGridConfig.Sort()
                                     {
                                         FldId = column.FieldDefinition.Id,
-                                        Direction = Dir.Asc,
+                                        Direction = Dir.Ascending,
                                     });
                                 }
                             });
@@ -365,7 +365,7 @@ static class ObjectGrid
                             {
                                 // Asc shows a down chevron and Desc an up chevron. One is drawn
                                 // per matching sort entry.
-                                if (sort.Direction == Dir.Asc)
+                                if (sort.Direction == Dir.Ascending)
                                 {
                                     Icons.DrawIcon(gui, Icons.ChevronDown, 14);
                                 }
@@ -721,7 +721,7 @@ static class ObjectGrid
             // Single-valued links show at most one pill, and clicking the cell or pressing Enter
             // opens a picker. Enter is read from the grid node, but a disabled cell skips the
             // check, so only the selected cell reacts.
-            if (rfd.RefType is RefType.OneToOne or RefType.ManyToOne)
+            if (rfd.RefType is RefType.SingleMandatory or RefType.SingleOptional)
             {
                 if (!isDisabled)
                 {
