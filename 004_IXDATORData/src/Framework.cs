@@ -12,7 +12,10 @@ internal enum LogFlags
     Performance = 1 << 1,
     Error = 1 << 2,
     Business = 1 << 3,
-    All = Info | Performance | Error | Business,
+    Model = 1 << 4,
+    Critical = 1 << 5,
+    Notification = 1 << 6,
+    All = Info | Performance | Error | Business | Model | Critical | Notification,
 }
 
 internal static class Metadata
