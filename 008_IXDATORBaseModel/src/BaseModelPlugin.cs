@@ -5,6 +5,7 @@
 using System.Reflection;
 using IXDATOR.Data;
 using IXDATOR.Data.Model;
+using PerfTrace = IXDATOR.Data.PerfTrace;
 
 namespace IXDATOR.BaseModel;
 

@@ -57,7 +57,7 @@ namespace IXDATOR.BaseModel.Entities
 		/// <summary>
 		/// Registers the generated formatter once for this type, before its first use.
 		/// </summary>
-		static FileSystemEntry()
+		static partial void StaticConstructor()
 		{
 			MemoryPackFormatterProvider.Register<FileSystemEntry>();
 		}

@@ -53,7 +53,7 @@ namespace IXDATOR.BaseModel.Entities
 			dbSession = null;
 		}
 
-		static Folder()
+		static partial void StaticConstructor()
 		{
 			MemoryPackFormatterProvider.Register<Folder>();
 		}

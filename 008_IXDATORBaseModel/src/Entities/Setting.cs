@@ -244,14 +244,13 @@ public partial struct Setting : IWithObjId, ITransactionObject, IEquatable<Setti
     public override string ToString() => ObjId.ToString();
     
     #endregion
-    public static Guid TypId { get;  }
+    public static Guid TypId { get; } = new Guid("0582EFC41A5E4758AE9BD936EABF7B66");
     /// <summary>
     /// Runs before first use of the type. It fixes TypId and registers the MemoryPack formatter for
     /// this struct.
     /// </summary>
-    static Setting()
+    static partial void StaticConstructor()
     {
-        TypId = new Guid("0582EFC41A5E4758AE9BD936EABF7B66");
         MemoryPackFormatterProvider.Register<Setting>();
     }
     

@@ -243,13 +243,12 @@ public partial struct User : IWithObjId, ITransactionObject, IEquatable<User>
     public override string ToString() => ObjId.ToString();
     
     #endregion
-    public static Guid TypId { get;  }
+    public static Guid TypId { get; } = new Guid("503FE03520E64FC5BA87F65C7A098F7D");
     /// <summary>
     /// Sets TypId and registers the MemoryPack formatter before the type's first use.
     /// </summary>
-    static User()
+    static partial void StaticConstructor()
     {
-        TypId = new Guid("503FE03520E64FC5BA87F65C7A098F7D");
         MemoryPackFormatterProvider.Register<User>();
     }
     
