@@ -1,6 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
 using IXDATOR.Core.Rpc;
-using IXDATOR.Core.Rpc.DtoTypes;
 using IXDATOR.Data;
 using IXDATOR.Data.DatabaseLayer;
 using IXDATOR.Data.Model;
@@ -49,7 +48,7 @@ internal interface IServerProcedures {
     Task<ModelSaveResult> SaveModel(ModelEdit[] edits, int baseModelVersion);
 
     [IxdatorRpc(contentEncoding: ContentEncoding.Gzip)]
-    Task<HistoryCommit[]> GetCommits(DateTime startTime, int count, Guid? onlyInvolvingObj);
+    Task<HistoryCommit[]> GetCommits(DateTime startTime, int count, Guid? onlyInvolvingObj = null);
 
     [IxdatorRpc(contentEncoding: ContentEncoding.Gzip)]
     Task<ModelExportResult> ExportModel(string modelKey);

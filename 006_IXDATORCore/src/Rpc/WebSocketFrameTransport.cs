@@ -1,6 +1,6 @@
 /*
  * Adapts an already-connected WebSocket to the RPC frame transport. Each frame goes out as one
- * complete binary message. Failures come back as false or an empty frame rather than as
+ * complete binary message. Failures come back as false or the end of the stream rather than as
  * exceptions. The transport cannot reconnect and Connect does nothing, so the socket's own state
  * decides everything.
  */
@@ -41,11 +41,11 @@ internal sealed class WebSocketFrameTransport(WebSocket socket) : IRpcFrameTrans
         catch (ObjectDisposedException) { return false; }
     }
 
-    public async ValueTask<(ReadOnlyMemory<byte> frame, bool wasReliable)> ReceiveFrameAsync(
+    public async ValueTask<(ReadOnlyMemory<byte> Frame, bool EndOfStream)> ReceiveFrameAsync(
         CancellationToken cancellationToken = default)
     {
         if (socket.State != WebSocketState.Open)
-            return (ReadOnlyMemory<byte>.Empty, false);
+            return (ReadOnlyMemory<byte>.Empty, true);
 
         return await PNetworking.GetNextMessage(socket, cancellationToken).ConfigureAwait(false);
     }
