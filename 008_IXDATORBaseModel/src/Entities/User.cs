@@ -13,7 +13,6 @@ using IXDATOR.Data;
 using IXDATOR.Data.DatabaseLayer;
 using IXDATOR.Data.Model;
 using IXDATOR.Data.Querying;
-using IXDATOR.Data.Values;
 using MemoryPack;
 
 namespace IXDATOR.BaseModel.Entities;

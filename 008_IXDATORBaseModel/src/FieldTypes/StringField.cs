@@ -17,7 +17,7 @@ class StringField : IFieldType, IIndexedFieldType, ISearchableFieldType
     public bool CanSearchIndex(object filter)
     {
         var stringFilter = (StringSearchFilter)filter;
-        return stringFilter.Type is StringMatchType.Exact or StringMatchType.Start or StringMatchType.EndsWith ||
+        return stringFilter.Type is StringMatchType.Exact or StringMatchType.Prefix or StringMatchType.Postfix ||
                stringFilter.Value.Length >= 3;
     }
 
