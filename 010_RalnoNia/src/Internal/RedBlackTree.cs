@@ -462,6 +462,80 @@ public unsafe struct RedBlackTree<T> where T : unmanaged, IComparable<T>
     }
 
     /// <summary>
+    /// Unlinks node from the tree, the counterpart of AddNodeToTree. A node with two children swaps
+    /// places with its successor, and when a black node leaves a path one black short,
+    /// RebalanceFrom repairs it from the parent of the emptied slot.
+    /// </summary>
+    public static void RemoveNode(RedBlackTree<T>* tree, Node* node)
+    {
+        Node* child = node->Right;
+        Node* tmp = node->Left;
+        Node* parent;
+        Node* rebalance = null;
+        if (tmp == null)
+        {
+            parent = node->Parent;
+            ChangeChild(tree, node, child, parent);
+            if (child != null)
+                SetParentAndColor(child, parent, node->Color);
+            else if (node->Color == NodeColor.Black)
+                rebalance = parent;
+        }
+        else if (child == null)
+        {
+            parent = node->Parent;
+            SetParentAndColor(tmp, parent, node->Color);
+            ChangeChild(tree, node, tmp, parent);
+        }
+        else
+        {
+            Node* successor = child;
+            Node* child2;
+            tmp = child->Left;
+            if (tmp == null)
+            {
+                parent = successor;
+                child2 = successor->Right;
+            }
+            else
+            {
+                do
+                {
+                    parent = successor;
+                    successor = tmp;
+                    tmp = tmp->Left;
+                } while (tmp != null);
+
+                child2 = successor->Right;
+                parent->Left = child2;
+                successor->Right = child;
+                child->Parent = successor;
+            }
+
+            tmp = node->Left;
+            successor->Left = tmp;
+            tmp->Parent = successor;
+            var nodeParent = node->Parent;
+            ChangeChild(tree, node, successor, nodeParent);
+            var successorColor = successor->Color;
+            if (child2 != null)
+            {
+                SetParentAndColor(child2, parent, NodeColor.Black);
+            }
+            else if (successorColor == NodeColor.Black)
+            {
+                rebalance = parent;
+            }
+
+            SetParentAndColor(successor, nodeParent, node->Color);
+        }
+
+        tree->Count--;
+        if (rebalance != null)
+            RebalanceFrom(tree, rebalance);
+    }
+
+    /// <summary>
     /// Requires node-&gt;Right to be non-null; it only descends, so unlike Iterator it never finds
     /// a successor among ancestors.
     /// </summary>

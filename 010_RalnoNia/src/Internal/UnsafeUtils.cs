@@ -143,6 +143,7 @@ public static partial class UnsafeUtils
         return val;
     }
 
+    public static unsafe byte[] ToBytes<T>(ref T value) where T : unmanaged => new Span<byte>(AsPointer(ref value), sizeof(T)).ToArray();
     public static string ToBase64String<T>(ref T value) where T : unmanaged => Convert.ToBase64String(ToBytes(ref value));
     public static string ToBase64String(byte[] bytes) => Convert.ToBase64String(bytes);
 

@@ -712,6 +712,17 @@ namespace RalnoNia.Memory
                     public RedBlackTree<AllocationDebugEntry>.Iterator
                         TreeIterator;
                     public AllocationDebugInfo* Current;
+
+                    public bool MoveNext()
+                    {
+                        if (!TreeIterator.MoveNext())
+                        {
+                            return false;
+                        }
+
+                        Current = &TreeIterator.Node->Value.Info;
+                        return true;
+                    }
                 }
 
             }

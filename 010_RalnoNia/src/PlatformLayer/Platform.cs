@@ -5,12 +5,7 @@
  * the wrapper holds nothing between calls. Disposing a context first removes it from the shared
  * context list under a lock and then disposes the arena.
  */
-using RalnoNia.FFI;
-using RalnoNia.FFI.RalnoNia;
-using RalnoNia.Graphics;
-using RalnoNia.Input;
 using RalnoNia.Memory;
-using RalnoNia.PlatformLayer.SPIRV;
 using RalnoNia.Text;
 
 namespace RalnoNia.PlatformLayer
