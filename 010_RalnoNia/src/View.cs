@@ -10,6 +10,7 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using RalnoNia.Debugging;
 using RalnoNia.Internal;
+using RalnoNia.Memory;
 
 namespace RalnoNia;
 
@@ -57,6 +58,11 @@ public partial struct View<T> where T : unmanaged
     /// Span lengths are int, so the checked cast throws an OverflowException when Count exceeds
     /// int.MaxValue.
     /// </summary>
+    public unsafe ref T this[long index]
+    {
+        [MethodImpl(MethodImplOptions.AggressiveInlining)] get => ref *GetPtr(index);
+    }
+
     public unsafe Span<T> AsSpan() => new(Ptr, checked((int)Count));
 
     public unsafe RefIterator GetEnumerator()
@@ -203,6 +209,8 @@ public partial struct View<T> where T : unmanaged
         {
             return ++CurrentPtr < End;
         }
+
+        public unsafe ref T Current => ref *CurrentPtr;
     }
 
     public struct PtrEnumerator

@@ -1,0 +1,143 @@
+/*
+ * A growing list in memory of an allocation context. The value is a handle to the list's data, so
+ * copies of it share the items; growing reallocates the items' memory to twice the capacity.
+ */
+using RalnoNia.Debugging;
+using RalnoNia.Internal;
+
+namespace RalnoNia.Memory;
+
+public unsafe struct ArenaList<T> : IDisposable where T : unmanaged
+{
+    public struct ArenaListData
+    {
+        public T* Ptr;
+        public long Count;
+        public long Capacity;
+        public AllocationContext AllocationContext;
+    }
+
+    public ArenaListData* DataPtr;
+
+    public static ArenaList<T> Create(AllocationContext allocationContext, long capacity = 16)
+    {
+        var data = allocationContext.AllocZeroed<ArenaListData>();
+        data->AllocationContext = allocationContext;
+        data->Capacity = Math.Max(capacity, 1);
+        data->Ptr = allocationContext.Alloc<T>(data->Capacity);
+        return new ArenaList<T> { DataPtr = data };
+    }
+
+    public bool IsAllocated => DataPtr != null;
+    public T* Ptr => DataPtr->Ptr;
+    public long Count => DataPtr->Count;
+    public AllocationContext AllocationContext => DataPtr->AllocationContext;
+
+    public ref T this[long index] => ref *GetPtr(index);
+
+    public T* GetPtr(long index)
+    {
+        PgDebug.RuntimeAssert(index >= 0 && index < DataPtr->Count);
+        return DataPtr->Ptr + index;
+    }
+
+    public T* GetContentPtr() => DataPtr->Ptr;
+
+    public View<T> AsView() => new(DataPtr->Ptr, DataPtr->Count);
+
+    public void EnsureCapacity(long capacity)
+    {
+        if (capacity <= DataPtr->Capacity)
+        {
+            return;
+        }
+
+        var newCapacity = Math.Max(capacity, DataPtr->Capacity * 2);
+        DataPtr->Ptr = (T*)DataPtr->AllocationContext.Realloc(DataPtr->Ptr, newCapacity * sizeof(T));
+        DataPtr->Capacity = newCapacity;
+    }
+
+    /// <summary>Adds an item whose memory is left as it is and returns it for the caller to fill.</summary>
+    public T* Add()
+    {
+        EnsureCapacity(DataPtr->Count + 1);
+        return DataPtr->Ptr + DataPtr->Count++;
+    }
+
+    public T* Add(in T value)
+    {
+        var ptr = Add();
+        *ptr = value;
+        return ptr;
+    }
+
+    public T* AddZeroed()
+    {
+        var ptr = Add();
+        *ptr = default;
+        return ptr;
+    }
+
+    public T* AddRangePtr(long count)
+    {
+        EnsureCapacity(DataPtr->Count + count);
+        var ptr = DataPtr->Ptr + DataPtr->Count;
+        DataPtr->Count += count;
+        return ptr;
+    }
+
+    public void AddRange(T* values, long count)
+    {
+        UnsafeUtils.CopyBlockUnaligned(AddRangePtr(count), values, count * sizeof(T));
+    }
+
+    public void Insert(long index, in T value)
+    {
+        PgDebug.RuntimeAssert(index >= 0 && index <= DataPtr->Count);
+        Add();
+        var ptr = DataPtr->Ptr + index;
+        Buffer.MemoryCopy(ptr, ptr + 1, (DataPtr->Count - index - 1) * sizeof(T), (DataPtr->Count - index - 1) * sizeof(T));
+        *ptr = value;
+    }
+
+    public void RemoveAt(long index)
+    {
+        PgDebug.RuntimeAssert(index >= 0 && index < DataPtr->Count);
+        var ptr = DataPtr->Ptr + index;
+        var moved = (DataPtr->Count - index - 1) * sizeof(T);
+        Buffer.MemoryCopy(ptr + 1, ptr, moved, moved);
+        DataPtr->Count--;
+    }
+
+    public void SwapWithLastAndPop(long index)
+    {
+        PgDebug.RuntimeAssert(index >= 0 && index < DataPtr->Count);
+        DataPtr->Ptr[index] = DataPtr->Ptr[DataPtr->Count - 1];
+        DataPtr->Count--;
+    }
+
+    public void SetCount(long count)
+    {
+        EnsureCapacity(count);
+        DataPtr->Count = count;
+    }
+
+    public void Reset() => DataPtr->Count = 0;
+
+    public void Clear() => DataPtr->Count = 0;
+
+    public void Dispose()
+    {
+        if (DataPtr == null)
+        {
+            return;
+        }
+
+        var allocationContext = DataPtr->AllocationContext;
+        allocationContext.Free(DataPtr->Ptr);
+        allocationContext.Free(DataPtr);
+        DataPtr = null;
+    }
+
+    public View<T>.RefIterator GetEnumerator() => AsView().GetEnumerator();
+}
