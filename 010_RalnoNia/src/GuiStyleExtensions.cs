@@ -11,6 +11,7 @@
  */
 using System.Numerics;
 using RalnoNia.Themes;
+using RalnoNia.Memory;
 
 namespace RalnoNia;
 

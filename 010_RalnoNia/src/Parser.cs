@@ -1,4 +1,5 @@
 using RalnoNia.Internal;
+using RalnoNia.Memory;
 
 namespace RalnoNia;
 

@@ -1,4 +1,5 @@
 using System.Numerics;
+using RalnoNia.Memory;
 
 namespace RalnoNia;
 

@@ -1,5 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using RalnoNia.PlatformLayer;
+using RalnoNia.Memory;
 
 namespace RalnoNia;
 

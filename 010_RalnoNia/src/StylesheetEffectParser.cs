@@ -1,6 +1,7 @@
 using RalnoNia.Internal;
 using RalnoNia.Debugging;
 using static RalnoNia.StyleSheet.Parser;
+using RalnoNia.Memory;
 
 namespace RalnoNia;
 

@@ -40,6 +40,27 @@ public unsafe partial struct PgString : IEquatable<PgString>
     public static PgString Allocate(string str, AllocationContext allocationContext)
         => Allocate(str.AsSpan(), allocationContext);
     
+    public static PgString Allocate(ReadOnlySpan<char> str, AllocationContext allocationContext)
+    {
+        var output = new PgString { CharCount = (uint)str.Length };
+        if (str.Length * sizeof(char) > InlineBufferSize)
+        {
+            output.Ptr = allocationContext.Alloc<char>(str.Length);
+            output.IsAllocated = 1;
+        }
+
+        str.CopyTo(output.AsSpan());
+        return output;
+    }
+
+    public Span<char> AsSpan()
+    {
+        if (IsAllocated != 0)
+            return new Span<char>(Ptr, (int)CharCount);
+        fixed (byte* inline = InlineBuffer)
+            return new Span<char>(inline, (int)CharCount);
+    }
+
     public PgString CreateCopy(AllocationContext allocationContext)
     {
         // Inline text lives inside the struct itself, so returning this already copies it.
@@ -85,6 +106,15 @@ public unsafe partial struct PgString : IEquatable<PgString>
             return hash;
         }
     }
+
+    public static bool operator == (PgString a, PgString b)
+        => a.AsSpan().SequenceEqual(b.AsSpan());
+
+    public static bool operator == (PgString a, string b)
+        => a.AsSpan().SequenceEqual(b.AsSpan());
+
+    public static bool operator == (PgString a, ReadOnlySpan<char> b)
+        => a.AsSpan().SequenceEqual(b);
 
     /// <summary>
     /// Swaps the operands so the PgString-first overload decides equality.

@@ -2,6 +2,7 @@ using System.Numerics;
 using System.Runtime.CompilerServices;
 using System.Text;
 using RalnoNia.Internal;
+using RalnoNia.Memory;
 
 namespace RalnoNia.PlatformLayer.Optional.Debugger
 {

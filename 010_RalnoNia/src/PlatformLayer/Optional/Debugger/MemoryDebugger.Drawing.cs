@@ -4,8 +4,8 @@ using System.Globalization;
 using System.Numerics;
 using System.Runtime.CompilerServices;
 using RalnoNia.Memory;
-using RalnoNia.Memory.MallocArena.InternalData;
-using RalnoNia.Platform;
+using static RalnoNia.Memory.MallocArena.InternalData;
+using static RalnoNia.PlatformLayer.Platform;
 using static RalnoNia.Draw.DrawModule;
 
 namespace RalnoNia.PlatformLayer.Optional.Debugger
@@ -552,7 +552,7 @@ namespace RalnoNia.PlatformLayer.Optional.Debugger
             {
                 snapshot.Stats.LargestAllocationBytes = PgMath.Max(snapshot.Stats.LargestAllocationBytes, info.ActualSize);
 
-                if (info.Type != AllocationType.ChunkAlloc)
+                if (info.Type != AllocationType.ChunkAllocation)
                 {
                     snapshot.Stats.VirtualRangeCount++;
                     snapshot.Stats.LargestVirtualAllocationBytes = PgMath.Max(

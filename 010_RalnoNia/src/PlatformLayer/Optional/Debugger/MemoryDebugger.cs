@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using RalnoNia.Memory;
-using RalnoNia.Memory.MallocArena.InternalData;
+using static RalnoNia.Memory.MallocArena.InternalData;
 using static RalnoNia.Draw.DrawModule;
 
 namespace RalnoNia.PlatformLayer.Optional.Debugger
