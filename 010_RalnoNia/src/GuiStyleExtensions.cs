@@ -10,6 +10,7 @@
  * bump the owning style's version after every write.
  */
 using System.Numerics;
+using RalnoNia.Memory;
 
 namespace RalnoNia;
 
