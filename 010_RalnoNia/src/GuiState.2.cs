@@ -67,7 +67,7 @@ public unsafe partial struct GuiState
 	public int CompletedPassesThisFrame;
 	public ulong CompletedPassCount;
 	public ulong CompletedFrameCount;
-	public bool IsFirstPassThisFrame => CompletedPassesThisFrame == 0;
+	public bool IsFirstPassThisFrame() => CompletedPassesThisFrame == 0;
 	public float RequestedFrameIn;
 	public RequestPassLog RequestPassLog;
 	public PgCursor Cursor;
