@@ -2,6 +2,11 @@ namespace RalnoNia;
 
 public unsafe partial struct ChildNodeIterator
 {
+    LayoutNodeData* first;
+    LayoutNodeData* next;
+    LayoutNodeData* curr;
+    public bool OnlyIncludeLayoutedChildren;
+
     public ChildNodeIterator GetEnumerator() => this;
 
     public ChildNodeIterator(LayoutNode node, bool onlyIncludeLayoutedChildred)

@@ -53,7 +53,6 @@ public unsafe partial struct Gui
 		data->InternalData.SdfAllocatorSystem.Init(gui);
 		data->InternalData.ZIndexNodeSystem.Init(gui);
 		data->DragAndDrop.Init(gui);
-		data->InternalData.Events.BeginPass.Add(&OnBeginPass);
 		data->InternalData.Events.DisposeGui.Add(&OnDispose);
 		return gui;
 	}
@@ -75,18 +74,6 @@ public unsafe partial struct Gui
 		InternalData.TargetFrameDataBuffer.OnBeginFrame(this);
 		InternalData.Events.BeginFrame.Invoke(this);
 		InternalData.Events.EndSample.Invoke(this);
-	}
-
-	static void OnBeginPass(Gui gui)
-	{
-		// Every pass lays out from a fresh root node that covers the frame's rect.
-		var root = gui.InternalData.DataScopeSystem.RootScope->GetNextLayoutNode();
-		root->Props.HierarchyParent = null;
-		root->StateAtCreation = gui.State.BaseState;
-		root->StateToRestoreTo = gui.State.BaseState;
-		gui.DataPtr->RootNode = root;
-		gui.DataPtr->CurrentNode = root;
-		new LayoutNode(root).Width(gui.Rect.Width).Height(gui.Rect.Height).Left(gui.Rect.X).Top(gui.Rect.Y);
 	}
 
 	static void OnDispose(Gui gui)

@@ -157,6 +157,8 @@ public enum NodePropertyFlags : uint
 	SetTextLayoutMaxSizeDefaultY = 1 << 8,
 	ComputeShallowContentRect = 1 << 11,
 
+	FlowAnyMask = FlowX | FlowReverse,
+
 	ResolvingFlags = WrapResolving | PositionResolving,
 	ResolvedFlags = WrapResolved | PositionResolved,
 	AlgorithmFlags = ResolvingFlags | ResolvedFlags,
@@ -165,6 +167,7 @@ public enum NodePropertyFlags : uint
 [Flags]
 public enum NodeVersionBit : uint
 {
+	Undefined = 0,
 	VersionBit0 = 1 << 0,
 	VersionBit1 = 1 << 1,
 	VersionMask = VersionBit0 | VersionBit1,

@@ -1380,7 +1380,7 @@ public static class LayoutNodeExtensions
             proportions->FixedPixels *= scale;
             proportions->Percentage *= scale;
 
-            if (target.Type == MarginMode.FixedPixel)
+            if (target.Type == MarginMode.Pixels)
                 proportions->FixedPixels += target.Value * t;
             else if (target.Type == MarginMode.Percentage)
                 proportions->Percentage += target.Value * t;
@@ -1390,12 +1390,12 @@ public static class LayoutNodeExtensions
             var newProportionsIndex = (int)blended.Count;
             var newProportions = blended.AddZeroed();
 
-            if (current.Type == MarginMode.FixedPixel)
+            if (current.Type == MarginMode.Pixels)
                 newProportions->FixedPixels = current.Value * scale;
             else if (current.Type == MarginMode.Percentage)
                 newProportions->Percentage = current.Value * scale;
 
-            if (target.Type == MarginMode.FixedPixel)
+            if (target.Type == MarginMode.Pixels)
                 newProportions->FixedPixels += target.Value * t;
             else if (target.Type == MarginMode.Percentage)
                 newProportions->Percentage += target.Value * t;
@@ -1423,7 +1423,7 @@ public static class LayoutNodeExtensions
             proportions->FixedPixels *= scale;
             proportions->Percentage *= scale;
 
-            if (target.Type == PaddingMode.FixedPixel)
+            if (target.Type == PaddingMode.Pixels)
                 proportions->FixedPixels += target.Value * t;
             else if (target.Type == PaddingMode.Percentage)
                 proportions->Percentage += target.Value * t;
@@ -1433,12 +1433,12 @@ public static class LayoutNodeExtensions
             var newProportionsIndex = (int)blended.Count;
             var newProportions = blended.AddZeroed();
 
-            if (current.Type == PaddingMode.FixedPixel)
+            if (current.Type == PaddingMode.Pixels)
                 newProportions->FixedPixels = current.Value * scale;
             else if (current.Type == PaddingMode.Percentage)
                 newProportions->Percentage = current.Value * scale;
 
-            if (target.Type == PaddingMode.FixedPixel)
+            if (target.Type == PaddingMode.Pixels)
                 newProportions->FixedPixels += target.Value * t;
             else if (target.Type == PaddingMode.Percentage)
                 newProportions->Percentage += target.Value * t;
@@ -1466,7 +1466,7 @@ public static class LayoutNodeExtensions
             proportions->FixedPixels *= scale;
             proportions->Percentage *= scale;
 
-            if (target.Type == GapMode.FixedPixel)
+            if (target.Type == GapMode.Pixels)
                 proportions->FixedPixels += target.Value * t;
             else if (target.Type == GapMode.Percentage)
                 proportions->Percentage += target.Value * t;
@@ -1476,12 +1476,12 @@ public static class LayoutNodeExtensions
             var newProportionsIndex = (int)blended.Count;
             var newProportions = blended.AddZeroed();
 
-            if (current.Type == GapMode.FixedPixel)
+            if (current.Type == GapMode.Pixels)
                 newProportions->FixedPixels = current.Value * scale;
             else if (current.Type == GapMode.Percentage)
                 newProportions->Percentage = current.Value * scale;
 
-            if (target.Type == GapMode.FixedPixel)
+            if (target.Type == GapMode.Pixels)
                 newProportions->FixedPixels += target.Value * t;
             else if (target.Type == GapMode.Percentage)
                 newProportions->Percentage += target.Value * t;
@@ -1509,7 +1509,7 @@ public static class LayoutNodeExtensions
             proportions->FixedPixels *= scale;
             proportions->Percentage *= scale;
 
-            if (target.Type == OffsetMode.FixedPixel)
+            if (target.Type == OffsetMode.Pixels)
                 proportions->FixedPixels += target.Value * t;
             else if (target.Type == OffsetMode.Percentage)
                 proportions->Percentage += target.Value * t;
@@ -1519,12 +1519,12 @@ public static class LayoutNodeExtensions
             var newProportionsIndex = (int)blended.Count;
             var newProportions = blended.AddZeroed();
 
-            if (current.Type == OffsetMode.FixedPixel)
+            if (current.Type == OffsetMode.Pixels)
                 newProportions->FixedPixels = current.Value * scale;
             else if (current.Type == OffsetMode.Percentage)
                 newProportions->Percentage = current.Value * scale;
 
-            if (target.Type == OffsetMode.FixedPixel)
+            if (target.Type == OffsetMode.Pixels)
                 newProportions->FixedPixels += target.Value * t;
             else if (target.Type == OffsetMode.Percentage)
                 newProportions->Percentage += target.Value * t;

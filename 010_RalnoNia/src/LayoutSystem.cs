@@ -91,6 +91,8 @@ public unsafe partial struct LayoutSystem
 
     public LayoutNodeData* GetNextNode(RegionAllocator.Region* layoutNodeRegion)
     {
-        return (LayoutNodeData*)RegionAllocator.GetNextBytes(layoutNodeRegion, sizeof(LayoutNodeData));
+        var node = (LayoutNodeData*)RegionAllocator.GetNextBytes(layoutNodeRegion, sizeof(LayoutNodeData));
+        StartNodeForPass(node);
+        return node;
     }
 }

@@ -4,6 +4,15 @@ namespace RalnoNia;
 
 public partial struct TableLayouter
 {
+    public Gui Gui;
+    public long NumColumns;
+    public long NumRows;
+    public View<Size> ColumnSizes;
+    /// <summary>The content width of every cell from the last pass, row after row (kept in storage).</summary>
+    public View<float> RetainedCellContentWidth;
+    /// <summary>Per column: the widest retained cell of a fit-content column, zero for the others.</summary>
+    public View<float> ComputedWidthFromRetainedCellsContentWidth;
+
     public LayoutNode GetCellNode(int x, int y)
     {
         x = PgMath.Clamp(x, 0, ComputedWidthFromRetainedCellsContentWidth.Count - 1);
