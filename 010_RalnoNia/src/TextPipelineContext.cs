@@ -9,6 +9,13 @@ namespace RalnoNia;
 
 public partial struct TextPipelineContext
 {
+    public StringView NativeString;
+    public View<RunInput> Runs;
+    public View<TextLayoutPropertyDelta> LayoutPropertyDeltas;
+    public View<TextVisualPropertyDelta> VisualPropertyDeltas;
+    public View<int> RunVisualPropertyStateIndices;
+    public Memory.AllocationContext Allocator;
+
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public TextLayoutPropertyDeltaReader CreateLayoutPropertyReader() => TextLayoutPropertyDeltaReader.Create(LayoutPropertyDeltas);
     [MethodImpl(MethodImplOptions.AggressiveInlining)]

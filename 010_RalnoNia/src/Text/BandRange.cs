@@ -5,7 +5,6 @@
 using RalnoNia.Debugging;
 using RalnoNia.Memory;
 using RalnoNia.PlatformLayer;
-using SDL3;
 using System.Numerics;
 using System.Runtime.CompilerServices;
 

@@ -5,7 +5,7 @@ using RalnoNia.Memory;
 using RalnoNia.Mathematics;
 using RalnoNia;
 using static RalnoNia.Text.ShapedText;
-using static RalnoNia.Text.ShapedText.ShapedRun;
+using static RalnoNia.Text.ShapedRun;
 
 namespace RalnoNia.Text;
 using static TextLayoutPropertyDelta;
@@ -734,7 +734,7 @@ public partial struct CrossPassTextLayout
 
         if (CurrentRunIndex >= Runs.Count)
         {
-            Runs.Add(new CrossPassTextLayout.RunInput { ByteCount = byteCount, ByteOffset = byteOffset, PropertyStateIndex = stateIndex });
+            Runs.Add(new RunInput { ByteCount = byteCount, ByteOffset = byteOffset, PropertyStateIndex = stateIndex });
             RunVisualPropertyStateIndices.Add(visualStateIndex);
             SetDirty();
         }

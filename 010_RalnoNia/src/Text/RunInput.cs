@@ -5,7 +5,6 @@
  * range in a shared glyph array and links to its neighbours by index.
  */
 using RalnoNia.Memory;
-using SDL3;
 using System.Numerics;
 using System.Runtime.CompilerServices;
 

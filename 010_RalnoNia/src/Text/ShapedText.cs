@@ -9,6 +9,14 @@ namespace RalnoNia.Text;
 
 public partial struct ShapedText
 {
+	public ArenaList<ShapedGlyph> AllShapedGlyphs;
+	public ArenaList<GlyphSource> GlyphSources;
+	public ArenaList<BreakOpportunity> BreakOpportunities;
+	public ArenaList<ShapedRun> Runs;
+	public ArenaList<GlyphLayoutProperties> RunLayoutProperties;
+	public ArenaList<GlyphVisualProperties> RunVisualProperties;
+	public ArenaList<byte> GlyphBidiLevels;
+
 	public void Reset()
 	{
 		AllShapedGlyphs.Reset();
