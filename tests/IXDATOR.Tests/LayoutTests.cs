@@ -1,0 +1,46 @@
+using RalnoNia;
+using RalnoNia.Memory;
+using Xunit;
+
+namespace IXDATOR.Tests;
+
+public unsafe class LayoutTests
+{
+    // A frame runs passes until the layout stops moving; the rects read after it are the solved ones.
+    static (PgRect fixedA, PgRect expand1, PgRect expand3) LayOutRow(float width)
+    {
+        RalnoNiaCore.isInitialized = 1;
+        var gui = Gui.Create(AllocationContext.GlobalContext, default(StyleSheet));
+        LayoutNode a = default, e1 = default, e3 = default;
+        using var scratch = ScratchArena.Get();
+        gui.ProcessFrame(new ProcessFrameArgs
+        {
+            Rect = new PgRect(0, 0, width, 100),
+            Scratch = scratch,
+            OnGui = g =>
+            {
+                var row = g.Node(Size.Expand(), Size.Pixels(20)).FlowX().Gap(10);
+                a = row.AppendNode(Size.Pixels(100), Size.Expand());
+                e1 = row.AppendNode(Size.Expand(1), Size.Expand());
+                e3 = row.AppendNode(Size.Expand(3), Size.Expand());
+            },
+        });
+        var result = (a.Rect, e1.Rect, e3.Rect);
+        gui.Dispose();
+        return result;
+    }
+
+    [Fact]
+    public void RowOfFixedAndExpandingChildrenSharesTheWidthByWeight()
+    {
+        var (fixedA, expand1, expand3) = LayOutRow(520);
+
+        // 520 - 100 fixed - 2 gaps of 10 = 400 left, shared 1:3.
+        Assert.Equal(100, fixedA.Width);
+        Assert.Equal(100, expand1.Width, 3);
+        Assert.Equal(300, expand3.Width, 3);
+        Assert.Equal(110, expand1.X, 3);
+        Assert.Equal(220, expand3.X, 3);
+        Assert.Equal(20, expand3.Height, 3);
+    }
+}
