@@ -25,9 +25,3 @@ public unsafe partial struct DataScope
 		return layout;
 	}
 }
-
-public unsafe partial struct InternalData
-{
-	/// <summary>The data scope that gui code runs in now.</summary>
-	public DataScope* CurrentScope => DataScopeSystem.CurrentScope;
-}
