@@ -158,7 +158,7 @@ public partial struct GuiConfigDebugger
 
     // ---- Sections and rows ----
 
-    struct SectionScope
+    struct SectionScope : IDisposable
     {
         public DataScopeScope DataScope;
         public EnteredLayoutNodeScope NodeScope;
