@@ -17,7 +17,6 @@ public struct DebuggerTheme
     public PgColor surfaceElevated;
     public PgColor surfaceSunken;
     public PgColor surfaceHover;
-    public PgColor CodeBackground;
     public PgColor border;
     public PgColor borderStrong;
     public PgColor divider;
@@ -41,7 +40,6 @@ public struct DebuggerTheme
     public PgColor iconButtonIcon;
     public PgColor iconButtonIconHover;
     public PgColor shadow;
-    public PgColor ShadowLight;
 
     /// <summary>A default theme has no colours; hosts then pick one themselves.</summary>
     public readonly bool IsSet() => background.A > 0;
@@ -54,7 +52,9 @@ public struct DebuggerTheme
     public readonly PgColor EndOverlay() => shadow.WithAlpha(0.35f);
     public readonly PgColor SelectionStroke() => accent.WithAlpha(0.8f);
     public readonly PgColor Shadow() => shadow;
-    public readonly PgColor DropShadow() => ShadowLight;
+    public readonly PgColor DropShadow() => ShadowLight();
+    public readonly PgColor ShadowLight() => shadow.WithAlpha(shadow.A * 0.5f);
+    public readonly PgColor CodeBackground() => surfaceSunken;
 
     public static DebuggerTheme Dark() => new()
     {
@@ -65,7 +65,6 @@ public struct DebuggerTheme
         surfaceElevated = new PgColor(0x2D343CFF),
         surfaceSunken = new PgColor(0x181C21FF),
         surfaceHover = new PgColor(0x323A43FF),
-        CodeBackground = new PgColor(0x15181CFF),
         border = new PgColor(0x303A46FF),
         borderStrong = new PgColor(0x46515EFF),
         divider = new PgColor(0x2C333BFF),
@@ -89,7 +88,6 @@ public struct DebuggerTheme
         iconButtonIcon = new PgColor(0x8592A0FF),
         iconButtonIconHover = new PgColor(0xE8EDF2FF),
         shadow = new PgColor(0x00000099),
-        ShadowLight = new PgColor(0x00000055),
     };
 
     public static DebuggerTheme Light() => new()
@@ -101,7 +99,6 @@ public struct DebuggerTheme
         surfaceElevated = new PgColor(0xFFFFFFFF),
         surfaceSunken = new PgColor(0xE6EAEFFF),
         surfaceHover = new PgColor(0xE9EEF4FF),
-        CodeBackground = new PgColor(0xF0F2F5FF),
         border = new PgColor(0xD5DCE3FF),
         borderStrong = new PgColor(0xB4BFCBFF),
         divider = new PgColor(0xDDE3E9FF),
@@ -125,7 +122,6 @@ public struct DebuggerTheme
         iconButtonIcon = new PgColor(0x6B7785FF),
         iconButtonIconHover = new PgColor(0x1D232AFF),
         shadow = new PgColor(0x00000040),
-        ShadowLight = new PgColor(0x00000026),
     };
 }
 

@@ -117,7 +117,7 @@ public partial struct InputDebugger
         }
     }
 
-    public unsafe void AfterProcessUserGuiFrame(Gui userGui, bool changeDetected)
+    public unsafe void AfterProcessUserGuiFrame(Gui userGui, bool changeDetected = false)
     {
         // The user's GUI has finished processing this frame.
         // Advance the replay clock using the user GUI's delta time.

@@ -237,7 +237,7 @@ public partial struct PgDebuggerState : IDisposable
             IsGuiPaused(targetView.GuiId) &&
             targetView.HasGui)
         {
-            ProfilerView.UpdateStoppedInputCapture(guiToInspect, ref InputView, enableCapture: true);
+            ProfilerView.UpdateStoppedInputCapture(guiToInspect, ref InputView, appPaused: true);
         }
         else
         {
