@@ -40,7 +40,6 @@ namespace RalnoNia.PlatformLayer.Optional.Debugger
 		public float DetailsPanelWidth;
 		public Gui InspectedGui;
 
-		public void Dispose() => Table.Dispose();
 
 		struct DrawContext {
 			public LayoutDebugger* Debugger;

@@ -1129,7 +1129,7 @@ public partial struct PgDebuggerState : IDisposable
     private static void DrawTabTooltip(Gui gui, LayoutNode anchor, string name, string shortcut)
     {
         using (gui.EnterDataAndStateScope("tab-tooltip-" + name, 0.2f))
-        using (DebuggerTooltip.EnterAnchored(gui, "tab-" + name, anchor, 190.0f, contentPaddingX: 8.0f, contentPaddingY: 6.0f))
+        using (DebuggerTooltip.EnterAnchored(gui, "tab-" + name, anchor, 190.0f, paddingX: 8.0f, paddingY: 6.0f))
         {
             gui.SetTextSize(11.0f);
             gui.SetTextColor(gui.GetDebuggerColors().textPrimary);
