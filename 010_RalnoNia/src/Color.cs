@@ -19,6 +19,16 @@ public struct PgColor4B
 		// nothing to set up
 	}
 
+	public PgColor4B(byte r, byte g, byte b, byte a)
+	{
+		FromRgba(r, g, b, a);
+	}
+
+	public PgColor4B(PgColor color)
+	{
+		this = color;
+	}
+
 	public PgColor4B(string hex)
 	{
 		var span = hex.AsSpan();
@@ -49,6 +59,13 @@ public struct PgColor4B
 	{
 		Rgba = ((uint)a << 24) | ((uint)b << 16) | ((uint)g << 8) | (uint)r;
 	}
+
+	public uint ToUint() => Rgba;
+
+	public static bool operator ==(PgColor4B a, PgColor4B b) => a.Rgba == b.Rgba;
+	public static bool operator !=(PgColor4B a, PgColor4B b) => a.Rgba != b.Rgba;
+	public override bool Equals(object? obj) => obj is PgColor4B other && other.Rgba == Rgba;
+	public override int GetHashCode() => (int)Rgba;
 
 	public override string ToString()
 	{

@@ -314,8 +314,8 @@ namespace RalnoNia
         public static void DrawCanvasGrid(this Gui gui, PgRect rect, int size, PgColor col, Vector2 origin)
         {
             // Transform both corners into canvas space:
-            Vector2 localTL = PgMath.TransformPoint(rect.TL, gui.State.Transform.TransformInverse);
-            Vector2 localBR = PgMath.TransformPoint(rect.BR, gui.State.Transform.TransformInverse);
+            Vector2 localTL = PgMath.TransformPoint(rect.TopLeft, gui.State.Transform.TransformInverse);
+            Vector2 localBR = PgMath.TransformPoint(rect.BottomRight, gui.State.Transform.TransformInverse);
 
             // New canvasRect in canvas-space
             var canvasRect = new PgRect(localTL, localBR - localTL);
@@ -354,9 +354,9 @@ namespace RalnoNia
         public static void DrawCanvasGrid(this Gui gui, PgRect rect, int size, PgColor col)
         {
             // Transform both corners into canvas space:
-            Vector2 localTL = PgMath.TransformPoint(rect.TL, gui.State.Transform.TransformInverse);
+            Vector2 localTL = PgMath.TransformPoint(rect.TopLeft, gui.State.Transform.TransformInverse);
             // Same steps as the overload with an origin, using grid indices times size directly.
-            Vector2 localBR = PgMath.TransformPoint(rect.BR, gui.State.Transform.TransformInverse);
+            Vector2 localBR = PgMath.TransformPoint(rect.BottomRight, gui.State.Transform.TransformInverse);
 
             // New canvasRect in canvas-space
             var canvasRect = new PgRect(localTL, localBR - localTL);

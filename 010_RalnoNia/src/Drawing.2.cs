@@ -439,10 +439,10 @@ public static partial class Drawing
         var brInd = vertLoc++;
 
         var innerRect = rect.Expand(-radius);
-        var p1 = vertices[tlInd].Pos = innerRect.TL;
-        var p2 = vertices[trInd].Pos = innerRect.TR;
-        var p3 = vertices[blInd].Pos = innerRect.BL;
-        var p4 = vertices[brInd].Pos = innerRect.BR;
+        var p1 = vertices[tlInd].Pos = innerRect.TopLeft;
+        var p2 = vertices[trInd].Pos = innerRect.TopRight;
+        var p3 = vertices[blInd].Pos = innerRect.BottomLeft;
+        var p4 = vertices[brInd].Pos = innerRect.BottomRight;
 
         var radIncr = 1.0f / cornerSlices * (Single.Pi / 2);
 

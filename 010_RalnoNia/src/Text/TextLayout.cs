@@ -47,7 +47,7 @@ public static class TextLayout
         View<BandRange> outSegments = new View<BandRange>(segments, 8);
 
         PgRect bounds = GetBounds(shape);
-        float currentY = bounds.YMin;
+        float currentY = bounds.Top;
 
         while (!cursor.IsDone())
         {
@@ -61,7 +61,7 @@ public static class TextLayout
             if (segmentCount == 0)
             {
                 currentY += bandHeight;
-                if (currentY > bounds.YMax)
+                if (currentY > bounds.Bottom)
                 {
                     break;
                 }
@@ -129,7 +129,7 @@ public static class TextLayout
         PgRect bounds = GetBounds(shape);
         float scanCenterY = crossPos + crossExtent * 0.5f;
 
-        if (scanCenterY < bounds.YMin || scanCenterY > bounds.YMax)
+        if (scanCenterY < bounds.Top || scanCenterY > bounds.Bottom)
         {
             return 0;
         }
@@ -138,8 +138,8 @@ public static class TextLayout
         bool inside = false;
         float segmentStart = 0.0f;
 
-        float x = bounds.XMin;
-        float endX = bounds.XMax;
+        float x = bounds.Left;
+        float endX = bounds.Right;
 
         Vector2 p = new Vector2(x, scanCenterY);
         float prevDist = Sample(shape, p);
@@ -332,10 +332,10 @@ public static class TextLayout
             default:
             {
                 PgRect bounds = GetBounds(data);
-                return p.X >= bounds.XMin
-                    && p.X <= bounds.XMax
-                    && p.Y >= bounds.YMin
-                    && p.Y <= bounds.YMax
+                return p.X >= bounds.Left
+                    && p.X <= bounds.Right
+                    && p.Y >= bounds.Top
+                    && p.Y <= bounds.Bottom
                         ? -1.0f
                         : 1.0f;
             }
@@ -435,10 +435,10 @@ public static class TextLayout
             {
                 PgRect ba = GetBounds(data->IntersectData.A);
                 PgRect bb = GetBounds(data->IntersectData.B);
-                float xMin = PgMath.Max(ba.XMin, bb.XMin);
-                float yMin = PgMath.Max(ba.YMin, bb.YMin);
-                float xMax = PgMath.Min(ba.XMax, bb.XMax);
-                float yMax = PgMath.Min(ba.YMax, bb.YMax);
+                float xMin = PgMath.Max(ba.Left, bb.Left);
+                float yMin = PgMath.Max(ba.Top, bb.Top);
+                float xMax = PgMath.Min(ba.Right, bb.Right);
+                float yMax = PgMath.Min(ba.Bottom, bb.Bottom);
 
                 if (xMin >= xMax || yMin >= yMax)
                 {
@@ -458,26 +458,26 @@ public static class TextLayout
             {
                 PgRect inner = GetBounds(data->ExpandData.Shape);
                 float a = data->ExpandData.Amount;
-                return new PgRect(inner.XMin - a, inner.YMin - a, inner.Width + 2.0f * a, inner.Height + 2.0f * a);
+                return new PgRect(inner.Left - a, inner.Top - a, inner.Width + 2.0f * a, inner.Height + 2.0f * a);
             }
             case SdfShapeType.Move:
             {
                 PgRect inner = GetBounds(data->MoveData.Shape);
                 Vector2 offset = data->MoveData.Offset;
-                return new PgRect(inner.XMin + offset.X, inner.YMin + offset.Y, inner.Width, inner.Height);
+                return new PgRect(inner.Left + offset.X, inner.Top + offset.Y, inner.Width, inner.Height);
             }
             case SdfShapeType.Scale:
             {
                 PgRect inner = GetBounds(data->ScaleData.Shape);
                 float scale = data->ScaleData.Scale;
-                return new PgRect(inner.XMin * scale, inner.YMin * scale, inner.Width * scale, inner.Height * scale);
+                return new PgRect(inner.Left * scale, inner.Top * scale, inner.Width * scale, inner.Height * scale);
             }
             case SdfShapeType.Rotate:
             {
                 PgRect inner = GetBounds(data->RotationData.Shape);
 
                 float radius = PgMath.Sqrt(inner.Width * inner.Width + inner.Height * inner.Height) * 0.5f;
-                Vector2 center = new Vector2(inner.XMin + inner.Width * 0.5f, inner.YMin + inner.Height * 0.5f);
+                Vector2 center = new Vector2(inner.Left + inner.Width * 0.5f, inner.Top + inner.Height * 0.5f);
 
                 return new PgRect(center.X - radius, center.Y - radius, radius * 2.0f, radius * 2.0f);
             }
@@ -496,10 +496,10 @@ public static class TextLayout
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     private static PgRect Encompass(PgRect a, PgRect b)
     {
-        float xMin = PgMath.Min(a.XMin, b.XMin);
-        float yMin = PgMath.Min(a.YMin, b.YMin);
-        float xMax = PgMath.Max(a.XMax, b.XMax);
-        float yMax = PgMath.Max(a.YMax, b.YMax);
+        float xMin = PgMath.Min(a.Left, b.Left);
+        float yMin = PgMath.Min(a.Top, b.Top);
+        float xMax = PgMath.Max(a.Right, b.Right);
+        float yMax = PgMath.Max(a.Bottom, b.Bottom);
         return new PgRect(xMin, yMin, xMax - xMin, yMax - yMin);
     }
 }

@@ -62,17 +62,17 @@ internal static class AppRoot
     private static void ApplyDebugCanvas(Gui gui, ClientApp app, ShortcutBindings shortcuts, LayoutNode canvasNode)
     {
         ref CanvasTransform canvasTransform = ref RootCanvas.CreateCanvasTransform(gui, canvasNode.Rect);
-        Interactable inputArea = gui.GetInteractable(canvasNode, TagId.GetString("canvas")).IgnorePropagation().PassThroughPropagation();
+        Interactable inputArea = gui.GetInteractable(canvasNode, TagId.FromString("canvas")).IgnorePropagation().PassThroughPropagation();
 
         // Modifier keys are read from the window's input, gestures from the pass-through canvas area.
         // Ctrl+scroll changes the UI scale; Shift+scroll zooms the canvas.
-        if (gui.Input.OnKeyHold(Key.LControl) && inputArea.OnScrollY(out float uiScaleDelta))
+        if (gui.Input.OnKeyHold(Key.LeftControl) && inputArea.OnScrollY(out float uiScaleDelta))
             app.UiScaleMultiplier = Math.Clamp(app.UiScaleMultiplier + uiScaleDelta * 0.1f, 0.1f, 10f);
 
-        if (gui.Input.OnKeyHold(Key.LShift) && inputArea.OnScrollY(out float scrollDelta))
+        if (gui.Input.OnKeyHold(Key.LeftShift) && inputArea.OnScrollY(out float scrollDelta))
             canvasTransform.Zoom(1f + Math.Clamp(scrollDelta, -1f, 1f) * 0.2f, gui.Input.MousePosition, canvasNode.Rect);
 
-        if (gui.Input.OnKeyHold(Key.LShift) && inputArea.OnDrag(out var mainDrag))
+        if (gui.Input.OnKeyHold(Key.LeftShift) && inputArea.OnDrag(out var mainDrag))
             canvasTransform.Pan(mainDrag.DragDelta);
 
         if (shortcuts.IsInvoked(gui, ShortcutActions.ResetZoom))
@@ -81,7 +81,7 @@ internal static class AppRoot
             canvasTransform.Reset();
         }
 
-        if (gui.Input.OnKeyHold(Key.LShift) && inputArea.OnDrag(out var rotateDrag, MouseButtons.Right))
+        if (gui.Input.OnKeyHold(Key.LeftShift) && inputArea.OnDrag(out var rotateDrag, MouseButtons.Right))
             canvasTransform.Tilt(rotateDrag.DragDelta);
 
         // Everything inside the host GUI is clipped to the canvas bounds.

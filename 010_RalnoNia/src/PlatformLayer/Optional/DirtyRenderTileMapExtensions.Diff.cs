@@ -723,8 +723,8 @@ public static partial class DirtyRenderTileMapExtensions
         var minY = float.MaxValue;
         var maxX = float.MinValue;
         var maxY = float.MinValue;
-        IncludePoint(glyphRect.Min, ref minX, ref minY, ref maxX, ref maxY, ref hasBounds);
-        IncludePoint(glyphRect.Max, ref minX, ref minY, ref maxX, ref maxY, ref hasBounds);
+        IncludePoint(glyphRect.TopLeft, ref minX, ref minY, ref maxX, ref maxY, ref hasBounds);
+        IncludePoint(glyphRect.BottomRight, ref minX, ref minY, ref maxX, ref maxY, ref hasBounds);
         renderMap.MarkBoundsDirty(command, resources, hasBounds, minX, minY, maxX, maxY, uiScale);
     }
 

@@ -1,6 +1,6 @@
 using System;
 using RalnoNia.Memory;
-using RalnoNia.Common.Utilities.Math;
+using RalnoNia;
 using System.Collections.Generic;
 using System.Text.Json;
 using System.Runtime.InteropServices;
@@ -342,7 +342,7 @@ namespace IXDATOR.Client.Ui.Panels.Objects
 			Row = group.Row,
 			Column = group.Column
 		};
-		public bool ResizeGroup(int idx, Edges edges, int column, int row, out LayoutGroup resized)
+		public bool ResizeGroup(int idx, Edge edges, int column, int row, out LayoutGroup resized)
 		{
 			resized = _groups[idx];
 			(int left, int top, int right, int bottom) = DraggedEdges(
@@ -642,7 +642,7 @@ namespace IXDATOR.Client.Ui.Panels.Objects
 			_version++;
 		}
 		// a drag stops where the footprint would cross another block or a group edge
-		public bool Resize(Guid id, Edges edges, int column, int row, out LayoutBlock resized)
+		public bool Resize(Guid id, Edge edges, int column, int row, out LayoutBlock resized)
 		{
 			resized = default;
 			foreach (LayoutBlock block in _blocks)
@@ -695,20 +695,20 @@ namespace IXDATOR.Client.Ui.Panels.Objects
 				return;
 			}
 		}
-		private (int left, int top, int right, int bottom) DraggedEdges(Edges edges,
+		private (int left, int top, int right, int bottom) DraggedEdges(Edge edges,
 			int row, int column, int width, int height, int toColumn, int toRow)
 		{
 			int left = column;
 			int top = row;
 			int right = column + width;
 			int bottom = row + height;
-			if (edges.HasFlag(Edges.Left))
+			if (edges.HasFlag(Edge.Left))
 				left = System.Math.Clamp(toColumn, 0, right - 1);
-			if (edges.HasFlag(Edges.Right))
+			if (edges.HasFlag(Edge.Right))
 				right = System.Math.Clamp(toColumn, column + 1, Columns);
-			if (edges.HasFlag(Edges.Top))
+			if (edges.HasFlag(Edge.Top))
 				top = System.Math.Clamp(toRow, 0, bottom - 1);
-			if (edges.HasFlag(Edges.Bottom))
+			if (edges.HasFlag(Edge.Bottom))
 				bottom = System.Math.Max(row + 1, toRow);
 			return (left, top, right, bottom);
 		}

@@ -17,10 +17,10 @@ public static class GuiShapes
     PgRect bounds = new(-size * 0.5f, -size * 0.5f, size, size);
     bounds = bounds.AlignCenterY(size * 0.8f).AlignTop(size * 0.4f).AlignLeft(size * 0.8f);
 
-    SdShape w = SdShape.Line(bounds.BL, bounds.TL);
+    SdShape w = SdShape.Line(bounds.BottomLeft, bounds.TopLeft);
     w += size * 0.1f;
-    w += SdShape.Line(bounds.TL, bounds.TR) + size * 0.1f;
-    w += SdShape.EquilateralTriangle(0.7f * size, MathF.PI * 0.5f).Move(bounds.TR);
+    w += SdShape.Line(bounds.TopLeft, bounds.TopRight) + size * 0.1f;
+    w += SdShape.EquilateralTriangle(0.7f * size, MathF.PI * 0.5f).Move(bounds.TopRight);
     // Adding a copy rotated half a turn gives two opposite arrows that form a repeat loop.
     return w + w.Rotate(MathF.PI);
   }

@@ -1,0 +1,11 @@
+namespace RalnoNia;
+
+/// <summary>Sides of a rectangle, combinable.</summary>
+[Flags]
+public enum Edge
+{
+    Top = 1 << 0,
+    Bottom = 1 << 1,
+    Left = 1 << 2,
+    Right = 1 << 3,
+}
