@@ -160,18 +160,18 @@ public class TreeView
 	private void HandleKeyboard(Gui gui, Interactable treeActable)
 	{
 		int index = IndexOf(rows, selected);
-		if (treeActable.OnKeyDownWithRepeat(Key.Down, KeyPropagationSettings.PropagationSettingAllowPropagateDefault))
+		if (treeActable.OnKeyDownWithRepeat(Key.ArrowDown, KeyPropagationSettings.PropagationSettingAllowPropagateDefault))
 			Select(gui, index + 1);
-		if (treeActable.OnKeyDownWithRepeat(Key.Up, KeyPropagationSettings.PropagationSettingAllowPropagateDefault))
+		if (treeActable.OnKeyDownWithRepeat(Key.ArrowUp, KeyPropagationSettings.PropagationSettingAllowPropagateDefault))
 			Select(gui, index - 1);
-		if (treeActable.OnKeyDownWithRepeat(Key.Right, KeyPropagationSettings.PropagationSettingAllowPropagateDefault) && index >= 0)
+		if (treeActable.OnKeyDownWithRepeat(Key.ArrowRight, KeyPropagationSettings.PropagationSettingAllowPropagateDefault) && index >= 0)
 		{
 			if (rows[index].HasChildren && !rows[index].IsOpen)
 				SetOpen(gui, selected, true);
 			else
 				Select(gui, index + 1);
 		}
-		if (treeActable.OnKeyDownWithRepeat(Key.Left, KeyPropagationSettings.PropagationSettingAllowPropagateDefault) && index >= 0)
+		if (treeActable.OnKeyDownWithRepeat(Key.ArrowLeft, KeyPropagationSettings.PropagationSettingAllowPropagateDefault) && index >= 0)
 		{
 			if (rows[index].IsOpen)
 				SetOpen(gui, selected, false);

@@ -304,13 +304,13 @@ public class PgSdlDevice
         {
             SDL.GPUFilter magMinFilter = texture->TextureFiltering switch
             {
-                TextureFiltering.Nearest => SDL.GPUFilter.Nearest,
+                TextureFiltering.Point => SDL.GPUFilter.Nearest,
                 TextureFiltering.Linear => SDL.GPUFilter.Linear,
                 _ => throw new NotImplementedException(texture->TextureFiltering.ToString())
             };
             SDL.GPUSamplerMipmapMode mipmapFilter = texture->TextureFiltering switch
             {
-                TextureFiltering.Nearest => SDL.GPUSamplerMipmapMode.Nearest,
+                TextureFiltering.Point => SDL.GPUSamplerMipmapMode.Nearest,
                 TextureFiltering.Linear => SDL.GPUSamplerMipmapMode.Linear,
                 _ => throw new NotImplementedException(texture->TextureFiltering.ToString())
             };

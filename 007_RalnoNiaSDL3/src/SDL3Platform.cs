@@ -296,7 +296,7 @@ public static partial class SDL3Platform
         {
             Width         = 1,
             Height        = 1,
-            TextureFormat = TextureFormat.RGBA,
+            TextureFormat = TextureFormat.RgbaBytes,
             TextureFiltering = TextureFiltering.Linear,
             DebugName     = "Empty Texture",
             IsRenderTarget  = false,

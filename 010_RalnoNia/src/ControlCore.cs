@@ -140,7 +140,7 @@ namespace RalnoNia
                 (interactable.OnHover() | interactable.OnChildAny(Interactions.Hover | Interactions.HasFocus)) &&
                 interactable.OnKeyDownWithRepeat(Key.Space)) // make space key a way to scroll hovered scroll views
             {
-                if (gui.Input.OnKeyHold(Key.ShiftLeft) || gui.Input.OnKeyHold(Key.ShiftRight))
+                if (gui.Input.OnKeyHold(Key.LeftShift) || gui.Input.OnKeyHold(Key.RightShift))
                 {
                     scrollView.TargetScrollPosition.Y += containerContent.Rect.Height;
                 }
@@ -156,7 +156,7 @@ namespace RalnoNia
             if ((hasVerticalScrollBar || hasHorizontalScrollBar) && interactable.OnScrollXY(out Vector2 scrollDelta)) // handle scroll input
             {
                 bool changedScroll = false;
-                if ((gui.Input.OnKeyHold(Key.ShiftLeft) || gui.Input.OnKeyHold(Key.ShiftRight)) && hasHorizontalScrollBar && scrollDelta.Y != 0) // shift + scroll = horizontal scroll
+                if ((gui.Input.OnKeyHold(Key.LeftShift) || gui.Input.OnKeyHold(Key.RightShift)) && hasHorizontalScrollBar && scrollDelta.Y != 0) // shift + scroll = horizontal scroll
                 {
                     scrollDelta.X += scrollDelta.Y;
                     scrollDelta.Y = 0f;

@@ -81,9 +81,9 @@ public unsafe partial struct FocusNavigationScope {
         if (!IsActive()) return;
         
         bool shiftDown =
-            DataPtr->System->Gui.Input.OnKeyHold(Key.ShiftLeft) || DataPtr->System->Gui.Input.OnKeyHold(Key.ShiftRight);
+            DataPtr->System->Gui.Input.OnKeyHold(Key.LeftShift) || DataPtr->System->Gui.Input.OnKeyHold(Key.RightShift);
         bool ctrlDown =
-            DataPtr->System->Gui.Input.OnKeyHold(Key.ControlLeft) || DataPtr->System->Gui.Input.OnKeyHold(Key.ControlRight);
+            DataPtr->System->Gui.Input.OnKeyHold(Key.LeftControl) || DataPtr->System->Gui.Input.OnKeyHold(Key.RightControl);
 
         bool currIgnoresTabNav = CurrentFocusedElement.DataPtr != null 
                                  && (CurrentFocusedElement.DataPtr->PresentFlags.HasFlag(Interactions

@@ -2,7 +2,13 @@ using System.Numerics;
 using RalnoNia.Memory;
 namespace RalnoNia;
 public partial struct Joysticks {
+    public ArenaList<DeviceInput> CurrentInput;
+    public ArenaList<DeviceInput> NewInput;
+    public JoystickInputQueue InputQueue;
+
     public partial struct JoystickInputQueue {
+        public ArenaList<DeviceInput> QueuedInputs;
+
         public unsafe void QueueButton(JoystickId id, uint buttonIndex, bool down){
             
                 var input = new Joysticks.DeviceInput {InputType = JoystickInputType.Button, Id = id, Comparable = buttonIndex, Button = new Joysticks.DeviceInput.ButtonInput {Button = buttonIndex, IsDown = down}};

@@ -41,16 +41,16 @@ internal static class ShortcutActions {
 		"PreviousTab", Command.PreviousTab, [Keys(Modifiers.Control | Modifiers.Shift, Key.Tab)], repeat: true);
 
 	public static readonly ShortcutAction FocusPanelLeft = General(
-		"FocusPanelLeft", Command.FocusPanelLeft, [Keys(Modifiers.Alt, Key.LeftArrow)], repeat: true);
+		"FocusPanelLeft", Command.FocusPanelLeft, [Keys(Modifiers.Alt, Key.ArrowLeft)], repeat: true);
 
 	public static readonly ShortcutAction FocusPanelRight = General(
-		"FocusPanelRight", Command.FocusPanelRight, [Keys(Modifiers.Alt, Key.RightArrow)], repeat: true);
+		"FocusPanelRight", Command.FocusPanelRight, [Keys(Modifiers.Alt, Key.ArrowRight)], repeat: true);
 
 	public static readonly ShortcutAction FocusPanelUp = General(
-		"FocusPanelUp", Command.FocusPanelUp, [Keys(Modifiers.Alt, Key.UpArrow)], repeat: true);
+		"FocusPanelUp", Command.FocusPanelUp, [Keys(Modifiers.Alt, Key.ArrowUp)], repeat: true);
 
 	public static readonly ShortcutAction FocusPanelDown = General(
-		"FocusPanelDown", Command.FocusPanelDown, [Keys(Modifiers.Alt, Key.DownArrow)], repeat: true);
+		"FocusPanelDown", Command.FocusPanelDown, [Keys(Modifiers.Alt, Key.ArrowDown)], repeat: true);
 
 	public static readonly ShortcutAction Save = General(
 		"Save", Command.Save, [Keys(Modifiers.Control, Key.S)]);

@@ -629,12 +629,12 @@ public static partial class GuiControls
             bool focusChanged = false;
             // Arrow keys only step the index here, and it may go to -1 or past the end. The clamp
             // below fixes it: at row 0, Up gives -1, which is clamped back to 0.
-            if (popupHasFocus && popupActable.OnKeyDownWithRepeat(Key.KeypadArrowDown))
+            if (popupHasFocus && popupActable.OnKeyDownWithRepeat(Key.ArrowDown))
             {
                 focusedIndex++;
                 focusChanged = true;
             }
-            if (popupHasFocus && popupActable.OnKeyDownWithRepeat(Key.KeypadArrowUp))
+            if (popupHasFocus && popupActable.OnKeyDownWithRepeat(Key.ArrowUp))
             {
                 focusedIndex--;
                 focusChanged = true;

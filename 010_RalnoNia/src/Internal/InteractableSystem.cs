@@ -687,7 +687,7 @@ public unsafe partial struct InteractableSystem
             // The user can send tabs to the element.
             if (context.CurrentFocusedElement->PresentFlags.HasFlag(Interactions.CaptureKeyboardNavigation))
             {
-                if (!(context.Gui.Input.OnKeyHold(Key.ControlLeft) || context.Gui.Input.OnKeyHold(Key.ControlRight)))
+                if (!(context.Gui.Input.OnKeyHold(Key.LeftControl) || context.Gui.Input.OnKeyHold(Key.RightControl)))
                 {
                     if (context.Gui.Input.OnKeyDown(Key.Tab))
                     {

@@ -6,6 +6,7 @@ using RalnoNia.Debugging;
 using RalnoNia.Internal;
 using RalnoNia.Memory;
 using RalnoNia.PlatformLayer.Optional.Text;
+using RalnoNia.PlatformLayer.Optional;
 
 namespace RalnoNia.PlatformLayer;
 

@@ -34,7 +34,7 @@ public ref partial struct TextEditor
         {
             if (!cursor.HasSelection())
             {
-                var stepSize = Gui.Input.OnKeyHold(Key.ControlLeft) ? StepSize.Word : StepSize.Grapheme;
+                var stepSize = Gui.Input.OnKeyHold(Key.LeftControl) ? StepSize.Word : StepSize.Grapheme;
                 cursor.End.StepBackward(stepSize);
             }
 
@@ -58,7 +58,7 @@ public ref partial struct TextEditor
         {
             if (!cursor.HasSelection())
             {
-                var stepSize = Gui.Input.OnKeyHold(Key.ControlLeft) ? StepSize.Word : StepSize.Grapheme;
+                var stepSize = Gui.Input.OnKeyHold(Key.LeftControl) ? StepSize.Word : StepSize.Grapheme;
                 cursor.End.StepForward(stepSize);
             }
 

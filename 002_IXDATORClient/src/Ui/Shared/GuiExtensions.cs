@@ -143,22 +143,22 @@ internal static class GuiExtensions
 
     public static bool OnEnterDown(this Interactable input)
     {
-        return input.OnKeyDown(Key.Return) || input.OnKeyDown(Key.NumpadEnter);
+        return input.OnKeyDown(Key.Enter) || input.OnKeyDown(Key.KeypadEnter);
     }
 
     public static bool OnControlHold(this Interactable input)
     {
-        return input.OnKeyHold(Key.LControl) || input.OnKeyHold(Key.RControl);
+        return input.OnKeyHold(Key.LeftControl) || input.OnKeyHold(Key.RightControl);
     }
 
     public static bool OnShiftHold(this Interactable input)
     {
-        return input.OnKeyHold(Key.LShift) || input.OnKeyHold(Key.RShift);
+        return input.OnKeyHold(Key.LeftShift) || input.OnKeyHold(Key.RightShift);
     }
 
     public static bool OnAltHold(this Interactable input)
     {
-        return input.OnKeyHold(Key.LAlt) || input.OnKeyHold(Key.RAlt);
+        return input.OnKeyHold(Key.LeftAlt) || input.OnKeyHold(Key.RightAlt);
     }
 
     public static void DrawErrors(this Gui gui, string?[]? errors)

@@ -189,22 +189,22 @@ static class ObjectGrid
 
             if (gridActable.HasFocus())
             {
-                if (gridActable.OnKeyDown(Key.Left))
+                if (gridActable.OnKeyDown(Key.ArrowLeft))
                 {
                     MoveSelection(-1, 0);
                 }
 
-                if (gridActable.OnKeyDown(Key.Right))
+                if (gridActable.OnKeyDown(Key.ArrowRight))
                 {
                     MoveSelection(1, 0);
                 }
 
-                if (gridActable.OnKeyDown(Key.Up))
+                if (gridActable.OnKeyDown(Key.ArrowUp))
                 {
                     MoveSelection(0, -1);
                 }
 
-                if (gridActable.OnKeyDown(Key.Down))
+                if (gridActable.OnKeyDown(Key.ArrowDown))
                 {
                     MoveSelection(0, 1);
                 }

@@ -139,11 +139,11 @@ internal static class ShortcutControls
     {
         Key.Escape => "Esc",
         Key.Backspace => "Backspace",
-        Key.Hyphen => "-",
-        Key.Left => "Left",
-        Key.Right => "Right",
-        Key.Up => "Up",
-        Key.Down => "Down",
+        Key.Minus => "-",
+        Key.ArrowLeft => "Left",
+        Key.ArrowRight => "Right",
+        Key.ArrowUp => "Up",
+        Key.ArrowDown => "Down",
         _ => key.ToString(),
     };
 }

@@ -568,7 +568,7 @@ public static class DebuggerWidgets
                         gui.PrepareTextLayouted(storageText.AsStringView(), anyNode);
 
                     float step = args.Step > 0f ? args.Step : Math.Max(Math.Abs(args.Max - args.Min) * 0.01f, 0.0001f);
-                    float stepMul = gui.Input.OnKeyHold(Key.ShiftLeft) || gui.Input.OnKeyHold(Key.ShiftRight)
+                    float stepMul = gui.Input.OnKeyHold(Key.LeftShift) || gui.Input.OnKeyHold(Key.RightShift)
                         ? 10f
                         : 1f;
                     bool changed = false;

@@ -867,7 +867,7 @@ public partial struct InputDebugger
         if (isSelected && i.HasFocus())
         {
             if (i.OnKeyDown(Key.Delete, KeyPropagationSettings.EatAll) ||
-                i.OnKeyDown(Key.BackSpace, KeyPropagationSettings.EatAll))
+                i.OnKeyDown(Key.Backspace, KeyPropagationSettings.EatAll))
             {
                 if (context.UseInputDebuggerTransport)
                 {
@@ -1336,7 +1336,7 @@ public partial struct InputDebugger
         Interactable i = InteractableElementUtils.GetInteractable(debuggerGui, n.Rect);
         if (i.OnScrollY(out float scrollY))
         {
-            if (debuggerGui.Input.OnKeyHold(Key.ControlLeft))
+            if (debuggerGui.Input.OnKeyHold(Key.LeftControl))
             {
                 float zoomFactor = PgMath.Pow(1.1f, scrollY);
                 float mouseAnchorX = n.Rect.Left + 35f;
@@ -2110,7 +2110,7 @@ public partial struct InputDebugger
         if (context.TimelineState.HasSelection && i.HasFocus())
         {
             if (i.OnKeyDown(Key.Delete, KeyPropagationSettings.EatAll) ||
-                i.OnKeyDown(Key.BackSpace, KeyPropagationSettings.EatAll))
+                i.OnKeyDown(Key.Backspace, KeyPropagationSettings.EatAll))
             {
                 DeleteSelectedEvents(ref context);
             }

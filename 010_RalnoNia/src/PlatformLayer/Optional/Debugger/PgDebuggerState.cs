@@ -461,9 +461,9 @@ public partial struct PgDebuggerState : IDisposable
 
     private void HandleTabShortcuts(Gui gui)
     {
-        bool commandRoutingModifierHeld = gui.Input.OnKeyHold(Key.ControlLeft) ||
-            gui.Input.OnKeyHold(Key.ControlRight);
-        bool shiftHeld = gui.Input.OnKeyHold(Key.ShiftLeft) || gui.Input.OnKeyHold(Key.ShiftRight);
+        bool commandRoutingModifierHeld = gui.Input.OnKeyHold(Key.LeftControl) ||
+            gui.Input.OnKeyHold(Key.RightControl);
+        bool shiftHeld = gui.Input.OnKeyHold(Key.LeftShift) || gui.Input.OnKeyHold(Key.RightShift);
 
         if (commandRoutingModifierHeld && gui.Input.OnKeyDown(Key.Space))
         {

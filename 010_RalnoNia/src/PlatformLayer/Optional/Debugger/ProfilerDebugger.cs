@@ -1671,8 +1671,8 @@ public partial struct ProfilerDebugger
         }
 
         Interactable profilerInteractable = gui.GetInteractable(viewport).IgnorePropagation().MakeFocusable(Interactions.PointerDown, FocusReason.Interact);
-        bool horizontalModifier = gui.Input.OnKeyHold(Key.ControlLeft) || gui.Input.OnKeyHold(Key.ControlRight);
-        bool middlePanModifier = gui.Input.OnKeyHold(Key.ShiftLeft) || gui.Input.OnKeyHold(Key.ShiftRight);
+        bool horizontalModifier = gui.Input.OnKeyHold(Key.LeftControl) || gui.Input.OnKeyHold(Key.RightControl);
+        bool middlePanModifier = gui.Input.OnKeyHold(Key.LeftShift) || gui.Input.OnKeyHold(Key.RightShift);
 
         bool zoomGesture = profilerInteractable.OnScrollXY(out Vector2 scroll);
         if(!zoomGesture && profilerInteractable.OnHover())

@@ -515,7 +515,7 @@ public partial struct ResourcesDebugger
             gui.DrawSdRect(imageRect).Stroke(gui.GetDebuggerColors().borderStrong);
 
             Interactable imageInteractable = gui.GetInteractable(imageRect);
-            bool pickPixelFlag = (gui.Input.OnKeyHold(Key.ShiftLeft) || gui.Input.OnKeyHold(Key.ShiftRight)) && imageInteractable.OnHover();
+            bool pickPixelFlag = (gui.Input.OnKeyHold(Key.LeftShift) || gui.Input.OnKeyHold(Key.RightShift)) && imageInteractable.OnHover();
             if (pickPixelFlag)
             {
                 var pick = ResolvePixelPick(imageRect, width, height, gui.Input.MousePosition);
