@@ -54,8 +54,8 @@ public static partial class TextDrawingExtensions
 
         var inverseRect = gui.State.ClipArea.InverseClipRect;
         inverseRect.Position = inverseRect.Position - origin;   // → local text space
-        float visibleYMin = inverseRect.YMin;
-        float visibleYMax = inverseRect.YMax;
+        float visibleYMin = inverseRect.Top;
+        float visibleYMax = inverseRect.Bottom;
 
         var bands              = text.TextLayout->Bands;
         var allRuns            = text.TextLayout->AllRuns;

@@ -12,8 +12,8 @@ namespace RalnoNia
 
         public void ClipTo(PgRect rect)
         {
-            float left = rect.XMin, right = rect.XMax;
-            float bottom = rect.YMin, top = rect.YMax;
+            float left = rect.Left, right = rect.Right;
+            float bottom = rect.Top, top = rect.Bottom;
             TR.Pos.X = PgMath.Clamp(TR.Pos.X, left, right);
             TL.Pos.X = PgMath.Clamp(TL.Pos.X, left, right);
             BR.Pos.X = PgMath.Clamp(BR.Pos.X, left, right);
@@ -90,8 +90,8 @@ namespace RalnoNia
         }
         public void SetRect(in PgRect rect)
         {
-            float left = rect.XMin, right = rect.XMax; ;
-            float top = rect.YMin, bottom = rect.YMax;
+            float left = rect.Left, right = rect.Right; ;
+            float top = rect.Top, bottom = rect.Bottom;
             TL.Pos = new(left, top);
             TR.Pos = new(right, top);
             BR.Pos = new(right, bottom);

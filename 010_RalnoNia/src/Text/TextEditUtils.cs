@@ -12,7 +12,7 @@ namespace RalnoNia.Text
     {
         public static unsafe CursorContext GetTextCursorContext(this Gui gui, ref TextLayoutDataLayouted result)
         {
-            return gui.GetTextCursorContext(result.LayoutNode.GetInteractable(), result.TextData.TextBounds.TL, result.TextData.TextLayout);
+            return gui.GetTextCursorContext(result.LayoutNode.GetInteractable(), result.TextData.TextBounds.TopLeft, result.TextData.TextLayout);
         }
     }
 }

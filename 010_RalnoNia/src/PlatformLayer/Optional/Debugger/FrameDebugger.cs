@@ -1816,7 +1816,7 @@ public partial struct FrameDebugger : IDisposable
                 gui.DrawRect(row.ScreenBounds, color.WithAlpha(fill));
                 gui.DrawBorders(row.ScreenBounds, color.WithAlpha(drawDirty && changed ? 0.85f : 0.45f), 1);
                 if (drawLabels)
-                    DrawLabel(gui, row.ScreenBounds.TL, row.CommandIndex.ToString(CultureInfo.InvariantCulture), color);
+                    DrawLabel(gui, row.ScreenBounds.TopLeft, row.CommandIndex.ToString(CultureInfo.InvariantCulture), color);
                 drawn++;
             }
 
@@ -1826,7 +1826,7 @@ public partial struct FrameDebugger : IDisposable
                 {
                     ref readonly var row = ref debugger.RemovedRows[i];
                     gui.DrawBorders(row.ScreenBounds, colors.error.WithAlpha(0.7f), 1);
-                    gui.DrawLine(row.ScreenBounds.TL, row.ScreenBounds.Max, colors.error.WithAlpha(0.5f), 1);
+                    gui.DrawLine(row.ScreenBounds.TopLeft, row.ScreenBounds.BottomRight, colors.error.WithAlpha(0.5f), 1);
                     gui.DrawLine(new Vector2(row.ScreenBounds.Right, row.ScreenBounds.Top),
                         new Vector2(row.ScreenBounds.Left, row.ScreenBounds.Bottom), colors.error.WithAlpha(0.5f), 1);
                 }
@@ -1883,7 +1883,7 @@ public partial struct FrameDebugger : IDisposable
             return;
         gui.DrawRect(row.ScreenBounds, color.WithAlpha(selected ? 0.14f : 0.1f));
         gui.DrawBorders(row.ScreenBounds, color.WithAlpha(0.95f), selected ? 2 : 1.5f);
-        DrawLabel(gui, row.ScreenBounds.TL, KindName(row.Command.BufferType) + " " +
+        DrawLabel(gui, row.ScreenBounds.TopLeft, KindName(row.Command.BufferType) + " " +
                                             row.CommandIndex.ToString(CultureInfo.InvariantCulture) + "  " +
                                             FormatSize(row.ScreenBounds), color);
         if (showClip)
