@@ -80,6 +80,7 @@ public struct InteractableArgs
 [Flags]
 public enum Interactions
 {
+	None = 0,
 	Click = 1 << 0,
 	ContextClick = 1 << 1,
 	Pinch = 1 << 2,
@@ -189,6 +190,7 @@ public enum JoystickType
 [Flags]
 public enum MouseButtons : uint
 {
+	None = 0,
 	Left = 1 << 0,
 	Middle = 1 << 1,
 	Right = 1 << 2,
