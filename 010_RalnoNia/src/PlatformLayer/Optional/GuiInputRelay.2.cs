@@ -10,21 +10,6 @@ using RalnoNia.Memory;
 
 namespace RalnoNia.PlatformLayer.Optional;
 
-public struct GuiInputEntry
-{
-	public Gui Gui;
-	public int ZIndex;
-}
-
-/// <summary>
-/// A function that may suppress an event before it reaches a gui; it returns true to suppress.
-/// </summary>
-public unsafe struct InputEventFilter
-{
-	public delegate*<Gui, InputEvent, ulong, bool> Function;
-	public ulong UserData;
-}
-
 public unsafe struct GuiInputRelayInternals
 {
 	public AllocationContext Allocator;
@@ -150,13 +135,13 @@ public unsafe partial struct GuiInputRelay
 	public void RemoveOnEventDispatched(delegate*<Gui, InputEvent, ulong, void> function, ulong userData) => Ptr->OnEventDispatched.Remove(function, userData);
 
 	public void AddInputEventFilter(delegate*<Gui, InputEvent, ulong, bool> function, ulong userData)
-		=> Ptr->InputEventFilters.Add(new InputEventFilter { Function = function, UserData = userData });
+		=> Ptr->InputEventFilters.Add(new InputEventFilter { Callback = function, UserData = userData });
 
 	public void RemoveInputEventFilter(delegate*<Gui, InputEvent, ulong, bool> function, ulong userData)
 	{
 		for (var i = 0; i < Ptr->InputEventFilters.Count; i++)
 		{
-			if (Ptr->InputEventFilters[i].Function != function || Ptr->InputEventFilters[i].UserData != userData) continue;
+			if (Ptr->InputEventFilters[i].Callback != function || Ptr->InputEventFilters[i].UserData != userData) continue;
 			Ptr->InputEventFilters.RemoveAt(i);
 			return;
 		}
@@ -167,7 +152,7 @@ public unsafe partial struct GuiInputRelay
 		for (var i = 0; i < Ptr->InputEventFilters.Count; i++)
 		{
 			var filter = Ptr->InputEventFilters[i];
-			if (filter.Function(gui, e, filter.UserData)) return true;
+			if (filter.Callback(gui, e, filter.UserData)) return true;
 		}
 		return false;
 	}
