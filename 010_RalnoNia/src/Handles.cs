@@ -58,10 +58,10 @@ namespace RalnoNia.PlatformLayer
         public FrameDataSwapBufferData* DataPtr;
 
         /// <summary>The buffer the gui writes its next frame into.</summary>
-        public FrameDataBuffer LatestTarget => DataPtr->LatestTarget;
+        public ref FrameDataBuffer LatestTarget => ref DataPtr->LatestTarget;
 
         /// <summary>The buffer that holds the frame before.</summary>
-        public FrameDataBuffer PreviousTarget => DataPtr->PreviousTarget;
+        public ref FrameDataBuffer PreviousTarget => ref DataPtr->PreviousTarget;
 
         public static FrameDataSwapBuffer Create(AllocationContext allocationContext)
         {

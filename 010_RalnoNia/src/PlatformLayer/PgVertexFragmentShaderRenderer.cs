@@ -5,6 +5,7 @@ using System.Runtime.InteropServices;
 using RalnoNia.Debugging;
 using RalnoNia.Internal;
 using RalnoNia.Memory;
+using RalnoNia.PlatformLayer.Optional;
 using RalnoNia.PlatformLayer.Optional.Text;
 
 namespace RalnoNia.PlatformLayer;

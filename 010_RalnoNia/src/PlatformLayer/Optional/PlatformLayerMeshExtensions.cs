@@ -1,9 +1,8 @@
 using System.Numerics;
 using RalnoNia.Debugging;
-using RalnoNia.Drawing;
+using static RalnoNia.Drawing;
 using RalnoNia.Internal;
 using RalnoNia.Memory;
-using RalnoNia.Numeric;
 using RalnoNia.PlatformLayer.Optional.Text;
 
 namespace RalnoNia.PlatformLayer.Optional;
@@ -80,6 +79,8 @@ public static partial class PlatformLayerMeshExtensions
 
             var plan = new SamplerLimitedDrawPlan()
             {
+                HasRemappedShapeDrawData = false,
+                RemappedShapeDrawData = default,
                 Batches = scratch.PushArray((ReadOnlySpan<SamplerLimitedDrawPlan.SamplerLimitedDrawBatch>)[batch]) 
             };
 
