@@ -10,8 +10,8 @@ namespace RalnoNia.RustRenderer;
 
 public sealed unsafe partial class PgRustRenderer : IDisposable
 {
-    public PgVertexFragmentShaderRenderer Core = null!;
-    public PgBackendRenderTarget Target = null!;
+    public PgVertexFragmentShaderRenderer Core;
+    public PgBackendRenderTarget Target;
     public nint Native;
     public PgRustRecorder* Recorder;
     public uint FrameVersion;
@@ -102,6 +102,11 @@ public sealed unsafe partial class PgRustRenderer : IDisposable
         Recorder->TextureHandles.Dispose();
         NativeMemory.Free(Recorder);
         Recorder = null;
+    }
+
+    private static void SetFragmentUniforms(void* userData, PgVertexFragmentShaderRenderer.FragmentUniformData* uniforms)
+    {
+        ((PgRustRecorder*)userData)->Uniforms = *uniforms;
     }
 
     private static void SetScissorRect(void* userData, int x, int y, int width, int height)
