@@ -1,6 +1,4 @@
 using RalnoNia.Memory;
-using RalnoNia.Platform.NativeFonts;
-using RalnoNia.Shapes;
 using System;
 using System.Numerics;
 using System.Runtime.CompilerServices;

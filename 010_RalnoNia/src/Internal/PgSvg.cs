@@ -322,7 +322,7 @@ public static partial class PgSvg
 		return c == ' ' || c == '\t' || c == '\n' || c == '\r';
 	}
 
-	/// <summary>Unknown element names resolve to SvgTag.None.</summary>
+	/// <summary>Unknown element names resolve to SvgTag.Unknown.</summary>
 	private static int MapTag(View<char> name)
 	{
 		// Strip a leading namespace prefix.
@@ -331,7 +331,7 @@ public static partial class PgSvg
 			if (name[i] == ':') { name = name.Slice(i + 1, name.Count - i - 1); break; }
 		}
 
-		if (name.Count == 0) return SvgTag.None;
+		if (name.Count == 0) return SvgTag.Unknown;
 		// First-character dispatch.
 		switch (name[0])
 		{
@@ -389,7 +389,7 @@ public static partial class PgSvg
 				break;
 			case 'u': if (Eq(name, "use")) return SvgTag.Use; break;
 		}
-		return SvgTag.None;
+		return SvgTag.Unknown;
 	}
 
 	//////////////////////////////////////////////////////////////////////////
@@ -487,14 +487,14 @@ public static partial class PgSvg
 				if (sel.Count == 0) continue;
 
 				View<char> className = default;
-				int tagId = SvgTag.None;
+				int tagId = SvgTag.Unknown;
 				if (sel[0] == '.')
 					className = sel.Slice(1, sel.Count - 1);
 				else if (sel[0] == '#')
 					continue; // id selectors are not supported
 				else
 					tagId = MapTag(sel);
-				if (className.Count == 0 && tagId == SvgTag.None)
+				if (className.Count == 0 && tagId == SvgTag.Unknown)
 					continue;
 
 				long decl = 0;
@@ -573,7 +573,7 @@ public static partial class PgSvg
 				bool matches = false;
 				if (css->ClassName.Count > 0 && cls.Count > 0)
 					matches = ClassListContains(cls, css->ClassName);
-				else if (css->TagId != SvgTag.None)
+				else if (css->TagId != SvgTag.Unknown)
 					matches = css->TagId == node->Tag;
 				if (matches)
 					result = css->Value;
@@ -2535,9 +2535,9 @@ public static partial class PgSvg
 			}
 		}
 		// Spread method applied to the offset before the stop lookup.
-		if (b.Paint.Spread == SvgSpreadMethod.Repeat)
+		if (b.Paint.Spread == SvgSpread.Repeat)
 			offset -= PgMath.Floor(offset);
-		else if (b.Paint.Spread == SvgSpreadMethod.Reflect)
+		else if (b.Paint.Spread == SvgSpread.Reflect)
 		{
 			float m = offset - PgMath.Floor(offset / 2f) * 2f;
 			offset = m > 1f ? 2f - m : m;
@@ -3052,7 +3052,7 @@ public static partial class PgSvg
 		// url(#id) with an optional fallback paint after the closing paren.
 		if (value.Count > 4 && value[0] == 'u' && value[1] == 'r' && value[2] == 'l')
 		{
-			kind = SvgPaintKind.Url;
+			kind = SvgPaintKind.Reference;
 			refId = ExtractReferenceId(value);
 			long p = 0;
 			while (p < value.Count && value[p] != ')') p++;
@@ -3118,7 +3118,7 @@ public static partial class PgSvg
 			b.Paint.Flat = color;
 			return true;
 		}
-		if (kind == SvgPaintKind.Url)
+		if (kind == SvgPaintKind.Reference)
 		{
 			SvgXmlNode* target = FindById(ref b, refId);
 			if (target != null && (target->Tag == SvgTag.LinearGradient || target->Tag == SvgTag.RadialGradient))
@@ -3223,9 +3223,9 @@ public static partial class PgSvg
 		}
 		// spreadMethod
 		var spread = Trim(GradientAttr(ref b, gradient, "spreadMethod"));
-		int spreadKind = SvgSpreadMethod.Pad;
-		if (Eq(spread, "reflect")) spreadKind = SvgSpreadMethod.Reflect;
-		else if (Eq(spread, "repeat")) spreadKind = SvgSpreadMethod.Repeat;
+		int spreadKind = SvgSpread.Pad;
+		if (Eq(spread, "reflect")) spreadKind = SvgSpread.Reflect;
+		else if (Eq(spread, "repeat")) spreadKind = SvgSpread.Repeat;
 
 		// gradientTransform
 		Matrix4x4 localGradient = Matrix4x4.Identity;

@@ -28,6 +28,7 @@ public static class SvgPaintKind
     public const int Color        = 1;
     public const int Reference    = 2;
     public const int CurrentColor = 3;
+    public const int Shadow       = 4;
 }
 
 public static class SvgSpread
