@@ -6,7 +6,6 @@
 using System;
 using System.Numerics;
 using System.Runtime.InteropServices;
-using Pan;
 
 namespace RalnoNia.Internal;
 

@@ -8,6 +8,7 @@ public enum BufferType : int
     Geometry  = 0,
     Shape     = 1,
     GlyphRect = 2,
+    NoOp      = 3,
 }
 
 public struct PgProgramArgPlanEntry

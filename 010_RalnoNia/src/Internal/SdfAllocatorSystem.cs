@@ -1,9 +1,8 @@
 /*
  * Registers the static BeginPass and EndPass as function pointers on the gui's pass events when
- * Init runs; EndPass pops the thread-static shape allocator.
+ * Init runs; BeginPass makes the SDF allocator of the frame buffer the thread-static shape
+ * allocator, and EndPass pops it.
  */
-using RalnoNia.Internal.Sdf;
-
 namespace RalnoNia.Internal;
 
 public partial struct SdfAllocatorSystem
@@ -12,6 +11,12 @@ public partial struct SdfAllocatorSystem
     {
         gui.InternalData.Events.BeginPass.Add(&BeginPass);
         gui.InternalData.Events.EndPass.Add(&EndPass);
+    }
+
+    /// <summary>Shapes made during the pass live in the SDF allocator of the frame buffer the gui draws into.</summary>
+    internal static unsafe void BeginPass(Gui gui)
+    {
+        SdShapeAllocator.PushThreadStaticAllocator(&gui.InternalData.TargetFrameDataBuffer.DataPtr->SdfAllocator);
     }
 
     internal static void EndPass(Gui gui)
