@@ -1,0 +1,112 @@
+using System.Numerics;
+using RalnoNia;
+using RalnoNia.Memory;
+using RalnoNia.PlatformLayer;
+using RalnoNia.PlatformLayer.Optional;
+using Xunit;
+
+namespace IXDATOR.Tests;
+
+/// <summary>
+/// The frame pipeline from a frame buffer filled as the Gui fills it, through the renderer front
+/// that 009 builds on, to a recording GPU-command table; and docking a panel by dragging it.
+/// </summary>
+public unsafe class DrawingTests
+{
+    static readonly List<(uint First, uint Count)> Draws = new();
+    static readonly List<(int X, int Y, int W, int H)> Scissors = new();
+    static int uploads;
+    static ulong nextTexture;
+
+    static ResourceHandle CreateTexture(ResourceContextHandle ctx, PgTextureArgs args) => new() { Data1 = ++nextTexture };
+    static void UploadColors(ResourceHandle handle, View<PgColor> colors) { }
+    static void Record(void* user, uint first, uint count) => Draws.Add((first, count));
+    static void Scissor(void* user, int x, int y, int w, int h) => Scissors.Add((x, y, w, h));
+    static void Upload(void* user, View<PgStorageBufferUpload> list) => uploads += (int)list.Count;
+    static void Nop(void* user, PgVertexFragmentShaderRenderer.FragmentUniformData* u) { }
+    static void Bind(void* user, int first, View<PgTexture> textures) { }
+    static void BindBuffers(void* user, View<Ptr<PgStorageBuffer>> buffers) { }
+
+    static FrameDataSwapBuffer FrameWithRectAndShape(PgRect screen)
+    {
+        Platform.Spec.Tex_CreateTexture = &CreateTexture;
+        Platform.Spec.Tex_UploadColors = &UploadColors;
+        var swap = FrameDataSwapBuffer.Create(AllocationContext.GlobalContext);
+        ref var frame = ref swap.LatestTarget;
+        frame.Resources.InitializePass(screen);
+        SdShapeAllocator.PushThreadStaticAllocator(&frame.DataPtr->SdfAllocator);
+        var mesh = frame.GetEmptyUiMesh(default);
+        mesh.DrawRect(new PgRect(10, 10, 50, 20), PgColor.White);
+        mesh.AddDrawShapeInstruction(out var shape);
+        *shape = new RalnoNia.Internal.SdShapeInstruction
+        {
+            Position = new Vector2(100, 50), SdShape = SdShape.Circle(8), EffectRange = default,
+        };
+        SdShapeAllocator.PopThreadStaticAllocator();
+        frame.OutputMeshes.Add(mesh);
+        return swap;
+    }
+
+    [Fact]
+    public void RendererFrontTurnsAFrameIntoDrawCallsAndSkipsItOnceRendered()
+    {
+        var swap = FrameWithRectAndShape(new PgRect(0, 0, 200, 100));
+        var renderer = PgVertexFragmentShaderRenderer.Create(new PgVertexFragmentShaderRenderer.CreateArgs
+        {
+            Allocator = AllocationContext.GlobalContext,
+            MaxTextureSamplerSlots = 14,
+            GpuCommands = new()
+            {
+                SetFragmentUniforms = &Nop, SetScissorRect = &Scissor, BindTextureSamplerSlots = &Bind,
+                BindVertexStorageBuffers = &BindBuffers, BindFragmentStorageBuffers = &BindBuffers,
+                DrawPrimitives = &Record, UploadStorageBuffers = &Upload,
+            },
+        });
+        var target = renderer.CreateTarget(new PgBackendRenderTargetArgs { ImageCount = 1 });
+        target.Update(200, 100, 1f);
+
+        using (var scratch = ScratchArena.Get())
+        {
+            var frame = renderer.CreateFrame(new PgFrameArgs { Scratch = scratch, FrameVersion = 1 });
+            frame.PrepareAndUpload([swap], [target], null, 0);
+            Assert.True(frame.NeedsRender(target));
+            frame.Draw(target, 0, null);
+            frame.MarkCompleted();
+        }
+
+        // The rect is two triangles and the circle's quad two more, under one scissor: one draw of 12 vertices.
+        Assert.Equal([(0u, 12u)], Draws);
+        Assert.Equal([(0, 0, 200, 100)], Scissors);
+        Assert.True(uploads > 0);
+
+        using (var scratch = ScratchArena.Get())
+        {
+            var frame = renderer.CreateFrame(new PgFrameArgs { Scratch = scratch, FrameVersion = 2 });
+            frame.PrepareAndUpload([swap], [target], null, 0);
+            Assert.False(frame.NeedsRender(target));
+        }
+    }
+
+    [Fact]
+    public void DraggingADockedPanelToTheRightOfAnotherSplitsTheNode()
+    {
+        var workspace = DockWorkspace.Create();
+        var main = workspace.EnsureMainHost();
+        var a = workspace.EnsurePanel("a");
+        var b = workspace.EnsurePanel("b");
+        workspace.PlacePanel(a, main);
+        workspace.PlacePanel(b, main);
+        Assert.Equal(2, workspace.GetPanelCount(workspace.GetRootNode(main)));
+
+        Assert.True(workspace.BeginDrag(b));
+        Assert.True(workspace.UpdateDragTarget(workspace.GetPanelNode(a), DockPlacementKind.Right, new PgRect(50, 0, 50, 100)));
+        Assert.True(workspace.CommitDrag());
+
+        var root = workspace.GetRootNode(main);
+        Assert.Equal(DockNodeKind.Split, workspace.GetNodeKind(root));
+        Assert.Equal(DockSplitAxis.X, workspace.GetSplitAxis(root));
+        Assert.Equal(a.Id, workspace.GetActivePanel(workspace.GetFirstChild(root)).Id);
+        Assert.Equal(b.Id, workspace.GetActivePanel(workspace.GetSecondChild(root)).Id);
+        workspace.Dispose();
+    }
+}
