@@ -1,0 +1,24 @@
+/*
+ * Stand-in server: hands each accepted project WebSocket to the project server (ProjectServer.cs),
+ * which keeps one database per project under the given folder and serves the RPC over the socket.
+ */
+using System.Net.WebSockets;
+using IXDATOR.Core.Rpc;
+
+namespace IXDATOR.Server;
+
+internal sealed partial class ProjectConnections(string projectsDir)
+{
+    /// <summary>Runs until the connection ends.</summary>
+    public async Task Serve(Guid projectId, AccountInfo account, WebSocket socket)
+    {
+        var served = Task.CompletedTask;
+        ServeProject(projectId, account, socket, ref served);
+        await served;
+        if (socket.State == WebSocketState.Open)
+            await socket.CloseAsync(WebSocketCloseStatus.EndpointUnavailable, "no project server", CancellationToken.None);
+    }
+
+    /// <summary>Written in ProjectServer.cs: sets served to the task that serves the connection.</summary>
+    partial void ServeProject(Guid projectId, AccountInfo account, WebSocket socket, ref Task served);
+}
