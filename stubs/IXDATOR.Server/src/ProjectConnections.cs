@@ -9,6 +9,9 @@ namespace IXDATOR.Server;
 
 internal sealed partial class ProjectConnections(string projectsDir)
 {
+    /// <summary>The folder that holds a folder per project.</summary>
+    public string ProjectsDir { get; } = projectsDir;
+
     /// <summary>Runs until the connection ends.</summary>
     public async Task Serve(Guid projectId, AccountInfo account, WebSocket socket)
     {
