@@ -9,39 +9,69 @@ using Xunit;
 
 namespace IXDATOR.Tests;
 
-public class ServerTests : IAsyncLifetime
+/// <summary>The stand-in server started in-process on 127.0.0.1 with a free port and an empty data folder.</summary>
+internal sealed class TestServer : IAsyncDisposable
 {
     private readonly string _dataDir = Path.Combine(Path.GetTempPath(), "ixdator-server-" + Guid.NewGuid());
     private WebApplication _app = null!;
-    private Uri _address = null!;
 
-    public async Task InitializeAsync()
+    public Uri Address { get; private set; } = null!;
+
+    public static async Task<TestServer> Start()
     {
-        _app = ServerApp.Create(["--urls", "http://127.0.0.1:0", "--DataDir", _dataDir]);
-        await _app.StartAsync();
-        _address = new Uri(_app.Urls.First().TrimEnd('/') + "/");
+        var server = new TestServer();
+        server._app = ServerApp.Create(["--urls", "http://127.0.0.1:0", "--DataDir", server._dataDir]);
+        await server._app.StartAsync();
+        server.Address = new Uri(server._app.Urls.First().TrimEnd('/') + "/");
+        return server;
     }
 
-    public async Task DisposeAsync()
+    public async ValueTask DisposeAsync()
     {
         await _app.DisposeAsync();
         Directory.Delete(_dataDir, true);
     }
 
-    private HttpClient Client(string? token = null)
+    public HttpClient Client(string? token = null)
     {
-        var client = new HttpClient { BaseAddress = _address };
+        var client = new HttpClient { BaseAddress = Address };
         if (token != null) client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
         return client;
     }
 
-    private async Task<LoginResponse> SignUp(string name)
+    public async Task<LoginResponse> SignUp(string name)
     {
         var client = Client();
         (await client.PostAsJsonAsync(DirectoryPaths.Accounts, new CreateAccountRequest(name, name + "-pw"))).EnsureSuccessStatusCode();
         var login = await client.PostAsJsonAsync(DirectoryPaths.Login, new LoginRequest(name, name + "-pw"));
         return (await login.Content.ReadFromJsonAsync<LoginResponse>())!;
     }
+
+    public async Task<ProjectInfo> CreateProject(string token, string name) =>
+        (await (await Client(token).PostAsJsonAsync(DirectoryPaths.Projects, new CreateProjectRequest(name)))
+            .Content.ReadFromJsonAsync<ProjectInfo>())!;
+
+    /// <summary>The project's WebSocket address with a fresh ticket.</summary>
+    public async Task<Uri> ConnectUri(string token, Guid projectId)
+    {
+        var ticket = await (await Client(token).PostAsync(DirectoryPaths.Ticket(projectId), null))
+            .Content.ReadFromJsonAsync<ProjectTicketResponse>();
+        return new UriBuilder(new Uri(Address, DirectoryPaths.Connect(projectId)))
+            { Scheme = "ws", Query = DirectoryPaths.TicketQueryParameter + "=" + ticket!.Ticket }.Uri;
+    }
+}
+
+public class ServerTests : IAsyncLifetime
+{
+    private TestServer _server = null!;
+
+    public async Task InitializeAsync() => _server = await TestServer.Start();
+
+    public async Task DisposeAsync() => await _server.DisposeAsync();
+
+    private HttpClient Client(string? token = null) => _server.Client(token);
+
+    private Task<LoginResponse> SignUp(string name) => _server.SignUp(name);
 
     [Fact]
     public async Task CreatedAccountSignsInAndLogsOut()
@@ -70,9 +100,8 @@ public class ServerTests : IAsyncLifetime
     {
         var ann = await SignUp("ann");
         var bob = await SignUp("bob");
-        var created = await (await Client(ann.Token).PostAsJsonAsync(DirectoryPaths.Projects, new CreateProjectRequest("Plan")))
-            .Content.ReadFromJsonAsync<ProjectInfo>();
-        Assert.Equal(new ProjectInfo(created!.Id, "Plan", _address.ToString(), ProjectRole.Owner), created);
+        var created = await _server.CreateProject(ann.Token, "Plan");
+        Assert.Equal(new ProjectInfo(created.Id, "Plan", _server.Address.ToString(), ProjectRole.Owner), created);
         Assert.Empty((await Client(bob.Token).GetFromJsonAsync<ProjectInfo[]>(DirectoryPaths.Projects))!);
 
         (await Client(ann.Token).PostAsJsonAsync(DirectoryPaths.Members(created.Id), new AddMemberRequest("bob", ProjectRole.Member)))
@@ -87,10 +116,9 @@ public class ServerTests : IAsyncLifetime
         var ann = await SignUp("ann");
         var bob = await SignUp("bob");
         await SignUp("cy");
-        var project = await (await Client(ann.Token).PostAsJsonAsync(DirectoryPaths.Projects, new CreateProjectRequest("Plan")))
-            .Content.ReadFromJsonAsync<ProjectInfo>();
+        var project = await _server.CreateProject(ann.Token, "Plan");
 
-        Assert.Equal(HttpStatusCode.Forbidden, (await Client(bob.Token).PostAsync(DirectoryPaths.Ticket(project!.Id), null)).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await Client(bob.Token).PostAsync(DirectoryPaths.Ticket(project.Id), null)).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await Client(bob.Token).PostAsync(DirectoryPaths.Ticket(Guid.NewGuid()), null)).StatusCode);
         (await Client(ann.Token).PostAsJsonAsync(DirectoryPaths.Members(project.Id), new AddMemberRequest("bob", ProjectRole.Member)))
             .EnsureSuccessStatusCode();
@@ -108,12 +136,8 @@ public class ServerTests : IAsyncLifetime
     public async Task ConnectTakesATicketOnce()
     {
         var ann = await SignUp("ann");
-        var project = await (await Client(ann.Token).PostAsJsonAsync(DirectoryPaths.Projects, new CreateProjectRequest("Plan")))
-            .Content.ReadFromJsonAsync<ProjectInfo>();
-        var ticket = await (await Client(ann.Token).PostAsync(DirectoryPaths.Ticket(project!.Id), null))
-            .Content.ReadFromJsonAsync<ProjectTicketResponse>();
-        var connect = new UriBuilder(new Uri(_address, DirectoryPaths.Connect(project.Id)))
-            { Scheme = "ws", Query = DirectoryPaths.TicketQueryParameter + "=" + ticket!.Ticket }.Uri;
+        var project = await _server.CreateProject(ann.Token, "Plan");
+        var connect = await _server.ConnectUri(ann.Token, project.Id);
 
         using (var socket = new ClientWebSocket())
             await socket.ConnectAsync(connect, CancellationToken.None);
