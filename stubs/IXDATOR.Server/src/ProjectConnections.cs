@@ -19,7 +19,7 @@ internal sealed partial class ProjectConnections(string projectsDir)
         ServeProject(projectId, account, socket, ref served);
         await served;
         if (socket.State == WebSocketState.Open)
-            await socket.CloseAsync(WebSocketCloseStatus.EndpointUnavailable, "no project server", CancellationToken.None);
+            await socket.CloseAsync(WebSocketCloseStatus.EndpointUnavailable, "the project connection ended", CancellationToken.None);
     }
 
     /// <summary>Written in ProjectServer.cs: sets served to the task that serves the connection.</summary>

@@ -31,7 +31,7 @@ internal static class QueryEvaluator
                 {
                     case WhereOp where:
                         var predicate = new Parser(where.Body).ParseAll();
-                        objIds = objIds.Where(id => Eval(session, where.Parameter, predicate, id) is true);
+                        objIds = objIds.Where(id => Truth(Eval(session, where.Parameter, predicate, id)));
                         break;
                     case SortOp sort:
                         sorts.Add(sort);
@@ -102,11 +102,11 @@ internal static class QueryEvaluator
             case Literal literal:
                 return literal.Value;
             case Not not:
-                return Eval(session, parameter, not.Operand, objId) is not true;
+                return !Truth(Eval(session, parameter, not.Operand, objId));
             case Binary { Op: "&&" } and:
-                return Eval(session, parameter, and.Left, objId) is true && Eval(session, parameter, and.Right, objId) is true;
+                return Truth(Eval(session, parameter, and.Left, objId)) && Truth(Eval(session, parameter, and.Right, objId));
             case Binary { Op: "||" } or:
-                return Eval(session, parameter, or.Left, objId) is true || Eval(session, parameter, or.Right, objId) is true;
+                return Truth(Eval(session, parameter, or.Left, objId)) || Truth(Eval(session, parameter, or.Right, objId));
             case Binary binary:
                 var left = Eval(session, parameter, binary.Left, objId);
                 var right = Eval(session, parameter, binary.Right, objId);
@@ -147,11 +147,25 @@ internal static class QueryEvaluator
         }
     }
 
+    /// <summary>A boolean field reads as its text.</summary>
+    private static bool Truth(object? value) => value is true || value is string text && bool.TryParse(text, out var flag) && flag;
+
     /// <summary>Orders null first; a field's text is read as the type of the value it meets.</summary>
     private static int Compare(object? a, object? b)
     {
         if (a == null || b == null) return (a == null ? 0 : 1) - (b == null ? 0 : 1);
         if (a is string && b is not string) return -Compare(b, a);
+        if (a is string x1 && b is string y1)
+        {
+            // Two values of one field: numbers and dates order as such, other text ordinally.
+            if (decimal.TryParse(x1, NumberStyles.Any, CultureInfo.InvariantCulture, out var n)
+                && decimal.TryParse(y1, NumberStyles.Any, CultureInfo.InvariantCulture, out var m))
+                return n.CompareTo(m);
+            if (DateTime.TryParse(x1, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out var d)
+                && DateTime.TryParse(y1, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out var e))
+                return d.CompareTo(e);
+            return string.Compare(x1, y1, StringComparison.Ordinal);
+        }
         return a switch
         {
             decimal x => decimal.TryParse(b.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out var y) ? x.CompareTo(y) : 1,

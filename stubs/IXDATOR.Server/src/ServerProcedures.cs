@@ -112,7 +112,7 @@ internal sealed class ServerProcedures(ProjectConnection connection) : IServerPr
         session.Commit();
         foreach (var other in Host.Others(connection))
             other.Client.SendChangeSet(changes);
-        var commit = History.GetCommits(Environment, DateTime.UtcNow, 1, null).FirstOrDefault();
+        var commit = History.GetCommits(Environment, DateTime.SpecifyKind(DateTime.MaxValue, DateTimeKind.Utc), 1).FirstOrDefault();
         if (commit != null)
             foreach (var each in Host.All())
                 each.Client.SendNewHistoryCommit(commit);
