@@ -17,6 +17,7 @@ public class ProjectServerTests : IAsyncLifetime
     private TestServer _server = null!;
     private LoginResponse _ann;
     private ProjectInfo _project = null!;
+    private readonly List<IAsyncDisposable> _connections = new();
 
     public async Task InitializeAsync()
     {
@@ -27,6 +28,8 @@ public class ProjectServerTests : IAsyncLifetime
 
     public async Task DisposeAsync()
     {
+        foreach (var connection in _connections)
+            await connection.DisposeAsync();
         await _server.DisposeAsync();
         if (Directory.Exists(_localDir)) Directory.Delete(_localDir, true);
     }
@@ -47,6 +50,7 @@ public class ProjectServerTests : IAsyncLifetime
         var pushes = new Pushes();
         var endpoint = new RpcEndpoint(new WebSocketFrameTransport(socket),
             PipelineInfo.EmptyInfo(new GeneratedClientProceduresDispatcher(pushes)));
+        _connections.Add(endpoint);
         _ = endpoint.RunAsync();
         return (new GeneratedServerProcedures(endpoint), pushes);
     }
@@ -54,7 +58,8 @@ public class ProjectServerTests : IAsyncLifetime
     /// <summary>The change set of new folders, made in a local database seeded like the project's.</summary>
     private NetworkChangeSetContainer NewFolders(out Guid[] ids, params string[] names)
     {
-        using var session = new DbSession(new ProjectHost(Path.Combine(_localDir, Guid.NewGuid().ToString())).Environment);
+        using var local = new ProjectHost(Path.Combine(_localDir, Guid.NewGuid().ToString()));
+        using var session = new DbSession(local.Environment);
         ids = names.Select(name => new Folder(session) { Name = name }.ObjId).ToArray();
         return NetworkChangeSetContainer.FromChangeSet(session.Store.ChangeSet);
     }

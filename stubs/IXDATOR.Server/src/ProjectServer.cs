@@ -20,7 +20,7 @@ internal sealed partial class ProjectConnections
 {
     private readonly Dictionary<Guid, ProjectHost> _hosts = new();
 
-    partial void ServeProject(Guid projectId, AccountInfo account, WebSocket socket, ref Task served)
+    partial void ServeProject(Guid projectId, AccountInfo account, WebSocket socket, CancellationToken stopping, ref Task served)
     {
         ProjectHost host;
         lock (_hosts)
@@ -28,12 +28,22 @@ internal sealed partial class ProjectConnections
             if (!_hosts.TryGetValue(projectId, out host!))
                 _hosts[projectId] = host = new ProjectHost(Path.Combine(ProjectsDir, projectId.ToString()));
         }
-        served = host.Serve(account, socket);
+        served = host.Serve(account, socket, stopping);
+    }
+
+    partial void CloseProjects()
+    {
+        lock (_hosts)
+        {
+            foreach (var host in _hosts.Values)
+                host.Dispose();
+            _hosts.Clear();
+        }
     }
 }
 
 /// <summary>One project's database and its open connections.</summary>
-internal sealed class ProjectHost
+internal sealed class ProjectHost : IDisposable
 {
     private readonly List<ProjectConnection> _connections = new();
 
@@ -57,7 +67,7 @@ internal sealed class ProjectHost
     public string Dir { get; }
     public DbEnvironment Environment { get; }
 
-    public async Task Serve(AccountInfo account, WebSocket socket)
+    public async Task Serve(AccountInfo account, WebSocket socket, CancellationToken stopping)
     {
         EnsureUser(account);
         var connection = new ProjectConnection(this, account.AccountId);
@@ -72,13 +82,15 @@ internal sealed class ProjectHost
         lock (_connections) _connections.Add(connection);
         try
         {
-            await endpoint.RunAsync();
+            await endpoint.RunAsync(stopping);
         }
         finally
         {
             lock (_connections) _connections.Remove(connection);
         }
     }
+
+    public void Dispose() => Environment.Dispose();
 
     /// <summary>The connections other than the given one, to push its changes to.</summary>
     public ProjectConnection[] Others(ProjectConnection connection)

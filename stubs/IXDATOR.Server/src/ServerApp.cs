@@ -26,8 +26,10 @@ internal static class ServerApp
         });
         var dataDir = Path.GetFullPath(builder.Configuration["DataDir"] ?? "server-data", Environment.CurrentDirectory);
         var store = new DirectoryStore(dataDir);
+        // Made by the container, so that it is disposed, closing the project databases, when the server stops.
+        builder.Services.AddSingleton(_ => new ProjectConnections(Path.Combine(dataDir, "projects")));
         var app = builder.Build();
-        var projects = new ProjectConnections(Path.Combine(dataDir, "projects"));
+        var projects = app.Services.GetRequiredService<ProjectConnections>();
         app.UseWebSockets();
 
         // The address the server listens on, told to clients as each project's server.
@@ -110,7 +112,7 @@ internal static class ServerApp
                 return;
             }
             using var socket = await http.WebSockets.AcceptWebSocketAsync();
-            await projects.Serve(id, account, socket);
+            await projects.Serve(id, account, socket, app.Lifetime.ApplicationStopping);
         });
 
         return app;
