@@ -215,14 +215,14 @@ public unsafe partial struct InteractableSystem
 
 public static partial class InteractableElementUtils
 {
-    public static unsafe Interactable GetInteractable(Gui gui, LayoutNode node)
+    public static unsafe Interactable GetInteractable(this Gui gui, LayoutNode node)
     {
         var e = NextInteractable(gui, default);
         e->LayoutNodePtr = node.DataPtr;
         return new Interactable { DataPtr = e };
     }
 
-    public static unsafe Interactable GetInteractable(Gui gui, LayoutNode node, TagId id)
+    public static unsafe Interactable GetInteractable(this Gui gui, LayoutNode node, TagId id)
     {
         var e = NextInteractable(gui, id);
         e->LayoutNodePtr = node.DataPtr;
