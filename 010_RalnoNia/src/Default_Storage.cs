@@ -151,6 +151,13 @@ public unsafe partial struct Storage
 
 public unsafe partial struct StorageList<T> where T : unmanaged
 {
+    public int Count => ((Storage.StorageListData*)*((nint*)DataPtr))->Count;
+
+    public ref T this[int index] => ref *GetPtr(index);
+
+    /// <summary>Empties the list and keeps its capacity.</summary>
+    public void Reset() => SetCount(0);
+
     public T* GetContentPtr()
     {
         var data = (Storage.StorageListData*)*((nint*)DataPtr);

@@ -7,6 +7,7 @@ namespace RalnoNia;
 
 public static class LayoutNodeExtensions
 {
+    public static EnteredLayoutNodeScope Enter(this LayoutNode node) => node.Enter();
     /// <summary>
     /// Construct a new <see cref="LayoutNode"/> with width and height
     /// </summary>

@@ -27,6 +27,7 @@ public static class PgMath
     public static float NonZeroSign(float value) => value > 0 ? 1f : -1f;
 
     public static T Round<T>(T value) where T : IFloatingPoint<T> => T.Round(value);
+    public static float Round(float value, int digits) => MathF.Round(value, digits);
     public static T Floor<T>(T value) where T : IFloatingPoint<T> => T.Floor(value);
     public static T Ceiling<T>(T value) where T : IFloatingPoint<T> => T.Ceiling(value);
     public static T Sqrt<T>(T value) where T : IRootFunctions<T> => T.Sqrt(value);

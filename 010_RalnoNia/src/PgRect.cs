@@ -151,6 +151,8 @@ public struct PgRect : IEquatable<PgRect>
     public readonly PgRect AddPosition(float x, float y) => new(X + x, Y + y, Width, Height);
     public readonly PgRect AddX(float x) => new(X + x, Y, Width, Height);
     public readonly PgRect AddY(float y) => new(X, Y + y, Width, Height);
+    public readonly PgRect AddWidth(float width) => new(X, Y, Width + width, Height);
+    public readonly PgRect AddHeight(float height) => new(X, Y, Width, Height + height);
 
     /// <summary>Rounds each edge to the nearest whole pixel.</summary>
     public readonly PgRect AlignPixels() => FromEdges(MathF.Round(Left), MathF.Round(Top), MathF.Round(Right), MathF.Round(Bottom));

@@ -37,7 +37,7 @@ public readonly struct TagId : IEquatable<TagId>
 
     public string Name => GetString(this);
 
-    public static explicit operator TagId(string value) => FromString(value);
+    public static implicit operator TagId(string value) => FromString(value);
     public static implicit operator TagId(int value) => new(value);
     public static explicit operator int(TagId id) => id.Id;
 

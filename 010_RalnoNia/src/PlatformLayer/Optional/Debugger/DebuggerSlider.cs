@@ -110,7 +110,7 @@ public static class DebuggerSlider
             Value = fileValue,
             Changed = PgMath.Abs(fileValue - originalValue) > 0.00001f,
             ValueInteractable = valueInteractable,
-            ValueNode = root,
+            LayoutNode = root,
         };
     }
 

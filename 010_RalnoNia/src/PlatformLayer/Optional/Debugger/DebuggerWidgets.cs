@@ -107,7 +107,7 @@ public static class DebuggerWidgets
             Value = clicked,
             Changed = clicked,
             ValueInteractable = interactable,
-            ValueNode = node
+            LayoutNode = node
         };
     }
 
@@ -166,7 +166,7 @@ public static class DebuggerWidgets
             Value = active,
             Changed = clicked,
             ValueInteractable = interactable,
-            ValueNode = node
+            LayoutNode = node
         };
     }
 
@@ -214,7 +214,7 @@ public static class DebuggerWidgets
             Value = clicked,
             Changed = clicked,
             ValueInteractable = interactable,
-            ValueNode = node
+            LayoutNode = node
         };
     }
 
@@ -241,7 +241,7 @@ public static class DebuggerWidgets
             Value = value,
             Changed = changed,
             ValueInteractable = interactable,
-            ValueNode = node
+            LayoutNode = node
         };
     }
 
@@ -309,7 +309,7 @@ public static class DebuggerWidgets
             Value = value,
             Changed = changed,
             ValueInteractable = interactable,
-            ValueNode = node
+            LayoutNode = node
         };
     }
 
@@ -375,7 +375,7 @@ public static class DebuggerWidgets
             Value = value,
             Changed = changed,
             ValueInteractable = interactable,
-            ValueNode = node
+            LayoutNode = node
         };
     }
 
@@ -492,7 +492,7 @@ public static class DebuggerWidgets
             Value = text,
             Changed = textChanged,
             ValueInteractable = interactable,
-            ValueNode = node
+            LayoutNode = node
         };
     }
 
@@ -641,7 +641,7 @@ public static class DebuggerWidgets
             Value = value,
             Changed = textChanged,
             ValueInteractable = interactable,
-            ValueNode = node
+            LayoutNode = node
         };
     }
 

@@ -5,7 +5,6 @@ using System.Runtime.InteropServices.Marshalling;
 using RalnoNia;
 using RalnoNia.Memory;
 using RalnoNia.Debugging;
-using RalnoNia.Rendering;
 
 namespace RalnoNia.PlatformLayer.Optional.Debugger;
 

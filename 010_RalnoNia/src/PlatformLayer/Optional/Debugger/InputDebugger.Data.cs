@@ -53,6 +53,29 @@ public unsafe partial struct InputDebugger
         public double TimeOfRecordingSeconds;
     }
 
+    /// <summary>A copy of a transport's state that the timeline's drawing edits; its owner takes the changes back.</summary>
+    public struct RecordingTimelineContext
+    {
+        public InputDebugger.InputRecording* Recording;
+        public TimelineState TimelineState;
+        public double PlayheadTimeSeconds;
+        public int CurrentEventIndex;
+        public float PlaybackSpeed;
+        public float InputLogPanelWidth;
+        public float SettingsPanelWidth;
+        public bool IsRecording;
+        public bool IsPlaying;
+        public bool UseInputDebuggerTransport;
+        public bool ShowTransportControls;
+        public bool ShowPlaybackRange;
+        public double PlaybackRangeStartTime;
+        public double PlaybackRangeEndTime;
+        public bool ShowSettingsPanel;
+        public bool ShowInputLog;
+        public bool RepeatRecording;
+        public bool SkipFramesWithNoChanges;
+    }
+
     /// <summary>A run of events shown as one clip: Count events from Start.</summary>
     public struct EventRange
     {
@@ -120,35 +143,12 @@ public struct TimelineState
     public double DragStartTime;
 }
 
-/// <summary>A copy of a transport's state that the timeline's drawing edits; its owner takes the changes back.</summary>
-public unsafe struct RecordingTimelineContext
-{
-    public InputDebugger.InputRecording* Recording;
-    public TimelineState TimelineState;
-    public double PlayheadTimeSeconds;
-    public int CurrentEventIndex;
-    public float PlaybackSpeed;
-    public float InputLogPanelWidth;
-    public float SettingsPanelWidth;
-    public bool IsRecording;
-    public bool IsPlaying;
-    public bool UseInputDebuggerTransport;
-    public bool ShowTransportControls;
-    public bool ShowPlaybackRange;
-    public double PlaybackRangeStartTime;
-    public double PlaybackRangeEndTime;
-    public bool ShowSettingsPanel;
-    public bool ShowInputLog;
-    public bool RepeatRecording;
-    public bool SkipFramesWithNoChanges;
-}
-
 /// <summary>The profiler's recording: the one it steps through frame by frame, and the capture of input while the app is paused.</summary>
 public unsafe struct InputRecordingStepper
 {
     public InputDebugger.InputRecording* SelectedRecording;
     public InputDebugger.InputRecording* ActiveCaptureRecording;
-    public RecordingTimelineContext EmbeddedInputTimelineState;
+    public InputDebugger.RecordingTimelineContext EmbeddedInputTimelineState;
     public double PlayheadTimeSeconds;
     public int CurrentEventIndex;
     public bool PendingStep;
@@ -178,7 +178,7 @@ public struct InputLogRow
 public unsafe struct InputLogTableContext
 {
     public InputDebugger.InputRecording* Recording;
-    public RecordingTimelineContext* TimelineContext;
+    public InputDebugger.RecordingTimelineContext* TimelineContext;
     public View<InputLogRow> Rows;
     public View<byte> TextBytes;
 }
@@ -202,13 +202,3 @@ public unsafe struct DrawTrackClipsArgs
     public PgColor TrackColor;
 }
 
-/// <summary>The sides of a node that DrawEdges lines.</summary>
-[Flags]
-public enum Edge
-{
-    None = 0,
-    Left = 1 << 0,
-    Top = 1 << 1,
-    Right = 1 << 2,
-    Bottom = 1 << 3,
-}
