@@ -10,7 +10,7 @@ public partial struct GuiStateReference
 {
     public int StateIndex;
     
-    public GuiStateReference(int stateIndex) => StateIndex = stateIndex;
+    public GuiStateReference(int state) => StateIndex = state;
 
     public unsafe GuiStateSnapShot* GetSnapshot(Gui gui)
     {
@@ -112,7 +112,7 @@ public static partial class GuiStateExtensions
         gui.SetTextCrossOffset(value.Y);
     }
 
-    public static void SetWordWrap(this Gui gui, in WordWrap value)
+    public static Gui SetWordWrap(this Gui gui, in WordWrap value)
     {
         (LineBreakMode breakMode, LineFeedMode feedMode) = value switch
         {
@@ -123,6 +123,7 @@ public static partial class GuiStateExtensions
         };
         gui.SetTextLineBreakMode(breakMode);
         gui.SetTextLineFeedMode(feedMode);
+        return gui;
     }
     
     public static void SetOpacity(this Gui gui, float a) => gui.SetBlendColor(new PgColor(gui.State.BlendColor.RGB, a));
@@ -170,7 +171,7 @@ public static partial class GuiStateExtensions
         gui.CurrentUiMesh.SetClipArea(gui.State.ClipArea);
     }
 
-    public static void SetTransform(this Gui gui, Matrix4x4 mtx, bool multiplyInCurrentTransform = true)
+    public static void SetTransform(this Gui gui, Matrix4x4 mtx, bool rememberOldTranslation = true)
     {
         var newTransform = GuiTransform.CreateTransform(gui, mtx, multiplyInCurrentTransform);
         if (gui.State.Transform == newTransform) return;
@@ -179,41 +180,41 @@ public static partial class GuiStateExtensions
         gui.State.ApplyTransformToMeshAndClipRect();
     }
 
-    public static void SetScale(this Gui gui, float scale, Vector2 pivot, bool multiplyInCurrentTransform = true)
+    public static void SetScale(this Gui gui, float scale, Vector2 pivot, bool rememberOldTranslation = true)
     {
         pivot = PgMath.TransformPoint(pivot, gui.State.Transform.Transform);
         gui.SetTransform(Matrix4x4.CreateScale(scale, scale, 1.0f, new Vector3(pivot, 0.0f)), multiplyInCurrentTransform);
     }
 
-    public static void SetScale(this Gui gui, Vector2 scale, Vector2 pivot, bool multiplyInCurrentTransform = true)
+    public static void SetScale(this Gui gui, Vector2 scale, Vector2 pivot, bool rememberOldTranslation = true)
     {
         pivot = PgMath.TransformPoint(pivot, gui.State.Transform.Transform);
         gui.SetTransform(Matrix4x4.CreateScale(scale.X, scale.Y, 1.0f, new Vector3(pivot, 0.0f)), multiplyInCurrentTransform);
     }
 
-    public static void SetRotation(this Gui gui, float angle, Vector2 pivot, bool multiplyInCurrentTransform = true)
+    public static void SetRotation(this Gui gui, float angle, Vector2 pivot, bool rememberOldTranslation = true)
     {
         pivot = PgMath.TransformPoint(pivot, gui.State.Transform.Transform);
         gui.SetTransform(Matrix4x4.CreateRotationZ(angle, new Vector3(pivot, 0.0f)), multiplyInCurrentTransform);
     }
 
-    public static void SetRotationX(this Gui gui, float angle, Vector2 pivot, bool multiplyInCurrentTransform = true)
+    public static void SetRotationX(this Gui gui, float angle, Vector2 pivot, bool rememberOldTranslation = true)
     {
         pivot = PgMath.TransformPoint(pivot, gui.State.Transform.Transform);
         gui.SetTransform(ApplyPerspective(gui, Matrix4x4.CreateRotationX(angle, new Vector3(pivot, 0.0f))), multiplyInCurrentTransform);
     }
 
-    public static void SetRotationY(this Gui gui, float angle, Vector2 pivot, bool multiplyInCurrentTransform = true)
+    public static void SetRotationY(this Gui gui, float angle, Vector2 pivot, bool rememberOldTranslation = true)
     {
         pivot = PgMath.TransformPoint(pivot, gui.State.Transform.Transform);
         gui.SetTransform(ApplyPerspective(gui, Matrix4x4.CreateRotationY(angle, new Vector3(pivot, 0.0f))), multiplyInCurrentTransform);
     }
 
-    public static void SetTranslation(this Gui gui, Vector2 translation, bool multiplyInCurrentTransform = true)
-        => gui.SetTransform(Matrix4x4.CreateTranslation(new Vector3(translation, 0.0f)), multiplyInCurrentTransform);
+    public static void SetTranslation(this Gui gui, Vector2 translation, bool rememberOldTranslation = true)
+        => gui.SetTransform(Matrix4x4.CreateTranslation(new Vector3(translation, 0.0f)), rememberOldTranslation);
 
-    public static void SetTranslation(this Gui gui, Vector3 translation, bool multiplyInCurrentTransform = true)
-        => gui.SetTransform(ApplyPerspective(gui, Matrix4x4.CreateTranslation(translation)), multiplyInCurrentTransform);
+    public static void SetTranslation(this Gui gui, Vector3 translation, bool rememberOldTranslation = true)
+        => gui.SetTransform(ApplyPerspective(gui, Matrix4x4.CreateTranslation(translation)), rememberOldTranslation);
 
     public static void SetTransform3D(this Gui gui, Matrix4x4 mtx, bool multiplyInCurrentTransform = true)
         => gui.SetTransform(ApplyPerspective(gui, mtx), multiplyInCurrentTransform);

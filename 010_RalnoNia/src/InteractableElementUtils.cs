@@ -140,6 +140,14 @@ public static partial class InteractableElementUtils
         return new Interactable { DataPtr = e };
     }
 
+    public static unsafe Interactable GetInteractable(this Gui gui, PgRect rect, TagId id)
+    {
+        var e = NextInteractable(gui, id);
+        e->LayoutNodePtr = null;
+        e->Rect = rect;
+        return new Interactable { DataPtr = e };
+    }
+
     public static unsafe Interactable GetInteractable(this Gui gui, TagId id)
     {
         var e = NextInteractable(gui, id);

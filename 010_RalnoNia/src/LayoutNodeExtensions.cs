@@ -491,7 +491,7 @@ public static class LayoutNodeExtensions
     /// <summary>
     /// Set X and Y axis padding in like margin, but in the opposite direction to move the start of the children relative to the node
     /// </summary>
-    public static unsafe LayoutNode Padding(this LayoutNode node, Padding left, Padding right, Padding top, Padding bottom)
+    public static unsafe LayoutNode Padding(this LayoutNode node, Padding left = default, Padding right = default, Padding top = default, Padding bottom = default)
     {
         node.DataPtr->X.Properties.Flags |= DimensionPropertyFlags.PaddingBeginIsDefined | DimensionPropertyFlags.PaddingEndIsDefined;
         node.DataPtr->X.Properties.PaddingBegin = left;
@@ -646,7 +646,7 @@ public static class LayoutNodeExtensions
     /// <summary>
     /// Align children in additional free space after final layout, allowing for negative free space effects
     /// </summary>
-    public static unsafe LayoutNode ContentAlignX(this LayoutNode node, float x)
+    public static unsafe LayoutNode ContentAlignX(this LayoutNode node, float x = 0.5f)
     {
         node.DataPtr->X.Properties.ContentAlign = x;
         return node;
@@ -655,7 +655,7 @@ public static class LayoutNodeExtensions
     /// <summary>
     /// Align children in additional free space after final layout, allowing for negative free space effects
     /// </summary>
-    public static unsafe LayoutNode ContentAlignY(this LayoutNode node, float y)
+    public static unsafe LayoutNode ContentAlignY(this LayoutNode node, float y = 0.5f)
     {
         node.DataPtr->Y.Properties.ContentAlign = y;
         return node;

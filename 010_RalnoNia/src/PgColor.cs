@@ -87,6 +87,8 @@ public struct PgColor : IEquatable<PgColor>
 
     public static implicit operator PgColor(uint rgba) => new(rgba);
 
+    public static explicit operator PgColor(PgColor4B color) => new(color.R / 255f, color.G / 255f, color.B / 255f, color.A / 255f);
+
     public static implicit operator PgColor4B(PgColor color)
     {
         var c = new PgColor4B();

@@ -245,7 +245,7 @@ public partial struct PopupPlacement
             FlipMask = 0xFF,
         };
 
-    public static PopupPlacement AtRect(PgRect anchor, float anchorPctX, float anchorPctY, float pivotPctX, float pivotPctY) =>
+    public static PopupPlacement AtRect(PgRect anchor, float anchorPctX = 0f, float anchorPctY = 1f, float pivotPctX = 0f, float pivotPctY = 0f) =>
         new()
         {
             Kind = AnchorKind.Rect,

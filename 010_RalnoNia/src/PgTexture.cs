@@ -75,6 +75,12 @@ public unsafe struct PgTexture : IDisposable
 
     public void UploadColors(View<PgColor> colors) => Platform.Spec.Tex_UploadColors(Handle, colors);
 
+    public void UploadColors(ReadOnlySpan<PgColor> colors)
+    {
+        fixed (PgColor* ptr = colors)
+            UploadColors(new View<PgColor>(ptr, colors.Length));
+    }
+
     public void UploadColorsWithRawBytes(ReadOnlySpan<byte> bytes)
     {
         fixed (byte* ptr = bytes)

@@ -441,7 +441,7 @@ public static class SdfEffectBuilderExtensions
     /// <param name="builder"></param>
     /// <param name="strokeColor"></param>
     /// <param name="strokeSize"></param>
-    public static EffectBuilder Stroke(this EffectBuilder builder, PgColor strokeColor, float strokeSize)
+    public static EffectBuilder Stroke(this EffectBuilder builder, PgColor strokeColor, float strokeSize = 1f)
     {
         return builder.Stroke(strokeColor, strokeSize, strokeSize * -0.5f);
     }

@@ -11,6 +11,10 @@ namespace RalnoNia;
 /// </summary>
 public ref partial struct StorageString
 {
+    /// <summary>The string's bytes, kept in the gui's storage.</summary>
+    public StorageList<byte> ByteList;
+    public TextEncoding Encoding;
+
     /// <summary>
     ///     Number of bytes stored, NOT Number of characters or codepoints.
     /// </summary>
