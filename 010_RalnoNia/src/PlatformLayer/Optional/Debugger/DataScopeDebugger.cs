@@ -1017,7 +1017,7 @@ public partial struct DataScopeDebugger : IDisposable
 
     private static void ApplyStateTransform(Gui gui, Gui inspected, int state)
     {
-        if (DebuggerViewShared.TryResolveStateTransformForOverlay(inspected, state, out var transform))
+        if (DebuggerViewShared.TryResolveStateTransformForOverlay(inspected, state, out Matrix4x4 transform))
         {
             gui.SetTransform(transform);
             return;

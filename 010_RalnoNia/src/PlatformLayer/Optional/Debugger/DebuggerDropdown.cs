@@ -37,7 +37,7 @@ public static class DebuggerDropdown
       placement,
       width,
       height,
-      PopupBehavior.CloseOnOutsidePress |
+      PopupBehavior.CloseOnClickOutside |
       PopupBehavior.CloseOnEscape
     );
     // Sets a minimum width so the popup is never narrower than its anchor.

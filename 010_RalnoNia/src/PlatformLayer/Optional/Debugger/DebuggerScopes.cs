@@ -34,6 +34,7 @@ public partial struct ContextMenu
 public ref partial struct DebuggerScrollView
 {
     public const float BarThickness = 10.0f;
+    public const float ThumbMinLen = 24.0f;
 
     public Gui Gui;
     public LayoutNode OuterNode;

@@ -1,5 +1,4 @@
 using System.Numerics;
-using RalnoNia.PlatformLayer.Text;
 
 namespace RalnoNia.PlatformLayer.Optional.Debugger;
 
@@ -98,7 +97,7 @@ public static class DebuggerViewUi
             }
             using (gui.Node(width: Size.Expand(), height: Size.Fit).Enter())
             {
-                gui.SetTextSize(10).SetTextColor(args.ValueColor).SetWordWrap(args.Wrap ? WordWrap.AnywhereAndNoBreak : WordWrap.NoWrapAndNoBreak);
+                gui.SetTextSize(10).SetTextColor(args.ValueColor).SetWordWrap(args.Wrap ? WordWrap.Letter : WordWrap.NoWrapAndNoBreak);
                 gui.DrawText(args.Value ?? "");
             }
         }
@@ -223,7 +222,7 @@ public static class DebuggerViewUi
             using (gui.Node(width: Size.Expand(), height: Size.Fit).Enter())
             {
                 gui.SetTextSize(10).SetTextColor(valueColor)
-                   .SetWordWrap(wrap ? WordWrap.AnywhereAndNoBreak : WordWrap.NoWrapAndNoBreak);
+                   .SetWordWrap(wrap ? WordWrap.Letter : WordWrap.NoWrapAndNoBreak);
                 DebuggerText.DrawSelectableText(gui, value ?? "");
             }
         }

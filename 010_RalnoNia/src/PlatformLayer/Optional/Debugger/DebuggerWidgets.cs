@@ -11,6 +11,9 @@ namespace RalnoNia.PlatformLayer.Optional.Debugger;
 
 public static class DebuggerWidgets
 {
+    static Interactable GetInteractable(Gui gui, LayoutNode node) => gui.GetInteractable(node);
+    static bool IsVisible(Gui gui, LayoutNode node) => gui.IsVisible(node);
+
     public const float ControlHeight = 22f;
     public const float CornerRadius = 3f;
     public const float FocusRingWidth = 1.5f;
@@ -274,7 +277,7 @@ public static class DebuggerWidgets
         }
     }
 
-    public static Control<bool> CheckboxRow(Gui gui, string label, bool value)
+    public static Control<bool> CheckboxRow(this Gui gui, string label, bool value)
     {
         LayoutNode node = gui.Node(Size.Expand(), PressAnimationSpeed).FlowX().ContentAlignY(0.5f).PaddingX(12f)
             .Gap(8f);
@@ -367,7 +370,7 @@ public static class DebuggerWidgets
             gui.DrawSdRect(knobRect, knobSize).SolidColor(
                     PgColor.Lerp(gui.GetDebuggerColors().textSecondary, (PgColor)0xFFFFFFFF, onT))
                 .OuterShadow(gui.GetDebuggerColors().shadow.WithAlpha(0.35f), offset: new Vector2(0f, 1f), spread: 0f,
-                    blurRadius: 2f);
+                    blur: 2f);
         }
 
         return new Control<bool>
@@ -485,7 +488,7 @@ public static class DebuggerWidgets
 
         bool textChanged = !string.Equals(text, initialValue, StringComparison.Ordinal);
         if (textChanged)
-            gui.RequestPass(args.PassReason, passOnly: true);
+            gui.RequestPass(args.PassReason, markLayoutDirty: false);
 
         return new Control<string>
         {
@@ -634,7 +637,7 @@ public static class DebuggerWidgets
 
         bool textChanged = MathF.Abs(value - initialValue) > 0.000001f;
         if (textChanged)
-            gui.RequestPass(args.PassReason, passOnly: true);
+            gui.RequestPass(args.PassReason, markLayoutDirty: false);
 
         return new Control<float>
         {

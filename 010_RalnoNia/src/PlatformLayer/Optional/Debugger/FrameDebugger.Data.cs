@@ -29,7 +29,8 @@ public unsafe partial struct FrameDebugger
     public bool ShowBuffers;
     public FrameBufferView BufferView;
     public bool BufferViewFollowsSelection;
-    public string Search;
+    DebuggerString search;
+    public string? Search { readonly get => search.Value; set => search.Value = value; }
     public float MeshWidth;
     public float BuffersWidth;
     public float RightWidth;

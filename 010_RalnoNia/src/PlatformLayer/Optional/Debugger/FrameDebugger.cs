@@ -142,6 +142,7 @@ public partial struct FrameDebugger : IDisposable
         CommandRows.Dispose();
         RemovedRows.Dispose();
         VisibleCommandRows.Dispose();
+        search.Free();
         this = default;
     }
 

@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.CompilerServices;
 using RalnoNia;
-using RalnoNia.Layout;
 using RalnoNia.Memory;
 
 namespace RalnoNia.PlatformLayer.Optional.Debugger;
@@ -123,7 +122,7 @@ public partial struct GuiConfigDebugger
             bool selected = debugger.ActiveSection == i;
 
             var item = gui.Node(Size.Expand(), NavItemHeight).PaddingX(10).ContentAlignY(0.5f);
-            var signal = InteractableElementUtils.GetInteractable(gui, item).MakeFocusable(allow: Interactions.PointerDown, reason: FocusReason.Interact);
+            var signal = InteractableElementUtils.GetInteractable(gui, item).MakeFocusable(Interactions.PointerDown, FocusReason.Interact);
 
             using (item.Enter())
             {

@@ -41,7 +41,7 @@ public partial struct InputDebugger
         Recordings.Dispose();
     }
 
-    private void EnsureInputLogTable(ref DebuggerCreateContext context)
+    private unsafe void EnsureInputLogTable(ref DebuggerCreateContext context)
     {
         if (InputLogTable.Columns.Ptr != null) return;
         InputLogTable = context.CreateTable();

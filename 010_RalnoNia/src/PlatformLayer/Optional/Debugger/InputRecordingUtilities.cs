@@ -2,10 +2,8 @@ using System;
 using System.IO;
 using System.Runtime.CompilerServices;
 using RalnoNia;
-using RalnoNia.DataStructures;
 using RalnoNia.Text;
 using RalnoNia.Memory;
-using RalnoNia.PlatformLayer.Optional.Json;
 
 namespace RalnoNia.PlatformLayer.Optional.Debugger;
 
@@ -196,9 +194,7 @@ public static class InputRecordingUtilities
 
     public static bool IsGroupableEventType(InputEvent.InputEventType type)
     {
-        return type is
-            InputEvent.InputEventType.PointerMove or
-            InputEvent.InputEventType.MouseMove;
+        return type is InputEvent.InputEventType.SetCursorPosition;
     }
 
     private static unsafe void AddEventRangeForLastEvent(InputDebugger.InputRecording* recording)

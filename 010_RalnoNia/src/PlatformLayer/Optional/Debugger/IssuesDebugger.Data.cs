@@ -15,7 +15,8 @@ public unsafe partial struct IssuesDebugger
     public bool ShowErrors;
     public bool ShowWarnings;
     public bool ShowOverlay;
-    public string SearchText;
+    DebuggerString searchText;
+    public string? SearchText { readonly get => searchText.Value; set => searchText.Value = value; }
     public nint SelectedIssueContextPtr;
     public int SelectedIssueId;
 

@@ -3,8 +3,6 @@ using System.Globalization;
 using System.Text;
 using RalnoNia.Debugging;
 using RalnoNia.Memory;
-using RalnoNia.Memory.Collections;
-using RalnoNia.Platform;
 
 namespace RalnoNia.PlatformLayer.Optional.Debugger;
 
@@ -55,6 +53,7 @@ public unsafe partial struct IssuesDebugger
     public void Dispose()
     {
         IssueTable.Dispose();
+        searchText.Free();
     }
 
     public static void DrawToolbar(ref IssuesDebugger debugger, Gui gui)

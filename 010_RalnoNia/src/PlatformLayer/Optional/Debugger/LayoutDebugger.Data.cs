@@ -27,6 +27,7 @@ namespace RalnoNia.PlatformLayer.Optional.Debugger
 		public const float DetailsSectionHeaderHeight = 26f;
 
 		const int MaxScopeBreadcrumbDisplayChars = 160;
+		public const int MaxTagIdDisplayChars = 64;
 		const int ColumnComputedW = 12;
 		const int ColumnComputedH = 13;
 		const int ColumnRectX = 14;

@@ -280,7 +280,7 @@ namespace RalnoNia.PlatformLayer.Optional.Debugger
                     .SolidColor(fill)
                     .Stroke(selected ? gui.GetDebuggerColors().accent : gui.GetDebuggerColors().borderStrong, selected ? 2f : 1f);
 
-                gui.SetClipRect(rect, intersectWithPrevClip: false);
+                gui.SetClipRect(rect, overrideClip: true);
                 gui.SetTextSize(10);
                 gui.SetTextColor(gui.GetDebuggerColors().textPrimary);
                 gui.SetWordWrap(WordWrap.NoWrapAndNoBreak);
@@ -876,7 +876,7 @@ namespace RalnoNia.PlatformLayer.Optional.Debugger
         {
             using (LayoutNodeExtensions.Node(gui, width, Size.Fit).Enter())
             {
-                gui.SetClipRect(gui.CurrentNode.Rect, intersectWithPrevClip: false);
+                gui.SetClipRect(gui.CurrentNode.Rect, overrideClip: true);
                 gui.SetWordWrap(WordWrap.NoWrapAndNoBreak);
                 gui.DrawText(text);
             }
@@ -892,7 +892,7 @@ namespace RalnoNia.PlatformLayer.Optional.Debugger
             gui.SetTextSize(10);
             gui.SetTextColor(muted ? gui.GetDebuggerColors().textMuted : gui.GetDebuggerColors().textSecondary);
             gui.SetWordWrap(WordWrap.NoWrapAndNoBreak);
-            gui.SetClipRect(gui.CurrentNode.Rect, intersectWithPrevClip: false);
+            gui.SetClipRect(gui.CurrentNode.Rect, overrideClip: true);
             DebuggerText.DrawSelectableCellText(gui, text ?? string.Empty, rowInteractable);
         }
 

@@ -1,8 +1,4 @@
-using RalnoNia.Graph.Core;
 using RalnoNia.Memory;
-using RalnoNia.Optional.Resources;
-using RalnoNia.Optional.Styling;
-using RalnoNia.Optional.Visual;
 
 namespace RalnoNia.PlatformLayer.Optional.Debugger;
 

@@ -1,5 +1,3 @@
-using RalnoNia.Graph.Core;
-using RalnoNia.Optional.Resources;
 
 namespace RalnoNia.PlatformLayer.Optional.Debugger;
 

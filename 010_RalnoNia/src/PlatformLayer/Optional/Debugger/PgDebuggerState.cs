@@ -895,7 +895,7 @@ public partial struct PgDebuggerState : IDisposable
     {
         if (name != default)
         {
-            DrawTextSpan(gui, name.GetString());
+            DrawTextSpan(gui, name.Name);
             return;
         }
 

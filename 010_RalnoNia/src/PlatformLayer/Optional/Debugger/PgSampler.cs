@@ -4,7 +4,6 @@ using System.Runtime.CompilerServices;
 using RalnoNia;
 using RalnoNia.Memory;
 using RalnoNia.Debugging;
-using RalnoNia.Rendering;
 
 namespace RalnoNia.PlatformLayer.Optional.Debugger;
 

@@ -2,7 +2,6 @@ using System;
 using RalnoNia;
 using RalnoNia.Memory;
 using RalnoNia.Debugging;
-using RalnoNia.Rendering;
 using RalnoNia.Internal;
 
 namespace RalnoNia.PlatformLayer.Optional.Debugger;

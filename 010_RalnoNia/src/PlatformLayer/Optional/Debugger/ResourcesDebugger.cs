@@ -435,7 +435,7 @@ public partial struct ResourcesDebugger
             {
                 ClearInspectionState(ref debugger);
 
-                DebuggerViewUi.DrawDetailRow(gui, "Status", "Resource is no longer available.", gui.GetDebuggerColors().warning, wrapValue: true);
+                DebuggerViewUi.DrawDetailRow(gui, "Status", "Resource is no longer available.", gui.GetDebuggerColors().warning, wrap: true);
                 return;
             }
 
@@ -836,7 +836,7 @@ public partial struct ResourcesDebugger
         gui.DrawSdBackgroundRect(5f)
            .SolidColor(gui.GetDebuggerColors().surfaceElevated)
            .Stroke(gui.GetDebuggerColors().borderStrong)
-           .OuterShadow(color: (PgColor)0x00000066, size: 10f);
+           .OuterShadow(color: (PgColor)0x00000066, blur: 10f);
         PgRect swatchRect = new PgRect(panel.Rect.Left + 8f, panel.Rect.Top + 8f, 82f, 82f);
         DrawStaticCheckerboard(gui, swatchRect, 12f, (PgColor)0x2A2830FF, (PgColor)0x36323CFF);
         gui.DrawRect(swatchRect, pixel);
@@ -884,7 +884,7 @@ public partial struct ResourcesDebugger
             if (!zoom.IsVisible)
                 return;
 
-            gui.SetClipRect(zoomRect, enabled: false);
+            gui.SetClipRect(zoomRect);
             DrawCheckerboard(ref debugger, gui, zoomRect, ComputeCheckerboardSize(width, height));
             gui.DrawTexture(zoom.TextureRect, texture);
             gui.DrawSdRect(zoom.MarkerRect.Expand(1f)).Stroke(gui.GetDebuggerColors().borderStrong);

@@ -654,13 +654,13 @@ public unsafe partial struct StateDebugger
         }
 
         DebuggerViewUi.DrawDetailSectionHeader(gui, "Selected snapshot");
-        DebuggerViewUi.DrawKeyValueRow(gui, "Index", snapshotIndex.ToString(), monospace: false);
-        DebuggerViewUi.DrawKeyValueRow(gui, "Properties", props.Count.ToString(), monospace: false);
+        DebuggerViewUi.DrawKeyValueRow(gui, "Index", snapshotIndex.ToString());
+        DebuggerViewUi.DrawKeyValueRow(gui, "Properties", props.Count.ToString());
 
         // Counts changes against the previous snapshot across the columns shown in the table.
         // Snapshot 0 counts all of them as changed.
         int changedCount = CountChangedProps(inspected, props, snapshotIndex);
-        DebuggerViewUi.DrawKeyValueRow(gui, "Changed", $"{changedCount} / {props.Count}", monospace: false);
+        DebuggerViewUi.DrawKeyValueRow(gui, "Changed", $"{changedCount} / {props.Count}");
 
         DebuggerViewUi.DrawDetailSectionHeader(gui, "Values");
         if (props.Count == 0)
@@ -679,7 +679,7 @@ public unsafe partial struct StateDebugger
             PgColor color = !cell.Readable ? gui.GetDebuggerColors().warning
                 : changed ? gui.GetDebuggerColors().success
                 : gui.GetDebuggerColors().textSecondary;
-            DebuggerViewUi.DrawKeyValueRow(gui, GetStatePropLabel(prop), cell.Text, color, monospace: true, nameWidth: 122f);
+            DebuggerViewUi.DrawKeyValueRow(gui, GetStatePropLabel(prop), cell.Text, color, keyWidth: 122f);
         }
     }
 

@@ -108,7 +108,7 @@ public unsafe partial struct Table
 
         if (args.OnKeyDown != null)
         {
-            var altHeld = gui.Input.OnKeyHold(Key.AltLeft) || gui.Input.OnKeyHold(Key.AltRight);
+            var altHeld = gui.Input.OnKeyHold(Key.LeftAlt) || gui.Input.OnKeyHold(Key.RightAlt);
             if (bodyInteractable.OnKeyDownWithRepeat(Key.ArrowUp))
                 args.OnKeyDown(args.UserData, Key.ArrowUp, altHeld);
             if (bodyInteractable.OnKeyDownWithRepeat(Key.ArrowDown))
@@ -166,7 +166,7 @@ public unsafe partial struct Table
                 if (!ShouldDrawColumn(ref column, i, drawPinnedColumns))
                     continue;
 
-                var cell = gui.Node(Size.Pixels(column.Width), Size.Expand()).PaddingX(Padding.Px(6.0f)).ContentAlignY(0.5f);
+                var cell = gui.Node(Size.Pixels(column.Width), Size.Expand()).PaddingX(Padding.Pixels(6.0f)).ContentAlignY(0.5f);
                 var visible = drawPinnedColumns || ShouldDrawColumnForHorizontalViewport(new ColumnViewportArgs
                 {
                     ColumnLeft = columnLeft,
@@ -190,7 +190,7 @@ public unsafe partial struct Table
 
     private void DrawHeaderCell(Gui gui, in DrawArgs args, ref Column column, long columnIndex)
     {
-        var cell = gui.Node(Size.Pixels(column.Width), Size.Expand()).FlowX().PaddingX(Padding.Px(6.0f)).ContentAlignY(0.5f);
+        var cell = gui.Node(Size.Pixels(column.Width), Size.Expand()).FlowX().PaddingX(Padding.Pixels(6.0f)).ContentAlignY(0.5f);
         var interactable = cell.GetInteractable();
 
         if (interactable.OnContextClick())

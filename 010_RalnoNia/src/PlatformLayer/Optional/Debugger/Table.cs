@@ -404,7 +404,7 @@ public partial struct Table
 
     private static void DrawColumnMenuGroupHeader(Gui gui, TagId group)
     {
-        using var headerScope = gui.Node(Size.Expand(), Size.Pixels(20.0f)).PaddingX(Padding.Px(6.0f)).ContentAlignY(0.5f).Enter();
+        using var headerScope = gui.Node(Size.Expand(), Size.Pixels(20.0f)).PaddingX(Padding.Pixels(6.0f)).ContentAlignY(0.5f).Enter();
         gui.SetTextSize(10.0f);
         gui.SetTextColor(gui.GetDebuggerColors().textMuted);
         gui.DrawText(group.ToString());
@@ -412,7 +412,7 @@ public partial struct Table
 
     private static void DrawInlineButton(Gui gui, string label, bool enabled, out bool clicked, float width)
     {
-        var button = gui.Node(Size.Pixels(width), Size.Pixels(22)).PaddingX(Padding.Px(8)).ContentAlign(0.5f, 0.5f);
+        var button = gui.Node(Size.Pixels(width), Size.Pixels(22)).PaddingX(Padding.Pixels(8)).ContentAlign(0.5f, 0.5f);
         var interactable = button.GetInteractable();
         if (enabled)
         {
