@@ -10,6 +10,7 @@
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
+using RalnoNia.Memory;
 
 namespace RalnoNia.Internal;
 
@@ -22,14 +23,14 @@ public unsafe struct RedBlackTree<T> where T : unmanaged, IComparable<T>
     }
 
     /// <summary>
-    /// Holds the current node, which the caller reads from Node after each successful MoveNext. The
+    /// Holds the current node, which the caller reads from Node (or its value from Current) after each successful MoveNext. The
     /// first MoveNext returns the leftmost node without moving, and IsFirst marks that step.
     /// </summary>
     public struct Iterator
     {
         public bool IsFirst;
         public Node* Node;
-        public Node* Current => Node;
+        public Ptr<T> Current => &Node->Value;
 
         /// <summary>
         /// Starts at the leftmost node, which holds the smallest value; for an empty tree Node
