@@ -6,7 +6,6 @@ using System.Runtime.CompilerServices;
 using RalnoNia.Memory;
 using static RalnoNia.Memory.MallocArena.InternalData;
 using static RalnoNia.PlatformLayer.Platform;
-using static RalnoNia.Draw.DrawModule;
 
 namespace RalnoNia.PlatformLayer.Optional.Debugger
 {
@@ -311,7 +310,7 @@ namespace RalnoNia.PlatformLayer.Optional.Debugger
             DebuggerViewUi.DrawDetailRow(gui, "Free", DebuggerViewUi.FormatBytes(snapshot.Stats.FreeBytes), snapshot.Stats.FreeBytes > 0 ? gui.GetDebuggerColors().success : gui.GetDebuggerColors().textMuted);
             DebuggerViewUi.DrawDetailRow(gui, "Fragmentation", FormatPercent(snapshot.Stats.FragmentationRatio), snapshot.Stats.FragmentationRatio > 0.25f ? gui.GetDebuggerColors().warning : gui.GetDebuggerColors().textSecondary);
             DebuggerViewUi.DrawDetailRow(gui, "User data", $"0x{snapshot.UserData:X}", gui.GetDebuggerColors().textSecondary);
-            DebuggerViewUi.DrawDetailRow(gui, "Flags", snapshot.CreationFlags.ToString(), gui.GetDebuggerColors().textSecondary, wrapError: true);
+            DebuggerViewUi.DrawDetailRow(gui, "Flags", snapshot.CreationFlags.ToString(), gui.GetDebuggerColors().textSecondary, wrap: true);
 
             using (var statsNode = gui.Node(Size.Expand(), 32f).Gap(8f).FlowX().ContentAlignY(0.5f).Enter())
             {
@@ -342,7 +341,7 @@ namespace RalnoNia.PlatformLayer.Optional.Debugger
                 "Unsupported allocator",
                 "Chunk maps, free-section ranges, virtual allocations, fragmentation, and stack-trace grouping are available for RalnoNia default malloc arenas. This allocator uses custom memory callbacks, so only summary metadata can be shown.",
                 gui.GetDebuggerColors().textMuted,
-                wrapError: true);
+                wrap: true);
         }
 
         private static unsafe Dictionary<IntPtr, AllocationDebugInfo> BuildDebugInfoLookup(AllocationDebugStore* debugInfoStore)
@@ -668,7 +667,7 @@ namespace RalnoNia.PlatformLayer.Optional.Debugger
 
             if (snapshot.Chunks.Count == 0 && snapshot.Stats.VirtualAllocationCount == 0)
             {
-                DebuggerViewUi.DrawDetailRow(gui, "Map", "No chunk or virtual allocations are active.", gui.GetDebuggerColors().textMuted, wrapError: true);
+                DebuggerViewUi.DrawDetailRow(gui, "Map", "No chunk or virtual allocations are active.", gui.GetDebuggerColors().textMuted, wrap: true);
                 return;
             }
 
@@ -826,7 +825,7 @@ namespace RalnoNia.PlatformLayer.Optional.Debugger
                     "Stack traces",
                     "Enable debug allocation tracking with stack traces to group live allocations by source.",
                     gui.GetDebuggerColors().textMuted,
-                    wrapError: true);
+                    wrap: true);
                 return;
             }
 
@@ -872,7 +871,7 @@ namespace RalnoNia.PlatformLayer.Optional.Debugger
                         "Selected stack",
                         "The selected allocation group is no longer alive.",
                         gui.GetDebuggerColors().textMuted,
-                        wrapError: true);
+                        wrap: true);
                 }
 
                 return;
@@ -885,7 +884,7 @@ namespace RalnoNia.PlatformLayer.Optional.Debugger
                     "Selected row",
                     "The selected stack is still alive but is outside the visible top allocation groups.",
                     gui.GetDebuggerColors().textMuted,
-                    wrapError: true);
+                    wrap: true);
             }
 
             DebuggerViewUi.DrawDetailRow(
@@ -1252,7 +1251,7 @@ namespace RalnoNia.PlatformLayer.Optional.Debugger
                             "Source",
                             group.Line,
                             gui.GetDebuggerColors().textPrimary,
-                            wrapError: true);
+                            wrap: true);
                     }
                 }
             }

@@ -4,7 +4,6 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using RalnoNia.Memory;
 using static RalnoNia.Memory.MallocArena.InternalData;
-using static RalnoNia.Draw.DrawModule;
 
 namespace RalnoNia.PlatformLayer.Optional.Debugger
 {

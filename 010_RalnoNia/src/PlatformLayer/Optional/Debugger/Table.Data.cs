@@ -82,7 +82,7 @@ public unsafe partial struct Table
         public delegate*<nint, ColumnId, void> OnToggleColumnDetached;
         public int HoveredRowIndex;
         public int ScrollToRowIndex;
-        public long SortColumnIndex;
+        public int SortColumnIndex;
         public bool SortAscending;
         public long LastEffectivePinnedColumnIndex;
         public float EffectivePinnedWidth;
@@ -202,7 +202,7 @@ public unsafe partial struct Table
         if (args.Sortable && interactable.OnClick(MouseButtons.Left))
         {
             State.SortAscending = State.SortColumnIndex != columnIndex || !State.SortAscending;
-            State.SortColumnIndex = columnIndex;
+            State.SortColumnIndex = (int)columnIndex;
         }
 
         using (cell.Enter())
