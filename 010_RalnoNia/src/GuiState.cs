@@ -32,7 +32,7 @@ public enum GuiMode
 	Readonly,
 }
 
-public struct GuiStateSnapShot
+public partial struct GuiStateSnapShot
 {
 	public uint ZIndex;
 	public uint ClipArea;
