@@ -140,17 +140,11 @@ public unsafe partial struct DataScopeSystem
 		if (removed.Count == 0)
 			return anyRemoved;
 
-		// The tree has no removal, so it is built again from the children that stay.
-		*tree = default;
-		foreach (var child in kept)
-		{
-			var node = ((DataScope*)child)->RB_SelfNode;
-			RedBlackTree<DataScope>.Init(node, node->Value);
-			RedBlackTree<DataScope>.AddNodeToTree(tree, node);
-		}
-
 		foreach (var child in removed)
+		{
+			RedBlackTree<DataScope>.RemoveNode(tree, ((DataScope*)child)->RB_SelfNode);
 			CleanupRecursive(ref system, (DataScope*)child);
+		}
 		return true;
 	}
 }
