@@ -7,6 +7,7 @@ using IXDATOR.BaseModel.Entities;
 using IXDATOR.BaseModel.FieldTypes;
 using IXDATOR.BaseModel.Values;
 using IXDATOR.Data;
+using IXDATOR.Data.DatabaseLayer;
 using IXDATOR.Data.Model;
 using IXDATOR.Data.PluginInterfaces;
 using Xunit;
@@ -14,8 +15,19 @@ using File = IXDATOR.BaseModel.Entities.File;
 
 namespace IXDATOR.Tests;
 
-public class BaseModelTests
+public sealed class BaseModelTests : IDisposable
 {
+    private readonly string _folder = Directory.CreateTempSubdirectory("ixdator-basemodel-").FullName;
+
+    public void Dispose() => Directory.Delete(_folder, true);
+
+    /// <summary>The base model, read through BaseModelPlugin as the client reads it, over a new database.</summary>
+    internal static DbEnvironment OpenEnvironment(string folder, Func<ModelCollection, ModelCollection>? edit = null)
+    {
+        var models = ModelCollection.Create(ImmutableArray.Create(BaseModelPlugin.ReadModelDocument()), new AssemblyFieldTypeResolver(BaseModelPlugin.Assembly));
+        return new DbEnvironment(new DbSetup { Path = folder }, edit == null ? models : edit(models));
+    }
+
     static readonly Type[] EntityTypes =
     [
         typeof(RootEntity), typeof(User), typeof(Setting), typeof(ObjectLayout), typeof(Plugin), typeof(Validation),
@@ -25,7 +37,8 @@ public class BaseModelTests
     [Fact]
     public void EmbeddedBaseModelHoldsEveryEntityClassWithItsFieldsAndOptions()
     {
-        var models = ModelCollection.Create(ImmutableArray.Create(BaseModelPlugin.ReadModelDocument()), BaseModelPlugin.Assembly);
+        using var environment = OpenEnvironment(_folder);
+        var models = environment.ModelCollection;
 
         foreach (var type in EntityTypes)
         {
@@ -46,6 +59,24 @@ public class BaseModelTests
         Assert.Equal(2, kind.GetOptionIdxFromId(ObjectLayout.KindEnum.Sidecar.Id));
         var severity = (EnumField)models.GetById<FieldDefinition>(Validation.Fields.Severity).FieldTypeInstance;
         Assert.Equal("Warning", severity.ConvertToString(FieldJson.Bytes(Validation.SeverityEnum.Warning.Id)));
+    }
+
+    [Fact]
+    public void MandatoryFieldLeftEmptyFailsValidationWithItsMessage()
+    {
+        using var environment = OpenEnvironment(_folder,
+            models => models.WithUpdatedField(models.GetById<FieldDefinition>(User.Fields.Name), f => f with { IsMandatory = true }));
+        using var session = new DbSession(environment);
+        var user = new User(session);
+
+        var (objId, errors) = Assert.Single(Validator.ValidateChangesInSession(session));
+        var error = Assert.Single(errors);
+        Assert.Equal((user.ObjId, user.ObjId, User.Fields.Name), (objId, error.ObjId, error.ValidationMessage.FieldGuid));
+        Assert.Equal(("Name is mandatory", "BaseModel.Mandatory", Severity.Error),
+            (error.ValidationMessage.Message, error.ValidationMessage.RuleCode, error.ValidationMessage.Severity));
+
+        user.Name = "Ann";
+        Assert.Empty(Validator.ValidateChangesInSession(session));
     }
 
     static byte[] JsonRoundTrip(IFieldType type, byte[] value)

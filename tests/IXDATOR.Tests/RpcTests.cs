@@ -1,13 +1,23 @@
+using System.Collections.Concurrent;
 using System.Threading.Channels;
+using IXDATOR.BaseModel.Entities;
 using IXDATOR.Core;
+using IXDATOR.Core.Generated;
 using IXDATOR.Core.Rpc;
-using MemoryPack;
+using IXDATOR.Data;
+using IXDATOR.Data.DatabaseLayer;
+using IXDATOR.Data.Model;
+using IXDATOR.Data.Querying;
 using Xunit;
 
 namespace IXDATOR.Tests;
 
-public class RpcTests
+public sealed class RpcTests : IDisposable
 {
+    private readonly string _folder = Directory.CreateTempSubdirectory("ixdator-rpc-").FullName;
+
+    public void Dispose() => Directory.Delete(_folder, true);
+
     /// <summary>One end of an in-memory connection: what one side sends, the other receives.</summary>
     private sealed class MemoryFrameTransport(ChannelWriter<byte[]> outgoing, ChannelReader<byte[]> incoming) : IRpcFrameTransport
     {
@@ -17,6 +27,9 @@ public class RpcTests
             var b = Channel.CreateUnbounded<byte[]>();
             return (new(a.Writer, b.Reader), new(b.Writer, a.Reader));
         }
+
+        /// <summary>The content encoding of each frame received.</summary>
+        public readonly ConcurrentQueue<ContentEncoding> Received = new();
 
         public bool CanReconnect => false;
         public ConnectionStatus GetConnectionStatus() => ConnectionStatus.Connected;
@@ -29,7 +42,9 @@ public class RpcTests
         {
             if (!await incoming.WaitToReadAsync(cancellationToken))
                 return (ReadOnlyMemory<byte>.Empty, true);
-            return (await incoming.ReadAsync(cancellationToken), false);
+            var frame = await incoming.ReadAsync(cancellationToken);
+            Received.Enqueue((ContentEncoding)frame[0]);
+            return (frame, false);
         }
 
         public ValueTask DisposeAsync()
@@ -39,49 +54,132 @@ public class RpcTests
         }
     }
 
-    /// <summary>Answers "Add" with the sum of its two int arguments; knows nothing else.</summary>
-    private sealed class AddDispatcher : IRpcDispatcher
+    /// <summary>The project server's procedures over one database: search and history; the rest are not called here.</summary>
+    private sealed class TestServerProcedures(DbEnvironment environment) : IServerProcedures
     {
-        public bool TryDispatch(RpcRequestMessage msg, out Task<RpcDispatchResult> task)
+        public Task<Guid[]> SearchQuery(SearchQuery searchQuery)
         {
-            task = Task.FromResult(new RpcDispatchResult { EncodeResponse = m => RpcCodec.EncodeResponse(m, new EmptyResponse()) });
-            if (msg.MetaData.MethodName != "Add")
-                return false;
-            var p = msg.ParameterObjsEncoded;
-            int sum = MemoryPackSerializer.Deserialize<int>(p[0]) + MemoryPackSerializer.Deserialize<int>(p[1]);
-            task = Task.FromResult(new RpcDispatchResult { EncodeResponse = m => RpcCodec.EncodeResponse(m, sum) });
-            return true;
+            using var session = new DbSession(environment, readOnly: true);
+            return Task.FromResult(Searcher.Search(session, searchQuery.TypId, searchQuery.SearchCriterion));
         }
+
+        public Task<HistoryCommit[]> GetCommits(DateTime startTime, int count, Guid? onlyInvolvingObj = null)
+            => Task.FromResult(History.GetCommits(environment, startTime, count, onlyInvolvingObj));
+
+        public Task<ServerStatus> GetStatus(int a, int b) => throw new NotSupportedException("no status here");
+        public Task<Guid> GetCurrentUserId() => throw new NotSupportedException();
+        public Task<OpenProjectResult> OpenProject(Guid[] subscribeTypes) => throw new NotSupportedException();
+        public Task<Guid> CreateUser(string userName) => throw new NotSupportedException();
+        public Task<Guid[]> SubscribeType(Guid typId) => throw new NotSupportedException();
+        public Task<QueryResult> ExecuteQueryText(string queryText) => throw new NotSupportedException();
+        public Task<Guid[]> SearchType(Guid typId) => throw new NotSupportedException();
+        public Task<ModelDocuments> GetModel() => throw new NotSupportedException();
+        public Task<SaveResult> Save(NetworkChangeSetContainer changeSet) => throw new NotSupportedException();
+        public Task<ModelSaveResult> SaveModel(ModelEdit[] edits, int baseModelVersion) => throw new NotSupportedException();
+        public Task<ModelExportResult> ExportModel(string modelKey) => throw new NotSupportedException();
+        public Task<EmptyResponse> GetObjData(Guid[] objs) => throw new NotSupportedException();
+        public Task<CompiledPluginSet> GetPlugins() => throw new NotSupportedException();
+        public Task<Guid[]> GetBreadcrumbsForObj(Guid startEntityId) => throw new NotSupportedException();
+        public Task<BlobResponse> GetBlob(string bucket, string key) => throw new NotSupportedException();
+        public Task<EmptyResponse> PutBlob(string bucket, string key, byte[] data, string? contentType) => throw new NotSupportedException();
     }
 
-    private static (RpcEndpoint client, RpcEndpoint server) Connect(IRpcDispatcher serverDispatcher)
+    /// <summary>The client's side of the pushes: hands on the commits it is sent.</summary>
+    private sealed class TestClientProcedures : IClientProcedures
+    {
+        public readonly TaskCompletionSource<HistoryCommit> Commit = new();
+        public void SendChangeSet(NetworkChangeSetContainer changeSet) => throw new NotSupportedException();
+        public void SendModelEdits(ModelEdit[] edits, int newModelVersion) => throw new NotSupportedException();
+        public void SendNewHistoryCommit(HistoryCommit historyCommit) => Commit.SetResult(historyCommit);
+    }
+
+    private sealed record Connection(IServerProcedures Server, IClientProcedures Push, MemoryFrameTransport ClientEnd, RpcEndpoint Client);
+
+    /// <summary>A client and a server endpoint, each with its generated proxy and dispatcher, as the program joins them.</summary>
+    private static Connection Connect(IServerProcedures server, IClientProcedures client)
     {
         var (clientEnd, serverEnd) = MemoryFrameTransport.Pair();
-        var client = new RpcEndpoint(clientEnd, PipelineInfo.EmptyInfo(NullRpcDispatcher.Instance));
-        var server = new RpcEndpoint(serverEnd, PipelineInfo.EmptyInfo(serverDispatcher));
-        _ = client.RunAsync();
-        _ = server.RunAsync();
-        return (client, server);
+        var clientRpc = new RpcEndpoint(clientEnd, PipelineInfo.EmptyInfo(new GeneratedClientProceduresDispatcher(client)));
+        var serverRpc = new RpcEndpoint(serverEnd, PipelineInfo.EmptyInfo(new GeneratedServerProceduresDispatcher(server)));
+        _ = clientRpc.RunAsync();
+        _ = serverRpc.RunAsync();
+        return new(new GeneratedServerProcedures(clientRpc), new GeneratedClientProcedures(serverRpc), clientEnd, clientRpc);
+    }
+
+    private Connection ConnectTo(DbEnvironment environment) => Connect(new TestServerProcedures(environment), new TestClientProcedures());
+
+    private static Task<T> Within<T>(Task<T> task) => task.WaitAsync(TimeSpan.FromSeconds(10));
+
+    [Fact]
+    public async Task FullTextSearchOnTheServerFindsAnObjectByAWordOfAStringField()
+    {
+        using var environment = BaseModelTests.OpenEnvironment(_folder);
+        Guid bob;
+        using (var session = new DbSession(environment))
+        {
+            _ = new User(session) { Name = "Ann Lee" };
+            bob = new User(session) { Name = "Bob Stone" }.ObjId;
+            session.Commit();
+        }
+
+        var connection = ConnectTo(environment);
+        var found = await Within(connection.Server.SearchQuery(new SearchQuery { TypId = User.TypId, SearchCriterion = new FullTextCriterion { Value = "stone" } }));
+        Assert.Equal([bob], found);
+        Assert.Equal(ContentEncoding.None, connection.ClientEnd.Received.Last());
+        // Every word must be found.
+        Assert.Empty(await Within(connection.Server.SearchQuery(new SearchQuery { TypId = User.TypId, SearchCriterion = new FullTextCriterion { Value = "bob lee" } })));
+        Assert.True(connection.Client.IsConnected);
     }
 
     [Fact]
-    public async Task RequestReachesDispatcherAndTypedAnswerComesBack()
+    public async Task CommitsComeBackGzippedNewestFirstAndPageBackwards()
     {
-        var (client, _) = Connect(new AddDispatcher());
-        int sum = await client.SendRequest<int>("Add", [MemoryPackSerializer.Serialize(2), MemoryPackSerializer.Serialize(40)])
-            .WaitAsync(TimeSpan.FromSeconds(10));
-        Assert.Equal(42, sum);
-        Assert.True(client.IsConnected);
-        Assert.Equal(1, client.ConnectionId);
+        using var environment = BaseModelTests.OpenEnvironment(_folder);
+        User ann;
+        using var session = new DbSession(environment);
+        ann = new User(session) { Name = "Ann" };
+        session.Commit();
+        _ = new User(session) { Name = "Bob" };
+        session.Commit();
+        ann.Name = "Anna";
+        session.Commit();
+
+        var connection = ConnectTo(environment);
+        var newest = await Within(connection.Server.GetCommits(DateTime.UtcNow, 2));
+        Assert.Equal(ContentEncoding.Gzip, connection.ClientEnd.Received.Last());
+        Assert.Equal([3L, 2L], newest.Select(x => x.CommitId.Id));
+        var renamed = Assert.Single(newest[0].EventsByObject[ann.ObjId]);
+        Assert.Equal((HistoryEventType.FldChanged, "Ann", "Anna"), (renamed.Type, renamed.OldValue, renamed.NewValue));
+
+        var older = await Within(connection.Server.GetCommits(newest[^1].TimestampUtc, 10, ann.ObjId));
+        Assert.Equal([1L], older.Select(x => x.CommitId.Id));
+        Assert.Contains(older[0].EventsByObject[ann.ObjId], x => x.Type == HistoryEventType.ObjCreated && x.TypId == User.TypId);
     }
 
     [Fact]
-    public async Task UnknownProcedureFailsTheRequest()
+    public async Task PushedCommitReachesTheClientDispatcher()
     {
-        var (client, _) = Connect(new AddDispatcher());
-        var ex = await Assert.ThrowsAsync<InvalidOperationException>(() =>
-            client.SendRequest<int>("Missing", []).WaitAsync(TimeSpan.FromSeconds(10)));
-        Assert.Contains("Missing", ex.Message);
+        var client = new TestClientProcedures();
+        var connection = Connect(new TestServerProcedures(null!), client);
+        var objId = Guid.NewGuid();
+        connection.Push.SendNewHistoryCommit(new HistoryCommit
+        {
+            CommitId = new IncrementalId(7), TimestampUtc = DateTime.UtcNow, UserId = Guid.NewGuid(),
+            EventsByObject = new() { [objId] = [HistoryEvent.ObjDeleted()] },
+        });
+        var commit = await Within(client.Commit.Task);
+        Assert.Equal(7, commit.CommitId.Id);
+        Assert.Equal(HistoryEventType.ObjDeleted, Assert.Single(commit.EventsByObject[objId]).Type);
+    }
+
+    [Fact]
+    public async Task UnknownOrFailingProcedureFailsTheRequestWithTheReason()
+    {
+        var connection = Connect(new TestServerProcedures(null!), new TestClientProcedures());
+        var unknown = await Assert.ThrowsAsync<InvalidOperationException>(() => Within(connection.Client.SendRequest<int>("Missing", [])));
+        Assert.Contains("Missing", unknown.Message);
+        var failing = await Assert.ThrowsAsync<InvalidOperationException>(() => Within(connection.Server.GetStatus(1, 2)));
+        Assert.Equal("no status here", failing.Message);
     }
 
     [Fact]
@@ -92,19 +190,8 @@ public class RpcTests
         var run = client.RunAsync();
         var pending = client.SendRequest<int>("Add", []);
         await serverEnd.DisposeAsync();
-        await Assert.ThrowsAsync<IOException>(() => pending.WaitAsync(TimeSpan.FromSeconds(10)));
+        await Assert.ThrowsAsync<IOException>(() => Within(pending));
         await run;
         Assert.False(client.IsConnected);
-    }
-
-    [Fact]
-    public void GzipFrameDecodesToTheSameMessage()
-    {
-        var message = RpcCodec.EncodeResponse(new ResponseMetaData { RequestId = Guid.NewGuid(), Error = "e" }, new string('x', 4000));
-        var frame = RpcCodec.EncodeFrame(message, ContentEncoding.Gzip);
-        Assert.True(frame.Length < message.Length);
-        var decoded = Assert.IsType<RpcResponseMessage>(RpcCodec.DecodeFrame(frame));
-        Assert.Equal("e", decoded.MetaData.Error);
-        Assert.Equal(new string('x', 4000), MemoryPackSerializer.Deserialize<string>(decoded.ResponseObjEncoded, RpcCodec.SerializerOptions));
     }
 }
