@@ -39,7 +39,7 @@ internal static class CollectionExtensions
     /// <param name="default"></param>
     /// <typeparam name="T"></typeparam>
     /// <returns></returns>
-    public static T GetOrDefault<T>(this T[] arr, int index, T @default)
+    public static T GetOrDefault<T>(this T[] arr, int index, T @default = default!)
     {
         // Both bounds are checked, so on a three-element array both index -1 and index 3 return
         // the fallback.

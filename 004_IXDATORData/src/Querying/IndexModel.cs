@@ -30,6 +30,6 @@ internal struct TableQuerySort
 
 internal enum QueryResultKind
 {
-    Objects,
+    UngroupedObjects,
     Groups,
 }

@@ -7,7 +7,7 @@ using IXDATOR.Data;
 using IXDATOR.Data.DatabaseLayer;
 using IXDATOR.Data.Model;
 
-namespace IXDATOR.BaseModel;
+namespace IXDATOR.BaseModel.Entities;
 
 public static class GeneratedCodeHelper
 {
