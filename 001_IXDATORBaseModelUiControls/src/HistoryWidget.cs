@@ -71,7 +71,7 @@ internal class HistoryWidget : IControl
         {
             gui.SetTextColor(Colors.Gray3);
 
-            if (historyEvent.Type != HistoryEventType.Update)
+            if (historyEvent.Type != HistoryEventType.FldChanged)
             {
                 gui.DrawText(historyEvent.Type.ToString());
                 return;

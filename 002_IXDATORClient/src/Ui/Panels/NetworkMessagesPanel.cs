@@ -161,7 +161,7 @@ internal class NetworkMessagesPanel : IPanel, IDisposable
     {
         if (entry.MethodName.Length > 0)
         {
-            return entry.Kind is RpcTraceKind.Notification or RpcTraceKind.RemoteError
+            return entry.Kind is RpcTraceKind.NotificationReceived or RpcTraceKind.DispatchFailed
                 ? entry.MethodName + " (notification)"
                 : entry.MethodName;
         }
