@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Threading.Channels;
 using IXDATOR.BaseModel.Entities;
+using IXDATOR.Client.Diagnostics;
 using IXDATOR.Core;
 using IXDATOR.Core.Generated;
 using IXDATOR.Core.Rpc;
@@ -180,6 +181,21 @@ public sealed class RpcTests : IDisposable
         Assert.Contains("Missing", unknown.Message);
         var failing = await Assert.ThrowsAsync<InvalidOperationException>(() => Within(connection.Server.GetStatus(1, 2)));
         Assert.Equal("no status here", failing.Message);
+    }
+
+    [Fact]
+    public async Task MessageLogPairsARequestWithItsFailedAnswer()
+    {
+        var connection = Connect(new TestServerProcedures(null!), new TestClientProcedures());
+        var log = new RpcMessageLog();
+        connection.Client.Observer = log;
+        await Assert.ThrowsAsync<InvalidOperationException>(() => Within(connection.Server.GetStatus(1, 2)));
+
+        var rows = new List<RpcMessageEntry>();
+        log.CopyTo(rows);
+        var row = Assert.Single(rows);
+        Assert.Equal((RpcTraceKind.RequestQueued, "GetStatus", true, true), (row.Kind, row.MethodName, row.IsOutgoing, row.IsComplete));
+        Assert.True(row.RequestBytes > 0 && row.ResponseBytes > 0);
     }
 
     [Fact]
