@@ -79,6 +79,34 @@ public sealed class BaseModelTests : IDisposable
         Assert.Empty(Validator.ValidateChangesInSession(session));
     }
 
+    /// <summary>An object validator that finds the same messages on every object.</summary>
+    private sealed class Findings(params ValidationMessage[] messages) : IObjectValidator
+    {
+        public void Validate(DbSession session, Guid objId, List<ValidationMessage> into) => into.AddRange(messages);
+    }
+
+    [Fact]
+    public void WarningsAreStoredOnTheObjectUnlessAnObjectFails()
+    {
+        using var environment = OpenEnvironment(_folder);
+        using var session = new DbSession(environment);
+        var user = new User(session) { Name = "Ann" };
+        ValidationMessage Warning(string message) => new() { RuleCode = "Short", Message = message, Severity = Severity.Warning };
+
+        environment.Validators = new Findings(Warning("Name is short"));
+        Assert.Empty(Validator.ValidateChangesInSession(session));
+        Assert.Equal(("Name is short", Validation.SeverityEnum.Warning), user.Validations.Select(x => (x.Message, x.Severity)).Single());
+
+        // An error keeps the stored findings as they were.
+        environment.Validators = new Findings(Warning("Name is very short"), new ValidationMessage { RuleCode = "Bad", Message = "bad", Severity = Severity.Error });
+        Assert.Equal("bad", Assert.Single(Assert.Single(Validator.ValidateChangesInSession(session)).Value).ValidationMessage.Message);
+        Assert.Equal("Name is short", user.Validations.Single().Message);
+
+        environment.Validators = new Findings();
+        Assert.Empty(Validator.ValidateChangesInSession(session));
+        Assert.Empty(user.Validations);
+    }
+
     static byte[] JsonRoundTrip(IFieldType type, byte[] value)
     {
         var buffer = new ArrayBufferWriter<byte>();
