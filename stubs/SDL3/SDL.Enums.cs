@@ -58,7 +58,7 @@ public static partial class SDL
 
     [Flags] public enum GPUShaderFormat : uint { Spirv = 0x2, Dxil = 0x8, Msl = 0x10 }
     public enum GPUShaderStage { Vertex = 0, Fragment = 1 }
-    public enum GPUTextureFormat { R8Unorm = 2, R8G8B8A8Unorm = 4, R32Float = 30, R32G32B32A32Float = 32 }
+    public enum GPUTextureFormat { R8Unorm = 2, R8G8B8A8Unorm = 4, B8G8R8A8Unorm = 12, R32Float = 30, R32G32B32A32Float = 32 }
     public enum GPUTextureType { Texture2D = 0 }
     [Flags] public enum GPUTextureUsageFlags : uint { Sampler = 0x1, ColorTarget = 0x2 }
     public enum GPUSampleCount { Index1 = 0, Index2 = 1, Index4 = 2, Index8 = 3 }

@@ -58,6 +58,12 @@ public static unsafe partial class SDL
             return (nint)SDL_CreateGPUTransferBuffer((SDL_GPUDevice*)device, (SDL_GPUTransferBufferCreateInfo*)p);
     }
 
+    public static nint CreateGPUShader(nint device, in GPUShaderCreateInfo info)
+    {
+        fixed (GPUShaderCreateInfo* p = &info)
+            return (nint)SDL_CreateGPUShader((SDL_GPUDevice*)device, (SDL_GPUShaderCreateInfo*)p);
+    }
+
     public static nint CreateGPUGraphicsPipeline(nint device, in GPUGraphicsPipelineCreateInfo info)
     {
         fixed (GPUGraphicsPipelineCreateInfo* p = &info)

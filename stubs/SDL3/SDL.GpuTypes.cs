@@ -5,8 +5,19 @@ using SDL3CS::SDL;
 
 namespace SDL3;
 
-public static partial class SDL
+public static unsafe partial class SDL
 {
+    public struct GPUShaderCreateInfo
+    {
+        public nuint CodeSize;
+        public byte* Code;
+        public byte* Entrypoint;
+        public GPUShaderFormat Format;
+        public GPUShaderStage Stage;
+        public uint NumSamplers, NumStorageTextures, NumStorageBuffers, NumUniformBuffers;
+        public uint Props;
+    }
+
     public struct GPUTextureCreateInfo
     {
         public GPUTextureType Type;

@@ -125,4 +125,20 @@ public static unsafe partial class SDL
     public static bool SetCursor(nint cursor) => SDL_SetCursor((SDL_Cursor*)cursor);
     public static void CloseJoystick(nint joystick) => SDL_CloseJoystick((SDL_Joystick*)joystick);
     public static void CloseGamepad(nint gamepad) => SDL_CloseGamepad((SDL_Gamepad*)gamepad);
+    public static nint OpenJoystick(uint instanceId) => (nint)SDL_OpenJoystick((SDL_JoystickID)instanceId);
+    public static nint OpenGamepad(uint instanceId) => (nint)SDL_OpenGamepad((SDL_JoystickID)instanceId);
+    public static nint GetGamepadJoystick(nint gamepad) => (nint)SDL_GetGamepadJoystick((SDL_Gamepad*)gamepad);
+    public static string? GetJoystickName(nint joystick) => SDL_GetJoystickName((SDL_Joystick*)joystick);
+    public static string? GetGamepadMapping(nint gamepad) => SDL_GetGamepadMapping((SDL_Gamepad*)gamepad);
+    public static int GetNumJoystickAxes(nint joystick) => SDL_GetNumJoystickAxes((SDL_Joystick*)joystick);
+    public static int GetNumJoystickButtons(nint joystick) => SDL_GetNumJoystickButtons((SDL_Joystick*)joystick);
+    public static int GetNumJoystickHats(nint joystick) => SDL_GetNumJoystickHats((SDL_Joystick*)joystick);
+    public static int GetNumJoystickBalls(nint joystick) => SDL_GetNumJoystickBalls((SDL_Joystick*)joystick);
+    public static int GetNumGamepadTouchpads(nint gamepad) => SDL_GetNumGamepadTouchpads((SDL_Gamepad*)gamepad);
+
+    public static GUID GetJoystickGUIDForID(uint instanceId)
+    {
+        var guid = SDL_GetJoystickGUIDForID((SDL_JoystickID)instanceId);
+        return *(GUID*)&guid;
+    }
 }
