@@ -131,8 +131,8 @@ namespace RalnoNia.SDL3
 			var focusedGui = relay.GetFocusedGui();
 			Interactable focus = default;
 			var hasTextInputRequest = focusedGui.IsAllocated
-				&& InteractableElementUtils.TryGetFocusedElement( focusedGui, ref focus )
-				&& focus.DataPtr->RequestFlags.HasFlag( Interactions.TextInputMask );
+				&& InteractableElementUtils.TryGetFocusedElement( focusedGui, out focus )
+				&& focus.DataPtr->RequestFlags.HasFlag( Interactions.TextInput );
 			if (hasTextInputRequest)
 			{
 				var scale = SDL3Platform.CurrentPlatform == PlatformType.OSX ? uiScaleMultiplier : displayScale * uiScaleMultiplier;
@@ -212,7 +212,7 @@ namespace RalnoNia.SDL3
 
 						pgEvent = InputEvent.CreateTextInput( new StringView(
 							new View<byte>( text, length ),
-							TextEncoding.UTF8 ) );
+							TextEncoding.Utf8 ) );
 						return true;
 					}
 				case SDL.EventType.KeyDown:
@@ -297,12 +297,12 @@ namespace RalnoNia.SDL3
 				// ----------------------------------------------------------
 				case SDL.EventType.GamepadAdded:
 				{
-					OpenJoystick( JoystickType.Gamepad, e.GDevice.Which, out _ );
+					OpenJoystick( JoystickType.Controller, e.GDevice.Which, out _ );
 					return false;
 				}
 
 				case SDL.EventType.GamepadRemoved:
-					if (CloseJoystick( JoystickType.Gamepad, e.GDevice.Which, out var gr))
+					if (CloseJoystick( JoystickType.Controller, e.GDevice.Which, out var gr))
 					{
 						pgEvent = InputEvent.CreateJoystickInputCleared( gr.JoystickId );
 						return true;
@@ -310,7 +310,7 @@ namespace RalnoNia.SDL3
 					return false;
 
 				case SDL.EventType.GamepadButtonDown:
-					if (TryGetJoystickByInstanceId( JoystickType.Gamepad, e.GButton.Which, out var gbd))
+					if (TryGetJoystickByInstanceId( JoystickType.Controller, e.GButton.Which, out var gbd))
 					{
 						pgEvent = InputEvent.CreateJoystickButtonDown( gbd.JoystickId, e.GButton.Button );
 						return true;
@@ -318,7 +318,7 @@ namespace RalnoNia.SDL3
 					return false;
 
 				case SDL.EventType.GamepadButtonUp:
-					if (TryGetJoystickByInstanceId( JoystickType.Gamepad, e.GButton.Which, out var gbu))
+					if (TryGetJoystickByInstanceId( JoystickType.Controller, e.GButton.Which, out var gbu))
 					{
 						pgEvent = InputEvent.CreateJoystickButtonUp( gbu.JoystickId, e.GButton.Button );
 						return true;
@@ -326,7 +326,7 @@ namespace RalnoNia.SDL3
 					return false;
 
 				case SDL.EventType.GamepadAxisMotion:
-					if (TryGetJoystickByInstanceId( JoystickType.Gamepad, e.GAxis.Which, out var ga))
+					if (TryGetJoystickByInstanceId( JoystickType.Controller, e.GAxis.Which, out var ga))
 					{
 						var axisValue = NormalizeAxisValue( e.GAxis.Value );
 						pgEvent = InputEvent.CreateJoystickAxisMotion( ga.JoystickId, e.GAxis.Axis, axisValue );
@@ -335,7 +335,7 @@ namespace RalnoNia.SDL3
 					return false;
 
 				case SDL.EventType.GamepadTouchpadDown:
-					if (TryGetJoystickByInstanceId( JoystickType.Gamepad, e.GTouchpad.Which, out var gtd))
+					if (TryGetJoystickByInstanceId( JoystickType.Controller, e.GTouchpad.Which, out var gtd))
 					{
 						pgEvent = InputEvent.CreateJoystickTouchpad(
 							gtd.JoystickId, (byte)e.GTouchpad.Touchpad, (byte)e.GTouchpad.Finger,
@@ -346,7 +346,7 @@ namespace RalnoNia.SDL3
 					return false;
 
 				case SDL.EventType.GamepadTouchpadUp:
-					if (TryGetJoystickByInstanceId( JoystickType.Gamepad, e.GTouchpad.Which, out var gtu))
+					if (TryGetJoystickByInstanceId( JoystickType.Controller, e.GTouchpad.Which, out var gtu))
 					{
 						pgEvent = InputEvent.CreateJoystickTouchpad(
 							gtu.JoystickId, (byte)e.GTouchpad.Touchpad, (byte)e.GTouchpad.Finger,
@@ -357,11 +357,11 @@ namespace RalnoNia.SDL3
 					return false;
 
 				case SDL.EventType.GamepadTouchpadMotion:
-					if (TryGetJoystickByInstanceId( JoystickType.Gamepad, e.GTouchpad.Which, out var gtm))
+					if (TryGetJoystickByInstanceId( JoystickType.Controller, e.GTouchpad.Which, out var gtm))
 					{
 						pgEvent = InputEvent.CreateJoystickTouchpad(
 							gtm.JoystickId, (byte)e.GTouchpad.Touchpad, (byte)e.GTouchpad.Finger,
-							JoystickTouchpadInputType.Motion,
+							JoystickTouchpadInputType.Move,
 							e.GTouchpad.X, e.GTouchpad.Y, e.GTouchpad.Pressure );
 						return true;
 					}
@@ -471,7 +471,7 @@ namespace RalnoNia.SDL3
 					{
 						if (type == JoystickType.Joystick)
 							SDL.CloseJoystick( js.Handle );
-						else if (type == JoystickType.Gamepad)
+						else if (type == JoystickType.Controller)
 							SDL.CloseGamepad( js.Handle );
 						js.IsOpen = false;
 						js.InstanceId = 0;

@@ -51,8 +51,8 @@ public sealed unsafe class PgSdlRenderTarget : IDisposable {
             Width = width,
             Height = height,
             IsRenderTarget = true,
-            TextureFormat = TextureFormat.Bgra8Unorm,
-            TextureFiltering = TextureFiltering.LinearNoMipMaps,
+            TextureFormat = TextureFormat.ArgbBytes,
+            TextureFiltering = TextureFiltering.Linear,
             MsaaSamples = msaaSamples
         });
     }
@@ -137,7 +137,7 @@ public sealed unsafe class PgSdlRenderTarget : IDisposable {
         texture->Height = height;
         texture->Format = Format;
         texture->Type = SDL.GPUTextureType.Texture2D;
-        texture->TextureFiltering = TextureFiltering.LinearNoMipMaps;
+        texture->TextureFiltering = TextureFiltering.Linear;
         texture->SampleCount = MsaaSampleCount;
         var name = $"MSAA RenderTarget {width}x{height} {MsaaSampleCount}x";
         texture->DebugNameHandle = System.Runtime.InteropServices.GCHandle.Alloc(name,

@@ -66,7 +66,7 @@ public static class PgSdlSurfaceEffects
             int textureCount = 0;
             foreach (var u in uniforms)
             {
-                if (u.Type == PgProgramUniformType.Texture)
+                if (u.Type == PgProgramUniformType.Sampler)
                 {
                     textureCount += 1;
                 }
@@ -120,7 +120,7 @@ public static class PgSdlSurfaceEffects
         for (int i = 0; i < uniforms.Count; i++)
         {
             var uniform = uniforms[i];
-            if (uniform.Type == PgProgramUniformType.Texture)
+            if (uniform.Type == PgProgramUniformType.Sampler)
             {
                 extra.AppendLine($"layout(set = 2, binding = {stockSamplers + uniform.SamplerSlot}) uniform sampler2D {uniform.Name};");
             }
@@ -131,16 +131,16 @@ public static class PgSdlSurfaceEffects
         extra.AppendLine("    vec4 PgSurfaceRegion;");
         foreach (var uniform in uniforms)
         {
-            if (uniform.Type == PgProgramUniformType.Texture)
+            if (uniform.Type == PgProgramUniformType.Sampler)
             {
                 continue;
             }
             var glslType = uniform.Type switch
             {
-                PgProgramUniformType.Float1 => "float",
-                PgProgramUniformType.Float2 => "vec2",
-                PgProgramUniformType.Float3 => "vec3",
-                PgProgramUniformType.Float4 => "vec4",
+                PgProgramUniformType.Float => "float",
+                PgProgramUniformType.Vec2 => "vec2",
+                PgProgramUniformType.Vec3 => "vec3",
+                PgProgramUniformType.Vec4 => "vec4",
                 PgProgramUniformType.Int => "int",
                 _ => "vec4"
             };

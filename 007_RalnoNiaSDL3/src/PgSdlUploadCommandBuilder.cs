@@ -157,7 +157,7 @@ public struct PgSdlUploadCommandBuilder {
             return null;
         }
 
-        if (buffer->Kind == PgStorageBufferKind.ClipShapeSdf) {
+        if (buffer->Kind == PgStorageBufferKind.SdfClipShape) {
             return "Frame Resource Clip Shape SDF Buffer";
         }
 

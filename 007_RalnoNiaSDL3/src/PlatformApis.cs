@@ -60,7 +60,7 @@ public static class PlatformApis
         args.MsaaSamples = 0;
         if (data.SourceComp == StbColorComponents.RedGreenBlue)
         {
-            args.TextureFormat = TextureFormat.RGBA32;
+            args.TextureFormat = TextureFormat.RgbaBytes;
             newTexture = PgTexture.Create(in args);
             using ScratchArena arena = ScratchArena.Get();
             fixed (byte* dataPtr = data.Data)
@@ -91,13 +91,13 @@ public static class PlatformApis
         }
         else if (data.SourceComp == StbColorComponents.RedGreenBlueAlpha)
         {
-            args.TextureFormat = TextureFormat.RGBA32;
+            args.TextureFormat = TextureFormat.RgbaBytes;
             newTexture = PgTexture.Create(in args);
             newTexture.UploadColorsWithRawBytes(data.Data);
         }
         else if (data.SourceComp == StbColorComponents.Grey)
         {
-            args.TextureFormat = TextureFormat.R8;
+            args.TextureFormat = TextureFormat.Byte;
             newTexture = PgTexture.Create(in args);
             newTexture.UploadColorsWithRawBytes(data.Data);
         }
@@ -116,10 +116,10 @@ public static class PlatformApis
             var tex = (PgSdlTexture*)handle.Data1;
             return tex->Format switch
             {
-                SDL.GPUTextureFormat.R32G32B32A32Float => TextureFormat.RGBAFloat,
-                SDL.GPUTextureFormat.R8G8B8A8Unorm => TextureFormat.RGBA32,
-                SDL.GPUTextureFormat.R8Unorm => TextureFormat.R8,
-                SDL.GPUTextureFormat.R32Float => TextureFormat.RFloat,
+                SDL.GPUTextureFormat.R32G32B32A32Float => TextureFormat.RgbaFloats,
+                SDL.GPUTextureFormat.R8G8B8A8Unorm => TextureFormat.RgbaBytes,
+                SDL.GPUTextureFormat.R8Unorm => TextureFormat.Byte,
+                SDL.GPUTextureFormat.R32Float => TextureFormat.Float,
                 _ => throw new NotImplementedException("Unimplemented texture format")
             };
         }

@@ -5,7 +5,6 @@ using RalnoNia.Debugging;
 using RalnoNia.Memory;
 
 namespace RalnoNia.SDL3;
-using RalnoNia.Collections;
 using Memory;
 
 // Lazy loaders for a couple paths, things we don't need until exceptional cases.
