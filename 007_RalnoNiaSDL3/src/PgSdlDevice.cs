@@ -1,6 +1,7 @@
 using System.Runtime.InteropServices;
 using RalnoNia.Debugging;
 using RalnoNia.Internal;
+using RalnoNia.PlatformLayer;
 using RalnoNia.PlatformLayer.Optional.Debugger;
 using RalnoNia.Memory;
 using SDL3;
@@ -280,6 +281,87 @@ public class PgSdlDevice
         SDL.WaitForGPUIdle(Handle);
     }
 
+    /// <summary>
+    /// Creates a texture and registers it as a resource. Without a device its pixels live in
+    /// CpuPixels (the CPU renderer reads them there); AttachDevice moves them to the GPU later.
+    /// </summary>
+    public unsafe PgSdlTexture* CreateTexture(PgTextureArgs args)
+    {
+        PgSdlTexture* texture = Allocator.AllocZeroed<PgSdlTexture>();
+        texture->ThisPtr = texture;
+        texture->Width = (uint)args.Width;
+        texture->Height = (uint)args.Height;
+        texture->Format = args.TextureFormat switch
+        {
+            TextureFormat.RgbaBytes => SDL.GPUTextureFormat.R8G8B8A8Unorm,
+            TextureFormat.ArgbBytes => SDL.GPUTextureFormat.B8G8R8A8Unorm,
+            TextureFormat.RgbaFloats => SDL.GPUTextureFormat.R32G32B32A32Float,
+            TextureFormat.Byte => SDL.GPUTextureFormat.R8Unorm,
+            TextureFormat.Float => SDL.GPUTextureFormat.R32Float,
+            _ => throw new NotImplementedException(args.TextureFormat.ToString())
+        };
+        texture->Type = SDL.GPUTextureType.Texture2D;
+        texture->TextureFiltering = args.TextureFiltering;
+        texture->SampleCount = args.MsaaSamples switch
+        {
+            >= 8 => SDL.GPUSampleCount.Index8,
+            >= 4 => SDL.GPUSampleCount.Index4,
+            >= 2 => SDL.GPUSampleCount.Index2,
+            _ => SDL.GPUSampleCount.Index1
+        };
+        texture->DebugNameHandle = GCHandle.Alloc(args.DebugName ?? $"Texture {Interlocked.Increment(ref UnnamedTextureIdCounter)}");
+        if (HasDevice)
+            CreateGpuTexture(texture, args.IsRenderTarget
+                ? SDL.GPUTextureUsageFlags.ColorTarget | SDL.GPUTextureUsageFlags.Sampler
+                : SDL.GPUTextureUsageFlags.Sampler);
+        else
+            texture->CpuPixels = Allocator.AllocZeroed(texture->GetTotalBytes());
+        AllTextures.Add(texture);
+        PlatformResources.Add(new Resource(ResourceType.Texture, new ResourceHandle { Data1 = (ulong)texture }));
+        return texture;
+    }
+
+    /// <summary>Creates a shader of the active driver's format from its compiled bytes.</summary>
+    public unsafe PgSdlShader* CreateShaderFromBytes(byte[] code, SDL.GPUShaderStage stage, string entryPoint,
+        uint numStorageBuffers, uint numSamplers, uint numUniformBuffers)
+    {
+        SDL.GPUShaderFormat format = SDL3Platform.GpuDriver switch
+        {
+            Sdl3GpuDriver.Direct3D12 => SDL.GPUShaderFormat.Dxil,
+            Sdl3GpuDriver.Metal => SDL.GPUShaderFormat.Msl,
+            _ => SDL.GPUShaderFormat.Spirv
+        };
+        byte[] entryPointBytes = System.Text.Encoding.UTF8.GetBytes(entryPoint + "\0");
+        nint handle;
+        fixed (byte* codePtr = code)
+        fixed (byte* entryPointPtr = entryPointBytes)
+        {
+            handle = SDL.CreateGPUShader(Handle, new SDL.GPUShaderCreateInfo
+            {
+                CodeSize = (nuint)code.Length,
+                Code = codePtr,
+                Entrypoint = entryPointPtr,
+                Format = format,
+                Stage = stage,
+                NumSamplers = numSamplers,
+                NumStorageBuffers = numStorageBuffers,
+                NumUniformBuffers = numUniformBuffers,
+            });
+        }
+        PgDebug.PanicIfNot(handle != 0, "Failed to create shader: " + SDL.GetError());
+        PgSdlShader* shader = Allocator.AllocZeroed<PgSdlShader>();
+        *shader = new PgSdlShader
+        {
+            Handle = handle,
+            Stage = stage,
+            Format = format,
+            NumStorageBuffers = numStorageBuffers,
+            NumSamplers = numSamplers,
+            NumUniformBuffers = numUniformBuffers,
+        };
+        return shader;
+    }
+
     private unsafe void CreateGpuTexture(PgSdlTexture* texture, SDL.GPUTextureUsageFlags usage)
     {
         StartupProfiler createProfiler = StartupProfiler.Begin("SDL.CreateGPUTexture");
@@ -304,13 +386,13 @@ public class PgSdlDevice
         {
             SDL.GPUFilter magMinFilter = texture->TextureFiltering switch
             {
-                TextureFiltering.Nearest => SDL.GPUFilter.Nearest,
+                TextureFiltering.Point => SDL.GPUFilter.Nearest,
                 TextureFiltering.Linear => SDL.GPUFilter.Linear,
                 _ => throw new NotImplementedException(texture->TextureFiltering.ToString())
             };
             SDL.GPUSamplerMipmapMode mipmapFilter = texture->TextureFiltering switch
             {
-                TextureFiltering.Nearest => SDL.GPUSamplerMipmapMode.Nearest,
+                TextureFiltering.Point => SDL.GPUSamplerMipmapMode.Nearest,
                 TextureFiltering.Linear => SDL.GPUSamplerMipmapMode.Linear,
                 _ => throw new NotImplementedException(texture->TextureFiltering.ToString())
             };
@@ -337,6 +419,14 @@ public class PgSdlDevice
     public unsafe void FreeTexture(PgSdlTexture* texture)
     {
         PlatformResources.Remove(ResourceType.Texture, new() { Data1 = (ulong)texture });
+        for (int i = 0; i < AllTextures.Count; i++)
+        {
+            if (AllTextures[i].Pointer == texture)
+            {
+                AllTextures.SwapWithLastAndPop(i);
+                break;
+            }
+        }
         if (texture->DebugNameHandle.IsAllocated)
         {
             texture->DebugNameHandle.Free();

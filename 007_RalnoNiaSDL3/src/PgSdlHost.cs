@@ -289,8 +289,8 @@ public partial class PgSdlHost : IDisposable
         {
             Rect = windowRect,
             Scratch = scratch,
-            TargetGuis = targetGuis,
-            Samplers = samplers,
+            TargetGuis = scratch.PushArray<PgDebuggerGuiTarget>(targetGuis),
+            Samplers = scratch.PushArray<PgSampler>(samplers),
         });
 
         if (processUserGui)
@@ -323,7 +323,7 @@ public partial class PgSdlHost : IDisposable
                 DebuggerGui = DebuggerGui,
                 DebuggerFrameBuffer = DebuggerFrameBuffer.LatestTarget,
                 Resources = PlatformResources.AllResources.AsView(),
-            }, ref debuggerRequests);
+            }, out debuggerRequests);
         }
         else
             debuggerFrame.Complete();
@@ -369,6 +369,8 @@ public partial class PgSdlHost : IDisposable
 
     void SetCloaked(bool cloaked)
     {
+        if (!OperatingSystem.IsWindows())
+            return;
         var hwnd = (IntPtr)SDL.GetPointerProperty(SDL.GetWindowProperties(WindowHandle),
             "SDL.window.win32.hwnd", 0);
         int v = cloaked ? 1 : 0;

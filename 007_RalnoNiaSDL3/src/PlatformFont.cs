@@ -9,7 +9,6 @@ using RalnoNia.PlatformLayer;
 using RalnoNia.PlatformLayer.Optional.Debugger;
 using RalnoNia.PlatformLayer.Optional.Text;
 using RalnoNia.Text;
-using RalnoNia.Text.TextRenderer;
 
 namespace RalnoNia.SDL3;
 
@@ -218,6 +217,33 @@ public partial class PlatformFont
         return FontFile.GetFontGlyphIndexByCodepoint(c);
     }
     public ref PgFontGlyph GetGlyph(Codepoint c) => ref GetGlyphByFontIndex(GetFontGlyphIndexByCodepoint(c));
+
+    /// <summary>
+    /// A glyph's metrics in font units, read from the font the first time it is asked for and kept
+    /// by font index; an index outside the font gives glyph 0.
+    /// </summary>
+    public unsafe ref PgFontGlyph GetGlyphByFontIndex(int fontGlyphIndex)
+    {
+        if (fontGlyphIndex < 0 || fontGlyphIndex >= NumGlyphs)
+            fontGlyphIndex = 0;
+        while (GlyphsByFontIndex.Count <= fontGlyphIndex)
+            GlyphsByFontIndex.Add(new PgFontGlyph { FontGlyphIndex = -1 });
+
+        ref var glyph = ref GlyphsByFontIndex[fontGlyphIndex];
+        if (glyph.FontGlyphIndex < 0)
+        {
+            glyph.FontGlyphIndex = fontGlyphIndex;
+            glyph.AdvanceX = FontFile.GetHorizontalGlyphAdvance((uint)fontGlyphIndex);
+            if (FontFile.TryGetGlyphExtents((uint)fontGlyphIndex, out var extents))
+            {
+                glyph.XOffset = (int)extents.XBearing;
+                glyph.YOffset = (int)extents.YBearing;
+                glyph.Width = (int)extents.Width;
+                glyph.Height = (int)extents.Height;
+            }
+        }
+        return ref glyph;
+    }
 
     /// <summary>
     /// Vertical metrics are used for a lot of code and in a lot of situations, so they're cached to avoid excessive amounts of div and mult.

@@ -2,11 +2,8 @@ using System;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading;
-using RalnoNia.Collections;
 using RalnoNia.Debugging;
-using RalnoNia.Input;
 using RalnoNia.Memory;
-using RalnoNia.Painting;
 using RalnoNia.PlatformLayer;
 using RalnoNia.RustRenderer;
 using RalnoNia.PlatformLayer.Optional.Text;
@@ -142,7 +139,16 @@ public static partial class SDL3Platform
 
     private static void CreateDeviceInBackground()
     {
-        Volatile.Write(ref createdDevice, PgSdlDevice.CreateDeviceHandle());
+        try
+        {
+            Volatile.Write(ref createdDevice, PgSdlDevice.CreateDeviceHandle());
+        }
+        catch (PanicException e)
+        {
+            // No GPU device here: the host stays on the CPU renderer.
+            Issues.LogError(e.Message);
+            return;
+        }
         SDL.Event ev = new() { Type = DeviceReadyEventType };
         SDL.PushEvent(ref ev);
     }
@@ -295,7 +301,7 @@ public static partial class SDL3Platform
         {
             Width         = 1,
             Height        = 1,
-            TextureFormat = TextureFormat.RGBA,
+            TextureFormat = TextureFormat.RgbaBytes,
             TextureFiltering = TextureFiltering.Linear,
             DebugName     = "Empty Texture",
             IsRenderTarget  = false,
