@@ -131,8 +131,8 @@ namespace RalnoNia.SDL3
 			var focusedGui = relay.GetFocusedGui();
 			Interactable focus = default;
 			var hasTextInputRequest = focusedGui.IsAllocated
-				&& InteractableElementUtils.TryGetFocusedElement( focusedGui, ref focus )
-				&& focus.DataPtr->RequestFlags.HasFlag( Interactions.TextInputMask );
+				&& InteractableElementUtils.TryGetFocusedElement( focusedGui, out focus )
+				&& focus.DataPtr->RequestFlags.HasFlag( Interactions.TextInput );
 			if (hasTextInputRequest)
 			{
 				var scale = SDL3Platform.CurrentPlatform == PlatformType.OSX ? uiScaleMultiplier : displayScale * uiScaleMultiplier;
@@ -361,7 +361,7 @@ namespace RalnoNia.SDL3
 					{
 						pgEvent = InputEvent.CreateJoystickTouchpad(
 							gtm.JoystickId, (byte)e.GTouchpad.Touchpad, (byte)e.GTouchpad.Finger,
-							JoystickTouchpadInputType.Motion,
+							JoystickTouchpadInputType.Move,
 							e.GTouchpad.X, e.GTouchpad.Y, e.GTouchpad.Pressure );
 						return true;
 					}
