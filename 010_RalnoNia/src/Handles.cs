@@ -63,6 +63,9 @@ namespace RalnoNia.PlatformLayer
         /// <summary>The buffer that holds the frame before.</summary>
         public ref FrameDataBuffer PreviousTarget => ref DataPtr->PreviousTarget;
 
+        /// <summary>The latest frame has not been rendered since it was swapped in.</summary>
+        public bool ChangeDetected => !DataPtr->RenderedSinceLastSwap;
+
         public static FrameDataSwapBuffer Create(AllocationContext allocationContext)
         {
             var data = (FrameDataSwapBufferData*)allocationContext.AllocZeroed(sizeof(FrameDataSwapBufferData));

@@ -1,6 +1,6 @@
 /*
- * What a font answers through the platform: its name, whether it is still loaded, its glyphs and
- * its vertical metrics at a pixel size.
+ * What a font answers through the platform: loading by resource name or from bytes, its name,
+ * whether it is still loaded, its glyphs and its vertical metrics at a pixel size.
  */
 using RalnoNia.PlatformLayer;
 
@@ -12,6 +12,15 @@ public unsafe partial struct PgFont
     public bool IsAlive => Handle != default && Platform.Spec.Font_IsAlive != null && Platform.Spec.Font_IsAlive(Handle);
     public ref PgFontGlyph GetGlyph(Codepoint codepoint) => ref Platform.Spec.Font_GetGlyph(Handle, codepoint);
     public Text.PgFontVerticalMetrics GetVerticalMetrics(float pxSize) => Platform.Spec.Font_GetFontVMetrics(Handle, pxSize);
+
+    public static PgFont FromResource(string resourceIdentifier) =>
+        new() { Handle = Platform.Spec.Font_LoadFontFromResourceIdentifier(Platform.DefaultResourceContextHandle, resourceIdentifier) };
+
+    public static PgFont FromBytes(string name, byte[] bytes)
+    {
+        fixed (byte* ptr = bytes)
+            return new() { Handle = Platform.Spec.Font_LoadFontFromBytes(Platform.DefaultResourceContextHandle, name, new View<byte>(ptr, bytes.Length)) };
+    }
 
     public void Dispose()
     {
