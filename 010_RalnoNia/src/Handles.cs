@@ -39,7 +39,7 @@ namespace RalnoNia
         /// <summary>
         /// Points at the storage slot that holds the pointer to the list's data.
         /// </summary>
-        public void* DataPtr;
+        public Storage.StorageListData** DataPtr;
     }
 }
 

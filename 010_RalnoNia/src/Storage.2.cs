@@ -36,6 +36,70 @@ public unsafe partial struct Storage
 
     public T* GetTPtr<T>() where T : unmanaged => GetArrayPtr<T>(1);
 
+    /// <summary>
+    /// The head of a storage list's entry in its scope's storage region; the items follow it. The
+    /// entry's place is noted each pass, for the adjustment a resize schedules.
+    /// </summary>
+    public struct StorageListData
+    {
+        public ValueEntryHeader Header;
+        public int TypeID;
+        public int Count;
+        public int Capacity;
+        public long RegionPosition;
+        public RegionAllocator.Region* Region;
+        public DataScope* Scope;
+        public ScratchLinkedValueList<StorageSystem.RegionAdjustment>.Node* ScheduledAdjustment;
+    }
+
+    /// <summary>
+    /// The list at the next storage entry of the current scope, at the size it had in the last
+    /// pass; a new, empty list of the initial capacity when the entry held something else.
+    /// </summary>
+    public StorageList<T> GetStorageList<T>(int initialCapacity, out bool isNew) where T : unmanaged
+    {
+        var scope = gui.InternalData.DataScopeSystem.CurrentScope;
+        int typeId = TypeID<T>.ID;
+        long bytes = RegionAllocator.AlignAllocSize(sizeof(StorageListData) + (long)initialCapacity * sizeof(T));
+        if (scope->TryPeekStorage<StorageListData>(out var previous)
+            && previous->Header.GetHeaderType() == ValueEntryType.StorageListT
+            && previous->TypeID == typeId)
+        {
+            bytes = previous->Header.GetSize();
+        }
+
+        var data = (StorageListData*)scope->GetNextStorageBytes(bytes);
+        isNew = scope->StorageIsFaulty ||
+                data->Header.GetHeaderType() != ValueEntryType.StorageListT ||
+                data->Header.GetSize() != bytes ||
+                data->TypeID != typeId;
+        if (isNew)
+        {
+            data->Header.SetData((uint)bytes, ValueEntryType.StorageListT);
+            data->TypeID = typeId;
+            data->Count = 0;
+            data->Capacity = (int)((bytes - sizeof(StorageListData)) / sizeof(T));
+            scope->StorageIsFaulty = true;
+        }
+
+        data->Scope = scope;
+        data->ScheduledAdjustment = null;
+        for (var region = scope->StorageAllocatorRegion; region != null; region = region->NextRegion)
+        {
+            if ((byte*)data >= region->MemoryPtr && (byte*)data < region->MemoryPtr + region->MemorySize)
+            {
+                data->Region = region;
+                data->RegionPosition = (byte*)data - region->MemoryPtr;
+                break;
+            }
+        }
+
+        scope->ScheduledStorageAdjustments.Scratch = Scratch;
+        var slot = Scratch.PushStruct<nint>();
+        *slot = (nint)data;
+        return new StorageList<T> { DataPtr = (StorageListData**)slot };
+    }
+
     public static partial class TypeID<T> where T : unmanaged
     {
         public static readonly int ID;
@@ -45,4 +109,13 @@ public unsafe partial struct Storage
     {
         public static int Counter;
     }
+}
+
+public unsafe partial struct StorageList<T> where T : unmanaged
+{
+    public int Count => (*DataPtr)->Count;
+
+    public ref T this[int index] => ref *GetPtr(index);
+
+    public void Reset() => (*DataPtr)->Count = 0;
 }

@@ -27,7 +27,7 @@ public unsafe partial struct DataScope : IComparable<DataScope>
 	public RegionAllocator.Region* InteractableNodeRegion;
 	public RegionAllocator.Region* StorageAllocatorRegion;
 	public bool StorageIsFaulty;
-	public ScratchLinkedValueList<RegionAdjustment> ScheduledStorageAdjustments;
+	public ScratchLinkedValueList<StorageSystem.RegionAdjustment> ScheduledStorageAdjustments;
 
 	public int InteractableNotificationGroupCounter;
 	public int FocusNavigationIdCounter;
@@ -91,6 +91,7 @@ public unsafe partial struct DataScopeSystem
 			scope->InteractableNotificationGroupCounter = 0;
 			scope->FocusNavigationIdCounter = 0;
 			scope->CurrentTextDatasIndex = 0;
+			scope->StorageIsFaulty = false;
 		}
 
 		system.RootScope->Flags |= ScopeFlags.WasEnteredSinceLastBeginPass;

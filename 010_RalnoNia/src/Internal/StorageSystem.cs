@@ -10,6 +10,7 @@ public partial struct StorageSystem
 			blockAlignment:128);
 		RegionAllocator.PreserveUnusedRegionWatermarks = true;
 		gui.InternalData.Events.BeginPass.Add(&BeginPass);
+		gui.InternalData.Events.EndPass.Add(&EndPass);
 		gui.InternalData.Events.DisposeGui.Add(&Dispose);
 	}
 

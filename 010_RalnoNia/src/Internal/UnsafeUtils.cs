@@ -171,6 +171,11 @@ public static partial class UnsafeUtils
         ZeroGeneric((byte*)ptr, length);
     }
     
+    public static unsafe void Zero(void* ptr, long length)
+    {
+        ZeroGeneric((byte*)ptr, length);
+    }
+
     public static unsafe void ZeroGeneric<T>(T* ptr, long length) where T : unmanaged
     {
         // The length counts elements of T, not bytes.
