@@ -30,7 +30,11 @@ public unsafe struct ArenaList<T> : IDisposable where T : unmanaged
 
     public bool IsAllocated => DataPtr != null;
     public T* Ptr => DataPtr->Ptr;
-    public long Count => DataPtr->Count;
+    public long Count
+    {
+        get => DataPtr->Count;
+        set => SetCount(value);
+    }
     public AllocationContext AllocationContext => DataPtr->AllocationContext;
 
     public ref T this[long index] => ref *GetPtr(index);
@@ -91,6 +95,14 @@ public unsafe struct ArenaList<T> : IDisposable where T : unmanaged
         UnsafeUtils.CopyBlockUnaligned(AddRangePtr(count), values, count * sizeof(T));
     }
 
+    public void AddRange(View<T> values) => AddRange(values.Ptr, values.Count);
+
+    public T* InsertZeroed(long index)
+    {
+        Insert(index, default);
+        return DataPtr->Ptr + index;
+    }
+
     public void Insert(long index, in T value)
     {
         PgDebug.RuntimeAssert(index >= 0 && index <= DataPtr->Count);
@@ -107,6 +119,18 @@ public unsafe struct ArenaList<T> : IDisposable where T : unmanaged
         var moved = (DataPtr->Count - index - 1) * sizeof(T);
         Buffer.MemoryCopy(ptr + 1, ptr, moved, moved);
         DataPtr->Count--;
+    }
+
+    public T Pop()
+    {
+        PgDebug.RuntimeAssert(DataPtr->Count > 0);
+        return DataPtr->Ptr[--DataPtr->Count];
+    }
+
+    public View<T> Slice(long start, long count)
+    {
+        PgDebug.RuntimeAssert(start >= 0 && count >= 0 && start + count <= DataPtr->Count);
+        return new View<T>(DataPtr->Ptr + start, count);
     }
 
     public void SwapWithLastAndPop(long index)
@@ -139,5 +163,16 @@ public unsafe struct ArenaList<T> : IDisposable where T : unmanaged
         DataPtr = null;
     }
 
-    public View<T>.RefIterator GetEnumerator() => AsView().GetEnumerator();
+    public Enumerator GetEnumerator() => new() { CurrentPtr = DataPtr->Ptr - 1, End = DataPtr->Ptr + DataPtr->Count };
+
+    /// <summary>Walks the items; Current points at the item.</summary>
+    public struct Enumerator
+    {
+        public T* CurrentPtr;
+        public T* End;
+
+        public T* Current => CurrentPtr;
+
+        public bool MoveNext() => ++CurrentPtr < End;
+    }
 }

@@ -69,7 +69,9 @@ public unsafe struct ScratchLinkedValueList<T> where T : unmanaged
     public struct Enumerator
     {
         public Node* Next;
-        public T* Current;
+        public T* CurrentPtr;
+
+        public T* Current => CurrentPtr;
 
         public bool MoveNext()
         {
@@ -78,7 +80,7 @@ public unsafe struct ScratchLinkedValueList<T> where T : unmanaged
                 return false;
             }
 
-            Current = &Next->Value;
+            CurrentPtr = &Next->Value;
             Next = Next->Next;
             return true;
         }

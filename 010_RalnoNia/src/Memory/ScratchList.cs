@@ -69,4 +69,6 @@ public unsafe struct ScratchList<T> where T : unmanaged
     }
 
     public View<T> GetValues() => new(Ptr, Count);
+
+    public View<T>.RefIterator GetEnumerator() => GetValues().GetEnumerator();
 }
