@@ -55,7 +55,7 @@ public unsafe struct RegionAllocator : IDisposable
 
     public RegionAllocator(Gui gui, delegate*<Gui, byte*, long, void> setDefaultData,
         delegate*<byte*, byte*, long, void> copyAndClearPointers, delegate*<Gui, byte*, long, void> verifyIntegrity = null,
-        long regionAlignment, long blockAlignment)
+        long regionAlignment = 1024, long blockAlignment = 128)
     {
         PgDebug.RuntimeAssert(regionAlignment > 0 && blockAlignment > 0);
         Gui = gui;
