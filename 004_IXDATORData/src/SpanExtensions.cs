@@ -16,7 +16,7 @@ public static class SpanExtensions
     /// <summary>
     /// True when both values hold the same bytes.
     /// </summary>
-    public static bool MemoryEquals<T>(ref T a, T b) where T : unmanaged
+    public static bool MemoryEquals<T>(this ref T a, T b) where T : unmanaged
         => a.AsSpan().SequenceEqual(b.AsSpan());
 
     /// <summary>

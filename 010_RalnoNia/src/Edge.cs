@@ -4,6 +4,7 @@ namespace RalnoNia;
 [Flags]
 public enum Edge
 {
+    None = 0,
     Top = 1 << 0,
     Bottom = 1 << 1,
     Left = 1 << 2,

@@ -44,21 +44,21 @@ public struct BorderedTable
     /// is set, the interior ones where <see cref="TableBorderStyle.BetweenColumns"/> /
     /// <see cref="TableBorderStyle.BetweenRows"/> are.
     /// </summary>
-    public BorderSides DefaultSidesFor(int column, int row)
+    public Edge DefaultSidesFor(int column, int row)
     {
         var style = RowStyles[row];
 
-        var sides = BorderSides.None;
+        var sides = Edge.None;
         if (style.Width <= 0)
             return sides;
         if (style.Outer && column == 0)
-            sides |= BorderSides.Left;
+            sides |= Edge.Left;
         if (style.Outer && row == 0)
-            sides |= BorderSides.Top;
+            sides |= Edge.Top;
         if (column == NumColumns - 1 ? style.Outer : style.BetweenColumns)
-            sides |= BorderSides.Right;
+            sides |= Edge.Right;
         if (row == NumRows - 1 ? style.Outer : style.BetweenRows)
-            sides |= BorderSides.Bottom;
+            sides |= Edge.Bottom;
         return sides;
     }
 
@@ -70,9 +70,9 @@ public struct BorderedTable
     {
         var sides = DefaultSidesFor(column, row);
         var w = 0f;
-        if (sides.HasFlag(BorderSides.Left))
+        if (sides.HasFlag(Edge.Left))
             w += RowStyles[row].Width;
-        if (sides.HasFlag(BorderSides.Right))
+        if (sides.HasFlag(Edge.Right))
             w += RowStyles[row].Width;
         return w;
     }
@@ -94,11 +94,11 @@ public struct BorderedTable
     /// cell that spans several columns or rows, where the edge between two spanned cells would
     /// otherwise be drawn twice (see <see cref="DefaultSidesFor"/>).
     /// </summary>
-    public CellScope EnterCell(int column, int row, BorderSides sides) =>
+    public CellScope EnterCell(int column, int row, Edge sides) =>
         EnterCell(column, row, sides, RowStyles[row].Color);
 
-    /// <summary><inheritdoc cref="EnterCell(int,int,BorderSides)"/> — also overriding this row's default border color</summary>
-    public CellScope EnterCell(int column, int row, BorderSides sides, PgColor color)
+    /// <summary><inheritdoc cref="EnterCell(int,int,Edge)"/> — also overriding this row's default border color</summary>
+    public CellScope EnterCell(int column, int row, Edge sides, PgColor color)
     {
         var editableColumnSize = ColumnSizes[column];
         var isFitColumn = editableColumnSize.Type == SizeMode.FitToContent;
@@ -107,13 +107,13 @@ public struct BorderedTable
         var node = Gui.Node().Width(isFitColumn
             ? Size.Pixels(ResolveFitWidth(column))
             : editableColumnSize);
-        if (sides.HasFlag(BorderSides.Left))
+        if (sides.HasFlag(Edge.Left))
             node.PaddingLeft(width);
-        if (sides.HasFlag(BorderSides.Top))
+        if (sides.HasFlag(Edge.Top))
             node.PaddingTop(width);
-        if (sides.HasFlag(BorderSides.Right))
+        if (sides.HasFlag(Edge.Right))
             node.PaddingRight(width);
-        if (sides.HasFlag(BorderSides.Bottom))
+        if (sides.HasFlag(Edge.Bottom))
             node.PaddingBottom(width);
 
         var cell = node.Enter();
@@ -148,15 +148,15 @@ public struct BorderedTable
     /// the node <c>EnterCell</c> opened (its "cell"), whose padding already pushed <c>Content</c>
     /// in by exactly these strips' width, so they tile it.
     /// </summary>
-    private void DrawBorders(PgRect rect, BorderSides sides, float width, PgColor color)
+    private void DrawBorders(PgRect rect, Edge sides, float width, PgColor color)
     {
-        if (sides.HasFlag(BorderSides.Left))
+        if (sides.HasFlag(Edge.Left))
             Drawing.DrawRect(Gui, rect.Left, rect.Top, width, rect.Height, ref color);
-        if (sides.HasFlag(BorderSides.Right))
+        if (sides.HasFlag(Edge.Right))
             Drawing.DrawRect(Gui, rect.Right - width, rect.Top, width, rect.Height, ref color);
-        if (sides.HasFlag(BorderSides.Top))
+        if (sides.HasFlag(Edge.Top))
             Drawing.DrawRect(Gui, rect.Left, rect.Top, rect.Width, width, ref color);
-        if (sides.HasFlag(BorderSides.Bottom))
+        if (sides.HasFlag(Edge.Bottom))
             Drawing.DrawRect(Gui, rect.Left, rect.Bottom - width, rect.Width, width, ref color);
     }
 

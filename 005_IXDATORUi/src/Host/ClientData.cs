@@ -7,7 +7,7 @@ using IXDATOR.Data.Model;
 
 namespace IXDATOR.Ui.Host;
 
-public static class ClientData
+internal static class ClientData
 {
     private static IHostServices? host;
 
@@ -105,6 +105,41 @@ public static class ClientData
     /// UI add-on logic (which lives here) needn't reach into host internals.
     /// </summary>
     public static void RegisterListCommandProvider(IListCommandProvider provider) => Host.RegisterListCommandProvider(provider);
+
+    /// <summary>Registers <paramref name="command"/> under <paramref name="key"/> for the objects of type
+    /// <typeparamref name="T"/> and its subtypes; its entries show in <paramref name="group"/>, in registration order.</summary>
+    public static void RegisterContextCommand<T>(string key, IContextCommand<T> command, Group? group = null)
+        where T : struct, ITransactionObject
+        => Host.RegisterContextCommand(new ContextCommand
+        {
+            Key = key,
+            TypId = T.TypId,
+            Title = command.GetTitle,
+            Icon = command.Icon,
+            IsAvailable = (objs, context) => command.IsAvailable(AsTyped<T>(objs), context),
+            Execute = (objs, context) => command.Execute(AsTyped<T>(objs), context),
+            CacheableAvailability = command.CacheableAvailability,
+            Group = group ?? Group.Default,
+            Order = commandOrder++,
+        });
+
+    /// <summary>Registers <paramref name="command"/> under <paramref name="key"/> for lists whose objects can be of
+    /// type <typeparamref name="T"/>.</summary>
+    public static void RegisterListCommand<T>(string key, IListCommand<T> command, Group? group = null)
+        where T : struct, ITransactionObject
+        => Host.RegisterListCommand(new ListCommand
+        {
+            Key = key,
+            TypId = T.TypId,
+            Title = command.GetTitle,
+            Icon = command.Icon,
+            IsAvailable = command.IsAvailable,
+            Execute = command.Execute,
+            Group = group ?? Group.Default,
+            Order = commandOrder++,
+        });
+
+    private static int commandOrder;
     
     private static T[] AsTyped<T>(RootEntity[] objs) where T: struct, ITransactionObject
     {
