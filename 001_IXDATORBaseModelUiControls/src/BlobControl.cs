@@ -20,7 +20,7 @@ internal class BlobControl : IControl
             case BlobState.Missing:
                 gui.DrawText("(empty)");
                 break;
-            case BlobState.Resolved:
+            case BlobState.Loaded:
                 {
                     var node = gui.Node(Size.Expand());
                     using var scope = GuiControls.EnterScrollView(gui, node, new ScrollViewArgs());

@@ -27,7 +27,7 @@ internal class ChipAso : IControl
             .Enter();
 
         var interactable = gui.CurrentNode.GetInteractable()
-            .MakeFocusable(Interactions.KeyPress);
+            .MakeFocusable(Interactions.PointerDown);
         var bgBuilder = gui.DrawSdBackgroundRect(cornerRadius:4)
             .SolidColor(Colors.White);
         var keyPress = !context.ReadOnly && interactable.HasFocus()

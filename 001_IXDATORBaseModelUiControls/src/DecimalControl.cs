@@ -17,7 +17,7 @@ internal class DecimalControl : IControl
         var control = GuiControls.NumberField(gui, value, context.Errors, 200, context.ReadOnly);
         control.LayoutNode.MinWidth((Size)0);
         if (context.Focus)
-            control.ValueInteractable.RequestFocus();
+            control.ValueInteractable.RequestFocus(FocusReason.Navigation);
         if (control.Changed && !context.ReadOnly)
         {
             session.SetDecimalFldValue(objId, context.Field.Id, control.Value);

@@ -100,7 +100,7 @@ internal class EnumControl : IControl
                         bool anyDragging = drag.OptionId != Guid.Empty;
                         bool isDragging = drag.OptionId == option.Id;
 
-                        if (anyDragging) gui.SetCursor(PgCursor.Grab);
+                        if (anyDragging) gui.SetCursor(PgCursor.Move);
 
                         gui.AnimateNode(node, !isDragging, 22f);
 
@@ -124,7 +124,7 @@ internal class EnumControl : IControl
                                 // Always-visible drag handle
                                 var dragInter = gui.CurrentNode.GetInteractable();
                                 if (dragInter.OnHover() || dragInter.IsDragging() || isDragging)
-                                    gui.SetCursor(PgCursor.Grab);
+                                    gui.SetCursor(PgCursor.Move);
 
                                 if (dragInter.OnDragStart())
                                 {

@@ -3,7 +3,7 @@ using IXDATOR.Data.DatabaseLayer;
 using IXDATOR.Data.Model;
 using IXDATOR.Ui;
 using IXDATOR.Ui.Controls;
-using IXDATOR.Ui.Host.ClientData;
+using static IXDATOR.Ui.Host.ClientData;
 using RalnoNia;
 
 namespace IXDATOR.BaseModel.Ui.Controls;

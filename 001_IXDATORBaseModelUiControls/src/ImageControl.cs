@@ -5,6 +5,7 @@ using IXDATOR.Ui;
 using IXDATOR.Ui.Controls;
 using IXDATOR.Ui.Host;
 using RalnoNia;
+using RalnoNia.Internal;
 
 namespace IXDATOR.BaseModel.Ui.Controls;
 

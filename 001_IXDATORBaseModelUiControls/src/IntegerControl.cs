@@ -17,7 +17,7 @@ internal class IntegerControl : IControl
         control.LayoutNode.MinWidth(0);
         if (context.Focus)
         {
-            control.ValueInteractable.RequestFocus();
+            control.ValueInteractable.RequestFocus(FocusReason.Navigation);
         }
 
         if (control.Changed && !context.ReadOnly)
@@ -35,16 +35,16 @@ internal class IntegerControl : IControl
         var value = Values.BuiltInValueAccessors.GetIntegerFldValue(session, objId, field.Id);
         using (gui.Node(Size.Expand()).ContentAlignY(0.5f).Enter())
         {
-            var interactable = gui.CurrentNode.GetInteractable().MakeFocusable(Interactions.Keyboard, FocusReason.Click);
+            var interactable = gui.CurrentNode.GetInteractable().MakeFocusable(Interactions.PointerDown, FocusReason.Interact);
 
-            if (gui.State.GuiMode == GuiMode.Edit)
+            if (gui.State.GuiMode == GuiMode.Enabled)
             {
                 interactable.PassThroughPropagation();
             }
 
             if (interactable.OnHover() && interactable.HasFocus())
             {
-                gui.State.SetCursor(PgCursor.CursorText);
+                gui.State.SetCursor(PgCursor.Text);
             }
 
             if (interactable.OnLostFocus())

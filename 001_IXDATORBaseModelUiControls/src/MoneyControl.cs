@@ -29,7 +29,7 @@ internal class MoneyControl : IControl
 
             if (context.Focus)
             {
-                numberControl.ValueInteractable.RequestFocus();
+                numberControl.ValueInteractable.RequestFocus(FocusReason.Navigation);
             }
 
             var dropDown = GuiControls.ValueDropDown(gui, currency, Currencies, c => c.ToString(),

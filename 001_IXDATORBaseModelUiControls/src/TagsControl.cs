@@ -21,11 +21,11 @@ internal class TagsControl : IControl
 
         using (gui.Node(Size.Expand(), Size.Fit).MinHeight(29).Padding(9, 5).FlowX().Gap(4).Wrap().Enter())
         {
-            var wrapPref = WordWrap.WordWrap;
+            var wrapPref = WordWrap.Word;
             gui.SetWordWrap(ref wrapPref);
 
 
-            var interactable = gui.CurrentNode.GetInteractable().MakeFocusable(Interactions.KeyDown, FocusReason.Click);
+            var interactable = gui.CurrentNode.GetInteractable().MakeFocusable(Interactions.PointerDown, FocusReason.Interact);
             var container = gui.DrawSdBackgroundRect(4).SolidColor(Colors.White);
             if (interactable.HasFocus())
             {

@@ -22,7 +22,7 @@ internal class TextAreaControl : IControl
         control.LayoutNode.MinWidth(0);
         if (context.Focus)
         {
-            control.ValueInteractable.RequestFocus();
+            control.ValueInteractable.RequestFocus(FocusReason.Navigation);
         }
 
         if (control.Changed && !context.ReadOnly)

@@ -19,7 +19,7 @@ internal class TextControl : IControl
 
         if (context.Focus)
         {
-            control.ValueInteractable.RequestFocus();
+            control.ValueInteractable.RequestFocus(FocusReason.Navigation);
         }
 
         if (control.Changed && !context.ReadOnly)
@@ -36,21 +36,21 @@ internal class TextControl : IControl
     {
         using (gui.Node(Size.Expand()).ContentAlignY(0.5f).Enter())
         {
-            var interactable = gui.CurrentNode.GetInteractable().MakeFocusable(Interactions.Keyboard, FocusReason.Click);
+            var interactable = gui.CurrentNode.GetInteractable().MakeFocusable(Interactions.PointerDown, FocusReason.Interact);
 
-            if (gui.State.GuiMode == GuiMode.Edit)
+            if (gui.State.GuiMode == GuiMode.Enabled)
             {
                 interactable.PassThroughPropagation();
             }
 
             if (interactable.OnHover() && interactable.HasFocus())
             {
-                gui.State.SetCursor(PgCursor.CursorText);
+                gui.State.SetCursor(PgCursor.Text);
             }
 
             if (editContext.StartFocused)
             {
-                interactable.RequestFocus(FocusReason.Click);
+                interactable.RequestFocus(FocusReason.Interact);
             }
 
             if (interactable.OnLostFocus())

@@ -31,7 +31,7 @@ public class TreeView
 	private TreeDefinition? tree;
 	private bool optionsRead;
 	// Keyboard and mouse interactions are taken from the same interactable.
-	private Interactable? treeActable;
+	private Interactable treeActable;
 	// Ancestors of the row being rendered. It stops cycles from expanding endlessly and prevents dropping
 	// an object below one of its own descendants.
 	private readonly List<Guid> path = new();
@@ -90,7 +90,7 @@ public class TreeView
 				.PaddingY(4f).Enter())
 			{
 				var bodyNode = gui.CurrentNode;
-				treeActable = bodyNode.GetInteractable().MakeFocusable(default, FocusReason.Keyboard);
+				treeActable = bodyNode.GetInteractable().MakeFocusable(default, FocusReason.Navigation);
 				TakeFocusOnPointerDown(gui, treeActable);
 				using (var scratch = session.Arena.Scope())
 				{
@@ -113,7 +113,7 @@ public class TreeView
 		}
 		if (!gui.DragAndDrop.HasActivePayload<DragPayload>((TagId)DragTag))
 			return;
-		gui.SetCursor(PgCursor.Dragging);
+		gui.SetCursor(PgCursor.Move);
 		DrawDragGhost(gui, session);
 	}
 
@@ -154,31 +154,31 @@ public class TreeView
 	{
 		if (!actable.OnPointerDown(MouseButtons.Left) || !gui.State.CurrentFocusNavigationScope.IsActive())
 			return;
-		treeActable!.RequestFocus(FocusReason.Keyboard);
+		treeActable!.RequestFocus(FocusReason.Navigation);
 	}
 
 	private void HandleKeyboard(Gui gui, Interactable treeActable)
 	{
 		int index = IndexOf(rows, selected);
-		if (treeActable.OnKeyDownWithRepeat(Key.ArrowDown, KeyPropagationSettings.PropagationSettingAllowPropagateDefault))
+		if (treeActable.OnKeyDownWithRepeat(Key.ArrowDown, KeyPropagationSettings.PassThrough))
 			Select(gui, index + 1);
-		if (treeActable.OnKeyDownWithRepeat(Key.ArrowUp, KeyPropagationSettings.PropagationSettingAllowPropagateDefault))
+		if (treeActable.OnKeyDownWithRepeat(Key.ArrowUp, KeyPropagationSettings.PassThrough))
 			Select(gui, index - 1);
-		if (treeActable.OnKeyDownWithRepeat(Key.ArrowRight, KeyPropagationSettings.PropagationSettingAllowPropagateDefault) && index >= 0)
+		if (treeActable.OnKeyDownWithRepeat(Key.ArrowRight, KeyPropagationSettings.PassThrough) && index >= 0)
 		{
 			if (rows[index].HasChildren && !rows[index].IsOpen)
 				SetOpen(gui, selected, true);
 			else
 				Select(gui, index + 1);
 		}
-		if (treeActable.OnKeyDownWithRepeat(Key.ArrowLeft, KeyPropagationSettings.PropagationSettingAllowPropagateDefault) && index >= 0)
+		if (treeActable.OnKeyDownWithRepeat(Key.ArrowLeft, KeyPropagationSettings.PassThrough) && index >= 0)
 		{
 			if (rows[index].IsOpen)
 				SetOpen(gui, selected, false);
 			else
 				Select(gui, IndexOf(rows, rows[index].ParentObjId));
 		}
-		if (treeActable.OnKeyDown(Key.Enter, KeyPropagationSettings.PropagationSettingAllowPropagateDefault) && index >= 0
+		if (treeActable.OnKeyDown(Key.Enter, KeyPropagationSettings.PassThrough) && index >= 0
 			&& rows[index].HasChildren)
 			SetOpen(gui, selected, !rows[index].IsOpen);
 	}
@@ -244,7 +244,7 @@ public class TreeView
 		var rect = gui.CurrentNode.Rect;
 		var actable = gui.CurrentNode.GetInteractable();
 		TakeFocusOnPointerDown(gui, actable);
-		bool hovered = actable.OnHover() || actable.OnChildAny(Interactions.Hovered);
+		bool hovered = actable.OnHover() || actable.OnChildAny(Interactions.Hover);
 		if (selected == obj)
 			gui.DrawBackgroundRect(Colors.BlueHighlightedEntry);
 		else if (hovered)
@@ -326,7 +326,7 @@ public class TreeView
 			var buttonActable = button.GetInteractable();
 			gui.AddTooltip(button, new Tooltip(entry.Disabled ? entry.DisabledReason ?? entry.Title : entry.Title));
 			if (buttonActable.OnHover() && !entry.Disabled)
-				gui.SetCursor(PgCursor.Interactable);
+				gui.SetCursor(PgCursor.Hand);
 			if (!entry.Disabled && buttonActable.OnClick(MouseButtons.Left))
 				entry.Execute();
 		}

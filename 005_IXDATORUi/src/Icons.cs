@@ -112,7 +112,7 @@ public static class Icons
                 gui.SetTextFont(IconFont);
                 gui.SetTextAlign(0.5f, 0f);
                 gui.SetTextOffset(Vector2.Zero);
-                gui.SetWordWrap(WordWrap.None);
+                gui.SetWordWrap(WordWrap.NoWrapAndNoBreak);
                 gui.SetTextSize(size);
                 gui.DrawText(icon);
             }

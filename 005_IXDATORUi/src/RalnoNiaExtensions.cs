@@ -83,13 +83,13 @@ public static class RalnoNiaExtensions
         => input.OnKeyHold(Key.LeftAlt) || input.OnKeyHold(Key.RightAlt);
 
     /// <summary>
-    /// Open mode from the held modifiers: none → auto, ctrl → new tab without switching, ctrl+shift → new tab
+    /// Open mode from the held modifiers: none → default, ctrl → new tab without switching, ctrl+shift → new tab
     /// with switching.
     /// </summary>
     public static OpenMode OpenModeFromModifiers(this Gui gui)
     {
         if (!gui.Input.OnControlHold())
-            return OpenMode.Auto;
+            return OpenMode.Default;
         return gui.Input.OnShiftHold() ? OpenMode.NewTabWithSwitch : OpenMode.NewTabWithoutSwitch;
     }
 
@@ -111,7 +111,7 @@ public static class RalnoNiaExtensions
             openMode = OpenModeFromModifiers(gui);
             return true;
         }
-        openMode = OpenMode.Auto;
+        openMode = OpenMode.Default;
         return false;
     }
 

@@ -101,7 +101,7 @@ public struct BorderedTable
     public CellScope EnterCell(int column, int row, Edge sides, PgColor color)
     {
         var editableColumnSize = ColumnSizes[column];
-        var isFitColumn = editableColumnSize.Type == SizeMode.FitToContent;
+        var isFitColumn = editableColumnSize.Type == SizeMode.FitContent;
         var width = RowStyles[row].Width;
 
         var node = Gui.Node().Width(isFitColumn

@@ -1,6 +1,7 @@
 using System.Runtime.CompilerServices;
 using IXDATOR.Data;
 using RalnoNia;
+using RalnoNia.Internal;
 
 namespace IXDATOR.Ui.Controls;
 
@@ -36,7 +37,7 @@ public struct ScrollViewScope : IDisposable
             var handleInteractable = gui.GetInteractable(barData.HandleRect);
 
             sv.HandleVerticalScrollBarInput(gui, ref barData, trackInteractable, handleInteractable);
-            var target = handleInteractable.OnAny(Interactions.Dragging | Interactions.Hovering)
+            var target = handleInteractable.OnAny(Interactions.Drag | Interactions.Hover)
                 ? 1f
                 : 0f;
             var t = Animations.SmoothLerp(gui, target);
@@ -53,7 +54,7 @@ public struct ScrollViewScope : IDisposable
 
             sv.HandleHorizontalScrollBarInput(gui, ref barData2, trackInteractable,
                 handleInteractable);
-            var target = handleInteractable.OnAny(Interactions.Dragging | Interactions.Hovering)
+            var target = handleInteractable.OnAny(Interactions.Drag | Interactions.Hover)
                 ? 1f
                 : 0f;
             var t = Animations.SmoothLerp(gui, target);

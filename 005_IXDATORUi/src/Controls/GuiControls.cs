@@ -12,6 +12,7 @@
 using IXDATOR.Data.PluginInterfaces;
 using System.Numerics;
 using RalnoNia;
+using RalnoNia.Internal;
 using IXDATOR.Ui.Host;
 using RalnoNia.Text;
 using IXDATOR.BaseModel;
@@ -260,7 +261,7 @@ public static partial class GuiControls
 
         // Making the node focusable with OnInteract lets both a click and keyboard activation open
         // the picker.
-        Interactable interactable = gui.CurrentNode.GetInteractable().MakeFocusable(Interactions.OnInteract);
+        Interactable interactable = gui.CurrentNode.GetInteractable().MakeFocusable(Interactions.PointerDown);
         var picker = gui.GetPicker<RootEntity>();
         if (interactable.OnInteract())
         {
@@ -488,7 +489,7 @@ public static partial class GuiControls
         // A disabled button is not made focusable, so keyboard focus skips it.
         if (!disabled)
         {
-            button.MakeFocusable(Interactions.OnInteract);
+            button.MakeFocusable(Interactions.PointerDown);
         }
 
         PgColor effectColor = PgColor.TransparentWhite;
@@ -622,7 +623,7 @@ public static partial class GuiControls
             // clicking it first.
             if (fresh)
             {
-                popupActable.RequestFocus();
+                popupActable.RequestFocus(FocusReason.Navigation);
             }
             bool popupHasFocus = popupActable.HasFocus();
 
@@ -952,7 +953,7 @@ public static partial class GuiControls
 
         if (!readOnly)
         {
-            combobox.MakeFocusable(Interactions.OnInteract);
+            combobox.MakeFocusable(Interactions.PointerDown);
         }
 
         var effect = gui.DrawSdBackgroundRect(4).SolidColor(readOnly ? Colors.Gray12 : Colors.White);
@@ -1044,7 +1045,7 @@ public static partial class GuiControls
         // from there.
         if (close)
         {
-            combobox.RequestFocus();
+            combobox.RequestFocus(FocusReason.Navigation);
         }
 
         return (optionChanged, outerLayoutNode, combobox);
@@ -1080,7 +1081,7 @@ public static partial class GuiControls
 
             if (!disabled)
             {
-                checkbox.MakeFocusable(Interactions.OnInteract);
+                checkbox.MakeFocusable(Interactions.PointerDown);
 
                 if (checkbox.OnInteract())
                 {
@@ -1319,14 +1320,14 @@ public static partial class GuiControls
             if (options.Multiline)
             {
                 gui.CurrentNode.Height(Size.Fit).MinHeight(options.MinHeight > 0 ? options.MinHeight : 48);
-                gui.SetWordWrap(WordWrap.Anywhere);
+                gui.SetWordWrap(WordWrap.Letter);
                 gui.SetTextAlign(0, 0);
             }
 
-            Interactable textInputInteractable = gui.CurrentNode.GetInteractable().MakeFocusable(Interactions.OnInteract);
+            Interactable textInputInteractable = gui.CurrentNode.GetInteractable().MakeFocusable(Interactions.PointerDown);
             if (textInputInteractable.OnHover())
             {
-                gui.SetCursor(PgCursor.TextBar);
+                gui.SetCursor(PgCursor.Text);
             }
 
             // The border reflects focus and the worst error severity. The error messages pop up
@@ -1349,7 +1350,7 @@ public static partial class GuiControls
                 }
             }
 
-            textInput = DrawEditableText2(gui, textInput, gui.CurrentNode, textInputInteractable, out bool changed, Interactions.OnInteract, false, true, options.Multiline, options.Password);
+            textInput = DrawEditableText2(gui, textInput, gui.CurrentNode, textInputInteractable, out bool changed, Interactions.PointerDown, false, true, options.Multiline, options.Password);
             // The placeholder is drawn in gray and only while the text is empty.
             if (options.Placeholder != null && textInput.Length == 0)
             {
@@ -1483,10 +1484,10 @@ public static partial class GuiControls
 
             using var _ = gui.Node(Size.Expand(), Size.Fit).Padding(9, 6).MinWidth(minWidth).Enter();
 
-            Interactable interactable = gui.CurrentNode.GetInteractable().MakeFocusable(Interactions.OnInteract);
+            Interactable interactable = gui.CurrentNode.GetInteractable().MakeFocusable(Interactions.PointerDown);
             if (interactable.OnHover())
             {
-                gui.SetCursor(PgCursor.TextBar);
+                gui.SetCursor(PgCursor.Text);
             }
 
             EffectBuilder shape = gui.DrawSdBackgroundRect(4).SolidColor(Colors.White);

@@ -57,7 +57,7 @@ internal sealed class ContextMenu(ManagedGui managedGui)
         }
         
         var anyClickedAction = false;
-        using (popup.Enter(PopupPlacement.AtPoint(_position), Size.Fit, Size.Fit, PopupBehavior.AutoClose | PopupBehavior.CloseOnBlur))
+        using (popup.Enter(PopupPlacement.AtPoint(_position), Size.Fit, Size.Fit, PopupBehavior.CloseOnEscape | PopupBehavior.CloseOnClickOutside))
         {
             // fixed min width so short entries get a consistent menu,
             // without capping long entries (a long title just makes its row wider)
