@@ -44,7 +44,7 @@ internal class IntegerControl : IControl
 
             if (interactable.OnHover() && interactable.HasFocus())
             {
-                gui.State.SetCursor(PgCursor.Text);
+                gui.SetCursor(PgCursor.Text);
             }
 
             if (interactable.OnLostFocus())

@@ -45,7 +45,7 @@ internal class TextControl : IControl
 
             if (interactable.OnHover() && interactable.HasFocus())
             {
-                gui.State.SetCursor(PgCursor.Text);
+                gui.SetCursor(PgCursor.Text);
             }
 
             if (editContext.StartFocused)

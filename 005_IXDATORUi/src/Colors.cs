@@ -8,6 +8,9 @@ public class Colors {
     
     // Black
     public static PgColor Black = PgColor.Black;
+
+    // 15% opaque black and white
+    public static PgColor Black15 = 0x00000026, PureWhite15 = 0xFFFFFF26;
     
     public static PgColor Gray1 = 0x000 + 0xFF,
         Gray2 = 0x27282EFF, Gray3 = 0x383A42FF, Gray4 = 0x494B57FF,

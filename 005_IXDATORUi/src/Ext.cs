@@ -96,7 +96,7 @@ public ref struct Wizard
     }
     public void NextButton()
     {
-        if (Gui.Button("Next", fill: true))
+        if (Gui.Button("Next", primary: true))
             nextStep = currentStep + 1;
     }
     public void BackButton()

@@ -23,7 +23,7 @@ public static class RalnoNiaExtensions
     /// </remarks>
     public static void AnimateNode(this Gui gui, LayoutNode layoutNode, bool enabled = true, float speed = 22f)
     {
-        ref var info = ref gui.Storage.GetStruct<AnimInfo>(default);
+        ref var info = ref gui.Storage.GetStruct<AnimInfo>();
         var pos = layoutNode.Rect.Position - layoutNode.Parent.Rect.Position;
         var frame = gui.State.CompletedFrameCount;
         bool reappeared = info.HasPosition && frame > info.LastDrawnFrame + 1;

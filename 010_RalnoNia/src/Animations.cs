@@ -29,7 +29,7 @@ public static class Animations
     }
 
     /// <summary>Starts at the target, so only later changes of the target animate.</summary>
-    public static float SmoothLerp(this Gui gui, float target, float speed) => SmoothLerp(gui, target, target, speed);
+    public static float SmoothLerp(this Gui gui, float target, float speed = DefaultSpeed) => SmoothLerp(gui, target, target, speed);
 
     public static float SmoothLerp(this Gui gui, float initial, float target, float speed)
     {

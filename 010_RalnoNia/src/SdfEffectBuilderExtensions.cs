@@ -63,9 +63,9 @@ public static class SdfEffectBuilderExtensions
         return gui.DrawSdRect(gui.CurrentNode.Rect);
     }
 
-    public static EffectBuilder DrawSdBackgroundRect(this Gui gui, float radius)
+    public static EffectBuilder DrawSdBackgroundRect(this Gui gui, float cornerRadius)
     {
-        return gui.DrawSdRect(gui.CurrentNode.Rect, radius);
+        return gui.DrawSdRect(gui.CurrentNode.Rect, cornerRadius);
     }
 
     public static EffectBuilder DrawSdBackgroundRect(this Gui gui, float tlRadius, float trRadius, float brRadius,
@@ -441,7 +441,7 @@ public static class SdfEffectBuilderExtensions
     /// <param name="builder"></param>
     /// <param name="strokeColor"></param>
     /// <param name="strokeSize"></param>
-    public static EffectBuilder Stroke(this EffectBuilder builder, PgColor strokeColor, float strokeSize)
+    public static EffectBuilder Stroke(this EffectBuilder builder, PgColor strokeColor, float strokeSize = 1f)
     {
         return builder.Stroke(strokeColor, strokeSize, strokeSize * -0.5f);
     }

@@ -250,7 +250,7 @@ public static partial class GuiControls
     public static Control<T?> ObjPickerControl<T>(this Gui gui, T? value, EntityDefinition entityDefinition) where T : struct, ITransactionObject
     {
         LayoutNode outerLayoutNode = gui.Node().Padding(9, 6).MinWidth(200)
-            .FlowDir()
+            .FlowDir(Axis.X)
             .ContentAlignY(0.5f);
         Control<T?> result = default;
         result.Value = value;
@@ -350,7 +350,7 @@ public static partial class GuiControls
     public static void DrawSpinner(this Gui gui, float size = 15)
     {
         using var _  = gui.Node(size).Enter();
-        ref float accumulatedRotationAmount = ref gui.Storage.GetFloat();
+        ref float accumulatedRotationAmount = ref gui.Storage.GetFloat(0);
         accumulatedRotationAmount += gui.Time.DeltaTime * 300;
 
         gui.DrawSdShape(gui.CurrentNode.Rect.Center,
@@ -591,7 +591,7 @@ public static partial class GuiControls
         {
             // Keyboard-focused position in the displayed row list, kept across frames in storage.
             // It is clamped once the rows are known.
-            ref int focusedIndex = ref gui.Storage.GetInt();
+            ref int focusedIndex = ref gui.Storage.GetInt(0);
 
             // The snapshot stores labels, icons, groups and details computed once when it is
             // fresh, so the mapping callbacks do not run on every frame while the list is open.
@@ -1004,10 +1004,10 @@ public static partial class GuiControls
             {
                 Vector2 localTriangleTopRight = localRect.Center;
 
-                gui.SetRotation(float.Pi / 4, localTriangleTopRight, add: true);
-                gui.SetTranslation(new Vector2(1, 1) * gui.GetScale(), add: true);
+                gui.SetRotation(float.Pi / 4, localTriangleTopRight, multiplyInCurrentTransform: true);
+                gui.SetTranslation(new Vector2(1, 1) * gui.GetScale(), multiplyInCurrentTransform: true);
                 const float roundedness = 0.5f;
-                gui.DrawSdRect(PgRect.FromCenterPoint(localTriangleTopRight, new Vector2(1, 7)), roundedness, roundedness).SolidColor(triangleColor);
+                gui.DrawSdRect(PgRect.FromCenterPoint(localTriangleTopRight, new Vector2(1, 7)), roundedness).SolidColor(triangleColor);
                 gui.DrawSdRect(PgRect.FromCenterPoint(localTriangleTopRight + new Vector2(-3, 3), new Vector2(7, 1)), roundedness).SolidColor(triangleColor);
             }
         }
@@ -1140,8 +1140,8 @@ public static partial class GuiControls
             {
                 using (gui.EnterStateScope())
                 {
-                    gui.SetRotation(float.Pi / 4, gui.CurrentNode.Rect.Center, add: true);
-                    gui.SetTranslation(new Vector2(1, 0) * gui.GetScale(), add: true);
+                    gui.SetRotation(float.Pi / 4, gui.CurrentNode.Rect.Center, multiplyInCurrentTransform: true);
+                    gui.SetTranslation(new Vector2(1, 0) * gui.GetScale(), multiplyInCurrentTransform: true);
 
                     gui.DrawSdRect(PgRect.FromCenterPoint(gui.CurrentNode.Rect.Center, new Vector2(2, 10)), 1).SolidColor(PgColor.White);
                     gui.DrawSdRect(PgRect.FromCenterPoint(gui.CurrentNode.Rect.Center + new Vector2(-1.5f, 4), new Vector2(5, 2)), 1).SolidColor(PgColor.White);

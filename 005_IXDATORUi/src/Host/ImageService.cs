@@ -76,7 +76,7 @@ public class ImageService
         var guid = Guid.NewGuid();
         var handle = new ImageHandle {Guid = guid, Width = 0, Height = 0};
         var key = ConstructImageKey(handle);
-        var bytes = await File.ReadAllBytesAsync(valueFilePath);
+        var bytes = await System.IO.File.ReadAllBytesAsync(valueFilePath);
         await blobs.PutAsync(key, bytes);
         return handle;
     }

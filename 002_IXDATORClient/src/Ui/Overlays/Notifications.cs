@@ -55,7 +55,7 @@ internal static class Notifications
       gui.SetBlendColor(new PgColor(1, 1, 1, x));
 
       gui.SetTextColor(IXDATOR.Ui.Colors.Gray13);
-      gui.DrawSdBackgroundRect(radius: 8).SolidColor(IXDATOR.Ui.Colors.Gray2);
+      gui.DrawSdBackgroundRect(cornerRadius: 8).SolidColor(IXDATOR.Ui.Colors.Gray2);
       gui.DrawIcon(notification.Icon);
 
       using (gui.Node().Enter())
