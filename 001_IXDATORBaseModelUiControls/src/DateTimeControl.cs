@@ -24,6 +24,6 @@ internal class DateTimeControl : IControl
                     System.Globalization.CultureInfo.InvariantCulture),
                 (ReadOnlySpan<char> text, out DateTime v) => DateTime.TryParse(text,
                     System.Globalization.CultureInfo.InvariantCulture,
-                    System.Globalization.DateTimeStyles.None, out v), [], width: 120));
+                    System.Globalization.DateTimeStyles.None, out v), [], minWidth: 120));
     }
 }

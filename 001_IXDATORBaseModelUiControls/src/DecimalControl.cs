@@ -30,6 +30,6 @@ internal class DecimalControl : IControl
     public void DrawSearchFilter(Gui gui, FieldDefinition field, object filter)
     {
         SearchFilterControls.DrawRangeFilter(gui, (RangeSearchFilter<decimal>)filter,
-            (g, value) => GuiControls.NumberField(g, value, [], width: 80));
+            (g, value) => GuiControls.NumberField(g, value, [], minWidth: 80));
     }
 }

@@ -46,7 +46,7 @@ internal class ImageControl : IControl
 
         using (gui.Node(Size.Expand()).Enter())
         {
-            var interactable = gui.GetInteractable();
+            var interactable = gui.CurrentNode.GetInteractable();
             interactable.OnClick(MouseButtons.Left);
 
             var rect = gui.CurrentNode.Rect;

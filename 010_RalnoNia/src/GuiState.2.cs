@@ -390,8 +390,8 @@ public static partial class GuiStateExtensions
 		gui.State.DirtySnapshotFlags |= prop;
 	}
 
-	public static void SetTextColor(this Gui gui, PgColor value) => SetText(gui, ref gui.State.TextColor, value, GuiState.StateProp.TextColor);
-	public static void SetTextSize(this Gui gui, float value) => SetText(gui, ref gui.State.TextProperties.FontSize, value, GuiState.StateProp.TextFontSize);
+	public static void SetTextColor(this Gui gui, in PgColor value) => SetText(gui, ref gui.State.TextColor, value, GuiState.StateProp.TextColor);
+	public static void SetTextSize(this Gui gui, in float value) => SetText(gui, ref gui.State.TextProperties.FontSize, value, GuiState.StateProp.TextFontSize);
 	public static void SetTextFont(this Gui gui, PgFont value) => SetText(gui, ref gui.State.TextProperties.Font, value, GuiState.StateProp.TextFont);
 	public static void SetFontHinting(this Gui gui, FontHintingConfig value) => SetText(gui, ref gui.State.TextProperties.FontHintingConfig, value, GuiState.StateProp.TextFontHintingConfig);
 	public static void SetParagraphAdvanceAlign(this Gui gui, float value) => SetText(gui, ref gui.State.TextProperties.ParagraphAdvanceAlign, value, GuiState.StateProp.ParagraphAdvanceAlign);

@@ -1584,4 +1584,7 @@ public static class LayoutNodeExtensions
             blendedValueField += contribution.Value * weight;
         }
     }
+
+    /// <summary><see cref="LayoutNode.Enter"/>, for callers that import this class statically.</summary>
+    public static EnteredLayoutNodeScope Enter(LayoutNode node) => node.Enter();
 }

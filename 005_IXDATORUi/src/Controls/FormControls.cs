@@ -77,4 +77,6 @@ public struct Tooltip
     }
 
     public bool IsEmpty() => Shortcut.MemoryEquals(default) && Text == null;
+
+    public static implicit operator Tooltip(string? text) => new(text);
 }
