@@ -23,7 +23,7 @@ public static class RalnoNiaExtensions
     /// </remarks>
     public static void AnimateNode(this Gui gui, LayoutNode layoutNode, bool enabled = true, float speed = 22f)
     {
-        ref var info = ref gui.Storage.GetStruct<AnimInfo>(default);
+        ref var info = ref gui.Storage.GetStruct<AnimInfo>();
         var pos = layoutNode.Rect.Position - layoutNode.Parent.Rect.Position;
         var frame = gui.State.CompletedFrameCount;
         bool reappeared = info.HasPosition && frame > info.LastDrawnFrame + 1;
@@ -83,13 +83,13 @@ public static class RalnoNiaExtensions
         => input.OnKeyHold(Key.LeftAlt) || input.OnKeyHold(Key.RightAlt);
 
     /// <summary>
-    /// Open mode from the held modifiers: none → auto, ctrl → new tab without switching, ctrl+shift → new tab
+    /// Open mode from the held modifiers: none → default, ctrl → new tab without switching, ctrl+shift → new tab
     /// with switching.
     /// </summary>
     public static OpenMode OpenModeFromModifiers(this Gui gui)
     {
         if (!gui.Input.OnControlHold())
-            return OpenMode.Auto;
+            return OpenMode.Default;
         return gui.Input.OnShiftHold() ? OpenMode.NewTabWithSwitch : OpenMode.NewTabWithoutSwitch;
     }
 
@@ -111,7 +111,7 @@ public static class RalnoNiaExtensions
             openMode = OpenModeFromModifiers(gui);
             return true;
         }
-        openMode = OpenMode.Auto;
+        openMode = OpenMode.Default;
         return false;
     }
 

@@ -12,6 +12,7 @@
 using IXDATOR.Data.PluginInterfaces;
 using System.Numerics;
 using RalnoNia;
+using RalnoNia.Internal;
 using IXDATOR.Ui.Host;
 using RalnoNia.Text;
 using IXDATOR.BaseModel;
@@ -249,7 +250,7 @@ public static partial class GuiControls
     public static Control<T?> ObjPickerControl<T>(this Gui gui, T? value, EntityDefinition entityDefinition) where T : struct, ITransactionObject
     {
         LayoutNode outerLayoutNode = gui.Node().Padding(9, 6).MinWidth(200)
-            .FlowDir()
+            .FlowDir(Axis.X)
             .ContentAlignY(0.5f);
         Control<T?> result = default;
         result.Value = value;
@@ -260,7 +261,7 @@ public static partial class GuiControls
 
         // Making the node focusable with OnInteract lets both a click and keyboard activation open
         // the picker.
-        Interactable interactable = gui.CurrentNode.GetInteractable().MakeFocusable(Interactions.OnInteract);
+        Interactable interactable = gui.CurrentNode.GetInteractable().MakeFocusable(Interactions.PointerDown);
         var picker = gui.GetPicker<RootEntity>();
         if (interactable.OnInteract())
         {
@@ -349,7 +350,7 @@ public static partial class GuiControls
     public static void DrawSpinner(this Gui gui, float size = 15)
     {
         using var _  = gui.Node(size).Enter();
-        ref float accumulatedRotationAmount = ref gui.Storage.GetFloat();
+        ref float accumulatedRotationAmount = ref gui.Storage.GetFloat(0);
         accumulatedRotationAmount += gui.Time.DeltaTime * 300;
 
         gui.DrawSdShape(gui.CurrentNode.Rect.Center,
@@ -488,7 +489,7 @@ public static partial class GuiControls
         // A disabled button is not made focusable, so keyboard focus skips it.
         if (!disabled)
         {
-            button.MakeFocusable(Interactions.OnInteract);
+            button.MakeFocusable(Interactions.PointerDown);
         }
 
         PgColor effectColor = PgColor.TransparentWhite;
@@ -590,7 +591,7 @@ public static partial class GuiControls
         {
             // Keyboard-focused position in the displayed row list, kept across frames in storage.
             // It is clamped once the rows are known.
-            ref int focusedIndex = ref gui.Storage.GetInt();
+            ref int focusedIndex = ref gui.Storage.GetInt(0);
 
             // The snapshot stores labels, icons, groups and details computed once when it is
             // fresh, so the mapping callbacks do not run on every frame while the list is open.
@@ -622,7 +623,7 @@ public static partial class GuiControls
             // clicking it first.
             if (fresh)
             {
-                popupActable.RequestFocus();
+                popupActable.RequestFocus(FocusReason.Navigation);
             }
             bool popupHasFocus = popupActable.HasFocus();
 
@@ -952,7 +953,7 @@ public static partial class GuiControls
 
         if (!readOnly)
         {
-            combobox.MakeFocusable(Interactions.OnInteract);
+            combobox.MakeFocusable(Interactions.PointerDown);
         }
 
         var effect = gui.DrawSdBackgroundRect(4).SolidColor(readOnly ? Colors.Gray12 : Colors.White);
@@ -1003,10 +1004,10 @@ public static partial class GuiControls
             {
                 Vector2 localTriangleTopRight = localRect.Center;
 
-                gui.SetRotation(float.Pi / 4, localTriangleTopRight, add: true);
-                gui.SetTranslation(new Vector2(1, 1) * gui.GetScale(), add: true);
+                gui.SetRotation(float.Pi / 4, localTriangleTopRight, multiplyInCurrentTransform: true);
+                gui.SetTranslation(new Vector2(1, 1) * gui.GetScale(), multiplyInCurrentTransform: true);
                 const float roundedness = 0.5f;
-                gui.DrawSdRect(PgRect.FromCenterPoint(localTriangleTopRight, new Vector2(1, 7)), roundedness, roundedness).SolidColor(triangleColor);
+                gui.DrawSdRect(PgRect.FromCenterPoint(localTriangleTopRight, new Vector2(1, 7)), roundedness).SolidColor(triangleColor);
                 gui.DrawSdRect(PgRect.FromCenterPoint(localTriangleTopRight + new Vector2(-3, 3), new Vector2(7, 1)), roundedness).SolidColor(triangleColor);
             }
         }
@@ -1044,7 +1045,7 @@ public static partial class GuiControls
         // from there.
         if (close)
         {
-            combobox.RequestFocus();
+            combobox.RequestFocus(FocusReason.Navigation);
         }
 
         return (optionChanged, outerLayoutNode, combobox);
@@ -1080,7 +1081,7 @@ public static partial class GuiControls
 
             if (!disabled)
             {
-                checkbox.MakeFocusable(Interactions.OnInteract);
+                checkbox.MakeFocusable(Interactions.PointerDown);
 
                 if (checkbox.OnInteract())
                 {
@@ -1139,8 +1140,8 @@ public static partial class GuiControls
             {
                 using (gui.EnterStateScope())
                 {
-                    gui.SetRotation(float.Pi / 4, gui.CurrentNode.Rect.Center, add: true);
-                    gui.SetTranslation(new Vector2(1, 0) * gui.GetScale(), add: true);
+                    gui.SetRotation(float.Pi / 4, gui.CurrentNode.Rect.Center, multiplyInCurrentTransform: true);
+                    gui.SetTranslation(new Vector2(1, 0) * gui.GetScale(), multiplyInCurrentTransform: true);
 
                     gui.DrawSdRect(PgRect.FromCenterPoint(gui.CurrentNode.Rect.Center, new Vector2(2, 10)), 1).SolidColor(PgColor.White);
                     gui.DrawSdRect(PgRect.FromCenterPoint(gui.CurrentNode.Rect.Center + new Vector2(-1.5f, 4), new Vector2(5, 2)), 1).SolidColor(PgColor.White);
@@ -1319,14 +1320,14 @@ public static partial class GuiControls
             if (options.Multiline)
             {
                 gui.CurrentNode.Height(Size.Fit).MinHeight(options.MinHeight > 0 ? options.MinHeight : 48);
-                gui.SetWordWrap(WordWrap.Anywhere);
+                gui.SetWordWrap(WordWrap.Letter);
                 gui.SetTextAlign(0, 0);
             }
 
-            Interactable textInputInteractable = gui.CurrentNode.GetInteractable().MakeFocusable(Interactions.OnInteract);
+            Interactable textInputInteractable = gui.CurrentNode.GetInteractable().MakeFocusable(Interactions.PointerDown);
             if (textInputInteractable.OnHover())
             {
-                gui.SetCursor(PgCursor.TextBar);
+                gui.SetCursor(PgCursor.Text);
             }
 
             // The border reflects focus and the worst error severity. The error messages pop up
@@ -1349,7 +1350,7 @@ public static partial class GuiControls
                 }
             }
 
-            textInput = DrawEditableText2(gui, textInput, gui.CurrentNode, textInputInteractable, out bool changed, Interactions.OnInteract, false, true, options.Multiline, options.Password);
+            textInput = DrawEditableText2(gui, textInput, gui.CurrentNode, textInputInteractable, out bool changed, Interactions.PointerDown, false, true, options.Multiline, options.Password);
             // The placeholder is drawn in gray and only while the text is empty.
             if (options.Placeholder != null && textInput.Length == 0)
             {
@@ -1483,10 +1484,10 @@ public static partial class GuiControls
 
             using var _ = gui.Node(Size.Expand(), Size.Fit).Padding(9, 6).MinWidth(minWidth).Enter();
 
-            Interactable interactable = gui.CurrentNode.GetInteractable().MakeFocusable(Interactions.OnInteract);
+            Interactable interactable = gui.CurrentNode.GetInteractable().MakeFocusable(Interactions.PointerDown);
             if (interactable.OnHover())
             {
-                gui.SetCursor(PgCursor.TextBar);
+                gui.SetCursor(PgCursor.Text);
             }
 
             EffectBuilder shape = gui.DrawSdBackgroundRect(4).SolidColor(Colors.White);
