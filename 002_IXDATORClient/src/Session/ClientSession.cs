@@ -13,6 +13,7 @@ using IXDATOR.Client.Ui.Panels;
 using System.Collections.Immutable;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using PerfTrace = IXDATOR.Data.PerfTrace;
 
 namespace IXDATOR.Client.Session
 {
@@ -87,7 +88,7 @@ namespace IXDATOR.Client.Session
 			}
 
 			// Already requested: still loading while the request is outstanding, otherwise it doesn't exist.
-			return (IsRequestOutstanding(objId) ? State.Loading : State.Failed, default);
+			return (IsRequestOutstanding(objId) ? State.Loading : State.NotFound, default);
 		}
 	}
 

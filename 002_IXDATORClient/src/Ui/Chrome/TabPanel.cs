@@ -26,6 +26,7 @@ using static IXDATOR.Ui.Icons;
 using static IXDATOR.Client.Ui.Shared.GuiExtensions;
 
 using Gui = RalnoNia.Gui;
+using PerfTrace = IXDATOR.Data.PerfTrace;
 
 namespace IXDATOR.Client.Ui.Chrome;
 

@@ -5,6 +5,7 @@ using IXDATOR.Ui;
 using IXDATOR.Ui.Controls;
 using RalnoNia;
 using RalnoNia.Internal;
+using PerfTrace = IXDATOR.Data.PerfTrace;
 
 namespace IXDATOR.Client.Ui.Overlays;
 

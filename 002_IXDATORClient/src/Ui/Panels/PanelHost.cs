@@ -2,6 +2,7 @@ using IXDATOR.Data;
 using IXDATOR.Ui;
 using IXDATOR.Ui.Controls;
 using RalnoNia;
+using PerfTrace = IXDATOR.Data.PerfTrace;
 
 namespace IXDATOR.Client.Ui.Panels;
 
