@@ -7,14 +7,11 @@ using IXDATOR.Client.Session;
 using IXDATOR.Client.Ui.Chrome;
 using IXDATOR.Client.Ui.Overlays;
 using IXDATOR.Client.Ui.Shared;
-using IXDATOR.Client.Ui.Tools;
 using IXDATOR.Core;
 using IXDATOR.Core.Plugins;
 using IXDATOR.Core.Rpc;
 using IXDATOR.Data.DatabaseLayer;
 using IXDATOR.Ui.Host;
-using IXDATOR.Ui.Io;
-using IXDATOR.Ui.Services;
 using RalnoNia;
 using RalnoNia.Text;
 

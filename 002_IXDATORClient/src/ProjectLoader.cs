@@ -1,6 +1,6 @@
 /*
  * Opens a project in the client: builds its client state (local database, sessions, commands,
- * overlays, the host services the UI library calls), then connects to the project's server and
+ * overlays, the host services the UI library calls, the built-in commands), then connects to the project's server and
  * loads it: the current user, the plugins and the model, and the configuration objects the
  * workspace reads (settings, layouts, users). The RPC endpoint runs on the main thread, and the
  * objects each response carries are merged into the base session. A lost connection is made again
@@ -52,6 +52,7 @@ internal static class ProjectLoader
 
 		var blobs = new ServerBlobStore(clientState.ServerProcedures);
 		ClientData.Install(new ClientHostServices(clientState, new ImageService(blobs), new BlobService(blobs)));
+		BuiltInCommands.Register(clientState);
 
 		Connect(clientState);
 		return clientState;

@@ -9,6 +9,7 @@ using System.Diagnostics;
 using IXDATOR.Client.App;
 using IXDATOR.Client.Ui.Chrome;
 using IXDATOR.Core.Client;
+using IXDATOR.Core.Rpc;
 using IXDATOR.Ui.Host;
 using RalnoNia.SDL3;
 

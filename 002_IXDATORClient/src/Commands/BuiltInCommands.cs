@@ -2,6 +2,7 @@ using IXDATOR.BaseModel.Entities;
 using IXDATOR.Ui;
 using IXDATOR.Ui.Host;
 using IXDATOR.Client.Session;
+using File = IXDATOR.BaseModel.Entities.File;
 
 namespace IXDATOR.Client.Commands;
 

@@ -17,7 +17,7 @@ internal class CreateObjectCommands : IListCommandProvider
                 yield return new ContextMenuEntry
                 {
                     Title = "New " + created.Name,
-                    Icon = created.Icon ?? Icons.Plus,
+                    Icon = created.IconName ?? Icons.Plus,
                     Execute = () => CreateInline(owner, field, created, nameField, context),
                     Group = Group.NewGroup,
                 };
@@ -27,7 +27,7 @@ internal class CreateObjectCommands : IListCommandProvider
                 yield return new ContextMenuEntry
                 {
                     Title = "New " + created.Name + "...",
-                    Icon = created.Icon ?? Icons.Plus,
+                    Icon = created.IconName ?? Icons.Plus,
                     Execute = () => CreateWithDialog(owner, field, created, context),
                     Group = Group.NewGroup
                 };
@@ -54,7 +54,7 @@ internal class CreateObjectCommands : IListCommandProvider
         var session = owner.DbSession;
         var objId = session.CreateObj(type.Id);
         session.LinkAso(owner.ObjId, field.Id, objId, field.OtherId);
-        if (!session.TryGetObjFromGuid(objId, out RootEntity? newObj))
+        if (!session.TryGetObjFromGuid(objId, out RootEntity newObj))
             return;
         context.OnCreated?.Invoke(newObj);
         context.RequestInlineEdit(newObj, nameField.Id,

@@ -4,6 +4,7 @@ using IXDATOR.Data.Model;
 using IXDATOR.Ui;
 using IXDATOR.Ui.Controls;
 using IXDATOR.Ui.Host;
+using File = IXDATOR.BaseModel.Entities.File;
 
 namespace IXDATOR.Client.Commands;
 

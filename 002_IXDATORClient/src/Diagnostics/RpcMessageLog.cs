@@ -25,7 +25,7 @@ internal sealed class RpcMessageEntry
 
 	internal long StartTicks;
 
-	public bool IsOutgoing => Kind is RpcTraceKind.RequestSent or RpcTraceKind.EventSent;
+	public bool IsOutgoing => Kind is RpcTraceKind.RequestQueued or RpcTraceKind.NotificationQueued;
 }
 
 
@@ -51,7 +51,7 @@ internal sealed class RpcMessageLog : IRpcObserver
 		{
 			switch (e.Kind)
 			{
-				case RpcTraceKind.RequestSent:
+				case RpcTraceKind.RequestQueued:
 				case RpcTraceKind.RequestReceived:
 					{
 						var slot = Append(e);
@@ -63,8 +63,8 @@ internal sealed class RpcMessageLog : IRpcObserver
 						}
 						break;
 					}
-				case RpcTraceKind.EventSent:
-				case RpcTraceKind.EventReceived:
+				case RpcTraceKind.NotificationQueued:
+				case RpcTraceKind.NotificationReceived:
 					{
 						var slot = Append(e);
 						slot.RequestBytes = e.FrameBytes;
@@ -73,10 +73,10 @@ internal sealed class RpcMessageLog : IRpcObserver
 						break;
 					}
 				case RpcTraceKind.ResponseReceived:
-				case RpcTraceKind.ErrorReceived:
 					{
 						var slot = TakeOpenRequest(e.RequestId) ?? Append(e);
 						slot.ResponseBytes = e.FrameBytes;
+						slot.Error = e.Error?.Message;
 						slot.Result = Capture(e.Result);
 						slot.DurationMs = System.Diagnostics.Stopwatch.GetElapsedTime(slot.StartTicks, e.Timestamp).TotalMilliseconds;
 						slot.IsComplete = true;

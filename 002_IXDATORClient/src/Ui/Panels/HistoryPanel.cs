@@ -62,7 +62,7 @@ internal class HistoryPanel : IPanel
                         .Enter();
                     var interactable = gui.CurrentNode.GetInteractable();
                     var commit = _clientState.Commits.GetValueAtIndex(clippedListIndex);
-                    if (interactable.OnClick(MouseButtons.Primary))
+                    if (interactable.OnClick(MouseButtons.Left))
                     {
                         selectedCommit = commit;
                     }
@@ -148,24 +148,24 @@ internal class HistoryPanel : IPanel
                                 {
                                     switch (e.Type)
                                     {
-                                        case HistoryEventType.Creation:
+                                        case HistoryEventType.ObjCreated:
                                             gui.DrawText("Object created");
                                             gui.DrawText("TypId: " + e.TypId);
                                             break;
-                                        case HistoryEventType.Deletion:
+                                        case HistoryEventType.ObjDeleted:
                                             gui.DrawText("Obj deleted");
                                             break;
-                                        case HistoryEventType.Change:
+                                        case HistoryEventType.FldChanged:
                                             gui.DrawText("Field changed");
                                             gui.SetTextColor(Colors.ErrorRed);
                                             gui.DrawText("Before: " + e.OldValue);
                                             gui.SetTextColor(Colors.Green);
                                             gui.DrawText("After: " + e.NewValue);
                                             break;
-                                        case HistoryEventType.ReferenceAdded:
+                                        case HistoryEventType.AsoAdded:
                                             gui.DrawText("Reference added");
                                             break;
-                                        case HistoryEventType.ReferenceDeleted:
+                                        case HistoryEventType.AsoRemoved:
                                             gui.DrawText("Reference deleted");
                                             break;
                                         default:

@@ -34,7 +34,7 @@ internal class ObjectDetailPanel : IPanel
     public string GetIcon()
     {
         var (_, obj) = _clientState.ClientObjStore.GetObjByGuid(ObjId);
-        return obj?.GetEntityDefinition().Icon ?? Icons.Default;
+        return obj?.GetEntityDefinition().IconName ?? Icons.Default;
     }
 
     public string GetTitle()

@@ -199,7 +199,7 @@ internal class SearchPanel : IPanel
             if (DropDownPopUp(gui, popup, node, clientState.BaseSession.ModelCollection.EntityDefinitions.AsSpan(),
                     ref input,
                     ref hasChanged, e => e.Id == RootEntity.TypId ? "All" : e.Name,
-                    renderToString: e => e.Icon ?? Icons.Default).changed)
+                    renderToString: e => e.IconName ?? Icons.Default).changed)
             {
                 if (input.Id != selectedTypeId)
                 {

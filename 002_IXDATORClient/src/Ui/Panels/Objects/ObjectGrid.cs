@@ -337,11 +337,11 @@ static class ObjectGrid
                         {
                             // The field's own icon is preferred. The field type's icon is used
                             // only when the field has none.
-                            if (f.Icon is { } icon)
+                            if (f.IconName is { } icon)
                             {
                                 Icons.DrawIcon(gui, icon, 16);
                             }
-                            else if (f.FieldType.Icon is { } icon2)
+                            else if (f.FieldType.IconName is { } icon2)
                             {
                                 Icons.DrawIcon(gui, icon2, 16);
                             }

@@ -8,9 +8,8 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
-using IXDATOR.Core.Rpc;
 
-namespace IXDATOR.Core.Client;
+namespace IXDATOR.Core.Rpc;
 
 /// <summary>
 /// The answer of a directory request: its status, and the value when the status is Ok.
