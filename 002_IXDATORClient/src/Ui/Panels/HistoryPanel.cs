@@ -62,7 +62,7 @@ internal class HistoryPanel : IPanel
                         .Enter();
                     var interactable = gui.CurrentNode.GetInteractable();
                     var commit = _clientState.Commits.GetValueAtIndex(clippedListIndex);
-                    if (interactable.OnClick(MouseButtons.Primary))
+                    if (interactable.OnClick(MouseButtons.Left))
                     {
                         selectedCommit = commit;
                     }
