@@ -85,7 +85,6 @@ public unsafe partial struct GuiState
 	public GuiMode GuiMode;
 	public ScrollView CurrentScrollView;
 	public Popup CurrentPopup;
-	public int SelectorTag;
 	public int ZIndex => Gui.InternalData.ZIndexNodeSystem.Current->ZIndex;
 	public DataScope* ParentScopeToUseForSetScope => Gui.InternalData.DataScopeSystem.CurrentScope;
 
@@ -148,7 +147,7 @@ public unsafe partial struct GuiState
 		GuiMode = GuiMode.Enabled;
 		CurrentScrollView = default;
 		CurrentPopup = default;
-		SelectorTag = 0;
+		Gui.InternalData.SelectorSystem.CurrentTag = null;
 		Cursor = PgCursor.Pointer;
 		TextInputActive = false;
 		RequestPassLog = default;
@@ -224,7 +223,7 @@ public unsafe partial struct GuiState
 		if ((d & StateProp.GuiMode) != 0) s.GuiMode = Write(GuiMode);
 		if ((d & StateProp.ScrollView) != 0) s.ScrollView = Write(CurrentScrollView);
 		if ((d & StateProp.Popup) != 0) s.Popup = Write(CurrentPopup);
-		if ((d & StateProp.SelectorTag) != 0) s.SelectorTag = Write(SelectorTag);
+		if ((d & StateProp.SelectorTag) != 0) s.SelectorTag = Write((nint)Gui.InternalData.SelectorSystem.CurrentTag);
 
 		Snapshots.Add(s);
 		CurrentSnapshotIndex = (int)Snapshots.Count - 1;
@@ -283,7 +282,7 @@ public unsafe partial struct GuiState
 		GuiMode = *Read<GuiMode>(s.GuiMode);
 		CurrentScrollView = *Read<ScrollView>(s.ScrollView);
 		CurrentPopup = *Read<Popup>(s.Popup);
-		SelectorTag = *Read<int>(s.SelectorTag);
+		Gui.InternalData.SelectorSystem.CurrentTag = (SelectorTagEntry*)*Read<nint>(s.SelectorTag);
 
 		var mesh = Gui.CurrentUiMesh;
 		mesh.SetClipArea(ClipArea);

@@ -1,5 +1,5 @@
 using RalnoNia.Memory;
-using StyleSheet;
+using static RalnoNia.StyleSheet;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Unicode;
@@ -12,6 +12,7 @@ namespace RalnoNia
     public partial struct Selector : IDisposable
     {
         public unsafe SelectorData* DataPtr;
+        public static ArenaSlotAllocator<SelectorData> Allocator;
 
         public override string ToString()
             => "TODO: Selector ToString()";

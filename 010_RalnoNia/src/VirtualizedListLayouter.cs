@@ -1,10 +1,25 @@
 using System;
 using System.Runtime.CompilerServices;
+using RalnoNia.Internal;
 
 namespace RalnoNia;
 
 public ref partial struct ClippedListIterator
 {
+    public unsafe struct InternalState
+    {
+        public Gui Gui;
+        public int NumElements;
+        public DataScope* ScopeToResetTo;
+        public LayoutNode FirstItem;
+        public (int i, LayoutNode rowNode) Current;
+        public int EndIndex;
+    }
+
+    public LayoutNode Container;
+    public InternalState Internal;
+    public ScopeCleanup ScopeCleanupStrategy;
+
     public ClippedListIterator GetEnumerator() => this;
 
     public (int i, LayoutNode rowNode) Current => Internal.Current;
@@ -55,6 +70,9 @@ public ref partial struct ClippedListIterator
 
 public partial struct ClippedNodeScope : IDisposable
 {
+    public EnteredLayoutNodeScope Node;
+    public DataScopeScope DataScope;
+
     public void Exit()
     {
         Node.Exit();
@@ -69,6 +87,9 @@ public partial struct ClippedNodeScope : IDisposable
 
 public partial struct VirtualCullScope : IDisposable
 {
+    public EnteredLayoutNodeScope Node;
+    public DataScopeScope DataScope;
+
     public void Exit()
     {
         Node.Exit();
@@ -83,6 +104,11 @@ public partial struct VirtualCullScope : IDisposable
 
 public ref partial struct ClippedListSlice
 {
+    public LayoutNode ContainerNode;
+    public int StartIndex;
+    public int EndIndex;
+    public float ElementHeight;
+
     public LayoutNode GetRowLayoutNode(int index) 
         => ContainerNode
             .AppendNode(Size.Expand(), ElementHeight)

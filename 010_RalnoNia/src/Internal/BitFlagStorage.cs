@@ -7,6 +7,11 @@ namespace RalnoNia.Internal;
 /// <summary> A very simple struct for storing slots</summary>
 public unsafe partial struct BitFlagStorage
 {
+    public AllocationContext AllocationContext;
+    public uint BytesPerFlag;
+    public ulong ContainedFlags;
+    public byte* Ptr;
+
     public BitFlagStorage(uint bytesPerFlag, ulong initialFlags, AllocationContext allocationContext)
     {
         AllocationContext = allocationContext;

@@ -1,11 +1,14 @@
 using System.Runtime.CompilerServices;
 using RalnoNia.Memory;
-using RalnoNia.Template;
 
 namespace RalnoNia.Internal;
 
-public partial struct SelectorSystem
+public unsafe partial struct SelectorSystem
 {
+	public Gui Gui;
+	public TagId WildcardTagId;
+	public SelectorTagEntry* CurrentTag;
+
 	public void Init(Gui gui)
 	{
 		Gui = gui;
