@@ -69,6 +69,17 @@ namespace RalnoNia
             return ComputeNumberScrubDelta(currentValue, deltaDragDist, multiplier, PgMath.Max(PgMath.Abs(currentValue), minStepSize), minStepSize);
         }
 
+        /// <summary>
+        /// The change a drag of deltaDragDist makes to a number whose size is magnitude: the drag
+        /// times multiplier times magnitude, cut down to a whole number of minStepSize steps.
+        /// </summary>
+        public static T ComputeNumberScrubDelta<T>(T currentValue, T deltaDragDist, T multiplier, T magnitude, T minStepSize)
+        where T : unmanaged, System.Numerics.INumber<T>
+        {
+            var delta = deltaDragDist * multiplier * magnitude;
+            return minStepSize > T.Zero ? delta - delta % minStepSize : delta;
+        }
+
         public static unsafe float GetContentHeightWithPadding(LayoutNode node)
         {
             return node.ContentRect.Height + node.DataPtr->Y.Computed.PaddingBegin + node.DataPtr->Y.Computed.PaddingEnd;

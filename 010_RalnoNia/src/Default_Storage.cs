@@ -264,6 +264,12 @@ public unsafe partial struct StorageList<T> where T : unmanaged
         return new View<T>(GetContentPtr(data) + start, count);
     }
 
+    public void EnsureCapacity(int capacity)
+    {
+        if (capacity > (*DataPtr)->Capacity)
+            ResizeCapacity(capacity);
+    }
+
     public void ResizeCapacity(int capacity)
     {
         PgDebug.RuntimeAssert(capacity > 0, "capacity > 0");

@@ -6,6 +6,8 @@ public unsafe partial struct FocusNavigationScope {
     public Interactable CurrentFocusedElement => DataPtr->CurrentFocusedElement;
     public Interactable Interactable => DataPtr->Interactable;
     
+    static ulong GlobalActiveIdCounter;
+
     static FocusNavigationScope() {
         GlobalActiveIdCounter = 1;
     }

@@ -21,6 +21,10 @@ public partial struct GuiStateReference
     
     public ref TransformedInput GetInput(Gui gui) => ref GetTransform(gui).Input;
 
+    public unsafe ref GuiTransform GetTransform(Gui gui) => ref *gui.State.Read<GuiTransform>(GetSnapshot(gui)->Transform);
+
+    public unsafe ref GuiClipArea GetClipArea(Gui gui) => ref *gui.State.Read<GuiClipArea>(GetSnapshot(gui)->ClipArea);
+
     public unsafe GuiState.StateProp GetStateDeltaMask(Gui gui, GuiStateReference previous, GuiState.StateProp masksToCheck = GuiState.StateProp.All)
     {
         if (previous.StateIndex == -1) return GuiState.StateProp.All;
@@ -125,7 +129,7 @@ public static partial class GuiStateExtensions
         gui.SetTextLineFeedMode(feedMode);
     }
     
-    public static void SetOpacity(this Gui gui, float a) => gui.SetBlendColor(new PgColor(gui.State.BlendColor.RGB, a));
+    public static void SetOpacity(this Gui gui, float a) => gui.SetBlendColor(new PgColor(gui.State.BlendColor, a));
     public static void SetState(this Gui gui, in int state) => gui.State.SetState(state);
     public static void SetDataScope(this Gui gui, in string id) => gui.SetDataScope(TagId.FromString(id));
 
@@ -137,6 +141,8 @@ public static partial class GuiStateExtensions
     }
 
     public static void SetDataScope(this Gui gui, in string id, float cleanupAfterSecondsUnused) => gui.SetDataScope(TagId.FromString(id), cleanupAfterSecondsUnused);
+    public static void SetDataScope(this Gui gui, in TagId id, float cleanupAfterSecondsUnused)
+        => gui.SetDataScope(id, new ScopeCleanup { Flags = ScopeCleanupFlags.TimeBounded, CleanupAfterSecondsUnused = cleanupAfterSecondsUnused });
     public static void SetDataScope(this Gui gui, in string id, ScopeCleanup cleanup) => gui.SetDataScope(TagId.FromString(id), cleanup);
     public static unsafe void SetDataScope(this Gui gui, in TagId id, ScopeCleanup cleanup)
     {

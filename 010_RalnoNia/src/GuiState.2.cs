@@ -168,7 +168,7 @@ public unsafe partial struct GuiState
 
 	public T* Read<T>(uint offset) where T : unmanaged => SnapshotDataBuffer.ReadStruct<T>(offset);
 
-	public GuiTransform ReadTransform(int stateIndex) => *Read<GuiTransform>(Snapshots[stateIndex].Transform);
+	public GuiTransform ReadTransform(uint offset) => *Read<GuiTransform>(offset);
 
 	uint Write<T>(in T value) where T : unmanaged
 	{

@@ -12,6 +12,7 @@ namespace RalnoNia
         public InteractableData* DataPtr;
 
         public PgRect Rect => DataPtr->Rect;
+        public TagId Id => DataPtr->Id;
     }
 
     public unsafe partial struct FocusNavigationScope
@@ -32,6 +33,7 @@ namespace RalnoNia
         public ref System.Numerics.Vector2 TargetScrollPosition => ref DataPtr->TargetScrollPosition;
         public ref System.Numerics.Vector2 CurrentScrollPosition => ref DataPtr->CurrentScrollPosition;
         public ref ScrollSource LastScrollSource => ref DataPtr->LastScrollSource;
+        public ref ScrollViewArgs Args => ref DataPtr->Args;
     }
 
     public unsafe partial struct StorageList<T>

@@ -2,9 +2,7 @@ using System.Diagnostics;
 using System.Numerics;
 using System.Runtime.CompilerServices;
 using RalnoNia.Debugging;
-using RalnoNia.Graphics;
 using RalnoNia.Memory;
-using RalnoNia.Utils;
 
 namespace RalnoNia;
 

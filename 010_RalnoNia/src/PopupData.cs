@@ -22,6 +22,8 @@ public unsafe struct PopupData
 public unsafe partial struct Popup
 {
     public static int NextScopeId;
+    /// <summary>The colour a popup with <see cref="PopupBehavior.Backdrop"/> lays over what lies behind it.</summary>
+    public static PgColor BackdropColor = new(0, 0, 0, 0.4f);
     public Gui Gui;
 }
 
@@ -49,6 +51,7 @@ public partial struct PopupPlacement
     public PgRect AnchorRect;
     public Vector2 AnchorPct;
     public Vector2 PivotPct;
+    public Vector2 PixelOffset;
     public byte FlipMask;
     public bool HasConstraint;
     public PgRect ConstraintRect;

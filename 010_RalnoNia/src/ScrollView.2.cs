@@ -12,7 +12,7 @@ namespace RalnoNia;
 
 public partial struct ScrollView
 {
-    public bool IsValid() => DataPtr != null;
+    public unsafe bool IsValid() => DataPtr != null;
     /// <summary>
     /// Wraps the parent's state pointer in a new ScrollView value, so the parent compares equal to
     /// any other view that shares that pointer.

@@ -142,7 +142,7 @@ public static class SdfEffectBuilderExtensions
                     baseEffect.Grain.GrainColor.A *= nextLerpValue;
                     break;
                 case EffectType.Texture:
-                    baseEffect.Texture.Tint.A = (byte)PgMath.Clamp(baseEffect.Texture.Tint.A * nextLerpValue, 0, 255);
+                    baseEffect.Texture.Tint = new PgColor4B(baseEffect.Texture.Tint.R, baseEffect.Texture.Tint.G, baseEffect.Texture.Tint.B, (byte)PgMath.Clamp(baseEffect.Texture.Tint.A * nextLerpValue, 0, 255));
                     break;
                 default:
                     PgDebug.Panic($"Unknown effect type: {baseEffect.EffectType}");
@@ -180,7 +180,7 @@ public static class SdfEffectBuilderExtensions
                     baseEffect.Grain.GrainColor.A *= alphaMultiplier;
                     break;
                 case EffectType.Texture:
-                    baseEffect.Texture.Tint.A = (byte)PgMath.Clamp(baseEffect.Texture.Tint.A * alphaMultiplier, 0, 255);
+                    baseEffect.Texture.Tint = new PgColor4B(baseEffect.Texture.Tint.R, baseEffect.Texture.Tint.G, baseEffect.Texture.Tint.B, (byte)PgMath.Clamp(baseEffect.Texture.Tint.A * alphaMultiplier, 0, 255));
                     break;
                 default:
                     PgDebug.Panic($"Unknown effect type: {baseEffect.EffectType}");
@@ -205,7 +205,7 @@ public static class SdfEffectBuilderExtensions
         builder.AssertCanAddToBuffer();
         if (alphaMultiplier <= 0.0001f) return builder;
         
-        var pushedEffects = (*builder.EffectBuffer).AddRange((*other.EffectBuffer).AsView((int)(*other.EffectRange).Start, (int)(*other.EffectRange).Count));
+        var pushedEffects = (*builder.EffectBuffer).AddRange((*other.EffectBuffer).Slice((*other.EffectRange).Start, (*other.EffectRange).Count));
 
         for (int i = 0; i < (*other.EffectRange).Count; i++)
         {
@@ -236,7 +236,7 @@ public static class SdfEffectBuilderExtensions
                     other_baseEffect.Grain.GrainColor.A *= alphaMultiplier;
                     break;
                 case EffectType.Texture:
-                    other_baseEffect.Texture.Tint.A = (byte)PgMath.Clamp(other_baseEffect.Texture.Tint.A * alphaMultiplier, 0, 255);
+                    other_baseEffect.Texture.Tint = new PgColor4B(other_baseEffect.Texture.Tint.R, other_baseEffect.Texture.Tint.G, other_baseEffect.Texture.Tint.B, (byte)PgMath.Clamp(other_baseEffect.Texture.Tint.A * alphaMultiplier, 0, 255));
                     break;
                 default:
                     PgDebug.Panic($"Unknown effect type: {other_baseEffect.EffectType}");
@@ -251,7 +251,7 @@ public static class SdfEffectBuilderExtensions
     public static unsafe EffectBuilder AddEffect(this EffectBuilder builder, EffectBuilder other)
     {
         builder.AssertCanAddToBuffer();
-        var pushedEffects = (*builder.EffectBuffer).AddRange((*other.EffectBuffer).AsView((int)(*other.EffectRange).Start, (int)(*other.EffectRange).Count));
+        var pushedEffects = (*builder.EffectBuffer).AddRange((*other.EffectBuffer).Slice((*other.EffectRange).Start, (*other.EffectRange).Count));
         (*builder.EffectRange).Count += (*other.EffectRange).Count;
         return builder;
     }

@@ -15,8 +15,8 @@ public partial struct TableLayouter
 
     public LayoutNode GetCellNode(int x, int y)
     {
-        x = PgMath.Clamp(x, 0, ComputedWidthFromRetainedCellsContentWidth.Count - 1);
-        y = PgMath.Clamp(y, 0, RetainedCellContentWidth.Count - 1);
+        x = PgMath.Clamp(x, 0, (int)ComputedWidthFromRetainedCellsContentWidth.Count - 1);
+        y = PgMath.Clamp(y, 0, (int)RetainedCellContentWidth.Count - 1);
         var index = y * NumColumns + x;
         var cell = Gui.Node().Width(ColumnSizes[x].Type == SizeMode.FitContent ? Size.Pixels(ComputedWidthFromRetainedCellsContentWidth[x]) : ColumnSizes[x]);
         RetainedCellContentWidth[index] = cell.ContentRect.Width;

@@ -36,6 +36,7 @@ public enum WordWrap : int
     NoWrapAndNoBreak = 0,
     NoWrap           = 1,
     Word             = 2,
+    WordWrap         = 2,
     Letter           = 3,
     Grapheme         = 3,
 }

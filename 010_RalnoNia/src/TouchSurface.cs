@@ -8,6 +8,9 @@ using RalnoNia.Memory;
 namespace RalnoNia;
 
 public partial struct TouchSurface {
+    public ArenaList<Touch> Touches;
+    public TouchSurfaceInputQueue InputQueue;
+
     public void Init(Gui gui) {
         var ctx = gui.InternalData.AllocationContext;
         Touches = ArenaList<Touch>.Create(ctx, 10);
@@ -46,6 +49,8 @@ public partial struct TouchSurface {
     }
 
     public partial struct TouchSurfaceInputQueue {
+        public ArenaList<Touch> QueuedTouches;
+
         /// <summary>
         /// Queue a touch event (linear scan per-frame deduplication by touch ID).
         /// </summary>

@@ -181,5 +181,8 @@ namespace RalnoNia
             Width = width;
             Height = height;
         }
+
+        /// <summary>The vertex in column x of row y; rows follow each other.</summary>
+        public ref PgVertex this[int x, int y] => ref Data[y * Width + x];
     }
 }

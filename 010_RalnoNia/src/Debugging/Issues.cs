@@ -22,6 +22,8 @@ namespace RalnoNia.Debugging
         /// If set to True, will break into the debugger from within <see cref="LogWarning(string, object, Gui, int)"/>
         /// </summary>
         public static bool BreakOnWarnings = false;
+        public static readonly List<OldIssue> Warnings = new();
+        public static readonly List<OldIssue> Errors = new();
         /// <summary>
         /// Logs a warning internally, and can optionally break on the log.
         /// </summary>
@@ -69,5 +71,14 @@ namespace RalnoNia.Debugging
             }
             if (BreakOnErrors) Debugger.Break();
         }
+    }
+
+    /// <summary>A warning or error logged through <see cref="Issues"/>, with where it was logged from.</summary>
+    public struct OldIssue
+    {
+        public string Message;
+        public StackTrace StackTrace;
+        public Gui Gui;
+        public object? Context;
     }
 }

@@ -30,13 +30,13 @@ public unsafe partial struct ConditionalStyleModifierData
             PropertyData = new BitFlagStorage(8, 0, AllocationContext);
 
         Flags |= flag;
-        nuint index = PropertyData.GetOrAddSlot(flagBits, lowerBitMask, bitCount);
+        var index = PropertyData.GetOrAddSlot(flagBits, lowerBitMask, bitCount);
         return ref Unsafe.AsRef<ModifierData<T>>((void*)index);
     }
 
     public ref ModifierData<T> Get_FromLowerBitMask<T>(ulong lowerBitMask) where T : unmanaged
     {
-        nuint index = PropertyData.GetSlot(lowerBitMask);
+        var index = PropertyData.GetSlot(lowerBitMask);
         return ref Unsafe.AsRef<ModifierData<T>>((void*)index);
     }
 

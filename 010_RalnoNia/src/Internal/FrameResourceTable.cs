@@ -25,7 +25,7 @@ public unsafe partial struct FrameResourceTable
 
 	public bool SetBlendColor(PgColor4B color)
 	{
-		if (BlendColors.Count > 0 && BlendColors[^1].Equals(color))
+		if (BlendColors.Count > 0 && BlendColors[BlendColors.Count - 1].Equals(color))
 		{
 			return false;
 		}
@@ -131,7 +131,7 @@ public unsafe partial struct FrameResourceTable
 
 	public bool SetTransform(Matrix4x4 transform)
 	{
-		if (Transforms.Count > 0 && Transforms[^1] == transform)
+		if (Transforms.Count > 0 && Transforms[Transforms.Count - 1] == transform)
 		{
 			return false;
 		}
@@ -143,7 +143,7 @@ public unsafe partial struct FrameResourceTable
 
 	public bool SetClipArea(ClipArea clipArea)
 	{
-		if (ClipAreas.Count > 0 && ClipAreas[^1].StructuralEquals(clipArea))
+		if (ClipAreas.Count > 0 && ClipAreas[ClipAreas.Count - 1].StructuralEquals(clipArea))
 		{
 			return false;
 		}

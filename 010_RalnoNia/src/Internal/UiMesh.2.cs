@@ -6,6 +6,7 @@
  */
 using RalnoNia.Memory;
 using RalnoNia.PlatformLayer;
+using RalnoNia.Text;
 
 namespace RalnoNia.Internal;
 

@@ -135,7 +135,7 @@ public unsafe partial struct UiMesh
     {
         ClipArea area;
         area.ScreenClipRect = clipArea.ClipRect;
-        area.ScreenClipShape = (SdShape)clipArea.ClipShape;
+        area.ScreenClipShape = new SdShape(clipArea.ClipShape);
         area.ScreenClipShapePosition = Vector2.Zero;
         SetClipArea(area);
     }

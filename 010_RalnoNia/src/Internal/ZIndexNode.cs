@@ -1,4 +1,3 @@
-using RalnoNia.Layout;
 using RalnoNia.Memory;
 using System;
 using System.Diagnostics;

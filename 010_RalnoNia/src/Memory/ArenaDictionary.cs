@@ -92,6 +92,45 @@ public unsafe struct ArenaDictionary<TKey, TValue> : IDisposable where TKey : un
         valuePtr = &entry->Value;
     }
 
+    /// <summary>Removes the key when present; the last entry takes the freed place, so the entries stay packed.</summary>
+    public bool Remove(in TKey key)
+    {
+        var hashCode = Hash(key);
+        var entry = Find(key, hashCode);
+        if (entry == null)
+        {
+            return false;
+        }
+
+        var index = (int)(entry - DataPtr->Entries) + 1;
+        Unlink(index);
+        var last = DataPtr->Count;
+        if (index != last)
+        {
+            Unlink(last);
+            *entry = DataPtr->Entries[last - 1];
+            ref var bucket = ref DataPtr->Buckets[entry->HashCode % DataPtr->Capacity];
+            entry->Next = bucket;
+            bucket = index;
+        }
+
+        DataPtr->Count--;
+        return true;
+    }
+
+    /// <summary>Takes the entry at the one-based index out of its bucket's chain.</summary>
+    void Unlink(int index)
+    {
+        var entry = DataPtr->Entries + index - 1;
+        ref var link = ref DataPtr->Buckets[entry->HashCode % DataPtr->Capacity];
+        while (link != index)
+        {
+            link = ref DataPtr->Entries[link - 1].Next;
+        }
+
+        link = entry->Next;
+    }
+
     void Grow()
     {
         var ctx = DataPtr->AllocationContext;

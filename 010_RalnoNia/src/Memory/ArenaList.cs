@@ -49,6 +49,8 @@ public unsafe struct ArenaList<T> : IDisposable where T : unmanaged
 
     public View<T> AsView() => new(DataPtr->Ptr, DataPtr->Count);
 
+    public Span<T> AsSpan() => new(DataPtr->Ptr, checked((int)DataPtr->Count));
+
     public void EnsureCapacity(long capacity)
     {
         if (capacity <= DataPtr->Capacity)
@@ -90,12 +92,20 @@ public unsafe struct ArenaList<T> : IDisposable where T : unmanaged
         return ptr;
     }
 
-    public void AddRange(T* values, long count)
+    public void AddRange(T* values, long count) => AddRange(new View<T>(values, count));
+
+    /// <summary>Adds copies of the values, which may lie in this list, and returns the added items.</summary>
+    public View<T> AddRange(View<T> values)
     {
-        UnsafeUtils.CopyBlockUnaligned(AddRangePtr(count), values, count * sizeof(T));
+        long offset = values.Ptr - DataPtr->Ptr;
+        bool inside = offset >= 0 && offset < DataPtr->Count;
+        var added = AddRangePtr(values.Count);
+        UnsafeUtils.CopyBlockUnaligned(added, inside ? DataPtr->Ptr + offset : values.Ptr, values.Count * sizeof(T));
+        return new(added, values.Count);
     }
 
-    public void AddRange(View<T> values) => AddRange(values.Ptr, values.Count);
+    /// <summary>Adds count items whose memory is left as it is and returns them for the caller to fill.</summary>
+    public View<T> AddRange(long count) => new(AddRangePtr(count), count);
 
     public T* InsertZeroed(long index)
     {

@@ -52,6 +52,13 @@ public unsafe struct ArenaQueue<T> : IDisposable where T : unmanaged
         return true;
     }
 
+    public T Dequeue()
+    {
+        if (!TryDequeue(out var value))
+            throw new InvalidOperationException("The queue is empty.");
+        return value;
+    }
+
     public void Reset()
     {
         Head = 0;

@@ -21,7 +21,7 @@ public unsafe struct ArenaSlotAllocator<T> : IDisposable where T : unmanaged
     public ArenaList<SlotHandle> FreeSlots;
     /// <summary>The slots of the last chunk handed out so far.</summary>
     public int LastChunkUsed;
-    public long FilledSlotCount;
+    public int FilledSlotCount;
 
     public static ArenaSlotAllocator<T> Create(AllocationContext allocationContext)
     {

@@ -45,7 +45,7 @@ namespace RalnoNia.PlatformLayer
 
         public static unsafe View<byte> NormalizeLineEndings(View<byte> src, TextEncoding encoding, LineEndingStyle target, ref Memory.ScratchArena scratch)
         {
-            if (src.Ptr == (byte*)0 || src.Count == 0 || target == LineEndingStyle.None)
+            if (src.Ptr == (byte*)0 || src.Count == 0 || target == LineEndingStyle.Undefined)
                 return src;
 
             // Eight bytes holds the longest encoded break, CRLF as two 4-byte UTF-32 units.

@@ -41,6 +41,37 @@ public static partial class DirtyRenderTileMapExtensions
         return renderMap.AddFrameDataDiff(previousFrame, latestFrame, uiScale, frame);
     }
 
+    /// <summary>
+    /// Marks the tiles that differ between two frames: meshes are paired by z-index and compared
+    /// command by command; a mesh found in only one frame is marked whole.
+    /// </summary>
+    public static unsafe bool AddFrameDataDiff(
+        this ref DirtyRenderTileMap renderMap,
+        FrameDataBuffer previousFrame,
+        FrameDataBuffer latestFrame,
+        float uiScale,
+        ScratchArena scratch)
+    {
+        var previousResources = previousFrame.ResourcesPtr;
+        var latestResources = latestFrame.ResourcesPtr;
+        var resourceSnapshotDirty = BuildFrameResourceSnapshotDirtyTable(previousResources, latestResources, scratch);
+        var previousMeshes = scratch.PushArray<UiMesh>(previousFrame.OutputMeshes.AsView());
+
+        for (var i = 0; i < latestFrame.OutputMeshes.Count; i++)
+        {
+            var latestMesh = latestFrame.OutputMeshes[i];
+            if (TryTakePreviousMeshByZIndex(ref previousMeshes, latestMesh.ZIndexId, out var previousMesh))
+                renderMap.AddChangedSegments(previousMesh, latestMesh, previousResources, latestResources, resourceSnapshotDirty, uiScale, scratch);
+            else
+                renderMap.AddMesh(latestMesh, latestResources, uiScale);
+        }
+
+        for (var i = 0; i < previousMeshes.Count; i++)
+            renderMap.AddMesh(previousMeshes[i], previousResources, uiScale);
+
+        return renderMap.IsDirty();
+    }
+
     private static unsafe View<bool> BuildFrameResourceSnapshotDirtyTable(
         FrameResourceTable* previousResources,
         FrameResourceTable* latestResources,
@@ -408,6 +439,68 @@ public static partial class DirtyRenderTileMapExtensions
 
             dirty.MarkBounds(ref renderMap, minX, minY, maxX, maxY);
         }
+    }
+
+    private static unsafe void AddShapeCommandPrimitives(
+        this ref DirtyRenderTileMap renderMap,
+        UiMesh mesh,
+        DrawCommand command,
+        FrameResourceTable* resources,
+        float uiScale)
+    {
+        if (command.Count <= 0 || command.Start < 0 || command.Start > mesh.SdShapeBuffer.Count - command.Count)
+        {
+            return;
+        }
+
+        for (var i = 0; i < command.Count; i++)
+        {
+            renderMap.MarkShapeDirty(mesh, command, resources, ref mesh.SdShapeBuffer[command.Start + i], uiScale);
+        }
+    }
+
+    private static unsafe bool AddChangedShapes(
+        this ref DirtyRenderTileMap renderMap,
+        UiMesh previousMesh,
+        UiMesh latestMesh,
+        DrawCommand previousCommand,
+        DrawCommand latestCommand,
+        FrameResourceTable* previousResources,
+        FrameResourceTable* latestResources,
+        float uiScale)
+    {
+        if (latestCommand.Count <= 0)
+        {
+            return false;
+        }
+
+        if (previousCommand.Start < 0 ||
+            latestCommand.Start < 0 ||
+            previousCommand.Start > previousMesh.SdShapeBuffer.Count - latestCommand.Count ||
+            latestCommand.Start > latestMesh.SdShapeBuffer.Count - latestCommand.Count)
+        {
+            renderMap.AddCommandPrimitives(previousMesh, previousCommand, previousResources, uiScale);
+            renderMap.AddCommandPrimitives(latestMesh, latestCommand, latestResources, uiScale);
+            return true;
+        }
+
+        var changed = false;
+        for (var i = 0; i < latestCommand.Count; i++)
+        {
+            ref var previous = ref previousMesh.SdShapeBuffer[previousCommand.Start + i];
+            ref var latest = ref latestMesh.SdShapeBuffer[latestCommand.Start + i];
+            if (CompareSdShapeInstruction(previous, latest) &&
+                EffectsEqual(previousMesh, previous.EffectRange, latestMesh, latest.EffectRange))
+            {
+                continue;
+            }
+
+            changed = true;
+            renderMap.MarkShapeDirty(previousMesh, previousCommand, previousResources, ref previous, uiScale);
+            renderMap.MarkShapeDirty(latestMesh, latestCommand, latestResources, ref latest, uiScale);
+        }
+
+        return changed;
     }
 
     private static unsafe void AddGlyphCommandPrimitives(
