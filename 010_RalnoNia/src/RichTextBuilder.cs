@@ -169,7 +169,7 @@ public ref partial struct RichTextBuilder
             {
                 textBuilder->SetStringFixed(ptr, builder.String.Length, builder.String);
                 textBuilder->FinishBuilding();
-                gui.SetNodeContentSizeDelegate(node, textBuilder);
+                TextDrawingExtensions.SetNodeContentSizeDelegate(gui, node, textBuilder);
                 // With wrapping on, the node is flagged so that its text layout max size defaults
                 // along X.
                 if (gui.State.TextProperties.LineBreakMode != LineBreakMode.Never)
