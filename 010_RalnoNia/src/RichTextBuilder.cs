@@ -15,6 +15,9 @@ namespace RalnoNia;
 
 public ref partial struct RichTextBuilder
 {
+    public string String;
+    public InternalData Internal;
+
     // --- Typed property controls ---
 
     public unsafe void SetColor(PgColor color)
@@ -145,8 +148,11 @@ public ref partial struct RichTextBuilder
     }
 
     // --- Backend ---
-    public struct InternalData
+    public unsafe struct InternalData
     {
+        public Gui Gui;
+        public CrossPassTextLayout* CrossPassLayout;
+
         /// <summary>
         /// Lays out the builder's string against the node and returns it packaged for drawing; the
         /// cross-pass layout passes from the builder to the result.
@@ -163,7 +169,7 @@ public ref partial struct RichTextBuilder
             {
                 textBuilder->SetStringFixed(ptr, builder.String.Length, builder.String);
                 textBuilder->FinishBuilding();
-                gui.SetNodeContentSizeDelegate(node, textBuilder);
+                TextDrawingExtensions.SetNodeContentSizeDelegate(gui, node, textBuilder);
                 // With wrapping on, the node is flagged so that its text layout max size defaults
                 // along X.
                 if (gui.State.TextProperties.LineBreakMode != LineBreakMode.Never)
