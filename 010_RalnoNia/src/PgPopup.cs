@@ -1,6 +1,5 @@
 using System.Numerics;
 using RalnoNia.PlatformLayer;
-using RalnoNia.PlatformLayer.Optional.Debugger;
 
 namespace RalnoNia;
 
