@@ -21,7 +21,8 @@ internal class EnumControl : IControl
 
     public ControlResult DrawControl(Gui gui, DbSession session, Guid objId, ControlContext context)
     {
-        var enumType = (EnumField)context.Field.FieldTypeInstance;
+        var field = (FieldDefinition)context.Field;
+        var enumType = (EnumField)field.FieldTypeInstance;
         Guid enumVal;
 
         using (session.Arena.Scope())
@@ -35,7 +36,7 @@ internal class EnumControl : IControl
                 curOption,
                 options,
                 static s => s.Name,
-                new GuiControls.DropDownOptions {AllowNone = !context.Field.IsMandatory, MinWidth = 0.0f, Readonly = context.ReadOnly});
+                new GuiControls.DropDownOptions {AllowNone = !field.IsMandatory, MinWidth = 0.0f, Readonly = context.ReadOnly});
 
             ddResult.LayoutNode.Width(Size.Expand());
 

@@ -1,7 +1,6 @@
 using System.Collections.Immutable;
 using System.Numerics;
 using IXDATOR.Data;
-using IXDATOR.Data.Common;
 using IXDATOR.Data.DatabaseLayer;
 using IXDATOR.Data.Model;
 using IXDATOR.Ui;

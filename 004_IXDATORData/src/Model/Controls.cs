@@ -21,7 +21,7 @@ public sealed class Control : IModelItem, IHasId
 
     public Model Model { get; internal set; } = null!;
 
-    public ClassReference<Control>? ControlClass =>
+    public ClassReference<Control> ControlClass =>
         Data.ControlClass;
 
     public string? IconName =>

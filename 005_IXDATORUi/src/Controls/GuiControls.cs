@@ -459,7 +459,7 @@ public static partial class GuiControls
     /// Draws the shadow, fill and 1-pixel border of a popup panel, and returns the panel's rounded
     /// shape shrunk by 1 so that it matches the area inside the border.
     /// </summary>
-    public static SdShape DrawPopupBackgroundBorderAndShadow(Gui gui, LayoutNode layoutNode, bool grayBackground = true)
+    public static SdShape DrawPopupBackgroundBorderAndShadow(this Gui gui, LayoutNode layoutNode, bool grayBackground = true)
     {
         // The shadow rect's bottom is pulled in by 15 and shifted 20 down, so the shadow falls
         // mostly below the panel.
@@ -581,7 +581,7 @@ public static partial class GuiControls
     /// whether the option changed and whether the popup closed on this frame, and returns (false,
     /// false) at once when the popup is not open.
     /// </summary>
-    public static (bool OptionChanged, bool Close) DropDownPopUp<T>(Gui gui, Popup popup, LayoutNode anchorNode, ReadOnlySpan<T> options,
+    public static (bool OptionChanged, bool Close) DropDownPopUp<T>(this Gui gui, Popup popup, LayoutNode anchorNode, ReadOnlySpan<T> options,
         ref T selectedOption, ref bool hasSelectedOption, Func<T, string> toString, DropDownOptions dropDownOptions = default,
         Func<T, string>? toIcon = null, Func<T, int>? toGroup = null, Func<T, string>? toDetail = null)
     {
@@ -1432,6 +1432,10 @@ public static partial class GuiControls
             Vector2 center = gui.CurrentNode.Rect.Center;
             return Vector2.Distance(PgMath.TransformPoint(center, ref transform), PgMath.TransformPoint(center + Vector2.UnitX, ref transform));
         }
+
+        /// <summary>TryParse in the current culture, the one the number fields format with.</summary>
+        public static bool TryParseNumber<T>(ReadOnlySpan<char> text, out T result) where T : INumber<T>
+            => T.TryParse(text, null, out result);
 
         /// <summary>TryParse for a number held in a StringView.</summary>
         public static bool TryParseNumber<T>(StringView text, out T result) where T : INumber<T>

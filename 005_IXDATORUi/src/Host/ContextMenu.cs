@@ -5,6 +5,7 @@ using IXDATOR.BaseModel.Entities;
 using IXDATOR.BaseModel.Values;
 using IXDATOR.Data.Model;
 using IXDATOR.Ui.Controls;
+using PerfTrace = IXDATOR.Data.PerfTrace;
 
 namespace IXDATOR.Ui.Host;
 
