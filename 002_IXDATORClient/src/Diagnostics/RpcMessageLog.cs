@@ -76,6 +76,7 @@ internal sealed class RpcMessageLog : IRpcObserver
 					{
 						var slot = TakeOpenRequest(e.RequestId) ?? Append(e);
 						slot.ResponseBytes = e.FrameBytes;
+						slot.Error = e.Error?.Message;
 						slot.Result = Capture(e.Result);
 						slot.DurationMs = System.Diagnostics.Stopwatch.GetElapsedTime(slot.StartTicks, e.Timestamp).TotalMilliseconds;
 						slot.IsComplete = true;
