@@ -21,7 +21,8 @@ internal class EnumControl : IControl
 
     public ControlResult DrawControl(Gui gui, DbSession session, Guid objId, ControlContext context)
     {
-        var enumType = (EnumField)context.Field.FieldTypeInstance;
+        var field = (FieldDefinition)context.Field;
+        var enumType = (EnumField)field.FieldTypeInstance;
         Guid enumVal;
 
         using (session.Arena.Scope())
@@ -35,7 +36,7 @@ internal class EnumControl : IControl
                 curOption,
                 options,
                 static s => s.Name,
-                new GuiControls.DropDownOptions {AllowNone = !context.Field.IsMandatory, MinWidth = 0.0f, Readonly = context.ReadOnly});
+                new GuiControls.DropDownOptions {AllowNone = !field.IsMandatory, MinWidth = 0.0f, Readonly = context.ReadOnly});
 
             ddResult.LayoutNode.Width(Size.Expand());
 
@@ -100,7 +101,7 @@ internal class EnumControl : IControl
                         bool anyDragging = drag.OptionId != Guid.Empty;
                         bool isDragging = drag.OptionId == option.Id;
 
-                        if (anyDragging) gui.SetCursor(PgCursor.Grab);
+                        if (anyDragging) gui.SetCursor(PgCursor.Move);
 
                         gui.AnimateNode(node, !isDragging, 22f);
 
@@ -124,7 +125,7 @@ internal class EnumControl : IControl
                                 // Always-visible drag handle
                                 var dragInter = gui.CurrentNode.GetInteractable();
                                 if (dragInter.OnHover() || dragInter.IsDragging() || isDragging)
-                                    gui.SetCursor(PgCursor.Grab);
+                                    gui.SetCursor(PgCursor.Move);
 
                                 if (dragInter.OnDragStart())
                                 {

@@ -151,13 +151,6 @@ public unsafe partial struct Storage
 
 public unsafe partial struct StorageList<T> where T : unmanaged
 {
-    public int Count => ((Storage.StorageListData*)*((nint*)DataPtr))->Count;
-
-    public ref T this[int index] => ref *GetPtr(index);
-
-    /// <summary>Empties the list and keeps its capacity.</summary>
-    public void Reset() => SetCount(0);
-
     public T* GetContentPtr()
     {
         var data = (Storage.StorageListData*)*((nint*)DataPtr);
@@ -269,6 +262,12 @@ public unsafe partial struct StorageList<T> where T : unmanaged
         PgDebug.RuntimeAssert(start + count <= data->Count, "start + count <= data->Count");
 
         return new View<T>(GetContentPtr(data) + start, count);
+    }
+
+    public void EnsureCapacity(int capacity)
+    {
+        if (capacity > (*DataPtr)->Capacity)
+            ResizeCapacity(capacity);
     }
 
     public void ResizeCapacity(int capacity)

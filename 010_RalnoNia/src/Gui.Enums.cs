@@ -21,6 +21,10 @@ public partial struct GuiStateReference
     
     public ref TransformedInput GetInput(Gui gui) => ref GetTransform(gui).Input;
 
+    public unsafe ref GuiTransform GetTransform(Gui gui) => ref *gui.State.Read<GuiTransform>(GetSnapshot(gui)->Transform);
+
+    public unsafe ref GuiClipArea GetClipArea(Gui gui) => ref *gui.State.Read<GuiClipArea>(GetSnapshot(gui)->ClipArea);
+
     public unsafe GuiState.StateProp GetStateDeltaMask(Gui gui, GuiStateReference previous, GuiState.StateProp masksToCheck = GuiState.StateProp.All)
     {
         if (previous.StateIndex == -1) return GuiState.StateProp.All;
@@ -126,7 +130,7 @@ public static partial class GuiStateExtensions
         return gui;
     }
     
-    public static void SetOpacity(this Gui gui, float a) => gui.SetBlendColor(new PgColor(gui.State.BlendColor.RGB, a));
+    public static void SetOpacity(this Gui gui, float a) => gui.SetBlendColor(new PgColor(gui.State.BlendColor, a));
     public static void SetState(this Gui gui, in int state) => gui.State.SetState(state);
     public static void SetDataScope(this Gui gui, in string id) => gui.SetDataScope(TagId.FromString(id));
 
@@ -138,6 +142,8 @@ public static partial class GuiStateExtensions
     }
 
     public static void SetDataScope(this Gui gui, in string id, float cleanupAfterSecondsUnused) => gui.SetDataScope(TagId.FromString(id), cleanupAfterSecondsUnused);
+    public static void SetDataScope(this Gui gui, in TagId id, float cleanupAfterSecondsUnused)
+        => gui.SetDataScope(id, new ScopeCleanup { Flags = ScopeCleanupFlags.TimeBounded, CleanupAfterSecondsUnused = cleanupAfterSecondsUnused });
     public static void SetDataScope(this Gui gui, in string id, ScopeCleanup cleanup) => gui.SetDataScope(TagId.FromString(id), cleanup);
     public static unsafe void SetDataScope(this Gui gui, in TagId id, ScopeCleanup cleanup)
     {
@@ -171,7 +177,7 @@ public static partial class GuiStateExtensions
         gui.CurrentUiMesh.SetClipArea(gui.State.ClipArea);
     }
 
-    public static void SetTransform(this Gui gui, Matrix4x4 mtx, bool rememberOldTranslation = true)
+    public static void SetTransform(this Gui gui, Matrix4x4 mtx, bool multiplyInCurrentTransform = true)
     {
         var newTransform = GuiTransform.CreateTransform(gui, mtx, multiplyInCurrentTransform);
         if (gui.State.Transform == newTransform) return;
@@ -180,41 +186,41 @@ public static partial class GuiStateExtensions
         gui.State.ApplyTransformToMeshAndClipRect();
     }
 
-    public static void SetScale(this Gui gui, float scale, Vector2 pivot, bool rememberOldTranslation = true)
+    public static void SetScale(this Gui gui, float scale, Vector2 pivot, bool multiplyInCurrentTransform = true)
     {
         pivot = PgMath.TransformPoint(pivot, gui.State.Transform.Transform);
         gui.SetTransform(Matrix4x4.CreateScale(scale, scale, 1.0f, new Vector3(pivot, 0.0f)), multiplyInCurrentTransform);
     }
 
-    public static void SetScale(this Gui gui, Vector2 scale, Vector2 pivot, bool rememberOldTranslation = true)
+    public static void SetScale(this Gui gui, Vector2 scale, Vector2 pivot, bool multiplyInCurrentTransform = true)
     {
         pivot = PgMath.TransformPoint(pivot, gui.State.Transform.Transform);
         gui.SetTransform(Matrix4x4.CreateScale(scale.X, scale.Y, 1.0f, new Vector3(pivot, 0.0f)), multiplyInCurrentTransform);
     }
 
-    public static void SetRotation(this Gui gui, float angle, Vector2 pivot, bool rememberOldTranslation = true)
+    public static void SetRotation(this Gui gui, float angle, Vector2 pivot, bool multiplyInCurrentTransform = true)
     {
         pivot = PgMath.TransformPoint(pivot, gui.State.Transform.Transform);
         gui.SetTransform(Matrix4x4.CreateRotationZ(angle, new Vector3(pivot, 0.0f)), multiplyInCurrentTransform);
     }
 
-    public static void SetRotationX(this Gui gui, float angle, Vector2 pivot, bool rememberOldTranslation = true)
+    public static void SetRotationX(this Gui gui, float angle, Vector2 pivot, bool multiplyInCurrentTransform = true)
     {
         pivot = PgMath.TransformPoint(pivot, gui.State.Transform.Transform);
         gui.SetTransform(ApplyPerspective(gui, Matrix4x4.CreateRotationX(angle, new Vector3(pivot, 0.0f))), multiplyInCurrentTransform);
     }
 
-    public static void SetRotationY(this Gui gui, float angle, Vector2 pivot, bool rememberOldTranslation = true)
+    public static void SetRotationY(this Gui gui, float angle, Vector2 pivot, bool multiplyInCurrentTransform = true)
     {
         pivot = PgMath.TransformPoint(pivot, gui.State.Transform.Transform);
         gui.SetTransform(ApplyPerspective(gui, Matrix4x4.CreateRotationY(angle, new Vector3(pivot, 0.0f))), multiplyInCurrentTransform);
     }
 
-    public static void SetTranslation(this Gui gui, Vector2 translation, bool rememberOldTranslation = true)
-        => gui.SetTransform(Matrix4x4.CreateTranslation(new Vector3(translation, 0.0f)), rememberOldTranslation);
+    public static void SetTranslation(this Gui gui, Vector2 translation, bool multiplyInCurrentTransform = true)
+        => gui.SetTransform(Matrix4x4.CreateTranslation(new Vector3(translation, 0.0f)), multiplyInCurrentTransform);
 
-    public static void SetTranslation(this Gui gui, Vector3 translation, bool rememberOldTranslation = true)
-        => gui.SetTransform(ApplyPerspective(gui, Matrix4x4.CreateTranslation(translation)), rememberOldTranslation);
+    public static void SetTranslation(this Gui gui, Vector3 translation, bool multiplyInCurrentTransform = true)
+        => gui.SetTransform(ApplyPerspective(gui, Matrix4x4.CreateTranslation(translation)), multiplyInCurrentTransform);
 
     public static void SetTransform3D(this Gui gui, Matrix4x4 mtx, bool multiplyInCurrentTransform = true)
         => gui.SetTransform(ApplyPerspective(gui, mtx), multiplyInCurrentTransform);

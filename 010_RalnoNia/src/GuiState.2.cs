@@ -85,7 +85,6 @@ public unsafe partial struct GuiState
 	public GuiMode GuiMode;
 	public ScrollView CurrentScrollView;
 	public Popup CurrentPopup;
-	public int SelectorTag;
 	public int ZIndex => Gui.InternalData.ZIndexNodeSystem.Current->ZIndex;
 	public DataScope* ParentScopeToUseForSetScope => Gui.InternalData.DataScopeSystem.CurrentScope;
 
@@ -148,7 +147,7 @@ public unsafe partial struct GuiState
 		GuiMode = GuiMode.Enabled;
 		CurrentScrollView = default;
 		CurrentPopup = default;
-		SelectorTag = 0;
+		Gui.InternalData.SelectorSystem.CurrentTag = null;
 		Cursor = PgCursor.Pointer;
 		TextInputActive = false;
 		RequestPassLog = default;
@@ -169,7 +168,7 @@ public unsafe partial struct GuiState
 
 	public T* Read<T>(uint offset) where T : unmanaged => SnapshotDataBuffer.ReadStruct<T>(offset);
 
-	public GuiTransform ReadTransform(int stateIndex) => *Read<GuiTransform>(Snapshots[stateIndex].Transform);
+	public GuiTransform ReadTransform(uint offset) => *Read<GuiTransform>(offset);
 
 	uint Write<T>(in T value) where T : unmanaged
 	{
@@ -224,7 +223,7 @@ public unsafe partial struct GuiState
 		if ((d & StateProp.GuiMode) != 0) s.GuiMode = Write(GuiMode);
 		if ((d & StateProp.ScrollView) != 0) s.ScrollView = Write(CurrentScrollView);
 		if ((d & StateProp.Popup) != 0) s.Popup = Write(CurrentPopup);
-		if ((d & StateProp.SelectorTag) != 0) s.SelectorTag = Write(SelectorTag);
+		if ((d & StateProp.SelectorTag) != 0) s.SelectorTag = Write((nint)Gui.InternalData.SelectorSystem.CurrentTag);
 
 		Snapshots.Add(s);
 		CurrentSnapshotIndex = (int)Snapshots.Count - 1;
@@ -283,7 +282,7 @@ public unsafe partial struct GuiState
 		GuiMode = *Read<GuiMode>(s.GuiMode);
 		CurrentScrollView = *Read<ScrollView>(s.ScrollView);
 		CurrentPopup = *Read<Popup>(s.Popup);
-		SelectorTag = *Read<int>(s.SelectorTag);
+		Gui.InternalData.SelectorSystem.CurrentTag = (SelectorTagEntry*)*Read<nint>(s.SelectorTag);
 
 		var mesh = Gui.CurrentUiMesh;
 		mesh.SetClipArea(ClipArea);
@@ -390,8 +389,8 @@ public static partial class GuiStateExtensions
 		gui.State.DirtySnapshotFlags |= prop;
 	}
 
-	public static Gui SetTextColor(this Gui gui, PgColor value) { SetText(gui, ref gui.State.TextColor, value, GuiState.StateProp.TextColor); return gui; }
-	public static Gui SetTextSize(this Gui gui, float value) { SetText(gui, ref gui.State.TextProperties.FontSize, value, GuiState.StateProp.TextFontSize); return gui; }
+	public static Gui SetTextColor(this Gui gui, in PgColor value) { SetText(gui, ref gui.State.TextColor, value, GuiState.StateProp.TextColor); return gui; }
+	public static Gui SetTextSize(this Gui gui, in float value) { SetText(gui, ref gui.State.TextProperties.FontSize, value, GuiState.StateProp.TextFontSize); return gui; }
 	public static void SetTextFont(this Gui gui, PgFont value) => SetText(gui, ref gui.State.TextProperties.Font, value, GuiState.StateProp.TextFont);
 	public static void SetFontHinting(this Gui gui, FontHintingConfig value) => SetText(gui, ref gui.State.TextProperties.FontHintingConfig, value, GuiState.StateProp.TextFontHintingConfig);
 	public static void SetParagraphAdvanceAlign(this Gui gui, float value) => SetText(gui, ref gui.State.TextProperties.ParagraphAdvanceAlign, value, GuiState.StateProp.ParagraphAdvanceAlign);

@@ -1,6 +1,6 @@
 /*
- * Reads of a stored state snapshot: a GuiStateReference gives the transform, clip area and focus
- * navigation scope its snapshot was taken with, and a snapshot describes any one of its values as
+ * Reads of a stored state snapshot: a GuiStateReference gives the focus navigation scope its
+ * snapshot was taken with, and a snapshot describes any one of its values as
  * text for the debugger. Each value sits in the state's snapshot data buffer at the offset the
  * snapshot keeps for it.
  */
@@ -12,10 +12,6 @@ namespace RalnoNia;
 
 public partial struct GuiStateReference
 {
-    public unsafe ref GuiTransform GetTransform(Gui gui) => ref *gui.State.Read<GuiTransform>(GetSnapshot(gui)->Transform);
-
-    public unsafe ref GuiClipArea GetClipArea(Gui gui) => ref *gui.State.Read<GuiClipArea>(GetSnapshot(gui)->ClipArea);
-
     public unsafe FocusNavigationScope GetFocusNavigationScope(Gui gui) => *gui.State.Read<FocusNavigationScope>(GetSnapshot(gui)->FocusNavigationScope);
 }
 

@@ -7,7 +7,6 @@ namespace RalnoNia;
 
 public static class LayoutNodeExtensions
 {
-    public static EnteredLayoutNodeScope Enter(this LayoutNode node) => node.Enter();
     /// <summary>
     /// Construct a new <see cref="LayoutNode"/> with width and height
     /// </summary>
@@ -1585,4 +1584,7 @@ public static class LayoutNodeExtensions
             blendedValueField += contribution.Value * weight;
         }
     }
+
+    /// <summary><see cref="LayoutNode.Enter"/>, for callers that import this class statically.</summary>
+    public static EnteredLayoutNodeScope Enter(LayoutNode node) => node.Enter();
 }

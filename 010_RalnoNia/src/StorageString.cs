@@ -11,7 +11,6 @@ namespace RalnoNia;
 /// </summary>
 public ref partial struct StorageString
 {
-    /// <summary>The string's bytes, kept in the gui's storage.</summary>
     public StorageList<byte> ByteList;
     public TextEncoding Encoding;
 

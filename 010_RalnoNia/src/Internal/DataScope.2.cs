@@ -27,7 +27,7 @@ public unsafe partial struct DataScope : IComparable<DataScope>
 	public RegionAllocator.Region* InteractableNodeRegion;
 	public RegionAllocator.Region* StorageAllocatorRegion;
 	public bool StorageIsFaulty;
-	public ScratchLinkedValueList<RegionAdjustment> ScheduledStorageAdjustments;
+	public ScratchLinkedValueList<StorageSystem.RegionAdjustment> ScheduledStorageAdjustments;
 
 	public int InteractableNotificationGroupCounter;
 	public int FocusNavigationIdCounter;
@@ -91,6 +91,7 @@ public unsafe partial struct DataScopeSystem
 			scope->InteractableNotificationGroupCounter = 0;
 			scope->FocusNavigationIdCounter = 0;
 			scope->CurrentTextDatasIndex = 0;
+			scope->StorageIsFaulty = false;
 		}
 
 		system.RootScope->Flags |= ScopeFlags.WasEnteredSinceLastBeginPass;
@@ -140,17 +141,11 @@ public unsafe partial struct DataScopeSystem
 		if (removed.Count == 0)
 			return anyRemoved;
 
-		// The tree has no removal, so it is built again from the children that stay.
-		*tree = default;
-		foreach (var child in kept)
-		{
-			var node = ((DataScope*)child)->RB_SelfNode;
-			RedBlackTree<DataScope>.Init(node, node->Value);
-			RedBlackTree<DataScope>.AddNodeToTree(tree, node);
-		}
-
 		foreach (var child in removed)
+		{
+			RedBlackTree<DataScope>.RemoveNode(tree, ((DataScope*)child)->RB_SelfNode);
 			CleanupRecursive(ref system, (DataScope*)child);
+		}
 		return true;
 	}
 }

@@ -229,7 +229,7 @@ public partial struct Table
 
         gui.ClipContent();
         DrawEmptyBodyRows(gui, bodyViewport.Rect, in args, scrollView.CurrentScrollPosition.Y);
-        gui.SetTranslation(new Vector2(0.0f, scrollView.CurrentScrollPosition.Y), rememberOldTranslation: true);
+        gui.SetTranslation(new Vector2(0.0f, scrollView.CurrentScrollPosition.Y), multiplyInCurrentTransform: true);
 
         var pinnedWidth = CalcPinnedColumnWidth();
         var pinnedContentWidth = PgMath.Max(bodyViewport.Rect.Width, pinnedWidth);
@@ -310,7 +310,7 @@ public partial struct Table
         gui.ClipContent();
         if (!drawPinnedColumns)
         {
-            gui.SetTranslation(new Vector2(scrollX, 0.0f), rememberOldTranslation: true);
+            gui.SetTranslation(new Vector2(scrollX, 0.0f), multiplyInCurrentTransform: true);
         }
 
         var visibleColumnWidth = CalcColumnWidth(drawPinnedColumns);
