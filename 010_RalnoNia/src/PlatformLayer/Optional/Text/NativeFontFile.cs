@@ -771,6 +771,102 @@ namespace RalnoNia.PlatformLayer.Optional.Text
         }
 
         /// <summary>
+        /// Parses a simple glyph (endPtsOfContours, instructions, flags, x and y deltas) into closed
+        /// contours of quadratic curves. A straight segment becomes a curve whose control point is its
+        /// midpoint, and two off-curve points in a row imply an on-curve point halfway between them.
+        /// </summary>
+        private unsafe Shape ReadSimpleGlyph(ScratchArenaThreadSafe scratch, byte* ptr, int numberOfContours)
+        {
+            if (numberOfContours == 0) return new Shape();
+            int pointCount = ReadUShort(ptr + (numberOfContours - 1) * 2) + 1;
+            byte* p = ptr + numberOfContours * 2;
+            p += 2 + ReadUShort(p); // instructionLength and instructions
+
+            View<byte> flags = scratch.PushArray<byte>(pointCount);
+            for (int i = 0; i < pointCount;) {
+                byte flag = *p++;
+                int repeat = (flag & (byte)SimpleGlyphFlags.REPEAT_FLAG) != 0 ? *p++ : 0;
+                for (int r = 0; r <= repeat && i < pointCount; r++) flags[i++] = flag;
+            }
+
+            View<Vector2> points = scratch.PushArray<Vector2>(pointCount);
+            int coord = 0;
+            for (int i = 0; i < pointCount; i++) {
+                byte flag = flags[i];
+                if ((flag & (byte)SimpleGlyphFlags.X_SHORT_VECTOR) != 0) {
+                    int dx = *p++;
+                    coord += (flag & (byte)SimpleGlyphFlags.X_IS_SAME_OR_POSITIVE_X_SHORT_VECTOR) != 0 ? dx : -dx;
+                } else if ((flag & (byte)SimpleGlyphFlags.X_IS_SAME_OR_POSITIVE_X_SHORT_VECTOR) == 0) {
+                    coord += ReadShort(p);
+                    p += 2;
+                }
+                points[i].X = coord;
+            }
+            coord = 0;
+            for (int i = 0; i < pointCount; i++) {
+                byte flag = flags[i];
+                if ((flag & (byte)SimpleGlyphFlags.Y_SHORT_VECTOR) != 0) {
+                    int dy = *p++;
+                    coord += (flag & (byte)SimpleGlyphFlags.Y_IS_SAME_OR_POSITIVE_Y_SHORT_VECTOR) != 0 ? dy : -dy;
+                } else if ((flag & (byte)SimpleGlyphFlags.Y_IS_SAME_OR_POSITIVE_Y_SHORT_VECTOR) == 0) {
+                    coord += ReadShort(p);
+                    p += 2;
+                }
+                points[i].Y = coord;
+            }
+
+            View<Contour> contours = scratch.PushArray<Contour>(numberOfContours);
+            long contourCount = 0;
+            int first = 0;
+            for (int c = 0; c < numberOfContours; c++) {
+                int last = ReadUShort(ptr + c * 2);
+                int n = last - first + 1;
+                if (n < 2 || last >= pointCount) { first = last + 1; continue; }
+
+                // Each source point adds at most two curves, each curve two points after the start.
+                View<Vector2> outPoints = scratch.PushArray<Vector2>(4 * n + 3);
+                long count = 0;
+
+                // Start on an on-curve point: the first, else the last, else the midpoint of both.
+                bool firstOn = (flags[first] & (byte)SimpleGlyphFlags.ON_CURVE_POINT) != 0;
+                bool lastOn = (flags[last] & (byte)SimpleGlyphFlags.ON_CURVE_POINT) != 0;
+                Vector2 start = firstOn ? points[first] : lastOn ? points[last] : (points[first] + points[last]) * 0.5f;
+                outPoints[count++] = start;
+
+                bool hasControl = false;
+                Vector2 control = default, current = start;
+                int begin = firstOn ? 1 : 0;
+                int end = !firstOn && lastOn ? n - 1 : n;
+                for (int k = begin; k <= end; k++) {
+                    // k == end closes the contour back on the start point.
+                    bool on = k == end || (flags[first + k] & (byte)SimpleGlyphFlags.ON_CURVE_POINT) != 0;
+                    Vector2 pt = k == end ? start : points[first + k];
+                    if (on) {
+                        if (!hasControl && pt == current) continue; // a zero-length segment
+                        outPoints[count++] = hasControl ? control : (current + pt) * 0.5f;
+                        outPoints[count++] = pt;
+                        current = pt;
+                        hasControl = false;
+                    } else {
+                        if (hasControl) {
+                            Vector2 mid = (control + pt) * 0.5f;
+                            outPoints[count++] = control;
+                            outPoints[count++] = mid;
+                            current = mid;
+                        }
+                        control = pt;
+                        hasControl = true;
+                    }
+                }
+                outPoints.Count = count;
+                contours[contourCount++] = new Contour { Points = outPoints };
+                first = last + 1;
+            }
+            contours.Count = contourCount;
+            return new Shape { Contours = contours };
+        }
+
+        /// <summary>
         /// Parses a composite glyph. Recursive: sub-glyphs may themselves be composite.
         /// Each sub-shape's contours are transformed (scale + rotation + offset) and
         /// appended. The offset is applied only when ARGS_ARE_XY_VALUES (0x0002) is set;

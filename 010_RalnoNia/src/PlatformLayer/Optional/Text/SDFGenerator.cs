@@ -12,7 +12,6 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Numerics;
 using RalnoNia;
-using RalnoNia.Helpers;
 using RalnoNia.Memory;
 
 namespace RalnoNia.PlatformLayer.Optional.Text;
@@ -665,6 +664,30 @@ public static partial class SDFGenerator
                 target.texture[outputIdx] = (byte)(alpha * 255f);
             }
         }
+    }
+
+    /// <summary>
+    /// The unsigned distance from point to the nearest of the cell's curves. The nearest curve is
+    /// chosen with the SignedDistance ordering, and an endpoint match becomes its pseudo-distance.
+    /// </summary>
+    private static float ComputeDistanceFromCell(in ShapeGrid grid, Vector2 point, int cellIdx, int curveCount)
+    {
+        int start = grid.CellStarts[cellIdx];
+        var best = SignedDistance.PositiveInfinity;
+        int bestRef = start;
+        float bestT = 0;
+        for (int i = start; i < start + curveCount; i++)
+        {
+            var dist = SignedDistance.GetSignedDistance(in grid.CurveRefs[i].Curve, point, out float t);
+            if (dist < best)
+            {
+                best = dist;
+                bestRef = i;
+                bestT = t;
+            }
+        }
+        best.ConvertToPseudoDistance(in grid.CurveRefs[bestRef].Curve, point, bestT);
+        return PgMath.Abs(best.Distance);
     }
 
     /// <summary>

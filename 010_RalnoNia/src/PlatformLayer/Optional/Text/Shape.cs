@@ -9,6 +9,10 @@ public struct Shape
 {
 	public required View<Contour> Contours;
 
+	/// <summary>An empty shape, with no contours.</summary>
+	[System.Diagnostics.CodeAnalysis.SetsRequiredMembers]
+	public Shape() => Contours = default;
+
 	public bool HasGeometry()
 	{
 		if (Contours.Count == 0)
