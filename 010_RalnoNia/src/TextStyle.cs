@@ -131,6 +131,19 @@ public partial struct LineTruncation(int countMax, LineTruncationMode mode) : IE
 		return TerminatorLength > 0 ? TerminatorLength : 1;
 	}
 
+	/// <summary>The terminator's code unit at index; with no terminator set, an ellipsis.</summary>
+	public unsafe int GetTerminatorCodepoint(int index) => TerminatorLength > 0 ? Terminator[index] : '\u2026';
+
+	public unsafe bool Equals(LineTruncation other)
+	{
+		if (CountMax != other.CountMax || Mode != other.Mode || TerminatorLength != other.TerminatorLength) return false;
+		for (int i = 0; i < TerminatorLength; i++)
+			if (Terminator[i] != other.Terminator[i]) return false;
+		return true;
+	}
+
+	public override int GetHashCode() => HashCode.Combine(CountMax, Mode, TerminatorLength);
+
 	public override bool Equals(object? obj)
 	{
 		if (obj is LineTruncation l) return Equals(l);

@@ -2,9 +2,7 @@ using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
 using RalnoNia.Memory;
-using RalnoNia.Font;
 using RalnoNia.PlatformLayer;
-using RalnoNia.Text.Layout;
 
 namespace RalnoNia.Text;
 
@@ -295,7 +293,7 @@ public partial struct LayoutedText
             if (band->RunCount == 0 || band->GlyphCount == 0) continue;
             Int32 firstRunIdx = band->FirstRunIndex;
             ref var firstRun = ref AllRuns.GetPtr(firstRunIdx)[0];
-            if ((Byte)firstRun.Direction != (Int32)PgFontTextDirection.LeftToRight) continue;
+            if (firstRun.Direction != InlineAxis.PlusX) continue;
 
             Int32 bandFirstGi = band->FirstGlyphIndex;
             Int32 bandEndGi = bandFirstGi + band->GlyphCount;

@@ -104,16 +104,15 @@ namespace RalnoNia.Text
         public float GetLineHeight()
         {
             // Pixels uses Value as the height. Both multiple modes scale MaxFontSize, so 16 with
-            // 1.5 gives 24. The recommended modes and any other mode use the font-derived rule.
+            // 1.5 gives 24. FontDerived and any other mode use the font-derived rule.
             switch (LineCrossSize.Mode)
             {
                 case LineSizeMode.Pixels:
                     return LineCrossSize.Value;
-                case LineSizeMode.FontSizeMultiple:
-                case LineSizeMode.AscenderDescenderMultiple:
+                case LineSizeMode.FontMultiplier:
+                case LineSizeMode.Em:
                     return MaxFontSize * LineCrossSize.Value;
-                case LineSizeMode.GapAwareFontRecommended:
-                case LineSizeMode.FontMetricsRecommended:
+                case LineSizeMode.FontDerived:
                     return GetFontDerivedLineHeight();
                 default:
                     break;
@@ -159,6 +158,32 @@ namespace RalnoNia.Text
             else
             {
                 return allGlyphsBase + FirstGlyphIndex;
+            }
+        }
+
+        /// <summary>
+        /// The last glyph before a closing line break (and the CR of a CRLF), or the last glyph when
+        /// the line does not end in one; lineSources are the sources of this line's glyphs.
+        /// </summary>
+        public unsafe LayoutedGlyph* LastNonLineBreakChar(LayoutedGlyph* allGlyphsBase, byte* srcBytes, TextEncoding enc, GlyphSource* lineSources)
+        {
+            if (GlyphCount <= 1)
+                return allGlyphsBase + FirstGlyphIndex;
+            int last = GlyphCount - 1;
+            if (IsBreak(lineSources + last, srcBytes, enc, false))
+            {
+                last--;
+                if (last > 0 && IsBreak(lineSources + last, srcBytes, enc, true))
+                    last--;
+            }
+            return allGlyphsBase + FirstGlyphIndex + last;
+
+            static bool IsBreak(GlyphSource* source, byte* bytes, TextEncoding encoding, bool carriageReturn)
+            {
+                if (source->SrcByteSize == 0)
+                    return false;
+                int codepoint = RalnoNia.PlatformLayer.PlatformEncoding.BytesToCodepoint(new View<byte>(bytes + source->SrcByteOffset, source->SrcByteSize), encoding);
+                return carriageReturn ? RalnoNia.PlatformLayer.PlatformEncoding.IsCarriageReturn(codepoint) : RalnoNia.PlatformLayer.PlatformEncoding.IsLineBreak(codepoint);
             }
         }
 

@@ -4,12 +4,8 @@ using System.Numerics;
 using System.Runtime.CompilerServices;
 using System.Text;
 using RalnoNia.Debugging;
-using RalnoNia.Platform;
-using RalnoNia.Platform.NativeFonts;
 using RalnoNia.PlatformLayer;
-using RalnoNia.Shapes;
 using RalnoNia.Text;
-using View = RalnoNia.Memory.View;
 
 namespace RalnoNia.Text;
 
@@ -100,7 +96,7 @@ public ref partial struct TextLayoutCursor
 		var keepLines = maxLines;
 		var lastLinePtr = Output->AllLines.GetPtr(keepLines - 1);
 
-		if (trunc.Mode != LineTruncationMode.Off)
+		if (trunc.Mode != LineTruncationMode.None)
 			AppendTruncationTerminator(lastLinePtr, effectiveMaxAdvance, in trunc);
 
 		var truncatedEndGlyphIndex = lastLinePtr->FirstGlyphIndex + lastLinePtr->GlyphCount;

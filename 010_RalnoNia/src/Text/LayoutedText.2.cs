@@ -1,0 +1,82 @@
+/*
+ * The data half of LayoutedText: the laid-out glyphs with their sources, the runs, bands and lines
+ * that slice them, the run properties the mesh takes, the extents the layout reached, and pointers
+ * into the shaped text (bidi levels, break opportunities) and the source string. Compute shapes the
+ * text anew when its version moved (with bidi levels), lays it out with DefaultLayout, then hands
+ * the run properties on and reorders right-to-left glyphs.
+ */
+using System.Runtime.CompilerServices;
+using RalnoNia.Memory;
+using RalnoNia.PlatformLayer.Optional.Text;
+
+namespace RalnoNia.Text;
+
+public unsafe partial struct LayoutedText
+{
+    public ArenaList<LayoutedGlyph> AllLayoutedGlyphs;
+    public ArenaList<GlyphSource> GlyphSources;
+    public ArenaList<LayoutedRun> AllRuns;
+    public ArenaList<Band> Bands;
+    public ArenaList<VisualLine> AllLines;
+    /// <summary>Indexed by input run (LayoutedRun.InputRunIndex).</summary>
+    public ArenaList<GlyphLayoutProperties> RunLayoutProperties;
+    public ArenaList<GlyphVisualProperties> RunVisualProperties;
+
+    public float XMin;
+    public float YMax;
+    public float MaxLineWidth;
+    public int WrapCount;
+    /// <summary>False while the layout stopped at a cross-axis limit before the last glyph.</summary>
+    public bool IsComplete;
+    public float LastPumpedCrossAxis;
+
+    private StringView* _sourceTextPtr;
+    private byte* _bidiLevelsPtr;
+    private long _bidiLevelsCount;
+    private BreakOpportunity* _breakOppsPtr;
+    private int _breakOppsCount;
+
+    public ref StringView SourceText => ref *_sourceTextPtr;
+
+    private void Compute(ref CrossPassTextLayout input, LayoutConstraint constraint, View<byte> bytes)
+    {
+        if (input.ShapeVersion != input.Version)
+        {
+            input.RebuildShapePerRun();
+            BidiResolver.Resolve((ShapedText*)Unsafe.AsPointer(ref input.Shaped), bytes.Ptr, input.NativeString.Encoding,
+                (ArenaList<byte>*)Unsafe.AsPointer(ref input.BidiTypeScratch), (ArenaList<int>*)Unsafe.AsPointer(ref input.BidiIntScratch));
+            input.ShapeVersion = input.Version;
+        }
+
+        AllLayoutedGlyphs.Reset();
+        GlyphSources.Reset();
+        AllRuns.Reset();
+        Bands.Reset();
+        AllLines.Reset();
+        XMin = YMax = MaxLineWidth = 0;
+        WrapCount = 0;
+        IsComplete = true;
+        LastPumpedCrossAxis = float.MaxValue;
+
+        ref var shaped = ref input.Shaped;
+        _bidiLevelsPtr = shaped.GlyphBidiLevels.Ptr;
+        _bidiLevelsCount = shaped.GlyphBidiLevels.Count;
+        _breakOppsPtr = shaped.BreakOpportunities.Ptr;
+        _breakOppsCount = (int)shaped.BreakOpportunities.Count;
+
+        var layoutInput = new LayoutTextInput
+        {
+            Shaped = (ShapedText*)Unsafe.AsPointer(ref shaped),
+            Context = input.BuildLayoutContext(),
+            Constraint = constraint,
+        };
+        DefaultLayout.Compute(&layoutInput, (LayoutedText*)Unsafe.AsPointer(ref this));
+
+        RunLayoutProperties.Reset();
+        RunLayoutProperties.AddRangeZeroed(input.Runs.Count);
+        for (int i = 0; i < shaped.Runs.Count; i++)
+            RunLayoutProperties[shaped.Runs.GetPtr(i)->InputRunIndex] = shaped.RunLayoutProperties[i];
+        BroadcastVisualAttributes(ref input);
+        ApplyBidiReorder();
+    }
+}
