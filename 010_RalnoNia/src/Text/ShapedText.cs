@@ -2,8 +2,6 @@ using RalnoNia.Memory;
 using System.Numerics;
 using System.Runtime.CompilerServices;
 using RalnoNia.Debugging;
-using RalnoNia.Platform;
-using RalnoNia.Platform.NativeFonts;
 
 namespace RalnoNia.Text;
 
@@ -16,6 +14,9 @@ public partial struct ShapedText
 	public ArenaList<GlyphLayoutProperties> RunLayoutProperties;
 	public ArenaList<GlyphVisualProperties> RunVisualProperties;
 	public ArenaList<byte> GlyphBidiLevels;
+	/// <summary>Set by the shaper: the font glyph that ends the text and whether what follows starts a word.</summary>
+	public int OutLastGlyphFontGid;
+	public bool OutWordStart;
 
 	public void Reset()
 	{

@@ -212,7 +212,7 @@ public unsafe ref partial struct TextLayoutCursor
 		long bandCount = Output->Bands.Count;
 		ApplyLineTruncation(ref lineCount, ref bandCount, constraint.MaxAdvance);
 
-		float width = float.IsFinite(constraint.MaxAdvance) ? constraint.MaxAdvance : Internal.MaxLineWidth;
+		float width = constraint.MaxAdvance < float.MaxValue ? constraint.MaxAdvance : Internal.MaxLineWidth;
 		var reader = Context.CreateLayoutPropertyReader();
 		float xMin = float.MaxValue;
 		for (int i = 0; i < bandCount; i++)
