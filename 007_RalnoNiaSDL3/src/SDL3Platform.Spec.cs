@@ -1,6 +1,6 @@
 /*
  * The platform function table this layer hands to RalnoNiaCore.Init: every texture, font and
- * resource function of PlatformApis.
+ * resource function of PlatformApis, and the clipboard.
  */
 using RalnoNia.PlatformLayer;
 
@@ -12,6 +12,9 @@ public static partial class SDL3Platform
     {
         return new PlatformSpec
         {
+            Clipboard_ReadText = &ReadClipboardText,
+            Clipboard_WriteText = &WriteClipboardText,
+            Clipboard_HasText = &CheckHasClipboardText,
             Tex_CreateTexture = &PlatformApis.Tex_CreateTexture,
             Tex_LoadTextureFromResourceIdentifier = &PlatformApis.Tex_LoadTextureFromResourceIdentifier,
             Tex_LoadTextureFromEncodedBytes = &PlatformApis.Tex_LoadTextureFromEncodedBytes,

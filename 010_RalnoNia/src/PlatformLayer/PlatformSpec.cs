@@ -46,6 +46,9 @@ namespace RalnoNia.PlatformLayer
 
         public delegate*<AllocationContext, string, out View<byte>, bool> Resource_TryLoadBytesFromResourceIdentifier;
         public delegate*<AllocationContext, string, out View<char>, bool> Resource_TryLoadStringFromResourceIdentifier;
+        public delegate*<ScratchArena, StringView> Clipboard_ReadText;
+        public delegate*<StringView, bool> Clipboard_WriteText;
+        public delegate*<bool> Clipboard_HasText;
     }
 
     public static unsafe partial class Platform

@@ -38,6 +38,35 @@ public unsafe partial struct LayoutedText
 
     public ref StringView SourceText => ref *_sourceTextPtr;
 
+    /// <summary>
+    /// The next boundary of the kind from a logical position in the direction (+1 or -1): past the
+    /// cluster, past the word and the whitespace after it (or back over whitespace, then the word),
+    /// or past the sentence.
+    /// </summary>
+    public long QueryTextBoundary(long fromLogicalPos, int direction, RalnoNia.PlatformLayer.TextBoundaryKind kind)
+    {
+        long count = AllLayoutedGlyphs.Count;
+        switch (kind)
+        {
+            case RalnoNia.PlatformLayer.TextBoundaryKind.Grapheme:
+                return direction > 0 ? NextClusterBoundary(fromLogicalPos) : PrevClusterBoundary(fromLogicalPos);
+            case RalnoNia.PlatformLayer.TextBoundaryKind.Sentence:
+                return QuerySentenceBoundaryBuiltin(fromLogicalPos, direction);
+        }
+        long i = fromLogicalPos;
+        if (direction > 0)
+        {
+            while (i < count && (GetGlyphBreakFlags(i) & BreakFlags.Whitespace) == 0) i++;
+            while (i < count && (GetGlyphBreakFlags(i) & BreakFlags.Whitespace) != 0) i++;
+        }
+        else
+        {
+            while (i > 0 && (GetGlyphBreakFlags(i - 1) & BreakFlags.Whitespace) != 0) i--;
+            while (i > 0 && (GetGlyphBreakFlags(i - 1) & BreakFlags.Whitespace) == 0) i--;
+        }
+        return i;
+    }
+
     private void Compute(ref CrossPassTextLayout input, LayoutConstraint constraint, View<byte> bytes)
     {
         if (input.ShapeVersion != input.Version)
