@@ -21,6 +21,26 @@ public struct GlyphEmit
     /// </summary>
     public GlyphEmitKind Kind;
 
+    /// <summary>
+    /// The transform of a glyph quad at pos with size: the axis-aligned rect, then the affine
+    /// matrix, or placed at the custom map of its position, or the custom matrix map's own result.
+    /// </summary>
+    public readonly unsafe Matrix4x4 ApplyMatrix(Vector2 pos, Vector2 size)
+    {
+        switch (Kind)
+        {
+            case GlyphEmitKind.Affine:
+                return GlyphRect.AxisAlignedRect(pos.X, pos.Y, size.X, size.Y) * Affine;
+            case GlyphEmitKind.Custom:
+                var p = CustomMap(pos, CustomState);
+                return GlyphRect.AxisAlignedRect(p.X, p.Y, size.X, size.Y);
+            case GlyphEmitKind.CustomMatrix:
+                return CustomMatrixMap(pos, size, CustomState);
+            default:
+                return GlyphRect.AxisAlignedRect(pos.X, pos.Y, size.X, size.Y);
+        }
+    }
+
     public static GlyphEmit Identity()
     {
         return new GlyphEmit { Kind = GlyphEmitKind.Identity };

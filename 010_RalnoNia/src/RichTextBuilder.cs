@@ -15,6 +15,9 @@ namespace RalnoNia;
 
 public ref partial struct RichTextBuilder
 {
+    public string String;
+    public InternalData Internal;
+
     // --- Typed property controls ---
 
     public unsafe void SetColor(PgColor color)
@@ -145,8 +148,11 @@ public ref partial struct RichTextBuilder
     }
 
     // --- Backend ---
-    public struct InternalData
+    public unsafe struct InternalData
     {
+        public Gui Gui;
+        public CrossPassTextLayout* CrossPassLayout;
+
         /// <summary>
         /// Lays out the builder's string against the node and returns it packaged for drawing; the
         /// cross-pass layout passes from the builder to the result.

@@ -11,6 +11,9 @@ namespace RalnoNia;
 /// </summary>
 public ref partial struct StorageString
 {
+    public StorageList<byte> ByteList;
+    public TextEncoding Encoding;
+
     /// <summary>
     ///     Number of bytes stored, NOT Number of characters or codepoints.
     /// </summary>

@@ -1,6 +1,5 @@
 using System;
 using System.Numerics;
-using RalnoNia.Api;
 using RalnoNia.Memory;
 using RalnoNia.Text;
 
@@ -18,9 +17,21 @@ public static partial class TextDrawingExtensions
     /// </summary>
     public static void DrawSelectableText(this Gui gui, ref TextLayoutDataLayouted text)
     {
-        var interactable = gui.GetInteractable(text.LayoutNode)
+        var interactable = text.LayoutNode.GetInteractable()
             .MakeFocusable(gui.Config.DefaultRequestFocusInteraction, FocusReason.Interact);
         gui.DrawSelectableText(ref text, interactable, Interactions.PointerDown);
+    }
+
+    /// <summary>
+    /// Draws the text; while the interactable has focus, carets and selections follow the mouse and
+    /// keys and the selection can be copied, but the text itself is never changed.
+    /// </summary>
+    public static void DrawSelectableText(this Gui gui, ref TextLayoutDataLayouted text, Interactable interactable, Interactions takeFocusInteractions)
+    {
+        interactable.MakeFocusable(takeFocusInteractions, FocusReason.Interact);
+        gui.DrawText(ref text.TextData);
+        if (interactable.HasFocus())
+            gui.GetTextEditor(interactable, ref text).HandleTextEditing();
     }
 
     /// <summary>
@@ -826,7 +837,7 @@ public static partial class TextDrawingExtensions
     /// </summary>
     public static unsafe void DrawText(this Gui gui, ref TextLayoutData text, GlyphEmit xform)
     {
-        if (xform.Kind == GlyphEmitKind.Default)
+        if (xform.Kind == GlyphEmitKind.Identity)
         {
             gui.DrawText(ref text);
             return;
@@ -993,7 +1004,7 @@ public static partial class TextDrawingExtensions
     /// text layout as its user data.
     /// </summary>
     public static unsafe void SetNodeContentSizeDelegate(
-        Gui gui,
+        this Gui gui,
         LayoutNode node,
         CrossPassTextLayout* textManager)
     {

@@ -64,6 +64,24 @@ public partial struct CrossPassTextLayout
     public int BrokenLayoutVersion;
     public ArenaList<ConstraintOutputEntry> Outputs;
 
+    /// <summary>Appends a layout property delta; a change from the delta last kept in its slot makes the layout dirty.</summary>
+    public unsafe void AddPropertyDelta(in TextLayoutPropertyDelta delta)
+    {
+        var slot = LayoutPropertyDeltas.AddRangePtr(1);
+        if (delta != *slot)
+            IsDirty = true;
+        *slot = delta;
+    }
+
+    /// <summary>Appends a visual property delta; a change from the delta last kept in its slot makes the visuals dirty.</summary>
+    public unsafe void AddVisualPropertyDelta(in TextVisualPropertyDelta delta)
+    {
+        var slot = VisualPropertyDeltas.AddRangePtr(1);
+        if (delta != *slot)
+            IsVisualDirty = true;
+        *slot = delta;
+    }
+
     /// <summary>
     /// Shapes one byte span of an input run anew (into ShapeScratch) and appends it to Shaped,
     /// noting the glyph that ends it and whether the next span starts a word.

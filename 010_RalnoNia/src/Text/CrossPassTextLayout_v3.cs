@@ -2,7 +2,6 @@ using System.Numerics;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using RalnoNia.Memory;
-using RalnoNia.Mathematics;
 using RalnoNia;
 using static RalnoNia.Text.ShapedText;
 using static RalnoNia.Text.ShapedRun;
