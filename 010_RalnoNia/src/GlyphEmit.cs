@@ -30,15 +30,17 @@ public struct GlyphEmit
         switch (Kind)
         {
             case GlyphEmitKind.Affine:
-                return GlyphRect.AxisAlignedRect(pos.X, pos.Y, size.X, size.Y) * Affine;
+                return Rect(pos, size) * Affine;
             case GlyphEmitKind.Custom:
-                var p = CustomMap(pos, CustomState);
-                return GlyphRect.AxisAlignedRect(p.X, p.Y, size.X, size.Y);
+                return Rect(CustomMap(pos, CustomState), size);
             case GlyphEmitKind.CustomMatrix:
                 return CustomMatrixMap(pos, size, CustomState);
             default:
-                return GlyphRect.AxisAlignedRect(pos.X, pos.Y, size.X, size.Y);
+                return Rect(pos, size);
         }
+
+        static Matrix4x4 Rect(Vector2 pos, Vector2 size) =>
+            Matrix4x4.Identity with { M11 = size.X, M22 = size.Y, M41 = pos.X, M42 = pos.Y };
     }
 
     public static GlyphEmit Identity()
