@@ -17,7 +17,7 @@ internal class DecimalControl : IControl
         var control = GuiControls.NumberField(gui, value, context.Errors, 200, context.ReadOnly);
         control.LayoutNode.MinWidth((Size)0);
         if (context.Focus)
-            control.ValueInteractable.RequestFocus();
+            control.ValueInteractable.RequestFocus(FocusReason.Navigation);
         if (control.Changed && !context.ReadOnly)
         {
             session.SetDecimalFldValue(objId, context.Field.Id, control.Value);
@@ -30,6 +30,6 @@ internal class DecimalControl : IControl
     public void DrawSearchFilter(Gui gui, FieldDefinition field, object filter)
     {
         SearchFilterControls.DrawRangeFilter(gui, (RangeSearchFilter<decimal>)filter,
-            (g, value) => GuiControls.NumberField(g, value, [], width: 80));
+            (g, value) => GuiControls.NumberField(g, value, [], minWidth: 80));
     }
 }

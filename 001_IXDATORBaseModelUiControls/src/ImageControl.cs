@@ -5,6 +5,7 @@ using IXDATOR.Ui;
 using IXDATOR.Ui.Controls;
 using IXDATOR.Ui.Host;
 using RalnoNia;
+using RalnoNia.Internal;
 
 namespace IXDATOR.BaseModel.Ui.Controls;
 
@@ -45,7 +46,7 @@ internal class ImageControl : IControl
 
         using (gui.Node(Size.Expand()).Enter())
         {
-            var interactable = gui.GetInteractable();
+            var interactable = gui.CurrentNode.GetInteractable();
             interactable.OnClick(MouseButtons.Left);
 
             var rect = gui.CurrentNode.Rect;

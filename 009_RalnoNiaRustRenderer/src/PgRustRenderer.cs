@@ -11,8 +11,8 @@ namespace RalnoNia.RustRenderer;
 
 public sealed unsafe partial class PgRustRenderer : IDisposable
 {
-    public PgVertexFragmentShaderRenderer Core = null!;
-    public PgBackendRenderTarget Target = null!;
+    public PgVertexFragmentShaderRenderer Core;
+    public PgBackendRenderTarget Target;
     public nint Native;
     public PgRustRecorder* Recorder;
     public uint FrameVersion;

@@ -12,6 +12,7 @@ namespace RalnoNia
         public InteractableData* DataPtr;
 
         public PgRect Rect => DataPtr->Rect;
+        public TagId Id => DataPtr->Id;
     }
 
     public unsafe partial struct FocusNavigationScope
@@ -32,6 +33,7 @@ namespace RalnoNia
         public ref System.Numerics.Vector2 TargetScrollPosition => ref DataPtr->TargetScrollPosition;
         public ref System.Numerics.Vector2 CurrentScrollPosition => ref DataPtr->CurrentScrollPosition;
         public ref ScrollSource LastScrollSource => ref DataPtr->LastScrollSource;
+        public ref ScrollViewArgs Args => ref DataPtr->Args;
     }
 
     public unsafe partial struct StorageList<T>
@@ -39,7 +41,7 @@ namespace RalnoNia
         /// <summary>
         /// Points at the storage slot that holds the pointer to the list's data.
         /// </summary>
-        public void* DataPtr;
+        public Storage.StorageListData** DataPtr;
     }
 }
 
@@ -58,10 +60,13 @@ namespace RalnoNia.PlatformLayer
         public FrameDataSwapBufferData* DataPtr;
 
         /// <summary>The buffer the gui writes its next frame into.</summary>
-        public FrameDataBuffer LatestTarget => DataPtr->LatestTarget;
+        public ref FrameDataBuffer LatestTarget => ref DataPtr->LatestTarget;
 
         /// <summary>The buffer that holds the frame before.</summary>
-        public FrameDataBuffer PreviousTarget => DataPtr->PreviousTarget;
+        public ref FrameDataBuffer PreviousTarget => ref DataPtr->PreviousTarget;
+
+        /// <summary>The latest frame has not been rendered since it was swapped in.</summary>
+        public bool ChangeDetected => !DataPtr->RenderedSinceLastSwap;
 
         public static FrameDataSwapBuffer Create(AllocationContext allocationContext)
         {

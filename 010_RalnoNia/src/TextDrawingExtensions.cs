@@ -1004,7 +1004,7 @@ public static partial class TextDrawingExtensions
     /// text layout as its user data.
     /// </summary>
     public static unsafe void SetNodeContentSizeDelegate(
-        this Gui gui,
+        Gui gui,
         LayoutNode node,
         CrossPassTextLayout* textManager)
     {

@@ -134,7 +134,7 @@ public partial struct LineTruncation(int countMax, LineTruncationMode mode) : IE
 	/// <summary>The terminator's code unit at index; with no terminator set, an ellipsis.</summary>
 	public unsafe int GetTerminatorCodepoint(int index) => TerminatorLength > 0 ? Terminator[index] : '\u2026';
 
-	public unsafe bool Equals(LineTruncation other)
+	public readonly unsafe bool Equals(LineTruncation other)
 	{
 		if (CountMax != other.CountMax || Mode != other.Mode || TerminatorLength != other.TerminatorLength) return false;
 		for (int i = 0; i < TerminatorLength; i++)
@@ -142,7 +142,7 @@ public partial struct LineTruncation(int countMax, LineTruncationMode mode) : IE
 		return true;
 	}
 
-	public override int GetHashCode() => HashCode.Combine(CountMax, Mode, TerminatorLength);
+	public override readonly int GetHashCode() => HashCode.Combine(CountMax, Mode, TerminatorLength);
 
 	public override bool Equals(object? obj)
 	{

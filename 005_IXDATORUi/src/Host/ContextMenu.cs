@@ -5,6 +5,7 @@ using IXDATOR.BaseModel.Entities;
 using IXDATOR.BaseModel.Values;
 using IXDATOR.Data.Model;
 using IXDATOR.Ui.Controls;
+using PerfTrace = IXDATOR.Data.PerfTrace;
 
 namespace IXDATOR.Ui.Host;
 
@@ -57,7 +58,7 @@ internal sealed class ContextMenu(ManagedGui managedGui)
         }
         
         var anyClickedAction = false;
-        using (popup.Enter(PopupPlacement.AtPoint(_position), Size.Fit, Size.Fit, PopupBehavior.AutoClose | PopupBehavior.CloseOnBlur))
+        using (popup.Enter(PopupPlacement.AtPoint(_position), Size.Fit, Size.Fit, PopupBehavior.CloseOnEscape | PopupBehavior.CloseOnClickOutside))
         {
             // fixed min width so short entries get a consistent menu,
             // without capping long entries (a long title just makes its row wider)

@@ -30,7 +30,11 @@ public unsafe struct ArenaList<T> : IDisposable where T : unmanaged
 
     public bool IsAllocated => DataPtr != null;
     public T* Ptr => DataPtr->Ptr;
-    public long Count => DataPtr->Count;
+    public long Count
+    {
+        get => DataPtr->Count;
+        set => SetCount(value);
+    }
     public AllocationContext AllocationContext => DataPtr->AllocationContext;
 
     public ref T this[long index] => ref *GetPtr(index);
@@ -44,6 +48,8 @@ public unsafe struct ArenaList<T> : IDisposable where T : unmanaged
     public T* GetContentPtr() => DataPtr->Ptr;
 
     public View<T> AsView() => new(DataPtr->Ptr, DataPtr->Count);
+
+    public Span<T> AsSpan() => new(DataPtr->Ptr, checked((int)DataPtr->Count));
 
     public void EnsureCapacity(long capacity)
     {
@@ -86,9 +92,25 @@ public unsafe struct ArenaList<T> : IDisposable where T : unmanaged
         return ptr;
     }
 
-    public void AddRange(T* values, long count)
+    public void AddRange(T* values, long count) => AddRange(new View<T>(values, count));
+
+    /// <summary>Adds copies of the values, which may lie in this list, and returns the added items.</summary>
+    public View<T> AddRange(View<T> values)
     {
-        UnsafeUtils.CopyBlockUnaligned(AddRangePtr(count), values, count * sizeof(T));
+        long offset = values.Ptr - DataPtr->Ptr;
+        bool inside = offset >= 0 && offset < DataPtr->Count;
+        var added = AddRangePtr(values.Count);
+        UnsafeUtils.CopyBlockUnaligned(added, inside ? DataPtr->Ptr + offset : values.Ptr, values.Count * sizeof(T));
+        return new(added, values.Count);
+    }
+
+    /// <summary>Adds count items whose memory is left as it is and returns them for the caller to fill.</summary>
+    public View<T> AddRange(long count) => new(AddRangePtr(count), count);
+
+    public T* InsertZeroed(long index)
+    {
+        Insert(index, default);
+        return DataPtr->Ptr + index;
     }
 
     public void Insert(long index, in T value)
@@ -107,6 +129,18 @@ public unsafe struct ArenaList<T> : IDisposable where T : unmanaged
         var moved = (DataPtr->Count - index - 1) * sizeof(T);
         Buffer.MemoryCopy(ptr + 1, ptr, moved, moved);
         DataPtr->Count--;
+    }
+
+    public T Pop()
+    {
+        PgDebug.RuntimeAssert(DataPtr->Count > 0);
+        return DataPtr->Ptr[--DataPtr->Count];
+    }
+
+    public View<T> Slice(long start, long count)
+    {
+        PgDebug.RuntimeAssert(start >= 0 && count >= 0 && start + count <= DataPtr->Count);
+        return new View<T>(DataPtr->Ptr + start, count);
     }
 
     public void SwapWithLastAndPop(long index)
@@ -139,5 +173,16 @@ public unsafe struct ArenaList<T> : IDisposable where T : unmanaged
         DataPtr = null;
     }
 
-    public View<T>.RefIterator GetEnumerator() => AsView().GetEnumerator();
+    public Enumerator GetEnumerator() => new() { CurrentPtr = DataPtr->Ptr - 1, End = DataPtr->Ptr + DataPtr->Count };
+
+    /// <summary>Walks the items; Current points at the item.</summary>
+    public struct Enumerator
+    {
+        public T* CurrentPtr;
+        public T* End;
+
+        public T* Current => CurrentPtr;
+
+        public bool MoveNext() => ++CurrentPtr < End;
+    }
 }
