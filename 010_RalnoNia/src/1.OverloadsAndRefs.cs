@@ -343,7 +343,7 @@ public partial struct StyleSheet
 			return peeked;
 		}
 		[MethodImpl(MethodImplOptions.AggressiveOptimization)]
-		public ReadOnlySpan<char> Advance(int amount)
+		public ReadOnlySpan<char> Advance(int amount = 1)
 		{
 			ReadOnlySpan<char> advanced;
 			// Clamps the move to the end of the text, so advancing too far stops there instead of

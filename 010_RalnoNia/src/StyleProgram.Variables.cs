@@ -16,9 +16,9 @@ public partial struct StyleProgram
         StyleSheet styleSheet,
         GuiStyleData* style,
         ConditionalStyleModifier modifier,
-        ContextVariableFlags disallowedContextDependencies,
-        IssueContext issueContext,
-        StyleFlags property)
+        ContextVariableFlags disallowedContextDependencies = ContextVariableFlags.None,
+        IssueContext issueContext = default,
+        StyleFlags property = StyleFlags.None)
     {
         if (Ptr == null || AllVariableReads.Ptr == null)
             return;

@@ -172,7 +172,7 @@ public unsafe partial struct StyleSheet
                         value->UnionData.A = left;
                         value->UnionData.B = result;
                     }
-                    else if (ParseValueExpression(ref reader, out exprResult, precedence, false))
+                    else if (ParseValueExpression(ref reader, out var exprResult, precedence, false))
                     {
                         var type = exprResult.GetExprType();
                         if (type == StyleVariableDataType.Float ||

@@ -985,7 +985,7 @@ public unsafe partial struct StyleSheet : IDisposable
         }
 
         public static bool ParseValueExpression(ref Reader reader, out ValueExpressionParsingResult value,
-            int minPrecedence = 0, bool allowLoosePostDescriptors = true)
+            int minPrecedence = 0, bool allowLoosePostDescriptors = true, bool allowConstantFolding = true)
         {
             // Try to parse the left operand
             // if something fails, reset the state to try the next strategy

@@ -66,7 +66,7 @@ public unsafe partial struct BitFlagStorage
         return activeCount * (int)BytesPerFlag;
     }
 
-    public void CopyInto(ref BitFlagStorage other, bool allowDifferentBytesPerFlag)
+    public void CopyInto(ref BitFlagStorage other, bool allowDifferentBytesPerFlag = false)
     {
         PgDebug.RuntimeAssert(Ptr != null || ContainedFlags == 0, "Ptr != null || ContainedFlags == 0");
         PgDebug.RuntimeAssert(other.Ptr != null || other.ContainedFlags == 0, "other.Ptr != null || other.ContainedFlags == 0");

@@ -128,7 +128,7 @@ public partial struct ShapeStorage // The space that a top-level container node 
 		SdShapeData* data,
 		int shapeCount,
 		ref int index,
-		StyleSheet.Parser.ShapeExpressionInfo* firstExpression)
+		StyleSheet.Parser.ShapeExpressionInfo* firstExpression = null)
 	{
 		var newShape = data + index++;
 		*newShape = *shape;
