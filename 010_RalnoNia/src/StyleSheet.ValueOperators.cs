@@ -139,6 +139,8 @@ public unsafe partial struct StyleSheet
                 value = CreateNonExistentValue();
                 return true;
             }
+            if (reader.PeekSemantic(','))
+                ParseTupleTail(ref reader, value, start, out value);
             if (!reader.ExpectSemantic(')'))
                 value = CreateNonExistentValue();
             return true;
