@@ -1,0 +1,61 @@
+using RalnoNia;
+using RalnoNia.Memory;
+using Xunit;
+
+namespace IXDATOR.Tests;
+
+public unsafe class StyleSheetTests
+{
+    static string[] IssueTexts(StyleSheet sheet)
+    {
+        var issues = sheet.DataPtr->IssueContext.Ptr->Issues;
+        var texts = new string[issues.Count];
+        for (var i = 0; i < issues.Count; i++)
+            texts[i] = issues[i].MessageTitle.AsSpan().ToString();
+        return texts;
+    }
+
+    [Fact]
+    public void SelectorVariableAndHoverRuleParseAndAMatchingNodeGetsTheProperty()
+    {
+        RalnoNiaCore.isInitialized = 1;
+        var sheet = StyleSheet.CreateFromString("""
+            $accent = #FF0000FF;
+            button {
+                text-color = $accent;
+                :hover(0.2s) { text-color = #00FF00FF; }
+            }
+            """, "test.pss");
+        Assert.Empty(IssueTexts(sheet));
+        Assert.True(sheet.TryGetStyle((TagId)"button", out var style));
+        Assert.Equal(1, style.StylePtr->ConditionalModifiers.Count);
+        Assert.Equal(ConditionType.OnHover, style.StylePtr->ConditionalModifiers[0].Type);
+
+        var gui = Gui.Create(AllocationContext.GlobalContext, sheet);
+        PgColor color = default;
+        using var scratch = ScratchArena.Get();
+        gui.ProcessFrame(new ProcessFrameArgs
+        {
+            Rect = new PgRect(0, 0, 200, 100),
+            Scratch = scratch,
+            OnGui = g =>
+            {
+                using var entered = g.EnterStyledNode((TagId)"button");
+                color = g.State.TextColor;
+            },
+        });
+        gui.Dispose();
+
+        Assert.Equal(new PgColor(1, 0, 0, 1), color);
+    }
+
+    [Fact]
+    public void ASyntaxErrorIsReportedWithItsLineAndColumn()
+    {
+        var sheet = StyleSheet.CreateFromString("button {\n    text-color : red;\n}\n", "broken.pss");
+
+        var issue = Assert.Single(IssueTexts(sheet));
+        Assert.Contains("broken.pss(2,", issue);
+        Assert.Contains("Expected '='", issue);
+    }
+}
