@@ -21,6 +21,28 @@ public struct GlyphEmit
     /// </summary>
     public GlyphEmitKind Kind;
 
+    /// <summary>
+    /// The transform of a glyph quad at pos with size: the axis-aligned rect, then the affine
+    /// matrix, or placed at the custom map of its position, or the custom matrix map's own result.
+    /// </summary>
+    public readonly unsafe Matrix4x4 ApplyMatrix(Vector2 pos, Vector2 size)
+    {
+        switch (Kind)
+        {
+            case GlyphEmitKind.Affine:
+                return Rect(pos, size) * Affine;
+            case GlyphEmitKind.Custom:
+                return Rect(CustomMap(pos, CustomState), size);
+            case GlyphEmitKind.CustomMatrix:
+                return CustomMatrixMap(pos, size, CustomState);
+            default:
+                return Rect(pos, size);
+        }
+
+        static Matrix4x4 Rect(Vector2 pos, Vector2 size) =>
+            Matrix4x4.Identity with { M11 = size.X, M22 = size.Y, M41 = pos.X, M42 = pos.Y };
+    }
+
     public static GlyphEmit Identity()
     {
         return new GlyphEmit { Kind = GlyphEmitKind.Identity };

@@ -131,6 +131,9 @@ public partial struct LineTruncation(int countMax, LineTruncationMode mode) : IE
 		return TerminatorLength > 0 ? TerminatorLength : 1;
 	}
 
+	/// <summary>The terminator's code unit at index; with no terminator set, an ellipsis.</summary>
+	public unsafe int GetTerminatorCodepoint(int index) => TerminatorLength > 0 ? Terminator[index] : '\u2026';
+
 	public readonly unsafe bool Equals(LineTruncation other)
 	{
 		if (CountMax != other.CountMax || Mode != other.Mode || TerminatorLength != other.TerminatorLength) return false;

@@ -80,6 +80,13 @@ public static partial class DebuggerText
     menu.Open(gui);
   }
 
+  /// <summary>Hands the text to the platform's clipboard, where the platform has one.</summary>
+  private static unsafe void WriteToClipboard(StringView text)
+  {
+    if (PlatformLayer.Platform.Spec.Clipboard_WriteText != null)
+      PlatformLayer.Platform.Spec.Clipboard_WriteText(text);
+  }
+
   public static void DrawSelectableText(this Gui gui, string text) => gui.DrawCopyableText(text);
 
   public static void DrawSelectableText(this Gui gui, ReadOnlySpan<byte> utf8) => gui.DrawCopyableText(utf8);
