@@ -36,11 +36,12 @@ public unsafe class DebuggerTests
             });
             if (frame.ShouldProcessGuiFrame(userGui, out _))
                 userGui.ProcessFrame(new ProcessFrameArgs { Rect = rect, FrameBuffer = userBuffer.LatestTarget, Scratch = scratch, OnGui = onGui });
+            var requests = new PgDebuggerFrameRequests();
             frame.ProcessDebuggerFrame(new ProcessDebuggerFrameArgs
             {
                 DebuggerGui = debuggerGui,
                 DebuggerFrameBuffer = debuggerBuffer.LatestTarget,
-            }, out _);
+            }, ref requests);
         }
     }
 

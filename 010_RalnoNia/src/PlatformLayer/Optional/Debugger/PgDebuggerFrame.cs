@@ -34,7 +34,7 @@ public ref partial struct PgDebuggerFrame
         return true;
     }
 
-    public unsafe void ProcessDebuggerFrame(in ProcessDebuggerFrameArgs args, out PgDebuggerFrameRequests requests)
+    public unsafe void ProcessDebuggerFrame(in ProcessDebuggerFrameArgs args, ref PgDebuggerFrameRequests requests)
     {
         requests = PgDebuggerFrameRequests.None;
         if (!Debugger.IsAllocated() || IsProcessed)
