@@ -46,8 +46,6 @@ public unsafe partial struct DataScopeDebugger
         public Gui Inspected;
     }
 
-    delegate void RegionVisitor(RegionAllocator.Region* region);
-
     delegate void TempEntryVisitor(ValueEntryHeader* header, uint sizeWithFooter, int regionIndex, long offset);
 
     private readonly partial struct TempEntrySummary
