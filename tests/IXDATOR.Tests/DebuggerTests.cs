@@ -21,7 +21,7 @@ public unsafe class DebuggerTests
     // One host frame as 007's PgSdlHost runs it: the debugger frame, the user gui's frame when the
     // debugger lets it run, then the debugger's own frame over it.
     static void RunHostFrame(PgDebugger debugger, Gui userGui, Gui debuggerGui, FrameDataSwapBuffer userBuffer,
-        FrameDataSwapBuffer debuggerBuffer, Action<Gui> onGui)
+        FrameDataSwapBuffer debuggerBuffer, Action<Gui> onGui, Action? beforeDebuggerFrame = null)
     {
         using var scratch = ScratchArena.Get();
         var rect = new PgRect(0, 0, 800, 600);
@@ -36,6 +36,7 @@ public unsafe class DebuggerTests
             });
             if (frame.ShouldProcessGuiFrame(userGui, out _))
                 userGui.ProcessFrame(new ProcessFrameArgs { Rect = rect, FrameBuffer = userBuffer.LatestTarget, Scratch = scratch, OnGui = onGui });
+            beforeDebuggerFrame?.Invoke();
             var requests = new PgDebuggerFrameRequests();
             frame.ProcessDebuggerFrame(new ProcessDebuggerFrameArgs
             {
@@ -67,8 +68,8 @@ public unsafe class DebuggerTests
         RunHostFrame(debugger, userGui, debuggerGui, userBuffer, debuggerBuffer, onGui);
 
         // The tab keeps a selected node only while it is one of the rows it lists.
-        debugger.DataPtr->LayoutView.SelectedNodePtr = (nint)child.DataPtr;
-        RunHostFrame(debugger, userGui, debuggerGui, userBuffer, debuggerBuffer, onGui);
+        RunHostFrame(debugger, userGui, debuggerGui, userBuffer, debuggerBuffer, onGui,
+            () => debugger.DataPtr->LayoutView.SelectedNodePtr = (nint)child.DataPtr);
         Assert.Equal(userGui, debugger.DataPtr->LayoutView.InspectedGui);
         Assert.Equal((nint)child.DataPtr, debugger.DataPtr->LayoutView.SelectedNodePtr);
 
@@ -76,8 +77,8 @@ public unsafe class DebuggerTests
         LayoutNode foreign = default;
         using (var scratch = ScratchArena.Get())
             otherGui.ProcessFrame(new ProcessFrameArgs { Rect = new PgRect(0, 0, 100, 100), Scratch = scratch, OnGui = g => foreign = g.Node(Size.Pixels(10), Size.Pixels(10)) });
-        debugger.DataPtr->LayoutView.SelectedNodePtr = (nint)foreign.DataPtr;
-        RunHostFrame(debugger, userGui, debuggerGui, userBuffer, debuggerBuffer, onGui);
+        RunHostFrame(debugger, userGui, debuggerGui, userBuffer, debuggerBuffer, onGui,
+            () => debugger.DataPtr->LayoutView.SelectedNodePtr = (nint)foreign.DataPtr);
         Assert.Equal(0, debugger.DataPtr->LayoutView.SelectedNodePtr);
 
         debugger.Dispose();
