@@ -192,28 +192,6 @@ public partial struct StyleProgram
         return GetRecursiveContextDependencies(styleSheet, style, modifier, ref visitedVariables);
     }
 
-    /// <summary>
-    /// The program's own context dependencies and those of every variable it reads, resolved as
-    /// the program would resolve them; each variable is followed once.
-    /// </summary>
-    public unsafe ContextVariableFlags GetRecursiveContextDependencies(
-        StyleSheet styleSheet,
-        GuiStyleData* style,
-        ConditionalStyleModifier modifier,
-        ref ScratchList<nint> visitedVariables)
-    {
-        var flags = ContextDependencies;
-        for (int i = 0; i < AllVariableReads.Count; i++)
-        {
-            if (!TryResolveVariable(styleSheet, style, modifier, AllVariableReads[i].Name, out var variable, out _) ||
-                VisitedContains(ref visitedVariables, (nint)variable))
-                continue;
-            visitedVariables.Push((nint)variable);
-            flags |= variable->Program.GetRecursiveContextDependencies(styleSheet, style, modifier, ref visitedVariables);
-        }
-        return flags;
-    }
-
     public static bool VisitedContains(ref ScratchList<nint> visitedVariables, nint variablePtr)
     {
         foreach (var variable in visitedVariables)
