@@ -1,5 +1,6 @@
 using System.Numerics;
 using RalnoNia.PlatformLayer;
+using RalnoNia.PlatformLayer.Optional.Debugger;
 
 namespace RalnoNia;
 

@@ -61,6 +61,14 @@ public unsafe partial struct PgString : IEquatable<PgString>
             return new Span<char>(inline, (int)CharCount);
     }
 
+    /// <summary>The characters, copied into the scratch arena so they outlive this value.</summary>
+    public Span<char> GetSpan(ScratchArena scratch)
+    {
+        var copy = scratch.PushArray<char>((int)CharCount);
+        AsSpan().CopyTo(copy.AsSpan());
+        return copy.AsSpan();
+    }
+
     public PgString CreateCopy(AllocationContext allocationContext)
     {
         // Inline text lives inside the struct itself, so returning this already copies it.

@@ -92,6 +92,13 @@ public unsafe struct ArenaList<T> : IDisposable where T : unmanaged
         return ptr;
     }
 
+    public View<T> AddRangeZeroed(long count)
+    {
+        var ptr = AddRangePtr(count);
+        new Span<T>(ptr, checked((int)count)).Clear();
+        return new View<T>(ptr, count);
+    }
+
     public void AddRange(T* values, long count) => AddRange(new View<T>(values, count));
 
     /// <summary>Adds copies of the values, which may lie in this list, and returns the added items.</summary>
