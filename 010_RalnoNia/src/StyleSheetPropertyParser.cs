@@ -119,7 +119,7 @@ public partial struct StyleSheet
                     value = new Size { Type = SizeMode.Pixels,                   Value = expr.ConstantData.Int };
                     break;
                 case StyleVariableDataType.Bool:
-                case StyleVariableDataType.Vec3:
+                case StyleVariableDataType.Vector3:
                 default:
                     reader.LogErrorAtPositionFromTo($"Unexpected size property expression type '{expr.GetExprType()}'. Valid size expression are, for example: expand, expand 1, ratio 1, 100%, 100px, or a float or int expression.", start, reader.Pos);
                     value = default;
@@ -153,7 +153,7 @@ public partial struct StyleSheet
                     value = new Margin { Type = MarginMode.Pixels, Value = expr.ConstantData.Int };
                     break;
                 case StyleVariableDataType.Bool:
-                case StyleVariableDataType.Vec3:
+                case StyleVariableDataType.Vector3:
                 default:
                     reader.LogErrorAtPositionFromTo($"Unexpected margin property expression type '{expr.GetExprType()}'. Valid margin expression are, for example: expand, expand 1, 100%, 100px, or a float or int expression.", start, reader.Pos);
                     value = default;
@@ -186,7 +186,7 @@ public partial struct StyleSheet
                     value = new Padding { Type = PaddingMode.Pixels, Value = expr.ConstantData.Int };
                     break;
                 case StyleVariableDataType.Bool:
-                case StyleVariableDataType.Vec3:
+                case StyleVariableDataType.Vector3:
                 default:
                     reader.LogErrorAtPositionFromTo($"Unexpected padding property expression type '{expr.GetExprType()}'. Valid padding expression are, for example: 100%, 100px, or a float or int expression.", start, reader.Pos);
                     value = default;
@@ -219,7 +219,7 @@ public partial struct StyleSheet
                     value = new Offset { Type = OffsetMode.Pixels, Value = expr.ConstantData.Int };
                     break;
                 case StyleVariableDataType.Bool:
-                case StyleVariableDataType.Vec3:
+                case StyleVariableDataType.Vector3:
                 default:
                     reader.LogErrorAtPositionFromTo($"Unexpected offset property expression type '{expr.GetExprType()}'. Valid offset expression are, for example: 100%, 100px, or a float or int expression.", start, reader.Pos);
                     value = default;
@@ -252,7 +252,7 @@ public partial struct StyleSheet
                     value = new Gap { Type = GapMode.Pixels, Value = expr.ConstantData.Int };
                     break;
                 case StyleVariableDataType.Bool:
-                case StyleVariableDataType.Vec3:
+                case StyleVariableDataType.Vector3:
                 default:
                     reader.LogErrorAtPositionFromTo($"Unexpected gap property expression type '{expr.GetExprType()}'. Valid gap expression are, for example: expand, expand 1, 100%, 100px, or a float or int expression.", start, reader.Pos);
                     value = default;

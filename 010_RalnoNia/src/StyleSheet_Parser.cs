@@ -12,7 +12,7 @@ namespace RalnoNia;
 
 partial struct StyleSheet
 {
-    public static partial class Parser
+    public static unsafe partial class Parser
     {
         public static bool ParseRelativePosPropertyValue(ref StyleSheet.Reader reader, StyleFlags property, out RelativePos value)
         {
