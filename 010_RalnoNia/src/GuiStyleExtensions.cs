@@ -233,6 +233,46 @@ public static partial class GuiStyleExtensions
     }
     
     /// <summary>
+    /// EnterStyledNode with a given interactable and modifiers: the tag is pushed with the
+    /// modifiers and stays pushed while the caller works inside the entered scope.
+    /// </summary>
+    public static unsafe EnteredLayoutNodeScopeStyle EnterStyledNode(this Gui gui, TagId tagId, LayoutNode node, Interactable interactable, ReadOnlySpan<TagId> modifiers)
+    {
+        EnteredLayoutNodeScopeStyle entered = new()
+        {
+            LayoutNodeScope = node.Enter(),
+            ContentPercentage = 1.0f,
+            Interactable = interactable,
+            Style = null
+        };
+        gui.InternalData.SelectorSystem.PushTag(interactable, tagId, in modifiers);
+        if (StyleSheet.Internal.TryGetCompositeStyle(gui, tagId, out entered.Style))
+            GuiStyleData.Apply(gui.StyleSheet, entered.Style, gui, node, interactable, modifiers, out entered.ContentPercentage);
+        return entered;
+    }
+
+    /// <summary>
+    /// EnterStyledNode with the caller's variables set on the style before it is applied.
+    /// </summary>
+    public static unsafe EnteredLayoutNodeScopeStyle EnterStyle(this Gui gui, TagId tagId, LayoutNode node, Interactable interactable, Span<StyleVariable> variables)
+    {
+        EnteredLayoutNodeScopeStyle entered = new()
+        {
+            LayoutNodeScope = node.Enter(),
+            ContentPercentage = 1.0f,
+            Interactable = interactable,
+            Style = null
+        };
+        gui.InternalData.SelectorSystem.PushTag(interactable, tagId);
+        if (StyleSheet.Internal.TryGetCompositeStyle(gui, tagId, out entered.Style))
+        {
+            entered.Style->Variables.SetVariables(variables, gui.Storage.Scratch, out _);
+            GuiStyleData.Apply(gui.StyleSheet, entered.Style, gui, node, interactable, default, out entered.ContentPercentage);
+        }
+        return entered;
+    }
+
+    /// <summary>
     /// General form of the condition helpers. The condition type and duration go straight to the
     /// style data, and the modifier it returns is the one the ConditionalStyleModifier setters
     /// below write into.

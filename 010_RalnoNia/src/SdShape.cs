@@ -17,6 +17,9 @@ public unsafe partial struct SdShape
         DataPtr = data;
     }
 
+    public static implicit operator SdShape(SdShapeData* data) => new(data);
+    public static implicit operator SdShapeData*(SdShape shape) => shape.DataPtr;
+
     private static SdShape New(in SdShapeData data)
     {
         return new SdShape(SdShapeAllocator.GetAllocator()->PushStruct(data));

@@ -11,6 +11,12 @@ namespace RalnoNia;
 
 public partial struct StyleSheet
 {
+    /// <summary>Where a reader stands in its text.</summary>
+    public struct BufferedStringReader
+    {
+        public Reader.Position Pos;
+    }
+
     public unsafe ref partial struct Reader
     {
         public struct Position
@@ -20,10 +26,6 @@ public partial struct StyleSheet
             public int IndexOfLastLineStart;
         }
 
-        public struct InternalState
-        {
-            public Position Pos;
-        }
 
         public enum VariableLookupScope
         {
@@ -58,7 +60,8 @@ public partial struct StyleSheet
 
         public ReadOnlySpan<char> Text;
         public ReadOnlySpan<char> SourceName;
-        public InternalState Internal;
+        public BufferedStringReader Internal;
+        public IssueContext IssueContext;
         public int IndexOfCachedSemanticTokenDistance;
         public int CachedSemanticTokenDistance;
         public ScratchArena ScratchArena;
@@ -245,6 +248,8 @@ public partial struct StyleSheet
                 text.Append(" (in macro expansion '").Append(GetMacroStackString()).Append("')");
             if (StyleSheet.DataPtr != null && StyleSheet.DataPtr->IssueContext.Ptr != null)
                 StyleSheet.DataPtr->IssueContext.AddIssue(kind, text.ToString(), out _);
+            else if (IssueContext.Ptr != null)
+                IssueContext.AddIssue(kind, text.ToString(), out _);
             else
                 Issues.LogError(text.ToString());
         }

@@ -16,7 +16,7 @@ public unsafe partial struct StylePropertyProgramStorage
         StyleFlags remainingProperties = properties;
         while (remainingProperties != StyleFlags.None)
         {
-            StyleFlags flag = remainingProperties & (StyleFlags)(-(ulong)remainingProperties);
+            StyleFlags flag = remainingProperties & (StyleFlags)(0 - (ulong)remainingProperties);
             
             StyleProgram programToSet;
             if (set)
@@ -73,7 +73,7 @@ public unsafe partial struct StylePropertyProgramStorage
         StyleFlags remainingProperties = properties;
         while (remainingProperties != StyleFlags.None)
         {
-            StyleFlags flag = remainingProperties & (StyleFlags)(-(ulong)remainingProperties);
+            StyleFlags flag = remainingProperties & (StyleFlags)(0 - (ulong)remainingProperties);
 
             for (int i = 0; i < Items.Count; i++)
             {

@@ -18,13 +18,13 @@ public unsafe partial struct StyleValueDataStorage
             Data = new BitFlagStorage(16, 0, allocationContext);
 
         Flags |= flag;
-        nuint index = Data.GetOrAddSlot(flagBits, lowerBitMask, bitCount);
+        nuint index = (nuint)Data.GetOrAddSlot(flagBits, lowerBitMask, bitCount);
         return ref Unsafe.AsRef<ValueData<T>>((void*)index);
     }
 
     public ref ValueData<T> Get_FromLowerBitMask<T>(ulong lowerBitMask) where T : unmanaged
     {
-        nuint index = Data.GetSlot(lowerBitMask);
+        nuint index = (nuint)Data.GetSlot(lowerBitMask);
         return ref Unsafe.AsRef<ValueData<T>>((void*)index);
     }
 }

@@ -72,7 +72,7 @@ public unsafe partial struct VariableStorage
             if (otherVariables.TryGetVariable(item->Name, out StyleVariableData* otherVariable))
             {
                 if (otherVariable->Type != item->Type)
-                    composite->IssueContext.AddIssue(IssueKind.Error, $"Error when copying variable '{item->Name}' of type '{item->Type}' into composite style for '{TagId.GetString(composite->Id)}'; a variable with that name already existed on the target style, but it had a different type, '{otherVariable->Type}'. The stylesheet parser should detect this case earlier, so if you got this error, something is very wrong.");
+                    composite->IssueContext.AddIssue(IssueKind.Error, $"Error when copying variable '{item->Name}' of type '{item->Type}' into composite style for '{TagId.GetString(composite->Id)}'; a variable with that name already existed on the target style, but it had a different type, '{otherVariable->Type}'. The stylesheet parser should detect this case earlier, so if you got this error, something is very wrong.", out _);
                 else
                 {
                     if (otherVariable->IsProgramControlled)
