@@ -102,7 +102,7 @@ public unsafe partial struct LayoutedText
         DefaultLayout.Compute(&layoutInput, (LayoutedText*)Unsafe.AsPointer(ref this));
 
         RunLayoutProperties.Reset();
-        RunLayoutProperties.AddRangeZeroed(input.Runs.Count);
+        new Span<GlyphLayoutProperties>(RunLayoutProperties.AddRangePtr(input.Runs.Count), (int)input.Runs.Count).Clear();
         for (int i = 0; i < shaped.Runs.Count; i++)
             RunLayoutProperties[shaped.Runs.GetPtr(i)->InputRunIndex] = shaped.RunLayoutProperties[i];
         BroadcastVisualAttributes(ref input);
