@@ -161,7 +161,8 @@ public unsafe partial struct DataScope
 	[InlineArray(2)]
 	public struct ChildLookupTreeStorage
 	{
-		private RedBlackTree<DataScope>.StorageColorBit First;
+		// A field of a type instantiated over DataScope would make DataScope fail to load.
+		private nint First;
 	}
 
 	public RedBlackTree<DataScope>* RB_ChildLookupTree =>

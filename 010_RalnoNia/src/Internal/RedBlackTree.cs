@@ -94,14 +94,6 @@ public unsafe struct RedBlackTree<T> where T : unmanaged, IComparable<T>
     public Node* Root;
     public int Count;
 
-    /// <summary>
-    /// Pointer-sized storage, so that a type can hold a tree of itself inline.
-    /// </summary>
-    public struct StorageColorBit
-    {
-        nint Value;
-    }
-
     public Iterator GetEnumerator() => new(Root);
 
     /// <summary>
