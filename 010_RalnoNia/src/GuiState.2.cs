@@ -112,6 +112,8 @@ public unsafe partial struct GuiState
 		ZIndexStack = ArenaList<int>.Create(ctx, 0);
 		ClipAreaStack = ArenaList<GuiClipArea>.Create(ctx, 0);
 		RequestedFrameIn = float.MaxValue;
+		// The input is read through the transform before the first pass resets the state.
+		Transform = GuiTransform.Default(gui);
 	}
 
 	public void Dispose()

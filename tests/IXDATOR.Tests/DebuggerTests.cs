@@ -49,7 +49,7 @@ public unsafe class DebuggerTests
     [Fact]
     public void LayoutTabListsTheInspectedGuisNodes()
     {
-        RalnoNiaCore.isInitialized = 1;
+        TestPlatform.Core();
         var allocator = AllocationContext.GlobalContext;
         var userGui = Gui.Create(allocator, default(StyleSheet));
         var debuggerGui = Gui.Create(allocator);
@@ -90,7 +90,7 @@ public unsafe class DebuggerTests
     [Fact]
     public void InputRecordingReplaysItsEventsIntoTheGui()
     {
-        RalnoNiaCore.isInitialized = 1;
+        TestPlatform.Core();
         var allocator = AllocationContext.GlobalContext;
         var userGui = Gui.Create(allocator, default(StyleSheet));
         var debugger = CreateDebugger(userGui);

@@ -10,17 +10,12 @@ namespace IXDATOR.Tests;
 /// <summary>A Gui with its frame buffer, driven frame by frame as a host drives it.</summary>
 sealed class TestGui : IDisposable
 {
-    static readonly object InitLock = new();
     public readonly Gui Gui;
     readonly FrameDataSwapBuffer _frames;
 
     public TestGui()
     {
-        lock (InitLock)
-        {
-            if (!RalnoNiaCore.IsInitialized())
-                unsafe { RalnoNiaCore.Init(default, null); }
-        }
+        TestPlatform.Core();
         Gui = Gui.Create(AllocationContext.GlobalContext, default(StyleSheet));
         _frames = FrameDataSwapBuffer.Create(AllocationContext.GlobalContext);
     }

@@ -17,7 +17,7 @@ public class HostTests
     static readonly Lazy<bool> Platform = new(() =>
     {
         SDL3Platform.Options.Flags = Sdl3PlatformFlags.CpuFirstFrames;
-        SDL3Platform.Init();
+        TestPlatform.Video();
         return true;
     });
 

@@ -9,25 +9,16 @@ public unsafe class LayoutTests
     // A frame runs passes until the layout stops moving; the rects read after it are the solved ones.
     static (PgRect fixedA, PgRect expand1, PgRect expand3) LayOutRow(float width)
     {
-        RalnoNiaCore.isInitialized = 1;
-        var gui = Gui.Create(AllocationContext.GlobalContext, default(StyleSheet));
+        using var test = new TestGui();
         LayoutNode a = default, e1 = default, e3 = default;
-        using var scratch = ScratchArena.Get();
-        gui.ProcessFrame(new ProcessFrameArgs
+        test.Frame(g =>
         {
-            Rect = new PgRect(0, 0, width, 100),
-            Scratch = scratch,
-            OnGui = g =>
-            {
-                var row = g.Node(Size.Expand(), Size.Pixels(20)).FlowX().Gap(10);
-                a = row.AppendNode(Size.Pixels(100), Size.Expand());
-                e1 = row.AppendNode(Size.Expand(1), Size.Expand());
-                e3 = row.AppendNode(Size.Expand(3), Size.Expand());
-            },
-        });
-        var result = (a.Rect, e1.Rect, e3.Rect);
-        gui.Dispose();
-        return result;
+            var row = g.Node(Size.Expand(), Size.Pixels(20)).FlowX().Gap(10);
+            a = row.AppendNode(Size.Pixels(100), Size.Expand());
+            e1 = row.AppendNode(Size.Expand(1), Size.Expand());
+            e3 = row.AppendNode(Size.Expand(3), Size.Expand());
+        }, width, 100);
+        return (a.Rect, e1.Rect, e3.Rect);
     }
 
     [Fact]

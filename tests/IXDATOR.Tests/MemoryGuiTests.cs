@@ -14,7 +14,7 @@ public unsafe class MemoryGuiTests
     [Fact]
     public void RegionAllocatorKeepsItemsAcrossPassesMergesOverflowAndReusesFreedRegions()
     {
-        RalnoNiaCore.isInitialized = 1;
+        TestPlatform.Core();
         var gui = Gui.Create(AllocationContext.GlobalContext, default(StyleSheet));
         var allocator = new RegionAllocator(gui, &FillWithAB, &CopyBytes, null, 32, 16);
         var region = allocator.GetNewRegion();
@@ -46,7 +46,7 @@ public unsafe class MemoryGuiTests
     [Fact]
     public void StorageListGrowthKeepsItsItemsAndTheValuesAfterIt()
     {
-        RalnoNiaCore.isInitialized = 1;
+        TestPlatform.Core();
         var gui = Gui.Create(AllocationContext.GlobalContext, default(StyleSheet));
         int[] targets = [1, 5, 5];
         var read = new List<int>();

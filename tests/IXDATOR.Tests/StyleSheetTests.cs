@@ -18,7 +18,7 @@ public unsafe class StyleSheetTests
     [Fact]
     public void SelectorVariableAndHoverRuleParseAndAMatchingNodeGetsTheProperty()
     {
-        RalnoNiaCore.isInitialized = 1;
+        TestPlatform.Core();
         var sheet = StyleSheet.CreateFromString("""
             $accent = #FF0000FF;
             button {
