@@ -132,9 +132,9 @@ public unsafe partial struct GuiState
 	/// </summary>
 	public void Reset()
 	{
-		ClipArea = GuiClipArea.FromRect(Gui.Rect, default, default, true);
-		BlendColor = PgColor.White;
 		Transform = GuiTransform.Default(Gui);
+		ClipArea = GuiClipArea.FromRect(Gui.Rect, Transform, default, true);
+		BlendColor = PgColor.White;
 		TextProperties = default;
 		TextProperties.Font = Gui.Config.DefaultFont;
 		TextProperties.FontSize = DefaultTextSize;

@@ -46,21 +46,15 @@ public unsafe class MemoryGuiTests
     [Fact]
     public void StorageListGrowthKeepsItsItemsAndTheValuesAfterIt()
     {
-        TestPlatform.Core();
-        var gui = Gui.Create(AllocationContext.GlobalContext, default(StyleSheet));
+        using var test = new TestGui();
         int[] targets = [1, 5, 5];
         var read = new List<int>();
         var value = 0;
         for (var frame = 0; frame < targets.Length; frame++)
         {
-            using var scratch = ScratchArena.Get();
             var target = targets[frame];
             var first = frame == 0;
-            gui.ProcessFrame(new ProcessFrameArgs
-            {
-                Rect = new PgRect(0, 0, 100, 100),
-                Scratch = scratch,
-                OnGui = g =>
+            test.Frame(g =>
                 {
                     var list = g.Storage.GetStorageList<int>(2);
                     while (list.Count < target)
@@ -77,12 +71,10 @@ public unsafe class MemoryGuiTests
                     value = stored;
                     read.Clear();
                     read.AddRange(list.AsSpan().ToArray());
-                },
-            });
+                }, 100, 100);
         }
 
         Assert.Equal(new[] { 0, 10, 20, 30, 40 }, read);
         Assert.Equal(42, value);
-        gui.Dispose();
     }
 }

@@ -149,7 +149,7 @@ public unsafe partial struct InteractableSystem
         {
             Gui = gui,
             CurrentTransform = GuiTransform.Default(gui),
-            CurrentClipRect = GuiClipArea.FromRect(gui.Rect, default, default, true),
+            CurrentClipRect = GuiClipArea.FromRect(gui.Rect, GuiTransform.Default(gui), default, true),
             AllActiveInputKeys = activeKeys,
         };
         prevState = -1;

@@ -26,6 +26,7 @@ public unsafe partial struct GuiInputRelay : IDisposable
 		ptr->InputQueue = ArenaQueue<InputEvent>.Create(allocator, 0);
 		ptr->PendingTextBytes = LinearChunkAllocator.Create(allocator, 64);
 		ptr->OnEventDispatched.Init(allocator);
+		ptr->InputEventFilters = ArenaList<InputEventFilter>.Create(allocator, 0);
 		ptr->FocusedGuiIndex = -1;
 		ptr->LatestMousePosition = Vector2.Zero;
 		GuiInputRelay relay = new GuiInputRelay { Ptr = ptr };
