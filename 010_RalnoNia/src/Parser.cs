@@ -46,6 +46,37 @@ public unsafe partial struct StyleSheet
             return false;
         }
 
+        /// <summary>
+        /// 'clear;' empties every style declared so far, 'clear tag;' the style of that tag; the
+        /// styles stay, so handles to them stay valid.
+        /// </summary>
+        public static bool ParseStyleClear(ref Reader reader)
+        {
+            reader.SkipToNextSemanticTokenOrFileEnd();
+            var start = reader.Pos;
+            if (!reader.EatIdentifierSemantic("clear"))
+                return false;
+
+            if (reader.EatSemantic(';'))
+            {
+                var enumerator = reader.StyleSheet.DataPtr->Styles.GetEnumerator();
+                while (enumerator.MoveNext())
+                    ((ArenaDictionary<int, GuiStyle>.Entry*)enumerator.Current)->Value.StylePtr->ClearAndFreeMemory_NotThreadSafe();
+                return true;
+            }
+
+            if (reader.TryReadIdentifierSemantic(out var tag) && reader.EatSemantic(';'))
+            {
+                if (reader.StyleSheet.TryGetStyle(TagId.FromString(tag), out var style))
+                    style.StylePtr->ClearAndFreeMemory_NotThreadSafe();
+                return true;
+            }
+
+            // A tag called 'clear' that starts a style declaration.
+            reader.SetPos(start);
+            return false;
+        }
+
         public static bool ParseStyleMacroDeclaration(ref Reader reader)
         {
             // @style name(args) = { Some.Style.Declaration { immense: yes; } }
