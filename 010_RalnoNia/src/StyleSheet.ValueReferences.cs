@@ -59,6 +59,7 @@ public unsafe partial struct StyleSheet
 
                 var macroReader = macro->BuildMacroTextAndMakeReader(ref reader, parameters);
                 var parsed = ParseValueExpression(ref macroReader, out value, 0, true);
+                reader.AnyErrorsLogged |= macroReader.AnyErrorsLogged;
                 macroReader.SkipToNextSemanticTokenOrFileEnd();
                 if (!parsed || !macroReader.IsAtEndOfFile)
                 {

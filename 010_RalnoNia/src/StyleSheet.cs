@@ -350,6 +350,9 @@ public unsafe partial struct StyleSheet : IDisposable
 
         public Macro* FindMacro(PgString name)
         {
+            if (!List.IsAllocated)
+                return null;
+
             for (int i = 0; i < List.Count; i++)
             {
                 Macro* macro = List.GetPtr(i);
@@ -364,6 +367,9 @@ public unsafe partial struct StyleSheet : IDisposable
 
         public Macro* FindMacro(ReadOnlySpan<char> name)
         {
+            if (!List.IsAllocated)
+                return null;
+
             for (int i = 0; i < List.Count; i++)
             {
                 Macro* macro = List.GetPtr(i);

@@ -58,4 +58,19 @@ public unsafe class StyleSheetTests
         Assert.Contains("broken.pss(2,", issue);
         Assert.Contains("Expected '='", issue);
     }
+
+    [Fact]
+    public void ConstantConditionsArrayReadsAndConstMacrosAreSettledWhileReadingAndARuntimeConditionIsReported()
+    {
+        var sheet = StyleSheet.CreateFromString("""
+            @const gap = [4, 8.5, 16][1];
+            $a = (2 > 1) ? @gap : 20;
+            $b = ($a >= 1) ? 1 : 2;
+            """, "conditions.pss");
+
+        Assert.True(sheet.DataPtr->Variables.TryGetVariable((TagId)"a", out var a));
+        Assert.Equal(8.5f, a->Value.Float);
+        var issue = Assert.Single(IssueTexts(sheet));
+        Assert.Contains("conditions.pss(3,", issue);
+    }
 }
