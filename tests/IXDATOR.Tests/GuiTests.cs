@@ -13,10 +13,10 @@ sealed class TestGui : IDisposable
     public readonly Gui Gui;
     readonly FrameDataSwapBuffer _frames;
 
-    public TestGui()
+    public TestGui(StyleSheet styleSheet = default)
     {
         TestPlatform.Core();
-        Gui = Gui.Create(AllocationContext.GlobalContext, default(StyleSheet));
+        Gui = Gui.Create(AllocationContext.GlobalContext, styleSheet);
         _frames = FrameDataSwapBuffer.Create(AllocationContext.GlobalContext);
     }
 

@@ -31,20 +31,13 @@ public unsafe class StyleSheetTests
         Assert.Equal(1, style.StylePtr->ConditionalModifiers.Count);
         Assert.Equal(ConditionType.OnHover, style.StylePtr->ConditionalModifiers[0].Type);
 
-        var gui = Gui.Create(AllocationContext.GlobalContext, sheet);
+        using var test = new TestGui(sheet);
         PgColor color = default;
-        using var scratch = ScratchArena.Get();
-        gui.ProcessFrame(new ProcessFrameArgs
+        test.Frame(g =>
         {
-            Rect = new PgRect(0, 0, 200, 100),
-            Scratch = scratch,
-            OnGui = g =>
-            {
-                using var entered = g.EnterStyledNode((TagId)"button");
-                color = g.State.TextColor;
-            },
-        });
-        gui.Dispose();
+            using var entered = g.EnterStyledNode((TagId)"button");
+            color = g.State.TextColor;
+        }, 200, 100);
 
         Assert.Equal(new PgColor(1, 0, 0, 1), color);
     }
