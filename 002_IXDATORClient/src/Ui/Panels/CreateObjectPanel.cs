@@ -6,12 +6,9 @@ using IXDATOR.Data.Model;
 using IXDATOR.Ui;
 using IXDATOR.Ui.Controls;
 using IXDATOR.Ui.Host;
-using IXDATOR.Ui.State;
 using RalnoNia;
 using IXDATOR.Client.Ui.Panels.Objects;
 using IXDATOR.Data.DatabaseLayer;
-using IXDATOR.Data.QueryModel;
-using IXDATOR.Ui.Widgets;
 using static IXDATOR.Ui.Controls.GuiControls;
 
 namespace IXDATOR.Client.Ui.Panels;
@@ -60,7 +57,7 @@ class CreateObjectPanel : IPanel, IDisposable
         gui.State.IsFirstPassThisFrame();
         _objDetailLayout.Draw(gui);
 
-        using(gui.FlowX().Gap(8f).Enter())
+        using(gui.Node().FlowX().Gap(8f).Enter())
         {
             if (_objDetailLayout.IsEditMode)
             {

@@ -33,8 +33,8 @@ internal class ObjectDetailPanel : IPanel
 
     public string GetIcon()
     {
-        var (_, obj) = _clientState.ClientObjStore.GetObjByGuid(ObjId);
-        return obj?.GetEntityDefinition().IconName ?? Icons.Default;
+        var (state, obj) = _clientState.ClientObjStore.GetObjByGuid(ObjId);
+        return state == State.Found ? obj.GetEntityDefinition().IconName : Icons.Default;
     }
 
     public string GetTitle()

@@ -11,6 +11,7 @@ using IXDATOR.Data.Model;
 using IXDATOR.Data.Querying;
 using IXDATOR.Data.Renderables;
 using IXDATOR.Ui;
+using IXDATOR.Ui.Host;
 using RalnoNia;
 
 namespace IXDATOR.Client.Ui.Panels;
@@ -263,7 +264,7 @@ class TablePanel : IPanel
     {
         configHash = config.GetHash();
         
-        Host.ClientData.RunAsync(async () =>
+        ClientData.RunAsync(async () =>
         {
             var qText = GetQueryTextFromConfig();
             var result = await _clientState.ServerProcedures.ExecuteQueryText(qText);
@@ -373,9 +374,9 @@ class TablePanel : IPanel
     {
         var options = _clientState.BaseSession.ModelCollection.GetById<EntityDefinition>(Query.EntityDefinitionId).GetAllFields()
             .Where(x => !config.DisplayColumns.TryGetFirst(y => y.FieldDefinition.Id == x.Id, out _)).ToList();
-        Host.ClientData.RunAsync(async () =>
+        ClientData.RunAsync(async () =>
         {
-            var chosenField = await Host.ClientData.PickFromList("Choose field", options.ToArray(), (x) => x.ToString(), (x) => x.TypeIcon);
+            var chosenField = await ClientData.PickFromList("Choose field", options.ToArray(), (x) => x.ToString(), (x) => x.TypeIcon);
 
             config.DisplayColumns = config.DisplayColumns.Add(new Objects.ObjectGrid.ObjectGridConfig.Column()
             {

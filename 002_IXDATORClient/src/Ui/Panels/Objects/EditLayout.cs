@@ -6,7 +6,6 @@ using System.Text.Json;
 using System.Runtime.InteropServices;
 using System.Linq;
 using IXDATOR.Ui;
-using IXDATOR.Ui.Engine;
 using IXDATOR.Data;
 
 namespace IXDATOR.Client.Ui.Panels.Objects

@@ -2,6 +2,7 @@
  * Plain layout data with no behavior: LayoutData is the stored form, LayoutPlan a proposed one.
  */
 using System.Text.Json.Serialization;
+using IXDATOR.Data.Information;
 using IXDATOR.Data.Model;
 
 namespace IXDATOR.Client.Ui.Panels.Objects;
@@ -16,6 +17,29 @@ internal record struct LayoutControl //this struct represents the data behind ea
     /// </summary>
     [JsonConverter(typeof(RawJsonConverter))]
     public string ControlData;
+}
+
+// A control's place on the layout grid, in cells; a block that can grow takes the height left over.
+internal record struct LayoutBlock
+{
+    public Guid Id;
+    public int Row;
+    public int Column;
+    public int Width;
+    public int Height;
+    public LayoutControl LayoutControl;
+    public bool CanGrow;
+}
+
+// A named frame on the grid; the blocks lying wholly inside it are its members.
+internal record struct LayoutGroup
+{
+    public Guid Id;
+    public string Name;
+    public int Row;
+    public int Column;
+    public int Width;
+    public int Height;
 }
 
 internal class LayoutData

@@ -47,7 +47,7 @@ internal partial class ObjDetailLayout {
         foreach (var layout in _layouts) {
             _views.Add(new ObjLayoutView(rootEntity, clientState, dbSession, objDetailOptions, layout));
         }
-        Host.ClientData.RunAsync(async () => {
+        ClientData.RunAsync(async () => {
             var breadcrumbs = await clientState.ServerProcedures.GetBreadcrumbsForObj(rootEntity.ObjId);
             if (breadcrumbs.Length > 0)
                 _breadcrumbs = breadcrumbs.Select(x => dbSession.GetObjFromGuid<RootEntity>(x).Value).ToArray();
@@ -55,7 +55,7 @@ internal partial class ObjDetailLayout {
     }
 
     private void AddLayout() {
-        Host.ClientData.RunAsync(async () => {
+        ClientData.RunAsync(async () => {
             var name = await Prompts.GiveText(_clientState, "Name the new tab", "");
             if (name == null) return;
             var layout = _clientState.LayoutManager.CreateLayout(_rootEntity.GetEntityDefinition(), ObjectLayout.KindEnum.Detail, name, 0);
@@ -69,7 +69,7 @@ internal partial class ObjDetailLayout {
 
     private void RenameLayout(int index) {
         var layout = _layouts[index];
-        Host.ClientData.RunAsync(async () => {
+        ClientData.RunAsync(async () => {
             var name = await Prompts.GiveText(_clientState, "Rename tab", layout.Name);
             if (name == null) return;
             layout.Name = name;
@@ -114,24 +114,24 @@ internal partial class ObjDetailLayout {
     // The object header, top to bottom: breadcrumb row, identity row, meta row,
     // tab bar, and a divider closing the header.
     private void DrawHeader(Gui gui) {
-        using var _ = gui.Node.Width(Size.Expand()).Enter();
+        using var _ = gui.Node().Width(Size.Expand()).Enter();
         DrawBreadcrumbRow(gui);
         DrawIdentityRow(gui);
         DrawMetaRow(gui);
         DrawSystemTabs(gui);
-        using var __ = gui.Node.Width(Size.Expand()).Height(1).Enter();
+        using var __ = gui.Node().Width(Size.Expand()).Height(1).Enter();
         Drawing.DrawBackgroundRect(gui, Colors.Gray11);
     }
 
     // The object's breadcrumbs, each opening its object on click.
     private void DrawBreadcrumbRow(Gui gui) {
-        using var _ = gui.Node.Height(25).Width(Size.Expand()).PaddingX(16).FlowX().ContentAlignY().Enter();
+        using var _ = gui.Node().Height(25).Width(Size.Expand()).PaddingX(16).FlowX().ContentAlignY(0.5f).Enter();
         if (_breadcrumbs == null) return;
-        gui.SetTextSize(12).SetTextColor(Colors.Gray6);
+        gui.SetTextSize(12); gui.SetTextColor(Colors.Gray6);
         Icons.DrawIcon(gui, Icons.Home, 12);
         foreach (var crumb in _breadcrumbs) {
-            using (gui.Node.Padding(5, 3).Enter()) {
-                var i = gui.CurrentNode.Interactable;
+            using (gui.Node().Padding(5, 3).Enter()) {
+                var i = gui.CurrentNode.GetInteractable();
                 if (i.OnHover()) gui.DrawSdBackgroundRect(5).SolidColor(Colors.Gray12);
                 if (i.OnOpenClick(gui, out var mode)) _clientState.Workspace.Open(crumb, new OpenOptions { Mode = mode });
                 gui.DrawText(crumb.DisplayName);
@@ -141,7 +141,7 @@ internal partial class ObjDetailLayout {
     }
 
     private void DrawCrumbSeparator(Gui gui) {
-        using var _ = gui.Node.Enter();
+        using var _ = gui.Node().Enter();
         gui.SetTextColor(Colors.Gray8);
         Icons.DrawIcon(gui, Icons.ChevronRight, 9);
     }
@@ -149,19 +149,19 @@ internal partial class ObjDetailLayout {
     // The record's place in the entity's record set, flanked by previous/next.
     // There is no record navigation yet, so it shows a stand-in.
     private void DrawRecordNav(Gui gui) {
-        using var _ = gui.Node.Fit(24).Height(24).FlowX().ContentAlignY().Enter();
+        using var _ = gui.Node().Width(Size.Fit).MinWidth(24).Height(24).FlowX().ContentAlignY(0.5f).Enter();
         gui.DrawSdBackgroundRect(4).Stroke(Colors.BorderGray);
         DrawRecordNavArrow(gui, Icons.ChevronLeft);
-        using (gui.Node.Fit(24).PaddingX(4).FlowX().ContentAlign().Enter()) {
-            gui.SetTextSize(12).SetTextColor(Colors.Gray6);
+        using (gui.Node().Width(Size.Fit).MinWidth(24).PaddingX(4).FlowX().ContentAlign(0.5f).Enter()) {
+            gui.SetTextSize(12); gui.SetTextColor(Colors.Gray6);
             gui.DrawText(StubRecordPosition);
         }
         DrawRecordNavArrow(gui, Icons.ChevronRight);
     }
 
     private void DrawRecordNavArrow(Gui gui, string icon) {
-        using var _ = gui.Node.Width(24).Height(24).ContentAlign().Enter();
-        if (gui.CurrentNode.Interactable.OnHover()) Drawing.DrawBackgroundRect(gui, Colors.Gray13);
+        using var _ = gui.Node().Width(24).Height(24).ContentAlign(0.5f).Enter();
+        if (gui.CurrentNode.GetInteractable().OnHover()) Drawing.DrawBackgroundRect(gui, Colors.Gray13);
         gui.SetTextColor(Colors.Gray4);
         Icons.DrawIcon(gui, icon, 11);
     }
@@ -182,9 +182,9 @@ internal partial class ObjDetailLayout {
     private CommandContext HeaderCommandContext() => new() { PinScope = PinScope };
 
     private void DrawMetaRow(Gui gui) {
-        using var _ = gui.Node.Width(Size.Expand()).Height(28).PaddingLeft(60).PaddingRight(16)
-            .PaddingTop(6).PaddingBottom(8).FlowX().ContentAlignY().Gap(18).Enter();
-        gui.SetTextSize(12).SetTextColor(Colors.Gray7);
+        using var _ = gui.Node().Width(Size.Expand()).Height(28).PaddingLeft(60).PaddingRight(16)
+            .PaddingTop(6).PaddingBottom(8).FlowX().ContentAlignY(0.5f).Gap(18).Enter();
+        gui.SetTextSize(12); gui.SetTextColor(Colors.Gray7);
         // A record never edited shows only the creation stamp.
         if (_rootEntity.CreatedAt != _rootEntity.UpdatedAt) {
             DrawMetaEntry(gui, "Modified ",
@@ -196,22 +196,22 @@ internal partial class ObjDetailLayout {
 
     // A label followed by its value in a darker text color.
     private void DrawMetaEntry(Gui gui, string label, string value) {
-        using var _ = gui.Node.FlowX().ContentAlignY().Gap(4).Enter();
+        using var _ = gui.Node().FlowX().ContentAlignY(0.5f).Gap(4).Enter();
         gui.DrawText(label);
-        using (gui.Node.Enter()) {
+        using (gui.Node().Enter()) {
             gui.SetTextColor(Colors.Gray4);
             gui.DrawText(value);
         }
     }
 
     private void DrawMetaSeparator(Gui gui) {
-        using var _ = gui.Node.Width(1).Height(11).Enter();
+        using var _ = gui.Node().Width(1).Height(11).Enter();
         Drawing.DrawBackgroundRect(gui, Colors.Gray11);
     }
 
     // The tab strip of the layouts, with a plus to add one while editing.
     private void DrawSystemTabs(Gui gui) {
-        using var _ = gui.Node.Width(Size.Expand()).Height(32).PaddingX(16).FlowX().ContentAlignY().Gap(2).Enter();
+        using var _ = gui.Node().Width(Size.Expand()).Height(32).PaddingX(16).FlowX().ContentAlignY(0.5f).Gap(2).Enter();
         var barRect = gui.CurrentNode.ComputeInnerRect();
         var targetRects = gui.Storage.Scratch.PushArray<PgRect>(_layouts.Count);
         for (int i = 0; i < _layouts.Count; i++) {
@@ -237,9 +237,9 @@ internal partial class ObjDetailLayout {
     // reorder uses as its drop target.
     private PgRect DrawTab(Gui gui, int i, PgRect barRect) {
         var layout = _layouts[i];
-        var node = gui.Node.Fit().PaddingX(10).Height(32).FlowX().ContentAlignY().Gap(6);
+        var node = gui.Node().Width(Size.Fit).PaddingX(10).Height(32).FlowX().ContentAlignY(0.5f).Gap(6);
         using (node.Enter()) {
-            var i1 = gui.CurrentNode.Interactable;
+            var i1 = gui.CurrentNode.GetInteractable();
             // The tab being dragged yields to the drag's own animation.
             bool dragging = _isEditMode && _reorder.Handle(gui, i1, node, layout.ObjId, barRect);
             gui.AnimateNode(gui.CurrentNode, _reorder.IsAnimating(gui) && !dragging, 22);

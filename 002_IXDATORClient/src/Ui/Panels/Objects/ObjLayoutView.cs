@@ -1,0 +1,230 @@
+using System.Numerics;
+using System.Text.Json;
+using IXDATOR.BaseModel.Entities;
+using IXDATOR.Client.Session;
+using IXDATOR.Data;
+using IXDATOR.Data.DatabaseLayer;
+using IXDATOR.Data.Model;
+using IXDATOR.Ui;
+using IXDATOR.Ui.Controls;
+using IXDATOR.Ui.Host;
+using RalnoNia;
+
+namespace IXDATOR.Client.Ui.Panels.Objects;
+
+// One stored layout of an object, drawn as a grid of field controls. Its blocks and
+// groups come from the layout's JSON data; a layout with none places every field of the
+// entity with its default control. Edit mode works on a copy that is moved, resized and
+// filled through EditLayout, and is written back to the layout by CommitLayout.
+internal class ObjLayoutView {
+    private const float RowHeight = 36;
+    private const float CellGap = 8;
+
+    private readonly RootEntity _rootEntity;
+    private readonly ClientState _clientState;
+    private readonly DbSession _dbSession;
+    private readonly ObjDetailLayout.ObjDetailOptions _options;
+    private ObjectLayout _layout;
+    private EditLayout _view;
+    private EditLayout? _editing;
+    private LayoutPlan? _pending;
+    private Vector2 _grab;
+    private Guid? _focusField;
+
+    public ObjLayoutView(RootEntity rootEntity, ClientState clientState, DbSession dbSession,
+        ObjDetailLayout.ObjDetailOptions options, ObjectLayout layout) {
+        _rootEntity = rootEntity;
+        _clientState = clientState;
+        _dbSession = dbSession;
+        _options = options;
+        _layout = layout;
+        _view = new EditLayout(ReadData());
+    }
+
+    public bool IsEditMode => _editing != null;
+
+    private EditLayout Current => _editing ?? _view;
+
+    private LayoutData ReadData() {
+        var json = _layout.JsonData;
+        if (!string.IsNullOrEmpty(json)) {
+            var (data, ok) = JsonSerializer2.Deserialize<LayoutData>(json, JsonOptions.Compact);
+            if (ok) return data;
+        }
+        var placed = new EditLayout(new LayoutData());
+        foreach (var field in _rootEntity.GetEntityDefinition().GetAllFields()) Insert(placed, field);
+        return placed.ToData();
+    }
+
+    // A field with its default control: half the width, or the full width and more rows when it grows.
+    private static void Insert(EditLayout layout, IField field) {
+        var choice = field.GetDefaultControl();
+        var grows = choice.Control.Growable;
+        layout.AutoInsert(grows ? layout.Columns : layout.Columns / 2, grows ? 4 : 1,
+            new LayoutControl { FldId = field.Id, ControlId = choice.Control.Id, ControlData = choice.Data }, grows);
+    }
+
+    public void EnterEditMode() {
+        _editing = new EditLayout(new LayoutData { Blocks = [.. _view.Blocks], Groups = [.. _view.Groups] });
+    }
+
+    public void CommitLayout() {
+        if (_editing == null) return;
+        _editing.SortReadingOrder();
+        _layout.JsonData = JsonSerializer.Serialize(_editing.ToData(), JsonOptions.Compact);
+        _view = _editing;
+        _editing = null;
+    }
+
+    public void CancelEdit() {
+        _editing = null;
+        _pending = null;
+    }
+
+    // Each control of the layout may add to its tab, e.g. a count.
+    public void CustomizeTab(Gui gui) {
+        foreach (var block in _view.Blocks)
+            if (TryResolve(block.LayoutControl, out var field, out var control))
+                control.ControlInstance.CustomizeTab(gui, _dbSession, _rootEntity.ObjId, field);
+    }
+
+    // Focuses the field's control on the next draw, when this layout shows the field.
+    public bool FocusField(Guid fieldId) {
+        if (!_view.Blocks.Exists(x => x.LayoutControl.FldId == fieldId)) return false;
+        _focusField = fieldId;
+        return true;
+    }
+
+    private bool TryResolve(LayoutControl layoutControl, out IField field, out Control control) {
+        control = null!;
+        field = null!;
+        return _dbSession.ModelCollection.TryGetById<IModelItem>(layoutControl.FldId, out var item) && item is IField f
+            && (field = f) != null
+            && _dbSession.ModelCollection.TryGetById(layoutControl.ControlId, out control);
+    }
+
+    // Returns whether a control finished an edit that is to be saved.
+    public bool Draw(Gui gui) {
+        var layout = Current;
+        var blocks = _pending?.Blocks ?? layout.Blocks;
+        var groups = _pending?.Groups ?? layout.Groups;
+        var rows = Math.Max(layout.RowCount(), _pending is { } p ? RowsOf(p) : 0) + (IsEditMode ? 1 : 0);
+        using var _ = gui.Node().Width(Size.Expand()).Height(Math.Max(0, rows * (RowHeight + CellGap) - CellGap)).Enter();
+        var area = gui.CurrentNode.Rect;
+        var cell = new Vector2((area.Width - CellGap * (layout.Columns - 1)) / layout.Columns, RowHeight);
+        foreach (var group in groups.ToArray())
+            DrawGroup(gui, group, area, cell);
+        var changed = false;
+        foreach (var block in blocks.ToArray())
+            changed |= DrawBlock(gui, block, area, cell);
+        if (_editing != null && _pending == null) DrawAddButtons(gui, _editing);
+        _focusField = null;
+        return changed;
+    }
+
+    private static int RowsOf(LayoutPlan plan) {
+        var rows = 0;
+        foreach (var block in plan.Blocks) rows = Math.Max(rows, block.Row + block.Height);
+        foreach (var group in plan.Groups) rows = Math.Max(rows, group.Row + group.Height);
+        return rows;
+    }
+
+    private static LayoutNode Place(Gui gui, PgRect area, Vector2 cell, int row, int column, int width, int height) =>
+        gui.Node().PositionRelativeToParent()
+            .SelfOffset(column * (cell.X + CellGap), row * (cell.Y + CellGap))
+            .Width(width * cell.X + (width - 1) * CellGap)
+            .Height(height * cell.Y + (height - 1) * CellGap);
+
+    private void DrawGroup(Gui gui, LayoutGroup group, PgRect area, Vector2 cell) {
+        using var _ = Place(gui, area, cell, group.Row, group.Column, group.Width, group.Height).Enter();
+        gui.DrawSdBackgroundRect(6).Stroke(Colors.BorderGray);
+        using (gui.Node().Width(Size.Expand()).Height(22).PaddingX(8).FlowX().ContentAlignY(0.5f).Gap(6).Enter()) {
+            gui.SetTextSize(12); gui.SetTextColor(Colors.Gray6);
+            gui.DrawText(group.Name ?? "");
+            if (_editing != null) {
+                DragHandle(gui, group.Id, area, cell);
+                if (gui.IconButton(Icons.Trash, new Tooltip("Remove group"), size: 18)) _editing.RemoveGroup(group.Id);
+            }
+        }
+        if (_editing != null) ResizeHandle(gui, group.Id, area, cell);
+    }
+
+    private bool DrawBlock(Gui gui, LayoutBlock block, PgRect area, Vector2 cell) {
+        if (!TryResolve(block.LayoutControl, out var field, out var control)) return false;
+        using var _ = Place(gui, area, cell, block.Row, block.Column, block.Width, block.Height).FlowY().Gap(4).Enter();
+        var blockRect = gui.CurrentNode.Rect;
+        if (_editing != null) {
+            gui.DrawSdBackgroundRect(4).SolidColor(Colors.Gray13);
+            using (gui.Node().Width(Size.Expand()).Height(20).FlowX().ContentAlignY(0.5f).Gap(6).Enter()) {
+                DragHandle(gui, block.Id, area, cell);
+                if (gui.IconButton(Icons.Trash, new Tooltip("Remove field"), size: 18)) _editing.RemoveLayoutBlock(block.Id);
+            }
+        }
+        if (!control.DrawsOwnLabel) {
+            var mandatory = _options.MarkMandatoryFields && field is FieldDefinition { IsMandatory: true };
+            gui.DrawFieldLabel(mandatory ? field.Name + " *" : field.Name);
+        }
+        var editing = _editing;
+        var context = new ControlContext {
+            AvailableHeight = blockRect.Height,
+            Errors = _options.ShowErrors
+                ? GuiControls.GetErrorsForFld(_dbSession.ErrorsByObject.GetValueOrDefault(_rootEntity.ObjId, []), _rootEntity.ObjId, field.Id)
+                : [],
+            ControlData = block.LayoutControl.ControlData,
+            IsEditMode = editing != null,
+            ReadOnly = field is FieldDefinition { IsReadOnly: true } or FieldDefinition { IsComputed: true },
+            Focus = _focusField == field.Id,
+            SaveControlData = editing == null ? null : data => editing.SetControlData(block.Id, data),
+            EditControls = gui.CurrentNode,
+            FieldOrNull = field,
+        };
+        var result = control.ControlInstance.DrawControl(gui, _dbSession, _rootEntity.ObjId, context);
+        if (_editing != null) ResizeHandle(gui, block.Id, area, cell);
+        return result is ControlResult.Saved or ControlResult.Changed;
+    }
+
+    // Dragging the handle moves the block or group; the others make way as the plan says,
+    // and the plan is taken when the drag ends on a legal spot.
+    private void DragHandle(Gui gui, Guid id, PgRect area, Vector2 cell) {
+        var handle = gui.DrawIcon(Icons.ThreeDots, 14, Colors.Gray6);
+        var actable = handle.GetInteractable();
+        if (actable.OnHover()) gui.SetCursor(PgCursor.Move);
+        var item = gui.CurrentNode.Parent.Rect;
+        if (actable.OnDrag(out var drag)) {
+            if (_pending == null) _grab = drag.DragStartPosition - new Vector2(item.Left, item.Top);
+            var at = drag.CurrentDragPosition - _grab - new Vector2(area.Left, area.Top);
+            _pending = _editing!.Plan(id, (int)MathF.Round(at.Y / (cell.Y + CellGap)), (int)MathF.Round(at.X / (cell.X + CellGap)));
+        } else if (actable.OnDragEnd()) {
+            if (_pending is { } plan) _editing!.Commit(plan);
+            _pending = null;
+        }
+    }
+
+    // The corner handle moves the right and bottom edges to the cell under the pointer.
+    private void ResizeHandle(Gui gui, Guid id, PgRect area, Vector2 cell) {
+        using var _ = gui.Node().Width(10).Height(10).PositionRelativeToParent(1, 1).SelfOffset(-10, -10).Enter();
+        var actable = gui.CurrentNode.GetInteractable();
+        if (actable.OnHover()) gui.SetCursor(PgCursor.Move);
+        Drawing.DrawBackgroundRect(gui, Colors.Gray9);
+        if (!actable.OnDrag(out var drag)) return;
+        var column = (int)MathF.Round((drag.CurrentDragPosition.X - area.Left + CellGap) / (cell.X + CellGap));
+        var row = (int)MathF.Round((drag.CurrentDragPosition.Y - area.Top + CellGap) / (cell.Y + CellGap));
+        var groupIdx = _editing!.IndexOfGroup(id);
+        if (groupIdx != -1) {
+            if (_editing.ResizeGroup(groupIdx, Edge.Right | Edge.Bottom, column, row, out var group))
+                _editing.SetGroup(groupIdx, group);
+        } else if (_editing.Resize(id, Edge.Right | Edge.Bottom, column, row, out var block)) {
+            _editing.Apply(block);
+        }
+    }
+
+    // The entity's fields not on the layout yet, each added with its default control, and a new group.
+    private void DrawAddButtons(Gui gui, EditLayout editing) {
+        using var _ = gui.Node().Width(Size.Expand()).FlowX().Wrap().Gap(6).Enter();
+        foreach (var field in _rootEntity.GetEntityDefinition().GetAllFields()) {
+            if (editing.Blocks.Exists(x => x.LayoutControl.FldId == field.Id)) continue;
+            if (gui.Button(field.Name, icon: Icons.Plus)) Insert(editing, field);
+        }
+        if (gui.Button("Group", icon: Icons.Plus)) editing.AutoInsertGroup(editing.Columns, 2, "Group");
+    }
+}
