@@ -71,10 +71,10 @@ internal struct Command : IEquatable<Command>
         Create("Open new tab", static c => c.Workspace.Focused.OpenPanelInNewTab(new NewTabPanel()), Icons.OpenNew);
 
     public static readonly Command SplitVertically =
-        Create("Split vertically", static c => c.Workspace.Split(c.Workspace.Focused, RalnoNia.Axis.Vertical), Icons.SplitVertically);
+        Create("Split vertically", static c => c.Workspace.Split(c.Workspace.Focused, RalnoNia.Axis.Y), Icons.SplitVertically);
 
     public static readonly Command SplitHorizontally =
-        Create("Split horizontally", static c => c.Workspace.Split(c.Workspace.Focused, RalnoNia.Axis.Horizontal), Icons.SplitHorizontally);
+        Create("Split horizontally", static c => c.Workspace.Split(c.Workspace.Focused, RalnoNia.Axis.X), Icons.SplitHorizontally);
 
     public static readonly Command FocusPanelLeft =
         Create("Focus panel to the left", static c => c.Workspace.FocusTabPanelInDirection(FocusDirection.Left), Icons.ArrowLeft);

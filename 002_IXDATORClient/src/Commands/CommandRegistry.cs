@@ -96,7 +96,7 @@ internal sealed class CommandRegistry
                     if (entities.All(x => session.IsAssignableFrom(contextCommand.TypId, x.GetTypId())))
                     {
                         Availability availability = GetAvailability(session, contextCommand, entities, context);
-                        if (availability.AvailabilityType != AvailabilityType.Unavailable)
+                        if (availability.AvailabilityType != AvailabilityType.Hidden)
                         {
                             availableCommands.Add((contextCommand, availability));
                         }
@@ -117,7 +117,7 @@ internal sealed class CommandRegistry
                 CommandKey = command.Key,
                 PinScope = context.PinScope,
             };
-            if (availability.AvailabilityType == AvailabilityType.Disabled)
+            if (availability.AvailabilityType == AvailabilityType.GreyedOut)
             {
                 entry.Disabled = true;
                 entry.DisabledReason = availability.GreyedOutReason;
@@ -166,7 +166,7 @@ internal sealed class CommandRegistry
                     foreach (ListCommand command in typCommands)
                     {
                         Availability availability = command.IsAvailable(owner, field);
-                        if (availability.AvailabilityType != AvailabilityType.Unavailable)
+                        if (availability.AvailabilityType != AvailabilityType.Hidden)
                         {
                             var entry = new ContextMenuEntry
                                 {
@@ -176,7 +176,7 @@ internal sealed class CommandRegistry
                                     Group = command.Group,
                                     Order = command.Order,
                                     CommandKey = command.Key,
-                                    Disabled = availability.AvailabilityType == AvailabilityType.Disabled,
+                                    Disabled = availability.AvailabilityType == AvailabilityType.GreyedOut,
                                     DisabledReason = availability.GreyedOutReason,
                                 };
                             menuEntries.Add(entry);

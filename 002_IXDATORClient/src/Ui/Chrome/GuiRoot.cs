@@ -41,7 +41,7 @@ internal static class GuiRoot
             clientState.ConfigSession.UpdateFromBase();
         }
 
-        using (gui.Node(Size.Expand()).FlowDir(Axis.Vertical).Enter())
+        using (gui.Node(Size.Expand()).FlowDir(Axis.Y).Enter())
         {
             using (gui.EnterDataScope("connected"))
             {

@@ -51,7 +51,7 @@ internal static class LoginScreen
         var username = gui.DrawLabeledInput("Username", form.Username,
             new GuiControls.TextInputOptions { Width = Size.Expand() });
         form.Username = username.Value;
-        if (created) username.ValueInteractable.RequestFocus(FocusReason.Programmatic);
+        if (created) username.ValueInteractable.RequestFocus(FocusReason.Navigation);
 
         var password = gui.DrawLabeledInput("Password", form.Password,
             new GuiControls.TextInputOptions { Width = Size.Expand(), Password = true });
@@ -67,7 +67,7 @@ internal static class LoginScreen
         bool canSubmit = !form.Submitting && form.Username.Trim().Length > 0 && form.Password.Length > 0;
         bool submitted = gui.Button(form.Submitting ? "Signing in..." : "Sign in", disabled: !canSubmit);
         if (canSubmit && (submitted
-            || password.ValueInteractable.OnKeyDown(Key.Enter, KeyPropagationSettings.All)))
+            || password.ValueInteractable.OnKeyDown(Key.Enter, KeyPropagationSettings.EatAll)))
         {
             form.Submitting = true;
             form.Error = null;

@@ -1071,7 +1071,7 @@ internal class TabPanel
             }
             else
             {
-                OpenPanelInNewTab(panel, switchToTab: options.Mode != OpenMode.Background);
+                OpenPanelInNewTab(panel, switchToTab: options.Mode != OpenMode.NewTabWithoutSwitch);
             }
         });
     }

@@ -105,9 +105,9 @@ internal sealed class Alerts
         using (var popupScope = popup.Enter(placement, Size.Pixels(370), Size.Fit))
         {
             var codeEditorInteractable = popupScope.Node.GetInteractable()
-                .MakeFocusable(Interactions.Focusable, FocusReason.MouseOver);
+                .MakeFocusable(Interactions.PointerDown, FocusReason.Interact);
 
-            var hasFocusWithin = codeEditorInteractable.OnChildAny(Interactions.Focus)
+            var hasFocusWithin = codeEditorInteractable.OnChildAny(Interactions.HasFocus)
                                  || codeEditorInteractable.HasFocus();
 
             alertResult.HasFocusWithin = hasFocusWithin;
@@ -115,7 +115,7 @@ internal sealed class Alerts
 
             ref var initFocus = ref gui.Storage.GetBool(defaultValue: true);
 
-            if (initFocus) codeEditorInteractable.RequestFocus(FocusReason.MouseOver);
+            if (initFocus) codeEditorInteractable.RequestFocus(FocusReason.Interact);
 
             gui.DrawPopupBackgroundBorderAndShadow(gui.CurrentNode, true);
 
@@ -151,7 +151,7 @@ internal sealed class Alerts
                             alertOptionsButton.IsPrimary);
 
                         if (initFocus && alertOptions.FocusedButtonId == alertOptionsButton.Id)
-                            buttonControl.ValueInteractable.RequestFocus(FocusReason.Keyboard);
+                            buttonControl.ValueInteractable.RequestFocus(FocusReason.Navigation);
 
                         if (buttonControl.Value)
                         {

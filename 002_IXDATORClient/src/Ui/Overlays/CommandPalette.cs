@@ -181,10 +181,10 @@ internal class CommandPalette
                     var searchEntryInteractable = gui.CurrentNode.GetInteractable("command palette input")
                         .SetParent(popupContentInteractable);
                     var codeEditorInteractable = searchEntryInteractable
-                        .MakeFocusable(Interactions.None, FocusReason.MouseOver);
+                        .MakeFocusable(Interactions.None, FocusReason.Interact);
 
                     if (gui.State.CurrentFocusNavigationScope.IsActive())
-                        codeEditorInteractable.RequestFocus(FocusReason.MouseOver);
+                        codeEditorInteractable.RequestFocus(FocusReason.Interact);
 
                     if (codeEditorInteractable.OnKeyDown(Key.Escape))
                         closeOption = CloseOption.CloseTopmost;
@@ -194,7 +194,7 @@ internal class CommandPalette
                     
                     ctx.filterString = gui.DrawEditableText2(ctx.filterString,
                         gui.CurrentNode, codeEditorInteractable, out _,
-                        Interactions.Focusable, false, true, false, false);
+                        Interactions.PointerDown, false, true, false, false);
 
                     var searchResults = ctx.SearchDefinition.GetSearchResults(ctx.filterString);
 
@@ -252,7 +252,7 @@ internal class CommandPalette
             using (var sv = gui.EnterScrollView(outNode, new ScrollViewArgs
                    {
                        VerticalBarVisibility = ScrollBarVisibility.Auto,
-                       HorizontalBarVisibility = ScrollBarVisibility.Hidden,
+                       HorizontalBarVisibility = ScrollBarVisibility.Never,
                    }))
             {
                 gui.SetTranslation(-sv.ScrollView.CurrentScrollPosition);

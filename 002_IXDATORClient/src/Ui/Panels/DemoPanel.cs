@@ -122,7 +122,7 @@ internal class DemoPanel : IPanel
             {
                 GuiControls.IconButton(gui, Icons.ArrowDown);
                 GuiControls.IconButton(gui, Icons.Close);
-                GuiControls.IconButton(gui, Icons.Edit, new Tooltip("Edit", Shortcut.Create(Modifiers.Ctrl, Key.Enter)));
+                GuiControls.IconButton(gui, Icons.Edit, new Tooltip("Edit", Shortcut.Create(Modifiers.Control, Key.Enter)));
                 GuiControls.IconButton(gui, Icons.Plus);
             }
 

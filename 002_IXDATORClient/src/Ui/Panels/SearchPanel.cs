@@ -55,7 +55,7 @@ internal class SearchPanel : IPanel
             if (shortcuts.IsInvoked(gui, ShortcutActions.PreviousResult))
                 navDelta = -1;
             if (shortcuts.IsInvoked(gui, ShortcutActions.OpenResultInNewTab) && resultList.Selected.Count == 1)
-                ClientData.Open(resultList.Selected.First(), new OpenOptions { Mode = OpenMode.CreateInNewTab });
+                ClientData.Open(resultList.Selected.First(), new OpenOptions { Mode = OpenMode.NewTabWithSwitch });
         }
 
         gui.CurrentNode.Padding(10);
@@ -167,7 +167,7 @@ internal class SearchPanel : IPanel
             var node = gui.CurrentNode;
             var interactable = node
                 .GetInteractable()
-                .MakeFocusable(Interactions.CONTROL_INTERACTIONS, FocusReason.OnMouseRightClick);
+                .MakeFocusable(Interactions.PointerDown, FocusReason.Interact);
             var popup = gui.GetPopup();
 
             if (interactable.OnHover())
@@ -237,7 +237,7 @@ internal class SearchPanel : IPanel
 
             if (focusSearchRequested)
             {
-                interactable.RequestFocus(FocusReason.OnProgrammatically);
+                interactable.RequestFocus(FocusReason.Navigation);
                 focusSearchRequested = false;
             }
 
@@ -253,7 +253,7 @@ internal class SearchPanel : IPanel
                 gui.SetClipRect(node.Rect, false);
                 gui.SetTextSize(13);
                 gui.SetTextColor(PgColor.Black);
-                gui.SetWordWrap(WordWrap.DoNotWrap);
+                gui.SetWordWrap(WordWrap.NoWrap);
                 fulltext = DrawEditableText2(gui, fulltext, node, interactable,
                     out _);
                 if (fulltext.Length == 0 && !interactable.HasFocus())
@@ -402,7 +402,7 @@ internal class SearchPanel : IPanel
                            .Enter())
                 {
                     gui.SetClipRect(gui.CurrentNode.Rect, false);
-                    gui.SetWordWrap(WordWrap.DoNotWrap);
+                    gui.SetWordWrap(WordWrap.NoWrap);
                     gui.SetTextSize(13);
                     gui.SetTextColor(Gray2);
                     gui.DrawText(filterField.Name);
@@ -438,7 +438,7 @@ internal class SearchPanel : IPanel
                 gui.DrawText("Add condition");
                 if (interactable.OnHover())
                 {
-                    gui.SetCursor(PgCursor.Button);
+                    gui.SetCursor(PgCursor.Hand);
                 }
 
                 if (interactable.OnClick())
@@ -451,7 +451,7 @@ internal class SearchPanel : IPanel
     {
         using var _ = gui.Node().Enter();
         var interactable = gui.CurrentNode.GetInteractable();
-        if (interactable.OnHover()) gui.SetCursor(PgCursor.Button);
+        if (interactable.OnHover()) gui.SetCursor(PgCursor.Hand);
         gui.SetTextSize(13);
         gui.SetTextColor(interactable.OnHover() ? hoverColor : color);
         gui.DrawText(text);

@@ -120,7 +120,7 @@ internal readonly struct ResizableSplitResult
 
         if (isDragging && availableWidth > 0f)
         {
-            var delta = Axis == Axis.Horizontal
+            var delta = Axis == Axis.X
                 ? dragArgs.AccumulatedDragDelta.X
                 : dragArgs.AccumulatedDragDelta.Y;
 
@@ -137,11 +137,11 @@ internal readonly struct ResizableSplitResult
         var isHot = openForInteraction && handle.OnHover() || isDragging;
         if (isHot)
         {
-            gui.SetCursor(Axis == Axis.Horizontal ? PgCursor.ResizeHorizontal : PgCursor.ResizeVertical);
+            gui.SetCursor(Axis == Axis.X ? PgCursor.ResizeWE : PgCursor.ResizeNS);
         }
 
         var rect = gui.CurrentNode.Rect;
-        var dragSize = Axis == Axis.Horizontal
+        var dragSize = Axis == Axis.X
             ? new System.Numerics.Vector2(2f, rect.Height)
             : new System.Numerics.Vector2(rect.Width, 2f);
         gui.DrawRect(PgRect.FromCenterPoint(rect.Center, dragSize), isHot ? options.HandleHoverColor : options.HandleColor);
@@ -158,7 +158,7 @@ internal static class ResizableSplit
         Gui gui,
         ref ResizableSplitState state,
         ResizableSplitOptions options
-        ) => Create(gui, Axis.Horizontal, ref state, true, options);
+        ) => Create(gui, Axis.X, ref state, true, options);
 
     /// <inheritdoc cref="Horizontal(Gui,ref ResizableSplitState,ResizableSplitOptions)" />
     public static ResizableSplitResult Horizontal(
@@ -166,14 +166,14 @@ internal static class ResizableSplit
         ref ResizableSplitState state,
         bool isOpen,
         ResizableSplitOptions options
-    ) => Create(gui, Axis.Horizontal, ref state, isOpen, options);
+    ) => Create(gui, Axis.X, ref state, isOpen, options);
 
     /// <inheritdoc cref="Horizontal(Gui,ref ResizableSplitState,ResizableSplitOptions)" />
     public static ResizableSplitResult Vertical(
         Gui gui,
         ref ResizableSplitState state,
         ResizableSplitOptions options
-        ) => Create(gui, Axis.Vertical, ref state, true, options);
+        ) => Create(gui, Axis.Y, ref state, true, options);
 
     /// <inheritdoc cref="Horizontal(Gui,ref ResizableSplitState,ResizableSplitOptions)" />
     public static ResizableSplitResult Vertical(
@@ -181,7 +181,7 @@ internal static class ResizableSplit
         ref ResizableSplitState state,
         bool isOpen,
         ResizableSplitOptions options
-    ) => Create(gui, Axis.Vertical, ref state, isOpen, options);
+    ) => Create(gui, Axis.Y, ref state, isOpen, options);
 
     /// <inheritdoc cref="Horizontal(Gui,ref ResizableSplitState,ResizableSplitOptions)" />
     public static ResizableSplitResult Create(
@@ -227,7 +227,7 @@ internal static class ResizableSplit
             : ResizableSplitOptions.Default.HandleWidth;
         var handleWidth = handleBaseWidth * state.OpenT;
         
-        var totalWidth = axis == Axis.Horizontal
+        var totalWidth = axis == Axis.X
             ? gui.CurrentNode.Rect.Width
             : gui.CurrentNode.Rect.Height;
         var availableWidth = Math.Max(0f, totalWidth - handleWidth);
@@ -237,7 +237,7 @@ internal static class ResizableSplit
         // Primary
         var primary = gui.CurrentNode.AppendNode(Size.Expand(), Size.Expand());
         // Handle
-        var handle = axis == Axis.Horizontal
+        var handle = axis == Axis.X
             ? gui.CurrentNode.AppendNode(handleWidth, Size.Expand())
             : gui.CurrentNode.AppendNode(Size.Expand(), handleWidth);
         // Secondary
@@ -277,7 +277,7 @@ internal static class ResizableSplit
         var secondaryExpand = options.ControlledSide == ResizableSplitSide.Secondary
             ? animatedRatio
             : 1f - animatedRatio;
-        if (axis == Axis.Horizontal)
+        if (axis == Axis.X)
         {
             primary.Width(Size.Expand(primaryExpand));
             secondary.Width(Size.Expand(secondaryExpand));

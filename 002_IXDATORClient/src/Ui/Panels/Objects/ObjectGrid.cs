@@ -179,12 +179,12 @@ static class ObjectGrid
 
             // The grid node takes focus only by click, and only while the surrounding focus
             // navigation scope is active. Arrow keys are read from it only while it holds focus.
-            var gridActable = gui.CurrentNode.GetInteractable().MakeFocusable(focusReason: FocusReason.Cursor)
+            var gridActable = gui.CurrentNode.GetInteractable().MakeFocusable(focusReason: FocusReason.Interact)
                 .IgnorePropagation();
 
             if (gridActable.OnClick(MouseButtons.Left) && gui.State.CurrentFocusNavigationScope.IsActive())
             {
-                gridActable.RequestFocus(FocusReason.Cursor);
+                gridActable.RequestFocus(FocusReason.Interact);
             }
 
             if (gridActable.HasFocus())
@@ -410,7 +410,7 @@ static class ObjectGrid
                     }
 
                     var rowActable = gui.CurrentNode.GetInteractable();
-                    if (rowActable.OnChildAny(Interactions.HoverIn))
+                    if (rowActable.OnChildAny(Interactions.PointerEnter))
                     {
                         gui.DrawBackgroundRect(Colors.Gray13);
                     }
@@ -521,7 +521,7 @@ static class ObjectGrid
                         }
 
                         // Clicking the cell itself or anything inside it selects the cell.
-                        if (actable.OnClick() || actable.OnChildAny(Interactions.LeftClick))
+                        if (actable.OnClick() || actable.OnChildAny(Interactions.Click))
                         {
                             tablePanel.selectedCell = cell;
                         }
@@ -635,7 +635,7 @@ static class ObjectGrid
 
             if (interactable.OnHover() || interactable.IsDragging())
             {
-                gui.SetCursor(PgCursor.HResize);
+                gui.SetCursor(PgCursor.ResizeWE);
             }
 
             if (interactable.OnDragStart())
@@ -726,7 +726,7 @@ static class ObjectGrid
                 if (!isDisabled)
                 {
                     if (tableInteractable.OnKeyDown(Key.Enter) || cellInteractable.OnClick() ||
-                        cellInteractable.OnChildAny(Interactions.LeftClick))
+                        cellInteractable.OnChildAny(Interactions.Click))
                     {
                         ClientData.RunAsync(async () =>
                         {

@@ -37,7 +37,7 @@ internal static class ShortcutControls
         bool changed;
         using (gui.Node().MinWidth(140).Height(28).PaddingX(9).FlowX().Gap(6).ContentAlignY(.5f).Enter())
         {
-            interactable = gui.CurrentNode.GetInteractable().MakeFocusable(focusReasons: FocusReason.Click);
+            interactable = gui.CurrentNode.GetInteractable().MakeFocusable(focusReason: FocusReason.Interact);
             var focused = interactable.HasFocus();
             changed = false;
 
@@ -114,7 +114,7 @@ internal static class ShortcutControls
 
     static void DrawModifiers(Gui gui, Modifiers modifiers, PgColor text)
     {
-        if (modifiers.HasFlag(Modifiers.Ctrl))
+        if (modifiers.HasFlag(Modifiers.Control))
             DrawModifier(gui, "Ctrl", text);
         if (modifiers.HasFlag(Modifiers.Alt))
             DrawModifier(gui, "Alt", text);
@@ -132,7 +132,7 @@ internal static class ShortcutControls
 
     public static string Describe(Shortcut shortcut)
     {
-        return $"{(shortcut.Modifiers.HasFlag(Modifiers.Ctrl) ? "Ctrl+" : "")}{(shortcut.Modifiers.HasFlag(Modifiers.Alt) ? "Alt+" : "")}{(shortcut.Modifiers.HasFlag(Modifiers.Shift) ? "Shift+" : "")}{KeyName(shortcut.Key)}";
+        return $"{(shortcut.Modifiers.HasFlag(Modifiers.Control) ? "Ctrl+" : "")}{(shortcut.Modifiers.HasFlag(Modifiers.Alt) ? "Alt+" : "")}{(shortcut.Modifiers.HasFlag(Modifiers.Shift) ? "Shift+" : "")}{KeyName(shortcut.Key)}";
     }
 
     static string KeyName(Key key) => key switch

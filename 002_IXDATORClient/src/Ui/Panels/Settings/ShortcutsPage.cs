@@ -183,7 +183,7 @@ internal sealed class ShortcutsPage(ClientState clientState)
 	{
 		using var scopeData = gui.EnterDataScope(action.Id);
 		using var row = gui.Node().Width(Size.Expand()).MinHeight(32f).FlowX().Gap(12f).ContentAlignY(0.5f).Padding(8f, 8f, 5f, 5f).Enter();
-		var interactable = gui.CurrentNode.GetInteractable().MakeFocusable(Interactions.Selectable);
+		var interactable = gui.CurrentNode.GetInteractable().MakeFocusable(Interactions.PointerDown);
 		var recording = _recordingId == action.Id;
 		var hover = interactable.OnHover();
 		var changed = IsChanged(action);
@@ -215,7 +215,7 @@ internal sealed class ShortcutsPage(ClientState clientState)
 		using (gui.Node().FlowX().Gap(4f).ContentAlignY(0.5f).Enter())
 		{
 			gui.SetTextSize(12f);
-			gui.SetWordWrap(WordWrap.WordWithOverflow);
+			gui.SetWordWrap(WordWrap.Word);
 			if (recording)
 			{
 				gui.SetTextColor(Colors.Gray7);
