@@ -114,7 +114,7 @@ namespace IXDATOR.Client.Ui.Chrome
 
 		private void DrawSplitItem(Gui gui, SplitItem splitItem, bool hasFocus)
 		{
-			using var drawSplitItemScope = gui.Node().FlowX().Expand().Enter();
+			using var drawSplitItemScope = gui.Node().FlowX().Width(Size.Expand()).Height(Size.Expand()).Enter();
 
 			splitItem.Rect = gui.CurrentNode.Rect;
 
@@ -274,7 +274,7 @@ namespace IXDATOR.Client.Ui.Chrome
 			{
 				gui.SetZIndex(ZIndexes.Menu - 2);
 
-				using (gui.Node().Expand().PositionRelativeToRoot().Enter())
+				using (gui.Node().Width(Size.Expand()).Height(Size.Expand()).PositionRelativeToRoot().Enter())
 				{
 					gui.CurrentNode.GetInteractable().PreventInputPropagation();
 				}

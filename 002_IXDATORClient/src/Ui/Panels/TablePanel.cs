@@ -82,7 +82,7 @@ class TablePanel : IPanel
                     }
 
                     gui.Node().Width(Size.Expand());
-                    using(gui.Node().Size(20).ContentAlign(0.5f).Enter())
+                    using(gui.Node(20).ContentAlign(0.5f).Enter())
                     {
                         var interactable = gui.CurrentNode.GetInteractable();
                         if (interactable.OnClick(MouseButtons.Left))
@@ -193,7 +193,7 @@ class TablePanel : IPanel
                         {
                             using (gui.SetClipRect(gui.CurrentNode.Rect).Enter())
                             using (gui.Node().Width(Size.Expand()).Enter())
-                            using (gui.Node().Size(20).ContentAlign(0.5f).Enter())
+                            using (gui.Node(20).ContentAlign(0.5f).Enter())
                             {
                                 var interactable = gui.CurrentNode.GetInteractable();
                                 if (interactable.OnClick(MouseButtons.Left))

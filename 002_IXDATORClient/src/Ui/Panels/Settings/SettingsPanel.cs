@@ -1,7 +1,6 @@
 using IXDATOR.Client.Ui.Panels.Settings;
 using IXDATOR.Data;
 using IXDATOR.Ui;
-using IXDATOR.Ui.Base;
 using IXDATOR.Ui.Controls;
 using RalnoNia;
 
@@ -30,9 +29,9 @@ internal class SettingsPanel : IPanel
 
     public void DrawGui(Gui gui, bool focused)
     {
-        using (gui.Node().FlowX().Expand().Enter())
+        using (gui.Node().FlowX().Width(Size.Expand()).Height(Size.Expand()).Enter())
         {
-            using (gui.Node().Expand(h: true).Gap(2).Padding(10).Width(200).Enter())
+            using (gui.Node().Height(Size.Expand()).Gap(2).Padding(10).Width(200).Enter())
             {
                 gui.DrawBackgroundRect(ref Colors.Gray14);
                 gui.SetTextColor(ref Colors.Gray2);
@@ -45,7 +44,7 @@ internal class SettingsPanel : IPanel
                 gui.DrawRect(gui.CurrentNode.Rect.RightCenter, 1, gui.CurrentNode.Rect.Height, ref Colors.Gray12);
             }
             
-            using (gui.Node().Expand().Padding(15).Gap(10).Enter())
+            using (gui.Node().Width(Size.Expand()).Height(Size.Expand()).Padding(15).Gap(10).Enter())
             {
                 switch (_settingPageKind)
                 {
@@ -73,7 +72,7 @@ internal class SettingsPanel : IPanel
 
     void DrawPageTitle(Gui gui, string name, SettingPageKind kind)
     {
-        using (gui.Node().Expand(w:true).Padding(6, 4).Enter())
+        using (gui.Node().Width(Size.Expand()).Padding(6, 4).Enter())
         {
             var i = gui.CurrentNode.GetInteractable();
             if (kind == _settingPageKind)
@@ -97,7 +96,7 @@ internal class SettingsPanel : IPanel
                 gui.DrawText(label);
             }
 
-            return gui.Node().Expand(w: true);
+            return gui.Node().Width(Size.Expand());
         }
     }
 
@@ -119,14 +118,14 @@ internal class SettingsPanel : IPanel
         DrawDivider(gui, "Editing");
         using (LabeledControl(gui, "Autosave").Enter())
         {
-            gui.DrawLabeledCheckbox("Save changes after 2 seconds of inactivity", true);
+            GuiControls.DrawLabeledCheckbox(gui, "Save changes after 2 seconds of inactivity", true);
         }
 
         using (LabeledControl(gui, "Confirmations").Gap(5).Enter())
         {
-            gui.DrawLabeledCheckbox("Ask before deleting objects", true);
-            gui.DrawLabeledCheckbox("Ask before discarding unsaved edits", true);
-            gui.DrawLabeledCheckbox("Ask before re-running validations", false);
+            GuiControls.DrawLabeledCheckbox(gui, "Ask before deleting objects", true);
+            GuiControls.DrawLabeledCheckbox(gui, "Ask before discarding unsaved edits", true);
+            GuiControls.DrawLabeledCheckbox(gui, "Ask before re-running validations", false);
         }
 
         using (LabeledControl(gui, "Date format").Enter())
@@ -154,7 +153,8 @@ internal class SettingsPanel : IPanel
             gui.SetTextColor(ref Colors.Gray5);
             gui.SetTextFont(IXDATOR.Ui.Fonts.FontMedium);
             gui.DrawText(name);
-            gui.DrawRect(ref gui.Node().Width(Size.Expand()).Height(1).Rect, ref Colors.Gray12);
+            var line = gui.Node().Width(Size.Expand()).Height(1).Rect;
+            gui.DrawRect(ref line, ref Colors.Gray12);
         }
     }
 

@@ -1,7 +1,6 @@
 using IXDATOR.Client.Commands;
 using IXDATOR.Ui;
 using IXDATOR.Ui.Controls;
-using IXDATOR.Ui.Settings;
 using RalnoNia;
 
 namespace IXDATOR.Client.Ui.Panels.Settings;
@@ -93,7 +92,7 @@ internal static class ShortcutControls
 
             gui.SetTextSize(12);
             DrawModifiers(gui, ShortcutBindings.HeldModifiers(gui), Colors.Blue2);
-            using (gui.Node().Size(1, 12).Enter())
+            using (gui.Node(1, 12).Enter())
                 gui.DrawBackgroundRect(ref Colors.Blue4);
         }
     }

@@ -80,11 +80,11 @@ internal sealed class ShortcutsPage(ClientState clientState)
 				conflicts++;
 			}
 		}
-		if (GuiControls.IconButton(gui, Icons.Edit, "Only changed shortcuts", 22f, highlight: _onlyChanged, counter: changed))
+		if (GuiControls.IconButton(gui, Icons.Edit, "Only changed shortcuts", 22f, toggled: _onlyChanged, badge: changed))
 		{
 			_onlyChanged = !_onlyChanged;
 		}
-		if (GuiControls.IconButton(gui, Icons.Warning, "Only conflicting shortcuts", 22f, highlight: _onlyConflicts, counter: conflicts))
+		if (GuiControls.IconButton(gui, Icons.Warning, "Only conflicting shortcuts", 22f, toggled: _onlyConflicts, badge: conflicts))
 		{
 			_onlyConflicts = !_onlyConflicts;
 		}
@@ -108,10 +108,10 @@ internal sealed class ShortcutsPage(ClientState clientState)
 			new GuiControls.DropDownOptions()
 			{
 				MinWidth = 140f,
-				Filter = GuiControls.DropDownFilterMode.Search
+				Filter = GuiControls.DropDownFilterMode.Always
 			},
-			count: static x => x == AllScopes ? 0 : 1,
-			counter: _scopeCount ??= ScopeCount
+			toGroup: static x => x == AllScopes ? 0 : 1,
+			toDetail: _scopeCount ??= ScopeCount
 		);
 		if (scope.Changed)
 		{
@@ -310,7 +310,7 @@ internal sealed class ShortcutsPage(ClientState clientState)
 			_recordingId = null;
 			return;
 		}
-		if (gui.Input.OnMouseDown() && !row.OnHover())
+		if (gui.Input.OnMouseDown(MouseButtons.Left) && !row.OnHover())
 		{
 			_recordingId = null;
 		}
