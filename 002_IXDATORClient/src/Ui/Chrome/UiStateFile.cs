@@ -14,6 +14,14 @@ namespace IXDATOR.Client.Ui.Chrome
 		public SerializedSplit? Split;
 	}
 
+	internal class SerializedSplit
+	{
+		public SerializedSplitItem? First;
+		public SerializedSplitItem? Second;
+		public float Ratio;
+		public bool Vertical;
+	}
+
 	internal class SerializedTabs
 	{
 		public string[] OpenTabsInOrder = [];

@@ -39,6 +39,18 @@ namespace IXDATOR.Client.Ui.Chrome
 		}
 	}
 
+	// Two split items side by side along the axis; the ratio last seen and the one last saved
+	// tell a finished resize from one still moving.
+	internal class Split
+	{
+		public required SplitItem First;
+		public required SplitItem Second;
+		public Axis Axis;
+		public ResizableSplitState SplitState;
+		public float SavedRatio;
+		public float PreviousRatio;
+	}
+
 	internal sealed class TabDrag
 	{
 		public required TabContent Tab;

@@ -308,7 +308,7 @@ internal class CommandPalette
     }
 }
 
-internal struct SearchResults
+internal class SearchResults
 {
     public static SearchResults Loading = new SearchResults
     {

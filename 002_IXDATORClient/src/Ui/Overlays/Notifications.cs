@@ -3,6 +3,8 @@ using IXDATOR.Client.Ui.Shared;
 using IXDATOR.Data;
 using IXDATOR.Ui.Controls;
 using RalnoNia;
+using System.Numerics;
+using PerfTrace = IXDATOR.Data.PerfTrace;
 
 namespace IXDATOR.Client.Ui.Overlays;
 
@@ -10,7 +12,7 @@ internal static class Notifications
 {
   public static void Draw(Gui gui, List<Notification> notifications, ClientState clientState)
   {
-    using var __ = Systrace.BeginEvent("DrawNotifications");
+    using var __ = PerfTrace.Systrace.BeginEvent("DrawNotifications");
 
     _ = notifications.RemoveAll(x => Stopwatch.GetElapsedTime(x.TimeStamp).TotalSeconds > 4);
 

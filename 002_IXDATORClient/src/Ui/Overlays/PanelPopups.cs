@@ -5,6 +5,8 @@ using IXDATOR.Data;
 using IXDATOR.Ui.Controls;
 using IXDATOR.Ui.Host;
 using RalnoNia;
+using System.Numerics;
+using PerfTrace = IXDATOR.Data.PerfTrace;
 
 namespace IXDATOR.Client.Ui.Overlays;
 
@@ -49,7 +51,7 @@ internal sealed class PanelPopups
 
   public void Draw(Gui gui, TabPanel focusedTabPanel)
   {
-    using var __ = Systrace.BeginEvent("DrawPanelPopups");
+    using var __ = PerfTrace.Systrace.BeginEvent("DrawPanelPopups");
 
     PanelPopup? closed = null;
     var removePanel = false;
