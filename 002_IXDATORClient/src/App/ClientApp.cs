@@ -28,6 +28,7 @@ internal sealed class ClientApp {
 		Directory = directory;
 		Server = server;
 		MainThread = mainThread;
+		ThreadManager.SetMainThread();
 		StartProject = startProject;
 		UiScaleMultiplier = 1;
 	}

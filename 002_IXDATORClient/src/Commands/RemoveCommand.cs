@@ -1,7 +1,6 @@
 using IXDATOR.BaseModel.Entities;
 using IXDATOR.Data;
 using IXDATOR.Ui;
-using static IXDATOR.Data.Logging;
 
 namespace IXDATOR.Client.Commands;
 
@@ -27,7 +26,7 @@ internal class RemoveCommand : IContextCommand<RootEntity>
             }
             else
             {
-                Log(LogFlags.Error, "Should not happen");
+                Logging.Log(LogFlags.Error, "Should not happen");
             }
         }
     }

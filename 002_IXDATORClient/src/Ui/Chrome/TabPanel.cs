@@ -316,7 +316,7 @@ internal class TabPanel
 
     private void AddCloseTabsEntries(ContextMenuBuilder menu, TabContent tab)
     {
-        foreach (var scope in Enum.GetValues<TabCloseScope>())
+        foreach (var scope in System.Enum.GetValues<TabCloseScope>())
         {
             var label = CloseTabsLabel(scope);
             var icon = CloseTabsIcon(scope);

@@ -51,6 +51,14 @@ namespace IXDATOR.Client.Ui.Chrome
 		public float PreviousRatio;
 	}
 
+	internal enum FocusDirection
+	{
+		Left,
+		Right,
+		Up,
+		Down,
+	}
+
 	internal sealed class TabDrag
 	{
 		public required TabContent Tab;
@@ -67,7 +75,7 @@ namespace IXDATOR.Client.Ui.Chrome
 	{
 		public const float DefaultSplitRatio = 0.5f;
 
-		private const Interactions ActivateTabPanelInteractions = Interactions.PointerDown | Interactions.PointerDownChild | Interactions.PointerDownAnyChild;
+		private const Interactions ActivateTabPanelInteractions = Interactions.PointerDown;
 
 		private readonly ClientState _clientState;
 
@@ -249,7 +257,7 @@ namespace IXDATOR.Client.Ui.Chrome
 				else
 				{
 					var axis = drag.DropZone is TabPanel.DropZone.Left or TabPanel.DropZone.Right ? Axis.X : Axis.Y;
-					var newPanelFirst = drag.DropZone is TabPanel.DropZone.Left or TabPanel.DropZone.Up;
+					var newPanelFirst = drag.DropZone is TabPanel.DropZone.Left or TabPanel.DropZone.Top;
 					SplitWith(dropPanel, new TabPanel(_clientState, drag.Tab), axis, newPanelFirst);
 				}
 
@@ -352,7 +360,7 @@ namespace IXDATOR.Client.Ui.Chrome
 			var splitItem = tabPanel.Leaf!;
 			if (splitItem.Parent == null)
 			{
-				tabPanel.OpenPanelInNewTab(new NewTabPanel(), selectTab: true);
+				tabPanel.OpenPanelInNewTab(new NewTabPanel(), switchToTab: true);
 				return;
 			}
 

@@ -177,7 +177,7 @@ internal class ObjectSearchDefinition : SearchDefinition
 
   public ObjectSearchDefinition(
     ClientState clientState, EntityDefinition entityDefinition, string title,
-    ObjectSearchOptions options) : base(title)
+    ObjectSearchOptions options = default) : base(title)
   {
     this.clientState = clientState;
     this.entityDefinition = entityDefinition;
