@@ -56,22 +56,22 @@ internal static class ShortcutActions {
 		"Save", Command.Save, [Keys(Modifiers.Control, Key.S)]);
 
 	public static readonly ShortcutAction ResetZoom = new ShortcutAction(
-		"General.ResetZoom", "Reset zoom", ShortcutScope.General, [Keys(Modifiers.Control, Key.R)], repeat: false, command: null);
+		"General.ResetZoom", "Reset zoom", ShortcutScope.General, [Keys(Modifiers.Control, Key.R)], Repeat: false, Command: null);
 
 	public static readonly ShortcutAction FocusSearch = new ShortcutAction(
-		"Search.FocusSearch", "Focus search", ShortcutScope.Search, [Keys(Modifiers.Control, Key.F)], repeat: false, command: null);
+		"Search.FocusSearch", "Focus search", ShortcutScope.Search, [Keys(Modifiers.Control, Key.F)], Repeat: false, Command: null);
 
 	public static readonly ShortcutAction NextResult = new ShortcutAction(
-		"Search.NextResult", "Next result", ShortcutScope.Search, [Keys(Modifiers.None, Key.F3)], repeat: true, command: null);
+		"Search.NextResult", "Next result", ShortcutScope.Search, [Keys(Modifiers.None, Key.F3)], Repeat: true, Command: null);
 
 	public static readonly ShortcutAction PreviousResult = new ShortcutAction(
-		"Search.PreviousResult", "Previous result", ShortcutScope.Search, [Keys(Modifiers.Shift, Key.F3)], repeat: true, command: null);
+		"Search.PreviousResult", "Previous result", ShortcutScope.Search, [Keys(Modifiers.Shift, Key.F3)], Repeat: true, Command: null);
 
 	public static readonly ShortcutAction OpenResultInNewTab = new ShortcutAction(
-		"Search.OpenResultInNewTab", "Open result in new tab", ShortcutScope.Search, [Keys(Modifiers.Control, Key.Enter)], repeat: false, command: null);
+		"Search.OpenResultInNewTab", "Open result in new tab", ShortcutScope.Search, [Keys(Modifiers.Control, Key.Enter)], Repeat: false, Command: null);
 
 	public static readonly ShortcutAction TogglePreview = new ShortcutAction(
-		"Table.TogglePreview", "Toggle preview", ShortcutScope.Table, [Keys(Modifiers.None, Key.Space)], repeat: false, command: null);
+		"Table.TogglePreview", "Toggle preview", ShortcutScope.Table, [Keys(Modifiers.None, Key.Space)], Repeat: false, Command: null);
 
 	/// <summary>Every action.</summary>
 	public static readonly ShortcutAction[] All = [

@@ -1,4 +1,5 @@
 using IXDATOR.Client.App;
+using IXDATOR.Core.Rpc;
 using IXDATOR.Ui;
 using IXDATOR.Ui.Controls;
 using IXDATOR.Ui.Host;

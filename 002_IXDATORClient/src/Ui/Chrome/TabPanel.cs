@@ -58,7 +58,7 @@ internal class TabPanel
 
     public SplitItem Leaf;
 
-    public TabPanel(ClientState clientState, IPanel[] initialPanels)
+    public TabPanel(ClientState clientState, params IPanel[] initialPanels)
     {
         _clientState = clientState;
         _tabs = initialPanels.Select(x => new TabContent(x)).ToList();
@@ -491,7 +491,7 @@ internal class TabPanel
             var highlightRect = DropZoneHighlightRect(contentRect, zone).Expand(-5);
             using (gui.EnterStateScope())
             {
-                var renderAboveUi = Controls.ZIndexes.Menu - 1;
+                var renderAboveUi = ZIndexes.Menu - 1;
                 gui.SetZIndex(ref renderAboveUi);
                 gui.DrawSdRect(
                     PgRect.FromCenterPoint(
@@ -525,7 +525,7 @@ internal class TabPanel
                 TabBarRowRect = gui.CurrentNode.Rect;
 
                 // Render header above the panel
-                gui.SetZIndex(ref Controls.ZIndexes.TabBar);
+                gui.SetZIndex(ref ZIndexes.TabBar);
 
                 var tabsLayout = gui
                     .Node()
@@ -697,7 +697,7 @@ internal class TabPanel
 
                 using (gui.EnterStateScope())
                 {
-                    gui.SetZIndex(ref Controls.ZIndexes.TabBarActiveBackground);
+                    gui.SetZIndex(ref ZIndexes.TabBarActiveBackground);
 
                     if (_activeTab != draggedTab || draggedTabExpanded)
                     {
@@ -724,7 +724,7 @@ internal class TabPanel
                 {
                     gui.SetClipShape(gui.CurrentNode.Rect.Center,
                         SdShape.RectangleRounded(gui.CurrentNode.Rect.Size, TabRadius));
-                    gui.SetZIndex(ref Controls.ZIndexes.TabContent);
+                    gui.SetZIndex(ref ZIndexes.TabContent);
                     PanelHost.Draw(gui, _activeTab!.Panel, focused, embedded: true);
                 }
             }
@@ -843,12 +843,12 @@ internal class TabPanel
             if (floating)
             {
                 // The floating preview draws above the active tab.
-                var floatingZIndex = Controls.ZIndexes.TabBarActive + 1;
+                var floatingZIndex = ZIndexes.TabBarActive + 1;
                 gui.SetZIndex(ref floatingZIndex);
             }
             else if (activeTab)
             {
-                gui.SetZIndex(ref Controls.ZIndexes.TabBarActive);
+                gui.SetZIndex(ref ZIndexes.TabBarActive);
             }
 
             gui.AnimateNode(gui.CurrentNode, informApplyTransformToChildren: !draggedX.HasValue && openAnimationT >= 1);

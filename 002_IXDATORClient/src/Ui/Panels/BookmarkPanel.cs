@@ -1,5 +1,6 @@
 using IXDATOR.BaseModel;
 using IXDATOR.BaseModel.Entities;
+using IXDATOR.Ui;
 using IXDATOR.Ui.Controls;
 using RalnoNia;
 
@@ -16,7 +17,7 @@ class BookmarkPanel(ClientState _clientState) : IPanel
         {
             foreach (var bookmark in user.Bookmarks)
             {
-                using(gui.FlowX().Gap(10).ContentAlignY(0.5f).PaddingX(5).Enter())
+                using(gui.Node().FlowX().Gap(10).ContentAlignY(0.5f).PaddingX(5).Enter())
                 {
                     var i = gui.CurrentNode.GetInteractable();
                     if(i.OnHover())

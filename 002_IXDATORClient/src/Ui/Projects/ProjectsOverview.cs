@@ -14,9 +14,9 @@ class ProjectsOverview
     {
         using(gui.Node(Size.Expand()).Padding(10).PaddingTop(0).Enter())
         {
-            using(gui.FlowX().Height(40).Width(Size.Expand()).ContentAlignY(0.5f).Enter())
+            using(gui.Node().FlowX().Height(40).Width(Size.Expand()).ContentAlignY(0.5f).Enter())
             {
-                using(gui.FlowX().Height(30).PaddingX(5).Gap(7).ContentAlignY(0.5f).Enter())
+                using(gui.Node().FlowX().Height(30).PaddingX(5).Gap(7).ContentAlignY(0.5f).Enter())
                 {
                     var i = gui.CurrentNode.GetInteractable();
                     if (i.OnClick())
@@ -41,7 +41,7 @@ class ProjectsOverview
             {
                 var shape = SdShape.RectangleRounded(gui.CurrentNode.Rect.Size, 5).Move(gui.CurrentNode.Rect.Center);
                 UiIslandDrawing.DrawUiIsland(gui, shape);
-                using(gui.FlowX().Width(Size.Expand()).Enter())
+                using(gui.Node().FlowX().Width(Size.Expand()).Enter())
                 {
                     using(gui.Node().Enter())
                     {
@@ -86,7 +86,7 @@ class ProjectsOverview
                 app.OpenProject(project);
             }
 
-            using(gui.FlowX().Gap(10).Enter())
+            using(gui.Node().FlowX().Gap(10).Enter())
             {
                 using(gui.Node(30, 30).Enter())
                 {
