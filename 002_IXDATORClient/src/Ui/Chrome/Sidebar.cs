@@ -17,7 +17,7 @@ internal sealed class Sidebar
 {
     readonly IXDATOR.Ui.Host.ManagedGui _managedGui;
 
-    public ResizableSplitState SplitState = new ResizableSplitState(initialFraction: 0.25f, horizontal: true);
+    public ResizableSplitState SplitState = new ResizableSplitState(0.25f);
     public List<SidePanelEntry> Entries;
     public IPanel? Active;
 

@@ -113,7 +113,7 @@ internal sealed class Alerts
             alertResult.HasFocusWithin = hasFocusWithin;
             Controls.AnimatePopup(gui, gui.CurrentNode);
 
-            ref var initFocus = ref gui.Storage.GetBool(defaultValue: true);
+            ref var initFocus = ref gui.Storage.GetBool(true);
 
             if (initFocus) codeEditorInteractable.RequestFocus(FocusReason.Interact);
 

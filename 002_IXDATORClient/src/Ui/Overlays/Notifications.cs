@@ -51,7 +51,7 @@ internal static class Notifications
           true);
       }
 
-      ref var x = ref gui.Storage.GetFloat();
+      ref var x = ref gui.Storage.GetFloat(0);
       gui.LinearLerp(ref x, 1, 0.25f);
       gui.CurrentNode.LerpSelfOffsetX(0, x);
       gui.SetBlendColor(new PgColor(1, 1, 1, x));

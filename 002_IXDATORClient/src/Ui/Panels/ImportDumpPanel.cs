@@ -52,7 +52,7 @@ internal class ImportDumpPanel : IPanel, IDisposable
             }
         }
 
-        if (GuiControls.Button(gui, "Save", mainButton: true, disabled: _dbSession == null))
+        if (GuiControls.Button(gui, "Save", primary: true, disabled: _dbSession == null))
         {
             Session.Saver.StartSave(_dbSession!, _clientState, isSuccess =>
             {

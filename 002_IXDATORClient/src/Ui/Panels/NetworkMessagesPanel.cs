@@ -81,14 +81,14 @@ internal class NetworkMessagesPanel : IPanel, IDisposable
 
         var tmpNode = gui.Node(Size.Expand());
         using var scrollView = gui.EnterScrollView(tmpNode);
-        var table = gui.GetBorderedTable(rowCount: _entries.Count + 1, TableBorderStyle.Rows(1),
+        var table = gui.GetBorderedTable(numRows: _entries.Count + 1, TableBorderStyle.Rows(1),
             Size.Fit, Size.Fit, Size.Expand(), Size.Fit, Size.Fit);
 
         void DrawCell(int column, int row, string? text)
         {
             using var cell = table.EnterCell(column, row);
             gui.SetClipRect(gui.CurrentNode.Rect, false);
-            using var _ = gui.Node().Padding(horizontal: 4, vertical: 2).Enter();
+            using var _ = gui.Node().Padding(4, 2).Enter();
             gui.DrawText(text);
         }
 

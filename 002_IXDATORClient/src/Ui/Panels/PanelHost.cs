@@ -18,7 +18,7 @@ internal static class PanelHost
 
         using var __ = PerfTrace.Systrace.BeginEvent("DrawPanelWithFallback");
         using var ___ = gui.EnterDataScope(panel.GetHashCode());
-        ref var errorOccured = ref gui.Storage.GetBool();
+        ref var errorOccured = ref gui.Storage.GetBool(false);
         if (errorOccured)
         {
             using var _ = gui.Node(Size.Expand()).ContentAlign(0.5f).Enter();

@@ -12,7 +12,7 @@ internal static class Controls
     {
         using var scope = gui.EnterDataScope(0, cleanupAfterTimeUnused: 0f, CleanupOnChange: true);
 
-        ref var progress = ref gui.Storage.GetFloat();
+        ref var progress = ref gui.Storage.GetFloat(0);
         gui.SmoothLerp(ref progress, 1f, speed: 20f);
 
         if (progress > 1.0f)
