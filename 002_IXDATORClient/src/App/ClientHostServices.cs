@@ -54,11 +54,11 @@ internal sealed class ClientHostServices(ClientState clientState, ImageService i
 
 	public int SettingsVersion => clientState.ConfigSession.Version;
 
-	public Task<RootEntity?> Pick(EntityDefinition entity, Action<RootEntity>? initNewObj)
-		=> Prompts.Pick(clientState, entity, initNewObj);
+	public async Task<RootEntity?> Pick(EntityDefinition entity, Action<RootEntity>? initNewObj)
+		=> await Prompts.Pick(clientState, entity, initNewObj);
 
-	public Task<RootEntity?> PickCreateObject(EntityDefinition entity, Action<RootEntity>? initNewObj)
-		=> Prompts.PickCreateObject(clientState, entity, initNewObj);
+	public async Task<RootEntity?> PickCreateObject(EntityDefinition entity, Action<RootEntity>? initNewObj)
+		=> await Prompts.PickCreateObject(clientState, entity, initNewObj);
 
 	public Task<HistoryCommit[]> GetObjectHistory(Guid objId, int count)
 		=> clientState.ServerProcedures.GetCommits(DateTime.UtcNow, count, objId);

@@ -68,7 +68,8 @@ internal class CreateObjectCommands : IListCommandProvider
         {
             var newObj = await ClientData.PickCreateObject(type,
                 newObj => { newObj.DbSession.LinkAso(owner.ObjId, field.Id, newObj.ObjId, field.OtherId); });
-            context.OnCreated?.Invoke(newObj);
+            if (newObj is { } created)
+                context.OnCreated?.Invoke(created);
         });
     }
 }
