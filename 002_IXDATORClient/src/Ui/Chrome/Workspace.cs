@@ -39,6 +39,26 @@ namespace IXDATOR.Client.Ui.Chrome
 		}
 	}
 
+	// Two split items side by side along the axis; the ratio last seen and the one last saved
+	// tell a finished resize from one still moving.
+	internal class Split
+	{
+		public required SplitItem First;
+		public required SplitItem Second;
+		public Axis Axis;
+		public ResizableSplitState SplitState;
+		public float SavedRatio;
+		public float PreviousRatio;
+	}
+
+	internal enum FocusDirection
+	{
+		Left,
+		Right,
+		Up,
+		Down,
+	}
+
 	internal sealed class TabDrag
 	{
 		public required TabContent Tab;
@@ -55,7 +75,7 @@ namespace IXDATOR.Client.Ui.Chrome
 	{
 		public const float DefaultSplitRatio = 0.5f;
 
-		private const Interactions ActivateTabPanelInteractions = Interactions.PointerDown | Interactions.PointerDownChild | Interactions.PointerDownAnyChild;
+		private const Interactions ActivateTabPanelInteractions = Interactions.PointerDown;
 
 		private readonly ClientState _clientState;
 
@@ -114,7 +134,7 @@ namespace IXDATOR.Client.Ui.Chrome
 
 		private void DrawSplitItem(Gui gui, SplitItem splitItem, bool hasFocus)
 		{
-			using var drawSplitItemScope = gui.Node().FlowX().Expand().Enter();
+			using var drawSplitItemScope = gui.Node().FlowX().Width(Size.Expand()).Height(Size.Expand()).Enter();
 
 			splitItem.Rect = gui.CurrentNode.Rect;
 
@@ -237,7 +257,7 @@ namespace IXDATOR.Client.Ui.Chrome
 				else
 				{
 					var axis = drag.DropZone is TabPanel.DropZone.Left or TabPanel.DropZone.Right ? Axis.X : Axis.Y;
-					var newPanelFirst = drag.DropZone is TabPanel.DropZone.Left or TabPanel.DropZone.Up;
+					var newPanelFirst = drag.DropZone is TabPanel.DropZone.Left or TabPanel.DropZone.Top;
 					SplitWith(dropPanel, new TabPanel(_clientState, drag.Tab), axis, newPanelFirst);
 				}
 
@@ -274,7 +294,7 @@ namespace IXDATOR.Client.Ui.Chrome
 			{
 				gui.SetZIndex(ZIndexes.Menu - 2);
 
-				using (gui.Node().Expand().PositionRelativeToRoot().Enter())
+				using (gui.Node().Width(Size.Expand()).Height(Size.Expand()).PositionRelativeToRoot().Enter())
 				{
 					gui.CurrentNode.GetInteractable().PreventInputPropagation();
 				}
@@ -340,7 +360,7 @@ namespace IXDATOR.Client.Ui.Chrome
 			var splitItem = tabPanel.Leaf!;
 			if (splitItem.Parent == null)
 			{
-				tabPanel.OpenPanelInNewTab(new NewTabPanel(), selectTab: true);
+				tabPanel.OpenPanelInNewTab(new NewTabPanel(), switchToTab: true);
 				return;
 			}
 

@@ -3,6 +3,8 @@ using IXDATOR.Client.Ui.Shared;
 using IXDATOR.Data;
 using IXDATOR.Ui.Controls;
 using RalnoNia;
+using System.Numerics;
+using PerfTrace = IXDATOR.Data.PerfTrace;
 
 namespace IXDATOR.Client.Ui.Overlays;
 
@@ -10,7 +12,7 @@ internal static class Notifications
 {
   public static void Draw(Gui gui, List<Notification> notifications, ClientState clientState)
   {
-    using var __ = Systrace.BeginEvent("DrawNotifications");
+    using var __ = PerfTrace.Systrace.BeginEvent("DrawNotifications");
 
     _ = notifications.RemoveAll(x => Stopwatch.GetElapsedTime(x.TimeStamp).TotalSeconds > 4);
 
@@ -49,7 +51,7 @@ internal static class Notifications
           true);
       }
 
-      ref var x = ref gui.Storage.GetFloat();
+      ref var x = ref gui.Storage.GetFloat(0);
       gui.LinearLerp(ref x, 1, 0.25f);
       gui.CurrentNode.LerpSelfOffsetX(0, x);
       gui.SetBlendColor(new PgColor(1, 1, 1, x));

@@ -11,6 +11,7 @@ using IXDATOR.Data.Model;
 using IXDATOR.Data.Querying;
 using IXDATOR.Data.Renderables;
 using IXDATOR.Ui;
+using IXDATOR.Ui.Host;
 using RalnoNia;
 
 namespace IXDATOR.Client.Ui.Panels;
@@ -81,7 +82,7 @@ class TablePanel : IPanel
                     }
 
                     gui.Node().Width(Size.Expand());
-                    using(gui.Node().Size(20).ContentAlign(0.5f).Enter())
+                    using(gui.Node(20).ContentAlign(0.5f).Enter())
                     {
                         var interactable = gui.CurrentNode.GetInteractable();
                         if (interactable.OnClick(MouseButtons.Left))
@@ -192,7 +193,7 @@ class TablePanel : IPanel
                         {
                             using (gui.SetClipRect(gui.CurrentNode.Rect).Enter())
                             using (gui.Node().Width(Size.Expand()).Enter())
-                            using (gui.Node().Size(20).ContentAlign(0.5f).Enter())
+                            using (gui.Node(20).ContentAlign(0.5f).Enter())
                             {
                                 var interactable = gui.CurrentNode.GetInteractable();
                                 if (interactable.OnClick(MouseButtons.Left))
@@ -263,7 +264,7 @@ class TablePanel : IPanel
     {
         configHash = config.GetHash();
         
-        Host.ClientData.RunAsync(async () =>
+        ClientData.RunAsync(async () =>
         {
             var qText = GetQueryTextFromConfig();
             var result = await _clientState.ServerProcedures.ExecuteQueryText(qText);
@@ -373,9 +374,9 @@ class TablePanel : IPanel
     {
         var options = _clientState.BaseSession.ModelCollection.GetById<EntityDefinition>(Query.EntityDefinitionId).GetAllFields()
             .Where(x => !config.DisplayColumns.TryGetFirst(y => y.FieldDefinition.Id == x.Id, out _)).ToList();
-        Host.ClientData.RunAsync(async () =>
+        ClientData.RunAsync(async () =>
         {
-            var chosenField = await Host.ClientData.PickFromList("Choose field", options.ToArray(), (x) => x.ToString(), (x) => x.TypeIcon);
+            var chosenField = await ClientData.PickFromList("Choose field", options.ToArray(), (x) => x.ToString(), (x) => x.TypeIcon);
 
             config.DisplayColumns = config.DisplayColumns.Add(new Objects.ObjectGrid.ObjectGridConfig.Column()
             {

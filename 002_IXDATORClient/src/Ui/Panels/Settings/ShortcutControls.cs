@@ -1,7 +1,6 @@
 using IXDATOR.Client.Commands;
 using IXDATOR.Ui;
 using IXDATOR.Ui.Controls;
-using IXDATOR.Ui.Settings;
 using RalnoNia;
 
 namespace IXDATOR.Client.Ui.Panels.Settings;
@@ -37,7 +36,7 @@ internal static class ShortcutControls
         bool changed;
         using (gui.Node().MinWidth(140).Height(28).PaddingX(9).FlowX().Gap(6).ContentAlignY(.5f).Enter())
         {
-            interactable = gui.CurrentNode.GetInteractable().MakeFocusable(focusReasons: FocusReason.Click);
+            interactable = gui.CurrentNode.GetInteractable().MakeFocusable(focusReason: FocusReason.Interact);
             var focused = interactable.HasFocus();
             changed = false;
 
@@ -93,7 +92,7 @@ internal static class ShortcutControls
 
             gui.SetTextSize(12);
             DrawModifiers(gui, ShortcutBindings.HeldModifiers(gui), Colors.Blue2);
-            using (gui.Node().Size(1, 12).Enter())
+            using (gui.Node(1, 12).Enter())
                 gui.DrawBackgroundRect(ref Colors.Blue4);
         }
     }
@@ -114,7 +113,7 @@ internal static class ShortcutControls
 
     static void DrawModifiers(Gui gui, Modifiers modifiers, PgColor text)
     {
-        if (modifiers.HasFlag(Modifiers.Ctrl))
+        if (modifiers.HasFlag(Modifiers.Control))
             DrawModifier(gui, "Ctrl", text);
         if (modifiers.HasFlag(Modifiers.Alt))
             DrawModifier(gui, "Alt", text);
@@ -132,7 +131,7 @@ internal static class ShortcutControls
 
     public static string Describe(Shortcut shortcut)
     {
-        return $"{(shortcut.Modifiers.HasFlag(Modifiers.Ctrl) ? "Ctrl+" : "")}{(shortcut.Modifiers.HasFlag(Modifiers.Alt) ? "Alt+" : "")}{(shortcut.Modifiers.HasFlag(Modifiers.Shift) ? "Shift+" : "")}{KeyName(shortcut.Key)}";
+        return $"{(shortcut.Modifiers.HasFlag(Modifiers.Control) ? "Ctrl+" : "")}{(shortcut.Modifiers.HasFlag(Modifiers.Alt) ? "Alt+" : "")}{(shortcut.Modifiers.HasFlag(Modifiers.Shift) ? "Shift+" : "")}{KeyName(shortcut.Key)}";
     }
 
     static string KeyName(Key key) => key switch

@@ -80,11 +80,11 @@ internal sealed class ShortcutsPage(ClientState clientState)
 				conflicts++;
 			}
 		}
-		if (GuiControls.IconButton(gui, Icons.Edit, "Only changed shortcuts", 22f, highlight: _onlyChanged, counter: changed))
+		if (GuiControls.IconButton(gui, Icons.Edit, "Only changed shortcuts", 22f, toggled: _onlyChanged, badge: changed))
 		{
 			_onlyChanged = !_onlyChanged;
 		}
-		if (GuiControls.IconButton(gui, Icons.Warning, "Only conflicting shortcuts", 22f, highlight: _onlyConflicts, counter: conflicts))
+		if (GuiControls.IconButton(gui, Icons.Warning, "Only conflicting shortcuts", 22f, toggled: _onlyConflicts, badge: conflicts))
 		{
 			_onlyConflicts = !_onlyConflicts;
 		}
@@ -108,10 +108,10 @@ internal sealed class ShortcutsPage(ClientState clientState)
 			new GuiControls.DropDownOptions()
 			{
 				MinWidth = 140f,
-				Filter = GuiControls.DropDownFilterMode.Search
+				Filter = GuiControls.DropDownFilterMode.Always
 			},
-			count: static x => x == AllScopes ? 0 : 1,
-			counter: _scopeCount ??= ScopeCount
+			toGroup: static x => x == AllScopes ? 0 : 1,
+			toDetail: _scopeCount ??= ScopeCount
 		);
 		if (scope.Changed)
 		{
@@ -183,7 +183,7 @@ internal sealed class ShortcutsPage(ClientState clientState)
 	{
 		using var scopeData = gui.EnterDataScope(action.Id);
 		using var row = gui.Node().Width(Size.Expand()).MinHeight(32f).FlowX().Gap(12f).ContentAlignY(0.5f).Padding(8f, 8f, 5f, 5f).Enter();
-		var interactable = gui.CurrentNode.GetInteractable().MakeFocusable(Interactions.Selectable);
+		var interactable = gui.CurrentNode.GetInteractable().MakeFocusable(Interactions.PointerDown);
 		var recording = _recordingId == action.Id;
 		var hover = interactable.OnHover();
 		var changed = IsChanged(action);
@@ -215,7 +215,7 @@ internal sealed class ShortcutsPage(ClientState clientState)
 		using (gui.Node().FlowX().Gap(4f).ContentAlignY(0.5f).Enter())
 		{
 			gui.SetTextSize(12f);
-			gui.SetWordWrap(WordWrap.WordWithOverflow);
+			gui.SetWordWrap(WordWrap.Word);
 			if (recording)
 			{
 				gui.SetTextColor(Colors.Gray7);
@@ -310,7 +310,7 @@ internal sealed class ShortcutsPage(ClientState clientState)
 			_recordingId = null;
 			return;
 		}
-		if (gui.Input.OnMouseDown() && !row.OnHover())
+		if (gui.Input.OnMouseDown(MouseButtons.Left) && !row.OnHover())
 		{
 			_recordingId = null;
 		}
