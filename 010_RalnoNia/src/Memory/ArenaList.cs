@@ -30,9 +30,10 @@ public unsafe struct ArenaList<T> : IDisposable where T : unmanaged
 
     public bool IsAllocated => DataPtr != null;
     public T* Ptr => DataPtr->Ptr;
+    /// <summary>A list that was never created counts as empty.</summary>
     public long Count
     {
-        get => DataPtr->Count;
+        get => DataPtr == null ? 0 : DataPtr->Count;
         set => SetCount(value);
     }
     public AllocationContext AllocationContext => DataPtr->AllocationContext;
@@ -180,7 +181,8 @@ public unsafe struct ArenaList<T> : IDisposable where T : unmanaged
         DataPtr = null;
     }
 
-    public Enumerator GetEnumerator() => new() { CurrentPtr = DataPtr->Ptr - 1, End = DataPtr->Ptr + DataPtr->Count };
+    /// <summary>A list that was never created walks as empty.</summary>
+    public Enumerator GetEnumerator() => DataPtr == null ? default : new() { CurrentPtr = DataPtr->Ptr - 1, End = DataPtr->Ptr + DataPtr->Count };
 
     /// <summary>Walks the items; Current points at the item.</summary>
     public struct Enumerator
