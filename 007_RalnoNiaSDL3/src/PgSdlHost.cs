@@ -323,7 +323,7 @@ public partial class PgSdlHost : IDisposable
                 DebuggerGui = DebuggerGui,
                 DebuggerFrameBuffer = DebuggerFrameBuffer.LatestTarget,
                 Resources = PlatformResources.AllResources.AsView(),
-            }, out debuggerRequests);
+            }, ref debuggerRequests);
         }
         else
             debuggerFrame.Complete();

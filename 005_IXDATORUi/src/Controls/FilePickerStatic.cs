@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using IXDATOR.BaseModel.Ui;
 using RalnoNia;
 
 namespace IXDATOR.Ui.Controls;

@@ -1,4 +1,3 @@
-using IXDATOR.BaseModel.Ui;
 using IXDATOR.Data.DatabaseLayer;
 using IXDATOR.Data.Model;
 using RalnoNia;

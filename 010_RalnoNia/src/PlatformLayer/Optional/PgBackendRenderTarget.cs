@@ -29,6 +29,8 @@ public unsafe struct PgBackendRenderTarget : IDisposable
 {
 	public PgBackendRenderTargetData* DataPtr;
 
+	public bool IsAllocated => DataPtr != null;
+
 	public int Width => DataPtr->Width;
 	public int Height => DataPtr->Height;
 
