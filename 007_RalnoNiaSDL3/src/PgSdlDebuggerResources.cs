@@ -10,7 +10,7 @@ namespace RalnoNia.SDL3;
 public static class PgSdlDebuggerResources
 {
     public static string[] IconFontNames =
-        ["fa-solid-900", "fontawesome-webfont", "/usr/share/fonts/truetype/font-awesome/fontawesome-webfont.ttf"];
+        ["fa-solid-900", "fontawesome-webfont"];
 
     public static DebuggerResources Resolve(DebuggerResources resources)
     {

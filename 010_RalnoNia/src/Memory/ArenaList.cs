@@ -29,7 +29,7 @@ public unsafe struct ArenaList<T> : IDisposable where T : unmanaged
     }
 
     public bool IsAllocated => DataPtr != null;
-    public T* Ptr => DataPtr->Ptr;
+    public T* Ptr => DataPtr == null ? null : DataPtr->Ptr;
     /// <summary>A list that was never created counts as empty.</summary>
     public long Count
     {
