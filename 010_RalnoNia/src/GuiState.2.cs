@@ -10,6 +10,7 @@ using System.Numerics;
 using System.Runtime.CompilerServices;
 using RalnoNia.Internal;
 using RalnoNia.Memory;
+using RalnoNia.PlatformLayer;
 
 namespace RalnoNia;
 
@@ -136,7 +137,10 @@ public unsafe partial struct GuiState
 		ClipArea = GuiClipArea.FromRect(Gui.Rect, Transform, default, true);
 		BlendColor = PgColor.White;
 		TextProperties = default;
-		TextProperties.Font = Gui.Config.DefaultFont;
+		// A gui whose config names no font draws with the platform's default font.
+		TextProperties.Font = Gui.Config.DefaultFont.Handle == default && Platform.Spec.Font_GetDefaultFont != null
+			? Platform.Spec.Font_GetDefaultFont(Platform.DefaultResourceContextHandle)
+			: Gui.Config.DefaultFont;
 		TextProperties.FontSize = DefaultTextSize;
 		TextProperties.FontHintingConfig = Gui.Config.DefaultFontHinting;
 		TextProperties.ParagraphAdvanceAlign = 0f;

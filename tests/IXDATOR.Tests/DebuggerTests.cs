@@ -4,6 +4,7 @@ using RalnoNia.Memory;
 using RalnoNia.PlatformLayer;
 using RalnoNia.PlatformLayer.Optional;
 using RalnoNia.PlatformLayer.Optional.Debugger;
+using RalnoNia.SDL3;
 using Xunit;
 
 namespace IXDATOR.Tests;
@@ -14,7 +15,7 @@ public unsafe class DebuggerTests
     {
         Allocator = AllocationContext.GlobalContext,
         InputRelay = GuiInputRelay.Create(AllocationContext.GlobalContext, userGui),
-        Resources = new DebuggerResources { IconFont = default, BoldFont = default },
+        Resources = PgSdlDebuggerResources.Resolve(default),
         InitialTheme = DebuggerTheme.Dark(),
     });
 
@@ -74,9 +75,10 @@ public unsafe class DebuggerTests
         Assert.Equal((nint)child.DataPtr, debugger.DataPtr->LayoutView.SelectedNodePtr);
 
         var otherGui = Gui.Create(allocator, default(StyleSheet));
+        var otherBuffer = FrameDataSwapBuffer.Create(allocator);
         LayoutNode foreign = default;
         using (var scratch = ScratchArena.Get())
-            otherGui.ProcessFrame(new ProcessFrameArgs { Rect = new PgRect(0, 0, 100, 100), Scratch = scratch, OnGui = g => foreign = g.Node(Size.Pixels(10), Size.Pixels(10)) });
+            otherGui.ProcessFrame(new ProcessFrameArgs { Rect = new PgRect(0, 0, 100, 100), FrameBuffer = otherBuffer.LatestTarget, Scratch = scratch, OnGui = g => foreign = g.Node(Size.Pixels(10), Size.Pixels(10)) });
         RunHostFrame(debugger, userGui, debuggerGui, userBuffer, debuggerBuffer, onGui,
             () => debugger.DataPtr->LayoutView.SelectedNodePtr = (nint)foreign.DataPtr);
         Assert.Equal(0, debugger.DataPtr->LayoutView.SelectedNodePtr);
@@ -85,6 +87,9 @@ public unsafe class DebuggerTests
         otherGui.Dispose();
         debuggerGui.Dispose();
         userGui.Dispose();
+        otherBuffer.Dispose();
+        debuggerBuffer.Dispose();
+        userBuffer.Dispose();
     }
 
     [Fact]
@@ -93,6 +98,7 @@ public unsafe class DebuggerTests
         TestPlatform.Core();
         var allocator = AllocationContext.GlobalContext;
         var userGui = Gui.Create(allocator, default(StyleSheet));
+        var userBuffer = FrameDataSwapBuffer.Create(allocator);
         var debugger = CreateDebugger(userGui);
         ref InputDebugger input = ref debugger.DataPtr->InputView;
 
@@ -108,6 +114,7 @@ public unsafe class DebuggerTests
             userGui.ProcessFrame(new ProcessFrameArgs
             {
                 Rect = new PgRect(0, 0, 200, 200),
+                FrameBuffer = userBuffer.LatestTarget,
                 Scratch = scratch,
                 OnGui = g => keyDown |= g.Input.OnKeyDown(Key.A),
             });
@@ -120,5 +127,6 @@ public unsafe class DebuggerTests
 
         debugger.Dispose();
         userGui.Dispose();
+        userBuffer.Dispose();
     }
 }
