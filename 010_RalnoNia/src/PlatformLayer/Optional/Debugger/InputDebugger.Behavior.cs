@@ -256,7 +256,11 @@ public partial struct InputDebugger
             RecordingThatsCurrentlySelected->RecordedEvents.Count - 1].TimeOfRecordingSeconds;
         TimelineState.PlayheadTimeSeconds = NormalizePlaybackStartTime(
             TimelineState.PlayheadTimeSeconds, lastEventTime);
-        SyncEventIndexToPlayhead();
+        // From the start, the events at time 0 (a recording's first, once its dead space is stripped) are still to play.
+        if (TimelineState.PlayheadTimeSeconds == 0)
+            CurrentEventIndex = 0;
+        else
+            SyncEventIndexToPlayhead();
         // Initialize playback range
         TimelineState.HasPlaybackRange = true;
         TimelineState.PlaybackRangeStartTime = TimelineState.PlayheadTimeSeconds;
