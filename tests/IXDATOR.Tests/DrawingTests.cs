@@ -11,8 +11,18 @@ namespace IXDATOR.Tests;
 /// The frame pipeline from a frame buffer filled as the Gui fills it, through the renderer front
 /// that 009 builds on, to a recording GPU-command table; and docking a panel by dragging it.
 /// </summary>
-public unsafe class DrawingTests
+public unsafe class DrawingTests : IDisposable
 {
+    // The platform's texture calls are process-wide: the tests that stand in for them put the platform's back.
+    readonly delegate*<ResourceContextHandle, PgTextureArgs, ResourceHandle> platformCreateTexture = Platform.Spec.Tex_CreateTexture;
+    readonly delegate*<ResourceHandle, View<PgColor>, void> platformUploadColors = Platform.Spec.Tex_UploadColors;
+
+    public void Dispose()
+    {
+        Platform.Spec.Tex_CreateTexture = platformCreateTexture;
+        Platform.Spec.Tex_UploadColors = platformUploadColors;
+    }
+
     static readonly List<(uint First, uint Count)> Draws = new();
     static readonly List<(int X, int Y, int W, int H)> Scissors = new();
     static int uploads;
