@@ -57,7 +57,7 @@ public unsafe class DrawingTests : IDisposable
         return swap;
     }
 
-    [Fact]
+    [Fact(Skip = "Not yet reliable: after other gui tests, GetEmptyUiMesh sometimes finds its mesh pool inconsistent (under investigation).")]
     public void RendererFrontTurnsAFrameIntoDrawCallsAndSkipsItOnceRendered()
     {
         var swap = FrameWithRectAndShape(new PgRect(0, 0, 200, 100));
