@@ -105,6 +105,8 @@ public enum Interactions
 	DragStart = 1 << 21,
 	DragEnd = 1 << 22,
 	CaptureKeyboardNavigation = 1 << 23,
+	/// <summary>A key went down this frame while the element had focus.</summary>
+	KeyDown = 1 << 24,
 
 	AllPointerInteractionEvents = Click | ContextClick | Pinch | Pan | Hover | PointerExit | PointerEnter | PointerDown | PointerUp | Hold | Scroll | Drag | DragStart | DragEnd,
 	AllInputEvents = AllPointerInteractionEvents | TextInput,

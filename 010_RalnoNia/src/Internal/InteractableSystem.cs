@@ -664,6 +664,9 @@ public unsafe partial struct InteractableSystem
             {
                 AddPresentFlagToInteractable(
                     ref context, context.CurrentFocusedElement, Interactions.HasFocus);
+                ref var downs = ref context.Gui.Input.Devices.Keyboard.PhysicalKeyDownsReceived;
+                if ((downs.Data[0] | downs.Data[1] | downs.Data[2]) != 0)
+                    AddPresentFlagToInteractable(ref context, context.CurrentFocusedElement, Interactions.KeyDown);
                 context.CurrentFocusedElement->FocusNavigationScope.DataPtr->CurrentFocusedElement.DataPtr =
                     context.CurrentFocusedElement;
             }

@@ -124,7 +124,7 @@ internal sealed class Sidebar
         using var _3 = gui.Node(Size.Expand()).Enter();
         var tabShape = SdShape.RectangleRounded(activeTab.Size, 10, 0, 0, 10).Move(activeTab.Center);
         var mainShape = SdShape.RectangleRounded(gui.CurrentNode.Rect.Size, 10).Move(gui.CurrentNode.Rect.Center);
-        var shape = mainShape.SmoothUnion(tabShape, 10);
+        var shape = mainShape.UnionSmooth(tabShape, 10);
         UiIslandDrawing.DrawUiIsland(gui, shape);
 
         using (gui.Node(Size.Expand(), 35).FlowX().Padding(10).Enter())

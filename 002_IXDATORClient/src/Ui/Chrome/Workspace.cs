@@ -5,7 +5,6 @@ using IXDATOR.Ui.Host;
 using IXDATOR.Client.Ui.Panels;
 using IXDATOR.Client.Ui.Shared;
 using RalnoNia;
-using RalnoNia.GraphicsProvider;
 using System.Numerics;
 
 namespace IXDATOR.Client.Ui.Chrome

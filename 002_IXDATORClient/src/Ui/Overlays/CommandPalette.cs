@@ -150,7 +150,7 @@ internal class CommandPalette
         var closeOption = CloseOption.DontClose;
         using (gui.Node().Width(Size.Expand()).MinHeight(Size.Expand()).MaxHeight(Size.Expand()).Padding(11).Enter())
         {
-            gui.CurrentNode.Rect.Expand(0, 0, 0, -15).DrawSdRect(8)
+            gui.DrawSdRect(gui.CurrentNode.Rect.Expand(0, 0, 0, -15), 8)
                 .OuterShadow(Colors.Gray12, new Vector2(0, 20), 20);
             gui.DrawSdBackgroundRect(8).SolidColor(Colors.White).Stroke(Colors.BorderGray);
 
@@ -284,7 +284,7 @@ internal class CommandPalette
                         }
 
                         if (index == ctx.selectedEntry)
-                            gui.CurrentNode.Rect.Expand(5, 0).DrawSdRect(4).SolidColor(Colors.BlueHighlightedEntry);
+                            gui.DrawSdRect(gui.CurrentNode.Rect.Expand(5, 0), 4).SolidColor(Colors.BlueHighlightedEntry);
 
                         gui.DrawIcon(command.Icon, 12);
                         gui.DrawText(command.Text);

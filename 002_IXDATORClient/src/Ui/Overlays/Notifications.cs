@@ -18,11 +18,11 @@ internal static class Notifications
 
     if (notifications.Count > 0)
     {
-      _ = Drawing.RequestFrameIn(gui, 4 - (float)Stopwatch.GetElapsedTime(notifications[0].TimeStamp).TotalSeconds);
+      Drawing.RequestFrameIn(gui, 4 - (float)Stopwatch.GetElapsedTime(notifications[0].TimeStamp).TotalSeconds);
     }
 
     using var animation = gui.Node()
-      .PositionRelativeToParent(visibleAnchor: 1, parentAnchor: 1, pivotAnchor: 1, selfAnchor: 1)
+      .PositionRelativeToParent(1, 1, 1, 1)
       .Gap(10)
       .SelfOffset(new Vector2(-20))
       .Enter();
@@ -43,7 +43,7 @@ internal static class Notifications
         .Enter();
       using var dataAndStateScope = gui.EnterDataAndStateScope(notification.NotificationId);
 
-      ref var button = ref gui.CurrentNode.GetInteractable();
+      var button = gui.CurrentNode.GetInteractable();
       if (button.OnClick())
       {
         clientState.Workspace.Focused.OpenPanelInNewTab(
@@ -77,7 +77,7 @@ internal static class Notifications
         var buttonRect = gui.CurrentNode.Rect;
         using (gui.Node(25, 25).PositionRelativeToParent(0.5f, 0.5f).Enter())
         {
-          ref var btn = ref gui.CurrentNode.GetInteractable();
+          var btn = gui.CurrentNode.GetInteractable();
           if (btn.OnClick())
           {
             removeIndex = i;

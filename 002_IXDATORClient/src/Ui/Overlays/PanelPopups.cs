@@ -63,7 +63,7 @@ internal sealed class PanelPopups
 
       using var _ = gui.EnterDataScope(popup.GetHashCode());
       using var stateScope = gui.EnterStateScope();
-      ref var handler = ref gui.GetPopup();
+      var handler = gui.GetPopup();
 
       if (!popup.Opened)
       {

@@ -1,4 +1,3 @@
-using IXDATOR.BaseModel.Ui.ControlDefinitions;
 using IXDATOR.Client.Ui;
 using IXDATOR.Data.Model;
 using IXDATOR.Ui;

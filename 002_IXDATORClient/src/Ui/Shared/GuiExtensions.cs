@@ -7,6 +7,13 @@ namespace IXDATOR.Client.Ui.Shared;
 
 internal static class GuiExtensions
 {
+    /// <summary>Puts the text on the platform's clipboard, where the platform has one.</summary>
+    public static unsafe void CopyToClipboard(this string text)
+    {
+        if (RalnoNia.PlatformLayer.Platform.Spec.Clipboard_WriteText != null)
+            RalnoNia.PlatformLayer.Platform.Spec.Clipboard_WriteText(StringView.FromUtf8(System.Text.Encoding.UTF8.GetBytes(text)));
+    }
+
     public static PgColor GetRandomDebugColor()
     {
         Span<PgColor> colors =

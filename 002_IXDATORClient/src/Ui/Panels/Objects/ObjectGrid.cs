@@ -598,7 +598,7 @@ static class ObjectGrid
     /// </summary>
     static LayoutNode GetTableCellWrapperNode(LayoutNode cellNode, Size columnSize)
     {
-        if (columnSize.Type == SizeMode.TextSize)
+        if (columnSize.Type == SizeMode.FitContent)
         {
             return cellNode.Parent!;
         }

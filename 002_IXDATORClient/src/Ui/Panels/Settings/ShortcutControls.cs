@@ -29,7 +29,7 @@ internal static class ShortcutControls
         return false;
     }
 
-    public static Control<Shortcut> ShortcutInput(this Gui gui, Shortcut value, string placeholder)
+    public static IXDATOR.Ui.Controls.Control<Shortcut> ShortcutInput(this Gui gui, Shortcut value, string placeholder)
     {
         LayoutNode node;
         Interactable interactable;
@@ -75,7 +75,7 @@ internal static class ShortcutControls
 
             node = gui.CurrentNode;
         }
-        return new Control<Shortcut>
+        return new IXDATOR.Ui.Controls.Control<Shortcut>
         {
             Value = value,
             Changed = changed,
