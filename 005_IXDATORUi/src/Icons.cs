@@ -90,6 +90,10 @@ public static class Icons
         return _svgIcons[index];
     }
 
+    /// <summary>The icon at the current text size, to stand in a line of text.</summary>
+    public static LayoutNode DrawIcon(this Gui gui, string icon)
+        => gui.DrawIcon(icon, gui.State.TextProperties.FontSize);
+
     public static LayoutNode DrawIcon(this Gui gui, string icon, float size, PgColor? color = null)
     {
         if (icon == null || icon.Length != 1)

@@ -7,17 +7,13 @@ using IXDATOR.Ui;
 using IXDATOR.BaseModel;
 using IXDATOR.Data;
 using IXDATOR.BaseModel.Entities;
-using IXDATOR.BaseModel.QueryFilters;
-using IXDATOR.Client.Services;
 using IXDATOR.Client.Ui.Panels;
 using IXDATOR.Client.Ui.Shared;
-using IXDATOR.Client.Ui.UiModels;
 using IXDATOR.Client.Ui.Views;
 using IXDATOR.Core;
 using IXDATOR.Ui.Controls;
 using IXDATOR.Ui.Host;
 using RalnoNia;
-using RalnoNia.Drawing;
 using IXDATOR.Client.Session;
 using IXDATOR.Ui;
 
@@ -230,7 +226,7 @@ internal class TabPanel
         if (button.OnClick(MouseButtons.Left))
             OpenPanelInNewTab(new NewTabPanel());
 
-        DrawPlusIcon(gui, 11);
+        Icons.DrawPlusIcon(gui, 11);
     }
 
 
@@ -714,7 +710,7 @@ internal class TabPanel
                             .RectangleRounded(cutoutRect.Size, TabRadius, TabRadius, 0, 0)
                             .Move(cutoutRect.Center);
 
-                        islandShape = islandShape.SmoothUnion(cutout, TabRadius);
+                        islandShape = islandShape.UnionSmooth(cutout, TabRadius);
                     }
 
                     gui.DrawUiIsland(islandShape);
@@ -725,7 +721,7 @@ internal class TabPanel
                     gui.SetClipShape(gui.CurrentNode.Rect.Center,
                         SdShape.RectangleRounded(gui.CurrentNode.Rect.Size, TabRadius));
                     gui.SetZIndex(ref ZIndexes.TabContent);
-                    PanelHost.Draw(gui, _activeTab!.Panel, focused, embedded: true);
+                    PanelHost.Draw(gui, _activeTab!.Panel, focused, noBackground: true);
                 }
             }
         }
@@ -786,7 +782,7 @@ internal class TabPanel
     {
         var textColor = activeTab ? Black : Gray4;
         gui.SetTextColor(ref textColor);
-        DrawIcon(gui, panel.GetIcon(), 14);
+        Icons.DrawIcon(gui, panel.GetIcon(), 14);
         gui.DrawText(panel.GetTitle());
     }
 

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using IXDATOR.Client.Ui.Shared;
 using IXDATOR.Data;
+using IXDATOR.Ui;
 using IXDATOR.Ui.Controls;
 using RalnoNia;
 using System.Numerics;

@@ -1,5 +1,3 @@
-using IXDATOR.BaseModel.Attributes;
-using IXDATOR.BaseModel.Ui.ControlDefinitions;
 using IXDATOR.Client.Session;
 using IXDATOR.Client.Ui;
 using IXDATOR.Client.Ui.Overlays;

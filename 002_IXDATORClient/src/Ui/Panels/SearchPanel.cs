@@ -5,6 +5,7 @@ using IXDATOR.Data.DatabaseLayer;
 using IXDATOR.Data.Model;
 using IXDATOR.Ui.Controls;
 using IXDATOR.Ui.Host;
+using IXDATOR.Ui;
 using RalnoNia;
 using static IXDATOR.Ui.Colors;
 using static IXDATOR.Ui.Controls.GuiControls;
@@ -78,7 +79,7 @@ internal class SearchPanel : IPanel
                        .Enter())
             {
                 DrawSearchBar(gui, selectedType);
-                if (Button(gui, "Search"))
+                if (GuiControls.Button(gui, "Search"))
                     ExecuteSearch();
             }
 
@@ -108,7 +109,7 @@ internal class SearchPanel : IPanel
             }
 
             gui.SetTextColor(Gray4);
-            IconButtonText(gui, Open, "Show in big");
+            GuiControls.IconButtonText(gui, Open, "Show in big");
         }
 
         resultList.Draw(gui, clientState.BaseSession, selectedType, results, navDelta);
@@ -192,11 +193,11 @@ internal class SearchPanel : IPanel
             gui.SetTextSize(13);
             gui.SetTextColor(Gray2);
             gui.DrawText(selectedType.Id == RootEntity.TypId ? "All" : selectedType.Name);
-            DrawIcon(gui, ChevronDown, 10, Gray7);
+            Icons.DrawIcon(gui, ChevronDown, 10, Gray7);
 
             var input = selectedType;
             var hasChanged = true;
-            if (DropDownPopUp(gui, popup, node, clientState.BaseSession.ModelCollection.EntityDefinitions.AsSpan(),
+            if (GuiControls.DropDownPopUp(gui, popup, node, clientState.BaseSession.ModelCollection.EntityDefinitions.AsSpan(),
                     ref input,
                     ref hasChanged, e => e.Id == RootEntity.TypId ? "All" : e.Name,
                     renderToString: e => e.IconName ?? Icons.Default).changed)
@@ -223,7 +224,7 @@ internal class SearchPanel : IPanel
                    .ContentAlignY(0.5f)
                    .Enter())
         {
-            DrawIcon(gui, Search, 12, Gray7);
+            Icons.DrawIcon(gui, Search, 12, Gray7);
 
             using var _2 = gui
                 .Node()
@@ -254,7 +255,7 @@ internal class SearchPanel : IPanel
                 gui.SetTextSize(13);
                 gui.SetTextColor(PgColor.Black);
                 gui.SetWordWrap(WordWrap.NoWrap);
-                fulltext = DrawEditableText2(gui, fulltext, node, interactable,
+                fulltext = GuiControls.DrawEditableText2(gui, fulltext, node, interactable,
                     out _);
                 if (fulltext.Length == 0 && !interactable.HasFocus())
                 {
@@ -311,7 +312,7 @@ internal class SearchPanel : IPanel
             }
 
             var filterColor = hasCriterions ? Blue : Gray6;
-            DrawIcon(gui, Filter, 12, filterColor);
+            Icons.DrawIcon(gui, Filter, 12, filterColor);
             if (hasCriterions)
             {
                 gui.SetTextFont(FontSemiBold);
@@ -415,7 +416,7 @@ internal class SearchPanel : IPanel
                         .DrawSearchFilter(gui, fd, searchCriterion.Filter);
                 }
 
-                if (IconButton(gui, Cross, new Tooltip("Remove condition")))
+                if (GuiControls.IconButton(gui, Cross, new Tooltip("Remove condition")))
                 {
                     clientState.ManagedGui.RunAfterFrame(() => criterions.Remove(searchCriterion));
                 }
@@ -432,7 +433,7 @@ internal class SearchPanel : IPanel
             {
                 var interactable = gui.CurrentNode.GetInteractable();
                 var c = interactable.OnHover() ? HoverBlue : Blue;
-                DrawIcon(gui, Plus, 12, c);
+                Icons.DrawIcon(gui, Plus, 12, c);
                 gui.SetTextSize(13);
                 gui.SetTextColor(c);
                 gui.DrawText("Add condition");
@@ -465,7 +466,7 @@ internal class SearchPanel : IPanel
         {
             var fields = selectedType.GetAllFieldDefinitions().Where(x => !x.IsComputed).ToArray();
             var field = await ClientData.PickFromList("Choose field", fields, x => x.Name,
-                renderToString: x=> x.TypeIcon);
+                toIcon: x=> x.TypeIcon);
 
             criterions.Add(new FieldCriterion
             {

@@ -6,7 +6,7 @@ namespace IXDATOR.Client.Ui.Shared;
 
 public static class UiIslandDrawing
 {
-    public static void DrawUiIsland(Gui gui, SdShape shape)
+    public static void DrawUiIsland(this Gui gui, SdShape shape)
     {
         gui.DrawSdShape(shape)
             .OuterShadow(new PgColor(0f, 0f, 0f, 0.1f), new Vector2(0f, 3f), 16f, -6f)
