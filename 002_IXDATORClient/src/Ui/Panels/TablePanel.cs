@@ -2,17 +2,15 @@ using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using IXDATOR.BaseModel.Entities;
-using IXDATOR.BaseModel.Models;
 using IXDATOR.Client.Commands;
-using IXDATOR.Client.References;
 using IXDATOR.Data;
 using IXDATOR.Data.DatabaseLayer;
 using IXDATOR.Data.Model;
 using IXDATOR.Data.Querying;
-using IXDATOR.Data.Renderables;
 using IXDATOR.Ui;
 using IXDATOR.Ui.Host;
 using RalnoNia;
+using static IXDATOR.Client.Ui.Panels.Objects.ObjectGrid;
 
 namespace IXDATOR.Client.Ui.Panels;
 
