@@ -48,16 +48,27 @@ public unsafe partial struct GuiInputRelay
 	}
 
 	/// <summary>
-	/// Hands every queued event to the guis; each gui sees them in its next frame.
+	/// Hands the queued events to the guis; each gui sees them in its next frame. A button's release
+	/// queued after its press stays queued for the frame after, so a queued click is a press and then a release.
 	/// </summary>
 	public void DispatchEvents()
 	{
 		Ptr->Lock.Claim();
 		try
 		{
-			while (Ptr->InputQueue.TryDequeue(out var e))
+			MouseButtons pressed = 0;
+			while (Ptr->InputQueue.Count > 0)
+			{
+				var e = Ptr->InputQueue.Items[Ptr->InputQueue.Head];
+				if (e.Type == InputEvent.InputEventType.MouseButtonUp && (pressed & e.Button) != 0)
+					break;
+				if (e.Type == InputEvent.InputEventType.MouseButtonDown)
+					pressed |= e.Button;
+				Ptr->InputQueue.Dequeue();
 				DispatchSingleEventLocked(e);
-			Ptr->PendingTextBytes.ResetAndMaybeCompact(LinearChunkAllocator.CompactionMemoryInitialization.DontInitializeMemory, 64);
+			}
+			if (Ptr->InputQueue.Count == 0)
+				Ptr->PendingTextBytes.ResetAndMaybeCompact(LinearChunkAllocator.CompactionMemoryInitialization.DontInitializeMemory, 64);
 		}
 		finally
 		{
