@@ -86,7 +86,9 @@ public class HostTests
                 gui.Button("OK");
         });
 
-        Assert.Equal(3, frames);
+        // A frame runs its gui once a layout pass, and the first frame takes a second pass.
+        Assert.Equal(3ul, host.PgHost.UserGui.State.CompletedFrameCount);
+        Assert.True(frames >= 3);
         Assert.Equal(120, node.Rect.Width);
         Assert.False(host.PgHost.QuitRequested);
     }
