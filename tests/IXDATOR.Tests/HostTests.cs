@@ -32,6 +32,7 @@ public class HostTests
             _ = Platform.Value;
             Window = new PgSdlWindow("HostTests", 400, 300);
             PgHost = new PgSdlHost(Window);
+            PgHost.UserGui.Config.DefaultFont = IXDATOR.Ui.Fonts.FontRegular; // as the client sets it up
         }
 
         public void RunFrames(int count, Action<Gui> onGui)
@@ -123,9 +124,12 @@ public class HostTests
         LayoutNode node = default;
         void OnGui(Gui gui)
         {
-            node = gui.Node(Size.Pixels(200), Size.Pixels(40));
-            using (node.Enter())
-                text = gui.TextInput(text);
+            using (gui.Node(Size.Pixels(200), Size.Pixels(40)).Enter())
+            {
+                var box = gui.TextInput(text);
+                text = box.Value;
+                node = box.LayoutNode; // the box fits its text, so it is clicked on its own rect
+            }
         }
 
         host.RunFrames(2, OnGui);
