@@ -16,10 +16,7 @@ public unsafe class DrawingTests
     static readonly List<(uint First, uint Count)> Draws = new();
     static readonly List<(int X, int Y, int W, int H)> Scissors = new();
     static int uploads;
-    static ulong nextTexture;
 
-    static ResourceHandle CreateTexture(ResourceContextHandle ctx, PgTextureArgs args) => new() { Data1 = ++nextTexture };
-    static void UploadColors(ResourceHandle handle, View<PgColor> colors) { }
     static void Record(void* user, uint first, uint count) => Draws.Add((first, count));
     static void Scissor(void* user, int x, int y, int w, int h) => Scissors.Add((x, y, w, h));
     static void Upload(void* user, View<PgStorageBufferUpload> list) => uploads += (int)list.Count;
@@ -29,11 +26,11 @@ public unsafe class DrawingTests
 
     static FrameDataSwapBuffer FrameWithRectAndShape(PgRect screen)
     {
-        Platform.Spec.Tex_CreateTexture = &CreateTexture;
-        Platform.Spec.Tex_UploadColors = &UploadColors;
+        TestPlatform.Core(); // the platform's own textures: the white texture made here is shared process-wide
         var swap = FrameDataSwapBuffer.Create(AllocationContext.GlobalContext);
         ref var frame = ref swap.LatestTarget;
         frame.Resources.InitializePass(screen);
+        frame.DataPtr->MeshPoolPosition = 0; // as a pass start (OnBeginPass) sets it: Create leaves it unset
         SdShapeAllocator.PushThreadStaticAllocator(&frame.DataPtr->SdfAllocator);
         var mesh = frame.GetEmptyUiMesh(default);
         mesh.DrawRect(new PgRect(10, 10, 50, 20), PgColor.White);
