@@ -123,8 +123,7 @@ public unsafe partial struct DataScopeSystem
 	static bool CleanupUnusedChildren(ref DataScopeSystem system, DataScope* scope, float now)
 	{
 		var tree = scope->RB_ChildLookupTree;
-		var kept = new List<nint>();
-		var removed = new List<nint>();
+		List<nint>? removed = null;
 		var anyRemoved = false;
 		var iterator = tree->GetEnumerator();
 		while (iterator.MoveNext())
@@ -133,12 +132,12 @@ public unsafe partial struct DataScopeSystem
 			var unused = (child->Flags & ScopeFlags.WasEnteredSinceLastBeginPass) == 0
 				&& child->Cleanup.Flags.HasFlag(ScopeCleanupFlags.TimeBounded)
 				&& now - child->LastEnteredTime > child->Cleanup.CleanupAfterSecondsUnused;
-			(unused ? removed : kept).Add((nint)child);
+			// Only this scope's own tree changes below, so its kept children are walked in place.
+			if (unused) (removed ??= []).Add((nint)child);
+			else anyRemoved |= CleanupUnusedChildren(ref system, child, now);
 		}
 
-		foreach (var child in kept)
-			anyRemoved |= CleanupUnusedChildren(ref system, (DataScope*)child, now);
-		if (removed.Count == 0)
+		if (removed == null)
 			return anyRemoved;
 
 		foreach (var child in removed)

@@ -87,6 +87,7 @@ public unsafe struct FocusNavigationScopeData
 public unsafe partial struct InteractableSystem
 {
     const int KEY_INTERACTIONS_CAPACITY = 64;
+    static readonly Key[] AllKeys = Enum.GetValues<Key>();
 
     public Gui Gui;
     public RegionAllocator RegionAllocator;
@@ -134,11 +135,12 @@ public unsafe partial struct InteractableSystem
             activeKeys = ArenaList<ActiveKeyInput>.Create(gui.InternalData.AllocationContext, 0);
         activeKeys.SetCount(0);
         ref var keyboard = ref gui.InternalData.InputSystem.Devices.Keyboard;
-        foreach (var key in Enum.GetValues<Key>())
+        foreach (var key in AllKeys)
         {
             var flags = KeyInteractionType.None;
-            if (keyboard.OnKeyDown(key)) flags |= KeyInteractionType.Down;
-            if (keyboard.OnKeyDownWithRepeat(key) && !keyboard.OnKeyDown(key)) flags |= KeyInteractionType.DownRepeated;
+            var down = keyboard.OnKeyDown(key);
+            if (down) flags |= KeyInteractionType.Down;
+            if (keyboard.OnKeyDownWithRepeat(key) && !down) flags |= KeyInteractionType.DownRepeated;
             if (keyboard.OnKeyHold(key)) flags |= KeyInteractionType.Hold;
             if (keyboard.OnKeyUp(key)) flags |= KeyInteractionType.Up;
             if (flags != KeyInteractionType.None)
