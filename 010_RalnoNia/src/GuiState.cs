@@ -93,6 +93,10 @@ public enum PopupBehavior : byte
 	CloseOnClickOutside = 1 << 0,
 	CloseOnEscape = 1 << 1,
 	Backdrop = 1 << 2,
+	/// <summary>The popup follows the pointer while its own background is dragged.</summary>
+	Draggable = 1 << 3,
+	/// <summary>A dragged popup is pushed back inside its constraint at the edges instead of leaving it.</summary>
+	Pushable = 1 << 4,
 	Default = CloseOnClickOutside | CloseOnEscape,
 	Modal = CloseOnEscape | Backdrop,
 }

@@ -161,9 +161,13 @@ public partial struct Popup
             }
 
             var node = gui.Node(width, height);
-            placement.Position(node, constraintRect, anchorRect);
+            bool pushable = (behavior & PopupBehavior.Pushable) != 0;
+            if (pushable) placement.PixelOffset += data->DragOffset;
+            placement.Position(node, constraintRect, anchorRect, pushable ? default : data->DragOffset);
 
             var interactable = gui.GetInteractable(node);
+            if ((behavior & PopupBehavior.Draggable) != 0 && interactable.OnDrag())
+                data->DragOffset += gui.Input.MouseDelta;
             // Capture the popup's own interactable so Close() can later test "is focus inside me?"
             // via Contains() (including descendants).
             data->Self = interactable;
@@ -306,7 +310,7 @@ public partial struct PopupPlacement
         }
     }
 
-    public LayoutNode Position(LayoutNode node, PgRect constraintRect, PgRect anchorRect)
+    public LayoutNode Position(LayoutNode node, PgRect constraintRect, PgRect anchorRect, Vector2 unclampedOffset = default)
     {
         var size = node.ComputeOuterRect().Size;
 
@@ -329,7 +333,7 @@ public partial struct PopupPlacement
                               constraintRect.Left, constraintRect.Right, flipX);
         float y = ResolveAxis(anchorRect.Y, anchorRect.Height, size.Y, AnchorPct.Y, PivotPct.Y, PixelOffset.Y,
                               constraintRect.Top, constraintRect.Bottom, flipY);
-        return node.PositionRelativeToRoot().SetParentToRoot().SelfOffset(new Vector2(x, y));
+        return node.PositionRelativeToRoot().SetParentToRoot().SelfOffset(new Vector2(x, y) + unclampedOffset);
     }
 
     static bool IsSideAttachment(float anchorPct, float pivotPct)

@@ -17,6 +17,7 @@ public unsafe struct PopupData
     public bool HasOpener;
     public Interactable Opener;
     public Interactable Self;
+    public Vector2 DragOffset;
 }
 
 public unsafe partial struct Popup

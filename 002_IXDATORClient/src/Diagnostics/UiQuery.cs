@@ -95,6 +95,13 @@ public static partial class UiQuery
 		return node;
 	}
 
+	private static unsafe string ReadText(LayoutNodeData* data)
+	{
+		if ((nint)data->Props.ContentSizeDelegate != (nint)TextDrawingExtensions.LayoutNodeContentSizeDelegatePtr) return null;
+		var layout = (RalnoNia.Text.CrossPassTextLayout*)data->Props.ContentSizeDelegateUserData;
+		return layout == null || !layout->IsAllocated || layout->IsDisposed ? null : layout->NativeString.ToString();
+	}
+
 	private static unsafe string ReadTag(LayoutNodeData* data)
 	{
 		var element = data->InteractableElement;

@@ -1742,11 +1742,12 @@ public static partial class GuiControls
             Info,
             Error,
             Warning,
-            Success
+            Success,
+            Message
         }
 
         /// <summary>
-        /// One entry per BannerType, in enum order: Info, Error, Warning, Success.
+        /// One entry per BannerType, in enum order: Info, Error, Warning, Success, Message.
         /// </summary>
         public static readonly BannerTypeInfo[] BannerTypeInfos =
         [
@@ -1754,6 +1755,7 @@ public static partial class GuiControls
             new BannerTypeInfo { Icon = Icons.Error, BackgroundColor = Colors.Red11, BorderColor = Colors.Red9 },
             new BannerTypeInfo { Icon = Icons.Info, BackgroundColor = Colors.Yellow10, BorderColor = Colors.Yellow6 },
             new BannerTypeInfo { Icon = Icons.Success, BackgroundColor = Colors.Green11, BorderColor = Colors.Green9 },
+            new BannerTypeInfo { Icon = Icons.Info, BackgroundColor = Colors.Gray13, BorderColor = Colors.Gray10 },
         ];
 
         /// <summary>

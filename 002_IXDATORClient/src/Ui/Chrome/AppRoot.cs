@@ -86,7 +86,7 @@ internal static class AppRoot
 
         // Everything inside the host GUI is clipped to the canvas bounds.
         gui.SetClipRect(canvasNode.Rect);
-        gui.SetTransform(canvasTransform.Current, overrideParent: true);
+        gui.SetTransform(canvasTransform.Current, multiplyInCurrentTransform: false);
     }
 
     /// <summary>Requests the project list once and opens the start project when the list arrives.</summary>

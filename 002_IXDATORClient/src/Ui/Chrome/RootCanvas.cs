@@ -9,6 +9,24 @@ namespace IXDATOR.Client.Ui.Chrome;
 internal static class RootCanvas
 {
     /// <summary>
+    /// The canvas transform kept in storage across frames, started at the default view and eased
+    /// toward its target view for <paramref name="viewport"/>.
+    /// </summary>
+    public static ref CanvasTransform CreateCanvasTransform(Gui gui, PgRect viewport)
+    {
+        ref var canvas = ref gui.Storage.GetStruct<CanvasTransform>();
+        if (!canvas.IsInitialized)
+        {
+            canvas.IsInitialized = true;
+            canvas.TargetView = CanvasView.Default;
+            canvas.SmoothSpeed = 15f;
+        }
+
+        canvas.Update(gui, viewport);
+        return ref canvas;
+    }
+
+    /// <summary>
     /// Draws a faint grid whose step adapts to the current canvas zoom level.
     /// 
     /// Each step fades in and out depending on how far apart its lines are on screen,

@@ -847,7 +847,7 @@ internal class TabPanel
                 gui.SetZIndex(ref ZIndexes.TabBarActive);
             }
 
-            gui.AnimateNode(gui.CurrentNode, informApplyTransformToChildren: !draggedX.HasValue && openAnimationT >= 1);
+            gui.AnimateNode(gui.CurrentNode, enabled: !draggedX.HasValue && openAnimationT >= 1);
 
             var button = gui.CurrentNode.GetInteractable();
             if (draggedX == null && button.OnDrag(out var info))

@@ -90,7 +90,7 @@ internal static class Notifications
           }
         }
 
-        gui.DrawCross(gui.CurrentNode.Rect.Center, 10, color: IXDATOR.Ui.Colors.Gray6);
+        gui.DrawCross(gui.CurrentNode.Rect.Center, 10, 1f, IXDATOR.Ui.Colors.Gray6);
       }
     }
 

@@ -121,7 +121,7 @@ internal sealed class PanelPopups
       gui.SetClipShape(gui.CurrentNode.Rect.Center, clipShape);
       gui.SetClipRect(gui.CurrentNode.Rect);
 
-      Panels.PanelHost.Draw(gui, popup.Panel, popupOrderFromTop == 0, drawCommandsInPanelOpenWindow: true);
+      Panels.PanelHost.Draw(gui, popup.Panel, popupOrderFromTop == 0);
     }
 
     if (closed != null)

@@ -77,7 +77,7 @@ internal class DemoPanel : IPanel
 
         using (gui.Node(10, 10).MarginTop(2).Enter())
         {
-            gui.DrawSdBackgroundRect(smoothing: 0)
+            gui.DrawSdBackgroundRect()
                 .Stroke(Colors.Blue, 1f, 0.5f);
         }
 

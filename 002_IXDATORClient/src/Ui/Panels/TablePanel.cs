@@ -70,7 +70,7 @@ class TablePanel : IPanel
 
             using (splitResult.Primary.Gap(10).Enter())
             {
-                using(gui.SetClipRect(gui.CurrentNode.Rect).Enter())
+                gui.SetClipRect(gui.CurrentNode.Rect);
                 using(gui.Node().FlowX().Width(Size.Expand()).Enter())
                 {
                     gui.DrawText(Query.SourceText);
@@ -120,7 +120,7 @@ class TablePanel : IPanel
                 
                 using (splitResult.Secondary.Enter())
                 {
-                    using (gui.SetClipRect(gui.CurrentNode.Rect).Enter())
+                    gui.SetClipRect(gui.CurrentNode.Rect);
                     {
                         if (selectedCell != null)
                         {
@@ -189,7 +189,7 @@ class TablePanel : IPanel
 
                         using (gui.EnterDataAndStateScope(sidecarPanel?.GetHashCode() ?? 0))
                         {
-                            using (gui.SetClipRect(gui.CurrentNode.Rect).Enter())
+                            gui.SetClipRect(gui.CurrentNode.Rect);
                             using (gui.Node().Width(Size.Expand()).Enter())
                             using (gui.Node(20).ContentAlign(0.5f).Enter())
                             {
@@ -209,7 +209,7 @@ class TablePanel : IPanel
 
                             if (sidecarPanel != null)
                             {
-                                PanelHost.Draw(gui, sidecarPanel);
+                                PanelHost.Draw(gui, sidecarPanel, false);
                             }
                         }
                     }

@@ -10,7 +10,7 @@ internal static class Controls
 {
     public static void AnimatePopup(Gui gui, LayoutNode node)
     {
-        using var scope = gui.EnterDataScope(0, cleanupAfterTimeUnused: 0f, CleanupOnChange: true);
+        using var scope = gui.EnterDataScope(0, cleanupAfterTimeUnused: 0f);
 
         ref var progress = ref gui.Storage.GetFloat(0);
         gui.SmoothLerp(ref progress, 1f, speed: 20f);
