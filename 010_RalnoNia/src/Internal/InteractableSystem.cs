@@ -447,8 +447,9 @@ public unsafe partial struct InteractableSystem
             HandleNotifications(
                 interactableData,
                 Interactions.CaptureKeyboardNavigation | Interactions.PresentClearFlags);
-            // We clear the request flags.
+            // We clear the request flags and the key requests, whose allocator is reset after this pass.
             interactableData->RequestFlags = 0;
+            interactableData->RequestKeyInputs = null;
             // We discard the z index node pointer.
             interactableData->LastAddedToZIndexNodePointer = null;
         }

@@ -85,6 +85,8 @@ public unsafe ref partial struct TextEditor
     public TextEditResult HandleTextEditing()
     {
         var data = Cursors.Context;
+        // The platform hands typed text only to an element that asks for it.
+        Cursors.Interactable.RequestTextInput();
         data->Modifications.Reset();
         data->BlinkingCursorTime += Gui.Time.DeltaTime;
         ref var input = ref Gui.Input;

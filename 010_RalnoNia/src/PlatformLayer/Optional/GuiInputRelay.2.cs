@@ -48,8 +48,8 @@ public unsafe partial struct GuiInputRelay
 	}
 
 	/// <summary>
-	/// Hands the queued events to the guis; each gui sees them in its next frame. A button's release
-	/// queued after its press stays queued for the frame after, so a queued click is a press and then a release.
+	/// Hands the queued events to the guis; each gui sees them in its next frame. A button's or key's release
+	/// queued after its press stays queued for the frame after, so a queued click or key stroke is a press and then a release.
 	/// </summary>
 	public void DispatchEvents()
 	{
@@ -57,13 +57,18 @@ public unsafe partial struct GuiInputRelay
 		try
 		{
 			MouseButtons pressed = 0;
+			Span<Key> keysDown = stackalloc Key[16];
+			var keyCount = 0;
 			while (Ptr->InputQueue.Count > 0)
 			{
 				var e = Ptr->InputQueue.Items[Ptr->InputQueue.Head];
-				if (e.Type == InputEvent.InputEventType.MouseButtonUp && (pressed & e.Button) != 0)
+				if (e.Type == InputEvent.InputEventType.MouseButtonUp && (pressed & e.Button) != 0
+					|| e.Type == InputEvent.InputEventType.KeyUp && keysDown[..keyCount].Contains(e.Key))
 					break;
 				if (e.Type == InputEvent.InputEventType.MouseButtonDown)
 					pressed |= e.Button;
+				if (e.Type == InputEvent.InputEventType.KeyDown && keyCount < keysDown.Length)
+					keysDown[keyCount++] = e.Key;
 				Ptr->InputQueue.Dequeue();
 				DispatchSingleEventLocked(e);
 			}
