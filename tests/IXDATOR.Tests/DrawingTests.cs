@@ -11,18 +11,8 @@ namespace IXDATOR.Tests;
 /// The frame pipeline from a frame buffer filled as the Gui fills it, through the renderer front
 /// that 009 builds on, to a recording GPU-command table; and docking a panel by dragging it.
 /// </summary>
-public unsafe class DrawingTests : IDisposable
+public unsafe class DrawingTests
 {
-    // The platform's texture calls are process-wide: the tests that stand in for them put the platform's back.
-    readonly delegate*<ResourceContextHandle, PgTextureArgs, ResourceHandle> platformCreateTexture = Platform.Spec.Tex_CreateTexture;
-    readonly delegate*<ResourceHandle, View<PgColor>, void> platformUploadColors = Platform.Spec.Tex_UploadColors;
-
-    public void Dispose()
-    {
-        Platform.Spec.Tex_CreateTexture = platformCreateTexture;
-        Platform.Spec.Tex_UploadColors = platformUploadColors;
-    }
-
     static readonly List<(uint First, uint Count)> Draws = new();
     static readonly List<(int X, int Y, int W, int H)> Scissors = new();
     static int uploads;
@@ -54,7 +44,7 @@ public unsafe class DrawingTests : IDisposable
         return swap;
     }
 
-    [Fact(Skip = "Not yet reliable: after other gui tests, GetEmptyUiMesh sometimes finds its mesh pool inconsistent (under investigation).")]
+    [Fact]
     public void RendererFrontTurnsAFrameIntoDrawCallsAndSkipsItOnceRendered()
     {
         var swap = FrameWithRectAndShape(new PgRect(0, 0, 200, 100));
