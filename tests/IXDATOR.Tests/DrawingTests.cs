@@ -1,5 +1,6 @@
 using System.Numerics;
 using RalnoNia;
+using RalnoNia.Internal;
 using RalnoNia.Memory;
 using RalnoNia.PlatformLayer;
 using RalnoNia.PlatformLayer.Optional;
@@ -82,6 +83,30 @@ public unsafe class DrawingTests
             frame.PrepareAndUpload([swap], [target], null, 0);
             Assert.False(frame.NeedsRender(target));
         }
+    }
+
+    [Fact]
+    public void AFrameWithARectangleAndATextLineYieldsOutputMeshesWithVerticesDrawCommandsAndSdShapes()
+    {
+        using var test = new TestGui();
+        test.Frame(g =>
+        {
+            using (g.Node(Size.Pixels(120), Size.Pixels(30)).Enter())
+            {
+                g.DrawRect(new PgRect(10, 10, 50, 20), PgColor.White);
+                g.DrawBackgroundRect(PgColor.Blue, 4); // rounded: a signed-distance shape
+                g.DrawText("Hello");
+            }
+        });
+
+        var mesh = Assert.Single(test.FrameData.OutputMeshes.AsSpan().ToArray());
+        Assert.Equal([new Vector2(10, 10), new Vector2(60, 10), new Vector2(60, 30), new Vector2(10, 30)],
+            mesh.VertBuffer.AsSpan().ToArray().Select(v => v.Pos));
+        Assert.Equal(6, mesh.IndexBuffer.Count);
+        Assert.Equal(SdfShapeType.RectangleRounded, Assert.Single(mesh.SdShapeBuffer.AsSpan().ToArray()).SdShape.DataPtr->ShapeType);
+        Assert.Equal(5, mesh.GlyphRectBuffer.Count);
+        Assert.Equal([BufferType.Geometry, BufferType.Shape, BufferType.GlyphRect],
+            mesh.DrawCommandBuffer.AsSpan().ToArray().Select(c => c.BufferType));
     }
 
     [Fact]

@@ -13,6 +13,9 @@ sealed class TestGui : IDisposable
     public readonly Gui Gui;
     readonly FrameDataSwapBuffer _frames;
 
+    /// <summary>The buffer each frame is written into, as the renderers read it.</summary>
+    public FrameDataBuffer FrameData => _frames.LatestTarget;
+
     public TestGui(StyleSheet styleSheet = default)
     {
         TestPlatform.Core();
