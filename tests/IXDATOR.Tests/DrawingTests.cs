@@ -1,5 +1,6 @@
 using System.Numerics;
 using RalnoNia;
+using RalnoNia.Internal;
 using RalnoNia.Memory;
 using RalnoNia.PlatformLayer;
 using RalnoNia.PlatformLayer.Optional;
@@ -11,18 +12,8 @@ namespace IXDATOR.Tests;
 /// The frame pipeline from a frame buffer filled as the Gui fills it, through the renderer front
 /// that 009 builds on, to a recording GPU-command table; and docking a panel by dragging it.
 /// </summary>
-public unsafe class DrawingTests : IDisposable
+public unsafe class DrawingTests
 {
-    // The platform's texture calls are process-wide: the tests that stand in for them put the platform's back.
-    readonly delegate*<ResourceContextHandle, PgTextureArgs, ResourceHandle> platformCreateTexture = Platform.Spec.Tex_CreateTexture;
-    readonly delegate*<ResourceHandle, View<PgColor>, void> platformUploadColors = Platform.Spec.Tex_UploadColors;
-
-    public void Dispose()
-    {
-        Platform.Spec.Tex_CreateTexture = platformCreateTexture;
-        Platform.Spec.Tex_UploadColors = platformUploadColors;
-    }
-
     static readonly List<(uint First, uint Count)> Draws = new();
     static readonly List<(int X, int Y, int W, int H)> Scissors = new();
     static int uploads;
@@ -54,7 +45,7 @@ public unsafe class DrawingTests : IDisposable
         return swap;
     }
 
-    [Fact(Skip = "Not yet reliable: after other gui tests, GetEmptyUiMesh sometimes finds its mesh pool inconsistent (under investigation).")]
+    [Fact]
     public void RendererFrontTurnsAFrameIntoDrawCallsAndSkipsItOnceRendered()
     {
         var swap = FrameWithRectAndShape(new PgRect(0, 0, 200, 100));
@@ -92,6 +83,30 @@ public unsafe class DrawingTests : IDisposable
             frame.PrepareAndUpload([swap], [target], null, 0);
             Assert.False(frame.NeedsRender(target));
         }
+    }
+
+    [Fact]
+    public void AFrameWithARectangleAndATextLineYieldsOutputMeshesWithVerticesDrawCommandsAndSdShapes()
+    {
+        using var test = new TestGui();
+        test.Frame(g =>
+        {
+            using (g.Node(Size.Pixels(120), Size.Pixels(30)).Enter())
+            {
+                g.DrawRect(new PgRect(10, 10, 50, 20), PgColor.White);
+                g.DrawBackgroundRect(PgColor.Blue, 4); // rounded: a signed-distance shape
+                g.DrawText("Hello");
+            }
+        });
+
+        var mesh = Assert.Single(test.FrameData.OutputMeshes.AsSpan().ToArray());
+        Assert.Equal([new Vector2(10, 10), new Vector2(60, 10), new Vector2(60, 30), new Vector2(10, 30)],
+            mesh.VertBuffer.AsSpan().ToArray().Select(v => v.Pos));
+        Assert.Equal(6, mesh.IndexBuffer.Count);
+        Assert.Equal(SdfShapeType.RectangleRounded, Assert.Single(mesh.SdShapeBuffer.AsSpan().ToArray()).SdShape.DataPtr->ShapeType);
+        Assert.Equal(5, mesh.GlyphRectBuffer.Count);
+        Assert.Equal([BufferType.Geometry, BufferType.Shape, BufferType.GlyphRect],
+            mesh.DrawCommandBuffer.AsSpan().ToArray().Select(c => c.BufferType));
     }
 
     [Fact]
