@@ -42,7 +42,10 @@ public class ProjectServerTests : IAsyncLifetime
         public void SendNewHistoryCommit(HistoryCommit historyCommit) { }
     }
 
-    /// <summary>A client connection through the generated proxy over a real WebSocket.</summary>
+    /// <summary>
+    /// A client connection through the generated proxy over a real WebSocket, opened as the client's load starts:
+    /// the server takes a connection among the project's (to push to) after the socket opens, before its first answer.
+    /// </summary>
     private async Task<(IServerProcedures Server, Pushes Pushes)> Open()
     {
         var socket = new ClientWebSocket();
@@ -52,7 +55,9 @@ public class ProjectServerTests : IAsyncLifetime
             PipelineInfo.EmptyInfo(new GeneratedClientProceduresDispatcher(pushes)));
         _connections.Add(endpoint);
         _ = endpoint.RunAsync();
-        return (new GeneratedServerProcedures(endpoint), pushes);
+        var server = new GeneratedServerProcedures(endpoint);
+        await server.GetCurrentUserId();
+        return (server, pushes);
     }
 
     /// <summary>The change set of new folders, made in a local database seeded like the project's.</summary>
