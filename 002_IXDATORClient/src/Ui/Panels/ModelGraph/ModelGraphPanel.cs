@@ -175,8 +175,8 @@ internal class ModelGraphPanel : IPanel
             gui.SetTextColor(Colors.Gray6);
             if (entity.IsAbstract)
                 gui.DrawText("abstract");
-            if (entity.Parent != null)
-                gui.DrawText(": " + entity.Parent.Name);
+            if (entity.Parent is { } parent && parent != entity.Model!.Collection.RootEntityDefinition)
+                gui.DrawText(": " + parent.Name);
         }
 
         gui.SetTextSize(12);
