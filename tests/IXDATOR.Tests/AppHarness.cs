@@ -1,0 +1,137 @@
+using System.Collections.Concurrent;
+using System.Numerics;
+using System.Runtime.InteropServices;
+using IXDATOR.Client.App;
+using IXDATOR.Client.Diagnostics;
+using IXDATOR.Client.Ui.Chrome;
+using IXDATOR.Core.Client;
+using IXDATOR.Core.Rpc;
+using RalnoNia;
+using RalnoNia.Memory;
+using RalnoNia.PlatformLayer.Optional;
+using Xunit;
+
+namespace IXDATOR.Tests;
+
+/// <summary>
+/// The client as Program.Main joins it, without the window: a ClientApp on the stand-in server, its
+/// frames drawn by AppRoot on a test gui, input through the relay, and the main-thread queue run
+/// between frames. Its members are synchronous: awaiting on the test thread would wait on the queue.
+/// </summary>
+sealed class AppHarness : IDisposable
+{
+    public readonly TestServer Server;
+    public readonly ClientApp App;
+    public readonly TestGui Test = new();
+    public Guid? Restarted;
+    readonly GuiInputRelay _relay;
+    readonly QueueContext _mainThread = new();
+    readonly SynchronizationContext? _previous = SynchronizationContext.Current;
+
+    public AppHarness()
+    {
+        Server = TestServer.Start().GetAwaiter().GetResult();
+        SynchronizationContext.SetSynchronizationContext(_mainThread);
+        IXDATOR.Ui.Host.ManagedGui.UiTaskScheduler = TaskScheduler.FromCurrentSynchronizationContext();
+        App = new ClientApp(new DirectoryClient(Server.Address), new ProjectServer(), _mainThread, id => Restarted = id);
+        _relay = GuiInputRelay.Create(AllocationContext.GlobalContext, Test.Gui);
+        GuiRoot.InitializeGui(Test.Gui);
+    }
+
+    public void Frames(int count = 1)
+    {
+        for (var i = 0; i < count; i++)
+        {
+            _mainThread.RunPending();
+            _relay.DispatchEvents();
+            Test.Frame(gui => AppRoot.OnGui(gui, App), 1280, 800);
+            GuiRoot.AfterFrame();
+        }
+    }
+
+    /// <summary>Runs frames until <paramref name="done"/> holds, for at most ten seconds.</summary>
+    public void Until(Func<bool> done, string what)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(10);
+        while (!done())
+        {
+            Assert.True(DateTime.UtcNow < deadline, "timed out waiting for " + what + "\n" + UiQuery.Dump(Test.Gui));
+            Frames();
+            Thread.Sleep(5);
+        }
+    }
+
+    public UiNode Find(string text)
+    {
+        UiNode? found = null;
+        Until(() => (found = UiQuery.Find(Test.Gui, text).FirstOrDefault()) != null, "\"" + text + "\"");
+        return found!;
+    }
+
+    public void Click(PgRect rect)
+    {
+        _relay.Enqueue(InputEvent.CreateSetCursorPosition(rect.Center));
+        _relay.Enqueue(InputEvent.CreateMouseButtonDown(MouseButtons.Left));
+        _relay.Enqueue(InputEvent.CreateMouseButtonUp(MouseButtons.Left));
+        Frames(3);
+    }
+
+    public void Click(string text) => Click(Find(text).Rect);
+
+    /// <summary>Types into the focused element, as the platform reports text.</summary>
+    public unsafe void Type(string text)
+    {
+        var utf8 = Marshal.StringToCoTaskMemUTF8(text);
+        try
+        {
+            _relay.Enqueue(InputEvent.CreateTextInput(StringView.FromUtf8(new ReadOnlySpan<byte>((void*)utf8, System.Text.Encoding.UTF8.GetByteCount(text)))));
+            Frames(2);
+        }
+        finally
+        {
+            Marshal.FreeCoTaskMem(utf8);
+        }
+    }
+
+    public void Press(Key key)
+    {
+        _relay.Enqueue(InputEvent.CreateKeyDown(key));
+        _relay.Enqueue(InputEvent.CreateKeyUp(key));
+        Frames(3);
+    }
+
+    /// <summary>Types into the input under a label.</summary>
+    public void TypeInto(string label, string text)
+    {
+        Click(Find(label).Parent!.Children[1].Rect);
+        Type(text);
+    }
+
+    /// <summary>Signs in through the login screen with the account the stand-in server was given.</summary>
+    public void SignIn(string name, string password)
+    {
+        if (name != "") TypeInto("Username", name);
+        TypeInto("Password", password);
+        Press(Key.Enter);
+    }
+
+    public void Dispose()
+    {
+        Frames();
+        _relay.Dispose();
+        Test.Dispose();
+        SynchronizationContext.SetSynchronizationContext(_previous);
+        Server.DisposeAsync().AsTask().GetAwaiter().GetResult();
+    }
+
+    sealed class QueueContext : SynchronizationContext
+    {
+        readonly ConcurrentQueue<(SendOrPostCallback Callback, object? State)> _pending = new();
+        public override void Post(SendOrPostCallback d, object? state) => _pending.Enqueue((d, state));
+
+        public void RunPending()
+        {
+            while (_pending.TryDequeue(out var work)) work.Callback(work.State);
+        }
+    }
+}
