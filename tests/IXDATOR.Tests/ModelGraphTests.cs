@@ -8,7 +8,7 @@ namespace IXDATOR.Tests;
 public class ModelGraphTests
 {
     [Fact]
-    public void AnEntityAddedOnTheModelGraphIsUndoneRedoneAndSavedToTheServer()
+    public void AnEntityAndItsFieldAddedOnTheModelGraphAreUndoneRedoneAndSavedToTheServer()
     {
         // The tabs an earlier run left in the layout file beside the program are not this test's.
         File.Delete("uiState.json");
@@ -24,16 +24,23 @@ public class ModelGraphTests
         Command.Commands.Single(c => c.Id.Span.SequenceEqual("Model Graph")).Execute(state);
         app.Click("New entity");
         Model Active() => state.ModelDraft.Collection.GetModel(state.ActiveModelKey!);
-        Assert.Contains(Active().TypeDefinitions, e => e.Name == "New entity");
+        EntityDefinition Added() => Active().TypeDefinitions.Single(e => e.Name == "New entity");
+
+        // The new entity is picked, and its editor slides open beside the graph; a drop-down's list grows open.
+        app.Frames(20);
+        app.Click(app.Find("Add a field of type").Parent!.Children[1].Rect);
+        app.Frames(20);
+        app.Click("Integer");
+        Assert.Contains(Added().FieldDefinitions, f => f.Name == "New field" && f.FieldType.Key == "Integer");
 
         app.Click("Undo");
-        Assert.DoesNotContain(Active().TypeDefinitions, e => e.Name == "New entity");
+        Assert.Empty(Added().FieldDefinitions);
         app.Click("Redo");
         app.Click("Save");
         app.Until(() => !state.ModelDraft.IsDirty
-            && state.BaseSession.ModelCollection.GetModel(state.ActiveModelKey!).TypeDefinitions.Any(e => e.Name == "New entity"), "the saved model");
+            && state.BaseSession.ModelCollection.FieldDefinitions.Any(f => f.Name == "New field"), "the saved model");
         var stored = state.ServerProcedures.GetModel();
         app.Until(() => stored.IsCompleted, "the server's model");
-        Assert.Contains(stored.Result.Documents, document => document.Contains("\"New entity\""));
+        Assert.Contains(stored.Result.Documents, document => document.Contains("\"New entity\"") && document.Contains("\"New field\""));
     }
 }
