@@ -18,7 +18,7 @@ namespace IXDATOR.Tests;
 /// frames drawn by AppRoot on a test gui, input through the relay, and the main-thread queue run
 /// between frames. Its members are synchronous: awaiting on the test thread would wait on the queue.
 /// </summary>
-sealed class AppHarness : IDisposable
+sealed partial class AppHarness : IDisposable
 {
     public readonly TestServer Server;
     public readonly ClientApp App;
@@ -71,6 +71,7 @@ sealed class AppHarness : IDisposable
     public void Click(PgRect rect)
     {
         _relay.Enqueue(InputEvent.CreateSetCursorPosition(rect.Center));
+        Frames();
         _relay.Enqueue(InputEvent.CreateMouseButtonDown(MouseButtons.Left));
         _relay.Enqueue(InputEvent.CreateMouseButtonUp(MouseButtons.Left));
         Frames(3);
@@ -113,6 +114,15 @@ sealed class AppHarness : IDisposable
         if (name != "") TypeInto("Username", name);
         TypeInto("Password", password);
         Press(Key.Enter);
+    }
+
+    /// <summary>Signs in with a new account, to the projects overview.</summary>
+    public void SignedIn(string name = "anna")
+    {
+        Task.Run(() => Server.SignUp(name)).GetAwaiter().GetResult();
+        Frames(2);
+        SignIn(name, name + "-pw");
+        Find("New Project");
     }
 
     public void Dispose()

@@ -21,4 +21,19 @@ public class AppTests
         app.Until(() => app.App.Directory.Token != null, "the sign-in");
         app.Find("Projects");
     }
+
+    [Fact]
+    public void ANewProjectMadeInTheWizardOpensIntoItsWorkspace()
+    {
+        using var app = new AppHarness();
+        app.SignedIn();
+
+        app.Click("New Project");
+        app.TypeInto("Name", "Garden");
+        app.Click("Next");
+        app.Click("Create project");
+        app.Click("Garden");
+        app.Until(() => app.App.Project?.IsLoaded == true, "the project to load");
+        Assert.Null(app.Restarted);
+    }
 }
