@@ -94,6 +94,8 @@ internal static class ProjectLoader
 
 		var server = clientState.ServerProcedures;
 		clientState.UserId = await server.GetCurrentUserId();
+		clientState.BaseSession.SetCurrentUser(clientState.UserId);
+		clientState.ConfigSession.SetCurrentUser(clientState.UserId);
 		if (clientState.LoadCount == 0)
 			PluginHost.LogResult(clientState.PluginHost.Load(await server.GetPlugins()));
 		clientState.ModelApplier.Apply(await server.GetModel());

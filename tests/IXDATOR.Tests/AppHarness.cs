@@ -27,10 +27,14 @@ sealed partial class AppHarness : IDisposable
     readonly GuiInputRelay _relay;
     readonly QueueContext _mainThread = new();
     readonly SynchronizationContext? _previous = SynchronizationContext.Current;
+    readonly TextWriter _previousError = Console.Error;
+    /// <summary>What the client logged as errors (exceptions its panels caught, among them).</summary>
+    public readonly StringWriter Errors = new();
 
     public AppHarness()
     {
         Server = TestServer.Start().GetAwaiter().GetResult();
+        Console.SetError(Errors);
         SynchronizationContext.SetSynchronizationContext(_mainThread);
         IXDATOR.Ui.Host.ManagedGui.UiTaskScheduler = TaskScheduler.FromCurrentSynchronizationContext();
         App = new ClientApp(new DirectoryClient(Server.Address), new ProjectServer(), _mainThread, id => Restarted = id);
@@ -55,7 +59,7 @@ sealed partial class AppHarness : IDisposable
         var deadline = DateTime.UtcNow.AddSeconds(10);
         while (!done())
         {
-            Assert.True(DateTime.UtcNow < deadline, "timed out waiting for " + what + "\n" + UiQuery.Dump(Test.Gui));
+            Assert.True(DateTime.UtcNow < deadline, "timed out waiting for " + what + "\n" + UiQuery.Dump(Test.Gui) + Errors);
             Frames();
             Thread.Sleep(5);
         }
@@ -125,12 +129,26 @@ sealed partial class AppHarness : IDisposable
         Find("New Project");
     }
 
+    /// <summary>Signs in and opens a new project from the projects overview, to its loaded workspace.</summary>
+    public IXDATOR.Client.ClientState OpenedProject(string project = "Garden")
+    {
+        SignedIn();
+        Click("New Project");
+        TypeInto("Name", project);
+        Click("Next");
+        Click("Create project");
+        Click(project);
+        Until(() => App.Project?.IsLoaded == true, "the project to load");
+        return App.Project!;
+    }
+
     public void Dispose()
     {
         Frames();
         _relay.Dispose();
         Test.Dispose();
         SynchronizationContext.SetSynchronizationContext(_previous);
+        Console.SetError(_previousError);
         Server.DisposeAsync().AsTask().GetAwaiter().GetResult();
     }
 

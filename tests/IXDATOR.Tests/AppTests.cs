@@ -26,14 +26,10 @@ public class AppTests
     public void ANewProjectMadeInTheWizardOpensIntoItsWorkspace()
     {
         using var app = new AppHarness();
-        app.SignedIn();
-
-        app.Click("New Project");
-        app.TypeInto("Name", "Garden");
-        app.Click("Next");
-        app.Click("Create project");
-        app.Click("Garden");
-        app.Until(() => app.App.Project?.IsLoaded == true, "the project to load");
+        app.OpenedProject("Garden");
+        Assert.Equal("Garden", app.App.Project!.Project.Name);
         Assert.Null(app.Restarted);
+        app.Find("Bookmarks");
+        Assert.Equal("", app.Errors.ToString());
     }
 }
