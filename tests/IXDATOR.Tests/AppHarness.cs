@@ -18,7 +18,7 @@ namespace IXDATOR.Tests;
 /// frames drawn by AppRoot on a test gui, input through the relay, and the main-thread queue run
 /// between frames. Its members are synchronous: awaiting on the test thread would wait on the queue.
 /// </summary>
-sealed class AppHarness : IDisposable
+sealed partial class AppHarness : IDisposable
 {
     public readonly TestServer Server;
     public readonly ClientApp App;
@@ -27,10 +27,14 @@ sealed class AppHarness : IDisposable
     readonly GuiInputRelay _relay;
     readonly QueueContext _mainThread = new();
     readonly SynchronizationContext? _previous = SynchronizationContext.Current;
+    readonly TextWriter _previousError = Console.Error;
+    /// <summary>What the client logged as errors (exceptions its panels caught, among them).</summary>
+    public readonly StringWriter Errors = new();
 
     public AppHarness()
     {
         Server = TestServer.Start().GetAwaiter().GetResult();
+        Console.SetError(Errors);
         SynchronizationContext.SetSynchronizationContext(_mainThread);
         IXDATOR.Ui.Host.ManagedGui.UiTaskScheduler = TaskScheduler.FromCurrentSynchronizationContext();
         App = new ClientApp(new DirectoryClient(Server.Address), new ProjectServer(), _mainThread, id => Restarted = id);
@@ -55,7 +59,7 @@ sealed class AppHarness : IDisposable
         var deadline = DateTime.UtcNow.AddSeconds(10);
         while (!done())
         {
-            Assert.True(DateTime.UtcNow < deadline, "timed out waiting for " + what + "\n" + UiQuery.Dump(Test.Gui));
+            Assert.True(DateTime.UtcNow < deadline, "timed out waiting for " + what + "\n" + UiQuery.Dump(Test.Gui) + Errors);
             Frames();
             Thread.Sleep(5);
         }
@@ -71,6 +75,7 @@ sealed class AppHarness : IDisposable
     public void Click(PgRect rect)
     {
         _relay.Enqueue(InputEvent.CreateSetCursorPosition(rect.Center));
+        Frames();
         _relay.Enqueue(InputEvent.CreateMouseButtonDown(MouseButtons.Left));
         _relay.Enqueue(InputEvent.CreateMouseButtonUp(MouseButtons.Left));
         Frames(3);
@@ -115,12 +120,35 @@ sealed class AppHarness : IDisposable
         Press(Key.Enter);
     }
 
+    /// <summary>Signs in with a new account, to the projects overview.</summary>
+    public void SignedIn(string name = "anna")
+    {
+        Task.Run(() => Server.SignUp(name)).GetAwaiter().GetResult();
+        Frames(2);
+        SignIn(name, name + "-pw");
+        Find("New Project");
+    }
+
+    /// <summary>Signs in and opens a new project from the projects overview, to its loaded workspace.</summary>
+    public IXDATOR.Client.ClientState OpenedProject(string project = "Garden")
+    {
+        SignedIn();
+        Click("New Project");
+        TypeInto("Name", project);
+        Click("Next");
+        Click("Create project");
+        Click(project);
+        Until(() => App.Project?.IsLoaded == true, "the project to load");
+        return App.Project!;
+    }
+
     public void Dispose()
     {
         Frames();
         _relay.Dispose();
         Test.Dispose();
         SynchronizationContext.SetSynchronizationContext(_previous);
+        Console.SetError(_previousError);
         Server.DisposeAsync().AsTask().GetAwaiter().GetResult();
     }
 

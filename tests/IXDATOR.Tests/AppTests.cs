@@ -21,4 +21,15 @@ public class AppTests
         app.Until(() => app.App.Directory.Token != null, "the sign-in");
         app.Find("Projects");
     }
+
+    [Fact]
+    public void ANewProjectMadeInTheWizardOpensIntoItsWorkspace()
+    {
+        using var app = new AppHarness();
+        app.OpenedProject("Garden");
+        Assert.Equal("Garden", app.App.Project!.Project.Name);
+        Assert.Null(app.Restarted);
+        app.Find("Bookmarks");
+        Assert.Equal("", app.Errors.ToString());
+    }
 }
