@@ -98,7 +98,7 @@ internal class HistoryPanel : IPanel
                     currentTask = _clientState.ServerProcedures.GetCommits(
                         _clientState.Commits.Count == 0
                             ? DateTime.UtcNow
-                            : _clientState.Commits.Last().Value
+                            : _clientState.Commits.First().Value
                                 .TimestampUtc, 10);
                 }
             }

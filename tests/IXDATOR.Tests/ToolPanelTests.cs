@@ -1,0 +1,109 @@
+using IXDATOR.BaseModel.Entities;
+using IXDATOR.Client.Diagnostics;
+using IXDATOR.Client.Session;
+using RalnoNia;
+using RalnoNia.PlatformLayer.Optional;
+using Xunit;
+
+namespace IXDATOR.Tests;
+
+/// <summary>The tool panels and the commands that open them, run from the program's start through the screens.</summary>
+public class ToolPanelTests
+{
+    [Fact]
+    public void TheHistoryListsTheCommitsAndLoadsOlderOnes()
+    {
+        using var app = new AppHarness();
+        var state = app.OpenedProject();
+        for (var i = 0; i < 11; i++) app.SavedFolder("Bed " + i);
+        // The client forgets the pushed commits, as one that opened the project after them.
+        state.Commits.Clear();
+        app.PaletteRun("ixdator://history");
+        app.Until(() => state.Commits.Count == 10, "the latest ten commits");
+        app.Click("Load more");
+        app.Until(() => state.Commits.Count == 12, "the older commits");
+        app.Click(state.Commits.Values[0].TimestampUtc.ToString("G"));
+        app.Find("Object created");
+        Assert.Equal("", app.Errors.ToString());
+    }
+
+    [Fact]
+    public void ABookmarkedObjectIsListedAndOpensFromTheBookmarks()
+    {
+        // The program starts with its default layout, not the tabs an earlier test kept.
+        System.IO.File.Delete("uiState.json");
+        using var app = new AppHarness();
+        app.OpenedProject();
+        var folder = app.SavedFolder("Seeds");
+        app.PaletteRun("ixdator://obj/" + folder);
+        app.RightClick(app.Find("Seeds").Rect);
+        app.Click(app.Exactly("Bookmark"));
+        // The bookmarks, the side bar's first panel, list it; clicking it brings the folder back from another tab.
+        app.Until(() => app.Exactly("Seeds").X < 300, "the bookmark");
+        app.Click(app.Exactly("Search"));
+        app.Until(() => UiQuery.Find(app.Test.Gui, "Display name").Count == 0, "the search tab");
+        app.Click(app.Exactly("Seeds"));
+        app.Find("Display name");
+        Assert.Equal("", app.Errors.ToString());
+    }
+
+    [Fact]
+    public void ExportModelWritesTheChosenModel()
+    {
+        using var app = new AppHarness();
+        app.OpenedProject();
+        app.PaletteRun("Export model");
+        app.Press(Key.Enter);
+        app.Find("Model exported");
+        Assert.Equal("", app.Errors.ToString());
+    }
+
+    [Fact]
+    public void GenerateTestDataSaysWhenNoPluginOffersAGenerator()
+    {
+        using var app = new AppHarness();
+        app.OpenedProject();
+        app.PaletteRun("Generate test data");
+        app.Find("No test data generators");
+        Assert.Equal("", app.Errors.ToString());
+    }
+}
+
+partial class AppHarness
+{
+    /// <summary>Opens the command palette from the top bar, types into it and runs the first result.</summary>
+    public void PaletteRun(string text)
+    {
+        Click(IXDATOR.Ui.Icons.Search);
+        Type(text);
+        Press(Key.Enter);
+    }
+
+    /// <summary>The first node whose text is exactly the given text.</summary>
+    public PgRect Exactly(string text)
+    {
+        UiNode? found = null;
+        Until(() => (found = UiQuery.Find(Test.Gui, text).FirstOrDefault(x => x.Text == text)) != null, "\"" + text + "\"");
+        return found!.Rect;
+    }
+
+    public void RightClick(PgRect rect)
+    {
+        _relay.Enqueue(InputEvent.CreateSetCursorPosition(rect.Center));
+        Frames();
+        _relay.Enqueue(InputEvent.CreateMouseButtonDown(MouseButtons.Right));
+        _relay.Enqueue(InputEvent.CreateMouseButtonUp(MouseButtons.Right));
+        Frames(3);
+    }
+
+    /// <summary>A folder saved through the client's own session, as data for the panels to show.</summary>
+    public Guid SavedFolder(string name)
+    {
+        var state = App.Project!;
+        var folder = new Folder(state.BaseSession) { Name = name };
+        var saved = false;
+        Saver.StartSave(state.BaseSession, state, ok => saved = ok);
+        Until(() => saved, "the save");
+        return folder.ObjId;
+    }
+}
