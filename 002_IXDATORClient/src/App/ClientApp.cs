@@ -91,8 +91,9 @@ internal sealed class ClientApp {
 		return projects;
 	}
 
-	/// <summary>Deletes the session and discards the cached account and project list.</summary>
+	/// <summary>Deletes the session and discards the cached account and project list; the sign-in screen shows.</summary>
 	public async Task Logout() {
+		ShowProjectsOverview = true;
 		var logout = Directory.Logout();
 		Project?.Transport.Disconnect();
 		await logout;

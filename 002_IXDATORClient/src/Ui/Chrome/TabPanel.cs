@@ -855,7 +855,7 @@ internal class TabPanel
                 dragGrabOffset = info.DragStartPosition - outerNode.Rect.Position;
             }
 
-            if (button.OnClick(MouseButtons.Right))
+            if (button.OnClick(MouseButtons.Middle))
             {
                 shouldClose = true;
             }
