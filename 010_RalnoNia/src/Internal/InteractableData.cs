@@ -158,10 +158,11 @@ public unsafe partial struct InteractableSystem
         currentTransformIndex = uint.MaxValue;
         currentClipRectIndex = uint.MaxValue;
 
-        // The focus chains are built again from the interactables of this walk.
+        // The focus chains, and each scope's own interactable, are built again in this pass.
         for (var i = 0; i < FocusNavigationScopes.Count; i++)
         {
             var scope = FocusNavigationScopes[i].DataPtr;
+            scope->Interactable = default;
             scope->FirstInteractable = default;
             scope->LastInteractable = default;
             scope->CurrentFocusedElement = default;
