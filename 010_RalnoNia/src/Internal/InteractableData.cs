@@ -158,11 +158,10 @@ public unsafe partial struct InteractableSystem
         currentTransformIndex = uint.MaxValue;
         currentClipRectIndex = uint.MaxValue;
 
-        // The focus chains, and each scope's own interactable, are built again in this pass.
+        // The focus chains are built again from the interactables of this walk.
         for (var i = 0; i < FocusNavigationScopes.Count; i++)
         {
             var scope = FocusNavigationScopes[i].DataPtr;
-            scope->Interactable = default;
             scope->FirstInteractable = default;
             scope->LastInteractable = default;
             scope->CurrentFocusedElement = default;
