@@ -83,6 +83,15 @@ sealed partial class AppHarness : IDisposable
 
     public void Click(string text) => Click(Find(text).Rect);
 
+    public void RightClick(PgRect rect)
+    {
+        _relay.Enqueue(InputEvent.CreateSetCursorPosition(rect.Center));
+        Frames();
+        _relay.Enqueue(InputEvent.CreateMouseButtonDown(MouseButtons.Right));
+        _relay.Enqueue(InputEvent.CreateMouseButtonUp(MouseButtons.Right));
+        Frames(3);
+    }
+
     /// <summary>Types into the focused element, as the platform reports text.</summary>
     public unsafe void Type(string text)
     {
@@ -150,6 +159,8 @@ sealed partial class AppHarness : IDisposable
         SynchronizationContext.SetSynchronizationContext(_previous);
         Console.SetError(_previousError);
         Server.DisposeAsync().AsTask().GetAwaiter().GetResult();
+        // The program ends with its process; here the project's database goes with the test.
+        App.Project?.Session.Dispose();
     }
 
     sealed class QueueContext : SynchronizationContext

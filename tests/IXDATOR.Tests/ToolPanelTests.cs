@@ -87,15 +87,6 @@ partial class AppHarness
         return found!.Rect;
     }
 
-    public void RightClick(PgRect rect)
-    {
-        _relay.Enqueue(InputEvent.CreateSetCursorPosition(rect.Center));
-        Frames();
-        _relay.Enqueue(InputEvent.CreateMouseButtonDown(MouseButtons.Right));
-        _relay.Enqueue(InputEvent.CreateMouseButtonUp(MouseButtons.Right));
-        Frames(3);
-    }
-
     /// <summary>A folder saved through the client's own session, as data for the panels to show.</summary>
     public Guid SavedFolder(string name)
     {

@@ -80,15 +80,6 @@ partial class AppHarness
         Frames(4);
     }
 
-    public void RightClick(PgRect rect)
-    {
-        _relay.Enqueue(InputEvent.CreateSetCursorPosition(rect.Center));
-        Frames();
-        _relay.Enqueue(InputEvent.CreateMouseButtonDown(MouseButtons.Right));
-        _relay.Enqueue(InputEvent.CreateMouseButtonUp(MouseButtons.Right));
-        Frames(3);
-    }
-
     /// <summary>The titles of the focused tab panel's tabs, in order.</summary>
     public string[] TabTitles()
     {
