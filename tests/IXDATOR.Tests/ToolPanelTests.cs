@@ -18,7 +18,7 @@ public class ToolPanelTests
         for (var i = 0; i < 11; i++) app.SavedFolder("Bed " + i);
         // The client forgets the pushed commits, as one that opened the project after them.
         state.Commits.Clear();
-        app.PaletteRun("ixdator://history");
+        app.OpenFromPalette("ixdator://history");
         app.Until(() => state.Commits.Count == 10, "the latest ten commits");
         app.Click("Load more");
         app.Until(() => state.Commits.Count == 12, "the older commits");
@@ -30,12 +30,10 @@ public class ToolPanelTests
     [Fact]
     public void ABookmarkedObjectIsListedAndOpensFromTheBookmarks()
     {
-        // The program starts with its default layout, not the tabs an earlier test kept.
-        System.IO.File.Delete("uiState.json");
         using var app = new AppHarness();
-        app.OpenedProject();
+        app.FreshProject();
         var folder = app.SavedFolder("Seeds");
-        app.PaletteRun("ixdator://obj/" + folder);
+        app.OpenFromPalette("ixdator://obj/" + folder);
         app.RightClick(app.Find("Seeds").Rect);
         app.Click(app.Exactly("Bookmark"));
         // The bookmarks, the side bar's first panel, list it; clicking it brings the folder back from another tab.
@@ -52,7 +50,7 @@ public class ToolPanelTests
     {
         using var app = new AppHarness();
         app.OpenedProject();
-        app.PaletteRun("Export model");
+        app.OpenFromPalette("Export model");
         app.Press(Key.Enter);
         app.Find("Model exported");
         Assert.Equal("", app.Errors.ToString());
@@ -63,37 +61,53 @@ public class ToolPanelTests
     {
         using var app = new AppHarness();
         app.OpenedProject();
-        app.PaletteRun("Generate test data");
+        app.OpenFromPalette("Generate test data");
         app.Find("No test data generators");
+        Assert.Equal("", app.Errors.ToString());
+    }
+
+    [Fact]
+    public void TheNetworkMessagesListTheRequestsSentWhileOpen()
+    {
+        using var app = new AppHarness();
+        app.OpenedProject();
+        app.OpenFromPalette("Network Messages");
+        app.Find("0 messages");
+        app.SavedFolder("Seeds");
+        app.Click(app.Exactly("Save"));
+        app.Find("Duration: ");
+        Assert.Equal("", app.Errors.ToString());
+    }
+
+    [Fact]
+    public void ATextUriOpensItsTextInATab()
+    {
+        using var app = new AppHarness();
+        app.OpenedProject();
+        app.OpenFromPalette("ixdator://text/Sow%20in%20March");
+        app.Find("Sow in March");
+        Assert.Equal("", app.Errors.ToString());
+    }
+
+    [Fact]
+    public void TheControlsDemoShowsItsControls()
+    {
+        using var app = new AppHarness();
+        app.FreshProject();
+        app.Click("Controls Demo");
+        app.Find("Create notification");
         Assert.Equal("", app.Errors.ToString());
     }
 }
 
 partial class AppHarness
 {
-    /// <summary>Opens the command palette from the top bar, types into it and runs the first result.</summary>
-    public void PaletteRun(string text)
-    {
-        Click(IXDATOR.Ui.Icons.Search);
-        Type(text);
-        Press(Key.Enter);
-    }
-
     /// <summary>The first node whose text is exactly the given text.</summary>
     public PgRect Exactly(string text)
     {
         UiNode? found = null;
         Until(() => (found = UiQuery.Find(Test.Gui, text).FirstOrDefault(x => x.Text == text)) != null, "\"" + text + "\"");
         return found!.Rect;
-    }
-
-    public void RightClick(PgRect rect)
-    {
-        _relay.Enqueue(InputEvent.CreateSetCursorPosition(rect.Center));
-        Frames();
-        _relay.Enqueue(InputEvent.CreateMouseButtonDown(MouseButtons.Right));
-        _relay.Enqueue(InputEvent.CreateMouseButtonUp(MouseButtons.Right));
-        Frames(3);
     }
 
     /// <summary>A folder saved through the client's own session, as data for the panels to show.</summary>
