@@ -40,6 +40,10 @@ sealed partial class AppHarness : IDisposable
         App = new ClientApp(new DirectoryClient(Server.Address), new ProjectServer(), _mainThread, id => Restarted = id);
         _relay = GuiInputRelay.Create(AllocationContext.GlobalContext, Test.Gui);
         GuiRoot.InitializeGui(Test.Gui);
+        // The client's managed objects live for the process; an earlier test's may sit at this gui's storage addresses.
+        GuiRoot.ManagedGui.ResetPass();
+        GuiRoot.ManagedGui.ResetPass();
+        GuiRoot.ManagedGui.afterFrameCallbacks.Clear();
     }
 
     public void Frames(int count = 1)
