@@ -39,7 +39,7 @@ public class WorkspaceTests
     public void TabsOpenCloseDuplicateAndReopen()
     {
         using var app = new AppHarness();
-        var panel = app.FreshProject().Workspace.Focused;
+        app.FreshProject();
         app.PressWith(Key.LeftControl, Key.T);
         Assert.Equal(["Controls Demo", "Search", "New Tab"], app.TabTitles());
         app.RightClick(app.Find("Search").Rect);
@@ -53,9 +53,119 @@ public class WorkspaceTests
         Assert.Equal(["Search"], app.TabTitles());
         app.PressWith(Key.LeftControl, Key.W);
         Assert.Equal(["New Tab"], app.TabTitles());
-        app.Frames(2);
         app.PressWith(Key.LeftShift, Key.T, Key.LeftControl);
         Assert.Equal(["Search", "New Tab"], app.TabTitles());
+        Assert.Equal("", app.Errors.ToString());
+    }
+
+    [Fact]
+    public void SplitButtonsMakePanelsAndAltArrowsMoveTheFocus()
+    {
+        using var app = new AppHarness();
+        var workspace = app.FreshProject().Workspace;
+        var first = workspace.Focused;
+        app.Click(app.SplitButton(0));
+        var right = workspace.Focused;
+        Assert.Equal(Axis.X, workspace.Root.Split!.Axis);
+        Assert.NotSame(first, right);
+        app.Click(app.SplitButton(1));
+        Assert.Equal(Axis.Y, right.Leaf.Parent!.Split!.Axis);
+        app.PressWith(Key.LeftAlt, Key.ArrowUp);
+        Assert.Same(right, workspace.Focused);
+        app.PressWith(Key.LeftAlt, Key.ArrowLeft);
+        Assert.Same(first, workspace.Focused);
+        app.PressWith(Key.LeftAlt, Key.ArrowRight);
+        Assert.Same(right, workspace.Focused);
+        Assert.Equal("", app.Errors.ToString());
+    }
+
+    [Fact]
+    public void ATabDraggedToAPanelsRightEdgeDocksInANewPanelThere()
+    {
+        using var app = new AppHarness();
+        var workspace = app.FreshProject().Workspace;
+        var content = workspace.Focused.Leaf.Rect;
+        app.Drag(app.Find("Search").Rect.Center, new Vector2(content.Right - 20, content.Center.Y));
+        Assert.Equal(Axis.X, workspace.Root.Split!.Axis);
+        Assert.Equal(["Search"], app.TabTitles());
+        Assert.Equal(["Controls Demo"], app.TabTitles(Workspace.FirstTabPanel(workspace.Root)));
+        Assert.Equal("", app.Errors.ToString());
+    }
+
+    [Fact]
+    public void BackAndForwardGoBetweenTheTabsVisited()
+    {
+        using var app = new AppHarness();
+        app.FreshProject();
+        app.PressWith(Key.LeftControl, Key.T);
+        Assert.Equal("New Tab", app.ActiveTitle());
+        app.Click(app.TopBarButton(0));
+        Assert.Equal("Controls Demo", app.ActiveTitle());
+        app.Click(app.TopBarButton(1));
+        Assert.Equal("New Tab", app.ActiveTitle());
+        Assert.Equal("", app.Errors.ToString());
+    }
+
+    [Fact]
+    public void TheLayoutIsSavedInUiStateAndRestoredOnTheNextStart()
+    {
+        using (var app = new AppHarness())
+        {
+            app.FreshProject();
+            app.Click(app.SplitButton(0));
+            app.Frames(3);
+        }
+        using var next = new AppHarness();
+        var workspace = next.OpenedProject("Orchard").Workspace;
+        Assert.Equal(Axis.X, workspace.Root.Split!.Axis);
+        Assert.Equal(["Controls Demo", "Search"], next.TabTitles(Workspace.FirstTabPanel(workspace.Root)));
+        Assert.Equal(["New Tab"], next.TabTitles());
+        Assert.Equal("", next.Errors.ToString());
+    }
+
+    [Fact]
+    public void ThePaletteRunsACommandByItsName()
+    {
+        using var app = new AppHarness();
+        app.FreshProject();
+        app.PressWith(Key.LeftControl, Key.P);
+        app.Type("open new tab");
+        app.Press(Key.Enter);
+        Assert.Equal(["Controls Demo", "Search", "New Tab"], app.TabTitles());
+        Assert.Empty(UiQuery.Find(app.Test.Gui, "Search by type"));
+        Assert.Equal("", app.Errors.ToString());
+    }
+
+    [Fact]
+    public void AnIxdatorUriTypedInThePaletteOpensItsPanel()
+    {
+        using var app = new AppHarness();
+        app.FreshProject();
+        app.Click(app.TopBarButton(2));
+        app.Type("ixdator://text/Hello%20garden");
+        app.Press(Key.Enter);
+        Assert.Equal(["Controls Demo", "Search", "Text"], app.TabTitles());
+        app.Find("Hello garden");
+        Assert.Equal("", app.Errors.ToString());
+    }
+
+    [Fact]
+    public void SearchByTypeNestsAnObjectSearchThatEscapeLeaves()
+    {
+        using var app = new AppHarness();
+        app.FreshProject();
+        app.PressWith(Key.LeftControl, Key.P);
+        app.Type("search by type");
+        app.Press(Key.Enter);
+        app.Type("user");
+        app.Press(Key.Enter);
+        app.Find("anna");
+        app.Press(Key.Escape);
+        Assert.Empty(UiQuery.Find(app.Test.Gui, "Open as Table"));
+        app.Press(Key.Enter);
+        app.Find("anna");
+        app.Press(Key.Enter);
+        Assert.Equal("anna", app.ActiveTitle());
         Assert.Equal("", app.Errors.ToString());
     }
 }
@@ -80,6 +190,7 @@ partial class AppHarness
         Frames(4);
     }
 
+    /// <summary>Clicks with the right button, as for a context menu.</summary>
     public void RightClick(PgRect rect)
     {
         _relay.Enqueue(InputEvent.CreateSetCursorPosition(rect.Center));
@@ -89,11 +200,47 @@ partial class AppHarness
         Frames(3);
     }
 
-    /// <summary>The titles of the focused tab panel's tabs, in order.</summary>
-    public string[] TabTitles()
+    /// <summary>The titles of a tab panel's tabs (the focused one's by default), in order.</summary>
+    public string[] TabTitles(TabPanel? panel = null)
     {
         Frames(3);
-        var panel = App.Project!.Workspace.Focused;
+        panel ??= App.Project!.Workspace.Focused;
         return panel.CaptureState().OpenTabsInOrder.Select(uri => IXDATOR.Client.Ui.Panels.PanelUri.PanelFromUri(uri, App.Project)!.GetTitle()).ToArray();
+    }
+
+    /// <summary>The focused tab panel's split buttons, at the right end of its tab bar (0: side by side, 1: stacked).</summary>
+    public PgRect SplitButton(int index)
+    {
+        var row = App.Project!.Workspace.Focused.TabBarRowRect;
+        return UiQuery.Snapshot(Test.Gui).Descendants().First(x => x.Rect == row).Children.Last().Children[index].Rect;
+    }
+
+    /// <summary>The top bar's icon buttons: 0 back, 1 forward, 2 the command palette.</summary>
+    public PgRect TopBarButton(int index)
+    {
+        var bar = Find("AN").Parent!.Parent!;
+        return bar.Children.Where(x => x.Rect.Width == 22).ElementAt(index).Rect;
+    }
+
+    public string ActiveTitle()
+    {
+        var titles = TabTitles();
+        return titles[App.Project!.Workspace.Focused.CaptureState().ActiveTab];
+    }
+
+    /// <summary>Presses the left button at <paramref name="from"/>, moves in steps to <paramref name="to"/> and lets go.</summary>
+    public void Drag(Vector2 from, Vector2 to)
+    {
+        _relay.Enqueue(InputEvent.CreateSetCursorPosition(from));
+        Frames();
+        _relay.Enqueue(InputEvent.CreateMouseButtonDown(MouseButtons.Left));
+        Frames();
+        for (var i = 1; i <= 10; i++)
+        {
+            _relay.Enqueue(InputEvent.CreateSetCursorPosition(Vector2.Lerp(from, to, i / 10f)));
+            Frames();
+        }
+        _relay.Enqueue(InputEvent.CreateMouseButtonUp(MouseButtons.Left));
+        Frames(3);
     }
 }

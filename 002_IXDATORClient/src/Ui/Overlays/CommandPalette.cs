@@ -78,8 +78,9 @@ internal class CommandPalette
         gui.SetZIndex(ref ZIndexes.Menu);
         gui.BlockInputBehindPopup();
 
+        // Escape is the palette's own: it leaves the topmost nested search.
         using var _ = popup.Enter(PopupPlacement.OnScreen(0.5f, 0, 0.5f, 0).Offset(0, 80),
-            Size.Fit, Size.Fit);
+            Size.Fit, Size.Fit, PopupBehavior.CloseOnClickOutside);
         gui.CurrentNode
             .MinWidth(Size.Pixels(800))
             .MinHeight(Size.Pixels(300))
