@@ -1,0 +1,46 @@
+using IXDATOR.Client;
+using IXDATOR.Client.Commands;
+using IXDATOR.Data.Model;
+using Xunit;
+
+namespace IXDATOR.Tests;
+
+public class ModelGraphTests
+{
+    [Fact]
+    public void AnEntityAndItsFieldAddedOnTheModelGraphAreUndoneRedoneAndSavedToTheServer()
+    {
+        // The tabs an earlier run left in the layout file beside the program are not this test's.
+        File.Delete("uiState.json");
+        using var app = new AppHarness();
+        var anna = Task.Run(() => app.Server.SignUp("anna")).GetAwaiter().GetResult();
+        var project = Task.Run(() => app.Server.CreateProject(anna.Token, "Plan")).GetAwaiter().GetResult();
+        app.Frames(2);
+        app.SignIn("anna", "anna-pw");
+        app.Until(() => app.App.Directory.Token != null, "the sign-in");
+        ClientState state = app.App.OpenProject(project);
+        app.Until(() => state.IsLoaded, "the project");
+
+        Command.Commands.Single(c => c.Id.Span.SequenceEqual("Model Graph")).Execute(state);
+        app.Click("New entity");
+        Model Active() => state.ModelDraft.Collection.GetModel(state.ActiveModelKey!);
+        EntityDefinition Added() => Active().TypeDefinitions.Single(e => e.Name == "New entity");
+
+        // The new entity is picked, and its editor slides open beside the graph; a drop-down's list grows open.
+        app.Frames(20);
+        app.Click(app.Find("Add a field of type").Parent!.Children[1].Rect);
+        app.Frames(20);
+        app.Click("Integer");
+        Assert.Contains(Added().FieldDefinitions, f => f.Name == "New field" && f.FieldType.Key == "Integer");
+
+        app.Click("Undo");
+        Assert.Empty(Added().FieldDefinitions);
+        app.Click("Redo");
+        app.Click("Save");
+        app.Until(() => !state.ModelDraft.IsDirty
+            && state.BaseSession.ModelCollection.FieldDefinitions.Any(f => f.Name == "New field"), "the saved model");
+        var stored = state.ServerProcedures.GetModel();
+        app.Until(() => stored.IsCompleted, "the server's model");
+        Assert.Contains(stored.Result.Documents, document => document.Contains("\"New entity\"") && document.Contains("\"New field\""));
+    }
+}
