@@ -13,7 +13,7 @@ public class WorkspaceTests
     public void LoggingOutOfAProjectShowsTheSignInScreen()
     {
         using var app = new AppHarness();
-        app.FreshProject();
+        app.FreshWorkspace();
         app.Click("AN");
         app.Click("Log out");
         app.Until(() => app.App.Directory.Token == null, "the sign-out");
@@ -25,7 +25,7 @@ public class WorkspaceTests
     public void OpeningASecondProjectRestartsIntoIt()
     {
         using var app = new AppHarness();
-        app.FreshProject();
+        app.FreshWorkspace();
         app.Click(app.Find("Garden").Rect);
         app.Click("New Project");
         app.TypeInto("Name", "Orchard");
@@ -39,8 +39,8 @@ public class WorkspaceTests
     public void TabsOpenCloseDuplicateAndReopen()
     {
         using var app = new AppHarness();
-        app.FreshProject();
-        app.PressWith(Key.LeftControl, Key.T);
+        app.FreshWorkspace();
+        app.PressHolding(Key.LeftControl, Key.T);
         Assert.Equal(["Controls Demo", "Search", "New Tab"], app.TabTitles());
         app.RightClick(app.Find("Search").Rect);
         app.Click("Duplicate tab");
@@ -51,9 +51,9 @@ public class WorkspaceTests
         app.RightClick(app.Find("Search").Rect);
         app.Click("Close other tabs");
         Assert.Equal(["Search"], app.TabTitles());
-        app.PressWith(Key.LeftControl, Key.W);
+        app.PressHolding(Key.LeftControl, Key.W);
         Assert.Equal(["New Tab"], app.TabTitles());
-        app.PressWith(Key.LeftShift, Key.T, Key.LeftControl);
+        app.PressHolding(Key.LeftShift, Key.T, Key.LeftControl);
         Assert.Equal(["Search", "New Tab"], app.TabTitles());
         Assert.Equal("", app.Errors.ToString());
     }
@@ -62,7 +62,7 @@ public class WorkspaceTests
     public void SplitButtonsMakePanelsAndAltArrowsMoveTheFocus()
     {
         using var app = new AppHarness();
-        var workspace = app.FreshProject().Workspace;
+        var workspace = app.FreshWorkspace().Workspace;
         var first = workspace.Focused;
         app.Click(app.SplitButton(0));
         var right = workspace.Focused;
@@ -70,11 +70,11 @@ public class WorkspaceTests
         Assert.NotSame(first, right);
         app.Click(app.SplitButton(1));
         Assert.Equal(Axis.Y, right.Leaf.Parent!.Split!.Axis);
-        app.PressWith(Key.LeftAlt, Key.ArrowUp);
+        app.PressHolding(Key.LeftAlt, Key.ArrowUp);
         Assert.Same(right, workspace.Focused);
-        app.PressWith(Key.LeftAlt, Key.ArrowLeft);
+        app.PressHolding(Key.LeftAlt, Key.ArrowLeft);
         Assert.Same(first, workspace.Focused);
-        app.PressWith(Key.LeftAlt, Key.ArrowRight);
+        app.PressHolding(Key.LeftAlt, Key.ArrowRight);
         Assert.Same(right, workspace.Focused);
         Assert.Equal("", app.Errors.ToString());
     }
@@ -83,9 +83,9 @@ public class WorkspaceTests
     public void ATabDraggedToAPanelsRightEdgeDocksInANewPanelThere()
     {
         using var app = new AppHarness();
-        var workspace = app.FreshProject().Workspace;
+        var workspace = app.FreshWorkspace().Workspace;
         var content = workspace.Focused.Leaf.Rect;
-        app.Drag(app.Find("Search").Rect.Center, new Vector2(content.Right - 20, content.Center.Y));
+        app.DragTab(app.Find("Search").Rect.Center, new Vector2(content.Right - 20, content.Center.Y));
         Assert.Equal(Axis.X, workspace.Root.Split!.Axis);
         Assert.Equal(["Search"], app.TabTitles());
         Assert.Equal(["Controls Demo"], app.TabTitles(Workspace.FirstTabPanel(workspace.Root)));
@@ -96,8 +96,8 @@ public class WorkspaceTests
     public void BackAndForwardGoBetweenTheTabsVisited()
     {
         using var app = new AppHarness();
-        app.FreshProject();
-        app.PressWith(Key.LeftControl, Key.T);
+        app.FreshWorkspace();
+        app.PressHolding(Key.LeftControl, Key.T);
         Assert.Equal("New Tab", app.ActiveTitle());
         app.Click(app.TopBarButton(0));
         Assert.Equal("Controls Demo", app.ActiveTitle());
@@ -111,7 +111,7 @@ public class WorkspaceTests
     {
         using (var app = new AppHarness())
         {
-            app.FreshProject();
+            app.FreshWorkspace();
             app.Click(app.SplitButton(0));
             app.Frames(3);
         }
@@ -119,7 +119,7 @@ public class WorkspaceTests
         var workspace = next.OpenedProject("Orchard").Workspace;
         Assert.Equal(Axis.X, workspace.Root.Split!.Axis);
         Assert.Equal(["Controls Demo", "Search"], next.TabTitles(Workspace.FirstTabPanel(workspace.Root)));
-        Assert.Equal(["New Tab"], next.TabTitles());
+        Assert.Equal(["New Tab"], next.TabTitles(Workspace.FirstTabPanel(workspace.Root.Split.Second)));
         Assert.Equal("", next.Errors.ToString());
     }
 
@@ -127,8 +127,8 @@ public class WorkspaceTests
     public void ThePaletteRunsACommandByItsName()
     {
         using var app = new AppHarness();
-        app.FreshProject();
-        app.PressWith(Key.LeftControl, Key.P);
+        app.FreshWorkspace();
+        app.PressHolding(Key.LeftControl, Key.P);
         app.Type("open new tab");
         app.Press(Key.Enter);
         Assert.Equal(["Controls Demo", "Search", "New Tab"], app.TabTitles());
@@ -140,7 +140,7 @@ public class WorkspaceTests
     public void AnIxdatorUriTypedInThePaletteOpensItsPanel()
     {
         using var app = new AppHarness();
-        app.FreshProject();
+        app.FreshWorkspace();
         app.Click(app.TopBarButton(2));
         app.Type("ixdator://text/Hello%20garden");
         app.Press(Key.Enter);
@@ -153,8 +153,8 @@ public class WorkspaceTests
     public void SearchByTypeNestsAnObjectSearchThatEscapeLeaves()
     {
         using var app = new AppHarness();
-        app.FreshProject();
-        app.PressWith(Key.LeftControl, Key.P);
+        app.FreshWorkspace();
+        app.PressHolding(Key.LeftControl, Key.P);
         app.Type("search by type");
         app.Press(Key.Enter);
         app.Type("user");
@@ -173,14 +173,14 @@ public class WorkspaceTests
 partial class AppHarness
 {
     /// <summary>Opens a new project with no layout saved by an earlier start.</summary>
-    public IXDATOR.Client.ClientState FreshProject()
+    public IXDATOR.Client.ClientState FreshWorkspace()
     {
         File.Delete("uiState.json");
         return OpenedProject("Garden");
     }
 
     /// <summary>Presses a key while holding modifiers.</summary>
-    public void PressWith(Key modifier, Key key, params Key[] more)
+    public void PressHolding(Key modifier, Key key, params Key[] more)
     {
         Key[] held = [modifier, .. more];
         foreach (var m in held) _relay.Enqueue(InputEvent.CreateKeyDown(m));
@@ -188,16 +188,6 @@ partial class AppHarness
         _relay.Enqueue(InputEvent.CreateKeyUp(key));
         foreach (var m in held) _relay.Enqueue(InputEvent.CreateKeyUp(m));
         Frames(4);
-    }
-
-    /// <summary>Clicks with the right button, as for a context menu.</summary>
-    public void RightClick(PgRect rect)
-    {
-        _relay.Enqueue(InputEvent.CreateSetCursorPosition(rect.Center));
-        Frames();
-        _relay.Enqueue(InputEvent.CreateMouseButtonDown(MouseButtons.Right));
-        _relay.Enqueue(InputEvent.CreateMouseButtonUp(MouseButtons.Right));
-        Frames(3);
     }
 
     /// <summary>The titles of a tab panel's tabs (the focused one's by default), in order.</summary>
@@ -229,7 +219,7 @@ partial class AppHarness
     }
 
     /// <summary>Presses the left button at <paramref name="from"/>, moves in steps to <paramref name="to"/> and lets go.</summary>
-    public void Drag(Vector2 from, Vector2 to)
+    public void DragTab(Vector2 from, Vector2 to)
     {
         _relay.Enqueue(InputEvent.CreateSetCursorPosition(from));
         Frames();
