@@ -1,3 +1,4 @@
+using System.Numerics;
 using IXDATOR.Client.Commands;
 using IXDATOR.Client.Diagnostics;
 using IXDATOR.Client.Session;
@@ -15,6 +16,53 @@ sealed partial class AppHarness
         Frames();
         foreach (var key in keys.Reverse()) _relay.Enqueue(InputEvent.CreateKeyUp(key));
         Frames(3);
+    }
+
+    /// <summary>Scrolls over the canvas's center while <paramref name="modifier"/> is held.</summary>
+    public void ScrollOnCanvas(Key modifier, float y)
+    {
+        _relay.Enqueue(InputEvent.CreateKeyDown(modifier));
+        _relay.Enqueue(InputEvent.CreateSetCursorPosition(new Vector2(640, 400)));
+        Frames();
+        _relay.Enqueue(InputEvent.CreateMouseScroll(new Vector2(0, y)));
+        Frames();
+        _relay.Enqueue(InputEvent.CreateKeyUp(modifier));
+        Frames(2);
+    }
+
+    /// <summary>Drags across the canvas with <paramref name="button"/> while Shift is held.</summary>
+    public void ShiftDragOnCanvas(MouseButtons button, Vector2 by)
+    {
+        _relay.Enqueue(InputEvent.CreateKeyDown(Key.LeftShift));
+        _relay.Enqueue(InputEvent.CreateSetCursorPosition(new Vector2(640, 400)));
+        Frames();
+        _relay.Enqueue(InputEvent.CreateMouseButtonDown(button));
+        Frames();
+        for (var i = 1; i <= 5; i++)
+        {
+            _relay.Enqueue(InputEvent.CreateSetCursorPosition(new Vector2(640, 400) + by * i / 5));
+            Frames();
+        }
+        _relay.Enqueue(InputEvent.CreateMouseButtonUp(button));
+        _relay.Enqueue(InputEvent.CreateKeyUp(Key.LeftShift));
+        Frames(2);
+    }
+
+    /// <summary>
+    /// Scrolls the view holding <paramref name="text"/> to its end and clicks the text where the scroll
+    /// moved it: to the bottom of the view, as far as the view's content reaches past it.
+    /// </summary>
+    public void ScrollToEndAndClick(string text)
+    {
+        var node = Find(text);
+        var view = node.Ancestors().First(x => x.Rect.Bottom <= 800);
+        _relay.Enqueue(InputEvent.CreateSetCursorPosition(view.Rect.Center));
+        _relay.Enqueue(InputEvent.CreateMouseScroll(new Vector2(0, -100)));
+        Frames(60);
+        var shift = view.Descendants().Max(x => x.Rect.Bottom) - view.Rect.Bottom;
+        var rect = node.Rect;
+        rect.Y -= shift;
+        Click(rect);
     }
 
     /// <summary>Opens a panel by its command, through the command palette.</summary>
@@ -54,6 +102,70 @@ public class SettingsAndOverlayTests
         app.Click("Open command palette");
         app.Press(Key.Backspace);
         app.Find("Not assigned");
+        Assert.Equal("", app.Errors.ToString());
+    }
+
+    [Fact]
+    public void TheSettingsPagesShowThePluginsAndAbout()
+    {
+        using var app = new AppHarness();
+        app.OpenedProject();
+        app.OpenFromPalette("Settings");
+        app.Click("Plugins");
+        app.Click("About");
+        app.Find("IXDATOR pre-alpha");
+        Assert.Equal("", app.Errors.ToString());
+    }
+
+    [Fact]
+    public void NotificationsAndAlertsShowAndClose()
+    {
+        using var app = new AppHarness();
+        app.OpenedProject();
+        app.Click("Controls Demo");
+        app.ScrollToEndAndClick("Create notification");
+        app.Find("Test 1");
+        app.ScrollToEndAndClick("Show Alert");
+        app.Find("Body text");
+        app.Click("Cancel");
+        app.Until(() => UiQuery.Find(app.Test.Gui, "Body text").Count == 0, "the alert to close");
+        app.ScrollToEndAndClick("Show simple alert");
+        app.Find("important information");
+        app.Click(UiQuery.Find(app.Test.Gui, "Ok").First(x => x.Text == "Ok").Rect);
+        app.Until(() => UiQuery.Find(app.Test.Gui, "important information").Count == 0, "the simple alert to close");
+        Assert.Equal("", app.Errors.ToString());
+    }
+
+    [Fact]
+    public void ZoomPanAndTiltMoveWhereClicksLandUntilTheViewIsReset()
+    {
+        using var app = new AppHarness();
+        app.OpenedProject();
+        app.OpenFromPalette("Settings");
+        var about = app.Find("About").Rect;
+        app.ScrollOnCanvas(Key.LeftShift, 1);
+        app.Frames(60);
+        app.Click(about);
+        Assert.Empty(UiQuery.Find(app.Test.Gui, "IXDATOR pre-alpha"));
+        app.PressShortcutKeys(Key.LeftControl, Key.R);
+        app.Frames(60);
+        app.ShiftDragOnCanvas(MouseButtons.Left, new Vector2(200, 0));
+        app.Frames(60);
+        app.Click(about);
+        Assert.Empty(UiQuery.Find(app.Test.Gui, "IXDATOR pre-alpha"));
+        app.PressShortcutKeys(Key.LeftControl, Key.R);
+        app.Frames(60);
+        app.ShiftDragOnCanvas(MouseButtons.Right, new Vector2(0, -200));
+        app.Frames(60);
+        app.Click(about);
+        Assert.Empty(UiQuery.Find(app.Test.Gui, "IXDATOR pre-alpha"));
+        app.PressShortcutKeys(Key.LeftControl, Key.R);
+        app.Frames(60);
+        app.Click(about);
+        app.Find("IXDATOR pre-alpha");
+
+        app.ScrollOnCanvas(Key.LeftControl, 1);
+        Assert.Equal(1.1f, app.App.UiScaleMultiplier, 3);
         Assert.Equal("", app.Errors.ToString());
     }
 }
