@@ -77,10 +77,23 @@ sealed partial class AppHarness
 /// <summary>Settings, shortcuts, overlays and the debug canvas, driven through the screens.</summary>
 public class SettingsAndOverlayTests
 {
+    /// <summary>
+    /// The clients started here, kept until the process ends: a client keeps its project's database open
+    /// for as long as it runs, and LightningDB fails the finalizer of an environment left open.
+    /// </summary>
+    static readonly List<AppHarness> Started = [];
+
+    static AppHarness Start()
+    {
+        var app = new AppHarness();
+        Started.Add(app);
+        return app;
+    }
+
     [Fact]
     public void AShortcutRecordedInSettingsIsSavedAndApplied()
     {
-        using var app = new AppHarness();
+        using var app = Start();
         var state = app.OpenedProject();
         app.OpenFromPalette("Settings");
         app.Click("Shortcuts");
@@ -108,7 +121,7 @@ public class SettingsAndOverlayTests
     [Fact]
     public void TheSettingsPagesShowThePluginsAndAbout()
     {
-        using var app = new AppHarness();
+        using var app = Start();
         app.OpenedProject();
         app.OpenFromPalette("Settings");
         app.Click("Plugins");
@@ -120,7 +133,7 @@ public class SettingsAndOverlayTests
     [Fact]
     public void NotificationsAndAlertsShowAndClose()
     {
-        using var app = new AppHarness();
+        using var app = Start();
         app.OpenedProject();
         app.Click("Controls Demo");
         app.ScrollToEndAndClick("Create notification");
@@ -139,7 +152,7 @@ public class SettingsAndOverlayTests
     [Fact]
     public void ZoomPanAndTiltMoveWhereClicksLandUntilTheViewIsReset()
     {
-        using var app = new AppHarness();
+        using var app = Start();
         app.OpenedProject();
         app.OpenFromPalette("Settings");
         var about = app.Find("About").Rect;
