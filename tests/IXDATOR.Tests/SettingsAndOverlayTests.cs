@@ -77,23 +77,10 @@ sealed partial class AppHarness
 /// <summary>Settings, shortcuts, overlays and the debug canvas, driven through the screens.</summary>
 public class SettingsAndOverlayTests
 {
-    /// <summary>
-    /// The clients started here, kept until the process ends: a client keeps its project's database open
-    /// for as long as it runs, and LightningDB fails the finalizer of an environment left open.
-    /// </summary>
-    static readonly List<AppHarness> Started = [];
-
-    static AppHarness Start()
-    {
-        var app = new AppHarness();
-        Started.Add(app);
-        return app;
-    }
-
     [Fact]
     public void AShortcutRecordedInSettingsIsSavedAndApplied()
     {
-        using var app = Start();
+        using var app = new AppHarness();
         var state = app.OpenedProject();
         app.OpenFromPalette("Settings");
         app.Click("Shortcuts");
@@ -121,7 +108,7 @@ public class SettingsAndOverlayTests
     [Fact]
     public void TheSettingsPagesShowThePluginsAndAbout()
     {
-        using var app = Start();
+        using var app = new AppHarness();
         app.OpenedProject();
         app.OpenFromPalette("Settings");
         app.Click("Plugins");
@@ -133,7 +120,7 @@ public class SettingsAndOverlayTests
     [Fact]
     public void NotificationsAndAlertsShowAndClose()
     {
-        using var app = Start();
+        using var app = new AppHarness();
         app.OpenedProject();
         app.Click("Controls Demo");
         app.ScrollToEndAndClick("Create notification");
@@ -152,7 +139,7 @@ public class SettingsAndOverlayTests
     [Fact]
     public void ZoomPanAndTiltMoveWhereClicksLandUntilTheViewIsReset()
     {
-        using var app = Start();
+        using var app = new AppHarness();
         app.OpenedProject();
         app.OpenFromPalette("Settings");
         var about = app.Find("About").Rect;
