@@ -82,9 +82,7 @@ public static partial class InteractableElementUtils
         var before = gui.State.CurrentFocusNavigationScope;
         var scope = gui.InternalData.InteractableSystem.GetFocusNavigationScope(id);
 
-        if (scope.DataPtr->Interactable.DataPtr == null) {
-            scope.DataPtr->Interactable = gui.GetInteractable((TagId)("focus navigation scope " + scope.DataPtr->Id.ToString()));
-        }
+        scope.DataPtr->Interactable = gui.GetInteractable((TagId)("focus navigation scope " + scope.DataPtr->Id.ToString()));
 
         gui.State.CurrentFocusNavigationScope = scope;
         gui.State.DirtySnapshotFlags |= GuiState.StateProp.FocusNavigationScope;
@@ -100,9 +98,7 @@ public static partial class InteractableElementUtils
     {
         var before = gui.State.CurrentFocusNavigationScope;
         var scope = gui.InternalData.InteractableSystem.GetFocusNavigationScope(id);
-        if (scope.DataPtr->Interactable.DataPtr == null) {
-            scope.DataPtr->Interactable = gui.GetInteractable((TagId)("focus navigation scope " + scope.DataPtr->Id.ToString()));
-        }
+        scope.DataPtr->Interactable = gui.GetInteractable((TagId)("focus navigation scope " + scope.DataPtr->Id.ToString()));
 
         gui.State.CurrentFocusNavigationScope = scope;
         gui.State.DirtySnapshotFlags |= GuiState.StateProp.FocusNavigationScope;
