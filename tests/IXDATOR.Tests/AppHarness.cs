@@ -20,6 +20,7 @@ namespace IXDATOR.Tests;
 /// </summary>
 sealed partial class AppHarness : IDisposable
 {
+    static readonly List<ClientApp> Kept = [];
     public readonly TestServer Server;
     public readonly ClientApp App;
     public readonly TestGui Test = new();
@@ -163,8 +164,9 @@ sealed partial class AppHarness : IDisposable
         SynchronizationContext.SetSynchronizationContext(_previous);
         Console.SetError(_previousError);
         Server.DisposeAsync().AsTask().GetAwaiter().GetResult();
-        // The program ends with its process; here the project's database goes with the test.
-        App.Project?.Session.Dispose();
+        // The program's client lives as long as its process, its project's databases with it; so do the tests' (LMDB
+        // fails in the finalizer of a database, transaction or cursor that was left open).
+        Kept.Add(App);
     }
 
     sealed class QueueContext : SynchronizationContext

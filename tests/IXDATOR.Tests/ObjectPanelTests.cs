@@ -47,8 +47,7 @@ partial class AppHarness
     /// <summary>Runs a command through the palette the top bar's search button opens.</summary>
     public void RunObjectCommand(string command)
     {
-        var bar = Find(App.Project!.Project.Name).Parent!;
-        Click(bar.Children[^2].Rect);
+        Click(TopBarButton(2));
         Type(command);
         Press(Key.Enter);
     }
