@@ -90,6 +90,10 @@ public static class BuiltInValueAccessors
       return default;
     return MemoryMarshal.Read<DateTime>(content);
   }
+  public static void SetDateTimeFldValue(this DbSession session, Guid objId, Guid fldId, DateTime value)
+  {
+    session.SetFldValue(objId, fldId, value.AsSpan());
+  }
   public static string[] GetTagsFldValue(this DbSession session, Guid objId, Guid fldId)
   {
     using ArenaScope arenaScope = session.Arena.Scope();
