@@ -23,6 +23,8 @@ public static partial class GuiControls
 
         if (interactable.HasFocus())
         {
+            // The editor's storage is the field's own, so what follows keeps its storage when focus leaves.
+            using var editorScope = gui.EnterDataScope(interactable.Id);
             fixed (char* p = shown)
             {
                 textData = gui.PrepareTextLayouted(p, shown.Length, shown, gui.Node().SetParent(node));

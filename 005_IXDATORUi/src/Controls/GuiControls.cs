@@ -1509,6 +1509,8 @@ public static partial class GuiControls
 
             if (interactable.HasFocus())
             {
+                // The editor's storage is the field's own, so what follows keeps its storage when focus leaves.
+                using var editorScope = gui.EnterDataScope(interactable.Id);
                 shape.Stroke(Colors.Blue, 2);
                 prepared = gui.PrepareTextLayouted(textStorage);
                 TextEditor textEditor = gui.GetTextEditor(interactable, ref prepared);
