@@ -180,7 +180,7 @@ internal class ObjLayoutView {
         };
         var result = control.ControlInstance.DrawControl(gui, _dbSession, _rootEntity.ObjId, context);
         if (_editing != null) ResizeHandle(gui, block.Id, area, cell);
-        return result is ControlResult.Saved or ControlResult.Changed;
+        return result is ControlResult.Saved or ControlResult.Changed or ControlResult.Dirty;
     }
 
     // Dragging the handle moves the block or group; the others make way as the plan says,

@@ -1,0 +1,110 @@
+using IXDATOR.BaseModel.Entities;
+using IXDATOR.BaseModel.FieldTypes;
+using IXDATOR.BaseModel.Values;
+using IXDATOR.Client;
+using IXDATOR.Client.Diagnostics;
+using IXDATOR.Data.Model;
+using RalnoNia;
+using Xunit;
+
+namespace IXDATOR.Tests;
+
+partial class AppHarness
+{
+    /// <summary>
+    /// Adds an entity with the given fields (name, field type key, control key or null) to the project's
+    /// model through its draft, saves it, and opens a new object of it in a detail panel.
+    /// </summary>
+    public Guid ObjectWithFields(ClientState state, string entity, params (string Name, string Type, string? Control, string? Data)[] fields)
+    {
+        var draft = state.ModelDraft;
+        var entityId = draft.CreateEntity(entity);
+        foreach (var (name, type, control, data) in fields)
+        {
+            var owner = draft.Collection.GetById<EntityDefinition>(entityId);
+            var fieldId = draft.CreateField(owner, name, draft.Collection.GetByKey<FieldType>(type)!);
+            if (data != null) draft.SetFieldTypeData(fieldId, data);
+            if (control != null) draft.SetFieldControl(draft.Collection.GetById<FieldDefinition>(fieldId), draft.Collection.GetByKey<Control>(control)!);
+        }
+        draft.Save();
+        Until(() => !draft.IsDirty && state.BaseSession.ModelCollection.TryGetById<EntityDefinition>(entityId, out _), "the model to save");
+        var objId = state.BaseSession.CreateObj(entityId);
+        state.Workspace.Open(state.BaseSession.GetObjFromGuid<RootEntity>(objId)!.Value);
+        Find("Edit layout");
+        return objId;
+    }
+
+    /// <summary>The input under a field's label, clicked with the save notices dismissed, as they may cover it.</summary>
+    public void ClickField(string label, int child = 1)
+    {
+        App.Project!.Notifications.Clear();
+        Frames();
+        Click(Find(label).Parent!.Children[child].Rect);
+    }
+
+    /// <summary>Types into a field's input in place of its text (Ctrl+A first).</summary>
+    public void EditField(string label, string text)
+    {
+        ClickField(label);
+        _relay.Enqueue(InputEvent.CreateKeyDown(Key.LeftControl));
+        _relay.Enqueue(InputEvent.CreateKeyDown(Key.A));
+        _relay.Enqueue(InputEvent.CreateKeyUp(Key.A));
+        _relay.Enqueue(InputEvent.CreateKeyUp(Key.LeftControl));
+        Frames(3);
+        Type(text);
+    }
+
+    /// <summary>Waits until the base session's edits were saved by the server.</summary>
+    public void SavedFieldEdits(ClientState state) =>
+        Until(() => !state.BaseSession.HasChanges() && !state.Notifications.Any(n => n.Title.Contains("rror")), "the edits to save");
+}
+
+/// <summary>The field controls of 001 in an object's detail panel: each edit reaches the saved value.</summary>
+public class FieldControlTests
+{
+    static readonly Guid Herb = Guid.NewGuid();
+
+    [Fact]
+    public void ScalarFieldsEditedInTheDetailPanelAreSaved()
+    {
+        using var app = new AppHarness();
+        var state = app.OpenedProject();
+        var kinds = EnumField.SerializeOptions([new() { Id = Guid.NewGuid(), Name = "Tree" }, new() { Id = Herb, Name = "Herb" }]);
+        var obj = app.ObjectWithFields(state, "Plant",
+            ("Label", "BaseModel.String", null, null), ("Notes", "BaseModel.String", "BaseModel.TextAreaControl", null),
+            ("Count", "BaseModel.Integer", null, null), ("Height", "BaseModel.Decimal", null, null),
+            ("Price", "BaseModel.Money", null, null), ("Potted", "BaseModel.Boolean", null, null),
+            ("Planted", "BaseModel.DateTime", null, null), ("Kind", "BaseModel.Enum", null, kinds),
+            ("Tags", "BaseModel.Tags", null, null));
+        var fields = state.BaseSession.GetObjFromGuid<RootEntity>(obj)!.Value.GetEntityDefinition().GetAllFields().ToDictionary(f => f.Name, f => f.Id);
+
+        app.EditField("Label", "Basil");
+        app.EditField("Notes", "Water daily");
+        app.EditField("Count", "12");
+        app.EditField("Height", "1.5");
+        app.EditField("Price", "9.5");
+        app.Click(app.Find("Price").Parent!.Children[1].Children[1].Rect);
+        app.Click("CHF");
+        app.EditField("Planted", "2024-05-01");
+        app.ClickField("Kind");
+        app.Click("Herb");
+        app.Click(app.Find("Tags").Parent!.Children[1].Children[^1].Rect);
+        app.Type("fragrant");
+        app.Press(Key.Enter);
+        app.SavedFieldEdits(state);
+        app.ClickField("Potted");
+        app.SavedFieldEdits(state);
+
+        var s = state.BaseSession;
+        Assert.Equal("Basil", s.GetStringFldValue(obj, fields["Label"]));
+        Assert.Equal("Water daily", s.GetStringFldValue(obj, fields["Notes"]));
+        Assert.Equal(12, s.GetIntegerFldValue(obj, fields["Count"]));
+        Assert.Equal(1.5m, s.GetDecimalFldValue(obj, fields["Height"]));
+        Assert.Equal(new Money { Amount = 9.5m, Currency = new CurrencyCode('C', 'H', 'F') }, s.GetMoneyFldValue(obj, fields["Price"]));
+        Assert.True(s.GetBooleanFldValue(obj, fields["Potted"]));
+        Assert.Equal(new DateTime(2024, 5, 1), s.GetDateTimeFldValue(obj, fields["Planted"]));
+        Assert.Equal(Herb, s.GetEnumFldValue(obj, fields["Kind"]));
+        Assert.Equal(["fragrant"], s.GetTagsFldValue(obj, fields["Tags"]));
+        Assert.Equal("", app.Errors.ToString());
+    }
+}
