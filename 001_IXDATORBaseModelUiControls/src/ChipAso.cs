@@ -41,11 +41,15 @@ internal class ChipAso : IControl
 
         // clip chip
         gui.SetClipRect(gui.CurrentNode.Rect);
+        var changed = false;
         for (int i = 0; i < aso.Length; i++)
         {
             var removed = DrawChip(gui, session, aso[i], !context.ReadOnly);
             if (removed)
+            {
                 session.UnlinkAso(objId, context.Field.Id, aso[i], reference.OtherId);
+                changed = true;
+            }
         }
 
         var picker = gui.GetPicker<RootEntity>();
@@ -63,9 +67,10 @@ internal class ChipAso : IControl
         if (picker.TryGetPicked(out var newObj))
         {
             session.LinkAso(objId, context.Field.Id, newObj.ObjId, reference.OtherId);
+            changed = true;
         }
 
-        return ControlResult.None;
+        return changed ? ControlResult.Changed : ControlResult.None;
     }
 
     internal static bool DrawChip(Gui gui, DbSession session, Guid objId, bool removable = false)
