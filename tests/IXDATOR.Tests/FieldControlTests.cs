@@ -3,6 +3,7 @@ using IXDATOR.BaseModel.FieldTypes;
 using IXDATOR.BaseModel.Values;
 using IXDATOR.Client;
 using IXDATOR.Client.Diagnostics;
+using IXDATOR.Client.Session;
 using IXDATOR.Data.Model;
 using RalnoNia;
 using Xunit;
@@ -39,7 +40,15 @@ partial class AppHarness
     {
         App.Project!.Notifications.Clear();
         Frames();
-        Click(Find(label).Parent!.Children[child].Rect);
+        Click(Label(label).Parent!.Children[child].Rect);
+    }
+
+    /// <summary>The text node whose whole text is <paramref name="text"/> (a tab's title may hold it too).</summary>
+    public UiNode Label(string text)
+    {
+        UiNode? found = null;
+        Until(() => (found = UiQuery.Find(Test.Gui, text).FirstOrDefault(n => n.Text == text)) != null, "\"" + text + "\"");
+        return found!;
     }
 
     /// <summary>Types into a field's input in place of its text (Ctrl+A first).</summary>
@@ -52,6 +61,14 @@ partial class AppHarness
         _relay.Enqueue(InputEvent.CreateKeyUp(Key.LeftControl));
         Frames(3);
         Type(text);
+    }
+
+    /// <summary>Picks the object of the entity in the palette the control opened (the object's tab may show its name too).</summary>
+    public void PickInPalette(string entity)
+    {
+        Find("Pick " + entity);
+        Until(() => UiQuery.Find(Test.Gui, "Instance of " + entity).Count > 1, "the objects to pick from");
+        Click(UiQuery.Find(Test.Gui, "Instance of " + entity).Last().Rect);
     }
 
     /// <summary>Waits until the base session's edits were saved by the server.</summary>
@@ -105,6 +122,39 @@ public class FieldControlTests
         Assert.Equal(new DateTime(2024, 5, 1), s.GetDateTimeFldValue(obj, fields["Planted"]));
         Assert.Equal(Herb, s.GetEnumFldValue(obj, fields["Kind"]));
         Assert.Equal(["fragrant"], s.GetTagsFldValue(obj, fields["Tags"]));
+        Assert.Equal("", app.Errors.ToString());
+    }
+
+    [Fact]
+    public void ReferencesLinkedThroughTheChipAndPickerControlsAreSaved()
+    {
+        using var app = new AppHarness();
+        var state = app.OpenedProject();
+        var draft = state.ModelDraft;
+        var bedType = draft.CreateEntity("Bed");
+        var plantType = draft.CreateEntity("Herb");
+        var reference = draft.CreateReference(draft.Collection.GetById<EntityDefinition>(bedType), draft.Collection.GetById<EntityDefinition>(plantType));
+        draft.SetReferenceControl(draft.Collection.References.First(r => r.Data.Id == reference).Source, draft.Collection.GetByKey<Control>("BaseModel.ChipAso")!);
+        draft.Save();
+        app.Until(() => !draft.IsDirty && state.BaseSession.ModelCollection.References.Any(r => r.Data.Id == reference), "the model to save");
+        var s = state.BaseSession;
+        var (bed, basil, thyme) = (s.CreateObj(bedType), s.CreateObj(plantType), s.CreateObj(plantType));
+        Saver.StartSave(s, state);
+        app.SavedFieldEdits(state);
+        var plants = s.ModelCollection.References.First(r => r.Data.Id == reference);
+
+        state.Workspace.Open(s.GetObjFromGuid<RootEntity>(bed)!.Value);
+        app.Click(app.Label("Herb").Parent!.Children[1].Children[^1].Rect);
+        app.PickInPalette("Herb");
+        app.SavedFieldEdits(state);
+        var other = Assert.Single(s.GetAsoValues(bed, plants.Source.Id, s.Arena).ToArray()) == basil ? thyme : basil;
+
+        state.Workspace.Open(s.GetObjFromGuid<RootEntity>(other)!.Value);
+        app.ClickField("Bed");
+        app.PickInPalette("Bed");
+        app.SavedFieldEdits(state);
+        Assert.Equal(bed, s.GetSingleAsoValue(other, plants.Target.Id));
+        Assert.Equal(2, s.GetAsoValues(bed, plants.Source.Id, s.Arena).Length);
         Assert.Equal("", app.Errors.ToString());
     }
 }
