@@ -13,13 +13,7 @@ public class ModelGraphTests
         // The tabs an earlier run left in the layout file beside the program are not this test's.
         File.Delete("uiState.json");
         using var app = new AppHarness();
-        var anna = Task.Run(() => app.Server.SignUp("anna")).GetAwaiter().GetResult();
-        var project = Task.Run(() => app.Server.CreateProject(anna.Token, "Plan")).GetAwaiter().GetResult();
-        app.Frames(2);
-        app.SignIn("anna", "anna-pw");
-        app.Until(() => app.App.Directory.Token != null, "the sign-in");
-        ClientState state = app.App.OpenProject(project);
-        app.Until(() => state.IsLoaded, "the project");
+        ClientState state = app.OpenedProject();
 
         Command.Commands.Single(c => c.Id.Span.SequenceEqual("Model Graph")).Execute(state);
         app.Click("New entity");
@@ -42,5 +36,6 @@ public class ModelGraphTests
         var stored = state.ServerProcedures.GetModel();
         app.Until(() => stored.IsCompleted, "the server's model");
         Assert.Contains(stored.Result.Documents, document => document.Contains("\"New entity\"") && document.Contains("\"New field\""));
+        Assert.Equal("", app.Errors.ToString());
     }
 }
