@@ -154,13 +154,6 @@ sealed partial class AppHarness : IDisposable
     public void Dispose()
     {
         Frames();
-        // The program's databases end with its process; here the open project's are closed, since a
-        // transaction left to the finalizer ends the whole test run.
-        if (App.Project is { } project)
-        {
-            project.Transport.Disconnect();
-            project.Session.Dispose();
-        }
         _relay.Dispose();
         Test.Dispose();
         SynchronizationContext.SetSynchronizationContext(_previous);
