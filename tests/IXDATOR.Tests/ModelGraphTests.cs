@@ -1,5 +1,4 @@
 using IXDATOR.Client;
-using IXDATOR.Client.Commands;
 using IXDATOR.Data.Model;
 using Xunit;
 
@@ -10,12 +9,9 @@ public class ModelGraphTests
     [Fact]
     public void AnEntityAndItsFieldAddedOnTheModelGraphAreUndoneRedoneAndSavedToTheServer()
     {
-        // The tabs an earlier run left in the layout file beside the program are not this test's.
-        File.Delete("uiState.json");
         using var app = new AppHarness();
-        ClientState state = app.OpenedProject();
-
-        Command.Commands.Single(c => c.Id.Span.SequenceEqual("Model Graph")).Execute(state);
+        ClientState state = app.FreshProject();
+        app.OpenFromPalette("Model Graph");
         app.Click("New entity");
         Model Active() => state.ModelDraft.Collection.GetModel(state.ActiveModelKey!);
         EntityDefinition Added() => Active().TypeDefinitions.Single(e => e.Name == "New entity");
