@@ -31,7 +31,7 @@ public class ToolPanelTests
     public void ABookmarkedObjectIsListedAndOpensFromTheBookmarks()
     {
         using var app = new AppHarness();
-        app.FreshProject();
+        app.FreshWorkspace();
         var folder = app.SavedFolder("Seeds");
         app.OpenFromPalette("ixdator://obj/" + folder);
         app.RightClick(app.Find("Seeds").Rect);
@@ -93,7 +93,7 @@ public class ToolPanelTests
     public void TheControlsDemoShowsItsControls()
     {
         using var app = new AppHarness();
-        app.FreshProject();
+        app.FreshWorkspace();
         app.Click("Controls Demo");
         app.Find("Create notification");
         Assert.Equal("", app.Errors.ToString());
