@@ -10,7 +10,7 @@ public class ModelGraphTests
     public void AnEntityAndItsFieldAddedOnTheModelGraphAreUndoneRedoneAndSavedToTheServer()
     {
         using var app = new AppHarness();
-        ClientState state = app.FreshProject();
+        ClientState state = app.FreshWorkspace();
         app.OpenFromPalette("Model Graph");
         app.Click("New entity");
         Model Active() => state.ModelDraft.Collection.GetModel(state.ActiveModelKey!);
