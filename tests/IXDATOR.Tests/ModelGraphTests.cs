@@ -1,5 +1,4 @@
 using IXDATOR.Client;
-using IXDATOR.Client.Commands;
 using IXDATOR.Data.Model;
 using Xunit;
 
@@ -10,18 +9,9 @@ public class ModelGraphTests
     [Fact]
     public void AnEntityAndItsFieldAddedOnTheModelGraphAreUndoneRedoneAndSavedToTheServer()
     {
-        // The tabs an earlier run left in the layout file beside the program are not this test's.
-        File.Delete("uiState.json");
         using var app = new AppHarness();
-        var anna = Task.Run(() => app.Server.SignUp("anna")).GetAwaiter().GetResult();
-        var project = Task.Run(() => app.Server.CreateProject(anna.Token, "Plan")).GetAwaiter().GetResult();
-        app.Frames(2);
-        app.SignIn("anna", "anna-pw");
-        app.Until(() => app.App.Directory.Token != null, "the sign-in");
-        ClientState state = app.App.OpenProject(project);
-        app.Until(() => state.IsLoaded, "the project");
-
-        Command.Commands.Single(c => c.Id.Span.SequenceEqual("Model Graph")).Execute(state);
+        ClientState state = app.FreshWorkspace();
+        app.OpenFromPalette("Model Graph");
         app.Click("New entity");
         Model Active() => state.ModelDraft.Collection.GetModel(state.ActiveModelKey!);
         EntityDefinition Added() => Active().TypeDefinitions.Single(e => e.Name == "New entity");
@@ -42,5 +32,6 @@ public class ModelGraphTests
         var stored = state.ServerProcedures.GetModel();
         app.Until(() => stored.IsCompleted, "the server's model");
         Assert.Contains(stored.Result.Documents, document => document.Contains("\"New entity\"") && document.Contains("\"New field\""));
+        Assert.Equal("", app.Errors.ToString());
     }
 }
