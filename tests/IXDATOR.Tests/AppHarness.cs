@@ -141,6 +141,9 @@ sealed partial class AppHarness : IDisposable
         Frames(2);
         SignIn(name, name + "-pw");
         Find("New Project");
+        // The account's avatar comes in with the account; a person clicks only once the screen has settled.
+        Until(() => App.Directory.Account != null, "the account");
+        Frames(2);
     }
 
     /// <summary>Signs in and opens a new project from the projects overview, to its loaded workspace.</summary>
