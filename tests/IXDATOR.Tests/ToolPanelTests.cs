@@ -16,14 +16,15 @@ public class ToolPanelTests
         using var app = new AppHarness();
         var state = app.OpenedProject();
         for (var i = 0; i < 11; i++) app.SavedFolder("Bed " + i);
-        // The user's, the project's and the eleven saves' commits are pushed to the client first.
-        app.Until(() => state.Commits.Count == 13, "the pushed commits");
+        // Every commit on the server is pushed to the client first.
+        var all = state.ServerProcedures.GetCommits(DateTime.SpecifyKind(DateTime.MaxValue, DateTimeKind.Utc), 100);
+        app.Until(() => all.IsCompleted && state.Commits.Count == all.Result.Length, "the pushed commits");
         // The client forgets the pushed commits, as one that opened the project after them.
         state.Commits.Clear();
         app.OpenFromPalette("ixdator://history");
         app.Until(() => state.Commits.Count == 10, "the latest ten commits");
         app.Click("Load more");
-        app.Until(() => state.Commits.Count == 13, "the older commits");
+        app.Until(() => state.Commits.Count == all.Result.Length, "the older commits");
         app.Click(state.Commits.Values[0].TimestampUtc.ToString("G"));
         app.Find("Object created");
         Assert.Equal("", app.Errors.ToString());
