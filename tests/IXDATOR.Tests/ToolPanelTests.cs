@@ -14,11 +14,11 @@ public class ToolPanelTests
     public void TheHistoryListsTheCommitsAndLoadsOlderOnes()
     {
         using var app = new AppHarness();
-        var state = app.OpenedProject();
+        var state = app.FreshWorkspace();
         for (var i = 0; i < 11; i++) app.SavedFolder("Bed " + i);
-        // Every commit on the server is pushed to the client first.
+        // The last save's commit is pushed to the client first.
         var all = state.ServerProcedures.GetCommits(DateTime.SpecifyKind(DateTime.MaxValue, DateTimeKind.Utc), 100);
-        app.Until(() => all.IsCompleted && state.Commits.Count == all.Result.Length, "the pushed commits");
+        app.Until(() => all.IsCompleted && state.Commits.Values.Any(c => c.TimestampUtc == all.Result.Max(x => x.TimestampUtc)), "the pushed commits");
         // The client forgets the pushed commits, as one that opened the project after them.
         state.Commits.Clear();
         app.OpenFromPalette("ixdator://history");
