@@ -77,6 +77,16 @@ sealed partial class AppHarness : IDisposable
         return found!;
     }
 
+    /// <summary>The node whose text is exactly <paramref name="text"/>, after the node with <paramref name="under"/> if given.</summary>
+    public UiNode FindExact(string text, string? under = null)
+    {
+        UiNode? found = null;
+        Until(() => (found = UiQuery.Snapshot(Test.Gui).Descendants()
+            .SkipWhile(x => under != null && x.Text?.Contains(under) != true)
+            .FirstOrDefault(x => x.Text == text)) != null, "\"" + text + "\"");
+        return found!;
+    }
+
     public void Click(PgRect rect)
     {
         _relay.Enqueue(InputEvent.CreateSetCursorPosition(rect.Center));
@@ -122,7 +132,7 @@ sealed partial class AppHarness : IDisposable
     /// <summary>Types into the input under a label.</summary>
     public void TypeInto(string label, string text)
     {
-        Click(Find(label).Parent!.Children[1].Rect);
+        Click(FindExact(label).Parent!.Children[1].Rect);
         Type(text);
     }
 

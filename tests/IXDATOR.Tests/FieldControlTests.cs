@@ -40,26 +40,14 @@ partial class AppHarness
     {
         App.Project!.Notifications.Clear();
         Frames();
-        Click(Label(label).Parent!.Children[child].Rect);
-    }
-
-    /// <summary>The text node whose whole text is <paramref name="text"/> (a tab's title may hold it too).</summary>
-    public UiNode Label(string text)
-    {
-        UiNode? found = null;
-        Until(() => (found = UiQuery.Find(Test.Gui, text).FirstOrDefault(n => n.Text == text)) != null, "\"" + text + "\"");
-        return found!;
+        Click(FindExact(label).Parent!.Children[child].Rect);
     }
 
     /// <summary>Types into a field's input in place of its text (Ctrl+A first).</summary>
     public void EditField(string label, string text)
     {
         ClickField(label);
-        _relay.Enqueue(InputEvent.CreateKeyDown(Key.LeftControl));
-        _relay.Enqueue(InputEvent.CreateKeyDown(Key.A));
-        _relay.Enqueue(InputEvent.CreateKeyUp(Key.A));
-        _relay.Enqueue(InputEvent.CreateKeyUp(Key.LeftControl));
-        Frames(3);
+        PressHolding(Key.LeftControl, Key.A);
         Type(text);
     }
 
@@ -144,7 +132,7 @@ public class FieldControlTests
         var plants = s.ModelCollection.References.First(r => r.Data.Id == reference);
 
         state.Workspace.Open(s.GetObjFromGuid<RootEntity>(bed)!.Value);
-        app.Click(app.Label("Herb").Parent!.Children[1].Children[^1].Rect);
+        app.Click(app.FindExact("Herb").Parent!.Children[1].Children[^1].Rect);
         app.PickInPalette("Herb");
         app.SavedFieldEdits(state);
         var other = Assert.Single(s.GetAsoValues(bed, plants.Source.Id, s.Arena).ToArray()) == basil ? thyme : basil;

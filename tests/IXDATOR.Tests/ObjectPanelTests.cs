@@ -15,10 +15,10 @@ public class ObjectPanelTests
     {
         using var app = new AppHarness();
         app.OpenedProject();
-        app.RunObjectCommand("Create object");
+        app.OpenFromPalette("Create object");
         app.Type("Folder");
         app.Press(Key.Enter);
-        app.TypeIntoField("Name", "Tools");
+        app.TypeInto("Name", "Tools");
         app.Click("Save");
         app.Find("Save successful");
 
@@ -33,8 +33,8 @@ public class ObjectPanelTests
         app.Find("0 results");
 
         app.Click(app.FindExact("Tools").Rect);
-        app.TypeIntoField("Name", "2");
-        app.PressWithControl(Key.S);
+        app.TypeInto("Name", "2");
+        app.PressHolding(Key.LeftControl, Key.S);
         app.Until(() => !app.App.Project!.BaseSession.HasChanges(), "the edit saved");
         app.SearchObjects("");
         app.Find("1 result");
@@ -44,44 +44,11 @@ public class ObjectPanelTests
 
 partial class AppHarness
 {
-    /// <summary>Runs a command through the palette the top bar's search button opens.</summary>
-    public void RunObjectCommand(string command)
-    {
-        Click(TopBarButton(2));
-        Type(command);
-        Press(Key.Enter);
-    }
-
-    /// <summary>The node whose text is exactly <paramref name="text"/>, after the node with <paramref name="under"/> if given.</summary>
-    public UiNode FindExact(string text, string? under = null)
-    {
-        UiNode? found = null;
-        Until(() => (found = UiQuery.Snapshot(Test.Gui).Descendants()
-            .SkipWhile(x => under != null && x.Text?.Contains(under) != true)
-            .FirstOrDefault(x => x.Text == text)) != null, "\"" + text + "\"");
-        return found!;
-    }
-
-    /// <summary>Types into the field control under a label.</summary>
-    public void TypeIntoField(string label, string text)
-    {
-        Click(FindExact(label).Parent!.Children[1].Rect);
-        Type(text);
-    }
-
-    public void PressWithControl(Key key)
-    {
-        _relay.Enqueue(InputEvent.CreateKeyDown(Key.LeftControl));
-        Press(key);
-        _relay.Enqueue(InputEvent.CreateKeyUp(Key.LeftControl));
-        Frames(2);
-    }
-
     /// <summary>In the search tab, focuses the full text search (Ctrl+F), types and searches (Enter).</summary>
     public void SearchObjects(string text)
     {
         Click(FindExact("Search").Rect);
-        PressWithControl(Key.F);
+        PressHolding(Key.LeftControl, Key.F);
         Type(text);
         Press(Key.Enter);
     }

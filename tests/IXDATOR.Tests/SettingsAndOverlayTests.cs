@@ -9,15 +9,6 @@ namespace IXDATOR.Tests;
 
 sealed partial class AppHarness
 {
-    /// <summary>Holds the modifiers, presses the key, then lets go of them all.</summary>
-    public void PressShortcutKeys(params Key[] keys)
-    {
-        foreach (var key in keys) _relay.Enqueue(InputEvent.CreateKeyDown(key));
-        Frames();
-        foreach (var key in keys.Reverse()) _relay.Enqueue(InputEvent.CreateKeyUp(key));
-        Frames(3);
-    }
-
     /// <summary>Scrolls over the canvas's center while <paramref name="modifier"/> is held.</summary>
     public void ScrollOnCanvas(Key modifier, float y)
     {
@@ -68,7 +59,7 @@ sealed partial class AppHarness
     /// <summary>Opens a panel by its command, through the command palette.</summary>
     public void OpenFromPalette(string command)
     {
-        PressShortcutKeys(Key.LeftControl, Key.P);
+        PressHolding(Key.LeftControl, Key.P);
         Type(command);
         Press(Key.Enter);
     }
@@ -89,10 +80,10 @@ public class SettingsAndOverlayTests
 
         // Recording Ctrl+O over the palette's Ctrl+P conflicts with Search Objects.
         app.Click("Open command palette");
-        app.PressShortcutKeys(Key.LeftControl, Key.O);
+        app.PressHolding(Key.LeftControl, Key.O);
         app.Find("Also Search objects");
         app.Until(() => new SettingsManager(state).Get("Shortcuts")?.Contains("General.OpenCommandPalette") == true, "the setting");
-        app.PressShortcutKeys(Key.LeftControl, Key.O);
+        app.PressHolding(Key.LeftControl, Key.O);
         app.Find("Close other tabs");
         app.Press(Key.Escape);
         app.Until(() => UiQuery.Find(app.Test.Gui, "Close other tabs").Count == 0, "the palette to close");
@@ -147,19 +138,19 @@ public class SettingsAndOverlayTests
         app.Frames(60);
         app.Click(about);
         Assert.Empty(UiQuery.Find(app.Test.Gui, "IXDATOR pre-alpha"));
-        app.PressShortcutKeys(Key.LeftControl, Key.R);
+        app.PressHolding(Key.LeftControl, Key.R);
         app.Frames(60);
         app.ShiftDragOnCanvas(MouseButtons.Left, new Vector2(200, 0));
         app.Frames(60);
         app.Click(about);
         Assert.Empty(UiQuery.Find(app.Test.Gui, "IXDATOR pre-alpha"));
-        app.PressShortcutKeys(Key.LeftControl, Key.R);
+        app.PressHolding(Key.LeftControl, Key.R);
         app.Frames(60);
         app.ShiftDragOnCanvas(MouseButtons.Right, new Vector2(0, -200));
         app.Frames(60);
         app.Click(about);
         Assert.Empty(UiQuery.Find(app.Test.Gui, "IXDATOR pre-alpha"));
-        app.PressShortcutKeys(Key.LeftControl, Key.R);
+        app.PressHolding(Key.LeftControl, Key.R);
         app.Frames(60);
         app.Click(about);
         app.Find("IXDATOR pre-alpha");

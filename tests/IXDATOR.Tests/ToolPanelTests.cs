@@ -38,12 +38,12 @@ public class ToolPanelTests
         var folder = app.SavedFolder("Seeds");
         app.OpenFromPalette("ixdator://obj/" + folder);
         app.RightClick(app.Find("Seeds").Rect);
-        app.Click(app.Exactly("Bookmark"));
+        app.Click(app.FindExact("Bookmark").Rect);
         // The bookmarks, the side bar's first panel, list it; clicking it brings the folder back from another tab.
-        app.Until(() => app.Exactly("Seeds").X < 300, "the bookmark");
-        app.Click(app.Exactly("Search"));
+        app.Until(() => app.FindExact("Seeds").Rect.X < 300, "the bookmark");
+        app.Click(app.FindExact("Search").Rect);
         app.Until(() => UiQuery.Find(app.Test.Gui, "Display name").Count == 0, "the search tab");
-        app.Click(app.Exactly("Seeds"));
+        app.Click(app.FindExact("Seeds").Rect);
         app.Find("Display name");
         Assert.Equal("", app.Errors.ToString());
     }
@@ -77,7 +77,7 @@ public class ToolPanelTests
         app.OpenFromPalette("Network Messages");
         app.Find("0 messages");
         app.SavedFolder("Seeds");
-        app.Click(app.Exactly("Save"));
+        app.Click(app.FindExact("Save").Rect);
         app.Find("Duration: ");
         Assert.Equal("", app.Errors.ToString());
     }
@@ -105,14 +105,6 @@ public class ToolPanelTests
 
 partial class AppHarness
 {
-    /// <summary>The first node whose text is exactly the given text.</summary>
-    public PgRect Exactly(string text)
-    {
-        UiNode? found = null;
-        Until(() => (found = UiQuery.Find(Test.Gui, text).FirstOrDefault(x => x.Text == text)) != null, "\"" + text + "\"");
-        return found!.Rect;
-    }
-
     /// <summary>A folder saved through the client's own session, as data for the panels to show.</summary>
     public Guid SavedFolder(string name)
     {
