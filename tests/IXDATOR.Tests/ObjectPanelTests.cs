@@ -7,14 +7,11 @@ namespace IXDATOR.Tests;
 /// <summary>Objects through the panels and commands, as a person works with them: create, search, open, edit, the table.</summary>
 public class ObjectPanelTests
 {
-    // The workspace keeps its tabs in uiState.json in the working folder; each test starts without them.
-    public ObjectPanelTests() => File.Delete("uiState.json");
-
     [Fact]
     public void ACreatedObjectIsSavedFoundBySearchOpenedAndEdited()
     {
         using var app = new AppHarness();
-        app.OpenedProject();
+        app.FreshWorkspace();
         app.OpenFromPalette("Create object");
         app.Type("Folder");
         app.Press(Key.Enter);
