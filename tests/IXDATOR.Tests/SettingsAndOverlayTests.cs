@@ -118,8 +118,9 @@ public class SettingsAndOverlayTests
         app.Find("Test 1");
         app.ScrollToEndAndClick("Show Alert");
         app.Find("Body text");
-        app.Click("Cancel");
-        app.Until(() => UiQuery.Find(app.Test.Gui, "Body text").Count == 0, "the alert to close");
+        app.Press(Key.Escape);
+        app.Until(() => UiQuery.Find(app.Test.Gui, "Body text").Count == 0, "the alert to close on Escape");
+        // The panel takes clicks again.
         app.ScrollToEndAndClick("Show simple alert");
         app.Find("important information");
         app.Click(UiQuery.Find(app.Test.Gui, "Ok").First(x => x.Text == "Ok").Rect);

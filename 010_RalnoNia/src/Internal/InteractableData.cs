@@ -169,10 +169,11 @@ public unsafe partial struct InteractableSystem
 
         var root = gui.InternalData.ZIndexNodeSystem.Root;
         ProcessChildInteractablesRecursively(root, ref context);
-        BubbleUpChildEventFlagsRecursively(root, ref context);
         HandleGlobalFocusClear(ref context);
         HandleFocus_EndOfPass(ref context);
         HandleTextInput(ref context);
+        // The children's flags go up once the focus and text input flags of this pass are set too.
+        BubbleUpChildEventFlagsRecursively(root, ref context);
     }
 
     public FocusNavigationScope GetFocusNavigationScope(FocusNavigationScopeId id)
