@@ -18,7 +18,7 @@ internal class GridAso : IControl
         var field = (ReferenceField)context.Field;
 
         var objectList = ManagedGui.Instance.GetObj<ObjectList>();
-        var commandContext = new CommandContext { OnCreated = obj => objectList.Select(obj.ObjId) };
+        var commandContext = new CommandContext { Session = session, OnCreated = obj => objectList.Select(obj.ObjId) };
         using (gui.Node().Width(Size.Expand()).MinHeight(context.AvailableHeight).Enter())
         {
             gui.DrawSdBackgroundRect(4).SolidColor(Colors.White);

@@ -1,4 +1,5 @@
 using IXDATOR.BaseModel.Entities;
+using IXDATOR.Data.DatabaseLayer;
 using IXDATOR.Data.Model;
 
 namespace IXDATOR.Ui;
@@ -11,6 +12,9 @@ public sealed class CommandContext
 {
     /// <summary>No list, no pins, nobody listening.</summary>
     public static CommandContext Default { get; } = new();
+
+    /// <summary>The session the view draws its objects from, if not the main one (e.g. a create form's own).</summary>
+    public DbSession? Session { get; init; }
 
     /// <summary>The reference the objects were listed through, if they came from a list.</summary>
     public ReferenceField? InList { get; init; }

@@ -1,6 +1,7 @@
 using IXDATOR.Client.Diagnostics;
 using RalnoNia;
 using Xunit;
+using File = IXDATOR.BaseModel.Entities.File;
 
 namespace IXDATOR.Tests;
 
@@ -35,6 +36,29 @@ public class ObjectPanelTests
         app.Until(() => !app.App.Project!.BaseSession.HasChanges(), "the edit saved");
         app.SearchObjects("");
         app.Find("1 result");
+        Assert.Equal("", app.Errors.ToString());
+    }
+
+    [Fact]
+    public void AFileIsMadeFromTheListOfTheCreateForm()
+    {
+        using var app = new AppHarness();
+        var state = app.FreshWorkspace();
+        app.OpenFromPalette("Create object");
+        app.Type("Folder");
+        app.Press(Key.Enter);
+        app.TypeInto("Name", "Tools");
+        // The list's "…" menu: a new File in a form of its own, saved from a tab.
+        app.Click(app.FindExact("Children").Parent!.Children[^1].Rect);
+        app.Click("New File");
+        app.Click("As tab");
+        app.Click("Save");
+        app.Find("Save successful");
+        app.Click("Create Folder");
+        app.Click("Save");
+        app.Until(() => UiQuery.Find(app.Test.Gui, "Save successful").Count == 2, "the folder's save");
+        var file = state.BaseSession.EnumerateObjs().Single(x => x.TypId == File.TypId).ObjId;
+        Assert.Equal("Tools", state.BaseSession.GetObjFromGuid<File>(file)!.Value.Parent?.Name);
         Assert.Equal("", app.Errors.ToString());
     }
 }

@@ -148,7 +148,7 @@ internal sealed class CommandRegistry
 
     public ContextMenuEntry[] GetListContextCommands(CommandContext context, Guid ownerObjId, ReferenceField field)
     {
-        if (_clientState.BaseSession.GetObjFromGuid<RootEntity>(ownerObjId) is not { } owner)
+        if ((context.Session ?? _clientState.BaseSession).GetObjFromGuid<RootEntity>(ownerObjId) is not { } owner)
         {
             return [];
         }
