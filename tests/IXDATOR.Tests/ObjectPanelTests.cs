@@ -61,6 +61,21 @@ public class ObjectPanelTests
         Assert.Equal("Tools", state.BaseSession.GetObjFromGuid<File>(file)!.Value.Parent?.Name);
         Assert.Equal("", app.Errors.ToString());
     }
+
+    [Fact]
+    public void AnEditedObjectShowsWhenItWasCreatedAndUpdatedAndByWhom()
+    {
+        using var app = new AppHarness();
+        app.FreshWorkspace();
+        var folder = app.SavedFolder("Seeds");
+        app.OpenFromPalette("ixdator://obj/" + folder);
+        var today = DateTime.UtcNow.ToString("dd MMM yyyy");
+        app.FindExact(today, under: "Created ");
+        app.TypeInto("Name", "2");
+        app.PressHolding(Key.LeftControl, Key.S);
+        app.FindExact(today + " by anna", under: "Modified ");
+        Assert.Equal("", app.Errors.ToString());
+    }
 }
 
 partial class AppHarness

@@ -88,6 +88,7 @@ internal sealed class ServerProcedures(ProjectConnection connection) : IServerPr
         {
             using var session = new DbSession(Environment, connection.UserId);
             var dropped = session.ApplyChangeSet(changeSet, rejectReadOnlyFields: true);
+            Stamp(session);
             var errors = Validator.ValidateChangesInSession(session);
             if (errors.Count > 0)
                 return Task.FromResult(new SaveResult
@@ -102,6 +103,24 @@ internal sealed class ServerProcedures(ProjectConnection connection) : IServerPr
                 Changes = CommitAndPush(session),
                 DroppedEntryCount = dropped,
             });
+        }
+    }
+
+    /// <summary>The read-only fields the server computes: created on new objects, updated on every saved one, by this connection's user.</summary>
+    private void Stamp(DbSession session)
+    {
+        var now = DateTime.UtcNow;
+        var user = session.GetObjFromGuid<User>(connection.UserId)!.Value;
+        foreach (var objId in session.EnumerateChangedObjs().ToArray())
+        {
+            if (!session.TryGetObjFromGuid(objId, out RootEntity obj)) continue;
+            if (session.IsNew(objId))
+            {
+                obj.CreatedAt = now;
+                obj.CreatedBy = user;
+            }
+            obj.UpdatedAt = now;
+            obj.UpdatedBy = user;
         }
     }
 
