@@ -19,6 +19,7 @@ internal class ImportDumpPanel : IPanel, IDisposable
         var filePickerOutput = FilePickerStatic.FilePicker(gui);
         if (filePickerOutput.Changed)
         {
+            _dbSession?.Dispose();
             if (filePickerOutput.Value.FilePath != null)
             {
                 _dbSession = new DbSession(_clientState.BaseSession.DbEnvironment, _clientState.UserId);
