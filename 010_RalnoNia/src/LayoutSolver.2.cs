@@ -169,7 +169,7 @@ public static partial class LayoutSolver
     /// <summary>
     /// The size a node needs on an axis for its content (measured by its content size delegate, or
     /// its layout children), its padding included. Children count without their expand and
-    /// percentage parts.
+    /// percentage parts, an expanding child at least as its own content.
     /// </summary>
     public static unsafe float ComputeContentSizeWithoutExpandOrPercentage(DimData* dim, float contextSize, bool allowUseContextSizeForPercentage)
     {
@@ -212,8 +212,7 @@ public static partial class LayoutSolver
             int childCount = 0;
             for (var child = node->ComputedHierarchy.FirstLayoutChild; child != null; child = child->ComputedHierarchy.NextLayoutSibling)
             {
-                var childDim = GetCorrespondingDimOnOtherNode(child, dim);
-                var childSize = ComputeSizeAndMarginsWithoutExpandForWrap(childDim, contextSize, allowUseContextSizeForPercentage, false, false);
+                var childSize = ComputeChildSizeAndMarginsForContent(GetCorrespondingDimOnOtherNode(child, dim), contextSize, allowUseContextSizeForPercentage);
                 content = flowing ? content + childSize : PgMath.Max(content, childSize);
                 childCount++;
             }
@@ -248,11 +247,31 @@ public static partial class LayoutSolver
         var largest = 0f;
         for (var child = node->ComputedHierarchy.FirstLayoutChild; child != null; child = child->ComputedHierarchy.NextLayoutSibling)
         {
-            var childDim = GetCorrespondingDimOnOtherNode(child, dim);
-            largest = PgMath.Max(largest, ComputeSizeAndMarginsWithoutExpandForWrap(childDim, contextSize, allowUseContextSizeForPercentage, false, false));
+            largest = PgMath.Max(largest, ComputeChildSizeAndMarginsForContent(GetCorrespondingDimOnOtherNode(child, dim), contextSize, allowUseContextSizeForPercentage));
         }
 
         return largest + padding;
+    }
+
+    /// <summary>
+    /// The size (margins included) a layout child takes in its parent's content. An expanding child
+    /// counts no expand part, but it needs at least the room of its own content (within its max),
+    /// so a parent that fits its content has that room to give it.
+    /// </summary>
+    static unsafe float ComputeChildSizeAndMarginsForContent(DimData* childDim, float contextSize, bool allowUseContextSizeForPercentage)
+    {
+        var size = ComputeSizeAndMarginsWithoutExpandForWrap(childDim, contextSize, allowUseContextSizeForPercentage, false, false);
+        var system = GetNodeFromDim(childDim)->System;
+        if (!SizeHasExpand(system, childDim->Properties.Size))
+            return size;
+
+        var max = ComputeDesiredMaxWithoutExpand(childDim, contextSize, allowUseContextSizeForPercentage, true, false);
+        if (childDim->Properties.Flags.HasFlag(DimensionPropertyFlags.MaxIsDefined) && SizeHasExpand(system, childDim->Properties.Max))
+            max = PgMath.Max(max, contextSize);
+        var margins = (childDim->Properties.Flags.HasFlag(DimensionPropertyFlags.MarginBeginIsDefined) ? ComputeDesiredMarginWithoutExpand(childDim, childDim->Properties.MarginBegin, contextSize, allowUseContextSizeForPercentage, false) : 0)
+            + (childDim->Properties.Flags.HasFlag(DimensionPropertyFlags.MarginEndIsDefined) ? ComputeDesiredMarginWithoutExpand(childDim, childDim->Properties.MarginEnd, contextSize, allowUseContextSizeForPercentage, false) : 0);
+        var content = PgMath.Min(ComputeContentSizeWithoutExpandOrPercentage(childDim, contextSize, allowUseContextSizeForPercentage), max);
+        return PgMath.Max(size, content + margins);
     }
 
     /// <summary>

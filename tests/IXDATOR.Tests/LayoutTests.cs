@@ -34,4 +34,30 @@ public unsafe class LayoutTests
         Assert.Equal(220, expand3.X, 3);
         Assert.Equal(20, expand3.Height, 3);
     }
+
+    [Fact]
+    public void AFitContentParentGivesItsExpandingChildTheRoomOfItsContent()
+    {
+        using var test = new TestGui();
+        LayoutNode parent = default, expand = default, input = default;
+        TextLayoutDataLayouted label = default;
+        test.Frame(g =>
+        {
+            parent = g.Node().Padding(10);
+            expand = parent.AppendNode(Size.Expand(), Size.Fit).Gap(5);
+            using (expand.Enter())
+            {
+                label = g.DrawText("Name");
+                input = g.Node(Size.Pixels(200), Size.Pixels(20));
+            }
+        });
+
+        // As wide as the widest content (the 200 px node) with padding; the text on one line of its own width.
+        Assert.Equal(220, parent.Rect.Width, 3);
+        Assert.Equal(200, expand.Rect.Width, 3);
+        Assert.Equal(expand.Rect.X, input.Rect.X, 3);
+        Assert.InRange(label.LayoutNode.Rect.Width, 20, 200);
+        Assert.Equal(1, (int)label.TextData.TextLayout->AllLines.Count);
+        Assert.Equal(parent.Rect.Height, label.LayoutNode.Rect.Height + 5 + 20 + 20, 3);
+    }
 }
