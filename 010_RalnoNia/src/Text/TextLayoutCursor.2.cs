@@ -18,6 +18,13 @@ public unsafe ref partial struct TextLayoutCursor
 	public LayoutedText* Output;
 	public InternalData Internal;
 
+	/// <summary>
+	/// How far a glyph may pass the range's end and still stay on its line: a width that the layout
+	/// solver measured from this text comes back through its sums and differences a float's last
+	/// bits short.
+	/// </summary>
+	const float FitTolerance = 0.01f;
+
 	/// <summary>Where the line stood just after its last break opportunity.</summary>
 	public struct RollbackState
 	{
@@ -113,7 +120,7 @@ public unsafe ref partial struct TextLayoutCursor
 				: BreakFlags.None;
 
 			float x = gi > firstGlyph ? pen + sg->KerningFromPrev : pen;
-			if (gi > firstGlyph && (flags & BreakFlags.Whitespace) == 0 && x + sg->AdvanceX > maxAdvance
+			if (gi > firstGlyph && (flags & BreakFlags.Whitespace) == 0 && x + sg->AdvanceX > maxAdvance + FitTolerance
 			    && run->LineBreakMode != LineBreakMode.Never)
 			{
 				if (hasRollback)
