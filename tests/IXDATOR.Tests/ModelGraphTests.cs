@@ -34,4 +34,24 @@ public class ModelGraphTests
         Assert.Contains(stored.Result.Documents, document => document.Contains("\"New entity\"") && document.Contains("\"New field\""));
         Assert.Equal("", app.Errors.ToString());
     }
+
+    [Fact]
+    public void ALongDropDownScrollsWithTheWheelAndItsLowerItemsArePicked()
+    {
+        using var app = new AppHarness();
+        ClientState state = app.FreshWorkspace();
+        app.OpenFromPalette("Model Graph");
+        app.Click("New entity");
+        app.Click("New entity");
+        app.Frames(20);
+
+        // Twelve entities of 20 px each: the list is cut at 200 px, and the first new one lies below the cut.
+        app.Click(app.Find("Add a reference to").Parent!.Children[1].Rect);
+        app.Frames(20);
+        var list = app.FindExact("Root Entity", under: "Filter").Ancestors().ElementAt(2);
+        app.ScrollToEndAndClick(list.Children[^2]);
+        var added = state.ModelDraft.Collection.GetModel(state.ActiveModelKey!).TypeDefinitions.Where(e => e.Name == "New entity").ToList();
+        Assert.Contains(added[1].ReferenceFields, f => f.OtherEntity == added[0]);
+        Assert.Equal("", app.Errors.ToString());
+    }
 }

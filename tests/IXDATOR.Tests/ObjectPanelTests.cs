@@ -37,6 +37,22 @@ public class ObjectPanelTests
         app.Find("1 result");
         Assert.Equal("", app.Errors.ToString());
     }
+
+    [Fact]
+    public void AFileMadeInItsDialogFromAFoldersChildrenTakesTheNameTyped()
+    {
+        using var app = new AppHarness();
+        app.FreshWorkspace();
+        app.OpenFromPalette("ixdator://obj/" + app.SavedFolder("Tools"));
+        app.Click(app.FindExact("Children").Parent!.Children[^1].Rect);
+        app.Click("New File...");
+        app.Click(app.FindExact("Name", under: "Create File").Parent!.Children[1].Rect);
+        app.Type("report.txt");
+        app.Click(app.FindExact("Save", under: "Create File").Rect);
+        app.Until(() => UiQuery.Find(app.Test.Gui, "Create File").Count == 0, "the dialog to close");
+        app.FindExact("report.txt", under: "Children");
+        Assert.Equal("", app.Errors.ToString());
+    }
 }
 
 partial class AppHarness

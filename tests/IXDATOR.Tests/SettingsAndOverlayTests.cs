@@ -39,14 +39,15 @@ sealed partial class AppHarness
         Frames(2);
     }
 
+    public void ScrollToEndAndClick(string text) => ScrollToEndAndClick(Find(text));
+
     /// <summary>
-    /// Scrolls the view holding <paramref name="text"/> to its end and clicks the text where the scroll
-    /// moved it: to the bottom of the view, as far as the view's content reaches past it.
+    /// Scrolls the view holding <paramref name="node"/> (the first of its parents that ends above it) to its end and
+    /// clicks the node where the scroll moved it: to the bottom of the view, as far as the view's content reaches past it.
     /// </summary>
-    public void ScrollToEndAndClick(string text)
+    public void ScrollToEndAndClick(UiNode node)
     {
-        var node = Find(text);
-        var view = node.Ancestors().First(x => x.Rect.Bottom <= 800);
+        var view = node.Ancestors().First(x => x.Rect.Bottom < node.Rect.Bottom);
         _relay.Enqueue(InputEvent.CreateSetCursorPosition(view.Rect.Center));
         _relay.Enqueue(InputEvent.CreateMouseScroll(new Vector2(0, -100)));
         Frames(60);
@@ -97,11 +98,17 @@ public class SettingsAndOverlayTests
     }
 
     [Fact]
-    public void TheSettingsPagesShowThePluginsAndAbout()
+    public void TheSettingsPagesShowTheGeneralOptionsThePluginsAndAbout()
     {
         using var app = new AppHarness();
         app.OpenedProject();
         app.OpenFromPalette("Settings");
+        // General: each option's label on one line beside its checkbox.
+        foreach (var label in new[] { "Save changes after 2 seconds of inactivity", "Ask before discarding unsaved edits" })
+        {
+            var text = app.FindExact(label);
+            Assert.True(text.Rect.Height < 20 && text.Rect.X > text.Parent!.Children[0].Rect.Right, label);
+        }
         app.Click("Plugins");
         app.Click("About");
         app.Find("IXDATOR pre-alpha");
