@@ -15,7 +15,7 @@ namespace RalnoNia.SDL3;
 public static class PlatformApis
 {
     public const int MaxNumSamplers = 14;
-    public static string[] DefaultLinuxFontFallbacks = ["Ubuntu-R", "OpenSans-Regular", "LiberationSans-Regular", "DroidSans", "AdwaitaSans-Regular"];
+    public static string[] DefaultLinuxFontFallbacks = ["Ubuntu-R", "OpenSans-Regular", "LiberationSans-Regular", "DroidSans", "AdwaitaSans-Regular", "DejaVuSans"];
     public const string DefaultWindowsFontName = "Arial";
     public const string DefaultOSXFontName = "Arial";
     public static PgFont cachedDefaultFont;

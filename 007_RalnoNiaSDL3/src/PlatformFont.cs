@@ -96,7 +96,7 @@ public partial class PlatformFont
             {
                 if (fontDir == null) continue;
                 if (!Directory.Exists(fontDir)) continue;
-                var files = Directory.EnumerateFiles(fontDir, fontName, SearchOption.TopDirectoryOnly);
+                var files = Directory.EnumerateFiles(fontDir, fontName, SearchOption.AllDirectories);
                 foreach (var file in files)
                 {
                     return file;
@@ -122,7 +122,7 @@ public partial class PlatformFont
                     {
                         if (fontDir == null) continue;
                         if (!Directory.Exists(fontDir)) continue;
-                        var files = Directory.EnumerateFiles(fontDir, xFontNameOuput, SearchOption.TopDirectoryOnly);
+                        var files = Directory.EnumerateFiles(fontDir, xFontNameOuput, SearchOption.AllDirectories);
                         foreach (var file in files)
                         {
                             return file;

@@ -17,9 +17,6 @@ static class TestPlatform
         {
             if (!SDL3Platform.IsInitialized())
                 SDL3Platform.InitCore();
-            // The platform's default font (the debugger's) is searched by name in the top font folders; this machine
-            // keeps its fonts in subfolders, so the setting names the file the font tests read.
-            PlatformApis.DefaultLinuxFontFallbacks = ["/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf"];
         }
     }
 
