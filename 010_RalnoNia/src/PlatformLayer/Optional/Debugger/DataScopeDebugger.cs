@@ -216,7 +216,7 @@ public partial struct DataScopeDebugger : IDisposable
             debugger.SelectedScopePtr = (nint)root;
         }
 
-        var stats = CollectStatsAndUpdateObservations(ref debugger, inspected, root);
+        var stats = CollectStatsAndUpdateObservations(gui, ref debugger, inspected, root);
         debugger.HoveredScopePtr = 0;
         var rows = gui.Storage.GetStorageList<ScopeTreeRow>(256);
         rows.Reset();
@@ -480,11 +480,12 @@ public partial struct DataScopeDebugger : IDisposable
         debugger.SplitRatio = updatedWidth / contentRect.Width;
     }
 
-    private static unsafe ScopeStats CollectStatsAndUpdateObservations(ref DataScopeDebugger debugger, Gui inspected, DataScope* root)
+    private static unsafe ScopeStats CollectStatsAndUpdateObservations(Gui gui, ref DataScopeDebugger debugger, Gui inspected, DataScope* root)
     {
         ScopeStats stats = default;
         var now = inspected.Time.Elapsed;
-        var observationsAllocated = debugger.Observations.IsAllocated;
+        // Observed once a frame: what they count is drawn, and a count changed by every pass would ask for another.
+        var observationsAllocated = debugger.Observations.IsAllocated && gui.State.IsFirstPassThisFrame();
 
         CollectStatsAndUpdateObservationsRecursive(ref debugger, root, ref stats, now, observationsAllocated);
         return stats;
