@@ -46,8 +46,10 @@ public unsafe partial struct Gui
 		data->Storage = Storage.Create(gui);
 		data->InternalData.InputSystem.Init(gui);
 		data->InternalData.StorageSystem.Init(gui);
-		data->InternalData.LayoutSystem.Init(gui);
+		// Interactables before layout: each pass begins by serving the last pass's interactables, whose layout nodes
+		// the layout's BeginPass then starts anew.
 		data->InternalData.InteractableSystem.Init(gui);
+		data->InternalData.LayoutSystem.Init(gui);
 		data->InternalData.DataScopeSystem.Init(gui);
 		data->InternalData.SelectorSystem.Init(gui);
 		data->InternalData.SdfAllocatorSystem.Init(gui);

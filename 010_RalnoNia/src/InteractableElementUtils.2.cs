@@ -66,6 +66,9 @@ public static partial class InteractableElementUtils
         e->FocusNavigationScope = scope;
         e->NextFocusableElement = null;
         e->PreviousFocusableElement = null;
+        // This pass's parent links: the data they pointed at may have moved or gone since the last pass.
+        e->Parent = null;
+        e->ParentLayoutNodePtr = null;
         e->StateIndex = gui.State.GetState();
         e->NotificationGroupIndexPlusOne = system.CurrentNotificationGroupIndexPlusOne;
 
