@@ -1,4 +1,6 @@
 using System.Numerics;
+using IXDATOR.Client.Diagnostics;
+using IXDATOR.Client.Ui.Chrome;
 using RalnoNia;
 using RalnoNia.Memory;
 using RalnoNia.PlatformLayer;
@@ -88,6 +90,39 @@ public unsafe class DebuggerTests
         debuggerGui.Dispose();
         userGui.Dispose();
         otherBuffer.Dispose();
+        debuggerBuffer.Dispose();
+        userBuffer.Dispose();
+    }
+
+    [Fact]
+    public void EachTabOpensOverTheClientsScreen()
+    {
+        using var app = new AppHarness();
+        app.Find("Sign in");
+        var allocator = AllocationContext.GlobalContext;
+        var debuggerGui = Gui.Create(allocator);
+        var userBuffer = FrameDataSwapBuffer.Create(allocator);
+        var debuggerBuffer = FrameDataSwapBuffer.Create(allocator);
+        var debugger = CreateDebugger(app.Test.Gui);
+        debugger.DataPtr->ShowDebugger = true;
+        Action<Gui> onGui = g => AppRoot.OnGui(g, app.App);
+
+        var tabs = debugger.DataPtr->TabRegistry.Records;
+        for (long i = 0; i < tabs.Count; i++)
+        {
+            debugger.DataPtr->TabRegistry.Focus(tabs[i].Id);
+            // Two frames: what a tab counts from frame to frame must not change from pass to pass.
+            for (var frame = 0; frame < 2; frame++)
+            {
+                RunHostFrame(debugger, app.Test.Gui, debuggerGui, userBuffer, debuggerBuffer, onGui);
+                GuiRoot.AfterFrame();
+            }
+            // Beside the shell's toolbar (pause, the inspected GUI's name), each tab lists something of its own.
+            Assert.Contains(UiQuery.Snapshot(debuggerGui).Descendants(), n => n.Text is { Length: > 0 } and not ("Pause selected" or "GUI" or "App"));
+        }
+
+        debugger.Dispose();
+        debuggerGui.Dispose();
         debuggerBuffer.Dispose();
         userBuffer.Dispose();
     }
