@@ -66,6 +66,8 @@ public static partial class InteractableElementUtils
         e->FocusNavigationScope = scope;
         e->NextFocusableElement = null;
         e->PreviousFocusableElement = null;
+        e->Parent = null;
+        e->ParentLayoutNodePtr = null;
         e->StateIndex = gui.State.GetState();
         e->NotificationGroupIndexPlusOne = system.CurrentNotificationGroupIndexPlusOne;
 
