@@ -149,7 +149,7 @@ public unsafe partial struct GuiState
 		TextProperties.LineFeedMode = LineFeedMode.Break;
 		TextColor = PgColor.White;
 		InteractableNotificationGroup = 0;
-		CurrentFocusNavigationScope = default;
+		CurrentFocusNavigationScope = Gui.InternalData.InteractableSystem.RootFocusNavigationScope;
 		GuiMode = GuiMode.Enabled;
 		CurrentScrollView = default;
 		CurrentPopup = default;
