@@ -80,9 +80,15 @@ public static partial class LayoutSolver
         if (node->Props.Flags.HasFlag(NodePropertyFlags.SetTextLayoutMaxSizeDefaultX)
             && !node->X.Properties.Flags.HasFlag(DimensionPropertyFlags.MaxIsDefined))
         {
-            // Wrapping text is as wide as its content, at most as wide as the space its parent has left.
+            // Wrapping text is as wide as its content, at most as wide as the space its parent has left
+            // (and, unless told otherwise, at least as wide as its widest word).
             node->X.Properties.Flags |= DimensionPropertyFlags.MaxIsDefined;
             node->X.Properties.Max = Size.Expand();
+            if (!node->X.Properties.Flags.HasFlag(DimensionPropertyFlags.MinIsDefined))
+            {
+                node->X.Properties.Flags |= DimensionPropertyFlags.MinIsDefined;
+                node->X.Properties.Min = Size.Fit;
+            }
         }
 
         PrepareDim(system, &node->X, false);
