@@ -18,6 +18,10 @@ public static partial class GuiControls
     {
         changed = false;
         interactable.MakeFocusable(takeFocusInteractions, FocusReason.Interact);
+        // A click on the text keeps the focus on it, where a parent taking focus on the click would take it away;
+        // the parents see the click (a table cell is picked by it).
+        if (interactable.OnClick())
+            interactable.RequestFocus(FocusReason.Interact);
         string shown = password ? Masked(text) : text;
         TextLayoutDataLayouted textData;
 
