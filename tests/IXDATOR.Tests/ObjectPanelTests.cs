@@ -1,4 +1,7 @@
+using IXDATOR.BaseModel.Values;
 using IXDATOR.Client.Diagnostics;
+using IXDATOR.Client.Session;
+using IXDATOR.Data.Model;
 using RalnoNia;
 using Xunit;
 
@@ -35,6 +38,46 @@ public class ObjectPanelTests
         app.Until(() => !app.App.Project!.BaseSession.HasChanges(), "the edit saved");
         app.SearchObjects("");
         app.Find("1 result");
+        Assert.Equal("", app.Errors.ToString());
+    }
+
+    [Fact]
+    public void ATableOfAnEntityWithEveryKindOfFieldOpensAndSavesItsEditedCells()
+    {
+        using var app = new AppHarness();
+        var state = app.FreshWorkspace();
+        var draft = state.ModelDraft;
+        var note = draft.CreateEntity("Note");
+        EntityDefinition Note() => draft.Collection.GetById<EntityDefinition>(note);
+        var fields = new[] { ("Title", "String"), ("Photo", "Image"), ("Payload", "Blob"), ("Count", "Integer") }
+            .Select(x => draft.CreateField(Note(), x.Item1, draft.Collection.GetByKey<FieldType>("BaseModel." + x.Item2)!)).ToArray();
+        draft.SetFieldMandatory(fields[0], true);
+        draft.CreateReference(Note(), draft.Collection.GetByKey<EntityDefinition>("BaseModel.File")!);
+        draft.Save();
+        app.Until(() => !draft.IsDirty, "the model to save");
+        var s = state.BaseSession;
+        var obj = s.CreateObj(note);
+        s.SetStringFldValue(obj, fields[0], "First");
+        Saver.StartSave(s, state);
+        app.SavedFieldEdits(state);
+
+        app.OpenFromPalette("search by type");
+        app.Type("Note");
+        app.Press(Key.Enter);
+        app.Click("Open as Table");
+        // The first click picks the cell, the next one edits it.
+        foreach (var (cell, text) in new[] { ("First", "Second"), ("0", "7") })
+        {
+            var node = app.FindExact(cell, under: "Count");
+            app.Click(node.Rect);
+            app.Click(node.Rect);
+            app.PressHolding(Key.LeftControl, Key.A);
+            app.Type(text);
+        }
+        app.PressHolding(Key.LeftControl, Key.S);
+        app.SavedFieldEdits(state);
+        Assert.Equal("Second", s.GetStringFldValue(obj, fields[0]));
+        Assert.Equal(7, s.GetIntegerFldValue(obj, fields[3]));
         Assert.Equal("", app.Errors.ToString());
     }
 }
