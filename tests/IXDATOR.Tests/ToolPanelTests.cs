@@ -37,6 +37,8 @@ public class ToolPanelTests
         app.FreshWorkspace();
         var folder = app.SavedFolder("Seeds");
         app.OpenFromPalette("ixdator://obj/" + folder);
+        // The new tab grows open; its title is clicked once it has its width.
+        app.Frames(20);
         app.RightClick(app.Find("Seeds").Rect);
         app.Click(app.FindExact("Bookmark").Rect);
         // The bookmarks, the side bar's first panel, list it; clicking it brings the folder back from another tab.
