@@ -6,6 +6,7 @@ using IXDATOR.Client.Diagnostics;
 using IXDATOR.Client.Session;
 using IXDATOR.Data.Model;
 using RalnoNia;
+using RalnoNia.PlatformLayer.Optional;
 using Xunit;
 
 namespace IXDATOR.Tests;
@@ -57,6 +58,50 @@ partial class AppHarness
         Find("Pick " + entity);
         Until(() => UiQuery.Find(Test.Gui, "Instance of " + entity).Count > 1, "the objects to pick from");
         Click(UiQuery.Find(Test.Gui, "Instance of " + entity).Last().Rect);
+    }
+
+    /// <summary>Moves the pointer over <paramref name="at"/>, as a person hovers there.</summary>
+    public void MoveTo(System.Numerics.Vector2 at)
+    {
+        _relay.Enqueue(InputEvent.CreateSetCursorPosition(at));
+        Frames(2);
+    }
+
+    /// <summary>
+    /// A bed with two rows, the first of them holding a herb, saved: the bed's list of rows is drawn by the tree
+    /// control over a tree of rows and their plants. The model has no screen to make trees: a model of its own holds it.
+    /// </summary>
+    public Guid BedWithATreeOfRows(ClientState state)
+    {
+        var draft = state.ModelDraft;
+        var (bed, row, herb) = (draft.CreateEntity("Bed"), draft.CreateEntity("Row"), draft.CreateEntity("Herb"));
+        var rowsId = draft.CreateReference(draft.Collection.GetById<EntityDefinition>(bed), draft.Collection.GetById<EntityDefinition>(row));
+        var plantsId = draft.CreateReference(draft.Collection.GetById<EntityDefinition>(row), draft.Collection.GetById<EntityDefinition>(herb));
+        draft.SetReferenceControl(draft.Collection.References.First(r => r.Data.Id == rowsId).Source, draft.Collection.GetByKey<Control>("BaseModel.TreeControl")!);
+        draft.Save();
+        Until(() => !draft.IsDirty && state.BaseSession.ModelCollection.References.Any(r => r.Data.Id == plantsId), "the model to save");
+        var s = state.BaseSession;
+        var plants = s.ModelCollection.References.First(r => r.Data.Id == plantsId).Source;
+        ModelEdit[] edits = [new ModelEdit { ModelKey = "Trees", Kind = ModelEditKind.AddModel, Payload = ModelJson.Serialize(new ModelData
+        {
+            Name = "Trees", Key = "Trees", ImportedModelKeys = [state.ActiveModelKey!],
+            Trees = [new TreeData { Id = Guid.NewGuid(), Key = "Rows", Name = "Rows", RootEntityRef = new(s.ModelCollection.GetById<EntityDefinition>(row).FullKey), References = [new(plants.FullKey)] }],
+        }) }];
+        var saved = state.ServerProcedures.SaveModel(edits, s.DbEnvironment.ModelVersion);
+        Until(() => saved.IsCompleted, "the tree's model to save");
+        state.ModelApplier.ApplyEdits(edits, saved.Result.ModelVersion);
+        draft.SetReferenceControlData(draft.Collection.References.First(r => r.Data.Id == rowsId).Source,
+            IXDATOR.BaseModel.Ui.Controls.TreeView.WriteTree(s.ModelCollection.GetByKey<TreeDefinition>("Trees.Rows")!));
+        draft.Save();
+        Until(() => !draft.IsDirty, "the tree control's data to save");
+        var rows = s.ModelCollection.References.First(r => r.Data.Id == rowsId).Source;
+        var (bedObj, north, south, basil) = (s.CreateObj(bed), s.CreateObj(row), s.CreateObj(row), s.CreateObj(herb));
+        s.LinkAso(bedObj, rows.Id, north, rows.OtherId);
+        s.LinkAso(bedObj, rows.Id, south, rows.OtherId);
+        s.LinkAso(north, plants.Id, basil, plants.OtherId);
+        Saver.StartSave(s, state);
+        SavedFieldEdits(state);
+        return bedObj;
     }
 
     /// <summary>Waits until the base session's edits were saved by the server.</summary>
@@ -143,6 +188,65 @@ public class FieldControlTests
         app.SavedFieldEdits(state);
         Assert.Equal(bed, s.GetSingleAsoValue(other, plants.Target.Id));
         Assert.Equal(2, s.GetAsoValues(bed, plants.Source.Id, s.Arena).Length);
+        Assert.Equal("", app.Errors.ToString());
+    }
+}
+
+/// <summary>The widget and the reference editors of 001 that draw lists: history, grid and tree (with its pinned commands).</summary>
+public class ListControlTests
+{
+    [Fact]
+    public void TheHistoryWidgetAddedToALayoutShowsTheObjectsChanges()
+    {
+        using var app = new AppHarness();
+        app.FreshWorkspace();
+        var folder = app.SavedFolder("Seeds");
+        app.OpenFromPalette("ixdator://obj/" + folder);
+        app.TypeInto("Name", "2");
+        app.PressHolding(Key.LeftControl, Key.S);
+        app.Until(() => !app.App.Project!.BaseSession.HasChanges(), "the edit saved");
+        app.Click("Edit layout");
+        app.Click("HistoryWidget");
+        app.Click("Save Layout");
+        // The rename's old name shows only there.
+        app.FindExact("Seeds");
+        app.FindExact("ObjCreated");
+        Assert.Equal("", app.Errors.ToString());
+    }
+
+    [Fact]
+    public void TheGridListsALinkedObjectThatADoubleClickOpens()
+    {
+        using var app = new AppHarness();
+        var state = app.FreshWorkspace();
+        var seeds = new Folder(state.BaseSession) { Name = "Seeds" };
+        _ = new Folder(state.BaseSession) { Name = "Herbs", Parent = seeds };
+        Saver.StartSave(state.BaseSession, state);
+        app.SavedFieldEdits(state);
+        app.OpenFromPalette("ixdator://obj/" + seeds.ObjId);
+        var herbs = app.FindExact("Herbs", under: "Children").Rect;
+        app.Click(herbs);
+        app.Click(herbs);
+        Assert.Equal("Herbs", app.ActiveTitle());
+        Assert.Equal("", app.Errors.ToString());
+    }
+
+    [Fact]
+    public void TheTreeOpensARowAndACommandPinnedInItsMenuShowsOnTheRow()
+    {
+        using var app = new AppHarness();
+        var state = app.FreshWorkspace();
+        state.Workspace.Open(state.BaseSession.GetObjFromGuid<RootEntity>(app.BedWithATreeOfRows(state))!.Value);
+        app.Until(() => UiQuery.Find(app.Test.Gui, "Instance of Row").Count == 2, "the bed's rows");
+        app.Click(app.FindExact(IXDATOR.Ui.Icons.ChevronRight, under: "Row").Rect);
+        // The herb's menu: hovering its Bookmark entry shows the pin, which pins the command in the tree.
+        app.RightClick(app.Find("Instance of Herb").Rect);
+        app.MoveTo(app.FindExact("Bookmark").Rect.Center);
+        app.Click(app.FindExact(IXDATOR.Ui.Icons.Pin).Rect);
+        app.Press(Key.Escape);
+        app.Click(app.Find("Instance of Herb").Rect);
+        app.Click(app.FindExact(IXDATOR.Ui.Icons.Bookmark, under: "Instance of Herb").Rect);
+        app.Until(() => UiQuery.Find(app.Test.Gui, "Instance of Herb").Any(x => x.Rect.X < 300), "the bookmark");
         Assert.Equal("", app.Errors.ToString());
     }
 }

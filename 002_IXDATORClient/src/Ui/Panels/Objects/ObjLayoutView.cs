@@ -95,12 +95,12 @@ internal class ObjLayoutView {
         return true;
     }
 
+    // A widget draws the object rather than a field: its block has no field.
     private bool TryResolve(LayoutControl layoutControl, out IField field, out Control control) {
-        control = null!;
         field = null!;
-        return _dbSession.ModelCollection.TryGetById<IModelItem>(layoutControl.FldId, out var item) && item is IField f
-            && (field = f) != null
-            && _dbSession.ModelCollection.TryGetById(layoutControl.ControlId, out control);
+        return _dbSession.ModelCollection.TryGetById(layoutControl.ControlId, out control)
+            && (control.IsWidget || _dbSession.ModelCollection.TryGetById<IModelItem>(layoutControl.FldId, out var item)
+                && item is IField f && (field = f) != null);
     }
 
     // Returns whether a control finished an edit that is to be saved.
@@ -160,7 +160,7 @@ internal class ObjLayoutView {
                 if (gui.IconButton(Icons.Trash, new Tooltip("Remove field"), size: 18)) _editing.RemoveLayoutBlock(block.Id);
             }
         }
-        if (!control.DrawsOwnLabel) {
+        if (!control.DrawsOwnLabel && field != null) {
             var mandatory = _options.MarkMandatoryFields && field is FieldDefinition { IsMandatory: true };
             gui.DrawFieldLabel(mandatory ? field.Name + " *" : field.Name);
         }
@@ -168,12 +168,12 @@ internal class ObjLayoutView {
         var context = new ControlContext {
             AvailableHeight = blockRect.Height,
             Errors = _options.ShowErrors
-                ? GuiControls.GetErrorsForFld(_dbSession.ErrorsByObject.GetValueOrDefault(_rootEntity.ObjId, []), _rootEntity.ObjId, field.Id)
+                ? GuiControls.GetErrorsForFld(_dbSession.ErrorsByObject.GetValueOrDefault(_rootEntity.ObjId, []), _rootEntity.ObjId, field?.Id ?? Guid.Empty)
                 : [],
             ControlData = block.LayoutControl.ControlData,
             IsEditMode = editing != null,
             ReadOnly = field is FieldDefinition { IsReadOnly: true } or FieldDefinition { IsComputed: true },
-            Focus = _focusField == field.Id,
+            Focus = _focusField == field?.Id,
             SaveControlData = editing == null ? null : data => editing.SetControlData(block.Id, data),
             EditControls = gui.CurrentNode,
             FieldOrNull = field,
@@ -218,12 +218,17 @@ internal class ObjLayoutView {
         }
     }
 
-    // The entity's fields not on the layout yet, each added with its default control, and a new group.
+    // The entity's fields and the widgets not on the layout yet, each field with its default control, and a new group.
     private void DrawAddButtons(Gui gui, EditLayout editing) {
         using var _ = gui.Node().Width(Size.Expand()).FlowX().Wrap().Gap(6).Enter();
         foreach (var field in _rootEntity.GetEntityDefinition().GetAllFields()) {
             if (editing.Blocks.Exists(x => x.LayoutControl.FldId == field.Id)) continue;
             if (gui.Button(field.Name, icon: Icons.Plus)) Insert(editing, field);
+        }
+        foreach (var widget in _dbSession.ModelCollection.GetAll<Control>().Where(x => x.IsWidget)) {
+            if (editing.Blocks.Exists(x => x.LayoutControl.ControlId == widget.Id)) continue;
+            if (gui.Button(widget.Key, icon: Icons.Plus))
+                editing.AutoInsert(editing.Columns, 4, new LayoutControl { ControlId = widget.Id }, widget.Growable);
         }
         if (gui.Button("Group", icon: Icons.Plus)) editing.AutoInsertGroup(editing.Columns, 2, "Group");
     }
