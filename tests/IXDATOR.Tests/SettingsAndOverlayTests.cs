@@ -167,4 +167,45 @@ public class SettingsAndOverlayTests
         Assert.Equal(1.1f, app.App.UiScaleMultiplier, 3);
         Assert.Equal("", app.Errors.ToString());
     }
+
+    [Fact]
+    public void AFieldChosenInTheListPromptBecomesASearchCondition()
+    {
+        using var app = new AppHarness();
+        app.FreshWorkspace();
+        app.SavedFolder("Seeds");
+        app.SavedFolder("Tools");
+        app.Click(app.FindExact("Search").Rect);
+        app.Click("All");
+        app.Frames(10);
+        app.Click(app.FindExact("Folder").Rect);
+        app.Click(app.FindExact(IXDATOR.Ui.Icons.Filter).Rect);
+        app.Click("Add condition");
+        app.Find("Choose field");
+        app.Type("Name");
+        app.Press(Key.Enter);
+        // The condition's text, beside its match kind.
+        app.Click(app.FindExact("Substring").Parent!.Parent!.Parent!.Parent!.Children[1].Rect);
+        app.Type("eed");
+        app.Click(app.FindExact("Search", under: "Search all fields...").Rect);
+        app.Find("1 result");
+        app.FindExact("Seeds", under: "1 result");
+        Assert.Equal("", app.Errors.ToString());
+    }
+
+    [Fact]
+    public void APanelPopupMovesByItsHeaderAndCloses()
+    {
+        using var app = new AppHarness();
+        app.FreshWorkspace();
+        app.OpenFromPalette("ixdator://obj/" + app.SavedFolder("Seeds"));
+        app.Click(app.FindExact("Children").Parent!.Children[^1].Rect);
+        app.Click("New Folder");
+        var title = app.Find("Create Folder").Rect;
+        app.DragTab(title.Center, title.Center + new Vector2(100, 50));
+        Assert.Equal(title.X + 100, UiQuery.Find(app.Test.Gui, "Create Folder").Last().Rect.X, 1);
+        app.Click("Close");
+        Assert.Empty(UiQuery.Find(app.Test.Gui, "As tab"));
+        Assert.Equal("", app.Errors.ToString());
+    }
 }

@@ -1,0 +1,79 @@
+using IXDATOR.BaseModel.Entities;
+using IXDATOR.BaseModel.Values;
+using IXDATOR.Client;
+using IXDATOR.Client.App;
+using IXDATOR.Client.Session;
+using IXDATOR.Core.Client;
+using IXDATOR.Core.Rpc;
+using IXDATOR.Data.Model;
+using Xunit;
+
+namespace IXDATOR.Tests;
+
+partial class AppHarness
+{
+    /// <summary>
+    /// Another client of the account "anna" on its new project, as a second program would open it. This one signs in
+    /// after it, so its host services are the ones the screens use.
+    /// </summary>
+    public ClientState OtherClientInProject(string project)
+    {
+        var login = Task.Run(() => Server.SignUp("anna")).GetAwaiter().GetResult();
+        var info = Task.Run(() => Server.CreateProject(login.Token, project)).GetAwaiter().GetResult();
+        var other = new ClientApp(new DirectoryClient(Server.Address), new ProjectServer(), _mainThread, _ => { });
+        Kept.Add(other);
+        Task.Run(() => other.Directory.Login("anna", "anna-pw")).GetAwaiter().GetResult();
+        var state = other.OpenProject(info);
+        Until(() => state.IsLoaded, "the other client");
+        return state;
+    }
+}
+
+/// <summary>The project server's side of the jobs, through the stand-in: query text, and pushes between open clients.</summary>
+public class SharedProjectTests
+{
+    [Fact]
+    public void AQueryTypedInThePaletteRunsOnTheServerAndShowsItsRows()
+    {
+        using var app = new AppHarness();
+        var state = app.FreshWorkspace();
+        var draft = state.ModelDraft;
+        var plant = draft.CreateEntity("Plant");
+        var label = draft.CreateField(draft.Collection.GetById<EntityDefinition>(plant), "Label", draft.Collection.GetByKey<FieldType>("BaseModel.String")!);
+        draft.Save();
+        app.Until(() => !draft.IsDirty && state.BaseSession.ModelCollection.TryGetById<EntityDefinition>(plant, out _), "the model to save");
+        foreach (var name in new[] { "Basil", "Thyme" })
+            state.BaseSession.SetStringFldValue(state.BaseSession.CreateObj(plant), label, name);
+        Saver.StartSave(state.BaseSession, state);
+        app.SavedFieldEdits(state);
+
+        app.OpenFromPalette("ixdator://table/typ(" + plant + ").Where(x => x.Label == \"Basil\")");
+        app.Find("Basil");
+        app.Frames(10);
+        Assert.Empty(IXDATOR.Client.Diagnostics.UiQuery.Find(app.Test.Gui, "Thyme"));
+        Assert.Equal("", app.Errors.ToString());
+    }
+
+    [Fact]
+    public void AnObjectSavedInOneOpenClientShowsUpInTheOther()
+    {
+        using var app = new AppHarness();
+        var other = app.OtherClientInProject("Garden");
+        app.SignIn("anna", "anna-pw");
+        app.Until(() => app.App.Directory.Account != null, "the account");
+        app.Frames(2);
+        app.Click("Garden");
+        app.Until(() => app.App.Project?.IsLoaded == true, "the project to load");
+
+        var seeds = new Folder(other.BaseSession) { Name = "Seeds" };
+        Saver.StartSave(other.BaseSession, other);
+        // Pushed before this client asks for it.
+        app.Until(() => app.App.Project!.BaseSession.TryGetObjFromGuid<Folder>(seeds.ObjId, out _), "the new folder's push");
+        app.OpenFromPalette("ixdator://obj/" + seeds.ObjId);
+        app.Find("Seeds");
+        seeds.Name = "Seedlings";
+        Saver.StartSave(other.BaseSession, other);
+        app.Find("Seedlings");
+        Assert.Equal("", app.Errors.ToString());
+    }
+}
