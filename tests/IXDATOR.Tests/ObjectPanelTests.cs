@@ -135,6 +135,28 @@ public class ObjectPanelTests
         Assert.Equal(7, s.GetIntegerFldValue(obj, fields[3]));
         Assert.Equal("", app.Errors.ToString());
     }
+
+    [Fact]
+    public void ALayoutTabAddedInEditModeWithoutAFieldShowsForEveryObjectOfTheEntity()
+    {
+        using var app = new AppHarness();
+        app.FreshWorkspace();
+        app.OpenFromPalette("ixdator://obj/" + app.SavedFolder("Tools"));
+        app.Click("Edit layout");
+        var tab = app.FindExact("Default").Parent!;
+        app.Click(tab.Parent!.Children[tab.Parent.Children.IndexOf(tab) + 1].Rect); // the tab bar's +
+        app.Find("Name the new tab");
+        app.Type("Extra");
+        app.Press(Key.Enter);
+        app.Click(app.FindExact("Created at").Parent!.Children[0].Children[1].Rect); // the field's trash button
+        app.Click("Save Layout");
+        app.OpenFromPalette("ixdator://obj/" + app.SavedFolder("Seeds"));
+        app.Click(app.FindExact("Extra").Rect);
+        Assert.Empty(UiQuery.Find(app.Test.Gui, "Created at"));
+        app.Click(app.FindExact("Default").Rect);
+        app.FindExact("Created at");
+        Assert.Equal("", app.Errors.ToString());
+    }
 }
 
 partial class AppHarness

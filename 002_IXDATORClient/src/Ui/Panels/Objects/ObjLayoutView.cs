@@ -117,7 +117,7 @@ internal class ObjLayoutView {
         var changed = false;
         foreach (var block in blocks.ToArray())
             changed |= DrawBlock(gui, block, area, cell);
-        if (_editing != null && _pending == null) DrawAddButtons(gui, _editing);
+        if (_editing != null && _pending == null) DrawAddButtons(gui, _editing, area, cell);
         _focusField = null;
         return changed;
     }
@@ -218,9 +218,10 @@ internal class ObjLayoutView {
         }
     }
 
-    // The entity's fields not on the layout yet, each added with its default control, and a new group.
-    private void DrawAddButtons(Gui gui, EditLayout editing) {
-        using var _ = gui.Node().Width(Size.Expand()).FlowX().Wrap().Gap(6).Enter();
+    // The entity's fields not on the layout yet, each added with its default control, and a new group,
+    // in the row kept free below the layout while editing.
+    private void DrawAddButtons(Gui gui, EditLayout editing, PgRect area, Vector2 cell) {
+        using var _ = Place(gui, area, cell, editing.RowCount(), 0, editing.Columns, 1).FlowX().Wrap().Gap(6).Enter();
         foreach (var field in _rootEntity.GetEntityDefinition().GetAllFields()) {
             if (editing.Blocks.Exists(x => x.LayoutControl.FldId == field.Id)) continue;
             if (gui.Button(field.Name, icon: Icons.Plus)) Insert(editing, field);
