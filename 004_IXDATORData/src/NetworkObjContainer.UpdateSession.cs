@@ -1,6 +1,7 @@
 /*
- * Writes received objects into a session and commits them, so every session of the environment
- * reads them from then on.
+ * Writes received objects into the session's database through a session of their own and commits them,
+ * so every session of the environment reads them from then on, while the session's own uncommitted
+ * edits (a deleted object among them) stay its own, to be saved.
  */
 using IXDATOR.Data.DatabaseLayer;
 
@@ -14,7 +15,9 @@ internal partial struct NetworkObjContainer
             return;
 
         using var stream = new MemoryStream(objs.Data, false);
-        session.UpdateOrInsertObjRows(stream);
-        session.Commit();
+        using var received = new DbSession(session.DbEnvironment);
+        received.UpdateOrInsertObjRows(stream);
+        received.Commit();
+        session.UpdateFromBase();
     }
 }

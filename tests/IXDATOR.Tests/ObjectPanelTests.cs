@@ -157,6 +157,32 @@ public class ObjectPanelTests
         app.FindExact("Created at");
         Assert.Equal("", app.Errors.ToString());
     }
+
+    [Fact]
+    public void AnObjectsTabMenuCopiesItsIdAndDeletesIt()
+    {
+        // The clipboard is the window system's, as the program has it.
+        RalnoNia.SDL3.SDL3Platform.Options.Flags = RalnoNia.SDL3.Sdl3PlatformFlags.CpuFirstFrames;
+        TestPlatform.Video();
+        using var app = new AppHarness();
+        app.FreshWorkspace();
+        var tools = app.SavedFolder("Tools");
+        app.OpenFromPalette("ixdator://obj/" + tools);
+        app.Frames(20); // the new tab grows open
+        app.RightClick(app.FindExact("Tools").Rect);
+        app.Click("Copy ID");
+        app.PressHolding(Key.LeftControl, Key.P);
+        app.PressHolding(Key.LeftControl, Key.V);
+        app.FindExact(tools.ToString());
+        app.Press(Key.Escape);
+        app.RightClick(app.FindExact("Tools").Rect);
+        app.Click("Delete");
+        app.Find("Obj not found");
+        app.PressHolding(Key.LeftControl, Key.S);
+        app.SearchObjects("Tools");
+        app.Find("0 results");
+        Assert.Equal("", app.Errors.ToString());
+    }
 }
 
 partial class AppHarness
