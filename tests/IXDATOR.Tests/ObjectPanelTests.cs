@@ -137,6 +137,17 @@ public class ObjectPanelTests
     }
 
     [Fact]
+    public void AFoldersBreadcrumbOpensItsParent()
+    {
+        using var app = new AppHarness();
+        app.FreshWorkspace();
+        app.OpenFromPalette("ixdator://obj/" + app.SavedFolder("Hammer", app.SavedFolder("Tools")));
+        app.Click(app.FindExact("Tools").Rect);
+        Assert.Equal("Tools", app.ActiveTitle());
+        Assert.Equal("", app.Errors.ToString());
+    }
+
+    [Fact]
     public void ALayoutTabAddedInEditModeWithoutAFieldShowsForEveryObjectOfTheEntity()
     {
         using var app = new AppHarness();
@@ -181,6 +192,32 @@ public class ObjectPanelTests
         app.PressHolding(Key.LeftControl, Key.S);
         app.SearchObjects("Tools");
         app.Find("0 results");
+        Assert.Equal("", app.Errors.ToString());
+    }
+
+    [Fact]
+    public void ASaveRefusedForAnEmptyMandatoryFieldSaysWhyAtTheField()
+    {
+        using var app = new AppHarness();
+        var state = app.FreshWorkspace();
+        var draft = state.ModelDraft;
+        var plant = draft.CreateEntity("Plant");
+        var label = draft.CreateField(draft.Collection.GetById<EntityDefinition>(plant), "Label", draft.Collection.GetByKey<FieldType>("BaseModel.String")!);
+        draft.SetFieldMandatory(label, true);
+        draft.Save();
+        app.Until(() => !draft.IsDirty, "the model to save");
+        var obj = state.BaseSession.CreateObj(plant);
+        state.BaseSession.SetStringFldValue(obj, label, "Basil");
+        Saver.StartSave(state.BaseSession, state);
+        app.SavedFieldEdits(state);
+
+        app.OpenFromPalette("ixdator://obj/" + obj);
+        app.ClickField("Label");
+        app.PressHolding(Key.LeftControl, Key.A);
+        app.Press(Key.Backspace);
+        app.PressHolding(Key.LeftControl, Key.S);
+        // In the object's validations and, while the field has the focus, at the field.
+        app.Until(() => UiQuery.Find(app.Test.Gui, "Label is mandatory").Count == 2, "the message");
         Assert.Equal("", app.Errors.ToString());
     }
 }

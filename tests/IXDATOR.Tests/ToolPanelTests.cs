@@ -107,11 +107,11 @@ public class ToolPanelTests
 
 partial class AppHarness
 {
-    /// <summary>A folder saved through the client's own session, as data for the panels to show.</summary>
-    public Guid SavedFolder(string name)
+    /// <summary>A folder (in <paramref name="parent"/> if given) saved through the client's own session, as data for the panels to show.</summary>
+    public Guid SavedFolder(string name, Guid? parent = null)
     {
         var state = App.Project!;
-        var folder = new Folder(state.BaseSession) { Name = name };
+        var folder = new Folder(state.BaseSession) { Name = name, Parent = parent is { } id ? state.BaseSession.GetObjFromGuid<Folder>(id) : null };
         var saved = false;
         Saver.StartSave(state.BaseSession, state, ok => saved = ok);
         Until(() => saved, "the save");
