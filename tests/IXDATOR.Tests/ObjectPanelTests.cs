@@ -135,6 +135,91 @@ public class ObjectPanelTests
         Assert.Equal(7, s.GetIntegerFldValue(obj, fields[3]));
         Assert.Equal("", app.Errors.ToString());
     }
+
+    [Fact]
+    public void AFoldersBreadcrumbOpensItsParent()
+    {
+        using var app = new AppHarness();
+        app.FreshWorkspace();
+        app.OpenFromPalette("ixdator://obj/" + app.SavedFolder("Hammer", app.SavedFolder("Tools")));
+        app.Click(app.FindExact("Tools").Rect);
+        Assert.Equal("Tools", app.ActiveTitle());
+        Assert.Equal("", app.Errors.ToString());
+    }
+
+    [Fact]
+    public void ALayoutTabAddedInEditModeWithoutAFieldShowsForEveryObjectOfTheEntity()
+    {
+        using var app = new AppHarness();
+        app.FreshWorkspace();
+        app.OpenFromPalette("ixdator://obj/" + app.SavedFolder("Tools"));
+        app.Click("Edit layout");
+        var tab = app.FindExact("Default").Parent!;
+        app.Click(tab.Parent!.Children[tab.Parent.Children.IndexOf(tab) + 1].Rect); // the tab bar's +
+        app.Find("Name the new tab");
+        app.Type("Extra");
+        app.Press(Key.Enter);
+        app.Click(app.FindExact("Created at").Parent!.Children[0].Children[1].Rect); // the field's trash button
+        app.Click("Save Layout");
+        app.OpenFromPalette("ixdator://obj/" + app.SavedFolder("Seeds"));
+        app.Click(app.FindExact("Extra").Rect);
+        Assert.Empty(UiQuery.Find(app.Test.Gui, "Created at"));
+        app.Click(app.FindExact("Default").Rect);
+        app.FindExact("Created at");
+        Assert.Equal("", app.Errors.ToString());
+    }
+
+    [Fact]
+    public void AnObjectsTabMenuCopiesItsIdAndDeletesIt()
+    {
+        // The clipboard is the window system's, as the program has it.
+        RalnoNia.SDL3.SDL3Platform.Options.Flags = RalnoNia.SDL3.Sdl3PlatformFlags.CpuFirstFrames;
+        TestPlatform.Video();
+        using var app = new AppHarness();
+        app.FreshWorkspace();
+        var tools = app.SavedFolder("Tools");
+        app.OpenFromPalette("ixdator://obj/" + tools);
+        app.Frames(20); // the new tab grows open
+        app.RightClick(app.FindExact("Tools").Rect);
+        app.Click("Copy ID");
+        app.PressHolding(Key.LeftControl, Key.P);
+        app.PressHolding(Key.LeftControl, Key.V);
+        app.FindExact(tools.ToString());
+        app.Press(Key.Escape);
+        app.RightClick(app.FindExact("Tools").Rect);
+        app.Click("Delete");
+        app.Find("Obj not found");
+        app.PressHolding(Key.LeftControl, Key.S);
+        app.SearchObjects("Tools");
+        app.Find("0 results");
+        Assert.Equal("", app.Errors.ToString());
+    }
+
+    [Fact]
+    public void ASaveRefusedForAnEmptyMandatoryFieldSaysWhyAtTheField()
+    {
+        using var app = new AppHarness();
+        var state = app.FreshWorkspace();
+        var draft = state.ModelDraft;
+        var plant = draft.CreateEntity("Plant");
+        var label = draft.CreateField(draft.Collection.GetById<EntityDefinition>(plant), "Label", draft.Collection.GetByKey<FieldType>("BaseModel.String")!);
+        draft.SetFieldMandatory(label, true);
+        draft.Save();
+        app.Until(() => !draft.IsDirty, "the model to save");
+        var obj = state.BaseSession.CreateObj(plant);
+        state.BaseSession.SetStringFldValue(obj, label, "Basil");
+        Saver.StartSave(state.BaseSession, state);
+        app.SavedFieldEdits(state);
+
+        app.OpenFromPalette("ixdator://obj/" + obj);
+        app.ClickField("Label");
+        app.PressHolding(Key.LeftControl, Key.A);
+        app.Press(Key.Backspace);
+        app.PressHolding(Key.LeftControl, Key.S);
+        // In the object's validations and, while the field has the focus, at the field.
+        app.Until(() => UiQuery.Find(app.Test.Gui, "Label is mandatory").Count == 2, "the message");
+        Assert.Equal("", app.Errors.ToString());
+    }
 }
 
 partial class AppHarness
