@@ -54,4 +54,22 @@ public class ModelGraphTests
         Assert.Contains(added[1].ReferenceFields, f => f.OtherEntity == added[0]);
         Assert.Equal("", app.Errors.ToString());
     }
+
+    [Fact]
+    public void AnEntityReferencingItselfIsAddedOnTheModelGraphAndSaved()
+    {
+        using var app = new AppHarness();
+        ClientState state = app.FreshWorkspace();
+        app.OpenFromPalette("Model Graph");
+        app.Click("New entity");
+        app.Frames(20);
+        app.Click(app.Find("Add a reference to").Parent!.Children[1].Rect);
+        app.Frames(20);
+        app.ScrollToEndAndClick(app.FindExact("Root Entity", under: "Filter").Ancestors().ElementAt(2).Children[^1]);
+        app.Click("Save");
+        app.Until(() => !state.ModelDraft.IsDirty && state.BaseSession.ModelCollection.References
+            .Any(r => r.Source.OwningEntity.Name == "New entity" && r.Target.OwningEntity.Name == "New entity"), "the saved self-reference");
+        Assert.Null(state.ModelDraft.Error);
+        Assert.Equal("", app.Errors.ToString());
+    }
 }

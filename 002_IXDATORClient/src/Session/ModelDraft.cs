@@ -372,7 +372,7 @@ internal sealed class ModelDraft
             return Guid.Empty;
         Guid id = Guid.NewGuid();
         string sourceKey = DeriveKey(target.Name, candidate => EndpointKeyTaken(source.FullKey, candidate));
-        string targetKey = DeriveKey(source.Name, candidate => EndpointKeyTaken(target.FullKey, candidate));
+        string targetKey = DeriveKey(source.Name, candidate => EndpointKeyTaken(target.FullKey, candidate) || (source == target && candidate == sourceKey));
         Edit(model =>
         {
             model = WithImport(model, source.Model.Key);
