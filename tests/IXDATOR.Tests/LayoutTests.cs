@@ -60,4 +60,19 @@ public unsafe class LayoutTests
         Assert.Equal(1, (int)label.TextData.TextLayout->AllLines.Count);
         Assert.Equal(parent.Rect.Height, label.LayoutNode.Rect.Height + 5 + 20 + 20, 3);
     }
+
+    [Fact]
+    public void AnEmptyTextIsOneLineHigh()
+    {
+        using var test = new TestGui();
+        TextLayoutDataLayouted empty = default, text = default;
+        test.Frame(g =>
+        {
+            empty = g.DrawText("");
+            text = g.DrawText("Ada");
+        });
+
+        Assert.InRange(empty.LayoutNode.Rect.Height, 10, 30);
+        Assert.Equal(text.LayoutNode.Rect.Height, empty.LayoutNode.Rect.Height, 3);
+    }
 }

@@ -2,8 +2,8 @@
  * The data half of LayoutedText: the laid-out glyphs with their sources, the runs, bands and lines
  * that slice them, the run properties the mesh takes, the extents the layout reached, and pointers
  * into the shaped text (bidi levels, break opportunities) and the source string. Compute shapes the
- * text anew when its version moved (with bidi levels), lays it out with DefaultLayout, then hands
- * the run properties on and reorders right-to-left glyphs.
+ * text anew when its version moved (with bidi levels), lays it out with DefaultLayout (empty text
+ * as one empty line's height), then hands the run properties on and reorders right-to-left glyphs.
  */
 using System.Runtime.CompilerServices;
 using RalnoNia.Memory;
@@ -100,6 +100,14 @@ public unsafe partial struct LayoutedText
             Constraint = constraint,
         };
         DefaultLayout.Compute(&layoutInput, (LayoutedText*)Unsafe.AsPointer(ref this));
+
+        // Empty text is one empty line high, as the caret drawn in it is.
+        if (Bands.Count == 0 && input.Runs.Count > 0)
+        {
+            var reader = layoutInput.Context.CreateLayoutPropertyReader();
+            reader.UpdateProperties(input.Runs[0].PropertyStateIndex);
+            YMax = new VisualLine { MaxFontSize = reader.Properties.FontSize, LineCrossSize = reader.Properties.LineCrossSize }.GetLineHeight();
+        }
 
         RunLayoutProperties.Reset();
         new Span<GlyphLayoutProperties>(RunLayoutProperties.AddRangePtr(input.Runs.Count), (int)input.Runs.Count).Clear();
