@@ -452,7 +452,9 @@ public static partial class LayoutSolver
     /// <summary>
     /// Shares the space a parent has left (its size less padding, gaps, margins and the sizes of
     /// the siblings that don't expand) among the expanding nodes from <paramref name="from"/> to
-    /// <paramref name="to"/>, by weight and within their min and max; then each has its size.
+    /// <paramref name="to"/>, by weight and within their min and max; then each has its size. Nodes
+    /// that fit their content within an expanding max (wrapping text) share that space among
+    /// themselves only, and the other expanders share what they leave.
     /// </summary>
     public static unsafe void ResolveExpandOnSiblingsFromTo(LayoutSystem* system, uint isVertical, LayoutNodeData* from, LayoutNodeData* to, float contextSize)
     {
@@ -474,6 +476,7 @@ public static partial class LayoutSolver
 
         var expanders = system->ScratchArena.PushArray<ExpanderData>(expanderCount);
         var weightSum = 0f;
+        var contentWeightSum = 0f;
         int e = 0;
         for (var n = from; n != null; n = n == to ? null : n->ComputedHierarchy.NextLayoutSibling)
         {
@@ -485,6 +488,8 @@ public static partial class LayoutSolver
                 *expanders.GetPtr(e) = data;
                 used += data.BasePxSize;
                 weightSum += data.ContributingExpandWeight;
+                if (data.IsFitContentDependingOnExpand)
+                    contentWeightSum += data.ContributingExpandWeight;
                 e++;
             }
             else
@@ -506,7 +511,8 @@ public static partial class LayoutSolver
                 if (expander->IsCommitted)
                     continue;
 
-                CalculateSizesForConstrainedExpander(system, expander, expander->Dim, weightSum - expander->ContributingExpandWeight, remaining,
+                var othersWeight = (expander->IsFitContentDependingOnExpand ? contentWeightSum : weightSum) - expander->ContributingExpandWeight;
+                CalculateSizesForConstrainedExpander(system, expander, expander->Dim, othersWeight, remaining,
                     out var size, out var max, out var min, out var commit);
                 if (!commit)
                     continue;
@@ -516,6 +522,8 @@ public static partial class LayoutSolver
                 CommitExpandedSize(expander->Dim, size, min, max);
                 remaining = PgMath.Max(0, remaining - (size - expander->BasePxSize));
                 weightSum -= expander->ContributingExpandWeight;
+                if (expander->IsFitContentDependingOnExpand)
+                    contentWeightSum -= expander->ContributingExpandWeight;
                 anyCommitted = true;
             }
 

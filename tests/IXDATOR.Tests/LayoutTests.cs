@@ -62,6 +62,29 @@ public unsafe class LayoutTests
     }
 
     [Fact]
+    public void WrappingTextBesideASpacerInAFitContentRowStaysOnOneLine()
+    {
+        using var test = new TestGui();
+        LayoutNode row = default, spacer = default;
+        TextLayoutDataLayouted text = default;
+        test.Frame(g =>
+        {
+            // A context menu's entry: its title, a spacer and the shortcut, in a row as wide as its content.
+            row = g.Node().FlowX().Gap(10);
+            using (row.Enter())
+            {
+                text = g.DrawText("New Folder...");
+                spacer = g.Node(Size.Expand(), Size.Fit);
+                g.Node(Size.Pixels(20), Size.Pixels(10));
+            }
+        });
+
+        Assert.Equal(1, (int)text.TextData.TextLayout->AllLines.Count);
+        Assert.Equal(0, spacer.Rect.Width, 3);
+        Assert.Equal(row.Rect.Width, text.LayoutNode.Rect.Width + 20 + 20, 3);
+    }
+
+    [Fact]
     public void AnEmptyTextIsOneLineHigh()
     {
         using var test = new TestGui();
