@@ -196,6 +196,29 @@ public class ObjectPanelTests
     }
 
     [Fact]
+    public void ABookmarkSavedWhileADeleteIsUnsavedLeavesTheDeleteToBeSaved()
+    {
+        using var app = new AppHarness();
+        var state = app.FreshWorkspace();
+        app.OpenFromPalette("ixdator://obj/" + app.SavedFolder("Seeds"));
+        app.OpenFromPalette("ixdator://obj/" + app.SavedFolder("Tools"));
+        app.Frames(20); // the new tab grows open
+        app.RightClick(app.FindExact("Tools").Rect);
+        app.Click("Delete");
+        app.Find("Obj not found");
+        // The bookmark is saved from the config session; the delete waits in the main session.
+        app.RightClick(app.FindExact("Seeds").Rect);
+        app.Click(app.FindExact("Bookmark").Rect);
+        Assert.True(state.ConfigSession.HasChanges());
+        app.Until(() => !state.ConfigSession.HasChanges(), "the bookmark's save");
+        Assert.True(state.BaseSession.HasChanges());
+        app.PressHolding(Key.LeftControl, Key.S);
+        app.SearchObjects("Tools");
+        app.Find("0 results");
+        Assert.Equal("", app.Errors.ToString());
+    }
+
+    [Fact]
     public void ASaveRefusedForAnEmptyMandatoryFieldSaysWhyAtTheField()
     {
         using var app = new AppHarness();

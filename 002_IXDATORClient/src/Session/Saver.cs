@@ -39,8 +39,14 @@ internal static class Saver
 			else
 			{
 				session.Commit();
-				clientState.BaseSession.ApplyChangeSet(result.Changes);
-				clientState.BaseSession.Commit();
+				// The server's changes are committed through a session of their own: the main session's
+				// unsaved edits stay its own, to be saved.
+				using (var saved = new DbSession(clientState.BaseSession.DbEnvironment))
+				{
+					saved.ApplyChangeSet(result.Changes);
+					saved.Commit();
+				}
+				clientState.BaseSession.UpdateFromBase();
 				if (result.DroppedEntryCount > 0)
 				{
 					clientState.Notifications.Add(Notification.Create("Saved, but incomplete",
