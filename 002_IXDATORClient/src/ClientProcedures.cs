@@ -11,10 +11,15 @@ namespace IXDATOR.Client;
 
 internal sealed class ClientProcedures(ClientState clientState) : IClientProcedures
 {
+	/// <summary>Committed through a session of its own: the base session's unsaved edits stay its own, to be saved.</summary>
 	public void SendChangeSet(NetworkChangeSetContainer changeSet)
 	{
-		clientState.BaseSession.ApplyChangeSet(changeSet);
-		clientState.BaseSession.Commit();
+		using (var pushed = new DbSession(clientState.BaseSession.DbEnvironment))
+		{
+			pushed.ApplyChangeSet(changeSet);
+			pushed.Commit();
+		}
+		clientState.BaseSession.UpdateFromBase();
 	}
 
 	public void SendModelEdits(ModelEdit[] edits, int newModelVersion) => clientState.ModelApplier.ApplyEdits(edits, newModelVersion);

@@ -65,10 +65,12 @@ public class SharedProjectTests
         app.Click("Garden");
         app.Until(() => app.App.Project?.IsLoaded == true, "the project to load");
 
+        _ = new Folder(app.App.Project!.BaseSession) { Name = "Tools" }; // not saved yet
         var seeds = new Folder(other.BaseSession) { Name = "Seeds" };
         Saver.StartSave(other.BaseSession, other);
-        // Pushed before this client asks for it.
+        // Pushed before this client asks for it, its own unsaved edit left to be saved.
         app.Until(() => app.App.Project!.BaseSession.TryGetObjFromGuid<Folder>(seeds.ObjId, out _), "the new folder's push");
+        Assert.True(app.App.Project!.BaseSession.HasChanges());
         app.OpenFromPalette("ixdator://obj/" + seeds.ObjId);
         app.Find("Seeds");
         seeds.Name = "Seedlings";
