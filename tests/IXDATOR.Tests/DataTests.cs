@@ -1,5 +1,6 @@
 using IXDATOR.Data;
 using IXDATOR.Data.DatabaseLayer;
+using IXDATOR.Data.Querying;
 using LightningDB;
 using Xunit;
 
@@ -128,5 +129,17 @@ public sealed partial class DataTests : IDisposable
 
         cache.MarkDataChanged();
         Assert.False(cache.TryGetValue(key, out Guid _));
+    }
+
+    [Fact]
+    public void AQueryOnAnObjectsLinksReadsBackAsTheTableWroteIt()
+    {
+        var root = new ObjectAssocRoot(Guid.NewGuid(), Guid.NewGuid());
+        var text = new IxdatorQueryModel(root, [new SortOp("x", "Label", Dir.Ascending)]).ToQueryText();
+
+        var parsed = IxdatorQueryParser.Parse(text);
+
+        Assert.Equal(root, parsed.Root);
+        Assert.Equal("Label", Assert.IsType<SortOp>(Assert.Single(parsed.Operations)).Member);
     }
 }

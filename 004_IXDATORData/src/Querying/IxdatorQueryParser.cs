@@ -9,7 +9,7 @@ internal static class IxdatorQueryParser
         if (calls.Count == 0 || string.IsNullOrWhiteSpace(calls[0])) throw new QueryParseException("Query text is empty.");
         var rootText = calls[0].Trim();
         var index = 1;
-        if (rootText.StartsWith("obj(", StringComparison.Ordinal) && calls.Count > 1 && !IsCall(calls[1]))
+        if (rootText.StartsWith("obj(", StringComparison.Ordinal) && calls.Count > 1 && (!IsCall(calls[1]) || calls[1].TrimStart().StartsWith("aso(", StringComparison.Ordinal)))
         {
             rootText += "." + calls[1].Trim();
             index = 2;
