@@ -1,3 +1,4 @@
+using System.Numerics;
 using IXDATOR.BaseModel.Values;
 using IXDATOR.Client.Diagnostics;
 using IXDATOR.Client.Session;
@@ -137,6 +138,59 @@ public class ObjectPanelTests
     }
 
     [Fact]
+    public void ATablesHeaderSortsItsGroupedRowsAndItsColumnsAreRemovedAddedAndResized()
+    {
+        using var app = new AppHarness();
+        var plant = app.SavedPlants(app.FreshWorkspace(), ("Basil", 2), ("Mint", 1), ("Sage", 2));
+        app.OpenFromPalette("ixdator://table/typ(" + plant + ").GroupBy(x => x.Count)");
+        // Sorted by label within the groups of equal count, in the order the groups first come: ascending, then descending.
+        foreach (string[] rows in new[] { new[] { "Basil", "Sage", "Mint" }, ["Sage", "Basil", "Mint"] })
+        {
+            app.Click(app.FindExact("Label").Rect);
+            app.Until(() => UiQuery.Snapshot(app.Test.Gui).Descendants().Where(x => x.Text is "Basil" or "Mint" or "Sage")
+                .OrderBy(x => x.Rect.Top).Select(x => x.Text).SequenceEqual(rows), string.Join(", ", rows));
+        }
+
+        var count = app.FindExact("Count").Rect;
+        app.DragTab(new Vector2(count.Left - 5, count.Center.Y), new Vector2(count.Left + 55, count.Center.Y));
+        Assert.InRange(app.FindExact("Count").Rect.Left - count.Left, 58, 62);
+
+        app.RightClick(app.FindExact("Count").Rect);
+        app.Click("Remove column");
+        Assert.Empty(UiQuery.Find(app.Test.Gui, "Count"));
+        app.RightClick(app.FindExact("Label").Rect);
+        app.Click("Add column");
+        app.Click(app.FindExact("Count", under: "Choose field").Rect);
+        app.FindExact("Count");
+        Assert.Equal("", app.Errors.ToString());
+    }
+
+    [Fact]
+    public void AnObjectCreatedFromATableIsSavedAndASelectedRowIsPreviewedBeside()
+    {
+        using var app = new AppHarness();
+        var state = app.FreshWorkspace();
+        var plant = app.SavedPlants(state, ("Basil", 2));
+        app.OpenFromPalette("ixdator://table/" + plant);
+        app.Click("Create New");
+        app.Click(app.FindExact("Label", under: "Create Plant").Parent!.Children[1].Rect);
+        app.Type("Sage");
+        app.Click(app.FindExact("Save", under: "Create Plant").Rect);
+        app.SavedFieldEdits(state);
+        var label = state.BaseSession.ModelCollection.GetById<EntityDefinition>(plant).GetFieldWithKey("Label").Id;
+        Assert.Contains(state.BaseSession.EnumerateObjs(), x => x.TypId == plant && state.BaseSession.GetStringFldValue(x.ObjId, label) == "Sage");
+
+        // The rows are the query's: a sort runs it again.
+        app.Click(app.FindExact("Label").Rect);
+        var row = app.FindExact("Sage").Ancestors().First(x => x.Children.Count == 3); // the row: its handle and two cells
+        app.Click(row.Children[0].Rect);
+        app.Press(Key.Space);
+        app.Until(() => UiQuery.Find(app.Test.Gui, "Sage").Count(x => x.Text == "Sage") == 2, "the row's object beside the table");
+        app.FindExact("Display name");
+        Assert.Equal("", app.Errors.ToString());
+    }
+
+    [Fact]
     public void AFoldersBreadcrumbOpensItsParent()
     {
         using var app = new AppHarness();
@@ -224,6 +278,24 @@ public class ObjectPanelTests
 
 partial class AppHarness
 {
+    /// <summary>Plants, an entity with a text Label and an integer Count (its first object opened in a detail panel), saved with the given values.</summary>
+    public Guid SavedPlants(IXDATOR.Client.ClientState state, params (string Label, long Count)[] plants)
+    {
+        var first = ObjectWithFields(state, "Plant", ("Label", "BaseModel.String", null, null), ("Count", "BaseModel.Integer", null, null));
+        var s = state.BaseSession;
+        var plant = s.GetTypId(first);
+        var entity = s.ModelCollection.GetById<EntityDefinition>(plant);
+        foreach (var (label, count) in plants)
+        {
+            var obj = label == plants[0].Label ? first : s.CreateObj(plant);
+            s.SetStringFldValue(obj, entity.GetFieldWithKey("Label").Id, label);
+            s.SetIntegerFldValue(obj, entity.GetFieldWithKey("Count").Id, count);
+        }
+        Saver.StartSave(s, state);
+        SavedFieldEdits(state);
+        return plant;
+    }
+
     /// <summary>In the search tab, focuses the full text search (Ctrl+F), types and searches (Enter).</summary>
     public void SearchObjects(string text)
     {
