@@ -2,6 +2,7 @@
  * What the project server pushes to this client: other clients' saved changes go into the base
  * session, model edits into the model, and new history commits into the commit list.
  */
+using IXDATOR.Client.Session;
 using IXDATOR.Core;
 using IXDATOR.Data;
 using IXDATOR.Data.DatabaseLayer;
@@ -11,16 +12,7 @@ namespace IXDATOR.Client;
 
 internal sealed class ClientProcedures(ClientState clientState) : IClientProcedures
 {
-	/// <summary>Committed through a session of its own: the base session's unsaved edits stay its own, to be saved.</summary>
-	public void SendChangeSet(NetworkChangeSetContainer changeSet)
-	{
-		using (var pushed = new DbSession(clientState.BaseSession.DbEnvironment))
-		{
-			pushed.ApplyChangeSet(changeSet);
-			pushed.Commit();
-		}
-		clientState.BaseSession.UpdateFromBase();
-	}
+	public void SendChangeSet(NetworkChangeSetContainer changeSet) => Saver.CommitServerChanges(clientState, changeSet);
 
 	public void SendModelEdits(ModelEdit[] edits, int newModelVersion) => clientState.ModelApplier.ApplyEdits(edits, newModelVersion);
 
