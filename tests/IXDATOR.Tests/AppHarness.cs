@@ -25,6 +25,7 @@ sealed partial class AppHarness : IDisposable
     public readonly ClientApp App;
     public readonly TestGui Test = new();
     public Guid? Restarted;
+    bool _brokenFrame;
     readonly GuiInputRelay _relay;
     readonly QueueContext _mainThread = new();
     readonly SynchronizationContext? _previous = SynchronizationContext.Current;
@@ -53,7 +54,16 @@ sealed partial class AppHarness : IDisposable
         {
             _mainThread.RunPending();
             _relay.DispatchEvents();
-            Test.Frame(gui => AppRoot.OnGui(gui, App), 1280, 800);
+            try
+            {
+                Test.Frame(gui => AppRoot.OnGui(gui, App), 1280, 800);
+            }
+            catch
+            {
+                // A pass left unfinished leaves the client's frame storage behind: the test ends here, with its own error.
+                _brokenFrame = true;
+                throw;
+            }
             GuiRoot.AfterFrame();
         }
     }
@@ -171,7 +181,7 @@ sealed partial class AppHarness : IDisposable
 
     public void Dispose()
     {
-        Frames();
+        if (!_brokenFrame) Frames();
         _relay.Dispose();
         Test.Dispose();
         SynchronizationContext.SetSynchronizationContext(_previous);

@@ -176,9 +176,8 @@ public class ObjectPanelTests
         app.Click(app.FindExact("Label", under: "Create Plant").Parent!.Children[1].Rect);
         app.Type("Sage");
         app.Click(app.FindExact("Save", under: "Create Plant").Rect);
-        app.SavedFieldEdits(state);
         var label = state.BaseSession.ModelCollection.GetById<EntityDefinition>(plant).GetFieldWithKey("Label").Id;
-        Assert.Contains(state.BaseSession.EnumerateObjs(), x => x.TypId == plant && state.BaseSession.GetStringFldValue(x.ObjId, label) == "Sage");
+        app.Until(() => state.BaseSession.EnumerateObjs().Any(x => x.TypId == plant && state.BaseSession.GetStringFldValue(x.ObjId, label) == "Sage"), "the saved plant");
 
         // The rows are the query's: a sort runs it again.
         app.Click(app.FindExact("Label").Rect);

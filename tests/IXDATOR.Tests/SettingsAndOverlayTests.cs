@@ -203,7 +203,7 @@ public class SettingsAndOverlayTests
         app.Click("New Folder");
         var title = app.Find("Create Folder").Rect;
         app.DragTab(title.Center, title.Center + new Vector2(100, 50));
-        Assert.Equal(title.X + 100, UiQuery.Find(app.Test.Gui, "Create Folder").Last().Rect.X, 1);
+        app.Until(() => UiQuery.Find(app.Test.Gui, "Create Folder").LastOrDefault()?.Rect.X is { } x && Math.Abs(x - title.X - 100) <= 1, "the popup 100 px to the right");
         app.Click("Close");
         Assert.Empty(UiQuery.Find(app.Test.Gui, "As tab"));
         Assert.Equal("", app.Errors.ToString());
