@@ -85,4 +85,16 @@ public unsafe class TextLayoutTests
         Assert.Equal(0, lines.Bands[2].GlyphCount);
         Assert.Equal(0, lines.WrapCount);
     }
+
+    [Fact]
+    public void AFontDeltaWhoseBitsReadAsANaNEqualsItsCopy()
+    {
+        // A font pointer's low half can read as a NaN float: the text must not stay dirty on every pass.
+        var delta = new TextLayoutPropertyDelta { Type = TextLayoutPropertyDelta.TextLayoutPropertyType.Font };
+        delta.valueData = new System.Numerics.Vector4(BitConverter.Int32BitsToSingle(unchecked((int)0xFF961260)), 1.5f, 0, 0);
+        var copy = delta;
+        Assert.True(delta == copy);
+        copy.FontSize = 2;
+        Assert.True(delta != copy);
+    }
 }

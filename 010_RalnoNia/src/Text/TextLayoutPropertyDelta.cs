@@ -5,6 +5,7 @@
  * value without switching on the tag.
  */
 using System.Numerics;
+using System.Runtime.Intrinsics;
 using System.Runtime.InteropServices;
 
 namespace RalnoNia.Text;
@@ -119,11 +120,12 @@ public struct TextLayoutPropertyDelta
     }
     
     /// <summary>
-    /// Compares the tag and the raw storage rather than the typed field. Vector4 equality compares
-    /// each float, so a NaN component compares unequal even when its bits match.
+    /// Compares the tag and the raw storage rather than the typed field, as four uints: Vector4
+    /// equality compares each float, so a NaN component (a font pointer's bits may read as one)
+    /// would compare unequal even when its bits match.
     /// </summary>
     public static bool operator ==(TextLayoutPropertyDelta a, TextLayoutPropertyDelta b)
-        => a.Type == b.Type && a.valueData == b.valueData;
+        => a.Type == b.Type && a.valueData.AsVector128().AsUInt32() == b.valueData.AsVector128().AsUInt32();
 
     public static bool operator !=(TextLayoutPropertyDelta a, TextLayoutPropertyDelta b)
         => !(a == b);
