@@ -2,7 +2,6 @@
  * What the project server pushes to this client: other clients' saved changes go into the base
  * session, model edits into the model, and new history commits into the commit list.
  */
-using IXDATOR.Client.Session;
 using IXDATOR.Core;
 using IXDATOR.Data;
 using IXDATOR.Data.DatabaseLayer;
@@ -12,7 +11,7 @@ namespace IXDATOR.Client;
 
 internal sealed class ClientProcedures(ClientState clientState) : IClientProcedures
 {
-	public void SendChangeSet(NetworkChangeSetContainer changeSet) => Saver.CommitServerChanges(clientState, changeSet);
+	public void SendChangeSet(NetworkChangeSetContainer changeSet) => clientState.BaseSession.CommitReceived(received => received.ApplyChangeSet(changeSet));
 
 	public void SendModelEdits(ModelEdit[] edits, int newModelVersion) => clientState.ModelApplier.ApplyEdits(edits, newModelVersion);
 

@@ -15,9 +15,6 @@ internal partial struct NetworkObjContainer
             return;
 
         using var stream = new MemoryStream(objs.Data, false);
-        using var received = new DbSession(session.DbEnvironment);
-        received.UpdateOrInsertObjRows(stream);
-        received.Commit();
-        session.UpdateFromBase();
+        session.CommitReceived(received => received.UpdateOrInsertObjRows(stream));
     }
 }

@@ -13,20 +13,6 @@ namespace IXDATOR.Client.Session;
 
 internal static class Saver
 {
-	/// <summary>
-	/// Commits changes from the server through a session of their own and moves the main session onto them:
-	/// the main session's unsaved edits stay its own, to be saved.
-	/// </summary>
-	public static void CommitServerChanges(ClientState clientState, NetworkChangeSetContainer changes)
-	{
-		using (var received = new DbSession(clientState.BaseSession.DbEnvironment))
-		{
-			received.ApplyChangeSet(changes);
-			received.Commit();
-		}
-		clientState.BaseSession.UpdateFromBase();
-	}
-
 	public static void StartSave(DbSession session, ClientState clientState, Action<bool>? onSaveComplete = null)
 	{
 		if (!session.HasChanges())
@@ -53,7 +39,7 @@ internal static class Saver
 			else
 			{
 				session.Commit();
-				CommitServerChanges(clientState, result.Changes);
+				clientState.BaseSession.CommitReceived(received => received.ApplyChangeSet(result.Changes));
 				if (result.DroppedEntryCount > 0)
 				{
 					clientState.Notifications.Add(Notification.Create("Saved, but incomplete",

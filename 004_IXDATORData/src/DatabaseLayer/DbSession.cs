@@ -76,6 +76,20 @@ public sealed partial class DbSession : IDisposable
     }
 
     /// <summary>
+    /// Commits what <paramref name="write"/> puts into a session of its own (data received from the server), then moves
+    /// this session onto it: this session's uncommitted edits stay its own, to be saved.
+    /// </summary>
+    internal void CommitReceived(Action<DbSession> write)
+    {
+        using (var received = new DbSession(DbEnvironment))
+        {
+            write(received);
+            received.Commit();
+        }
+        UpdateFromBase();
+    }
+
+    /// <summary>
     /// Ends a read pass of the L1 caching layer.
     /// </summary>
     internal void EndReadPass()
