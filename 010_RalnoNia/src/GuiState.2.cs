@@ -155,7 +155,6 @@ public unsafe partial struct GuiState
 		CurrentPopup = default;
 		Gui.InternalData.SelectorSystem.CurrentTag = null;
 		Cursor = PgCursor.Pointer;
-		TextInputActive = false;
 		RequestPassLog = default;
 		TextSizeStack.Reset();
 		TextColorStack.Reset();

@@ -56,7 +56,7 @@ public ref partial struct ClippedListIterator
             Internal.Current.rowNode = Container.AppendNode()
                 .Width(Size.Expand())
                 .Height(Size.PercentOf(Internal.FirstItem, 1))
-                .PositionRelativeTo(Internal.FirstItem, 0, Internal.Current.i);
+                .PositionRelativeTo(Internal.FirstItem, 0, Internal.Current.i, 0, 0);
 
             return true;
         }

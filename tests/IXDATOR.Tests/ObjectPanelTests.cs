@@ -190,6 +190,25 @@ public class ObjectPanelTests
     }
 
     [Fact]
+    public void ASpaceTypedIntoATableCellGoesIntoTheTextAndOpensNoPreview()
+    {
+        using var app = new AppHarness();
+        var state = app.FreshWorkspace();
+        app.OpenFromPalette("ixdator://table/" + app.SavedPlants(state, ("Basil", 2)));
+        var cell = app.FindExact("Basil").Rect;
+        var header = app.FindExact("Count").Parent!.Rect;
+        app.Click(cell);
+        app.Click(cell);
+        app.Press(Key.End);
+        app.Press(Key.Space);
+        app.Type(" X");
+        app.FindExact("Basil X");
+        app.Frames(5);
+        Assert.Equal(header, app.FindExact("Count").Parent!.Rect); // the table keeps its width: no preview beside it
+        Assert.Equal("", app.Errors.ToString());
+    }
+
+    [Fact]
     public void AFoldersBreadcrumbOpensItsParent()
     {
         using var app = new AppHarness();

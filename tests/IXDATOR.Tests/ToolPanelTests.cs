@@ -25,7 +25,12 @@ public class ToolPanelTests
         app.Until(() => state.Commits.Count == 10, "the latest ten commits");
         app.Click("Load more");
         app.Until(() => state.Commits.Count == all.Result.Length, "the older commits");
-        app.Click(state.Commits.Values[0].TimestampUtc.ToString("G"));
+        // The rows lie one below the other, oldest first: the second newest is picked at its own place.
+        var rows = state.Commits.Values.Select(x => x.TimestampUtc.ToString("G")).Distinct()
+            .SelectMany(x => UiQuery.Find(app.Test.Gui, x)).OrderBy(x => x.Rect.Y).ToList();
+        Assert.Equal(state.Commits.Count, rows.Select(x => x.Rect.Y).Distinct().Count());
+        app.Click(rows[^2].Rect);
+        app.Find("Open Bed 9");
         app.Find("Object created");
         Assert.Equal("", app.Errors.ToString());
     }

@@ -679,6 +679,8 @@ public unsafe partial struct InteractableSystem
 
     private void HandleTextInput(ref InteractionContext context)
     {
+        // The passes of this frame read whether the focused element takes text (shortcuts without modifiers don't fire).
+        context.Gui.State.TextInputActive = (nint)context.CurrentFocusedElement != 0 && context.CurrentFocusedElementWantsTextInput;
         // No text input if some focus has happened.
         if (context.SomethingNewWasFocusedThisFrame)
         {
