@@ -2,7 +2,7 @@
  * Opens a project in the client: builds its client state (local database, sessions, commands,
  * overlays, the host services the UI library calls, the built-in commands), then connects to the project's server and
  * loads it: the current user, the plugins and the model, and the configuration objects the
- * workspace reads (settings, layouts, users). The RPC endpoint runs on the main thread, and the
+ * workspace reads (settings, layouts, users and their bookmarks). The RPC endpoint runs on the main thread, and the
  * objects each response carries are merged into the base session. A lost connection is made again
  * in place by Reconnect, over the same endpoint.
  */
@@ -25,7 +25,7 @@ namespace IXDATOR.Client;
 internal static class ProjectLoader
 {
 	/// <summary>The types the configuration session reads locally, subscribed on every load.</summary>
-	private static readonly Guid[] ConfigTypes = [Setting.TypId, ObjectLayout.TypId, User.TypId];
+	private static readonly Guid[] ConfigTypes = [Setting.TypId, ObjectLayout.TypId, User.TypId, Bookmark.TypId];
 
 	public static ClientState Start(ClientApp app, ProjectInfo project)
 	{

@@ -6,6 +6,7 @@ using IXDATOR.Client.Session;
 using IXDATOR.Core.Client;
 using IXDATOR.Core.Rpc;
 using IXDATOR.Data.Model;
+using RalnoNia;
 using Xunit;
 
 namespace IXDATOR.Tests;
@@ -76,6 +77,36 @@ public class SharedProjectTests
         seeds.Name = "Seedlings";
         Saver.StartSave(other.BaseSession, other);
         app.Find("Seedlings");
+        Assert.Equal("", app.Errors.ToString());
+    }
+
+    [Fact]
+    public void ObjectsAndBookmarksSavedByAnotherClientAreFoundAndNamedInANewlyOpenedOne()
+    {
+        using var app = new AppHarness();
+        System.IO.File.Delete("uiState.json"); // no tabs of an earlier start
+        var other = app.OtherClientInProject("Garden");
+        var folder = new Folder(other.BaseSession) { Name = "Ulysses" };
+        _ = new Bookmark(other.BaseSession) { Name = "Voyage", Uri = "ixdator://obj/" + folder.ObjId, User = IXDATOR.BaseModel.CurrentUser.GetCurrentUser(other.BaseSession) };
+        Saver.StartSave(other.BaseSession, other);
+        app.Until(() => !other.BaseSession.HasChanges(), "the other client's save");
+        app.SignIn("anna", "anna-pw");
+        app.Until(() => app.App.Directory.Account != null, "the account");
+        app.Frames(2);
+        app.Click("Garden");
+        app.Until(() => app.App.Project?.IsLoaded == true, "the project to load");
+
+        // The palette's search lists the folder, which this client had not loaded, and opens it.
+        app.OpenFromPalette("Search objects");
+        app.Type("Uly");
+        app.FindExact("Ulysses");
+        app.Press(Key.Enter);
+        app.Until(() => app.ActiveTitle() == "Ulysses", "the found folder");
+        // The bookmark carries its name and opens its folder.
+        app.PressHolding(Key.LeftControl, Key.W);
+        app.Until(() => app.ActiveTitle() != "Ulysses", "the folder's tab to close");
+        app.Click(app.FindExact("Voyage").Rect);
+        app.Until(() => app.ActiveTitle() == "Ulysses", "the bookmarked folder");
         Assert.Equal("", app.Errors.ToString());
     }
 }

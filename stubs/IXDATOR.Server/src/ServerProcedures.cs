@@ -58,7 +58,9 @@ internal sealed class ServerProcedures(ProjectConnection connection) : IServerPr
     public Task<Guid[]> SearchQuery(SearchQuery searchQuery)
     {
         using var session = Read();
-        return Task.FromResult(Searcher.Search(session, searchQuery.TypId, searchQuery.SearchCriterion));
+        var objIds = Searcher.Search(session, searchQuery.TypId, searchQuery.SearchCriterion);
+        connection.SendObjs(objIds);
+        return Task.FromResult(objIds);
     }
 
     public Task<QueryResult> ExecuteQueryText(string queryText)
