@@ -1,5 +1,10 @@
+using System.Numerics;
 using System.Text.Json;
+using IXDATOR.BaseModel.Values;
+using IXDATOR.Client.Session;
 using IXDATOR.Client.Ui.Panels.Objects;
+using IXDATOR.Data;
+using IXDATOR.Data.Model;
 using IXDATOR.Ui.Host;
 using RalnoNia;
 using Xunit;
@@ -58,5 +63,93 @@ public class ObjectLayoutTests
         var block = Assert.Single(data.Blocks);
         Assert.Equal((1, 2, 2), (block.Row, block.Column, block.Width));
         Assert.Equal("""{"tree":"a"}""", block.LayoutControl.ControlData);
+    }
+}
+
+/// <summary>Object layouts in the panels at the program's window size: what lies below the window, and blocks moved in edit-layout mode.</summary>
+public class ObjectLayoutViewTests
+{
+    [Fact]
+    public void ACreateFormTallerThanTheWindowKeepsItsSaveButtonInReachAndSaves()
+    {
+        using var app = new AppHarness();
+        var state = app.FreshWorkspace();
+        var (machine, _) = app.Machine(state);
+        app.OpenFromPalette("Create object");
+        app.Type("Machine");
+        app.Press(Key.Enter);
+        app.TypeInto("Label", "Press");
+        var save = app.FindExact("Save").Rect;
+        Assert.InRange(save.Bottom, 0, 800);
+        app.Click(save);
+        var label = state.BaseSession.ModelCollection.GetById<EntityDefinition>(machine).GetFieldWithKey("Label").Id;
+        app.Until(() => state.BaseSession.EnumerateObjs().Any(x => x.TypId == machine && state.BaseSession.GetStringFldValue(x.ObjId, label) == "Press"), "the saved machine");
+        Assert.Equal("", app.Errors.ToString());
+    }
+
+    [Fact]
+    public void ADetailsLastFieldBelowTheWindowIsScrolledToAndEdited()
+    {
+        using var app = new AppHarness();
+        var state = app.FreshWorkspace();
+        var (machineType, partType) = app.Machine(state);
+        var s = state.BaseSession;
+        var (machine, part) = (s.CreateObj(machineType), s.CreateObj(partType));
+        Saver.StartSave(s, state);
+        app.SavedFieldEdits(state);
+        app.OpenFromPalette("ixdator://obj/" + machine);
+        app.Frames(20); // the new tab grows open
+        Assert.True(app.FindExact("Main part").Rect.Top > 800);
+        state.Notifications.Clear();
+        app.Click(app.ScrollLayoutToEnd("Main part"));
+        app.Find("Pick Part");
+        app.Click("Instance of Part");
+        app.SavedFieldEdits(state);
+        Assert.Equal(part, s.GetSingleAsoValue(machine, s.ModelCollection.GetById<EntityDefinition>(machineType).GetAllFields().Single(x => x.Name == "Main part").Id));
+        Assert.Equal("", app.Errors.ToString());
+    }
+}
+
+partial class AppHarness
+{
+    /// <summary>
+    /// A machine: an entity of twelve fields, a list of parts and a main part, saved to the model. Its Notes are a text
+    /// area, so its layout places the main part last, below the list of parts.
+    /// </summary>
+    public (Guid Machine, Guid Part) Machine(IXDATOR.Client.ClientState state)
+    {
+        var draft = state.ModelDraft;
+        var (machine, part) = (draft.CreateEntity("Machine"), draft.CreateEntity("Part"));
+        EntityDefinition Entity(Guid id) => draft.Collection.GetById<EntityDefinition>(id);
+        foreach (var (name, type) in new[] { ("Label", "String"), ("Serial", "String"), ("Count", "Integer"), ("Weight", "Decimal"),
+            ("Price", "Money"), ("Active", "Boolean"), ("Built", "DateTime"), ("Tags", "Tags"), ("Maker", "String"),
+            ("Model", "String"), ("Payload", "Blob"), ("Notes", "String") })
+        {
+            var field = draft.CreateField(Entity(machine), name, draft.Collection.GetByKey<FieldType>("BaseModel." + type)!);
+            if (name == "Notes") draft.SetFieldControl(draft.Collection.GetById<FieldDefinition>(field), draft.Collection.GetByKey<Control>("BaseModel.TextAreaControl")!);
+        }
+        draft.RenameReferenceField(draft.CreateReference(Entity(machine), Entity(part)), true, "Parts");
+        var main = draft.CreateReference(Entity(machine), Entity(part));
+        draft.RenameReferenceField(main, true, "Main part");
+        draft.SetReferenceType(main, true, RefType.SingleOptional);
+        draft.Save();
+        Until(() => !draft.IsDirty && state.BaseSession.ModelCollection.TryGetById<EntityDefinition>(machine, out _), "the model to save");
+        return (machine, part);
+    }
+
+    /// <summary>
+    /// Scrolls the object layout holding the field to its end with the wheel, and returns where the field's input
+    /// then lies: its layout rect moved up by as much as the layout's rows reach below their view.
+    /// </summary>
+    public PgRect ScrollLayoutToEnd(string label)
+    {
+        var block = FindExact(label).Parent!;
+        var (rows, view) = (block.Parent!, block.Parent!.Parent!);
+        _relay.Enqueue(InputEvent.CreateSetCursorPosition(view.Rect.Center));
+        _relay.Enqueue(InputEvent.CreateMouseScroll(new Vector2(0, -100)));
+        Frames(60);
+        var rect = block.Children[1].Rect;
+        rect.Y -= rows.Rect.Bottom - view.Rect.Bottom;
+        return rect;
     }
 }

@@ -103,15 +103,17 @@ internal class ObjLayoutView {
                 && item is IField f && (field = f) != null);
     }
 
-    // Returns whether a control finished an edit that is to be saved.
+    // Returns whether a control finished an edit that is to be saved. The layout scrolls within the room it is given.
     public bool Draw(Gui gui) {
         var layout = Current;
         var blocks = _pending?.Blocks ?? layout.Blocks;
         var groups = _pending?.Groups ?? layout.Groups;
         var rows = Math.Max(layout.RowCount(), _pending is { } p ? RowsOf(p) : 0) + (IsEditMode ? 1 : 0);
+        using var scrollView = gui.EnterScrollView(gui.Node(Size.Expand()));
         using var _ = gui.Node().Width(Size.Expand()).Height(Math.Max(0, rows * (RowHeight + CellGap) - CellGap)).Enter();
         var area = gui.CurrentNode.Rect;
         var cell = new Vector2((area.Width - CellGap * (layout.Columns - 1)) / layout.Columns, RowHeight);
+        // Each block and group has an id of its own, as a drag reorders them on the way.
         foreach (var group in groups.ToArray())
             DrawGroup(gui, group, area, cell);
         var changed = false;
