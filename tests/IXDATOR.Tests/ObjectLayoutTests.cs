@@ -108,6 +108,29 @@ public class ObjectLayoutViewTests
         Assert.Equal(part, s.GetSingleAsoValue(machine, s.ModelCollection.GetById<EntityDefinition>(machineType).GetAllFields().Single(x => x.Name == "Main part").Id));
         Assert.Equal("", app.Errors.ToString());
     }
+
+    [Fact]
+    public void ABlockDraggedSeveralRowsInEditLayoutModeLandsWhereItWasDropped()
+    {
+        using var app = new AppHarness();
+        var state = app.FreshWorkspace();
+        var machine = state.BaseSession.CreateObj(app.Machine(state).Machine);
+        app.OpenFromPalette("ixdator://obj/" + machine);
+        app.Click("Edit layout");
+        // Each labelled block's place: in edit mode its handle row comes first, then its label.
+        Dictionary<string, Vector2> Places() => app.FindExact("Count").Parent!.Parent!.Children
+            .Where(x => x.Children.Count > 1 && x.Children[1].Text is { Length: > 0 }).ToDictionary(x => x.Children[1].Text!, x => x.Rect.TopLeft);
+        var before = Places();
+        // Count, three rows down onto Maker, which takes the place Count left.
+        var handle = app.FindExact("Count").Parent!.Children[0].Children[0].Rect.Center;
+        app.DragTab(handle, handle + before["Maker"] - before["Count"]);
+        var after = Places();
+        Assert.Equal(before["Maker"], after["Count"]);
+        Assert.Equal(before["Count"], after["Maker"]);
+        var others = before.Keys.Except(["Count", "Maker"]).ToList();
+        Assert.Equal(others.Select(x => (x, before[x])), others.Select(x => (x, after[x])));
+        Assert.Equal("", app.Errors.ToString());
+    }
 }
 
 partial class AppHarness

@@ -115,10 +115,10 @@ internal class ObjLayoutView {
         var cell = new Vector2((area.Width - CellGap * (layout.Columns - 1)) / layout.Columns, RowHeight);
         // Each block and group has an id of its own, as a drag reorders them on the way.
         foreach (var group in groups.ToArray())
-            DrawGroup(gui, group, area, cell);
+            using (gui.EnterDataScope(group.Id.GetHashCode())) DrawGroup(gui, group, area, cell);
         var changed = false;
         foreach (var block in blocks.ToArray())
-            changed |= DrawBlock(gui, block, area, cell);
+            using (gui.EnterDataScope(block.Id.GetHashCode())) changed |= DrawBlock(gui, block, area, cell);
         if (_editing != null && _pending == null) DrawAddButtons(gui, _editing, area, cell);
         _focusField = null;
         return changed;
