@@ -121,6 +121,9 @@ public class ObjectLayoutViewTests
         Dictionary<string, Vector2> Places() => app.FindExact("Count").Parent!.Parent!.Children
             .Where(x => x.Children.Count > 1 && x.Children[1].Text is { Length: > 0 }).ToDictionary(x => x.Children[1].Text!, x => x.Rect.TopLeft);
         var before = Places();
+        // The list of parts takes what its handle row leaves of its block, clear of the main part's block below.
+        var parts = app.FindExact("Parts").Parent!.Parent!;
+        Assert.InRange(parts.Rect.Bottom, parts.Parent!.Rect.Top, parts.Parent.Rect.Bottom);
         // Count, three rows down onto Maker, which takes the place Count left.
         var handle = app.FindExact("Count").Parent!.Children[0].Children[0].Rect.Center;
         app.DragTab(handle, handle + before["Maker"] - before["Count"]);

@@ -1218,14 +1218,14 @@ public static partial class GuiControls
             return result;
         }
 
-        public static void DrawFieldLabel(this Gui gui, string label)
+        public static LayoutNode DrawFieldLabel(this Gui gui, string label)
         {
             // The state scope keeps the label's size and color from carrying over to the control
             // drawn after it.
             using var _ = gui.EnterStateScope();
             gui.SetTextSize(12);
             gui.SetTextColor(Colors.Gray7);
-            gui.DrawText(label);
+            return gui.DrawText(label).LayoutNode;
         }
 
         /// <summary>

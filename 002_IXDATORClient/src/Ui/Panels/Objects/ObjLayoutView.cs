@@ -155,6 +155,8 @@ internal class ObjLayoutView {
         if (!TryResolve(block.LayoutControl, out var field, out var control)) return false;
         using var _ = Place(gui, area, cell, block.Row, block.Column, block.Width, block.Height).FlowY().Gap(4).Enter();
         var blockRect = gui.CurrentNode.Rect;
+        // What the handle row (with the block's gap) and the label leave of the block for the control.
+        var room = blockRect.Height - (_editing != null ? 20 + 4 : 0);
         if (_editing != null) {
             gui.DrawSdBackgroundRect(4).SolidColor(Colors.Gray13);
             using (gui.Node().Width(Size.Expand()).Height(20).FlowX().ContentAlignY(0.5f).Gap(6).Enter()) {
@@ -164,11 +166,11 @@ internal class ObjLayoutView {
         }
         if (!control.DrawsOwnLabel && field != null) {
             var mandatory = _options.MarkMandatoryFields && field is FieldDefinition { IsMandatory: true };
-            gui.DrawFieldLabel(mandatory ? field.Name + " *" : field.Name);
+            room -= gui.DrawFieldLabel(mandatory ? field.Name + " *" : field.Name).Rect.Height + 4;
         }
         var editing = _editing;
         var context = new ControlContext {
-            AvailableHeight = blockRect.Height,
+            AvailableHeight = Math.Max(0, room),
             Errors = _options.ShowErrors
                 ? GuiControls.GetErrorsForFld(_dbSession.ErrorsByObject.GetValueOrDefault(_rootEntity.ObjId, []), _rootEntity.ObjId, field?.Id ?? Guid.Empty)
                 : [],
