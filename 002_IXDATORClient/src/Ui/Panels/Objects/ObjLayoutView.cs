@@ -103,20 +103,22 @@ internal class ObjLayoutView {
                 && item is IField f && (field = f) != null);
     }
 
-    // Returns whether a control finished an edit that is to be saved.
+    // Returns whether a control finished an edit that is to be saved. The layout scrolls within the room it is given.
     public bool Draw(Gui gui) {
         var layout = Current;
         var blocks = _pending?.Blocks ?? layout.Blocks;
         var groups = _pending?.Groups ?? layout.Groups;
         var rows = Math.Max(layout.RowCount(), _pending is { } p ? RowsOf(p) : 0) + (IsEditMode ? 1 : 0);
+        using var scrollView = gui.EnterScrollView(gui.Node(Size.Expand()));
         using var _ = gui.Node().Width(Size.Expand()).Height(Math.Max(0, rows * (RowHeight + CellGap) - CellGap)).Enter();
         var area = gui.CurrentNode.Rect;
         var cell = new Vector2((area.Width - CellGap * (layout.Columns - 1)) / layout.Columns, RowHeight);
+        // Each block and group has an id of its own, as a drag reorders them on the way.
         foreach (var group in groups.ToArray())
-            DrawGroup(gui, group, area, cell);
+            using (gui.EnterDataScope(group.Id.GetHashCode())) DrawGroup(gui, group, area, cell);
         var changed = false;
         foreach (var block in blocks.ToArray())
-            changed |= DrawBlock(gui, block, area, cell);
+            using (gui.EnterDataScope(block.Id.GetHashCode())) changed |= DrawBlock(gui, block, area, cell);
         if (_editing != null && _pending == null) DrawAddButtons(gui, _editing, area, cell);
         _focusField = null;
         return changed;
@@ -153,6 +155,8 @@ internal class ObjLayoutView {
         if (!TryResolve(block.LayoutControl, out var field, out var control)) return false;
         using var _ = Place(gui, area, cell, block.Row, block.Column, block.Width, block.Height).FlowY().Gap(4).Enter();
         var blockRect = gui.CurrentNode.Rect;
+        // What the handle row (with the block's gap) and the label leave of the block for the control.
+        var room = blockRect.Height - (_editing != null ? 20 + 4 : 0);
         if (_editing != null) {
             gui.DrawSdBackgroundRect(4).SolidColor(Colors.Gray13);
             using (gui.Node().Width(Size.Expand()).Height(20).FlowX().ContentAlignY(0.5f).Gap(6).Enter()) {
@@ -162,11 +166,11 @@ internal class ObjLayoutView {
         }
         if (!control.DrawsOwnLabel && field != null) {
             var mandatory = _options.MarkMandatoryFields && field is FieldDefinition { IsMandatory: true };
-            gui.DrawFieldLabel(mandatory ? field.Name + " *" : field.Name);
+            room -= gui.DrawFieldLabel(mandatory ? field.Name + " *" : field.Name).Rect.Height + 4;
         }
         var editing = _editing;
         var context = new ControlContext {
-            AvailableHeight = blockRect.Height,
+            AvailableHeight = Math.Max(0, room),
             Errors = _options.ShowErrors
                 ? GuiControls.GetErrorsForFld(_dbSession.ErrorsByObject.GetValueOrDefault(_rootEntity.ObjId, []), _rootEntity.ObjId, field?.Id ?? Guid.Empty)
                 : [],
