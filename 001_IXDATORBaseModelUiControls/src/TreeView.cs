@@ -390,13 +390,14 @@ public class TreeView
 		gui.OpenContextMenu((ContextMenuBuilder menu) =>
 		{
 			// The background belongs to the collection the tree is listing.
-			menu.ListCommands(ListCommandContext(gui, ownerObj), ownerObj, ownerField);
+			menu.ListCommands(ListCommandContext(gui, session, ownerObj), ownerObj, ownerField);
 		});
 	}
 
 	// Both menus start inline editing, and a newly created object is selected with its parent expanded.
-	private CommandContext ListCommandContext(Gui gui, Guid parentObj) => new()
+	private CommandContext ListCommandContext(Gui gui, DbSession session, Guid parentObj) => new()
 	{
+		Session = session,
 		OnInlineEdit = edit => BeginInlineEdit(gui, edit),
 		OnCreated = created =>
 		{
@@ -422,7 +423,7 @@ public class TreeView
 		{
 			var itemField = GetRelevantReference(session, obj, treeDefinition);
 			if (itemField is not null)
-				menu.ListCommands(ListCommandContext(gui, obj), obj, itemField);
+				menu.ListCommands(ListCommandContext(gui, session, obj), obj, itemField);
 			menu.ObjectCommands(RowCommandContext(gui, fieldPointingUp), new[] { obj });
 		});
 	}

@@ -104,6 +104,15 @@ partial class AppHarness
         return bedObj;
     }
 
+    /// <summary>The body of a folder's Children tree, below its title bar, where a right click opens the list's menu (the save
+    /// notices dismissed, as they may cover it).</summary>
+    public UiNode ChildrenTree()
+    {
+        App.Project!.Notifications.Clear();
+        Frames();
+        return FindExact("Children").Parent!.Parent!.Children[1];
+    }
+
     /// <summary>Waits until the base session's edits were saved by the server.</summary>
     public void SavedFieldEdits(ClientState state) =>
         Until(() => !state.BaseSession.HasChanges() && !state.Notifications.Any(n => n.Title.Contains("rror")), "the edits to save");
@@ -219,15 +228,16 @@ public class ListControlTests
     {
         using var app = new AppHarness();
         var state = app.FreshWorkspace();
-        var seeds = new Folder(state.BaseSession) { Name = "Seeds" };
-        _ = new Folder(state.BaseSession) { Name = "Herbs", Parent = seeds };
-        Saver.StartSave(state.BaseSession, state);
+        var (bed, plants) = app.BedWithAListOfPlants(state);
+        var s = state.BaseSession;
+        s.LinkAso(bed, plants.Id, s.EnumerateObjs().Single(x => x.TypId == plants.OtherEntity.Id).ObjId, plants.OtherId);
+        Saver.StartSave(s, state);
         app.SavedFieldEdits(state);
-        app.OpenFromPalette("ixdator://obj/" + seeds.ObjId);
-        var herbs = app.FindExact("Herbs", under: "Children").Rect;
-        app.Click(herbs);
-        app.Click(herbs);
-        Assert.Equal("Herbs", app.ActiveTitle());
+        app.OpenFromPalette("ixdator://obj/" + bed);
+        var basil = app.FindExact("Instance of Plant", under: "Plant").Rect;
+        app.Click(basil);
+        app.Click(basil);
+        Assert.Equal("Instance of Plant", app.ActiveTitle());
         Assert.Equal("", app.Errors.ToString());
     }
 
@@ -247,6 +257,79 @@ public class ListControlTests
         app.Click(app.Find("Instance of Herb").Rect);
         app.Click(app.FindExact(IXDATOR.Ui.Icons.Bookmark, under: "Instance of Herb").Rect);
         app.Until(() => UiQuery.Find(app.Test.Gui, "Instance of Herb").Any(x => x.Rect.X < 300), "the bookmark");
+        Assert.Equal("", app.Errors.ToString());
+    }
+
+    [Fact]
+    public void ANewFolderInAFoldersTreeIsNamedInPlaceAndSaved()
+    {
+        using var app = new AppHarness();
+        var state = app.FreshWorkspace();
+        var tools = app.SavedFolder("Tools");
+        app.OpenFromPalette("ixdator://obj/" + tools);
+        app.RightClick(app.ChildrenTree().Rect);
+        app.Click("New Folder");
+        app.Type("Seeds");
+        app.Press(Key.Enter);
+        app.SavedFieldEdits(state);
+        var s = state.BaseSession;
+        Assert.Equal("Seeds", s.GetObjFromGuid<Folder>(Assert.Single(s.GetAsoValues(tools, Folder.Fields.Children, s.Arena).ToArray()))!.Value.Name);
+        Assert.Equal("", app.Errors.ToString());
+    }
+
+    [Fact]
+    public void AFileRenamedInAFoldersTreeIsSaved()
+    {
+        using var app = new AppHarness();
+        var state = app.FreshWorkspace();
+        var s = state.BaseSession;
+        var tools = new Folder(s) { Name = "Tools" };
+        var file = new IXDATOR.BaseModel.Entities.File(s) { Name = "notes.txt", Parent = tools };
+        Saver.StartSave(s, state);
+        app.SavedFieldEdits(state);
+        app.OpenFromPalette("ixdator://obj/" + tools.ObjId);
+        app.RightClick(app.FindExact("notes.txt", under: "Children").Rect);
+        app.Click("Rename");
+        app.PressHolding(Key.LeftControl, Key.A);
+        app.Type("todo.txt");
+        app.Press(Key.Enter);
+        app.SavedFieldEdits(state);
+        Assert.Equal("todo.txt", file.Name);
+        Assert.Equal("", app.Errors.ToString());
+    }
+
+    [Fact]
+    public void AFolderRemovedFromItsParentsTreeStaysAnObjectOfItsOwn()
+    {
+        using var app = new AppHarness();
+        var state = app.FreshWorkspace();
+        var tools = app.SavedFolder("Tools");
+        var seeds = app.SavedFolder("Seeds", tools);
+        app.OpenFromPalette("ixdator://obj/" + tools);
+        app.RightClick(app.FindExact("Seeds", under: "Children").Rect);
+        app.Click("Remove");
+        app.PressHolding(Key.LeftControl, Key.S);
+        app.SavedFieldEdits(state);
+        var s = state.BaseSession;
+        Assert.Empty(s.GetAsoValues(tools, Folder.Fields.Children, s.Arena).ToArray());
+        Assert.Equal("Seeds", s.GetObjFromGuid<Folder>(seeds)!.Value.Name);
+        Assert.Equal("", app.Errors.ToString());
+    }
+
+    [Fact]
+    public void ARowDraggedOntoAnotherFolderInTheTreeMovesThere()
+    {
+        using var app = new AppHarness();
+        var state = app.FreshWorkspace();
+        var tools = app.SavedFolder("Tools");
+        var (seeds, herbs) = (app.SavedFolder("Seeds", tools), app.SavedFolder("Herbs", tools));
+        app.OpenFromPalette("ixdator://obj/" + tools);
+        app.DragTab(app.FindExact("Herbs", under: "Children").Rect.Center, app.FindExact("Seeds", under: "Children").Rect.Center);
+        app.PressHolding(Key.LeftControl, Key.S);
+        app.SavedFieldEdits(state);
+        var s = state.BaseSession;
+        Assert.Equal([seeds], s.GetAsoValues(tools, Folder.Fields.Children, s.Arena).ToArray());
+        Assert.Equal(seeds, s.GetSingleAsoValue(herbs, Folder.Fields.Parent));
         Assert.Equal("", app.Errors.ToString());
     }
 }

@@ -50,7 +50,7 @@ public class FilePickTests
         var folder = app.SavedFolder("Seeds");
         app.OpenFromPalette("ixdator://obj/" + folder);
         AppHarness.WillPick("leaf.png");
-        app.Click(app.FindExact("Children").Parent!.Children[^1].Rect);
+        app.RightClick(app.ChildrenTree().Rect);
         app.Click("Upload file");
         app.Find("leaf.png");
         app.PressHolding(Key.LeftControl, Key.S);

@@ -52,16 +52,15 @@ public class ObjectPanelTests
         app.Type("Folder");
         app.Press(Key.Enter);
         app.TypeInto("Name", "Tools");
-        // The list's "…" menu: a new File in a form of its own, saved from a tab.
-        app.Click(app.FindExact("Children").Parent!.Children[^1].Rect);
+        // The list's menu in the form's tree: a new File, named in place.
+        app.RightClick(app.ChildrenTree().Rect);
         app.Click("New File");
-        app.Click("As tab");
+        app.Type("report.txt");
+        app.Press(Key.Enter);
         app.Click("Save");
         app.Find("Save successful");
-        app.Click("Create Folder");
-        app.Click("Save");
-        app.Until(() => UiQuery.Find(app.Test.Gui, "Save successful").Count == 2, "the folder's save");
         var file = state.BaseSession.EnumerateObjs().Single(x => x.TypId == File.TypId).ObjId;
+        Assert.Equal("report.txt", state.BaseSession.GetObjFromGuid<File>(file)!.Value.Name);
         Assert.Equal("Tools", state.BaseSession.GetObjFromGuid<File>(file)!.Value.Parent?.Name);
         Assert.Equal("", app.Errors.ToString());
     }
@@ -82,18 +81,21 @@ public class ObjectPanelTests
     }
 
     [Fact]
-    public void AFileMadeInItsDialogFromAFoldersChildrenTakesTheNameTyped()
+    public void APlantMadeInItsDialogFromABedsListTakesTheLabelTypedAsATab()
     {
         using var app = new AppHarness();
-        app.FreshWorkspace();
-        app.OpenFromPalette("ixdator://obj/" + app.SavedFolder("Tools"));
-        app.Click(app.FindExact("Children").Parent!.Children[^1].Rect);
-        app.Click("New File...");
-        app.Click(app.FindExact("Name", under: "Create File").Parent!.Children[1].Rect);
-        app.Type("report.txt");
-        app.Click(app.FindExact("Save", under: "Create File").Rect);
-        app.Until(() => UiQuery.Find(app.Test.Gui, "Create File").Count == 0, "the dialog to close");
-        app.FindExact("report.txt", under: "Children");
+        var state = app.FreshWorkspace();
+        var (bed, plants) = app.BedWithAListOfPlants(state);
+        app.OpenFromPalette("ixdator://obj/" + bed);
+        app.Click(app.FindExact("Plant").Parent!.Children[^1].Rect);
+        app.Click("New Plant...");
+        app.Click("As tab");
+        app.TypeInto("Label", "Sage");
+        app.Click("Save");
+        var s = state.BaseSession;
+        app.Until(() => s.GetAsoValues(bed, plants.Id, s.Arena).Length == 1 && !s.HasChanges(), "the plant's save");
+        var sage = s.GetAsoValues(bed, plants.Id, s.Arena)[0];
+        Assert.Equal("Sage", s.GetStringFldValue(sage, plants.OtherEntity.GetFieldWithKey("Label").Id));
         Assert.Equal("", app.Errors.ToString());
     }
 
@@ -316,6 +318,22 @@ partial class AppHarness
         Saver.StartSave(s, state);
         SavedFieldEdits(state);
         return plant;
+    }
+
+    /// <summary>A saved bed with a list of plants (and a saved plant Basil): a plant has no primary name, so the list is a grid
+    /// and makes a new plant in a form of its own. Returns the bed and its list.</summary>
+    public (Guid Bed, ReferenceField Plants) BedWithAListOfPlants(IXDATOR.Client.ClientState state)
+    {
+        var plant = SavedPlants(state, ("Basil", 1));
+        var draft = state.ModelDraft;
+        var bed = draft.CreateEntity("Bed");
+        var id = draft.CreateReference(draft.Collection.GetById<EntityDefinition>(bed), draft.Collection.GetById<EntityDefinition>(plant));
+        draft.Save();
+        Until(() => !draft.IsDirty && state.BaseSession.ModelCollection.References.Any(r => r.Data.Id == id), "the model to save");
+        var obj = state.BaseSession.CreateObj(bed);
+        Saver.StartSave(state.BaseSession, state);
+        SavedFieldEdits(state);
+        return (obj, state.BaseSession.ModelCollection.References.First(r => r.Data.Id == id).Source);
     }
 
     /// <summary>In the search tab, focuses the full text search (Ctrl+F), types and searches (Enter).</summary>

@@ -198,9 +198,8 @@ public class SettingsAndOverlayTests
     {
         using var app = new AppHarness();
         app.FreshWorkspace();
-        app.OpenFromPalette("ixdator://obj/" + app.SavedFolder("Seeds"));
-        app.Click(app.FindExact("Children").Parent!.Children[^1].Rect);
-        app.Click("New Folder");
+        app.OpenFromPalette("ixdator://table/" + IXDATOR.BaseModel.Entities.Folder.TypId);
+        app.Click("Create New");
         var title = app.Find("Create Folder").Rect;
         app.DragTab(title.Center, title.Center + new Vector2(100, 50));
         app.Until(() => UiQuery.Find(app.Test.Gui, "Create Folder").LastOrDefault()?.Rect.X is { } x && Math.Abs(x - title.X - 100) <= 1, "the popup 100 px to the right");
