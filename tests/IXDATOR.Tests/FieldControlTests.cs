@@ -201,7 +201,8 @@ public class FieldControlTests
     }
 }
 
-/// <summary>The widget and the reference editors of 001 that draw lists: history, grid and tree (with its pinned commands).</summary>
+/// <summary>The widget and the reference editors of 001 that draw lists: history, grid and tree (with its pinned commands, and
+/// a folder's children: named in place when new, renamed, removed from the list, dragged into another folder).</summary>
 public class ListControlTests
 {
     [Fact]
