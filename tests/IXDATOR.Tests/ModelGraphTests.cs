@@ -1,3 +1,6 @@
+using IXDATOR.BaseModel.Entities;
+using IXDATOR.BaseModel.FieldTypes;
+using IXDATOR.BaseModel.Values;
 using IXDATOR.Client;
 using IXDATOR.Data.Model;
 using Xunit;
@@ -70,6 +73,57 @@ public class ModelGraphTests
         app.Until(() => !state.ModelDraft.IsDirty && state.BaseSession.ModelCollection.References
             .Any(r => r.Source.OwningEntity.Name == "New entity" && r.Target.OwningEntity.Name == "New entity"), "the saved self-reference");
         Assert.Null(state.ModelDraft.Error);
+        Assert.Equal("", app.Errors.ToString());
+    }
+
+    [Fact]
+    public void AChoiceFieldGetsOptionsOnTheModelGraphThatAnObjectPicks()
+    {
+        using var app = new AppHarness();
+        ClientState state = app.FreshWorkspace();
+        app.OpenFromPalette("Model Graph");
+        app.Click("New entity");
+        app.Frames(20);
+        app.Click(app.Find("Add a field of type").Parent!.Children[1].Rect);
+        app.Frames(20);
+        app.Click("Choice");
+        app.Click("Add option");
+        // The new option's name, in the last row of the options above the button.
+        app.Click(app.Find("Add option").Parent!.Parent!.Parent!.Children[^2].Children[^1].Children[1].Rect);
+        app.Type("Herb");
+        app.Click("Save");
+        FieldDefinition Saved() => state.BaseSession.ModelCollection.FieldDefinitions.FirstOrDefault(f => f.Name == "New field")!;
+        app.Until(() => !state.ModelDraft.IsDirty && Saved() != null, "the saved model");
+        var herb = Assert.Single(((EnumField)Saved().FieldTypeInstance).Options);
+        Assert.Equal("Herb", herb.Name);
+
+        var obj = state.BaseSession.CreateObj(Saved().OwningEntity.Id);
+        state.Workspace.Open(state.BaseSession.GetObjFromGuid<RootEntity>(obj)!.Value);
+        app.Find("Edit layout");
+        app.ClickField("New field");
+        app.Click("Herb");
+        app.SavedFieldEdits(state);
+        Assert.Equal(herb.Id, state.BaseSession.GetEnumFldValue(obj, Saved().Id));
+        Assert.Equal("", app.Errors.ToString());
+    }
+
+    [Fact]
+    public void ATextFieldShownAsATextAreaIsChosenOnTheModelGraphAndSaved()
+    {
+        using var app = new AppHarness();
+        ClientState state = app.FreshWorkspace();
+        app.OpenFromPalette("Model Graph");
+        app.Click("New entity");
+        app.Frames(20);
+        app.Click(app.Find("Add a field of type").Parent!.Children[1].Rect);
+        app.Frames(20);
+        app.Click("Text");
+        app.Click(app.FindExact("Control").Parent!.Children[1].Rect);
+        app.Frames(20);
+        app.Click("TextAreaControl");
+        app.Click("Save");
+        app.Until(() => !state.ModelDraft.IsDirty && state.BaseSession.ModelCollection.FieldDefinitions
+            .Any(f => f.Name == "New field" && f.GetDefaultControl().Control.Key == "TextAreaControl"), "the saved control");
         Assert.Equal("", app.Errors.ToString());
     }
 }

@@ -34,6 +34,9 @@ internal class ModelGraphPanel : IPanel
     /// <summary>The entities a parent or a reference target is picked from, refilled each frame.</summary>
     private readonly List<EntityDefinition> _entityOptions = new();
 
+    /// <summary>The controls a field can be drawn with, refilled for each row.</summary>
+    private readonly List<Control> _controlOptions = new();
+
     private Vector2 _pan;
 
     /// <summary>The pan, or the dragged box's position, when the drag began.</summary>
@@ -222,34 +225,52 @@ internal class ModelGraphPanel : IPanel
             return;
         }
 
-        DrawFields(gui, draft, entity);
+        DrawFields(gui, draft, collection, entity);
         DrawReferences(gui, draft, collection, entity);
     }
 
-    private static void DrawFields(Gui gui, ModelDraft draft, EntityDefinition entity)
+    private void DrawFields(Gui gui, ModelDraft draft, ModelCollection collection, EntityDefinition entity)
     {
         gui.DrawFieldLabel("Fields");
         List<FieldType> fieldTypes = draft.FieldTypes();
         foreach (FieldDefinition field in entity.FieldDefinitions)
         {
             bool editable = draft.IsEditable(field.Model);
-            using var _ = gui.Node().FlowX().Width(Size.Expand()).Gap(6).ContentAlignY(0.5f).Enter();
+            using (gui.Node().FlowX().Width(Size.Expand()).Gap(6).ContentAlignY(0.5f).Enter())
+            {
+                var name = gui.TextInput(field.Name, new GuiControls.TextInputOptions { Readonly = !editable, Width = Size.Expand(), MinWidth = 80 });
+                if (name.Changed)
+                    draft.RenameField(field.Id, name.Value);
 
-            var name = gui.TextInput(field.Name, new GuiControls.TextInputOptions { Readonly = !editable, Width = Size.Expand(), MinWidth = 80 });
-            if (name.Changed)
-                draft.RenameField(field.Id, name.Value);
+                var type = gui.DropDown(field.FieldType, CollectionsMarshal.AsSpan(fieldTypes), t => t.Name,
+                    new GuiControls.DropDownOptions { Readonly = !editable, MinWidth = 120 });
+                if (type.Changed && type.Value != null)
+                    draft.SetFieldType(field.Id, type.Value);
 
-            var type = gui.DropDown(field.FieldType, CollectionsMarshal.AsSpan(fieldTypes), t => t.Name,
-                new GuiControls.DropDownOptions { Readonly = !editable, MinWidth = 120 });
-            if (type.Changed && type.Value != null)
-                draft.SetFieldType(field.Id, type.Value);
+                var mandatory = GuiControls.DrawLabeledCheckbox(gui, "Mandatory", field.IsMandatory, !editable);
+                if (mandatory.Changed)
+                    draft.SetFieldMandatory(field.Id, mandatory.Value);
 
-            var mandatory = GuiControls.DrawLabeledCheckbox(gui, "Mandatory", field.IsMandatory, !editable);
-            if (mandatory.Changed)
-                draft.SetFieldMandatory(field.Id, mandatory.Value);
+                var indexed = GuiControls.DrawLabeledCheckbox(gui, "Indexed", field.IsIndexed, !editable);
+                if (indexed.Changed)
+                    draft.SetFieldIndexed(field.Id, indexed.Value);
 
-            if (editable && gui.IconButton(Icons.Trash, "Delete field"))
-                draft.DeleteField(field.Id);
+                if (editable && gui.IconButton(Icons.Trash, "Delete field"))
+                    draft.DeleteField(field.Id);
+            }
+
+            // The field's control among those that draw its type; then the type's options, as its default control
+            // edits them, and the chosen control's own.
+            ControlChoice choice = field.GetDefaultControl();
+            var control = DrawControlChoice(gui, collection, choice.Control, c => c.Supports(field.FieldType), !editable);
+            if (control.Changed && control.Value != null)
+                draft.SetFieldControl(field, control.Value);
+            string? typeData = field.FieldTypeInfo.Data;
+            if (field.FieldType.DefaultControl.ControlInstance.DrawFieldTypeDataOptions(gui, field, ref typeData, !editable))
+                draft.SetFieldTypeData(field.Id, typeData);
+            string? controlData = choice.Data;
+            if (choice.Control.ControlInstance.DrawDataOptions(gui, field, ref controlData, !editable))
+                draft.SetFieldControlData(field, controlData);
         }
 
         // Picking a type adds a field of that type, to be named in its row.
@@ -297,6 +318,16 @@ internal class ModelGraphPanel : IPanel
             if (target.Changed && target.Value != null)
                 draft.CreateReference(entity, target.Value);
         }
+    }
+
+    private IXDATOR.Ui.Controls.Control<Control> DrawControlChoice(Gui gui, ModelCollection collection, Control current, Func<Control, bool> supports, bool readOnly)
+    {
+        _controlOptions.Clear();
+        _controlOptions.AddRange(collection.GetAll<Control>().Where(supports));
+        using var _ = gui.Node().FlowX().Width(Size.Expand()).Gap(6).ContentAlignY(0.5f).Enter();
+        gui.DrawText("Control");
+        return gui.DropDown(current, CollectionsMarshal.AsSpan(_controlOptions), c => c.Key,
+            new GuiControls.DropDownOptions { Readonly = readOnly, MinWidth = 120 });
     }
 
     public string GetIcon() => Icons.Graph;
