@@ -34,7 +34,7 @@ internal class ModelGraphPanel : IPanel
     /// <summary>The entities a parent or a reference target is picked from, refilled each frame.</summary>
     private readonly List<EntityDefinition> _entityOptions = new();
 
-    /// <summary>The controls a field can be drawn with, refilled for each row.</summary>
+    /// <summary>The controls a field or a reference end can be drawn with, refilled for each row.</summary>
     private readonly List<Control> _controlOptions = new();
 
     private Vector2 _pan;
@@ -290,21 +290,31 @@ internal class ModelGraphPanel : IPanel
         foreach (ReferenceField end in entity.ReferenceFields)
         {
             bool editable = draft.IsEditable(end.Model);
-            using var _ = gui.Node().FlowX().Width(Size.Expand()).Gap(6).ContentAlignY(0.5f).Enter();
+            using (gui.Node().FlowX().Width(Size.Expand()).Gap(6).ContentAlignY(0.5f).Enter())
+            {
+                var name = gui.TextInput(end.Name, new GuiControls.TextInputOptions { Readonly = !editable, Width = Size.Expand(), MinWidth = 80 });
+                if (name.Changed)
+                    draft.RenameReferenceField(end.Reference.Id, end.IsSource, name.Value);
 
-            var name = gui.TextInput(end.Name, new GuiControls.TextInputOptions { Readonly = !editable, Width = Size.Expand(), MinWidth = 80 });
-            if (name.Changed)
-                draft.RenameReferenceField(end.Reference.Id, end.IsSource, name.Value);
+                gui.DrawText("\u2192 " + end.OtherEntity.Name);
 
-            gui.DrawText("\u2192 " + end.OtherEntity.Name);
+                var refType = gui.ValueDropDown(end.RefType, RefTypes, r => r.ToString(),
+                    new GuiControls.DropDownOptions { Readonly = !editable, MinWidth = 120 });
+                if (refType.Changed)
+                    draft.SetReferenceType(end.Reference.Id, end.IsSource, refType.Value);
 
-            var refType = gui.ValueDropDown(end.RefType, RefTypes, r => r.ToString(),
-                new GuiControls.DropDownOptions { Readonly = !editable, MinWidth = 120 });
-            if (refType.Changed)
-                draft.SetReferenceType(end.Reference.Id, end.IsSource, refType.Value);
+                if (editable && gui.IconButton(Icons.Trash, "Delete reference"))
+                    draft.DeleteReference(end.Reference.Id);
+            }
 
-            if (editable && gui.IconButton(Icons.Trash, "Delete reference"))
-                draft.DeleteReference(end.Reference.Id);
+            // The end's control among those that draw its kind of reference, and the control's own options.
+            ControlChoice choice = end.GetDefaultControl();
+            var control = DrawControlChoice(gui, collection, choice.Control, c => c.Supports(end.RefType), !editable);
+            if (control.Changed && control.Value != null)
+                draft.SetReferenceControl(end, control.Value);
+            string? controlData = choice.Data;
+            if (choice.Control.ControlInstance.DrawDataOptions(gui, end, ref controlData, !editable))
+                draft.SetReferenceControlData(end, controlData);
         }
 
         // Picking an entity adds a reference from this entity to it.
