@@ -192,6 +192,38 @@ public class FieldControlTests
     }
 }
 
+/// <summary>Edit-layout mode: a block's control.</summary>
+public class LayoutControlTests
+{
+    [Fact]
+    public void AListReferenceShownByTheChipIsChosenInEditLayoutModeAndLinksAnObject()
+    {
+        using var app = new AppHarness();
+        var state = app.FreshWorkspace();
+        var draft = state.ModelDraft;
+        var (bedType, herbType) = (draft.CreateEntity("Bed"), draft.CreateEntity("Herb"));
+        var reference = draft.CreateReference(draft.Collection.GetById<EntityDefinition>(bedType), draft.Collection.GetById<EntityDefinition>(herbType));
+        draft.Save();
+        app.Until(() => !draft.IsDirty && state.BaseSession.ModelCollection.References.Any(r => r.Data.Id == reference), "the model to save");
+        var s = state.BaseSession;
+        var (bed, basil, thyme) = (s.CreateObj(bedType), s.CreateObj(herbType), s.CreateObj(herbType));
+        Saver.StartSave(s, state);
+        app.SavedFieldEdits(state);
+
+        state.Workspace.Open(s.GetObjFromGuid<RootEntity>(bed)!.Value);
+        app.Click("Edit layout");
+        app.Click(app.FindExact("GridAso").Rect);
+        app.Frames(20);
+        app.Click("ChipAso");
+        app.Click("Save Layout");
+        app.Click(app.FindExact("Herb").Parent!.Children[1].Children[^1].Rect); // the chips' add button
+        app.PickInPalette("Herb");
+        app.SavedFieldEdits(state);
+        Assert.Contains(Assert.Single(s.GetAsoValues(bed, s.ModelCollection.References.First(r => r.Data.Id == reference).Source.Id, s.Arena).ToArray()), new[] { basil, thyme });
+        Assert.Equal("", app.Errors.ToString());
+    }
+}
+
 /// <summary>The widget and the reference editors of 001 that draw lists: history, grid and tree (with its pinned commands).</summary>
 public class ListControlTests
 {

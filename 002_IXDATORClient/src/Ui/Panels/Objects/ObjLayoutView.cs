@@ -158,6 +158,7 @@ internal class ObjLayoutView {
             using (gui.Node().Width(Size.Expand()).Height(20).FlowX().ContentAlignY(0.5f).Gap(6).Enter()) {
                 DragHandle(gui, block.Id, area, cell);
                 if (gui.IconButton(Icons.Trash, new Tooltip("Remove field"), size: 18)) _editing.RemoveLayoutBlock(block.Id);
+                if (field != null) DrawControlChoice(gui, block, field, control);
             }
         }
         if (!control.DrawsOwnLabel && field != null) {
@@ -181,6 +182,17 @@ internal class ObjLayoutView {
         var result = control.ControlInstance.DrawControl(gui, _dbSession, _rootEntity.ObjId, context);
         if (_editing != null) ResizeHandle(gui, block.Id, area, cell);
         return result is ControlResult.Saved or ControlResult.Changed or ControlResult.Dirty;
+    }
+
+    // The block's control among those that draw its field, its data left behind with the old control; and whether it grows.
+    private void DrawControlChoice(Gui gui, LayoutBlock block, IField field, Control control) {
+        var options = _dbSession.ModelCollection.GetAll<Control>()
+            .Where(x => field is FieldDefinition f ? x.Supports(f.FieldType) : x.Supports(((ReferenceField)field).RefType)).ToArray();
+        var picked = gui.DropDown(control, options, x => x.Key, new GuiControls.DropDownOptions { MinWidth = 120 });
+        if (picked.Changed && picked.Value != null && picked.Value != control)
+            _editing!.ReplaceControl(block.Id, block.LayoutControl with { ControlId = picked.Value.Id, ControlData = null }, picked.Value.Growable);
+        var grows = GuiControls.DrawLabeledCheckbox(gui, "Grows", block.CanGrow);
+        if (grows.Changed) _editing!.SetCanGrow(block.Id, grows.Value);
     }
 
     // Dragging the handle moves the block or group; the others make way as the plan says,
