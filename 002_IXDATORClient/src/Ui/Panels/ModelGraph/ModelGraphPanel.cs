@@ -217,6 +217,24 @@ internal class ModelGraphPanel : IPanel
         if (parent.Changed)
             draft.SetEntityParent(entity.Id, parent.Value);
 
+        var icon = gui.DrawLabeledValueDropDown("Icon", Icons.FindByName(entity.IconName), Icons.All.AsSpan(), i => i.Name,
+            new GuiControls.DropDownOptions { AllowNone = true, Readonly = !editable }, i => i.Glyph);
+        if (icon.Changed)
+            draft.SetEntityIcon(entity.Id, icon.Value?.Name);
+
+        // The fields that name, identify and give the status of the entity's objects, among its own and inherited ones.
+        ReadOnlySpan<FieldDefinition> fields = entity.GetAllFieldDefinitions().AsSpan();
+        var options = new GuiControls.DropDownOptions { AllowNone = true, Readonly = !editable };
+        var displayName = gui.DrawLabeledDropDown("Display name field", entity.DisplayNameField, fields, f => f.Name, options);
+        if (displayName.Changed)
+            draft.SetEntityDisplayNameField(entity.Id, displayName.Value);
+        var identity = gui.DrawLabeledDropDown("Identity field", entity.IdentityField, fields, f => f.Name, options);
+        if (identity.Changed)
+            draft.SetEntityIdentityField(entity.Id, identity.Value);
+        var status = gui.DrawLabeledDropDown("Status field", entity.StatusField, fields, f => f.Name, options);
+        if (status.Changed)
+            draft.SetEntityStatusField(entity.Id, status.Value);
+
         if (editable && GuiControls.Button(gui, "Delete entity", icon: Icons.Trash))
         {
             _deleteError = draft.DeleteEntity(entity.Id);
