@@ -24,7 +24,7 @@ internal class BookmarkCommand : IContextCommand<RootEntity>
 	{
 		var entity = entities[0];
 		var bookmark = new Bookmark(_clientState.ConfigSession);
-		bookmark.Icon = entity.GetEntityDefinition().IconName ?? Icons.Default;
+		bookmark.Icon = entity.GetEntityDefinition().Icon ?? Icons.Default;
 		bookmark.Name = entity.DisplayName ;
 		bookmark.User = BaseModel.CurrentUser.GetCurrentUser(_clientState.ConfigSession);
 		bookmark.Uri = ObjectDetailPanel.ConstructUri(entity);

@@ -17,7 +17,7 @@ internal class CreateObjectCommands : IListCommandProvider
                 yield return new ContextMenuEntry
                 {
                     Title = "New " + created.Name,
-                    Icon = created.IconName ?? Icons.Plus,
+                    Icon = created.Icon ?? Icons.Plus,
                     Execute = () => CreateInline(owner, field, created, nameField, context),
                     Group = Group.NewGroup,
                 };
@@ -27,7 +27,7 @@ internal class CreateObjectCommands : IListCommandProvider
                 yield return new ContextMenuEntry
                 {
                     Title = "New " + created.Name + "...",
-                    Icon = created.IconName ?? Icons.Plus,
+                    Icon = created.Icon ?? Icons.Plus,
                     Execute = () => CreateWithDialog(owner, field, created, context),
                     Group = Group.NewGroup
                 };

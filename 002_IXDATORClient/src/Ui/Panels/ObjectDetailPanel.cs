@@ -34,7 +34,7 @@ internal class ObjectDetailPanel : IPanel
     public string GetIcon()
     {
         var (state, obj) = _clientState.ClientObjStore.GetObjByGuid(ObjId);
-        return state == State.Found ? obj.GetEntityDefinition().IconName : Icons.Default;
+        return state == State.Found ? obj.GetEntityDefinition().Icon : Icons.Default;
     }
 
     public string GetTitle()

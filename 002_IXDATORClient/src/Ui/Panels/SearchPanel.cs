@@ -200,7 +200,7 @@ internal class SearchPanel : IPanel
             if (GuiControls.DropDownPopUp(gui, popup, node, clientState.BaseSession.ModelCollection.EntityDefinitions.AsSpan(),
                     ref input,
                     ref hasChanged, e => e.Id == RootEntity.TypId ? "All" : e.Name,
-                    toIcon: e => e.IconName ?? Icons.Default).OptionChanged)
+                    toIcon: e => e.Icon ?? Icons.Default).OptionChanged)
             {
                 if (input.Id != selectedTypeId)
                 {

@@ -12,7 +12,7 @@ internal partial class ObjDetailLayout {
         using (gui.Node().Width(32).Height(32).ContentAlign(0.5f).Enter()) {
             gui.DrawSdBackgroundRect(6).SolidColor(Colors.Gray13);
             gui.SetTextColor(Colors.Gray4);
-            Icons.DrawIcon(gui, _rootEntity.GetEntityDefinition().IconName ?? Icons.Default, 16);
+            Icons.DrawIcon(gui, _rootEntity.GetEntityDefinition().Icon ?? Icons.Default, 16);
         }
         using (gui.Node().Width(Size.Expand()).Enter()) {
             gui.SetTextSize(18); gui.SetTextFont(Fonts.FontSemiBold);
