@@ -34,6 +34,9 @@ internal class ModelGraphPanel : IPanel
     /// <summary>The entities a parent or a reference target is picked from, refilled each frame.</summary>
     private readonly List<EntityDefinition> _entityOptions = new();
 
+    /// <summary>The controls a field or a reference end can be drawn with, refilled for each row.</summary>
+    private readonly List<Control> _controlOptions = new();
+
     private Vector2 _pan;
 
     /// <summary>The pan, or the dragged box's position, when the drag began.</summary>
@@ -214,6 +217,24 @@ internal class ModelGraphPanel : IPanel
         if (parent.Changed)
             draft.SetEntityParent(entity.Id, parent.Value);
 
+        var icon = gui.DrawLabeledValueDropDown("Icon", Icons.FindByName(entity.IconName), Icons.All.AsSpan(), i => i.Name,
+            new GuiControls.DropDownOptions { AllowNone = true, Readonly = !editable }, i => i.Glyph);
+        if (icon.Changed)
+            draft.SetEntityIcon(entity.Id, icon.Value?.Name);
+
+        // The fields that name, identify and give the status of the entity's objects, among its own and inherited ones.
+        ReadOnlySpan<FieldDefinition> fields = entity.GetAllFieldDefinitions().AsSpan();
+        var options = new GuiControls.DropDownOptions { AllowNone = true, Readonly = !editable };
+        var displayName = gui.DrawLabeledDropDown("Display name field", entity.DisplayNameField, fields, f => f.Name, options);
+        if (displayName.Changed)
+            draft.SetEntityDisplayNameField(entity.Id, displayName.Value);
+        var identity = gui.DrawLabeledDropDown("Identity field", entity.IdentityField, fields, f => f.Name, options);
+        if (identity.Changed)
+            draft.SetEntityIdentityField(entity.Id, identity.Value);
+        var status = gui.DrawLabeledDropDown("Status field", entity.StatusField, fields, f => f.Name, options);
+        if (status.Changed)
+            draft.SetEntityStatusField(entity.Id, status.Value);
+
         if (editable && GuiControls.Button(gui, "Delete entity", icon: Icons.Trash))
         {
             _deleteError = draft.DeleteEntity(entity.Id);
@@ -222,34 +243,52 @@ internal class ModelGraphPanel : IPanel
             return;
         }
 
-        DrawFields(gui, draft, entity);
+        DrawFields(gui, draft, collection, entity);
         DrawReferences(gui, draft, collection, entity);
     }
 
-    private static void DrawFields(Gui gui, ModelDraft draft, EntityDefinition entity)
+    private void DrawFields(Gui gui, ModelDraft draft, ModelCollection collection, EntityDefinition entity)
     {
         gui.DrawFieldLabel("Fields");
         List<FieldType> fieldTypes = draft.FieldTypes();
         foreach (FieldDefinition field in entity.FieldDefinitions)
         {
             bool editable = draft.IsEditable(field.Model);
-            using var _ = gui.Node().FlowX().Width(Size.Expand()).Gap(6).ContentAlignY(0.5f).Enter();
+            using (gui.Node().FlowX().Width(Size.Expand()).Gap(6).ContentAlignY(0.5f).Enter())
+            {
+                var name = gui.TextInput(field.Name, new GuiControls.TextInputOptions { Readonly = !editable, Width = Size.Expand(), MinWidth = 80 });
+                if (name.Changed)
+                    draft.RenameField(field.Id, name.Value);
 
-            var name = gui.TextInput(field.Name, new GuiControls.TextInputOptions { Readonly = !editable, Width = Size.Expand(), MinWidth = 80 });
-            if (name.Changed)
-                draft.RenameField(field.Id, name.Value);
+                var type = gui.DropDown(field.FieldType, CollectionsMarshal.AsSpan(fieldTypes), t => t.Name,
+                    new GuiControls.DropDownOptions { Readonly = !editable, MinWidth = 120 });
+                if (type.Changed && type.Value != null)
+                    draft.SetFieldType(field.Id, type.Value);
 
-            var type = gui.DropDown(field.FieldType, CollectionsMarshal.AsSpan(fieldTypes), t => t.Name,
-                new GuiControls.DropDownOptions { Readonly = !editable, MinWidth = 120 });
-            if (type.Changed && type.Value != null)
-                draft.SetFieldType(field.Id, type.Value);
+                var mandatory = GuiControls.DrawLabeledCheckbox(gui, "Mandatory", field.IsMandatory, !editable);
+                if (mandatory.Changed)
+                    draft.SetFieldMandatory(field.Id, mandatory.Value);
 
-            var mandatory = GuiControls.DrawLabeledCheckbox(gui, "Mandatory", field.IsMandatory, !editable);
-            if (mandatory.Changed)
-                draft.SetFieldMandatory(field.Id, mandatory.Value);
+                var indexed = GuiControls.DrawLabeledCheckbox(gui, "Indexed", field.IsIndexed, !editable);
+                if (indexed.Changed)
+                    draft.SetFieldIndexed(field.Id, indexed.Value);
 
-            if (editable && gui.IconButton(Icons.Trash, "Delete field"))
-                draft.DeleteField(field.Id);
+                if (editable && gui.IconButton(Icons.Trash, "Delete field"))
+                    draft.DeleteField(field.Id);
+            }
+
+            // The field's control among those that draw its type; then the type's options, as its default control
+            // edits them, and the chosen control's own.
+            ControlChoice choice = field.GetDefaultControl();
+            var control = DrawControlChoice(gui, collection, choice.Control, c => c.Supports(field.FieldType), !editable);
+            if (control.Changed && control.Value != null)
+                draft.SetFieldControl(field, control.Value);
+            string? typeData = field.FieldTypeInfo.Data;
+            if (field.FieldType.DefaultControl.ControlInstance.DrawFieldTypeDataOptions(gui, field, ref typeData, !editable))
+                draft.SetFieldTypeData(field.Id, typeData);
+            string? controlData = choice.Data;
+            if (choice.Control.ControlInstance.DrawDataOptions(gui, field, ref controlData, !editable))
+                draft.SetFieldControlData(field, controlData);
         }
 
         // Picking a type adds a field of that type, to be named in its row.
@@ -269,21 +308,31 @@ internal class ModelGraphPanel : IPanel
         foreach (ReferenceField end in entity.ReferenceFields)
         {
             bool editable = draft.IsEditable(end.Model);
-            using var _ = gui.Node().FlowX().Width(Size.Expand()).Gap(6).ContentAlignY(0.5f).Enter();
+            using (gui.Node().FlowX().Width(Size.Expand()).Gap(6).ContentAlignY(0.5f).Enter())
+            {
+                var name = gui.TextInput(end.Name, new GuiControls.TextInputOptions { Readonly = !editable, Width = Size.Expand(), MinWidth = 80 });
+                if (name.Changed)
+                    draft.RenameReferenceField(end.Reference.Id, end.IsSource, name.Value);
 
-            var name = gui.TextInput(end.Name, new GuiControls.TextInputOptions { Readonly = !editable, Width = Size.Expand(), MinWidth = 80 });
-            if (name.Changed)
-                draft.RenameReferenceField(end.Reference.Id, end.IsSource, name.Value);
+                gui.DrawText("\u2192 " + end.OtherEntity.Name);
 
-            gui.DrawText("\u2192 " + end.OtherEntity.Name);
+                var refType = gui.ValueDropDown(end.RefType, RefTypes, r => r.ToString(),
+                    new GuiControls.DropDownOptions { Readonly = !editable, MinWidth = 120 });
+                if (refType.Changed)
+                    draft.SetReferenceType(end.Reference.Id, end.IsSource, refType.Value);
 
-            var refType = gui.ValueDropDown(end.RefType, RefTypes, r => r.ToString(),
-                new GuiControls.DropDownOptions { Readonly = !editable, MinWidth = 120 });
-            if (refType.Changed)
-                draft.SetReferenceType(end.Reference.Id, end.IsSource, refType.Value);
+                if (editable && gui.IconButton(Icons.Trash, "Delete reference"))
+                    draft.DeleteReference(end.Reference.Id);
+            }
 
-            if (editable && gui.IconButton(Icons.Trash, "Delete reference"))
-                draft.DeleteReference(end.Reference.Id);
+            // The end's control among those that draw its kind of reference, and the control's own options.
+            ControlChoice choice = end.GetDefaultControl();
+            var control = DrawControlChoice(gui, collection, choice.Control, c => c.Supports(end.RefType), !editable);
+            if (control.Changed && control.Value != null)
+                draft.SetReferenceControl(end, control.Value);
+            string? controlData = choice.Data;
+            if (choice.Control.ControlInstance.DrawDataOptions(gui, end, ref controlData, !editable))
+                draft.SetReferenceControlData(end, controlData);
         }
 
         // Picking an entity adds a reference from this entity to it.
@@ -297,6 +346,16 @@ internal class ModelGraphPanel : IPanel
             if (target.Changed && target.Value != null)
                 draft.CreateReference(entity, target.Value);
         }
+    }
+
+    private IXDATOR.Ui.Controls.Control<Control> DrawControlChoice(Gui gui, ModelCollection collection, Control current, Func<Control, bool> supports, bool readOnly)
+    {
+        _controlOptions.Clear();
+        _controlOptions.AddRange(collection.GetAll<Control>().Where(supports));
+        using var _ = gui.Node().FlowX().Width(Size.Expand()).Gap(6).ContentAlignY(0.5f).Enter();
+        gui.DrawText("Control");
+        return gui.DropDown(current, CollectionsMarshal.AsSpan(_controlOptions), c => c.Key,
+            new GuiControls.DropDownOptions { Readonly = readOnly, MinWidth = 120 });
     }
 
     public string GetIcon() => Icons.Graph;
