@@ -101,7 +101,15 @@ public class ObjectLayoutViewTests
         app.Frames(20); // the new tab grows open
         Assert.True(app.FindExact("Main part").Rect.Top > 800);
         state.Notifications.Clear();
-        app.Click(app.ScrollLayoutToEnd("Main part"));
+        var input = app.ScrollLayoutToEnd("Main part");
+        var scrolled = app.FindExact("Main part").Parent!.Children[1].Rect.Y - input.Y;
+        // A menu opened in the scrolled layout opens at the pointer: the list of parts' "...".
+        var dots = app.FindExact("Parts").Parent!.Children[^1].Rect;
+        dots.Y -= scrolled;
+        app.Click(dots);
+        Assert.InRange(app.Find("New Part...").Rect.Y - dots.Center.Y, 0, 40);
+        app.Press(Key.Escape);
+        app.Click(input);
         app.Find("Pick Part");
         app.Click("Instance of Part");
         app.SavedFieldEdits(state);

@@ -34,7 +34,8 @@ internal sealed class ContextMenu(ManagedGui managedGui)
     {
         _shouldOpen = true;
         _entries = entries;
-        _position = gui.Input.MousePosition;
+        // The window's point: the menu is drawn outside the transform (a scroll view's, a popup's) it is opened in.
+        _position = gui.InputSystem.UntransformedMousePosition;
     }
 
     public void Draw(Gui gui)
