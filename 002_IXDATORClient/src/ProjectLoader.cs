@@ -103,6 +103,8 @@ internal static class ProjectLoader
 		foreach (var typId in ConfigTypes)
 			clientState.Session.Environment.MarkSubscribed(typId);
 
+		// The configuration the response carried is read now (the shortcuts), not from the next frame on.
+		clientState.ConfigSession.UpdateFromBase();
 		if (clientState.LoadCount++ == 0)
 			MainChrome.Initialize(clientState);
 		clientState.IsLoaded = true;

@@ -81,13 +81,15 @@ public class SharedProjectTests
     }
 
     [Fact]
-    public void ObjectsAndBookmarksSavedByAnotherClientAreFoundAndNamedInANewlyOpenedOne()
+    public void ObjectsBookmarksAndShortcutsSavedByAnotherClientAreFoundAndUsedInANewlyOpenedOne()
     {
         using var app = new AppHarness();
         System.IO.File.Delete("uiState.json"); // no tabs of an earlier start
         var other = app.OtherClientInProject("Garden");
         var folder = new Folder(other.BaseSession) { Name = "Ulysses" };
-        _ = new Bookmark(other.BaseSession) { Name = "Voyage", Uri = "ixdator://obj/" + folder.ObjId, User = IXDATOR.BaseModel.CurrentUser.GetCurrentUser(other.BaseSession) };
+        var user = IXDATOR.BaseModel.CurrentUser.GetCurrentUser(other.BaseSession);
+        _ = new Bookmark(other.BaseSession) { Name = "Voyage", Uri = "ixdator://obj/" + folder.ObjId, User = user };
+        _ = new Setting(other.BaseSession) { Key = "Shortcuts", JsonData = "{\"General.CloseActiveTab\":[\"Ctrl+E\"]}", User = user };
         Saver.StartSave(other.BaseSession, other);
         app.Until(() => !other.BaseSession.HasChanges(), "the other client's save");
         app.SignIn("anna", "anna-pw");
@@ -102,8 +104,8 @@ public class SharedProjectTests
         app.FindExact("Ulysses");
         app.Press(Key.Enter);
         app.Until(() => app.ActiveTitle() == "Ulysses", "the found folder");
-        // The bookmark carries its name and opens its folder.
-        app.PressHolding(Key.LeftControl, Key.W);
+        // The shortcut recorded earlier closes the tab; the bookmark carries its name and opens its folder.
+        app.PressHolding(Key.LeftControl, Key.E);
         app.Until(() => app.ActiveTitle() != "Ulysses", "the folder's tab to close");
         app.Click(app.FindExact("Voyage").Rect);
         app.Until(() => app.ActiveTitle() == "Ulysses", "the bookmarked folder");
