@@ -33,6 +33,11 @@ public class ObjectPanelTests
 
         app.SearchObjects("2");
         app.Find("0 results");
+        // The selected result went with the results: Ctrl+Enter opens nothing.
+        var tabs = app.TabTitles().Length;
+        app.PressHolding(Key.LeftControl, Key.Enter);
+        app.Frames(5);
+        Assert.Equal(tabs, app.TabTitles().Length);
 
         app.Click(app.FindExact("Tools").Rect);
         app.TypeInto("Name", "2");

@@ -195,7 +195,12 @@ partial class AppHarness
     {
         Frames(3);
         panel ??= App.Project!.Workspace.Focused;
-        return panel.CaptureState().OpenTabsInOrder.Select(uri => IXDATOR.Client.Ui.Panels.PanelUri.PanelFromUri(uri, App.Project)!.GetTitle()).ToArray();
+        // A panel made from its URI only for its title is disposed (a create form's session is left open otherwise).
+        return panel.CaptureState().OpenTabsInOrder.Select(uri =>
+        {
+            var made = IXDATOR.Client.Ui.Panels.PanelUri.PanelFromUri(uri, App.Project)!;
+            using (made as IDisposable) return made.GetTitle();
+        }).ToArray();
     }
 
     /// <summary>The focused tab panel's split buttons, at the right end of its tab bar (0: side by side, 1: stacked).</summary>

@@ -29,6 +29,7 @@ internal sealed class ObjectList
     public void Draw(Gui gui, DbSession session, EntityDefinition entity, ReadOnlySpan<Guid> objIds, int navDelta = 0)
     {
         Guid[] rows = Sorted(session, objIds);
+        Selected.IntersectWith(rows); // a row no longer listed is no longer selected
         if (navDelta != 0 && rows.Length > 0)
         {
             int current = Selected.Count == 1 ? Array.IndexOf(rows, Selected.First()) : -1;
