@@ -14,16 +14,9 @@ public class ModelGraphTests
     {
         using var app = new AppHarness();
         ClientState state = app.FreshWorkspace();
-        app.OpenFromPalette("Model Graph");
-        app.Click("New entity");
         Model Active() => state.ModelDraft.Collection.GetModel(state.ActiveModelKey!);
         EntityDefinition Added() => Active().TypeDefinitions.Single(e => e.Name == "New entity");
-
-        // The new entity is picked, and its editor slides open beside the graph; a drop-down's list grows open.
-        app.Frames(20);
-        app.Click(app.Find("Add a field of type").Parent!.Children[1].Rect);
-        app.Frames(20);
-        app.Click("Integer");
+        app.NewEntityWithAFieldOnTheModelGraph("Integer");
         Assert.Contains(Added().FieldDefinitions, f => f.Name == "New field" && f.FieldType.Key == "Integer");
 
         app.Click("Undo");
@@ -81,12 +74,7 @@ public class ModelGraphTests
     {
         using var app = new AppHarness();
         ClientState state = app.FreshWorkspace();
-        app.OpenFromPalette("Model Graph");
-        app.Click("New entity");
-        app.Frames(20);
-        app.Click(app.Find("Add a field of type").Parent!.Children[1].Rect);
-        app.Frames(20);
-        app.Click("Choice");
+        app.NewEntityWithAFieldOnTheModelGraph("Choice");
         app.Click("Add option");
         // The new option's name, in the last row of the options above the button.
         app.Click(app.Find("Add option").Parent!.Parent!.Parent!.Children[^2].Children[^1].Children[1].Rect);
@@ -112,12 +100,7 @@ public class ModelGraphTests
     {
         using var app = new AppHarness();
         ClientState state = app.FreshWorkspace();
-        app.OpenFromPalette("Model Graph");
-        app.Click("New entity");
-        app.Frames(20);
-        app.Click(app.Find("Add a field of type").Parent!.Children[1].Rect);
-        app.Frames(20);
-        app.Click("Text");
+        app.NewEntityWithAFieldOnTheModelGraph("Text");
         app.Click(app.FindExact("Control").Parent!.Children[1].Rect);
         app.Frames(20);
         app.Click("TextAreaControl");
@@ -125,5 +108,20 @@ public class ModelGraphTests
         app.Until(() => !state.ModelDraft.IsDirty && state.BaseSession.ModelCollection.FieldDefinitions
             .Any(f => f.Name == "New field" && f.GetDefaultControl().Control.Key == "TextAreaControl"), "the saved control");
         Assert.Equal("", app.Errors.ToString());
+    }
+}
+
+partial class AppHarness
+{
+    /// <summary>Opens the Model Graph and adds an entity and a field of <paramref name="type"/> to it.</summary>
+    public void NewEntityWithAFieldOnTheModelGraph(string type)
+    {
+        OpenFromPalette("Model Graph");
+        Click("New entity");
+        // The new entity is picked, and its editor slides open beside the graph; a drop-down's list grows open.
+        Frames(20);
+        Click(Find("Add a field of type").Parent!.Children[1].Rect);
+        Frames(20);
+        Click(type);
     }
 }
