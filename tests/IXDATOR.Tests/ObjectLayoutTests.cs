@@ -1,3 +1,4 @@
+using IXDATOR.Client.Diagnostics;
 using System.Numerics;
 using System.Text.Json;
 using IXDATOR.BaseModel.Values;
@@ -127,7 +128,7 @@ public class ObjectLayoutViewTests
         app.Click("Edit layout");
         // Each labelled block's place: in edit mode its handle row comes first, then its label.
         Dictionary<string, Vector2> Places() => app.FindExact("Count").Parent!.Parent!.Children
-            .Where(x => x.Children.Count > 1 && x.Children[1].Text is { Length: > 0 }).ToDictionary(x => x.Children[1].Text!, x => x.Rect.TopLeft);
+            .Where(x => x.Children.Any(c => c.Text is { Length: > 0 })).ToDictionary(x => x.Children.First(c => c.Text is { Length: > 0 }).Text!, x => x.Rect.TopLeft);
         var before = Places();
         // The list of parts takes what its handle row leaves of its block, clear of the main part's block below.
         var parts = app.FindExact("Parts").Parent!.Parent!;
@@ -135,11 +136,91 @@ public class ObjectLayoutViewTests
         // Count, three rows down onto Maker, which takes the place Count left.
         var handle = app.FindExact("Count").Parent!.Children[0].Children[0].Rect.Center;
         app.DragTab(handle, handle + before["Maker"] - before["Count"]);
+        // The drop is taken: the add buttons, shown while no move is planned, are back.
+        app.FindExact("Group");
+        // Saved, the layout keeps it in a newly opened tab of the object.
+        app.Click("Save Layout");
+        app.Until(() => !state.ConfigSession.HasChanges(), "the saved layout");
+        app.PressHolding(Key.LeftControl, Key.W);
+        app.OpenFromPalette("ixdator://obj/" + machine);
+        app.Frames(20);
+        Assert.Empty(UiQuery.Find(app.Test.Gui, "Save Layout"));
         var after = Places();
         Assert.Equal(before["Maker"], after["Count"]);
         Assert.Equal(before["Count"], after["Maker"]);
         var others = before.Keys.Except(["Count", "Maker"]).ToList();
         Assert.Equal(others.Select(x => (x, before[x])), others.Select(x => (x, after[x])));
+        Assert.Equal("", app.Errors.ToString());
+    }
+
+    [Fact]
+    public void AListTallerThanItsGrowingBlockPushesTheBlocksBelowDownAndANotGrowingBlockKeepsItsRows()
+    {
+        using var app = new AppHarness();
+        var state = app.FreshWorkspace();
+        var (machineType, partType) = app.Machine(state);
+        var s = state.BaseSession;
+        var machine = s.CreateObj(machineType);
+        var parts = (ReferenceField)s.ModelCollection.GetById<EntityDefinition>(machineType).GetAllFields().Single(x => x.Name == "Parts");
+        for (var i = 0; i < 6; i++) s.LinkAso(machine, parts.Id, s.CreateObj(partType), parts.OtherId);
+        Saver.StartSave(s, state);
+        app.SavedFieldEdits(state);
+        app.OpenFromPalette("ixdator://obj/" + machine);
+        app.Frames(20);
+        // Six parts make the list taller than its four rows: the main part's block lies below it, within the scrolled rows.
+        var grid = app.FindExact("Parts").Parent!.Parent!;
+        var main = app.FindExact("Main part").Parent!;
+        Assert.True(grid.Rect.Bottom > grid.Rect.Top + 4 * 36 + 3 * 8);
+        Assert.InRange(main.Rect.Top, grid.Rect.Bottom, grid.Rect.Bottom + 8);
+        Assert.InRange(UiQuery.Find(app.Test.Gui, "Instance of Part").Last().Rect.Bottom, 0, main.Parent!.Rect.Bottom);
+
+        // Not marked Grows, the list's block keeps its rows, and the main part's block its place below them.
+        app.Click("Edit layout");
+        var input = app.ScrollLayoutToEnd("Main part");
+        var grows = app.FindExact("Parts").Parent!.Parent!.Parent!.Children[0].Descendants().First(x => x.Text == "Grows").Parent!.Children[0].Rect;
+        grows.Y -= app.FindExact("Main part").Parent!.Children[1].Rect.Y - input.Y;
+        app.Click(grows);
+        app.Click("Save Layout");
+        app.Frames(5);
+        grid = app.FindExact("Parts").Parent!.Parent!;
+        Assert.Equal(grid.Parent!.Rect.Top + 4 * 36 + 4 * 8, app.FindExact("Main part").Parent!.Rect.Top);
+        Assert.Equal("", app.Errors.ToString());
+    }
+
+    [Fact]
+    public void ACreatePopupsSaveButtonLiesBelowItsLastField()
+    {
+        using var app = new AppHarness();
+        var state = app.FreshWorkspace();
+        var machine = state.BaseSession.CreateObj(app.Machine(state).Machine);
+        app.OpenFromPalette("ixdator://obj/" + machine);
+        app.Frames(20);
+        var input = app.ScrollLayoutToEnd("Main part");
+        var dots = app.FindExact("Parts").Parent!.Children[^1].Rect;
+        dots.Y -= app.FindExact("Main part").Parent!.Children[1].Rect.Y - input.Y;
+        app.Click(dots);
+        app.Click("New Part...");
+        var save = app.FindExact("Save", under: "Create Part").Parent!.Rect;
+        var lastField = UiQuery.Snapshot(app.Test.Gui).Descendants().Last(x => x.Text == "Machine").Parent!.Children[1].Rect;
+        Assert.True(lastField.Bottom <= save.Top, lastField + " " + save);
+        Assert.Equal("", app.Errors.ToString());
+    }
+
+    [Fact]
+    public void ACreatePopupTallerThanTheWindowKeepsItsSaveButtonInTheWindow()
+    {
+        using var app = new AppHarness();
+        var state = app.FreshWorkspace();
+        var (machineType, partType) = app.Machine(state);
+        var draft = state.ModelDraft;
+        draft.RenameReferenceField(draft.CreateReference(draft.Collection.GetById<EntityDefinition>(partType), draft.Collection.GetById<EntityDefinition>(machineType)), true, "Machines");
+        draft.Save();
+        app.Until(() => !draft.IsDirty && state.BaseSession.ModelCollection.GetById<EntityDefinition>(partType).GetAllFields().Any(x => x.Name == "Machines"), "the model to save");
+        var part = state.BaseSession.CreateObj(partType);
+        app.OpenFromPalette("ixdator://obj/" + part);
+        app.Click(app.FindExact("Machines").Parent!.Children[^1].Rect);
+        app.Click("New Machine...");
+        Assert.InRange(app.FindExact("Save", under: "Create Machine").Rect.Bottom, 0, 800);
         Assert.Equal("", app.Errors.ToString());
     }
 }

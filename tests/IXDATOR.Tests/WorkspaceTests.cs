@@ -235,6 +235,7 @@ partial class AppHarness
             _relay.Enqueue(InputEvent.CreateSetCursorPosition(Vector2.Lerp(from, to, i / 10f)));
             Frames();
         }
+        Frames(2); // held still a moment before the release, as a hand does
         _relay.Enqueue(InputEvent.CreateMouseButtonUp(MouseButtons.Left));
         Frames(3);
     }

@@ -84,6 +84,8 @@ internal sealed class PanelPopups
 
       using var popupScope = handler.Enter(placement, popup.Width, popup.Height,
         PopupBehavior.Pushable | PopupBehavior.Draggable);
+      // A form taller than the window scrolls within it, its buttons in reach.
+      popupScope.Node.MaxHeight(gui.Rect.Height);
 
       var floatValue = gui.Animate(1 - (0.05f * popupOrderFromTop), 0.25f);
       gui.SetBlendColor(new PgColor(floatValue, floatValue, floatValue, 1));

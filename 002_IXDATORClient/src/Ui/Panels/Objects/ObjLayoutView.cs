@@ -30,6 +30,10 @@ internal class ObjLayoutView {
     private LayoutPlan? _pending;
     private Vector2 _grab;
     private Guid? _focusField;
+    private List<LayoutBlock> _shown = [];
+    // How far each growing block's control, as last laid out, reaches below its rows.
+    private readonly Dictionary<Guid, float> _grown = [];
+    private float _reach;
 
     public ObjLayoutView(RootEntity rootEntity, ClientState clientState, DbSession dbSession,
         ObjDetailLayout.ObjDetailOptions options, ObjectLayout layout) {
@@ -74,6 +78,7 @@ internal class ObjLayoutView {
         _layout.JsonData = JsonSerializer.Serialize(_editing.ToData(), JsonOptions.Compact);
         _view = _editing;
         _editing = null;
+        _pending = null;
     }
 
     public void CancelEdit() {
@@ -108,9 +113,13 @@ internal class ObjLayoutView {
         var layout = Current;
         var blocks = _pending?.Blocks ?? layout.Blocks;
         var groups = _pending?.Groups ?? layout.Groups;
+        _shown = blocks;
         var rows = Math.Max(layout.RowCount(), _pending is { } p ? RowsOf(p) : 0) + (IsEditMode ? 1 : 0);
         using var scrollView = gui.EnterScrollView(gui.Node(Size.Expand()));
-        using var _ = gui.Node().Width(Size.Expand()).Height(Math.Max(0, rows * (RowHeight + CellGap) - CellGap)).Enter();
+        // A field's label and input reach below its row: the rows take in how far the blocks reached in the last solve.
+        var reach = _reach;
+        _reach = 0;
+        using var _ = gui.Node().Width(Size.Expand()).Height(Math.Max(reach, rows * (RowHeight + CellGap) - CellGap + Shift(int.MaxValue))).Enter();
         var area = gui.CurrentNode.Rect;
         var cell = new Vector2((area.Width - CellGap * (layout.Columns - 1)) / layout.Columns, RowHeight);
         // Each block and group has an id of its own, as a drag reorders them on the way.
@@ -131,14 +140,26 @@ internal class ObjLayoutView {
         return rows;
     }
 
-    private static LayoutNode Place(Gui gui, PgRect area, Vector2 cell, int row, int column, int width, int height) =>
+    // The rows from this one down move below the growing blocks that end above it, by the most any grew at each end.
+    private float Shift(int row) => _shown.Where(x => x.Row + x.Height <= row && _grown.ContainsKey(x.Id))
+        .GroupBy(x => x.Row + x.Height).Sum(x => x.Max(b => _grown[b.Id]));
+
+    // The row nearest a height in the rows, the room the growing blocks take above it left out.
+    private int RowAt(float y) {
+        var row = (int)MathF.Round(y / (RowHeight + CellGap));
+        while (row > 0 && row * (RowHeight + CellGap) + Shift(row) - (RowHeight + CellGap) / 2 > y) row--;
+        return row;
+    }
+
+    private LayoutNode Place(Gui gui, PgRect area, Vector2 cell, int row, int column, int width, int height) =>
         gui.Node().PositionRelativeToParent()
-            .SelfOffset(column * (cell.X + CellGap), row * (cell.Y + CellGap))
+            .SelfOffset(column * (cell.X + CellGap), row * (cell.Y + CellGap) + Shift(row))
             .Width(width * cell.X + (width - 1) * CellGap)
             .Height(height * cell.Y + (height - 1) * CellGap);
 
     private void DrawGroup(Gui gui, LayoutGroup group, PgRect area, Vector2 cell) {
-        using var _ = Place(gui, area, cell, group.Row, group.Column, group.Width, group.Height).Enter();
+        using var _ = Place(gui, area, cell, group.Row, group.Column, group.Width, group.Height)
+            .Height(group.Height * cell.Y + (group.Height - 1) * CellGap + Shift(group.Row + group.Height) - Shift(group.Row)).Enter();
         gui.DrawSdBackgroundRect(6).Stroke(Colors.BorderGray);
         using (gui.Node().Width(Size.Expand()).Height(22).PaddingX(8).FlowX().ContentAlignY(0.5f).Gap(6).Enter()) {
             gui.SetTextSize(12); gui.SetTextColor(Colors.Gray6);
@@ -153,10 +174,16 @@ internal class ObjLayoutView {
 
     private bool DrawBlock(Gui gui, LayoutBlock block, PgRect area, Vector2 cell) {
         if (!TryResolve(block.LayoutControl, out var field, out var control)) return false;
-        using var _ = Place(gui, area, cell, block.Row, block.Column, block.Width, block.Height).FlowY().Gap(4).Enter();
-        var blockRect = gui.CurrentNode.Rect;
-        // What the handle row (with the block's gap) and the label leave of the block for the control.
-        var room = blockRect.Height - (_editing != null ? 20 + 4 : 0);
+        var place = Place(gui, area, cell, block.Row, block.Column, block.Width, block.Height);
+        var rowsHeight = block.Height * cell.Y + (block.Height - 1) * CellGap;
+        // A growing block takes the height its control draws, when that is more than its rows.
+        if (block.CanGrow) place.Height(Size.Fit).MinHeight(rowsHeight);
+        using var _ = place.FlowY().Gap(4).Enter();
+        if (block.CanGrow && gui.CurrentNode.Rect.Height > rowsHeight + 0.5f) _grown[block.Id] = gui.CurrentNode.Rect.Height - rowsHeight;
+        else _grown.Remove(block.Id);
+        _reach = Math.Max(_reach, gui.CurrentNode.ContentRect.Bottom - area.Top);
+        // What the handle row (with the block's gap) and the label leave of the block's rows for the control.
+        var room = rowsHeight - (_editing != null ? 20 + 4 : 0);
         if (_editing != null) {
             gui.DrawSdBackgroundRect(4).SolidColor(Colors.Gray13);
             using (gui.Node().Width(Size.Expand()).Height(20).FlowX().ContentAlignY(0.5f).Gap(6).Enter()) {
@@ -206,13 +233,14 @@ internal class ObjLayoutView {
         var actable = handle.GetInteractable();
         if (actable.OnHover()) gui.SetCursor(PgCursor.Move);
         var item = gui.CurrentNode.Parent.Rect;
-        if (actable.OnDrag(out var drag)) {
-            if (_pending == null) _grab = drag.DragStartPosition - new Vector2(item.Left, item.Top);
-            var at = drag.CurrentDragPosition - _grab - new Vector2(area.Left, area.Top);
-            _pending = _editing!.Plan(id, (int)MathF.Round(at.Y / (cell.Y + CellGap)), (int)MathF.Round(at.X / (cell.X + CellGap)));
-        } else if (actable.OnDragEnd()) {
+        // The end is asked for every pass, as the library reports it at the release only where it was asked before.
+        if (actable.OnDragEnd()) {
             if (_pending is { } plan) _editing!.Commit(plan);
             _pending = null;
+        } else if (actable.OnDrag(out var drag)) {
+            if (_pending == null) _grab = drag.DragStartPosition - new Vector2(item.Left, item.Top);
+            var at = drag.CurrentDragPosition - _grab - new Vector2(area.Left, area.Top);
+            _pending = _editing!.Plan(id, RowAt(at.Y), (int)MathF.Round(at.X / (cell.X + CellGap)));
         }
     }
 
@@ -224,7 +252,7 @@ internal class ObjLayoutView {
         Drawing.DrawBackgroundRect(gui, Colors.Gray9);
         if (!actable.OnDrag(out var drag)) return;
         var column = (int)MathF.Round((drag.CurrentDragPosition.X - area.Left + CellGap) / (cell.X + CellGap));
-        var row = (int)MathF.Round((drag.CurrentDragPosition.Y - area.Top + CellGap) / (cell.Y + CellGap));
+        var row = RowAt(drag.CurrentDragPosition.Y - area.Top + CellGap);
         var groupIdx = _editing!.IndexOfGroup(id);
         if (groupIdx != -1) {
             if (_editing.ResizeGroup(groupIdx, Edge.Right | Edge.Bottom, column, row, out var group))
