@@ -2,6 +2,7 @@ using IXDATOR.BaseModel.Entities;
 using IXDATOR.BaseModel.FieldTypes;
 using IXDATOR.BaseModel.Values;
 using IXDATOR.Client;
+using IXDATOR.Client.Diagnostics;
 using IXDATOR.Data.Model;
 using Xunit;
 
@@ -107,6 +108,24 @@ public class ModelGraphTests
         app.Click("Save");
         app.Until(() => !state.ModelDraft.IsDirty && state.BaseSession.ModelCollection.FieldDefinitions
             .Any(f => f.Name == "New field" && f.GetDefaultControl().Control.Key == "TextAreaControl"), "the saved control");
+        Assert.Equal("", app.Errors.ToString());
+    }
+
+    [Fact]
+    public void AListReferenceIsOfferedTheListControlsButNotTheValidationControl()
+    {
+        using var app = new AppHarness();
+        app.FreshWorkspace();
+        app.OpenFromPalette("Model Graph");
+        app.Click("New entity");
+        app.Frames(20);
+        app.Click(app.Find("Add a reference to").Parent!.Children[1].Rect);
+        app.Frames(20);
+        app.ScrollToEndAndClick(app.FindExact("Root Entity", under: "Filter").Ancestors().ElementAt(2).Children[^1]);
+        app.Click("GridAso");
+        app.Frames(20);
+        app.Find("ChipAso");
+        Assert.Empty(UiQuery.Find(app.Test.Gui, "ValidationControl"));
         Assert.Equal("", app.Errors.ToString());
     }
 }

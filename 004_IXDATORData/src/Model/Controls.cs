@@ -44,6 +44,9 @@ public sealed class Control : IModelItem, IHasId
             ? Data.SupportedReferenceTypes.Contains(ReferenceSupport.Multiple)
             : Data.SupportedReferenceTypes.Contains(ReferenceSupport.Single);
 
+    public bool Supports(ReferenceField field) =>
+        Supports(field.RefType) && (Data.SupportedEntities.IsEmpty || Data.SupportedEntities.Any(e => e.Key == field.OtherEntity.FullKey));
+
     public Guid Id =>
         Data.Id;
 }

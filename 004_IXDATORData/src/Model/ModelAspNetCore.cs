@@ -29,6 +29,8 @@ internal sealed record ControlData
     /// </summary>
     public ImmutableArray<ModelItemRef<FieldType>> SupportedFieldTypes { get; init; } = ImmutableArray<ModelItemRef<FieldType>>.Empty;
     public ImmutableArray<ReferenceSupport> SupportedReferenceTypes { get; init; } = ImmutableArray<ReferenceSupport>.Empty;
+    /// <summary>The entities whose objects a reference control draws, by key; empty for any.</summary>
+    public ImmutableArray<ModelItemRef<EntityDefinition>> SupportedEntities { get; init; } = ImmutableArray<ModelItemRef<EntityDefinition>>.Empty;
     public bool Growable { get; init; }
     public bool IsWidget { get; init; }
     public bool DrawsOwnLabel { get; init; }

@@ -327,7 +327,7 @@ internal class ModelGraphPanel : IPanel
 
             // The end's control among those that draw its kind of reference, and the control's own options.
             ControlChoice choice = end.GetDefaultControl();
-            var control = DrawControlChoice(gui, collection, choice.Control, c => c.Supports(end.RefType), !editable);
+            var control = DrawControlChoice(gui, collection, choice.Control, c => c.Supports(end), !editable);
             if (control.Changed && control.Value != null)
                 draft.SetReferenceControl(end, control.Value);
             string? controlData = choice.Data;

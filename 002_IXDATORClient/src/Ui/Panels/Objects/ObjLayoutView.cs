@@ -218,7 +218,7 @@ internal class ObjLayoutView {
     // The block's control among those that draw its field, its data left behind with the old control; and whether it grows.
     private void DrawControlChoice(Gui gui, LayoutBlock block, IField field, Control control) {
         var options = _dbSession.ModelCollection.GetAll<Control>()
-            .Where(x => field is FieldDefinition f ? x.Supports(f.FieldType) : x.Supports(((ReferenceField)field).RefType)).ToArray();
+            .Where(x => field is FieldDefinition f ? x.Supports(f.FieldType) : x.Supports((ReferenceField)field)).ToArray();
         var picked = gui.DropDown(control, options, x => x.Key, new GuiControls.DropDownOptions { MinWidth = 120 });
         if (picked.Changed && picked.Value != null && picked.Value != control)
             _editing!.ReplaceControl(block.Id, block.LayoutControl with { ControlId = picked.Value.Id, ControlData = null }, picked.Value.Growable);
