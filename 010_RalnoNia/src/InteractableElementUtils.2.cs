@@ -53,6 +53,8 @@ public static partial class InteractableElementUtils
         var e = gui.InternalData.DataScopeSystem.CurrentScope->GetNextInteractable();
         e->Id = id;
         e->Mode = gui.State.GuiMode;
+        // Propagation is asked anew in each pass, as the mode is: a slot's last user may have been another element.
+        e->PropagationSettings = default;
         e->AllowedEvents = gui.State.GuiMode switch
         {
             GuiMode.Disabled => gui.Config.DefaultAllowedInteractableEventsDuringGuiDisabled,

@@ -332,6 +332,37 @@ public class ListControlTests
     }
 
     [Fact]
+    public void EachFileNamedInPlaceInAFoldersTreeOpensItsOwnMenuOnARightClick()
+    {
+        using var app = new AppHarness();
+        var state = app.FreshWorkspace();
+        var tools = app.SavedFolder("Tools");
+        app.OpenFromPalette("ixdator://obj/" + tools);
+        string[] names = ["a.txt", "b.txt", "c.txt", "d.txt"];
+        foreach (var name in names)
+        {
+            app.RightClick(app.ChildrenTree().Rect with { Height = 4 });
+            app.Click("New File");
+            app.Type(name);
+            app.Press(Key.Enter);
+        }
+        app.SavedFieldEdits(state);
+        // Each row's menu, not the listed folder's: a text editor's slot once let the clicks through to the tree's body.
+        foreach (var name in names)
+        {
+            app.RightClick(app.FindExact(name, under: "Children").Rect);
+            Assert.Empty(UiQuery.Find(app.Test.Gui, "New Folder"));
+            app.Click("Rename");
+            app.PressHolding(Key.LeftControl, Key.A);
+            app.Type("x" + name);
+            app.Press(Key.Enter);
+            app.FindExact("x" + name, under: "Children");
+        }
+        app.SavedFieldEdits(state);
+        Assert.Equal("", app.Errors.ToString());
+    }
+
+    [Fact]
     public void AFolderRemovedFromItsParentsTreeStaysAnObjectOfItsOwn()
     {
         using var app = new AppHarness();
