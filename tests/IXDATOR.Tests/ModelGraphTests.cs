@@ -57,12 +57,7 @@ public class ModelGraphTests
     {
         using var app = new AppHarness();
         ClientState state = app.FreshWorkspace();
-        app.OpenFromPalette("Model Graph");
-        app.Click("New entity");
-        app.Frames(20);
-        app.Click(app.Find("Add a reference to").Parent!.Children[1].Rect);
-        app.Frames(20);
-        app.ScrollToEndAndClick(app.FindExact("Root Entity", under: "Filter").Ancestors().ElementAt(2).Children[^1]);
+        app.NewEntityReferencingItselfOnTheModelGraph();
         app.Click("Save");
         app.Until(() => !state.ModelDraft.IsDirty && state.BaseSession.ModelCollection.References
             .Any(r => r.Source.OwningEntity.Name == "New entity" && r.Target.OwningEntity.Name == "New entity"), "the saved self-reference");
@@ -116,12 +111,7 @@ public class ModelGraphTests
     {
         using var app = new AppHarness();
         app.FreshWorkspace();
-        app.OpenFromPalette("Model Graph");
-        app.Click("New entity");
-        app.Frames(20);
-        app.Click(app.Find("Add a reference to").Parent!.Children[1].Rect);
-        app.Frames(20);
-        app.ScrollToEndAndClick(app.FindExact("Root Entity", under: "Filter").Ancestors().ElementAt(2).Children[^1]);
+        app.NewEntityReferencingItselfOnTheModelGraph();
         app.Click("GridAso");
         app.Frames(20);
         app.Find("ChipAso");
@@ -132,6 +122,17 @@ public class ModelGraphTests
 
 partial class AppHarness
 {
+    /// <summary>Opens the Model Graph and adds an entity with a reference to itself, the entity being the last in the list.</summary>
+    public void NewEntityReferencingItselfOnTheModelGraph()
+    {
+        OpenFromPalette("Model Graph");
+        Click("New entity");
+        Frames(20);
+        Click(Find("Add a reference to").Parent!.Children[1].Rect);
+        Frames(20);
+        ScrollToEndAndClick(FindExact("Root Entity", under: "Filter").Ancestors().ElementAt(2).Children[^1]);
+    }
+
     /// <summary>Opens the Model Graph and adds an entity and a field of <paramref name="type"/> to it.</summary>
     public void NewEntityWithAFieldOnTheModelGraph(string type)
     {
