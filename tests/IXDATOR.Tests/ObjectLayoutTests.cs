@@ -119,7 +119,7 @@ public class ObjectLayoutViewTests
     }
 
     [Fact]
-    public void ABlockDraggedSeveralRowsInEditLayoutModeLandsWhereItWasDropped()
+    public void BlocksDraggedOneAfterAnotherInEditLayoutModeLandWhereTheyWereDropped()
     {
         using var app = new AppHarness();
         var state = app.FreshWorkspace();
@@ -133,11 +133,16 @@ public class ObjectLayoutViewTests
         // The list of parts takes what its handle row leaves of its block, clear of the main part's block below.
         var parts = app.FindExact("Parts").Parent!.Parent!;
         Assert.InRange(parts.Rect.Bottom, parts.Parent!.Rect.Top, parts.Parent.Rect.Bottom);
-        // Count, three rows down onto Maker, which takes the place Count left.
-        var handle = app.FindExact("Count").Parent!.Children[0].Children[0].Rect.Center;
-        app.DragTab(handle, handle + before["Maker"] - before["Count"]);
-        // The drop is taken: the add buttons, shown while no move is planned, are back.
-        app.FindExact("Group");
+        // Count, three rows down onto Maker, which takes the place Count left; then Payload, below Count's new place
+        // (which Count's input reaches into), onto Price.
+        var swaps = new Dictionary<string, string> { ["Count"] = "Maker", ["Payload"] = "Price" };
+        foreach (var (moved, onto) in swaps)
+        {
+            var handle = app.FindExact(moved).Parent!.Children[0].Children[0].Rect.Center;
+            app.DragTab(handle, handle + before[onto] - before[moved]);
+            // The drop is taken: the add buttons, shown while no move is planned, are back.
+            app.FindExact("Group");
+        }
         // Saved, the layout keeps it in a newly opened tab of the object.
         app.Click("Save Layout");
         app.Until(() => !state.ConfigSession.HasChanges(), "the saved layout");
@@ -146,9 +151,9 @@ public class ObjectLayoutViewTests
         app.Frames(20);
         Assert.Empty(UiQuery.Find(app.Test.Gui, "Save Layout"));
         var after = Places();
-        Assert.Equal(before["Maker"], after["Count"]);
-        Assert.Equal(before["Count"], after["Maker"]);
-        var others = before.Keys.Except(["Count", "Maker"]).ToList();
+        foreach (var (moved, onto) in swaps)
+            Assert.Equal((before[onto], before[moved]), (after[moved], after[onto]));
+        var others = before.Keys.Except(swaps.Keys).Except(swaps.Values).ToList();
         Assert.Equal(others.Select(x => (x, before[x])), others.Select(x => (x, after[x])));
         Assert.Equal("", app.Errors.ToString());
     }

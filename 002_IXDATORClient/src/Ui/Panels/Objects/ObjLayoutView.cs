@@ -122,11 +122,13 @@ internal class ObjLayoutView {
         using var _ = gui.Node().Width(Size.Expand()).Height(Math.Max(reach, rows * (RowHeight + CellGap) - CellGap + Shift(int.MaxValue))).Enter();
         var area = gui.CurrentNode.Rect;
         var cell = new Vector2((area.Width - CellGap * (layout.Columns - 1)) / layout.Columns, RowHeight);
-        // Each block and group has an id of its own, as a drag reorders them on the way.
+        // Each block and group has an id of its own, as a drag reorders them on the way. In edit mode the blocks are
+        // drawn from the top row down: a block's handle row, label and input reach into the row below, and the block there,
+        // drawn later, takes the press.
         foreach (var group in groups.ToArray())
             using (gui.EnterDataScope(group.Id.GetHashCode())) DrawGroup(gui, group, area, cell);
         var changed = false;
-        foreach (var block in blocks.ToArray())
+        foreach (var block in blocks.OrderBy(x => IsEditMode ? x.Row : 0).ToArray())
             using (gui.EnterDataScope(block.Id.GetHashCode())) changed |= DrawBlock(gui, block, area, cell);
         if (_editing != null && _pending == null) DrawAddButtons(gui, _editing, area, cell);
         _focusField = null;
