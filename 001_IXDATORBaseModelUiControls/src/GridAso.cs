@@ -27,7 +27,7 @@ internal class GridAso : IControl
 
             using (gui.Node().Width(Size.Expand()).MinHeight(Math.Max(0f, context.AvailableHeight - 30f)).Enter())
             {
-                var mainArea = gui.CurrentNode.GetInteractable();
+                var mainArea = gui.CurrentNode.GetInteractable().IgnorePropagation(); // a row's right-click reaches it too
                 using (var scope = session.Arena.Scope())
                     objectList.Draw(gui, session, field.OtherEntity, session.GetAsoValues(objId, field.Id, scope.Arena));
 

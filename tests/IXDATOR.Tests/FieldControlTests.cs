@@ -260,6 +260,30 @@ public class ListControlTests
     public void TheGridListsALinkedObjectThatADoubleClickOpens()
     {
         using var app = new AppHarness();
+        OpenedBedListingAPlant(app);
+        var basil = app.FindExact("Instance of Plant", under: "Instance of Bed").Rect;
+        app.Click(basil);
+        app.Click(basil);
+        Assert.Equal("Instance of Plant", app.ActiveTitle());
+        Assert.Equal("", app.Errors.ToString());
+    }
+
+    [Fact]
+    public void ARightClickOnARowOfTheGridOpensTheListsMenuWhoseNewPlantIsLinked()
+    {
+        using var app = new AppHarness();
+        var (s, bed, plants) = OpenedBedListingAPlant(app);
+        app.RightClick(app.FindExact("Instance of Plant", under: "Instance of Bed").Rect);
+        app.Click("New Plant...");
+        app.TypeInto("Label", "Sage");
+        app.Click(app.FindExact("Save", under: "Create Plant").Rect);
+        app.Until(() => s.GetAsoValues(bed, plants.Id, s.Arena).Length == 2 && !s.HasChanges(), "the plant's save");
+        Assert.Equal("", app.Errors.ToString());
+    }
+
+    // A bed whose list of plants (drawn by the grid) holds the one plant, opened in a tab.
+    static (IXDATOR.Data.DatabaseLayer.DbSession Session, Guid Bed, ReferenceField Plants) OpenedBedListingAPlant(AppHarness app)
+    {
         var state = app.FreshWorkspace();
         var (bed, plants) = app.BedWithAListOfPlants(state);
         var s = state.BaseSession;
@@ -267,11 +291,7 @@ public class ListControlTests
         Saver.StartSave(s, state);
         app.SavedFieldEdits(state);
         app.OpenFromPalette("ixdator://obj/" + bed);
-        var basil = app.FindExact("Instance of Plant", under: "Plant").Rect;
-        app.Click(basil);
-        app.Click(basil);
-        Assert.Equal("Instance of Plant", app.ActiveTitle());
-        Assert.Equal("", app.Errors.ToString());
+        return (s, bed, plants);
     }
 
     [Fact]
