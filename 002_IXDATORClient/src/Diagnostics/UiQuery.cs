@@ -99,9 +99,7 @@ public static partial class UiQuery
 	{
 		if ((nint)data->Props.ContentSizeDelegate != (nint)TextDrawingExtensions.LayoutNodeContentSizeDelegatePtr) return null;
 		var layout = (RalnoNia.Text.CrossPassTextLayout*)data->Props.ContentSizeDelegateUserData;
-		if (layout == null || !layout->IsAllocated || layout->IsDisposed) return null;
-		// A managed string's view points where the string lay while the pass held it fixed; read the string itself.
-		return layout->StringObjectHandle.IsAllocated ? (string)layout->StringObjectHandle.Target : layout->NativeString.ToString();
+		return layout == null || !layout->IsAllocated || layout->IsDisposed ? null : layout->ReadString();
 	}
 
 	private static unsafe string ReadTag(LayoutNodeData* data)

@@ -623,6 +623,12 @@ public partial struct CrossPassTextLayout
         NativeString = new StringView(new View<byte>((byte*)fixedPtr, (long)charLength * 2), TextEncoding.Utf16);
     }
 
+    /// <summary>
+    /// The text, read outside a pass too: a managed string is read from its handle, as the view points where the
+    /// string lay while the pass held it fixed, and a collection since may have moved it.
+    /// </summary>
+    public string ReadString() => StringObjectHandle.IsAllocated ? (string)StringObjectHandle.Target! : NativeString.ToString();
+
     public void SetStringView(StringView sv)
     {
         if (StringObjectHandle.IsAllocated)

@@ -1119,7 +1119,7 @@ namespace RalnoNia.PlatformLayer.Optional.Debugger
 				return;
 			using var section = contentScope;
 
-			string text = layout->StringObjectHandle.IsAllocated ? (string)layout->StringObjectHandle.Target : layout->NativeString.ToString();
+			string text = layout->ReadString();
 			DrawDetailRow(gui, "Preview", text, gui.GetDebuggerColors().success, wrap: true);
 			DrawDetailRow(gui, "Encoding", layout->NativeString.Encoding.ToString(), gui.GetDebuggerColors().textSecondary);
 			DrawDetailRow(gui, "Byte Length", layout->NativeString.Bytes.Count.ToString(), gui.GetDebuggerColors().textSecondary);
@@ -1985,7 +1985,7 @@ namespace RalnoNia.PlatformLayer.Optional.Debugger
 			if (!TryGetTextLayout(node, out CrossPassTextLayout* layout))
 				return false;
 
-			text = layout->StringObjectHandle.IsAllocated ? (string)layout->StringObjectHandle.Target : layout->NativeString.ToString();
+			text = layout->ReadString();
 			return !string.IsNullOrEmpty(text);
 		}
 
