@@ -61,6 +61,10 @@ internal class IntegerControl : IControl
                 {
                     Values.BuiltInValueAccessors.SetIntegerFldValue(session, objId, field.Id, number);
                 }
+                else if (long.TryParse(text, out long longNumber))
+                {
+                    Values.BuiltInValueAccessors.SetIntegerFldValue(session, objId, field.Id, longNumber);
+                }
             }
         }
     }
