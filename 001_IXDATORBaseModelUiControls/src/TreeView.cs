@@ -213,7 +213,7 @@ public class TreeView
 				continue;
 			path.Add(obj);
 			DrawObjs(gui, session, session.GetAsoValues(obj, aso.Value, arena), obj, aso.Value,
-				fieldPointingUp, treeDefinition, indentation + 1, arena);
+				GetRelevantReference(session, obj, treeDefinition)!.OtherReferenceField, treeDefinition, indentation + 1, arena);
 			path.RemoveAt(path.Count - 1);
 		}
 	}
