@@ -40,7 +40,7 @@ internal class ValidationControl : IControl
             }
             else
             {
-                return;
+                ClientData.RequestObj(validationId);
             }
         }
         
