@@ -49,11 +49,16 @@ namespace IXDATOR.Client.Session
 						allPendingObjs.Add(obj);
 					}
 
-					await task;
-
-					foreach (var obj in objs)
+					try
 					{
-						allPendingObjs.Remove(obj);
+						await task;
+					}
+					finally
+					{
+						foreach (var obj in objs)
+						{
+							allPendingObjs.Remove(obj);
+						}
 					}
 				});
 			}
