@@ -139,7 +139,10 @@ internal sealed class Sidebar
             using (gui.Node().Width(Size.Expand()).FlowX().ContentAlignX(1).Enter())
             {
                 if (gui.IconButton(Icons.Minus, size: 22))
+                {
                     Active = null;
+                    Dirty = true;
+                }
             }
         }
 
