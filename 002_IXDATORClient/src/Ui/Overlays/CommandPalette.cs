@@ -220,7 +220,8 @@ internal class CommandPalette
 
                     if (ctx.filteredSearchResults.Length > 0 && codeEditorInteractable.OnKeyDown(Key.Enter))
                     {
-                        var command = ctx.filteredSearchResults[ctx.selectedEntry];
+                        var command = ctx.filteredSearchResults[
+                            Math.Clamp(ctx.selectedEntry, 0, ctx.filteredSearchResults.Length - 1)];
                         return ExecuteCommand(contexts, ctx.SearchDefinition, command)
                             ? CloseOption.CloseEverything
                             : CloseOption.DontClose;
