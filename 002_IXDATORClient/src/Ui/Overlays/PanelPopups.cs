@@ -102,6 +102,7 @@ internal sealed class PanelPopups
           {
             handler.Close();
             closed = popup;
+            removePanel = false;
 
             focusedTabPanel.OpenPanelInNewTab(popup.Panel);
           }
