@@ -44,11 +44,11 @@ internal static class Prompts
         {
           if (obj != null)
           {
-            tsc.SetResult(obj.Value);
+            tsc.TrySetResult(obj.Value);
           }
           else
           {
-            tsc.SetCanceled();
+            tsc.TrySetCanceled();
           }
         }
       }));
@@ -67,7 +67,7 @@ internal static class Prompts
         title,
         items.Select(x => new ListSearchDefinition<T>.Entry { Text = toString(x), Icon = toIcon?.Invoke(x), Data = x })
           .ToArray(),
-        entry => { tsc.SetResult(entry.Data); }));
+        entry => { tsc.TrySetResult(entry.Data); }) { Cancelled = () => { tsc.TrySetCanceled(); } });
 
     return tsc.Task;
   }
@@ -93,6 +93,8 @@ internal class ListSearchDefinition<T> : SearchDefinition
 {
   private readonly SearchResult[] _entries;
 
+  public Action? Cancelled;
+
   public ListSearchDefinition(string title, Entry[] entries, Action<Entry> execute) : base(title)
   {
     _entries = entries
@@ -107,6 +109,11 @@ internal class ListSearchDefinition<T> : SearchDefinition
   public override SearchResults GetSearchResults(string input)
   {
     return new SearchResults { NeedsFilterAndSorting = true, Results = _entries, Hash = 100 };
+  }
+
+  public override void OnCancelled()
+  {
+    Cancelled?.Invoke();
   }
 
   public struct Entry
@@ -175,6 +182,9 @@ internal class ObjectSearchDefinition : SearchDefinition
 
   private Task<Guid[]>? pendingRequest;
 
+  // "New" hands the pick to the create popup, so the palette closing after it cancels nothing.
+  private bool pickHandedToNew;
+
   public ObjectSearchDefinition(
     ClientState clientState, EntityDefinition entityDefinition, string title,
     ObjectSearchOptions options = default) : base(title)
@@ -182,6 +192,12 @@ internal class ObjectSearchDefinition : SearchDefinition
     this.clientState = clientState;
     this.entityDefinition = entityDefinition;
     this.options = options;
+  }
+
+  public override void OnCancelled()
+  {
+    if (!pickHandedToNew)
+      options.onPicked?.Invoke(null);
   }
 
   public override void DrawCustomUi(Gui gui)
@@ -202,6 +218,7 @@ internal class ObjectSearchDefinition : SearchDefinition
     {
       if (gui.Button("New"))
       {
+        pickHandedToNew = true;
         clientState.Popups.Open(new CreateObjectPanel(entityDefinition, clientState,
           options.initNewObj ?? (_ => { }),
           e =>
