@@ -15,6 +15,7 @@ internal class HistoryPanel : IPanel
     private readonly ClientState _clientState;
     private Task<HistoryCommit[]>? currentTask;
     private HistoryCommit? selectedCommit;
+    private string? loadError;
     private ResizableSplitState sideCarSplitState = new ResizableSplitState(0.5f, false);
 
     public HistoryPanel(ClientState clientState)
@@ -29,11 +30,16 @@ internal class HistoryPanel : IPanel
         {
             if (currentTask.IsCompletedSuccessfully)
             {
+                loadError = null;
                 var result = currentTask.Result;
                 foreach (var commit in result)
                 {
                     _clientState.Commits.TryAdd(commit.TimestampUtc, commit);
                 }
+            }
+            else
+            {
+                loadError = currentTask.Exception?.GetBaseException().Message ?? "Loading commits failed";
             }
 
             currentTask = null;
@@ -88,7 +94,7 @@ internal class HistoryPanel : IPanel
             {
                 if (GuiControls.Button(gui, "Reload", false, currentTask != null))
                 {
-                    currentTask = _clientState.ServerProcedures.GetCommits(DateTime.Now,
+                    currentTask = _clientState.ServerProcedures.GetCommits(DateTime.UtcNow,
                         _clientState.Commits.Count + 10);
                     _clientState.Commits.Clear();
                 }
@@ -100,6 +106,12 @@ internal class HistoryPanel : IPanel
                             ? DateTime.UtcNow
                             : _clientState.Commits.First().Value
                                 .TimestampUtc, 10);
+                }
+
+                if (loadError != null)
+                {
+                    gui.SetTextColor(Colors.ErrorRed);
+                    gui.DrawText(loadError);
                 }
             }
         }
