@@ -302,7 +302,7 @@ namespace IXDATOR.Client.Ui.Panels.Objects
 				settled.Add(block);
 			foreach (LayoutBlock block in stranded)
 			{
-				if (!TryPlaceInside(block, vacated, CollectionsMarshal.AsSpan(settled), out LayoutBlock placed))
+				if (!TryPlaceInside(block, vacated, CollectionsMarshal.AsSpan(settled), groups, out LayoutBlock placed))
 					return null;
 				settled.Add(placed);
 			}
@@ -722,7 +722,7 @@ namespace IXDATOR.Client.Ui.Panels.Objects
 			return block;
 		}
 		// nearest legal spot to where the block came from; false when none is free
-		private bool TryPlaceInside(LayoutBlock block, LayoutBlock origin, ReadOnlySpan<LayoutBlock> world, out LayoutBlock placed)
+		private bool TryPlaceInside(LayoutBlock block, LayoutBlock origin, ReadOnlySpan<LayoutBlock> world, List<LayoutGroup> groups, out LayoutBlock placed)
 		{
 			(int minRow, int maxRow, int minCol, int maxCol) = PlacementBounds(
 				origin.Row, origin.Column, origin.Width, origin.Height,
@@ -737,7 +737,7 @@ namespace IXDATOR.Client.Ui.Panels.Objects
 					if (distance >= best)
 						continue;
 					LayoutBlock candidate = block with { Row = row, Column = column };
-					if (Overlaps(candidate, world) || CutsAnyGroup(candidate))
+					if (Overlaps(candidate, world) || StraddlesAny(candidate, groups))
 						continue;
 					placed = candidate;
 					best = distance;
