@@ -82,6 +82,7 @@ internal partial class ObjDetailLayout {
         Saver.StartSave(_clientState.ConfigSession, _clientState);
         _layouts.RemoveAt(index);
         _views.RemoveAt(index);
+        if (index < activeTab) activeTab--;
         activeTab = Math.Clamp(activeTab, 0, _layouts.Count - 1);
     }
 
