@@ -759,8 +759,9 @@ static class ObjectGrid
                 var i = 0;
                 foreach (var asoEnumeratorObj in session.EnumerateAso(objId, rfd.Id))
                 {
-                    var obj = session.GetObjFromGuid<RootEntity>(asoEnumeratorObj.ObjId).OrThrow();
-                    arr[i] = obj.DisplayName;
+                    // Objects not yet loaded are measured by the "Loading" text that DrawObjPill
+                    // shows for them.
+                    arr[i] = session.GetObjFromGuid<RootEntity>(asoEnumeratorObj.ObjId) is { } obj ? obj.DisplayName : "Loading";
                     if (i == 9)
                     {
                         break;
