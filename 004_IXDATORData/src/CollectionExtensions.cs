@@ -55,8 +55,8 @@ internal static class CollectionExtensions
     /// <returns></returns>
     public static T? GetOrNull<T>(this T[] arr, int index) where T : struct
     {
-        // Only the upper bound is checked: index 3 on a three-element array gives null.
-        return arr.Length > index ? arr[index] : null;
+        // Both bounds are checked: index -1 or index 3 on a three-element array gives null.
+        return arr.Length > index && index >= 0 ? arr[index] : null;
     }
 
     /// <summary>
