@@ -132,6 +132,7 @@ public sealed partial class DbSession : IDisposable
     {
         ModelCollection = modelCollection;
         _modelVersion++;
+        _l1Caching.MarkDataChanged();
     }
 
     /// <summary>
