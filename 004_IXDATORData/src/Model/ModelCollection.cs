@@ -146,14 +146,35 @@ public sealed class ModelCollection
 	/// </summary>
 	internal ModelCollection WithModels(IEnumerable<ModelData> models)
 	{
-		var collection = this;
+		var sources = Sources.ToBuilder();
+		var changed = false;
 
 		foreach (var model in models)
 		{
-			collection = collection.WithModel(model);
+			var index = -1;
+
+			for (var i = 0; i < sources.Count; i++)
+			{
+				if (string.Equals(sources[i].Key, model.Key, StringComparison.Ordinal))
+				{
+					index = i;
+					break;
+				}
+			}
+
+			if (index >= 0)
+			{
+				sources[index] = model;
+			}
+			else
+			{
+				sources.Add(model);
+			}
+
+			changed = true;
 		}
 
-		return collection;
+		return changed ? Create(sources.ToImmutable(), FieldTypeResolver) : this;
 	}
 
 	/// <summary>
