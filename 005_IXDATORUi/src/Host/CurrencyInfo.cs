@@ -28,6 +28,18 @@ public sealed record CurrencyInfo(
     private NumberFormatInfo? _cachedNumberFormat;
 
     /// <summary>
+    /// Equality uses only the four properties; the format cache takes no part in it.
+    /// </summary>
+    public bool Equals(CurrencyInfo? other) =>
+        other is not null
+        && EqualityComparer<CurrencyCode>.Default.Equals(Code, other.Code)
+        && Name == other.Name
+        && Symbol == other.Symbol
+        && DecimalDigits == other.DecimalDigits;
+
+    public override int GetHashCode() => HashCode.Combine(Code, Name, Symbol, DecimalDigits);
+
+    /// <summary>
     /// A `with` copy goes through this constructor, which copies only the four properties, so the
     /// copy starts with an empty cache and never reuses a format built with the old symbol or
     /// digits.
