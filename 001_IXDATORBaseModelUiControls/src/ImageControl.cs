@@ -80,6 +80,10 @@ internal class ImageControl : IControl
         {
             gui.DrawText("Loading...");
         }
+        else if (!image.PgTexture.IsAlive)
+        {
+            gui.DrawText("(empty)");
+        }
         else
         {
             var texture = image.PgTexture;

@@ -33,7 +33,9 @@ public class BlobService
 
         ClientData.RunAsync(async () =>
         {
-            var bytes = await store.GetAsync(handle);
+            byte[]? bytes;
+            try { bytes = await store.GetAsync(handle); }
+            catch (KeyNotFoundException) { bytes = null; }
             blobCache[handle.Guid] = bytes is null
                 ? (BlobState.Missing, Array.Empty<byte>())
                 : (BlobState.Loaded, bytes);

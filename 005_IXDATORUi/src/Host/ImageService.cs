@@ -43,11 +43,10 @@ public class ImageService
         ClientData.RunAsync(async () =>
         {
             var img = await GetFullResolutionImage(imageHandle);
-            if (img.IsStub)
-                return;
             var cachedImageBuffer = imageCache[imageHandle];
             cachedImageBuffer.IsLoading = false;
-            cachedImageBuffer.PgTexture = PgTexture.FromBytes(img.Data);
+            if (!img.IsStub)
+                cachedImageBuffer.PgTexture = PgTexture.FromBytes(img.Data);
             imageCache[imageHandle] = cachedImageBuffer;
         });
         return response;
@@ -58,9 +57,16 @@ public class ImageService
         if (imageHandle.Guid != Guid.Empty)
         {
             // the full-resolution image is stored in the "images" bucket under "<guid>+FullResolution"
-            var bytes = await blobs.GetAsync(ConstructImageKey(imageHandle));
-            if (bytes is not null)
-                return new Image {Data = bytes, Width = imageHandle.Width, Height = imageHandle.Height };
+            try
+            {
+                var bytes = await blobs.GetAsync(ConstructImageKey(imageHandle));
+                if (bytes is not null)
+                    return new Image {Data = bytes, Width = imageHandle.Width, Height = imageHandle.Height };
+            }
+            catch (KeyNotFoundException)
+            {
+                // no blob under this handle: answered with the stub below
+            }
         }
 
         return new Image {Data = [], Width = imageHandle.Width, Height = imageHandle.Height, IsStub = true};
