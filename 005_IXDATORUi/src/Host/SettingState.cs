@@ -15,6 +15,7 @@ internal static class SettingState
         public object? Value;
         public string? Json;
         public string? PendingJson;
+        public IHostServices? PendingHost;
         public bool WriteScheduled;
         public int CheckedAtVersion = -1;
     }
@@ -26,7 +27,8 @@ internal static class SettingState
     {
         var entry = EntryFor(key);
         var version = ClientData.SettingsVersion;
-        if (entry.CheckedAtVersion == version)
+        // While this key's write is pending, a version bump of the same host's settings keeps the value set last.
+        if (entry.CheckedAtVersion == version || entry.PendingJson is not null && entry.PendingHost == ClientData.Host)
             return entry.Value as T;
 
         entry.CheckedAtVersion = version;
@@ -65,6 +67,7 @@ internal static class SettingState
         entry.Value = value;
         entry.Json = JsonSerializer.Serialize(value, JsonOptions.Compact);
         entry.PendingJson = entry.Json;
+        entry.PendingHost = ClientData.Host;
         if (entry.WriteScheduled)
             return;
 
