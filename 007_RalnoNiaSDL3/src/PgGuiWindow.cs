@@ -34,6 +34,7 @@ public class HiddenWindow : IDisposable
 
     public void Dispose()
     {
+        SDL.ReleaseWindowFromGPUDevice(PgSdlDevice.Instance.Handle, Handle);
         SDL.DestroyWindow(Handle);
     }
 

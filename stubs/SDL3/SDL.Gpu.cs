@@ -19,6 +19,8 @@ public static unsafe partial class SDL
 
     public static bool ClaimWindowForGPUDevice(nint device, nint window)
         => SDL_ClaimWindowForGPUDevice((SDL_GPUDevice*)device, (SDL_Window*)window);
+    public static void ReleaseWindowFromGPUDevice(nint device, nint window)
+        => SDL_ReleaseWindowFromGPUDevice((SDL_GPUDevice*)device, (SDL_Window*)window);
     public static GPUTextureFormat GetGPUSwapchainTextureFormat(nint device, nint window)
         => (GPUTextureFormat)SDL_GetGPUSwapchainTextureFormat((SDL_GPUDevice*)device, (SDL_Window*)window);
 
