@@ -273,7 +273,10 @@ public class PgSdlDevice
     {
         if (
         !SDL.ClaimWindowForGPUDevice(Handle, windowHandle)
-        ) return;
+        )
+        {
+            PgDebug.Panic("Failed to claim window for GPU device: " + SDL.GetError());
+        }
     }
 
     public void WaitForIdle()
