@@ -65,6 +65,7 @@ public struct PgSdlUploadCommandBuilder {
         var requiredGpuBufferByteSize = checked((uint)data.Count + gpuBufferOffsetBytes);
         var requiredUploadByteSize = checked((uint)data.Count);
         EnsureStorageBufferCreated(buffer, requiredGpuBufferByteSize);
+        if (requiredUploadByteSize == 0) return;
 
         if (requiredUploadByteSize > TransferMapSize) {
             // Buffer doesn't fit in transfer buffer at all!
