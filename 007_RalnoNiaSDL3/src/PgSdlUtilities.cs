@@ -146,7 +146,7 @@ public static class PgSdlUtilities
 
         // Translation: map screenLeft->-1, screenTop->1
         float translateX = -1.0f - screenLeft * scaleX;
-        float translateY = 1.0f - screenTop * scaleY;
+        float translateY = 1.0f + screenTop * scaleY;
 
         var matrix = System.Numerics.Matrix4x4.Identity;
         matrix.M11 = scaleX;
