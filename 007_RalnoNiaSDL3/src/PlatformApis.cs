@@ -242,6 +242,7 @@ public static class PlatformApis
         {
             var tex = (PgSdlTexture*)handle.Data1;
             PgSdlDevice.Instance.FreeTexture(tex);
+            return true;
         }
 
         return false;
