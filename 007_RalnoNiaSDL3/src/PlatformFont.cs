@@ -171,7 +171,7 @@ public partial class PlatformFont
             }
             
             if (foundPath == null)
-                throw new FileNotFoundException($"Font '{fontName}' not found.");
+                return null;
             
             return File.ReadAllBytes(foundPath);
         }
