@@ -8,6 +8,7 @@
  * copies everything into one allocation. TextSource copies strings into buffers from an allocation
  * context that Dispose later frees.
  */
+using System.Globalization;
 using System.Numerics;
 using System.Reflection;
 using System.Runtime.CompilerServices;
@@ -81,7 +82,7 @@ public partial struct StyleSheet
 				}
 			}
 			var text = Text.Slice(Pos.Index, offset);
-			if (!float.TryParse(text, out value))
+			if (!float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value))
 			{
 				value = default;
 				return false;
@@ -283,7 +284,7 @@ public partial struct StyleSheet
 					nextIdentifierLength++;
 				}
 			}
-			var nextStringRepresentation = Text.Slice((Pos.Index + tempOffset), nextIdentifierLength);
+			var nextStringRepresentation = Text.Slice((Pos.Index + tempOffset), Math.Min(nextIdentifierLength, Text.Length - (Pos.Index + tempOffset)));
 			LogErrorAtCurrentPositionOffset($"Expected '{c}', but got '{nextStringRepresentation}'.", tempOffset, nextIdentifierLength);
 			return false;
 		}
