@@ -75,8 +75,7 @@ namespace RalnoNia
         /// <summary>
         /// Scales to fit the smaller ratio times zoom and centres the content: canvas 800x600 at
         /// the origin and content 400x100 at the origin give scale 2 and translation (0, 200).
-        /// IsInitialized is left unchanged, so on a struct that was never initialized a later
-        /// update resets this matrix to identity.
+        /// IsInitialized is set, so a later update builds on this matrix.
         /// </summary>
         public void FitTo(PgRect canvasRect, PgRect contentRect, float zoom)
         {
@@ -85,6 +84,7 @@ namespace RalnoNia
             float scale = PgMath.Min(wr, hr) * zoom;
             var ctr1 = new Vector2(canvasRect.X + canvasRect.Width * 0.5f, canvasRect.Y + canvasRect.Height * 0.5f);
             var ctr2 = new Vector2(contentRect.X + contentRect.Width * 0.5f, contentRect.Y + contentRect.Height * 0.5f);
+            IsInitialized = true;
             Mtx = Matrix4x4.CreateScale(scale, scale, 1) * Matrix4x4.CreateTranslation(new Vector3(ctr1 - ctr2 * scale, 0));
         }
     }
