@@ -163,9 +163,8 @@ namespace RalnoNia
 
         public readonly unsafe bool ContentEquals(in StringView other)
         {
-            // Same pointer and length is accepted before the encoding check, so identical memory
-            // counts as equal whatever the encodings.
-            if (Bytes.Ptr == other.Bytes.Ptr && Bytes.Count == other.Bytes.Count)
+            // Same pointer, length and encoding is accepted without comparing the bytes.
+            if (Encoding == other.Encoding && Bytes.Ptr == other.Bytes.Ptr && Bytes.Count == other.Bytes.Count)
                 return true;
 
             if (Encoding != other.Encoding) return false;
