@@ -338,7 +338,7 @@ namespace RalnoNia
                     return false;
 
                 // Expand compact forms: RRGGBB -> RRGGBBFF
-                if (!showAlpha && span.Length <= 6)
+                if (span.Length <= 6)
                 {
                     hexValue = (hexValue << 8) | 0xFFu;
                 }
