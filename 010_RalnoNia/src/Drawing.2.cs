@@ -273,7 +273,7 @@ public static partial class Drawing
         }
 
         uint* ptr = indices.Ptr;
-        for (int i = 0; i < points.Length - 1; i++)
+        for (int i = 0; i < points.Length; i++)
         {
             ptr[0] = indx + 0;
             ptr[1] = indx + 1;
