@@ -97,7 +97,7 @@ public unsafe partial struct FocusNavigationScope {
             if (Interactable.OnKeyDownWithRepeat(Key.Tab, Internal.KeyPropagationSettings.EatAll)) {
                 FocusNextInteractable();
             }
-        if (shiftDown && !ignoreTabNavDueToCtrlTabBind) {
+        if (focusNext && shiftDown && !ignoreTabNavDueToCtrlTabBind) {
             if (Interactable.OnKeyDownWithRepeat(Key.Tab, Internal.KeyPropagationSettings.EatAll)) {
                 FocusPrevious();
             }
