@@ -301,7 +301,7 @@ public partial struct GuiStyleData : IDisposable {
                 allModifierFlags |= modifier->Flags;
             }
         }
-        StyleFlags modifierOnlyAndRequireOnBaseStyle = (allModifierFlags & ~baseStyleFlags);
+        StyleFlags modifierOnlyAndRequireOnBaseStyle = (allModifierFlags & ~baseStyleFlags) & StyleFlags.FlagsThatNeedExtraBufferIfTheyAreNotOnTheBaseStyle;
         Cached_AllModifierFlags = allModifierFlags;
         Cached_SpecialFlagsWhichAreInModifiersButNotBaseStyle = modifierOnlyAndRequireOnBaseStyle & StyleFlags.FlagsThatNeedExtraBufferIfTheyAreNotOnTheBaseStyle;
         var totalByteCountNeeded = 0;
