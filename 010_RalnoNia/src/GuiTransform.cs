@@ -157,7 +157,7 @@ namespace RalnoNia
             // Compute rotation angle from normalized first row
             rotationRad = PgMath.Atan2(m12, m11);
 
-            scale = new Vector2(scaleX, scaleY);
+            scale = new Vector2(scaleX, m11 * m22 - m12 * m21 < 0f ? -scaleY : scaleY);
             return true;
         }
 
