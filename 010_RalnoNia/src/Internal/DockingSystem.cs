@@ -206,8 +206,11 @@ public static unsafe partial class DockingSystem
 
         if (nodeData->Kind == DockNodeKind.Split)
         {
-            nodeSnapshot->FirstChildIndex = CaptureNodeSnapshot(data, nodeData->FirstChild, ref snapshot);
-            nodeSnapshot->SecondChildIndex = CaptureNodeSnapshot(data, nodeData->SecondChild, ref snapshot);
+            int firstChildIndex = snapshotIndex + 1;
+            nodeSnapshot->FirstChildIndex = firstChildIndex;
+            nodeSnapshot->SecondChildIndex = firstChildIndex + CountSnapshotNodes(data, nodeData->FirstChild);
+            CaptureNodeSnapshot(data, nodeData->FirstChild, ref snapshot);
+            CaptureNodeSnapshot(data, nodeData->SecondChild, ref snapshot);
             return snapshotIndex;
         }
 
@@ -231,6 +234,17 @@ public static unsafe partial class DockingSystem
         }
 
         return snapshotIndex;
+    }
+
+    private static int CountSnapshotNodes(DockWorkspaceData* data, SlotHandle nodeHandle)
+    {
+        var nodeData = GetNodeData(data, nodeHandle);
+        if (nodeData == null || nodeData->Kind != DockNodeKind.Split)
+        {
+            return 1;
+        }
+
+        return 1 + CountSnapshotNodes(data, nodeData->FirstChild) + CountSnapshotNodes(data, nodeData->SecondChild);
     }
 
     public static bool BeginDrag(DockWorkspaceData* data, DockPanelId panelId)
