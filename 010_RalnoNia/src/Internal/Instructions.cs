@@ -567,6 +567,12 @@ public static partial class Instructions
                             } break;
                             case StyleVariableDataType.Vector2:
                             {
+                                if (binOp.Op == StyleSheet.Parser.BinaryOp.Divide)
+                                {
+                                    var divided = WriteFloatDividedByVector(ref builder, binOp.Left, binOp.Right, 2, OpCode.BinaryOp_Divide_Vector2);
+                                    if (!divided.Succeeded) return divided;
+                                    break;
+                                }
                                 WriteExpression(ref builder, binOp.Right);
                                 WriteExpression(ref builder, binOp.Left);
                                 if (!builder.PopStackSpace(sizeof(Vector2) + 4))
@@ -582,15 +588,18 @@ public static partial class Instructions
                                     case StyleSheet.Parser.BinaryOp.Multiply:
                                         builder.Write(OpCode.BinaryOp_Multiply_Vector2_Float);
                                         break;
-                                    case StyleSheet.Parser.BinaryOp.Divide:
-                                        builder.Write(OpCode.BinaryOp_Divide_Vector2_Float);
-                                        break;
                                     default:
                                         return Result.Failure($"Unimplemented binary operation {binOp.Op}");
                                 }
                             } break;
                             case StyleVariableDataType.Vector3:
                             {
+                                if (binOp.Op == StyleSheet.Parser.BinaryOp.Divide)
+                                {
+                                    var divided = WriteFloatDividedByVector(ref builder, binOp.Left, binOp.Right, 3, OpCode.BinaryOp_Divide_Vector3);
+                                    if (!divided.Succeeded) return divided;
+                                    break;
+                                }
                                 WriteExpression(ref builder, binOp.Right);
                                 WriteExpression(ref builder, binOp.Left);
                                 if (!builder.PopStackSpace(sizeof(Vector3) + 4))
@@ -606,15 +615,18 @@ public static partial class Instructions
                                     case StyleSheet.Parser.BinaryOp.Multiply:
                                         builder.Write(OpCode.BinaryOp_Multiply_Vector3_Float);
                                         break;
-                                    case StyleSheet.Parser.BinaryOp.Divide:
-                                        builder.Write(OpCode.BinaryOp_Divide_Vector3_Float);
-                                        break;
                                     default:
                                         return Result.Failure($"Unimplemented binary operation {binOp.Op}");
                                 }
                             } break;
                             case StyleVariableDataType.Vector4:
                             {
+                                if (binOp.Op == StyleSheet.Parser.BinaryOp.Divide)
+                                {
+                                    var divided = WriteFloatDividedByVector(ref builder, binOp.Left, binOp.Right, 4, OpCode.BinaryOp_Divide_Vector4);
+                                    if (!divided.Succeeded) return divided;
+                                    break;
+                                }
                                 WriteExpression(ref builder, binOp.Right);
                                 WriteExpression(ref builder, binOp.Left);
                                 if (!builder.PopStackSpace(sizeof(Vector4) + 4))
@@ -630,15 +642,18 @@ public static partial class Instructions
                                     case StyleSheet.Parser.BinaryOp.Multiply:
                                         builder.Write(OpCode.BinaryOp_Multiply_Vector4_Float);
                                         break;
-                                    case StyleSheet.Parser.BinaryOp.Divide:
-                                        builder.Write(OpCode.BinaryOp_Divide_Vector4_Float);
-                                        break;
                                     default:
                                         return Result.Failure($"Unimplemented binary operation {binOp.Op}");
                                 }
                             } break;
                             case StyleVariableDataType.Color:
                             {
+                                if (binOp.Op == StyleSheet.Parser.BinaryOp.Divide)
+                                {
+                                    var divided = WriteFloatDividedByVector(ref builder, binOp.Left, binOp.Right, 4, OpCode.BinaryOp_Divide_Color);
+                                    if (!divided.Succeeded) return divided;
+                                    break;
+                                }
                                 WriteExpression(ref builder, binOp.Right);
                                 WriteExpression(ref builder, binOp.Left);
                                 if (!builder.PopStackSpace(sizeof(PgColor) + 4))
@@ -653,9 +668,6 @@ public static partial class Instructions
                                         return Result.Failure($"Unsupported binary operation {binOp.Op} for Color - float");
                                     case StyleSheet.Parser.BinaryOp.Multiply:
                                         builder.Write(OpCode.BinaryOp_Multiply_Color_Float);
-                                        break;
-                                    case StyleSheet.Parser.BinaryOp.Divide:
-                                        builder.Write(OpCode.BinaryOp_Divide_Color_Float);
                                         break;
                                     default:
                                         return Result.Failure($"Unimplemented binary operation {binOp.Op}");
@@ -1160,6 +1172,7 @@ public static partial class Instructions
                 {
                     case StyleVariableDataType.Float:
                     {
+                        WriteExpression(ref builder, expression->Cast.Operand);
                         switch (expression->Cast.Operand->ValueType)
                         {
                             case StyleVariableDataType.Float: break; // no op
@@ -1439,6 +1452,22 @@ public static partial class Instructions
 
         return Result.Success();
     }
+    /// <summary>float / vector: the float is spread over every component first, as FoldBinary does for constants.</summary>
+    static unsafe Result WriteFloatDividedByVector(ref ProgramBuilder builder, StyleSheet.Parser.ExpressionNode* left, StyleSheet.Parser.ExpressionNode* right, int componentCount, OpCode divide)
+    {
+        WriteExpression(ref builder, left);
+        builder.Write(OpCode.Swizzle);
+        builder.Write(1);
+        builder.Write(componentCount);
+        builder.Write(0);
+        builder.PushStackSpace(SizeOfComponentCount(componentCount) - 4);
+        WriteExpression(ref builder, right);
+        if (!builder.PopStackSpace(SizeOfComponentCount(componentCount) * 2))
+            return Result.Failure("Stack underflow");
+        builder.Write(divide);
+        return Result.Success();
+    }
+
     public static unsafe int SizeOfComponentCount(int componentCount)
     {
         switch (componentCount)
