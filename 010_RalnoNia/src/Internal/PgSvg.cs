@@ -76,6 +76,7 @@ public static partial class PgSvg
 				result.DataPtr->BoundsMin = min;
 				result.DataPtr->BoundsMax = max;
 			}
+			result.DataPtr->ContentHash = PgSvgMesh.ComputeContentHash(result.DataPtr);
 		}
 		else
 		{
@@ -1374,7 +1375,7 @@ public static partial class PgSvg
 				use = 'l';
 			else
 			{
-				if (cmd == ' ')
+				if (cmd == ' ' || cmd == 'Z' || cmd == 'z')
 					break;
 				use = cmd; // implicit repeat
 			}
@@ -3447,7 +3448,9 @@ public static partial class PgSvg
 		var layer = b.Scratch.PushStructZeroed<SvgClipLayer>();
 		layer->Parent = style.Clip;
 		layer->Edges = edges;
-		layer->Rule = SvgFillRule.NonZero;
+		// clip-rule belongs to the clipPath's content (inherited from the clipPath), not to the clipped element.
+		var clipRule = Trim(GetStyleProp(ref b, container, "clip-rule"));
+		layer->Rule = !isMask && Eq(clipRule, "evenodd") ? SvgFillRule.EvenOdd : SvgFillRule.NonZero;
 		layer->Exclude = false;
 		layer->AlphaMul = isMask ? PgMath.Clamp(maxSimpleAlpha, 0f, 1f) : 1f;
 		style.Clip = layer;
