@@ -120,6 +120,7 @@ public unsafe struct SelectorData
             *TmpPtr = *CurrentSelector;
             TmpPtr->Handle = SelectorHandleTmp;
             TmpPtr->Type = RequirementFlags.None;
+            TmpPtr->PrevTest = null;
             
             if (FirstSelector is null)
                 FirstSelector = TmpPtr;
