@@ -150,7 +150,7 @@ public unsafe partial struct SelectorSystem
 			}
 				
 			// Otherwise if the next tag that we seek matches, we loop, otherwise we return false
-			if (currentQuery->TagId != tag->Tag.Id)
+			if (currentQuery->TagId != WildcardTagId && currentQuery->TagId != tag->Tag.Id)
 			{
 				break;
 			}
