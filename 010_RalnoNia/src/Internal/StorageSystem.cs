@@ -46,7 +46,8 @@ public partial struct StorageSystem
 		// Move one item towards the head if the offset is larger
 		if (currentNode is not null && currentNode->Value.Region->SubRegionIndex == regionIndex)
 		{
-			while (currentNode is not null && currentNode->Value.RegionPosition > adjustment.RegionPosition)
+			while (currentNode is not null && currentNode->Value.Region->SubRegionIndex == regionIndex &&
+				currentNode->Value.RegionPosition > adjustment.RegionPosition)
 			{
 				currentNode = currentNode->Previous;
 			}
