@@ -220,11 +220,11 @@ internal static class Styling_CodeGeneration {
         foreach (var field in typeof(StyleFlagInfo_GenerateFrom).GetFields())
         {
             sb.AppendLine();
-            sb.AppendLine($"        public static ConditionalStyleModifier {field.Name}(this ConditionalStyleModifier modifier, {field.FieldType.Name} {field.Name.ToLower()})");
+            sb.AppendLine($"        public static unsafe ConditionalStyleModifier {field.Name}(this ConditionalStyleModifier modifier, {field.FieldType.Name} {field.Name.ToLower()})");
             sb.AppendLine($"        {{");
-                sb.AppendLine($"            ref var data = ref modifier.GetOrCreate<{field.FieldType.Name}>(StyleFlags.{field.Name}, StyleFlagInfo.{field.Name}_Bits, StyleFlagInfo.{field.Name}_MaskLowerBits, StyleFlagInfo.{field.Name}_SlotCount);");
+                sb.AppendLine($"            ref var data = ref modifier.GetOrCreateValue<{field.FieldType.Name}>(StyleFlags.{field.Name}, StyleFlagInfo.{field.Name}_Bits, StyleFlagInfo.{field.Name}_MaskLowerBits, StyleFlagInfo.{field.Name}_SlotCount);");
                 sb.AppendLine($"            data.Value = {field.Name.ToLower()};");
-                sb.AppendLine($"            style.IncrementVersion();");
+                sb.AppendLine($"            modifier.GetOwningStyle()->IncrementVersion();");
                 sb.AppendLine($"            return modifier;");
             sb.AppendLine($"        }}");
         }
