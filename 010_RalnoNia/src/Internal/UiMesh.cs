@@ -90,6 +90,7 @@ public unsafe partial struct UiMesh
                 && prev.BufferType == bufferType
                 && bufferType != BufferType.NoOp
                 && prev.Start + prev.Count == start
+                && prev.VertexOffset == vertexOffset
                 && prev.ContentId == 0
                 && prev.RenderEffectCount == 0
                 && contentId == 0;
