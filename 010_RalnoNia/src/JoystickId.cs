@@ -16,8 +16,8 @@ public readonly struct JoystickId
         Id = id;
     }
 
-    public static bool operator ==(JoystickId a, JoystickId b) => a.Id == b.Id;
-    public static bool operator !=(JoystickId a, JoystickId b) => a.Id != b.Id;
+    public static bool operator ==(JoystickId a, JoystickId b) => a.Type == b.Type && a.Id == b.Id;
+    public static bool operator !=(JoystickId a, JoystickId b) => !(a == b);
 
     public override int GetHashCode() => HashCode.Combine(Type, Id);
 
