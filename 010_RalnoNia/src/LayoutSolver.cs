@@ -439,7 +439,11 @@ public static partial class LayoutSolver
                 var max = perpendicularDim->Properties.Flags.HasFlag(DimensionPropertyFlags.MaxIsDefined) ? (perpendicularDim->Properties.Flags.HasFlag(DimensionPropertyFlags.MaxResolved)
                     ? perpendicularDim->Computed.Max : ComputeDesiredMaxWithoutExpand(perpendicularDim, 0, false)) : float.MaxValue;
 
+                var min = perpendicularDim->Properties.Flags.HasFlag(DimensionPropertyFlags.MinIsDefined) ? (perpendicularDim->Properties.Flags.HasFlag(DimensionPropertyFlags.MinResolved)
+                    ? perpendicularDim->Computed.Min : ComputeDesiredMinWithoutExpand(perpendicularDim, max, false)) : float.MinValue;
+
                 perpendicularSize = ComputeDesiredSizeWithoutExpand(perpendicularDim, perpendicularDim->Properties.Size, max, allowUseContextSizeForPercentage: false);
+                perpendicularSize = PgMath.Clamp(perpendicularSize, min, max);
                 perpendicularDim->Properties.Flags |= DimensionPropertyFlags.SizeResolving | DimensionPropertyFlags.SizeResolved;
                 perpendicularDim->Computed.Size = perpendicularSize;
             }
