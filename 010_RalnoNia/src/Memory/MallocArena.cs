@@ -190,7 +190,7 @@ namespace RalnoNia.Memory
                 case InternalData.AllocationType.StandaloneVirtual: //virtual alloc
                     if (InternalData.ReadAndValidateVirtualAllocHeader(ptr, out var virtualAllocHeader))
                     {
-                        oldUserSize = (virtualAllocHeader->AllocHeaderData & ~InternalData.HeaderData_AllocationType_Mask) -
+                        oldUserSize = (virtualAllocHeader->AllocHeaderData & ~(long)InternalData.HeaderData_AllocationType_Mask) -
                                       sizeof(InternalData.StandaloneVirtualAllocHeader);
                         break;
                     }
@@ -841,7 +841,7 @@ namespace RalnoNia.Memory
                     long mem = 0;
                     for (var alloc = First; alloc != null; alloc = alloc->NextAlloc)
                     {
-                        mem += alloc->AllocHeaderData & ~InternalData.HeaderData_AllocationType_Mask;
+                        mem += alloc->AllocHeaderData & ~(long)InternalData.HeaderData_AllocationType_Mask;
                     }
 
                     return mem;
