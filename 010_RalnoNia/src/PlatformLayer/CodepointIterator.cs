@@ -58,14 +58,14 @@ namespace RalnoNia.PlatformLayer
                     int consumedUtf8 = PlatformEncoding.GetConsumedBytesUtf8(remaining_utf8);
 
                     // The cursor and index move only when the reported length fits inside the
-                    // remaining bytes, but the length is returned either way.
+                    // remaining bytes; otherwise 0 is returned.
                     if (consumedUtf8 > 0 && consumedUtf8 <= remaining_utf8.Count)
                     {
                         Current_Codepoint = remaining_utf8.Slice(0, consumedUtf8);
                         Current_ByteIndex += consumedUtf8;
                         Current_CodepointIndex++;
                     }
-                    return consumedUtf8;
+                    return consumedUtf8 > 0 && consumedUtf8 <= remaining_utf8.Count ? consumedUtf8 : 0;
 
                 case TextEncoding.Utf16:
                     if (Current_ByteIndex >= Bytes.Count)
@@ -80,7 +80,7 @@ namespace RalnoNia.PlatformLayer
                         Current_ByteIndex += consumedUtf16;
                         Current_CodepointIndex++;
                     }
-                    return consumedUtf16;
+                    return consumedUtf16 > 0 && consumedUtf16 <= remaining_utf16.Count ? consumedUtf16 : 0;
 
                 case TextEncoding.Utf32:
                     // Needs a whole 4-byte unit; with 10 bytes, two calls return 4 and the third
