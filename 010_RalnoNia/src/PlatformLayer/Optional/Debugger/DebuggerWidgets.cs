@@ -523,6 +523,9 @@ public static class DebuggerWidgets
         public required string PassReason;
     }
 
+    // Value held when the focused number field gained focus; only one field holds focus at a time.
+    private static float preEditNumberValue;
+
     public static unsafe Control<float> NumberField(Gui gui, LayoutNode node, in NumberFieldArgs args)
     {
         float value = ClampNumber(args.Value, args.Min, args.Max);
@@ -564,7 +567,10 @@ public static class DebuggerWidgets
                     StorageString storageText =
                         gui.Storage.GetString(value.ToString(args.Format, CultureInfo.InvariantCulture));
                     if (interactable.OnGainedFocus())
+                    {
                         storageText.Set(value.ToString(args.Format, CultureInfo.InvariantCulture));
+                        preEditNumberValue = value;
+                    }
 
                     var anyNode = gui.Node();
                     TextLayoutDataLayouted layouted =
@@ -578,7 +584,7 @@ public static class DebuggerWidgets
 
                     if (interactable.OnKeyDown(Key.Escape))
                     {
-                        value = initialValue;
+                        value = preEditNumberValue;
                         interactable.RemoveFocus();
                     }
                     else if (interactable.OnKeyDown(Key.Enter) || interactable.OnKeyDown(Key.KeypadEnter))
