@@ -511,7 +511,8 @@ public partial struct FrameDebugger : IDisposable
                 for (var tri = 0; tri < triCount; tri++)
                 {
                     var index = latest.Start + tri * 3;
-                    if (index + 2 >= previousMesh.IndexBuffer.Count || index + 2 >= mesh.IndexBuffer.Count)
+                    var prevIndex = previous.Start + tri * 3;
+                    if (prevIndex + 2 >= previousMesh.IndexBuffer.Count || index + 2 >= mesh.IndexBuffer.Count)
                     {
                         changedPrimitives++;
                         continue;
@@ -520,7 +521,7 @@ public partial struct FrameDebugger : IDisposable
                     var equal = true;
                     for (var i = 0; i < 3 && equal; i++)
                     {
-                        var previousVertexIndex = previousMesh.IndexBuffer[index + i] + (uint)previous.VertexOffset;
+                        var previousVertexIndex = previousMesh.IndexBuffer[prevIndex + i] + (uint)previous.VertexOffset;
                         var vertexIndex = mesh.IndexBuffer[index + i] + (uint)latest.VertexOffset;
                         if (previousVertexIndex >= previousMesh.VertBuffer.Count || vertexIndex >= mesh.VertBuffer.Count)
                         {
@@ -994,7 +995,10 @@ public partial struct FrameDebugger : IDisposable
         if (debugger.BufferViewFollowsSelection)
             debugger.BufferView = BufferViewForKind(row.Command.BufferType);
         ref var table = ref TableForView(ref debugger, debugger.BufferView);
-        table.State.ScrollToRowIndex = Math.Max(0, row.Command.Start - 2);
+        var scrollRow = debugger.BufferView == FrameBufferView.DrawCommands ? row.CommandIndex
+            : debugger.BufferView == BufferViewForKind(row.Command.BufferType) ? row.Command.Start : -1;
+        if (scrollRow >= 0)
+            table.State.ScrollToRowIndex = Math.Max(0, scrollRow - 2);
     }
 
     private static unsafe void DrawCommandCell(Gui gui, nint userData, int rowIndex, int columnIndex, bool rowHovered,
