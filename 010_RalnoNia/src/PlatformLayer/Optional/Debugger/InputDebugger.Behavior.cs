@@ -26,6 +26,7 @@ public partial struct InputDebugger
 
     public unsafe void Dispose()
     {
+        if (IsRecording) StopInvalidRecording();
         if (InputLogTable.Columns.Ptr != null) InputLogTable.Dispose();
         if (Recordings.Ptr == null) return;
         for (int i = 0; i < Recordings.Count; i++)
@@ -86,6 +87,7 @@ public partial struct InputDebugger
 
     public unsafe void BeforeProcessUserGuiFrame(Gui userGui)
     {
+        if (!IsPlaying) return;
         if (!IsPlayingValidRecording())
         {
             StopInvalidPlayback();
