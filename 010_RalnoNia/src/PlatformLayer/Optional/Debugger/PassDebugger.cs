@@ -204,7 +204,12 @@ namespace RalnoNia.PlatformLayer.Optional.Debugger
             var panel = gui.Node(Size.Expand(), FrameHistoryHeight).FlowY().Padding(10f, 6f).Gap(6f);
             Interactable panelInteractable = InteractableElementUtils.GetInteractable(gui, panel)
                 .MakeFocusable(Interactions.PointerDown, FocusReason.Interact);
+            ulong previousFrameSequence = debugger.SelectedFrameSequence;
             HandleFrameHistoryKeyboardNavigation(panelInteractable, ref debugger, history);
+            if (debugger.SelectedFrameSequence != previousFrameSequence)
+            {
+                clickedPausedSelection = true;
+            }
 
             using (panel.Enter())
             {
