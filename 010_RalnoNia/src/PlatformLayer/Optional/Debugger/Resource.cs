@@ -21,8 +21,8 @@ public struct Resource(ResourceType type, ResourceHandle handle) : IEquatable<Re
     /// Font and Texture take up the same bytes as Handle, so they are other views of one stored
     /// value, not separate data.
     /// </summary>
-    [FieldOffset(8)] public PgFont Font = default;
-    [FieldOffset(8)] public PgTexture Texture  = default;
+    [FieldOffset(8)] public PgFont Font;
+    [FieldOffset(8)] public PgTexture Texture;
 
     public static Resource Invalid => new Resource(ResourceType.Invalid, default);
 
