@@ -38,6 +38,7 @@ namespace RalnoNia.PlatformLayer.Optional.Text
         {
             Bytes = bytes;
             Ptr = bytes.Ptr;
+            if (bytes.Count < 16) return;
 
             // Check for collections or standard OTF 'OTTO'
             uint sig = ReadUInt(Ptr);
@@ -48,6 +49,7 @@ namespace RalnoNia.PlatformLayer.Optional.Text
                 // Load first font of collection
                 ushort numFonts = ReadUShort(Ptr + 4);
                 uint offsetTableOffset = ReadUInt(Ptr + 12);
+                if ((long)offsetTableOffset + 12 > Bytes.Count) return;
                 offset = (uint)offsetTableOffset; 
                 // Dereference first font directory
                 byte* subPtr = Ptr + offsetTableOffset;
@@ -63,9 +65,11 @@ namespace RalnoNia.PlatformLayer.Optional.Text
 
             // Parse Tables
             for (int i = 0; i < numTables; i++) {
+                if ((long)offset + (long)(i + 1) * 16 > Bytes.Count) break;
                 byte* rec = Ptr + offset + i * 16;
                 uint tag = ReadTag(rec);
                 uint tableOffset = ReadUInt(rec + 8);
+                if (tableOffset >= Bytes.Count) continue;
 
                 switch (tag) {
                     case 0x6D617870: maxp = (int)tableOffset; break; // 'maxp'
