@@ -59,6 +59,15 @@ public static class DefaultShape
 			if (localEnd < localStart)
 				localEnd = localStart;
 
+			// The glyph carried over from the previous run is of that run's font, which may differ.
+			if (runIndex > 0 && prevGlyphFontGid != -1)
+			{
+				propertyReader.UpdateProperties(context.Runs[runIndex - 1].PropertyStateIndex);
+				var prevRunFont = propertyReader.Properties.Font;
+				propertyReader.UpdateProperties(run.PropertyStateIndex);
+				if (!prevRunFont.Equals(propertyReader.Properties.Font))
+					prevGlyphFontGid = -1;
+			}
 			propertyReader.UpdateProperties(run.PropertyStateIndex);
 			visualReader.UpdateProperties(context.RunVisualPropertyStateIndices[runIndex]);
 			ref var layoutProps = ref propertyReader.Properties;
