@@ -92,9 +92,12 @@ public static partial class SDFGenerator
 
             foreach (var contour in shape.Contours)
             {
-                var dist = GetSignedDistance(contour, point, out t);
-                if (dist.Distance < minDistance.Distance)
+                var dist = GetSignedDistance(contour, point, out float ct);
+                if (dist < minDistance)
+                {
                     minDistance = dist;
+                    t = ct;
+                }
             }
 
             tvalue = t;
@@ -112,9 +115,12 @@ public static partial class SDFGenerator
             for (int i = 0; i < contour.Curvecount; i++)
             {
                 var curve = contour.GetCurve(i);
-                var dist = GetSignedDistance(in curve, point, out t);
-                if (dist.Distance < minDistance.Distance)
+                var dist = GetSignedDistance(in curve, point, out float ct);
+                if (dist < minDistance)
+                {
                     minDistance = dist;
+                    t = ct;
+                }
             }
 
             tvalue= t;
