@@ -167,7 +167,7 @@ public ref partial struct RichTextBuilder
             // the layout.
             fixed (char* ptr = builder.String)
             {
-                textBuilder->SetStringFixed(ptr, builder.String.Length, builder.String);
+                textBuilder->SetStringFixed(ptr, builder.String?.Length ?? 0, builder.String);
                 textBuilder->FinishBuilding();
                 TextDrawingExtensions.SetNodeContentSizeDelegate(gui, node, textBuilder);
                 // With wrapping on, the node is flagged so that its text layout max size defaults
