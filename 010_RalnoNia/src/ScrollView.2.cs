@@ -83,13 +83,14 @@ public partial struct ScrollView
         // if it ends past it, and otherwise 0.5, which centres it. That way the rect lands on the
         // nearest padded edge.
         var targetRect = ContainerNode.Rect.Padding(paddingX, paddingY);
+        targetRect.Position -= DataPtr->CurrentScrollPosition;
 
         float alignmentX = rect.Left < targetRect.Left ? 0 : rect.Right > targetRect.Right ? 1 : .5f;
         float alignmentY = rect.Top < targetRect.Top ? 0 : rect.Bottom > targetRect.Bottom ? 1 : .5f;
 
-        DataPtr->LastScrollSource = ScrollSource.ScrollLeastAmountToMakeRectVisibleApi;
-
         ScrollToRect(rect, alignmentX, alignmentY, paddingX, paddingY);
+
+        DataPtr->LastScrollSource = ScrollSource.ScrollLeastAmountToMakeRectVisibleApi;
     }
 
 
