@@ -361,7 +361,7 @@ public struct SdShapeData
                 return TransformData.Shape->ComputeSd(position);
             }
             case SdfShapeType.Scale:
-                return ScaleData.Shape->ComputeSd(position*ScaleData.Scale);
+                return ScaleData.Shape->ComputeSd(position/ScaleData.Scale) * ScaleData.Scale;
             case SdfShapeType.Inverse:
                 return -InverseData.Shape->ComputeSd(position);
             case SdfShapeType.Expand:
@@ -569,8 +569,8 @@ public struct SdShapeData
                     && PgMath.Abs(scl.X - scl.Y) < 0.01f)
                 {
                     bounds = TransformData.Shape->ComputeBounds(expand, scale * scl.X);
-                    SdBounds translated = bounds.Translate(t);
-                    bounds = translated.RotateAroundOrigin(rad);
+                    SdBounds rotated = bounds.RotateAroundOrigin(rad);
+                    bounds = rotated.Translate(t);
                 }
                 else
                 {
@@ -649,7 +649,7 @@ public struct SdShapeData
             }
             case SdfShapeType.Transform:
             {
-                Vector2 baseSize = TransformData.Shape->ComputeSizeApproximation();
+                Vector2 baseSize = TransformData.Shape->ComputeSizeApproximation() * 0.5f;
                 Matrix4x4 m = TransformData.GetMatrix();
                 Vector2 p0 = new Vector2(-baseSize.X, -baseSize.Y);
                 Vector2 p1 = new Vector2(baseSize.X, -baseSize.Y);
