@@ -61,7 +61,7 @@ public enum StyleFlags : ulong
     LayoutProperties = Width | Height | MinWidth | MinHeight | MaxWidth 
         | MaxHeight | GapX | GapY | MarginLeft | MarginRight | MarginTop 
         | MarginBottom | PaddingLeft | PaddingRight | PaddingTop | PaddingBottom 
-        | FlowDir | PositionType | PosX | PosY | Spacing | ContentOffsetX
+        | Wrap | FlowDir | PositionType | PosX | PosY | Spacing | ContentOffsetX
         | ContentOffsetY | ContentAlignX | ContentAlignY,
         
     BlendableLayoutProperties = Width | Height | MinWidth | MinHeight 
