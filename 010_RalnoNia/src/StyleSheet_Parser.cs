@@ -468,7 +468,12 @@ partial struct StyleSheet
                                 tlen++;
                             }
                         }
-                        double duration = double.Parse(reader.Advance(tlen), CultureInfo.InvariantCulture);
+                        if (!double.TryParse(reader.Advance(tlen), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double duration))
+                        {
+                            reader.LogErrorAtCurrentPosition("Invalid duration value in transition parameters.", tlen);
+                            reader.SkipToSemanticScopeEnd('(', ')');
+                            break;
+                        }
                         if (reader.EatIdentifierSemantic("ms"))
                         {
                             tlen += 2;
