@@ -272,7 +272,7 @@ public partial struct StyleSheet : IDisposable
         public static unsafe bool ParseEffectMember_BaseEffectInclude(ref Reader reader, StyleEffectGroup* group)
         {
             var start = reader.Pos;
-            if (reader.EatIdentifierSemantic("base-effects"))
+            if (reader.EatIdentifierSemantic("base-effect"))
             {
                 reader.ExpectSemantic('(');
                 reader.ExpectSemantic(')');
