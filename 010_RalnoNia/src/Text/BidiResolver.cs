@@ -219,7 +219,7 @@ public static partial class BidiResolver
 			// Only run-sequence ROOTS (runs whose first char is not a
 			// matching PDI) drive resolution. Linked-up runs are
 			// consumed by the root's chain walk.
-			if (types[startChar] == (byte)Bc.PDI && matchInit[startChar] >= 0) continue;
+			if (Classify(cps[startChar]) == Bc.PDI && matchInit[startChar] >= 0) continue;
 
 			var seqLen = 0;
 			var curRun = runIdx;
