@@ -306,6 +306,9 @@ public partial struct CrossPassTextLayout
             return pos;
         }
 
+        if (enc == TextEncoding.Utf32)
+            return pos - ((pos - (minPos - 1)) & 3);
+
         while (pos > minPos && (bytes[pos] & 0xC0) == 0x80)
             pos--;
         return pos;
