@@ -86,13 +86,15 @@ namespace RalnoNia.Text
 
                         cursorA->Start = minStart;
                         cursorA->End = maxEnd;
+                        aStart = minStart.ResolveIndex();
+                        aEnd = maxEnd.ResolveIndex();
 
                         if (aSwapped)
                             cursorA->SwapCarets();
 
                         *Context->Cursors.GetPtr(j) = *Context->Cursors.GetPtr(Context->Cursors.Count - 1);
                         Context->Cursors.Count--;
-                        j--;
+                        j = i;
                     }
                 }
             }
