@@ -308,6 +308,10 @@ public partial struct LayoutedText
 
             Single lineEnd = band->AdvanceAxisAlignmentStart + band->AdvanceAxisTotalAdvance;
 
+            Single[] origX = new Single[band->GlyphCount];
+            for (Int32 gi = bandFirstGi; gi < bandEndGi; gi++)
+                origX[gi - bandFirstGi] = AllLayoutedGlyphs.GetPtr(gi)->Rect.X;
+
             for (Int32 level = maxLevel; level >= minOddLevel; level--) {
                 Int32 i = bandFirstGi;
                 while (i < bandEndGi) {
@@ -316,15 +320,14 @@ public partial struct LayoutedText
                     while (i < bandEndGi && GetGlyphBidiLevel(i) >= level) i++;
                     Int32 runEnd = i - 1;
 
-                    Single groupLeft  = AllLayoutedGlyphs.GetPtr(runStart)->Rect.X;
+                    Single groupLeft  = origX[runStart - bandFirstGi];
                     Single groupRight = runEnd + 1 < bandEndGi
-                        ? AllLayoutedGlyphs.GetPtr(runEnd + 1)->Rect.X
+                        ? origX[runEnd + 1 - bandFirstGi]
                         : lineEnd;
 
                     for (Int32 gi = runStart; gi <= runEnd; gi++) {
-                        Single gRight = gi < runEnd
-                            ? AllLayoutedGlyphs.GetPtr(gi + 1)->Rect.X
-                            : groupRight;
+                        Single gRight = AllLayoutedGlyphs.GetPtr(gi)->Rect.X
+                            + ((gi + 1 < bandEndGi ? origX[gi + 1 - bandFirstGi] : lineEnd) - origX[gi - bandFirstGi]);
                         AllLayoutedGlyphs.GetPtr(gi)->Rect.X = groupLeft + groupRight - gRight;
                     }
                 }
