@@ -17,7 +17,9 @@ namespace RalnoNia.Text
         /// </summary>
         public static bool IsWordChar(int codepoint)
         {
-            return char.IsLetterOrDigit((char)codepoint) || codepoint == '_'
+            return (codepoint > 0xFFFF && codepoint <= 0x10FFFF
+                       ? char.IsLetterOrDigit(char.ConvertFromUtf32(codepoint), 0)
+                       : char.IsLetterOrDigit((char)codepoint)) || codepoint == '_'
                                                          || codepoint == '?'
                                                          || codepoint == '!';
         }

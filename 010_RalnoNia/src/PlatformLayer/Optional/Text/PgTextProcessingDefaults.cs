@@ -143,7 +143,7 @@ public static class DefaultShape
 				if (caseMode == TextCaseMode.Capitalize)
 					isWordStart = codepoint <= 127
 						? codepoint == ' ' || codepoint == '\t' || codepoint == '\r' || codepoint == '\n'
-						: char.IsWhiteSpace((char)codepoint);
+						: codepoint <= 0xFFFF && char.IsWhiteSpace((char)codepoint);
 
 				// Glyph advance width: natural, or the font size for quarter-turn rotated glyphs
 				ref var glyph = ref layoutProps.Font.GetGlyph((Codepoint)codepoint);
