@@ -30,8 +30,8 @@ namespace RalnoNia.Text
                     // A delete moves back only the positions strictly past the index, using the
                     // resolved index. For example, deleting 3 at 5 moves a cursor at 9 to 6 and
                     // leaves one at 5 unchanged.
-                    if (cursorStart > CodepointIndex) cursor.Start.CharIndex -= CodepointCount;
-                    if (cursorEnd > CodepointIndex) cursor.End.CharIndex -= CodepointCount;
+                    if (cursorStart > CodepointIndex) cursor.Start.CharIndex -= Math.Min(CodepointCount, cursorStart - CodepointIndex);
+                    if (cursorEnd > CodepointIndex) cursor.End.CharIndex -= Math.Min(CodepointCount, cursorEnd - CodepointIndex);
                 }
                 else if (Type == TextModificationType.Insert)
                 {
@@ -68,7 +68,14 @@ namespace RalnoNia.Text
                 if (mod.CodepointIndex > this.CodepointIndex)
                 {
                     if (Type == TextModificationType.Insert) mod.CodepointIndex += CodepointCount;
-                    else if (Type == TextModificationType.Delete) mod.CodepointIndex -= CodepointCount;
+                    else if (Type == TextModificationType.Delete)
+                    {
+                        // A later delete that starts inside this one lands at its index and loses the part already deleted.
+                        long shift = Math.Min(CodepointCount, mod.CodepointIndex - CodepointIndex);
+                        if (mod.Type == TextModificationType.Delete)
+                            mod.CodepointCount = Math.Max(0, mod.CodepointCount - (CodepointCount - shift));
+                        mod.CodepointIndex -= shift;
+                    }
                 }
             }
         }
