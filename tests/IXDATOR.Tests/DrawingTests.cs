@@ -129,6 +129,33 @@ public unsafe class DrawingTests
         Assert.Equal(DockSplitAxis.X, workspace.GetSplitAxis(root));
         Assert.Equal(a.Id, workspace.GetActivePanel(workspace.GetFirstChild(root)).Id);
         Assert.Equal(b.Id, workspace.GetActivePanel(workspace.GetSecondChild(root)).Id);
+
+        // A snapshot whose node list grows while the split is captured keeps the split's children.
+        var snapshot = DockLayoutSnapshot.Create(new DockLayoutSnapshotCreateArgs { AllocationContext = AllocationContext.GlobalContext, MinNodeCapacity = 1 });
+        workspace.CaptureLayout(ref snapshot);
+        var split = snapshot.Nodes.AsSpan().ToArray().Single(n => n.Kind == DockNodeKind.Split);
+        Assert.Equal(a.Id, snapshot.Nodes[split.FirstChildIndex].ActivePanelId);
+        Assert.Equal(b.Id, snapshot.Nodes[split.SecondChildIndex].ActivePanelId);
+        snapshot.Dispose();
         workspace.Dispose();
+    }
+
+    [Fact]
+    public void APointInsideAScaledCircleIsInside()
+    {
+        var circle = new SdShapeData { ShapeType = SdfShapeType.Circle, CircleData = { Radius = 10 } };
+        var scaled = new SdShapeData { ShapeType = SdfShapeType.Scale, ScaleData = { Scale = 2, Shape = &circle } };
+        Assert.Equal(-5f, scaled.ComputeSd(new Vector2(15, 0)), 3);
+    }
+
+    [Fact]
+    public void AnSvgPathWithANumberAfterItsCloseIsDrawnUpToIt()
+    {
+        TestPlatform.Core();
+        var read = Task.Run(() => PgSvgMesh.FromString(AllocationContext.GlobalContext, "<svg width=\"10\" height=\"10\"><path d=\"M0 0 L10 0 L10 10 Z 5\"/></svg>", default));
+        Assert.True(read.Wait(TimeSpan.FromSeconds(5)), "the path's reading did not end");
+        var mesh = read.Result;
+        Assert.True(mesh.Indices.Count > 0);
+        mesh.Dispose();
     }
 }

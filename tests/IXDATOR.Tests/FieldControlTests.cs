@@ -314,6 +314,23 @@ public class ListControlTests
     }
 
     [Fact]
+    public void AHerbRemovedFromAnOpenedRowOfTheTreeLeavesTheRow()
+    {
+        using var app = new AppHarness();
+        var state = app.FreshWorkspace();
+        state.Workspace.Open(state.BaseSession.GetObjFromGuid<RootEntity>(app.BedWithATreeOfRows(state))!.Value);
+        app.Until(() => UiQuery.Find(app.Test.Gui, "Instance of Row").Count == 2, "the bed's rows");
+        app.Click(app.FindExact(IXDATOR.Ui.Icons.ChevronRight, under: "Row").Rect);
+        app.RightClick(app.Find("Instance of Herb").Rect);
+        app.Click("Remove");
+        app.PressHolding(Key.LeftControl, Key.S);
+        app.SavedFieldEdits(state);
+        app.Until(() => UiQuery.Find(app.Test.Gui, "Instance of Herb").Count == 0, "the herb to leave its row");
+        Assert.Equal(2, UiQuery.Find(app.Test.Gui, "Instance of Row").Count);
+        Assert.Equal("", app.Errors.ToString());
+    }
+
+    [Fact]
     public void ANewFolderInAFoldersTreeIsNamedInPlaceAndSaved()
     {
         using var app = new AppHarness();

@@ -128,8 +128,8 @@ public class ObjectPanelTests
         app.Type("Note");
         app.Press(Key.Enter);
         app.Click("Open as Table");
-        // The first click picks the cell, the next one edits it.
-        foreach (var (cell, text) in new[] { ("First", "Second"), ("0", "7") })
+        // The first click picks the cell, the next one edits it; an integer cell takes numbers past 32 bits.
+        foreach (var (cell, text) in new[] { ("First", "Second"), ("0", "7"), ("7", "5000000000") })
         {
             var node = app.FindExact(cell, under: "Count");
             app.Click(node.Rect);
@@ -140,7 +140,7 @@ public class ObjectPanelTests
         app.PressHolding(Key.LeftControl, Key.S);
         app.SavedFieldEdits(state);
         Assert.Equal("Second", s.GetStringFldValue(obj, fields[0]));
-        Assert.Equal(7, s.GetIntegerFldValue(obj, fields[3]));
+        Assert.Equal(5000000000L, s.GetIntegerFldValue(obj, fields[3]));
         Assert.Equal("", app.Errors.ToString());
     }
 

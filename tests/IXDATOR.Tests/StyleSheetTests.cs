@@ -53,6 +53,15 @@ public unsafe class StyleSheetTests
     }
 
     [Fact]
+    public void AnUnclosedBlockAndADurationOfOnlyADotAreReportedNotThrown()
+    {
+        var open = StyleSheet.CreateFromString("button {\n    text-color = #FF0000FF;\n", "open.pss");
+        Assert.Contains(IssueTexts(open), t => t.Contains("Expected '}'"));
+        var dot = StyleSheet.CreateFromString("button {\n    :hover(.) { text-color = #00FF00FF; }\n}\n", "dot.pss");
+        Assert.NotEmpty(IssueTexts(dot));
+    }
+
+    [Fact]
     public void ConstantConditionsArrayReadsAndConstMacrosAreSettledWhileReadingAndARuntimeConditionIsReported()
     {
         var sheet = StyleSheet.CreateFromString("""

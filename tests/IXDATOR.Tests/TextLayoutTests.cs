@@ -97,4 +97,30 @@ public unsafe class TextLayoutTests
         copy.FontSize = 2;
         Assert.True(delta != copy);
     }
+
+    [Fact]
+    public void TextEndingInACutUtf8SequenceIsReadToItsEnd()
+    {
+        var bytes = stackalloc byte[] { (byte)'a', 0xE2, 0x82 };
+        var src = new View<byte>(bytes, 3);
+        var read = Task.Run(() => RalnoNia.PlatformLayer.LineEndingNormalizer.DetectLineEnding(src, TextEncoding.Utf8));
+        Assert.True(read.Wait(TimeSpan.FromSeconds(5)), "the iterator did not end");
+        Assert.Equal(LineEndingStyle.LF, read.Result);
+    }
+
+    [Fact]
+    public void DeletesOfTwoCursorsInsideOneWordRemoveOnlyThatWord()
+    {
+        // ctrl+Delete with cursors at 5 and 8 in a word at 5..10: the second delete starts inside the first.
+        var mods = stackalloc TextModification[]
+        {
+            new TextModification { Type = TextModificationType.Delete, CodepointIndex = 5, CodepointCount = 5 },
+            new TextModification { Type = TextModificationType.Delete, CodepointIndex = 8, CodepointCount = 2 },
+        };
+        var cursor = new Cursor { Start = new Caret { CharIndex = 8 }, End = new Caret { CharIndex = 8 } };
+        mods[0].AdjustLaterCursorsAndModifications(new View<Cursor>(&cursor, 1), new View<TextModification>(mods, 2));
+        Assert.Equal(5, cursor.Start.CharIndex);
+        Assert.Equal(5, mods[1].CodepointIndex);
+        Assert.Equal(0, mods[1].CodepointCount);
+    }
 }
