@@ -3,7 +3,7 @@
  * It is not a dialog: GetOpenFileName answers with the file named by the environment variable
  * PICK_FILE, as if a person had picked it (its path written as UTF-16 into lpstrFile, within nMaxFile).
  * When PICK_FILE is unset or empty, or names no file (OFN_FILEMUSTEXIST), it answers FALSE, as a
- * cancelled dialog does. Built by 005's project with the machine's C compiler.
+ * cancelled dialog does. Built by IXDATOR.Ui's project with the machine's C compiler.
  */
 #include <stdint.h>
 #include <stdlib.h>

@@ -2,7 +2,7 @@
  * Stand-in for the native CPU renderer ralnonia_cpu_rs, which the project does not ship.
  * It is not a renderer: pgr_render takes the frame that RalnoNia.RustRenderer recorded and
  * leaves a cleared picture (the frame's clear colour) in the output; its draws are not rasterized.
- * Built by 009's project with the machine's C compiler.
+ * Built by RalnoNia.RustRenderer's project with the machine's C compiler.
  */
 #include <stdint.h>
 #include <stdlib.h>

@@ -21,7 +21,7 @@ public unsafe class DebuggerTests
         InitialTheme = DebuggerTheme.Dark(),
     });
 
-    // One host frame as 007's PgSdlHost runs it: the debugger frame, the user gui's frame when the
+    // One host frame as RalnoNia.SDL3's PgSdlHost runs it: the debugger frame, the user gui's frame when the
     // debugger lets it run, then the debugger's own frame over it.
     static void RunHostFrame(PgDebugger debugger, Gui userGui, Gui debuggerGui, FrameDataSwapBuffer userBuffer,
         FrameDataSwapBuffer debuggerBuffer, Action<Gui> onGui, Action? beforeDebuggerFrame = null)

@@ -10,7 +10,7 @@ namespace IXDATOR.Tests;
 
 /// <summary>
 /// The frame pipeline from a frame buffer filled as the Gui fills it, through the renderer front
-/// that 009 builds on, to a recording GPU-command table; and docking a panel by dragging it.
+/// that RalnoNia.RustRenderer builds on, to a recording GPU-command table; and docking a panel by dragging it.
 /// </summary>
 public unsafe class DrawingTests
 {

@@ -118,7 +118,7 @@ partial class AppHarness
         Until(() => !state.BaseSession.HasChanges() && !state.Notifications.Any(n => n.Title.Contains("rror")), "the edits to save");
 }
 
-/// <summary>The field controls of 001 in an object's detail panel: each edit reaches the saved value.</summary>
+/// <summary>The field controls of IXDATOR.BaseModel.Ui.Controls in an object's detail panel: each edit reaches the saved value.</summary>
 public class FieldControlTests
 {
     static readonly Guid Herb = Guid.NewGuid();
@@ -233,7 +233,7 @@ public class LayoutControlTests
     }
 }
 
-/// <summary>The widget and the reference editors of 001 that draw lists: history, grid and tree (with its pinned commands, and
+/// <summary>The widget and the reference editors of IXDATOR.BaseModel.Ui.Controls that draw lists: history, grid and tree (with its pinned commands, and
 /// a folder's children: named in place when new, renamed, removed from the list, dragged into another folder).</summary>
 public class ListControlTests
 {
