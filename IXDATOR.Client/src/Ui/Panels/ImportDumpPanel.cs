@@ -24,9 +24,9 @@ internal class ImportDumpPanel : IPanel, IDisposable
             {
                 _dbSession = new DbSession(_clientState.BaseSession.DbEnvironment, _clientState.UserId);
                 var scope = Errors.EnterErrorScope();
-                var contant = ReadAllText(filePickerOutput.Value.FilePath);
-                var importIssues = contant != null
-                    ? JsonDump.Import(_dbSession, contant).Issues.Select(x => x.ToString())
+                var content = ReadAllText(filePickerOutput.Value.FilePath);
+                var importIssues = content != null
+                    ? JsonDump.Import(_dbSession, content).Issues.Select(x => x.ToString())
                     : [];
 
                 _errors = scope.CollectErrors().Concat(importIssues).ToArray();

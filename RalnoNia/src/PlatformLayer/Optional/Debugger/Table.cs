@@ -367,7 +367,7 @@ public partial struct Table
         using var columnMenu = DebuggerScrollView.EnterVertical(gui, gui.GetDebuggerColors().surface);
         DrawColumnMenuGroup(gui, default(TagId), selectedColumnIndex);
 
-        var drewUngroupedColumns = HasColumnMenuGroup(default(TagId), selectedColumnIndex);
+        var drewAnyColumns = HasColumnMenuGroup(default(TagId), selectedColumnIndex);
         for (long i = 0; i < Columns.Count; i++)
         {
             var group = Columns[i].MenuGroup;
@@ -391,14 +391,14 @@ public partial struct Table
                 continue;
             }
 
-            if (drewUngroupedColumns)
+            if (drewAnyColumns)
             {
                 ContextMenu.Divider(gui);
             }
 
             DrawColumnMenuGroupHeader(gui, group);
             DrawColumnMenuGroup(gui, group, selectedColumnIndex);
-            drewUngroupedColumns = true;
+            drewAnyColumns = true;
         }
     }
 
