@@ -65,10 +65,10 @@ internal class EnumControl : IControl
             var inter = gui.CurrentNode.GetInteractable();
             if(inter.OnClick()) popup.Open();
 
-            var curSel = index != -1;
-            var result = gui.DropDownPopUp(popup, gui.CurrentNode, fieldEnum.Options, ref option, ref curSel, static s => s.Name);
+            var hasSelection = index != -1;
+            var result = gui.DropDownPopUp(popup, gui.CurrentNode, fieldEnum.Options, ref option, ref hasSelection, static s => s.Name);
             var hasChanged = result.Item1;
-            if (curSel) gui.DrawText(option.Name);
+            if (hasSelection) gui.DrawText(option.Name);
             if (hasChanged)
             {
                 session.SetEnumFldValue(objId, field.Id, option.Id);

@@ -106,23 +106,23 @@ public partial class PlatformFont
             // On Linux and OSX, try a bit harder, because weird fonts are shipped with full names.
             if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
             {
-                var xFontName = Path.GetFileNameWithoutExtension(fontName);
-                string? xFontNameOuput = null;
+                var baseName = Path.GetFileNameWithoutExtension(fontName);
+                string? styledFileName = null;
                 string extension = Path.GetExtension(fontName);
-                if (xFontName.EndsWith("bi", StringComparison.OrdinalIgnoreCase))
-                    xFontNameOuput = xFontName[..^2] + " Bold Italic" + extension;
-                else if (xFontName.EndsWith("bd", StringComparison.OrdinalIgnoreCase))
-                    xFontNameOuput = xFontName[..^2] + " Bold" + extension;
-                else if (xFontName.EndsWith("i", StringComparison.OrdinalIgnoreCase) && xFontName.Length > 1)
-                    xFontNameOuput = xFontName[..^1] + " Italic" + extension;
+                if (baseName.EndsWith("bi", StringComparison.OrdinalIgnoreCase))
+                    styledFileName = baseName[..^2] + " Bold Italic" + extension;
+                else if (baseName.EndsWith("bd", StringComparison.OrdinalIgnoreCase))
+                    styledFileName = baseName[..^2] + " Bold" + extension;
+                else if (baseName.EndsWith("i", StringComparison.OrdinalIgnoreCase) && baseName.Length > 1)
+                    styledFileName = baseName[..^1] + " Italic" + extension;
                 
-                if (xFontNameOuput != null)
+                if (styledFileName != null)
                 {
                     foreach (var fontDir in fontDirs)
                     {
                         if (fontDir == null) continue;
                         if (!Directory.Exists(fontDir)) continue;
-                        var files = Directory.EnumerateFiles(fontDir, xFontNameOuput, SearchOption.AllDirectories);
+                        var files = Directory.EnumerateFiles(fontDir, styledFileName, SearchOption.AllDirectories);
                         foreach (var file in files)
                         {
                             return file;

@@ -9,16 +9,16 @@ public unsafe partial struct ChildNodeIterator
 
     public ChildNodeIterator GetEnumerator() => this;
 
-    public ChildNodeIterator(LayoutNode node, bool onlyIncludeLayoutedChildred)
+    public ChildNodeIterator(LayoutNode node, bool onlyIncludeLayoutedChildren)
     {
-        var first = onlyIncludeLayoutedChildred
+        var first = onlyIncludeLayoutedChildren
             ? node.DataPtr->ComputedHierarchy.FirstLayoutChild
             : node.DataPtr->ComputedHierarchy.FirstChild;
 
         next = first;
         this.first = first;
         curr = null;
-        OnlyIncludeLayoutedChildren = onlyIncludeLayoutedChildred;
+        OnlyIncludeLayoutedChildren = onlyIncludeLayoutedChildren;
     }
 
     public LayoutNode this[int index] => FindNode(index);

@@ -367,15 +367,15 @@ public partial struct GuiStyleData : IDisposable {
                     }
                 }
                 {
-                    var variableIter = modifier->Shapes.Items.GetEnumerator();
-                    while (variableIter.MoveNext()) {
-                        var shape = ((StyleShape*) variableIter.Current);
+                    var shapeIter = modifier->Shapes.Items.GetEnumerator();
+                    while (shapeIter.MoveNext()) {
+                        var shape = ((StyleShape*) shapeIter.Current);
                         shape->Cached_BaseShapeIndex = -1;
                         shape->Cached_SkipWhenUpdating = true;
                         shape->Program.PatchVariableReads(styleSheet, ThisPtr, default(ConditionalStyleModifier) with { DataPtr = modifier });
                         for (var i = 0; i < Shapes.Items.Count; i++) {
-                            var prog = Shapes.Items.GetPtr(i);
-                            if (shape->Name == prog->Name) {
+                            var baseShape = Shapes.Items.GetPtr(i);
+                            if (shape->Name == baseShape->Name) {
                                 shape->Cached_BaseShapeIndex = i;
                                 shape->Cached_SkipWhenUpdating = false;
                                 break;
@@ -383,9 +383,9 @@ public partial struct GuiStyleData : IDisposable {
                         }
                     }
                 }
-                var iterator2 = modifier->EffectGroups.Items.GetEnumerator();
-                while (iterator2.MoveNext()) {
-                    var group = (StyleEffectGroup*) iterator2.Current;
+                var effectGroupIter = modifier->EffectGroups.Items.GetEnumerator();
+                while (effectGroupIter.MoveNext()) {
+                    var group = (StyleEffectGroup*) effectGroupIter.Current;
                     group->CachedEffectIsOnModifier = modifier;
                     group->CachedShapeIsOnModifier = null;
                     group->CachedShapeIndex = -1;

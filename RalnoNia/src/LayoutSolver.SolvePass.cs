@@ -635,7 +635,7 @@ public static partial class LayoutSolver
             else if (line->HasPerpendicularExpander)
                 lineSize = PgMath.Max(lineSize, line->FinalPerpendicularSize);
 
-            CalculateAligment(flowDim->Properties.Spacing, flowGap, flowDim->Properties.ContentAlign,
+            CalculateAlignment(flowDim->Properties.Spacing, flowGap, flowDim->Properties.ContentAlign,
                 innerFlow - total - flowGap * (count - 1), count, out var spaceEdge, out var spaceBetween);
 
             var pos = spaceEdge;

@@ -1143,7 +1143,7 @@ public static partial class LayoutSolver
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    public static void CalculateAligment(Spacing spacing, float gap, float align, float remainingPixels,
+    public static void CalculateAlignment(Spacing spacing, float gap, float align, float remainingPixels,
         int childCount, out float spaceEdge, out float spaceBetween)
     {
         switch (spacing)

@@ -816,11 +816,11 @@ public unsafe partial struct StyleSheet
                 {
                     shapeName = reader.CurrentScope_GetNextAnonymousShapeName();
                 } 
-                else if(reader.TryReadIdentifierSemantic(out var readognizedIdentifier))
+                else if(reader.TryReadIdentifierSemantic(out var recognizedIdentifier))
                 {
                     if(reader.EatSemantic('='))
                     {
-                        shapeName = readognizedIdentifier;
+                        shapeName = recognizedIdentifier;
                     }
                     else
                     {

@@ -258,15 +258,15 @@ public partial struct ScrollView
         // Track click → jump
         if (trackInteractable.OnAny(Interactions.PointerDown | Interactions.Drag))
         {
-            float handleWidth = handleInteractable.Rect.Height;
+            float handleHeight = handleInteractable.Rect.Height;
             float mouseY = gui.Input.MousePosition.Y;
 
             // Places the handle's centre under the pointer and maps that to the 0…1 range of the
             // track. For example, a track 400 high at top 0 with a 160 handle and the pointer at
             // 200 gives (200-80)/240 = 0.5, so the target is -0.5 * overflow.
             float t = PgMath.Clamp(
-                (mouseY - (info.TrackRect.Top + handleWidth * 0.5f)) /
-                (info.TrackRect.Height - handleWidth),
+                (mouseY - (info.TrackRect.Top + handleHeight * 0.5f)) /
+                (info.TrackRect.Height - handleHeight),
                 0f, 1f
             );
 

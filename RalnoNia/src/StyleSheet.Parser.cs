@@ -396,7 +396,7 @@ public partial struct StyleSheet
             if (TryParseTransformOperator(ref reader, ref builder, out value))
                 return true;
 
-            if (TryParseCombinationOperator(ref reader, ref builder, out value))
+            if (TryParseGroupedShape(ref reader, ref builder, out value))
                 return true;
             
             if(TryParsePrimaryShape(ref reader, ref builder, out value))

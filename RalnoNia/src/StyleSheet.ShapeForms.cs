@@ -13,7 +13,7 @@ public unsafe partial struct StyleSheet
         internal static bool TryParsePrimaryExpression(ref Reader reader, ref ShapeBuilder builder, out SdShapeData* value) =>
             ParseShape(ref reader, ref builder, out value);
 
-        internal static bool TryParseSubsequelExpression(ref Reader reader, ref ShapeBuilder builder, int minPrecedence, SdShapeData* left, out SdShapeData* value) =>
+        internal static bool TryParseBinaryOperators(ref Reader reader, ref ShapeBuilder builder, int minPrecedence, SdShapeData* left, out SdShapeData* value) =>
             ParseShapeBinaryOps(ref reader, ref builder, minPrecedence, left, out value);
 
         internal static bool ParseShapeFunc(ref Reader reader, ref ShapeBuilder builder, out SdShapeData* value) =>
@@ -22,7 +22,7 @@ public unsafe partial struct StyleSheet
         internal static bool TryParseTransformOperator(ref Reader reader, ref ShapeBuilder builder, out SdShapeData* value) =>
             ParsePrefixedShape(ref reader, ref builder, out value);
 
-        internal static bool TryParseCombinationOperator(ref Reader reader, ref ShapeBuilder builder, out SdShapeData* value) =>
+        internal static bool TryParseGroupedShape(ref Reader reader, ref ShapeBuilder builder, out SdShapeData* value) =>
             ParseShapeGrouping(ref reader, ref builder, out value);
 
         internal static bool TryParsePrimaryShape(ref Reader reader, ref ShapeBuilder builder, out SdShapeData* value) =>

@@ -711,7 +711,7 @@ public unsafe partial struct StyleSheet : IDisposable
             while (true)
             {
                 backupPoint = reader.Pos;
-                if (!TryParseSubsequelExpression(ref reader, ref builder, minPrecedence, value,
+                if (!TryParseBinaryOperators(ref reader, ref builder, minPrecedence, value,
                         out SdShapeData* newValue))
                 {
                     reader.SetPos(backupPoint);

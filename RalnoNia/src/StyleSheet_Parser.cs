@@ -211,7 +211,7 @@ partial struct StyleSheet
                 {
                     if (reader.Peek('\\'))
                     {
-                        var astart = reader.Pos;
+                        var escapeStart = reader.Pos;
                         reader.Eat('\\');
                         if (reader.Eat('u')) 
                         {
@@ -237,9 +237,9 @@ partial struct StyleSheet
                                 }
                                 else
                                 {
-                                    var tslice = reader.Text.Slice(astart.Index, 2 + i);
-                                    reader.LogErrorAtPositionFromTo($"Invalid character escape sequence '{tslice}'; precisely four hexademical characters are expected.", astart, reader.Pos);
-                                    sb.PushArray(tslice);
+                                    var escapeText = reader.Text.Slice(escapeStart.Index, 2 + i);
+                                    reader.LogErrorAtPositionFromTo($"Invalid character escape sequence '{escapeText}'; precisely four hexademical characters are expected.", escapeStart, reader.Pos);
+                                    sb.PushArray(escapeText);
                                     validEscape = false;
                                     break;
                                 }

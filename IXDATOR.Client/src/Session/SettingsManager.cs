@@ -53,16 +53,16 @@ namespace IXDATOR.Client.Session
         {
             if (_byKey.TryGetValue(key, out var cached)) return cached;
 
-            foreach (var sett in Searcher.Search<Setting>(_clientState.ConfigSession,
+            foreach (var setting in Searcher.Search<Setting>(_clientState.ConfigSession,
                          new FieldCriterion()
                          {
                              FieldId = Setting.Fields.Key,
                              Filter = new StringSearchFilter() { Type = StringMatchType.Exact, Value = key }
                          }, int.MaxValue))
             {
-                if (sett.User?.ObjId != _clientState.UserId) continue;
-                _byKey[key] = sett;
-                return sett;
+                if (setting.User?.ObjId != _clientState.UserId) continue;
+                _byKey[key] = setting;
+                return setting;
             }
 
             return null;

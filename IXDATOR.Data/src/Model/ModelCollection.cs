@@ -298,14 +298,14 @@ public sealed class ModelCollection
 
 			foreach (var control in model.Data.CustomControls)
 			{
-				var control2 = new Control(control)
+				var customControl = new Control(control)
 				{
 					FullKey = ModelItemRef<FieldType>.Create(model.Key, control.Key).Key,
 					Model = model
 				};
 
-				controls.Add(control2);
-				Register(control2.FullKey, control2);
+				controls.Add(customControl);
+				Register(customControl.FullKey, customControl);
 			}
 
 			model.CustomFieldTypes = types.MoveToImmutable();

@@ -274,13 +274,13 @@ public unsafe partial struct DataScope
 
 partial struct DataScopeSystem
 {
-	internal static unsafe void gg(RedBlackTree<DataScope>.Node* node, HashSet<nint> seen)
+	internal static unsafe void VisitChildScopes(RedBlackTree<DataScope>.Node* node, HashSet<nint> seen)
 	{
 		var iterator = node->Value.RB_ChildLookupTree->GetEnumerator();
 		while (iterator.MoveNext())
 		{
 			var childScope = (DataScope*)iterator.Current;
-			gg(childScope->RB_SelfNode, seen);
+			VisitChildScopes(childScope->RB_SelfNode, seen);
 		}
 	}
 }

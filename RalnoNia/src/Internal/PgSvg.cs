@@ -862,10 +862,10 @@ public static partial class PgSvg
 				float a = 1f;
 				if (len == 8)
 				{
-					int ah = HexDigit(text[7]), al2 = HexDigit(text[8]);
-					if (ah < 0 || al2 < 0)
+					int ah = HexDigit(text[7]), al = HexDigit(text[8]);
+					if (ah < 0 || al < 0)
 						return false;
-					a = ((ah << 4) | al2) / 255f;
+					a = ((ah << 4) | al) / 255f;
 				}
 				color = new PgColor(((v >> 16) & 0xFF) / 255f, ((v >> 8) & 0xFF) / 255f, (v & 0xFF) / 255f, a);
 				return true;
@@ -936,14 +936,14 @@ public static partial class PgSvg
 		float c = (1 - PgMath.Abs(2 * l - 1)) * s;
 		float x = c * (1 - PgMath.Abs(((h / 60f) - (PgMath.Floor(h / 120f) * 2) - 1)));
 		float m = l - c / 2f;
-		float r = 0, gg = 0, b2 = 0;
-		if (h < 60f)       { r = c; gg = x; }
-		else if (h < 120f) { r = x; gg = c; }
-		else if (h < 180f) { gg = c; b2 = x; }
-		else if (h < 240f) { gg = x; b2 = c; }
-		else if (h < 300f) { r = x; b2 = c; }
-		else               { r = c; b2 = x; }
-		return new PgColor(r + m, gg + m, b2 + m, a);
+		float r = 0, g = 0, b = 0;
+		if (h < 60f)       { r = c; g = x; }
+		else if (h < 120f) { r = x; g = c; }
+		else if (h < 180f) { g = c; b = x; }
+		else if (h < 240f) { g = x; b = c; }
+		else if (h < 300f) { r = x; b = c; }
+		else               { r = c; b = x; }
+		return new PgColor(r + m, g + m, b + m, a);
 	}
 
 	/// <summary>CSS named colors.</summary>

@@ -644,7 +644,7 @@ public unsafe struct RedBlackTree<T> where T : unmanaged, IComparable<T>
 
         // A red black tree is not perfectly balanced, but it makes a guarantee
         // that the shallowest and deepest leaf have a certain relationship.
-        var shallest = GetShallowestLeaf(0, tree->Root);
+        var shallowest = GetShallowestLeaf(0, tree->Root);
         var deepest = GetDeepestLeaf(0, tree->Root);
     }
 }

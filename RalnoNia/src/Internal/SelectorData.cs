@@ -88,17 +88,17 @@ public unsafe struct SelectorData
     /// </summary>
     public static SelectorData* CopySelectorData(SelectorData* ptr)
     {
-        SelectorData* TmpPtr = Selector.Allocate(ptr->TagId, ptr->Type);
+        SelectorData* copy = Selector.Allocate(ptr->TagId, ptr->Type);
         // The whole-struct copy below would overwrite Handle with the source's, so the new slot's
         // handle is saved and restored.
-        var SelectorHandleTmp = TmpPtr->Handle;
-        *TmpPtr = *ptr;
-        TmpPtr->Handle = SelectorHandleTmp;
+        var copyHandle = copy->Handle;
+        *copy = *ptr;
+        copy->Handle = copyHandle;
 
         if (ptr->PrevTest is not null)
-            TmpPtr->PrevTest = CopySelectorData(ptr->PrevTest);
+            copy->PrevTest = CopySelectorData(ptr->PrevTest);
         
-        return TmpPtr;
+        return copy;
     }
 
     /// <summary>
@@ -115,19 +115,19 @@ public unsafe struct SelectorData
         {
             var val = *CurrentSelector;
             
-            SelectorData* TmpPtr = Selector.Allocate(CurrentSelector->TagId, RequirementFlags.None);
-            var SelectorHandleTmp = TmpPtr->Handle;
-            *TmpPtr = *CurrentSelector;
-            TmpPtr->Handle = SelectorHandleTmp;
-            TmpPtr->Type = RequirementFlags.None;
-            TmpPtr->PrevTest = null;
+            SelectorData* copy = Selector.Allocate(CurrentSelector->TagId, RequirementFlags.None);
+            var copyHandle = copy->Handle;
+            *copy = *CurrentSelector;
+            copy->Handle = copyHandle;
+            copy->Type = RequirementFlags.None;
+            copy->PrevTest = null;
             
             if (FirstSelector is null)
-                FirstSelector = TmpPtr;
+                FirstSelector = copy;
             else
-                SelectorToModify->PrevTest = TmpPtr;
+                SelectorToModify->PrevTest = copy;
 
-            SelectorToModify = TmpPtr;
+            SelectorToModify = copy;
             
             CurrentSelector = CurrentSelector->PrevTest;
             while (CurrentSelector is not null && CurrentSelector->DontAdvanceTag) CurrentSelector = CurrentSelector->PrevTest;

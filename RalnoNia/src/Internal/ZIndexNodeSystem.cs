@@ -79,10 +79,10 @@ public unsafe partial struct ZIndexNodeSystem
     public void BeginPass()
     {
         PassCount++;
-        foreach (ZIndexNode* tmpZIndex in Root->GetDfsIterator())
+        foreach (ZIndexNode* zIndexNode in Root->GetDfsIterator())
         {
-            tmpZIndex->Mesh = default;
-            tmpZIndex->Interactables.Count = 0;
+            zIndexNode->Mesh = default;
+            zIndexNode->Interactables.Count = 0;
         }
         this.Current = AddOrGetChildZIndexNode(Root, 0);
         Current->Mesh = Gui.InternalData.TargetFrameDataBuffer.GetEmptyUiMesh(Current->Id);
@@ -95,9 +95,9 @@ public unsafe partial struct ZIndexNodeSystem
         RecursivelyRemoveUnusedNodes(Root, ref removedCount);
         if (removedCount > 0)
         {
-            foreach (ZIndexNode* tmpZIndex in Root->GetDfsIterator())
+            foreach (ZIndexNode* zIndexNode in Root->GetDfsIterator())
             {
-                tmpZIndex->NextPrediction = null;
+                zIndexNode->NextPrediction = null;
             }
         }
     }

@@ -12,7 +12,7 @@ public unsafe struct FrameDataBufferData
 	public AllocationContext AllocationContext;
 	public ArenaList<UiMesh> MeshPool;
 	public int MeshPoolPosition;
-	public ArenaList<UiMesh> OuputMeshes;
+	public ArenaList<UiMesh> OutputMeshes;
 	public LinearChunkAllocator SdfAllocator;
 	public FrameResourceTable Resources;
 	public PgRect GuiRect;
@@ -22,7 +22,7 @@ public unsafe partial struct FrameDataBuffer
 {
 	public FrameDataBufferData* DataPtr;
 
-	public ref ArenaList<UiMesh> OutputMeshes => ref DataPtr->OuputMeshes;
+	public ref ArenaList<UiMesh> OutputMeshes => ref DataPtr->OutputMeshes;
 	public ref FrameResourceTable Resources => ref DataPtr->Resources;
 	public FrameResourceTable* ResourcesPtr => &DataPtr->Resources;
 	public PgRect GuiRect => DataPtr->GuiRect;

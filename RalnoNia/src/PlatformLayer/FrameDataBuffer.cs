@@ -61,7 +61,7 @@ public unsafe partial struct FrameDataBuffer : IDisposable
 		var result = allocationContext.Alloc<FrameDataBufferData>();
 		result->AllocationContext = allocationContext;
 		result->MeshPool = ArenaList<UiMesh>.Create(allocationContext, 0);
-		result->OuputMeshes = ArenaList<UiMesh>.Create(allocationContext, 0);
+		result->OutputMeshes = ArenaList<UiMesh>.Create(allocationContext, 0);
 		result->SdfAllocator = LinearChunkAllocator.Create(allocationContext, 1024);
 		result->Resources = FrameResourceTable.Create(allocationContext);
 		FrameDataBuffer buffer = new FrameDataBuffer();
@@ -87,7 +87,7 @@ public unsafe partial struct FrameDataBuffer : IDisposable
 		DataPtr->SdfAllocator.Dispose();
 		DataPtr->Resources.Dispose();
 		DataPtr->MeshPool.Dispose();
-		DataPtr->OuputMeshes.Dispose();
+		DataPtr->OutputMeshes.Dispose();
 		DataPtr->AllocationContext.Free((byte*)DataPtr);
 		DataPtr = null;
 	}

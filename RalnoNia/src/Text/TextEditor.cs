@@ -138,7 +138,7 @@ public ref partial struct TextEditor
     /// <summary>
     /// Applies text edit modifications to a StorageString in-place.
     /// </summary>
-    public unsafe void ApplyTextEditToStorageString(TextEditResult result, StorageString tmpString, out bool changed)
+    public unsafe void ApplyTextEditToStorageString(TextEditResult result, StorageString storageString, out bool changed)
     {
         changed = false;
         if (!result.Changed) return;
@@ -148,22 +148,22 @@ public ref partial struct TextEditor
         {
             if (mod.Type == TextModificationType.Insert)
             {
-                var sv = tmpString.AsStringView();
+                var sv = storageString.AsStringView();
                 var lineCount = (int)sv.ByteIndexForCodepoint(mod.CodepointIndex);
                 View<byte> insertBytes;
                 RalnoNia.Memory.ScratchArena transcodeScratch = default;
-                if (mod.Text.Encoding == tmpString.Encoding)
+                if (mod.Text.Encoding == storageString.Encoding)
                     insertBytes = mod.Text.Bytes;
                 else
                 {
                     transcodeScratch = RalnoNia.Memory.ScratchArena.Get();
-                    insertBytes = EncodingTranscoder.Transcode(mod.Text.Bytes, mod.Text.Encoding, tmpString.Encoding, transcodeScratch);
+                    insertBytes = EncodingTranscoder.Transcode(mod.Text.Bytes, mod.Text.Encoding, storageString.Encoding, transcodeScratch);
                 }
                 int insertBytesCount = (int)insertBytes.Count;
-                int oldByteCount = tmpString.ByteCount;
-                tmpString.ByteList.EnsureCapacity(oldByteCount + insertBytesCount);
-                tmpString.ByteList.SetCount(oldByteCount + insertBytesCount);
-                byte* contentPtr = tmpString.ByteList.GetContentPtr();
+                int oldByteCount = storageString.ByteCount;
+                storageString.ByteList.EnsureCapacity(oldByteCount + insertBytesCount);
+                storageString.ByteList.SetCount(oldByteCount + insertBytesCount);
+                byte* contentPtr = storageString.ByteList.GetContentPtr();
                 for (int i = oldByteCount - 1; i >= lineCount; --i)
                     contentPtr[i + insertBytesCount] = contentPtr[i];
                 UnsafeUtils.CopyData(insertBytes.Ptr, &contentPtr[lineCount], insertBytesCount);
@@ -174,7 +174,7 @@ public ref partial struct TextEditor
             }
             else if (mod.Type == TextModificationType.Delete)
             {
-                var sv = tmpString.AsStringView();
+                var sv = storageString.AsStringView();
                 var lineCount = (int)sv.ByteIndexForCodepoint(mod.CodepointIndex);
                 var endLineCount = (int)sv.ByteIndexForCodepoint(mod.CodepointIndex + mod.CodepointCount);
                 int removeCount = endLineCount - lineCount;
@@ -183,11 +183,11 @@ public ref partial struct TextEditor
                     mod.AdjustLaterCursorsAndModifications(Cursors.Cursors, mods);
                     continue;
                 }
-                byte* contentPtr = tmpString.ByteList.GetContentPtr();
-                int count = tmpString.ByteCount;
+                byte* contentPtr = storageString.ByteList.GetContentPtr();
+                int count = storageString.ByteCount;
                 for (int i = lineCount; i < count - removeCount; ++i)
                     contentPtr[i] = contentPtr[i + removeCount];
-                tmpString.ByteList.SetCount(count - removeCount);
+                storageString.ByteList.SetCount(count - removeCount);
                 mod.AdjustLaterCursorsAndModifications(Cursors.Cursors, mods);
                 changed = true;
             }

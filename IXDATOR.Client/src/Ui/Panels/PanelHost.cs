@@ -18,8 +18,8 @@ internal static class PanelHost
 
         using var __ = PerfTrace.Systrace.BeginEvent("DrawPanelWithFallback");
         using var ___ = gui.EnterDataScope(panel.GetHashCode());
-        ref var errorOccured = ref gui.Storage.GetBool(false);
-        if (errorOccured)
+        ref var errorOccurred = ref gui.Storage.GetBool(false);
+        if (errorOccurred)
         {
             using var _ = gui.Node(Size.Expand()).ContentAlign(0.5f).Enter();
             if (!noBackground)
@@ -30,7 +30,7 @@ internal static class PanelHost
             gui.DrawText("An error occured, the exception was logged");
             if (GuiControls.Button(gui, "Reload"))
             {
-                errorOccured = false;
+                errorOccurred = false;
             }
 
             return;
@@ -49,7 +49,7 @@ internal static class PanelHost
         catch (Exception e)
         {
             Logging.LogException(e);
-            errorOccured = true;
+            errorOccurred = true;
             gui.RequestPass("Error in panel");
         }
     }

@@ -13,10 +13,10 @@ public static partial class PgRenderEffectExecutor
 		if (resultFrame.Resources.RenderTargets.Count > 0)
 			return true;
 
-		ref var meshs = ref resultFrame.OutputMeshes;
-		for (int i = 0; i < meshs.Count; i++)
+		ref var meshes = ref resultFrame.OutputMeshes;
+		for (int i = 0; i < meshes.Count; i++)
 		{
-			ref var cmds = ref  meshs[i].DrawCommandBuffer;
+			ref var cmds = ref  meshes[i].DrawCommandBuffer;
 			for (int j = 0; j < cmds.Count; j++)
 				if (cmds[j].RenderEffectCount > 0)
 					return true;

@@ -240,13 +240,13 @@ internal partial class ObjDetailLayout {
         var layout = _layouts[i];
         var node = gui.Node().Width(Size.Fit).PaddingX(10).Height(32).FlowX().ContentAlignY(0.5f).Gap(6);
         using (node.Enter()) {
-            var i1 = gui.CurrentNode.GetInteractable();
+            var tabInteractable = gui.CurrentNode.GetInteractable();
             // The tab being dragged yields to the drag's own animation.
-            bool dragging = _isEditMode && _reorder.Handle(gui, i1, node, layout.ObjId, barRect);
+            bool dragging = _isEditMode && _reorder.Handle(gui, tabInteractable, node, layout.ObjId, barRect);
             gui.AnimateNode(gui.CurrentNode, _reorder.IsAnimating(gui) && !dragging, 22);
-            if (!dragging && i1.OnClick())
+            if (!dragging && tabInteractable.OnClick())
                 _clientState.ManagedGui.RunAfterFrame(() => activeTab = i);
-            if (_isEditMode && i1.OnContextClick()) {
+            if (_isEditMode && tabInteractable.OnContextClick()) {
                 var index = i;
                 gui.OpenContextMenu(menu => {
                     if (!_clientState.LayoutManager.IsEditable(layout)) return;

@@ -341,9 +341,9 @@ static class ObjectGrid
                             {
                                 Icons.DrawIcon(gui, icon, 16);
                             }
-                            else if (f.FieldType.IconName is { } icon2)
+                            else if (f.FieldType.IconName is { } typeIcon)
                             {
-                                Icons.DrawIcon(gui, icon2, 16);
+                                Icons.DrawIcon(gui, typeIcon, 16);
                             }
                         }
 
@@ -531,9 +531,9 @@ static class ObjectGrid
                     {
                         // No selection matches nothing. Otherwise the stored cell is compared with
                         // this cell as a whole, row and column together.
-                        if (tablePanel.selectedCell is not { } cell2) return false;
+                        if (tablePanel.selectedCell is not { } selectedCell) return false;
 
-                        return cell2.MemoryEquals(cell);
+                        return selectedCell.MemoryEquals(cell);
                     }
 
                     rowIdx += 1;

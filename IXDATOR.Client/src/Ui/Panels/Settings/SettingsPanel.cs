@@ -14,7 +14,7 @@ internal class SettingsPanel : IPanel
         .Select(x => $"{Uri}/{x.ToString().ToLowerInvariant()}")
         .ToArray();
 
-    private ClientState mo;
+    private ClientState _clientState;
 
     private SettingPageKind _settingPageKind;
     
@@ -22,9 +22,9 @@ internal class SettingsPanel : IPanel
 
     public SettingsPanel(ClientState clientState, SettingPageKind page = SettingPageKind.General)
     {
-        mo = clientState;
+        _clientState = clientState;
         _settingPageKind = page;
-        _shortcutsPage = new ShortcutsPage(mo);
+        _shortcutsPage = new ShortcutsPage(_clientState);
     }
 
     public void DrawGui(Gui gui, bool focused)
@@ -164,7 +164,7 @@ internal class SettingsPanel : IPanel
 
     void DrawPlugins(Gui gui)
     {
-        foreach (var i in mo.PluginHost.LoadedPluginKeys)
+        foreach (var i in _clientState.PluginHost.LoadedPluginKeys)
         {
             gui.DrawText(i);
         }

@@ -9,7 +9,7 @@ namespace IXDATOR.Client.Ui.Panels.Settings;
 
 internal sealed class ShortcutsPage(ClientState clientState)
 {
-	private ClientState mu = clientState;
+	private ClientState _clientState = clientState;
 	private static readonly ShortcutAction[] SortedActions = ShortcutActions.All
 		.OrderBy(x => x.Name, StringComparer.OrdinalIgnoreCase)
 		.ToArray();
@@ -24,7 +24,7 @@ internal sealed class ShortcutsPage(ClientState clientState)
 	private bool _onlyConflicts;
 	private string _recordingId;
 
-	private ShortcutBindings Bindings => mu.Shortcuts;
+	private ShortcutBindings Bindings => _clientState.Shortcuts;
 
 	private bool IsChanged(ShortcutAction action)
 	{
@@ -52,7 +52,7 @@ internal sealed class ShortcutsPage(ClientState clientState)
 
 	private void Set(ShortcutAction action, Shortcut[] shortcuts)
 	{
-		Bindings.Set(mu.SettingsManager, action, shortcuts);
+		Bindings.Set(_clientState.SettingsManager, action, shortcuts);
 	}
 
 	public void Draw(Gui gui)

@@ -64,8 +64,8 @@ public static class DebuggerSlider
         // This placeholder is replaced by the track's focusable interactable before it is
         // returned.
         var valueInteractable = new Interactable();
-        var fileValue = args.Value;
-        var originalValue = fileValue;
+        var value = args.Value;
+        var originalValue = value;
 
         // A zero multiplier, which is also the default for an unset struct field, is treated as 1
         // so the displayed value is never forced to zero.
@@ -91,14 +91,14 @@ public static class DebuggerSlider
             {
                 // Input runs before drawing, so the thumb and text show this frame's value rather
                 // than the previous one.
-                fileValue = HandleInput(gui, trackNode, valueInteractable, fileValue, args.Min, args.Max);
+                value = HandleInput(gui, trackNode, valueInteractable, value, args.Min, args.Max);
                 if (gui.IsVisible(trackNode))
                 {
                     // Only the shown text is scaled. For example, value 0.5 with multiplier 100,
                     // format "0" and suffix "%" shows "50%", while Value stays 0.5.
-                    var displayScale = fileValue * displayMultiplier;
-                    var displayString = displayScale.ToString(args.ValueFormat) + displaySuffix;
-                    Draw(gui, trackNode.Rect, valueInteractable, fileValue, args.Min, args.Max, displayString);
+                    var displayValue = value * displayMultiplier;
+                    var displayString = displayValue.ToString(args.ValueFormat) + displaySuffix;
+                    Draw(gui, trackNode.Rect, valueInteractable, value, args.Min, args.Max, displayString);
                 }
             }
         }
@@ -107,8 +107,8 @@ public static class DebuggerSlider
         // back does not count as a change.
         return new Control<float>
         {
-            Value = fileValue,
-            Changed = PgMath.Abs(fileValue - originalValue) > 0.00001f,
+            Value = value,
+            Changed = PgMath.Abs(value - originalValue) > 0.00001f,
             ValueInteractable = valueInteractable,
             LayoutNode = root,
         };

@@ -598,8 +598,8 @@ public static class DebuggerWidgets
                         var edit = gui.GetTextEditor(interactable, ref layouted);
                         edit.Multiline = false;
                         var result = edit.HandleTextEditing();
-                        edit.ApplyTextEditToStorageString(result, storageText, out bool storageTextSetter);
-                        if (storageTextSetter)
+                        edit.ApplyTextEditToStorageString(result, storageText, out bool textEdited);
+                        if (textEdited)
                         {
                             value = ParseOrKeep(storageText, value, args.Min, args.Max);
                             changed = true;

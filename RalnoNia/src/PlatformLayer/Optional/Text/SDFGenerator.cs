@@ -146,14 +146,14 @@ public static partial class SDFGenerator
             float minDistance = PgMath.NonZeroSign(PgMath.Cross(epDir, qa)) * qa.Length(); // distance from q_a (current point) to p0
             float param = -Vector2.Dot(qa, epDir) / Vector2.Dot(epDir, epDir);
 
-            var ab2 = curve.End - point;
-            float distB = ab2.Length();
+            var qb = curve.End - point;
+            float distB = qb.Length();
             // The end replaces the start only when strictly closer; its param is the projection of
             // point - Control onto the end tangent.
             if (PgMath.Abs(distB) < PgMath.Abs(minDistance))
             {
                 var epDir2 = curve.Direction(1);
-                minDistance = PgMath.NonZeroSign(PgMath.Cross(epDir2, ab2)) * distB;
+                minDistance = PgMath.NonZeroSign(PgMath.Cross(epDir2, qb)) * distB;
                 param = Vector2.Dot(point - curve.Control, epDir2) / Vector2.Dot(epDir2, epDir2);
             }
 
@@ -195,7 +195,7 @@ public static partial class SDFGenerator
                 return new SignedDistance(minDistance,
                     PgMath.Abs(Vector2.Dot(Vector2.Normalize(curve.Direction(0)), Vector2.Normalize(qa))));
 
-            return new SignedDistance(minDistance, PgMath.Abs(Vector2.Dot(Vector2.Normalize(curve.Direction(1)), Vector2.Normalize(ab2))));
+            return new SignedDistance(minDistance, PgMath.Abs(Vector2.Dot(Vector2.Normalize(curve.Direction(1)), Vector2.Normalize(qb))));
         }
 
         /// <summary>
