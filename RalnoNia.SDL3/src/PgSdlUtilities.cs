@@ -196,7 +196,6 @@ public static class PgSdlUtilities
     {
         SDL.GetWindowSizeInPixels(windowHandle, out int width, out int height);
         float scale = GetWindowDisplayScale(windowHandle) * uiScaleMultiplier;
-        PgRect rect = new PgRect(0, 0, width / scale, height / scale);
-        return rect;
+        return new PgRect(0, 0, width / scale, height / scale);
     }
 }

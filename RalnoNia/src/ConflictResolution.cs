@@ -175,9 +175,7 @@ namespace RalnoNia
 
             if (Bytes.Ptr != null && other.Bytes.Ptr != null)
             {
-                var span1 = Bytes;
-                var span2 = other.Bytes;
-                return span1.SequenceEqual(span2);
+                return Bytes.SequenceEqual(other.Bytes);
             }
             return false;
         }
@@ -600,21 +598,21 @@ namespace RalnoNia
             // gives 50, never below twice ScrollBarWidth.
             var scrollbarFgRectHeight = PgMath.Max(element.Rect.Height * (element.Rect.Height / element.ContentRect.Height), ScrollBarWidth * 2);
             var scrollbarTravelDistance = element.Rect.Height - scrollbarFgRectHeight;
-            // With 600 scrollable and scrollPos -300, rat is 0.5 and the thumb sits 75 down its
+            // With 600 scrollable and scrollPos -300, scrollFraction is 0.5 and the thumb sits 75 down its
             // 150 travel.
-            var rat = -scrollPos / scrollableDistance;
-            var scrollbarFgRect = scrollbarBgRect.AlignTop(scrollbarFgRectHeight).AddPosition(0, scrollbarTravelDistance * rat);
+            var scrollFraction = -scrollPos / scrollableDistance;
+            var scrollbarFgRect = scrollbarBgRect.AlignTop(scrollbarFgRectHeight).AddPosition(0, scrollbarTravelDistance * scrollFraction);
 
-            var scrollbarRootI = InteractableElementUtils.GetInteractable(gui, scrollbarBgRect);
+            var scrollbarBgI = InteractableElementUtils.GetInteractable(gui, scrollbarBgRect);
             var scrollbarFgI = InteractableElementUtils.GetInteractable(gui, scrollbarFgRect);
 
             // Pressing on the track centres the thumb on the mouse: with thumb height 50 and the
-            // mouse 100 below the track top, rat is (100 - 25) / 150 = 0.5.
-            if (scrollbarRootI.OnAny(Interactions.PointerDown))
+            // mouse 100 below the track top, scrollFraction is (100 - 25) / 150 = 0.5.
+            if (scrollbarBgI.OnAny(Interactions.PointerDown))
             {
                 var h = scrollbarFgRectHeight * 0.5f;
-                rat = (gui.Input.MousePosition.Y - (scrollbarBgRect.Top + h)) / (scrollbarBgRect.Height - h * 2);
-                scrollPos = -rat * scrollableDistance;
+                scrollFraction = (gui.Input.MousePosition.Y - (scrollbarBgRect.Top + h)) / (scrollbarBgRect.Height - h * 2);
+                scrollPos = -scrollFraction * scrollableDistance;
 
                 // Marks the thumb as pressed, hovered and held, so a press on the track can turn
                 // straight into a drag of the thumb.
@@ -698,8 +696,8 @@ namespace RalnoNia
             // twice ScrollBarWidth.
             var scrollbarFgRectWidth = PgMath.Max(element.Rect.Width * (element.Rect.Width / element.ContentRect.Width), ScrollBarWidth * 2f);
             var scrollbarTravelDistance = element.Rect.Width - scrollbarFgRectWidth;
-            var rat = -scrollPos / scrollableDistance;
-            var scrollbarFgRect = scrollbarBgRect.AlignLeft(scrollbarFgRectWidth).AddPosition(scrollbarTravelDistance * rat, 0);
+            var scrollFraction = -scrollPos / scrollableDistance;
+            var scrollbarFgRect = scrollbarBgRect.AlignLeft(scrollbarFgRectWidth).AddPosition(scrollbarTravelDistance * scrollFraction, 0);
 
             var scrollbarBgI = InteractableElementUtils.GetInteractable(gui, scrollbarBgRect);
             var scrollbarFgI = InteractableElementUtils.GetInteractable(gui, scrollbarFgRect);
@@ -709,8 +707,8 @@ namespace RalnoNia
             if (scrollbarBgI.OnAny(Interactions.PointerDown))
             {
                 var h = scrollbarFgRectWidth * 0.5f;
-                rat = (gui.Input.MousePosition.X - (scrollbarBgRect.Left + h)) / (scrollbarBgRect.Width - h * 2);
-                scrollPos = -rat * scrollableDistance;
+                scrollFraction = (gui.Input.MousePosition.X - (scrollbarBgRect.Left + h)) / (scrollbarBgRect.Width - h * 2);
+                scrollPos = -scrollFraction * scrollableDistance;
             }
 
             if (scrollbarFgI.OnHold(MouseButtons.Left))

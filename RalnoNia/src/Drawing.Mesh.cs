@@ -495,19 +495,19 @@ public static partial class Drawing
         indices[indLoc++] = firstInd + 4;
         
         indices[indLoc++] = (uint)tlInd;
-        indices[indLoc++] = (uint)secondInd + 0;
-        indices[indLoc++] = (uint)secondInd + 2;
+        indices[indLoc++] = secondInd + 0;
+        indices[indLoc++] = secondInd + 2;
         
         indices[indLoc++] = (uint)tlInd;
-        indices[indLoc++] = (uint)secondInd + 2;
+        indices[indLoc++] = secondInd + 2;
         indices[indLoc++] = (uint)trInd;
         
         indices[indLoc++] = (uint)blInd;
         indices[indLoc++] = (uint)brInd;
-        indices[indLoc++] = (uint)secondInd + 6;
+        indices[indLoc++] = secondInd + 6;
         
         indices[indLoc++] = (uint)blInd;
-        indices[indLoc++] = (uint)secondInd + 6;
-        indices[indLoc++] = (uint)secondInd + 4;
+        indices[indLoc++] = secondInd + 6;
+        indices[indLoc++] = secondInd + 4;
     }
 }

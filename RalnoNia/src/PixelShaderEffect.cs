@@ -464,8 +464,8 @@ public partial struct SdBounds
     /// </summary>
     public SdBounds RotateAroundOrigin(float angleRad)
     {
-        var c = (float)PgMath.Cos(angleRad);
-        var s = (float)PgMath.Sin(angleRad);
+        var c = PgMath.Cos(angleRad);
+        var s = PgMath.Sin(angleRad);
 
         return new SdBounds
         {

@@ -343,8 +343,8 @@ public struct SdShapeData
                 return MoveData.Shape->ComputeSd(position);
             case SdfShapeType.Rotate:
             {
-                var sin = (float)PgMath.Sin(-RotationData.Angle);
-                var cos = (float)PgMath.Cos(-RotationData.Angle);
+                var sin = PgMath.Sin(-RotationData.Angle);
+                var cos = PgMath.Cos(-RotationData.Angle);
                 position = new Vector2(
                     position.X * cos - position.Y * sin,
                     position.X * sin + position.Y * cos);

@@ -15,16 +15,14 @@ public static class SdfEffectBuilderExtensions
     {
         var node = gui.Node(radius * 2f, radius * 2f);
         var center = node.Rect.Center;
-        var builder = gui.DrawSdShape(center, SdShape.Circle(radius));
-        return builder;
+        return gui.DrawSdShape(center, SdShape.Circle(radius));
     }
 
     public static EffectBuilder DrawSdRect(this Gui gui, Size width, Size height)
     {
         var node = gui.Node(width, height);
         var center = node.Rect.Center;
-        var builder = gui.DrawSdShape(center, SdShape.Rectangle(node.Rect.Width, node.Rect.Height));
-        return builder;
+        return gui.DrawSdShape(center, SdShape.Rectangle(node.Rect.Width, node.Rect.Height));
     }
     
     public static EffectBuilder DrawSdRect(this Gui gui, float x, float y, float w, float h)

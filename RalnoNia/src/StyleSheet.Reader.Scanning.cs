@@ -340,8 +340,7 @@ public partial struct StyleSheet
 			{
 				return '\0';
 			}
-			var peeked = Text[Pos.Index + offset];
-			return peeked;
+			return Text[Pos.Index + offset];
 		}
 		[MethodImpl(MethodImplOptions.AggressiveOptimization)]
 		public ReadOnlySpan<char> Advance(int amount = 1)
@@ -631,10 +630,10 @@ public partial struct StyleSheet
 					ExpectSemantic('}');
 					continue;
 				}
-				var temp = GetDistanceToNextSemanticTokenOrFileEnd();
+				var distance = GetDistanceToNextSemanticTokenOrFileEnd();
 				// Advancing at least one character ensures progress when no whitespace precedes
 				// the next token.
-				Advance(PgMath.Max(temp, 1));
+				Advance(PgMath.Max(distance, 1));
 			}
 		}
 	}

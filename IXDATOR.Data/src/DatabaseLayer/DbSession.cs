@@ -360,11 +360,10 @@ public sealed partial class DbSession : IDisposable
 
         using (var transaction = DbEnvironment.LightningEnvironment.BeginTransaction())
         {
-            Guid userId = user;
-            DateTime tuc = DateTime.UtcNow;
+            DateTime commitTime = DateTime.UtcNow;
             if (!_onClient)
             {
-                History.WriteCommit(Arena, DbEnvironment, transaction, Store.ChangeSet, tuc, userId, ModelCollection);
+                History.WriteCommit(Arena, DbEnvironment, transaction, Store.ChangeSet, commitTime, user, ModelCollection);
             }
             
             Searcher.UpdateSearchIndex(this, transaction, Store.ChangeSet);
@@ -633,9 +632,9 @@ public sealed partial class DbSession : IDisposable
         MemoryMarshal.Write(invKey.Slice(ValKeyLength, ObjKeyLength), objIdA);
         MemoryMarshal.Write(invKey.Slice(48, ObjKeyLength), fldIdA);
         
-        ResultCode result2 = Store.Put(invKey, [(byte)1]);
+        ResultCode inverseResult = Store.Put(invKey, [(byte)1]);
         
-        if (result == ResultCode.Success && result2 == ResultCode.Success)
+        if (result == ResultCode.Success && inverseResult == ResultCode.Success)
         {
             return true;
         }
@@ -830,8 +829,7 @@ public sealed partial class DbSession : IDisposable
         using var enumerator = EnumerateAso(objId, fldId).GetEnumerator();
         while (i < asoCount && enumerator.MoveNext())
         {
-            Span<Guid> datumSpan = slice.Span;
-            datumSpan[i++] = enumerator.Current.ObjId;
+            slice.Span[i++] = enumerator.Current.ObjId;
         }
 
         return slice.Span.Slice(0, i);

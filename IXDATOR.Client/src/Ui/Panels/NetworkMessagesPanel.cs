@@ -79,8 +79,7 @@ internal class NetworkMessagesPanel : IPanel, IDisposable
             gui.DrawText(_entries.Count + " messages");
         }
 
-        var tmpNode = gui.Node(Size.Expand());
-        using var scrollView = gui.EnterScrollView(tmpNode);
+        using var scrollView = gui.EnterScrollView(gui.Node(Size.Expand()));
         var table = gui.GetBorderedTable(numRows: _entries.Count + 1, TableBorderStyle.Rows(1),
             Size.Fit, Size.Fit, Size.Expand(), Size.Fit, Size.Fit);
 

@@ -52,7 +52,6 @@ internal static class Controls
 
         var handlePtrToUse = Unsafe.BitCast<long, nint>(rawHandlePtr);
         var handle = GCHandle.FromIntPtr(handlePtrToUse);
-        var handledCast = (T)handle.Target!;
-        return handledCast;
+        return (T)handle.Target!;
     }
 }

@@ -17,12 +17,12 @@ public static class GuiShapes
     PgRect bounds = new(-size * 0.5f, -size * 0.5f, size, size);
     bounds = bounds.AlignCenterY(size * 0.8f).AlignTop(size * 0.4f).AlignLeft(size * 0.8f);
 
-    SdShape w = SdShape.Line(bounds.BottomLeft, bounds.TopLeft);
-    w += size * 0.1f;
-    w += SdShape.Line(bounds.TopLeft, bounds.TopRight) + size * 0.1f;
-    w += SdShape.EquilateralTriangle(0.7f * size, MathF.PI * 0.5f).Move(bounds.TopRight);
+    SdShape arrow = SdShape.Line(bounds.BottomLeft, bounds.TopLeft);
+    arrow += size * 0.1f;
+    arrow += SdShape.Line(bounds.TopLeft, bounds.TopRight) + size * 0.1f;
+    arrow += SdShape.EquilateralTriangle(0.7f * size, MathF.PI * 0.5f).Move(bounds.TopRight);
     // Adding a copy rotated half a turn gives two opposite arrows that form a repeat loop.
-    return w + w.Rotate(MathF.PI);
+    return arrow + arrow.Rotate(MathF.PI);
   }
 
   public static SdShape Play(float size)
@@ -62,7 +62,6 @@ public static class GuiShapes
     SdShape bar = SdShape.Rectangle(size * 0.4f, size)
       .MoveX(size * 0.5f);
 
-    SdShape shape = triangle.Union(bar);
-    return shape;
+    return triangle.Union(bar);
   }
 }

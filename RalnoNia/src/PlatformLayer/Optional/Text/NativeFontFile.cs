@@ -50,7 +50,7 @@ namespace RalnoNia.PlatformLayer.Optional.Text
                 ushort numFonts = ReadUShort(Ptr + 4);
                 uint offsetTableOffset = ReadUInt(Ptr + 12);
                 if ((long)offsetTableOffset + 12 > Bytes.Count) return;
-                offset = (uint)offsetTableOffset; 
+                offset = offsetTableOffset; 
                 // Dereference first font directory
                 byte* subPtr = Ptr + offsetTableOffset;
                 sig = ReadUInt(subPtr);
