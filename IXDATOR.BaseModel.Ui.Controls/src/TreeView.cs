@@ -205,24 +205,21 @@ public class TreeView
 		foreach (var obj in objs)
 		{
 			bool open = IsExtended(obj) && !Contains(path, obj);
-			Guid? aso = GetRelevantAso(session, obj, treeDefinition);
-			int childCount = aso is null ? 0 : session.GetAsoCount(obj, aso.Value);
+			var reference = GetRelevantReference(session, obj, treeDefinition);
+			int childCount = reference is null ? 0 : session.GetAsoCount(obj, reference.Id);
 			rows.Add(new Row(obj, parentObjId, childCount > 0, open));
 			DrawEntry(gui, session, treeDefinition, obj, parentObjId, parentFldId, fieldPointingUp, childCount > 0, ref open, indentation);
-			if (!open || aso is null)
+			if (!open || reference is null)
 				continue;
 			path.Add(obj);
-			DrawObjs(gui, session, session.GetAsoValues(obj, aso.Value, arena), obj, aso.Value,
-				GetRelevantReference(session, obj, treeDefinition)!.OtherReferenceField, treeDefinition, indentation + 1, arena);
+			DrawObjs(gui, session, session.GetAsoValues(obj, reference.Id, arena), obj, reference.Id,
+				reference.OtherReferenceField, treeDefinition, indentation + 1, arena);
 			path.RemoveAt(path.Count - 1);
 		}
 	}
 
 	// The configured references are shared by fields from many entities. Each object kind can use only
 	// one of them, so expansion asks which one applies to the object currently being rendered.
-	private Guid? GetRelevantAso(DbSession session, Guid obj, TreeDefinition treeDefinition) =>
-		GetRelevantReference(session, obj, treeDefinition)?.Id;
-
 	private static ReferenceField? GetRelevantReference(DbSession session, Guid obj,
 		TreeDefinition treeDefinition)
 	{

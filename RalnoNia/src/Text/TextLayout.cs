@@ -484,16 +484,7 @@ public static class TextLayout
             case SdfShapeType.Transform:
             {
                 PgRect inner = GetBounds(data->TransformData.Shape);
-                Matrix4x4 matrix = data->TransformData.GetMatrix();
-                Vector2 c0 = PgMath.TransformPoint(new Vector2(inner.Left, inner.Top), in matrix);
-                Vector2 c1 = PgMath.TransformPoint(new Vector2(inner.Right, inner.Top), in matrix);
-                Vector2 c2 = PgMath.TransformPoint(new Vector2(inner.Left, inner.Bottom), in matrix);
-                Vector2 c3 = PgMath.TransformPoint(new Vector2(inner.Right, inner.Bottom), in matrix);
-                float xMin = PgMath.Min(PgMath.Min(c0.X, c1.X), PgMath.Min(c2.X, c3.X));
-                float yMin = PgMath.Min(PgMath.Min(c0.Y, c1.Y), PgMath.Min(c2.Y, c3.Y));
-                float xMax = PgMath.Max(PgMath.Max(c0.X, c1.X), PgMath.Max(c2.X, c3.X));
-                float yMax = PgMath.Max(PgMath.Max(c0.Y, c1.Y), PgMath.Max(c2.Y, c3.Y));
-                return new PgRect(xMin, yMin, xMax - xMin, yMax - yMin);
+                return PgRect.Transform(inner, data->TransformData.GetMatrix());
             }
             default:
             {
