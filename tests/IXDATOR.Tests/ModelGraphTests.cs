@@ -120,6 +120,50 @@ public class ModelGraphTests
     }
 }
 
+public class ModelDraftTests
+{
+    [Fact]
+    public void EditsMadeWhileTheModelSavesStayStagedAndAreSavedNextAlsoWhenTheSaveIsStale()
+    {
+        using var app = new AppHarness();
+        ClientState state = app.FreshWorkspace();
+        var draft = state.ModelDraft;
+        bool Published(string name) => state.BaseSession.ModelCollection.EntityDefinitions.Any(e => e.Name == name);
+        draft.CreateEntity("Bed");
+        draft.Save();
+        draft.CreateEntity("Row");
+        app.Until(() => !draft.IsSaving && Published("Bed"), "the first save");
+        Assert.True(draft.IsDirty);
+
+        // The server's model moves on: the next save is stale, and its edits and those made meanwhile are replayed.
+        ModelEdit[] remote = [ModelEditing.AddEntity(state.ActiveModelKey!, new EntityData { Id = Guid.NewGuid(), Name = "Remote", Key = "Remote" })];
+        var saved = state.ServerProcedures.SaveModel(remote, state.BaseSession.DbEnvironment.ModelVersion);
+        app.Until(() => saved.IsCompleted, "the other client's save");
+        draft.Save();
+        draft.CreateEntity("Herb");
+        app.Until(() => !draft.IsSaving, "the stale save");
+        Assert.False(draft.CanUndo);
+        draft.Save();
+        app.Until(() => !draft.IsDirty && Published("Row") && Published("Herb") && Published("Remote"), "the replayed edits to save");
+        Assert.Equal("", app.Errors.ToString());
+    }
+
+    [Fact]
+    public void AFieldNamedLikeAReferenceOfItsEntityGetsAKeyOfItsOwn()
+    {
+        using var app = new AppHarness();
+        ClientState state = app.FreshWorkspace();
+        var draft = state.ModelDraft;
+        var (plant, bed) = (draft.CreateEntity("Plant"), draft.CreateEntity("Bed"));
+        draft.CreateReference(draft.Collection.GetById<EntityDefinition>(plant), draft.Collection.GetById<EntityDefinition>(bed));
+        draft.CreateField(draft.Collection.GetById<EntityDefinition>(plant), "Bed", draft.Collection.GetByKey<FieldType>("BaseModel.String")!);
+        Assert.Null(draft.Error);
+        draft.Save();
+        app.Until(() => !draft.IsDirty && state.BaseSession.ModelCollection.FieldDefinitions.Any(f => f.Name == "Bed"), "the saved field");
+        Assert.Equal("", app.Errors.ToString());
+    }
+}
+
 partial class AppHarness
 {
     /// <summary>Opens the Model Graph and adds an entity with a reference to itself, the entity being the last in the list.</summary>

@@ -262,7 +262,7 @@ internal sealed class ModelDraft
             return Guid.Empty;
         Guid id = Guid.NewGuid();
         string ownerKey = owner.FullKey;
-        string key = DeriveKey(name, candidate => _draft.FieldDefinitions.Any(f => f.OwningEntityRef.Key == ownerKey && string.Equals(f.Key, candidate, StringComparison.Ordinal)));
+        string key = DeriveKey(name, candidate => EndpointKeyTaken(ownerKey, candidate));
         Edit(model =>
         {
             model = WithImport(model, owner.Model.Key);
@@ -290,7 +290,7 @@ internal sealed class ModelDraft
         {
             if (!isNew)
                 return field with { Name = name };
-            string key = DeriveKey(name, candidate => model.FieldDefinitions.Any(f => f.Id != fieldId && f.OwningEntityRef.Key == field.OwningEntityRef.Key && string.Equals(f.Key, candidate, StringComparison.Ordinal)));
+            string key = DeriveKey(name, candidate => EndpointKeyTaken(field.OwningEntityRef.Key, candidate, fieldId));
             return field with { Name = name, Key = key };
         }));
     }
@@ -389,12 +389,12 @@ internal sealed class ModelDraft
 
     /// <summary>
     /// Whether <paramref name="candidate" /> is already a field or endpoint key on the entity, leaving
-    /// alone the endpoint being renamed — which is allowed to keep its own key.
+    /// alone the field or endpoint being renamed — which is allowed to keep its own key.
     /// </summary>
     bool EndpointKeyTaken(string entityFullKey, string candidate, Guid ignoredEndpointId = default)
     {
         foreach (FieldData field in _draft.FieldDefinitions)
-            if (field.OwningEntityRef.Key == entityFullKey && string.Equals(field.Key, candidate, StringComparison.Ordinal))
+            if (field.Id != ignoredEndpointId && field.OwningEntityRef.Key == entityFullKey && string.Equals(field.Key, candidate, StringComparison.Ordinal))
                 return true;
         foreach (ReferenceData reference in _draft.References)
         {
@@ -615,6 +615,7 @@ internal sealed class ModelDraft
         if (edits.Length == 0)
             return;
         IsSaving = true;
+        ModelData sent = _draft;
         ClientData.RunAsync(async () =>
         {
             try
@@ -623,9 +624,9 @@ internal sealed class ModelDraft
                 if (result.Success)
                 {
                     // The same edits are applied locally, so the local model matches the server's
-                    // without reading it back.
+                    // without reading it back. Edits made since the save was sent stay staged.
                     _clientState.ModelApplier.ApplyEdits(edits.AsSpan().ToArray(), result.ModelVersion);
-                    _baseline = _draft;
+                    _baseline = sent;
                     _baseVersion = result.ModelVersion;
                     _undo.Clear();
                     _redo.Clear();
@@ -636,10 +637,11 @@ internal sealed class ModelDraft
                     _clientState.Notifications.Add(Notification.Create("Model change rejected", result.Error, Icons.Error));
                     return;
                 }
-                // The model moved on: take the published model, then replay the same edits on it. Edits
-                // that no longer fit the published model are dropped, telling the user why.
+                // The model moved on: take the published model, then replay the staged edits on it, with
+                // those made since the save was sent. Edits that no longer fit the published model are
+                // dropped, telling the user why.
                 _clientState.ModelApplier.Apply(await _clientState.ServerProcedures.GetModel());
-                Rebase(edits);
+                Rebase(Diff().Edits);
             }
             catch (Exception ex)
             {
@@ -668,6 +670,8 @@ internal sealed class ModelDraft
             _baseline = model.Data;
             _draft = draft;
             _baseVersion = _clientState.BaseSession.DbEnvironment.ModelVersion;
+            _undo.Clear();
+            _redo.Clear();
             Rebuild();
             _clientState.Notifications.Add(Notification.Create("Model moved underneath these edits", "The staged changes were replayed onto the published model. Review them and save again.", Icons.Warning));
         }
