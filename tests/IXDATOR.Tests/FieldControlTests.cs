@@ -199,6 +199,30 @@ public class FieldControlTests
         Assert.Equal(2, s.GetAsoValues(bed, plants.Source.Id, s.Arena).Length);
         Assert.Equal("", app.Errors.ToString());
     }
+
+    [Fact]
+    public void AnObjectMadeWhileASaveIsInFlightStaysUnsavedAndIsSavedNext()
+    {
+        using var app = new AppHarness();
+        var state = app.OpenedProject();
+        var draft = state.ModelDraft;
+        var herbType = draft.CreateEntity("Herb");
+        draft.Save();
+        app.Until(() => !draft.IsDirty && state.BaseSession.ModelCollection.TryGetById<EntityDefinition>(herbType, out _), "the model to save");
+        var s = state.BaseSession;
+        s.CreateObj(herbType);
+        bool? saved = null;
+        Saver.StartSave(s, state, success => saved = success);
+        s.CreateObj(herbType);
+        app.Until(() => saved != null, "the first save");
+        Assert.True(s.HasChanges());
+        Saver.StartSave(s, state);
+        app.SavedFieldEdits(state);
+        var stored = state.ServerProcedures.SearchType(herbType);
+        app.Until(() => stored.IsCompleted, "the server's herbs");
+        Assert.Equal(2, stored.Result.Length);
+        Assert.Equal("", app.Errors.ToString());
+    }
 }
 
 /// <summary>Edit-layout mode: a block's control.</summary>

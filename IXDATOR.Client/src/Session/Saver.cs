@@ -22,6 +22,7 @@ internal static class Saver
 		ThreadManager.AssertOnMainThread();
 		Console.WriteLine("Client changeset sent to server:\n" + Client.Diagnostics.DebugUtils.PrintChangeSet(session));
 		var changeSetContainer = NetworkChangeSetContainer.FromChangeSet(session.Store.ChangeSet);
+		var sentVersion = session.Store.ChangeSet?.Version;
 		
 		ClientData.RunAsync(async () =>
 		{
@@ -38,7 +39,9 @@ internal static class Saver
 			}
 			else
 			{
-				session.Commit();
+				// Edits made while the save was in flight were not sent: the session keeps them all, to be saved again.
+				if (session.Store.ChangeSet?.Version == sentVersion)
+					session.Commit();
 				clientState.BaseSession.CommitReceived(received => received.ApplyChangeSet(result.Changes));
 				if (result.DroppedEntryCount > 0)
 				{
