@@ -142,4 +142,20 @@ public sealed partial class DataTests : IDisposable
         Assert.Equal(root, parsed.Root);
         Assert.Equal("Label", Assert.IsType<SortOp>(Assert.Single(parsed.Operations)).Member);
     }
+
+    [Fact]
+    public void APredicateOnAMemberOfAMemberIsWrittenAsItsPath()
+    {
+        var text = new IxdatorQuery<IXDATOR.BaseModel.Entities.File>(Guid.NewGuid()).Where(x => x.Name.Length > 3).ToQueryText();
+
+        Assert.Contains("x.Name.Length > 3", text);
+    }
+
+    [Fact]
+    public void ModelsThatDifferOnlyInTheirTreesAreNotComparedAsEqual()
+    {
+        var model = new IXDATOR.Data.Model.ModelData { Name = "Garden", Key = "Garden" };
+
+        Assert.NotNull(IXDATOR.Data.Model.ModelDiff.Between(model, model with { Trees = [new() { Id = Guid.NewGuid(), Key = "Rows", Name = "Rows", RootEntityRef = new("Garden.Row") }] }).IncomparableReason);
+    }
 }

@@ -19,6 +19,11 @@ internal static class ModelDiff
             return ([], $"Model '{from.Key}' changed its custom field types, which no edit can express.");
         }
 
+        if (!from.CustomControls.SequenceEqual(to.CustomControls) || !from.Trees.SequenceEqual(to.Trees))
+        {
+            return ([], $"Model '{from.Key}' changed its custom controls or trees, which no edit can express.");
+        }
+
         var edits = ImmutableArray.CreateBuilder<ModelEdit>();
         var key = to.Key;
 

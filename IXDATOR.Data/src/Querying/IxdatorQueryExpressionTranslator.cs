@@ -43,7 +43,7 @@ static class IxdatorQueryExpressionTranslator
                 string op = BinaryOperator(binary.NodeType);
                 string right = Predicate(binary.Right);
                 return left + " " + op + " " + right;
-            case MemberExpression member when member.Expression is ParameterExpression:
+            case MemberExpression member when IsParameterPath(member):
                 return MemberAccess(member);
             case MemberExpression member:
                 return Value(Evaluate(member));
@@ -105,6 +105,14 @@ static class IxdatorQueryExpressionTranslator
         if (current is ParameterExpression parameter)
             parts.Push(parameter.Name ?? "x");
         return string.Join(".", parts);
+    }
+
+    private static bool IsParameterPath(MemberExpression member)
+    {
+        Expression? current = member;
+        while (current is MemberExpression nested)
+            current = nested.Expression;
+        return current is ParameterExpression;
     }
 
     private static string BinaryOperator(ExpressionType nodeType)
