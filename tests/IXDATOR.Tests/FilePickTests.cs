@@ -33,6 +33,7 @@ public class FilePickTests
         AppHarness.WillPick("bad-dump.json");
         app.Click(picker);
         app.Find("BaseModel.RootEntity:BaseModel.CreatedAt Could not read the value");
+        app.FindExact("bad-dump.json");
         AppHarness.WillPick("dump.json");
         app.Click(picker);
         app.Find("Seed trays");

@@ -1,4 +1,6 @@
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
+using IXDATOR.Ui.Host;
 using RalnoNia;
 
 namespace IXDATOR.Ui.Controls;
@@ -20,7 +22,8 @@ public static class FilePickerStatic
     /// </summary>
     public static Control<FilePickerResult> FilePicker(this Gui gui)
     {
-        var res = new FilePickerResult();
+        // Kept across frames, so the picked file's name stays shown.
+        ref var res = ref ManagedGui.Instance.GetObj<StrongBox<FilePickerResult>>().Value;
         var picker = gui.GetPicker<string>();
         var cell = gui.Node().MinWidth(200).Padding(9, 6).FlowX();
         Interactable interactable;
