@@ -173,15 +173,15 @@ public unsafe partial struct Gui : IDisposable {
 	}
 
 	public void Dispose() {
-		// Handlers and the event lists are reached through the data, so they are torn down before
-		// the memory is freed.
-		InternalData.Events.DisposeGui.InvokeReversed(this);
-		InternalData.Events.Dispose();
-
 		var dataPtr = DataPtr;
 		if ((nuint)dataPtr == 0u) {
 			return;
 		}
+
+		// Handlers and the event lists are reached through the data, so they are torn down before
+		// the memory is freed.
+		InternalData.Events.DisposeGui.InvokeReversed(this);
+		InternalData.Events.Dispose();
 
 		// The context is read before DataPtr is cleared, because InternalData is reached through
 		// that pointer.

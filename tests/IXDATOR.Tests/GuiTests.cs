@@ -109,4 +109,21 @@ public class GuiTests
 
         Assert.Equal(1, clicks);
     }
+
+    [Fact]
+    public void AKeyBeforeAnyClickReachesTheGuiOfTheHighestZIndexAndAGuiDisposedTwiceIsLeftAlone()
+    {
+        using var low = new TestGui();
+        using var high = new TestGui();
+        var relay = GuiInputRelay.Create(AllocationContext.GlobalContext, low.Gui);
+        relay.AddGui(high.Gui, 10);
+        relay.Enqueue(InputEvent.CreateKeyDown(Key.A));
+        relay.DispatchEvents();
+        Assert.True(relay.GetFocusedGui() == high.Gui);
+        relay.Dispose();
+
+        var gui = Gui.Create(AllocationContext.GlobalContext, default);
+        gui.Dispose();
+        gui.Dispose();
+    }
 }

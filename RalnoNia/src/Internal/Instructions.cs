@@ -130,6 +130,8 @@ public static partial class Instructions
         StyleSheet.Parser.ExpressionNode* expression)
     {
         var result = WriteExpression(ref builder, expression);
+        if (!result.Succeeded)
+            return result;
 
         var size = SizeOfType(expression->ValueType);
 
@@ -176,6 +178,8 @@ public static partial class Instructions
         StyleSheet.Parser.ExpressionNode* expression)
     {
         var result = WriteExpression(ref builder, expression);
+        if (!result.Succeeded)
+            return result;
 
         var size = SizeOfType(expression->ValueType);
 
@@ -462,6 +466,8 @@ public static partial class Instructions
         ref ProgramBuilder builder,
         StyleSheet.Parser.ExpressionNode* expression)
     {
+        // A subexpression that fails to compile fails the whole expression.
+        Result nested;
         switch (expression->NodeType)
         {
             case StyleSheet.Parser.ExpressionType.Constant:
@@ -514,8 +520,8 @@ public static partial class Instructions
                         {
                             case StyleVariableDataType.Int:
                             {
-                                WriteExpression(ref builder, binOp.Left);
-                                WriteExpression(ref builder, binOp.Right);
+                                if (!(nested = WriteExpression(ref builder, binOp.Left)).Succeeded) return nested;
+                                if (!(nested = WriteExpression(ref builder, binOp.Right)).Succeeded) return nested;
                                 builder.Write(OpCode.Cast_Int_To_Float);
                                 if (!builder.PopStackSpace(8))
                                 {
@@ -541,8 +547,8 @@ public static partial class Instructions
                             } break;
                             case StyleVariableDataType.Float:
                             {
-                                WriteExpression(ref builder, binOp.Left);
-                                WriteExpression(ref builder, binOp.Right);
+                                if (!(nested = WriteExpression(ref builder, binOp.Left)).Succeeded) return nested;
+                                if (!(nested = WriteExpression(ref builder, binOp.Right)).Succeeded) return nested;
                                 if (!builder.PopStackSpace(8))
                                 {
                                     return Result.Failure("Stack underflow");
@@ -573,8 +579,8 @@ public static partial class Instructions
                                     if (!divided.Succeeded) return divided;
                                     break;
                                 }
-                                WriteExpression(ref builder, binOp.Right);
-                                WriteExpression(ref builder, binOp.Left);
+                                if (!(nested = WriteExpression(ref builder, binOp.Right)).Succeeded) return nested;
+                                if (!(nested = WriteExpression(ref builder, binOp.Left)).Succeeded) return nested;
                                 if (!builder.PopStackSpace(sizeof(Vector2) + 4))
                                 {
                                     return Result.Failure("Stack underflow");
@@ -600,8 +606,8 @@ public static partial class Instructions
                                     if (!divided.Succeeded) return divided;
                                     break;
                                 }
-                                WriteExpression(ref builder, binOp.Right);
-                                WriteExpression(ref builder, binOp.Left);
+                                if (!(nested = WriteExpression(ref builder, binOp.Right)).Succeeded) return nested;
+                                if (!(nested = WriteExpression(ref builder, binOp.Left)).Succeeded) return nested;
                                 if (!builder.PopStackSpace(sizeof(Vector3) + 4))
                                 {
                                     return Result.Failure("Stack underflow");
@@ -627,8 +633,8 @@ public static partial class Instructions
                                     if (!divided.Succeeded) return divided;
                                     break;
                                 }
-                                WriteExpression(ref builder, binOp.Right);
-                                WriteExpression(ref builder, binOp.Left);
+                                if (!(nested = WriteExpression(ref builder, binOp.Right)).Succeeded) return nested;
+                                if (!(nested = WriteExpression(ref builder, binOp.Left)).Succeeded) return nested;
                                 if (!builder.PopStackSpace(sizeof(Vector4) + 4))
                                 {
                                     return Result.Failure("Stack underflow");
@@ -654,8 +660,8 @@ public static partial class Instructions
                                     if (!divided.Succeeded) return divided;
                                     break;
                                 }
-                                WriteExpression(ref builder, binOp.Right);
-                                WriteExpression(ref builder, binOp.Left);
+                                if (!(nested = WriteExpression(ref builder, binOp.Right)).Succeeded) return nested;
+                                if (!(nested = WriteExpression(ref builder, binOp.Left)).Succeeded) return nested;
                                 if (!builder.PopStackSpace(sizeof(PgColor) + 4))
                                 {
                                     return Result.Failure("Stack underflow");
@@ -683,9 +689,9 @@ public static partial class Instructions
                         {
                             case StyleVariableDataType.Float:
                             {
-                                WriteExpression(ref builder, binOp.Left);
+                                if (!(nested = WriteExpression(ref builder, binOp.Left)).Succeeded) return nested;
                                 builder.Write(OpCode.Cast_Int_To_Float);
-                                WriteExpression(ref builder, binOp.Right);
+                                if (!(nested = WriteExpression(ref builder, binOp.Right)).Succeeded) return nested;
                                 if (!builder.PopStackSpace(8))
                                 {
                                     return Result.Failure("Stack underflow");
@@ -710,8 +716,8 @@ public static partial class Instructions
                             } break;
                             case StyleVariableDataType.Int:
                             {
-                                WriteExpression(ref builder, binOp.Left);
-                                WriteExpression(ref builder, binOp.Right);
+                                if (!(nested = WriteExpression(ref builder, binOp.Left)).Succeeded) return nested;
+                                if (!(nested = WriteExpression(ref builder, binOp.Right)).Succeeded) return nested;
                                 if (!builder.PopStackSpace(8))
                                 {
                                     return Result.Failure("Stack underflow");
@@ -748,8 +754,8 @@ public static partial class Instructions
                         {
                             case StyleVariableDataType.Float:
                             {
-                                WriteExpression(ref builder, binOp.Left);
-                                WriteExpression(ref builder, binOp.Right);
+                                if (!(nested = WriteExpression(ref builder, binOp.Left)).Succeeded) return nested;
+                                if (!(nested = WriteExpression(ref builder, binOp.Right)).Succeeded) return nested;
                                 if (!builder.PopStackSpace(sizeof(PgColor) + 4))
                                 {
                                     return Result.Failure("Stack underflow");
@@ -780,8 +786,8 @@ public static partial class Instructions
                             }
                             case StyleVariableDataType.Color:
                             {
-                                WriteExpression(ref builder, binOp.Left);
-                                WriteExpression(ref builder, binOp.Right);
+                                if (!(nested = WriteExpression(ref builder, binOp.Left)).Succeeded) return nested;
+                                if (!(nested = WriteExpression(ref builder, binOp.Right)).Succeeded) return nested;
                                 if (!builder.PopStackSpace(sizeof(PgColor) * 2))
                                 {
                                     return Result.Failure("Stack underflow");
@@ -826,8 +832,8 @@ public static partial class Instructions
                         {
                             case StyleVariableDataType.Float:
                             {
-                                WriteExpression(ref builder, binOp.Left);
-                                WriteExpression(ref builder, binOp.Right);
+                                if (!(nested = WriteExpression(ref builder, binOp.Left)).Succeeded) return nested;
+                                if (!(nested = WriteExpression(ref builder, binOp.Right)).Succeeded) return nested;
                                 if (!builder.PopStackSpace(sizeof(Vector2) + 4))
                                 {
                                     return Result.Failure("Stack underflow");
@@ -862,8 +868,8 @@ public static partial class Instructions
                             }
                             case StyleVariableDataType.Vector2:
                             {
-                                WriteExpression(ref builder, binOp.Left);
-                                WriteExpression(ref builder, binOp.Right);
+                                if (!(nested = WriteExpression(ref builder, binOp.Left)).Succeeded) return nested;
+                                if (!(nested = WriteExpression(ref builder, binOp.Right)).Succeeded) return nested;
                                 if (!builder.PopStackSpace(sizeof(Vector2) * 2))
                                 {
                                     return Result.Failure("Stack underflow");
@@ -904,8 +910,8 @@ public static partial class Instructions
                         {
                             case StyleVariableDataType.Float:
                             {
-                                WriteExpression(ref builder, binOp.Left);
-                                WriteExpression(ref builder, binOp.Right);
+                                if (!(nested = WriteExpression(ref builder, binOp.Left)).Succeeded) return nested;
+                                if (!(nested = WriteExpression(ref builder, binOp.Right)).Succeeded) return nested;
                                 if (!builder.PopStackSpace(sizeof(Vector3) + 4))
                                 {
                                     return Result.Failure("Stack underflow");
@@ -944,8 +950,8 @@ public static partial class Instructions
                             }
                             case StyleVariableDataType.Vector3:
                             {
-                                WriteExpression(ref builder, binOp.Left);
-                                WriteExpression(ref builder, binOp.Right);
+                                if (!(nested = WriteExpression(ref builder, binOp.Left)).Succeeded) return nested;
+                                if (!(nested = WriteExpression(ref builder, binOp.Right)).Succeeded) return nested;
                                 if (!builder.PopStackSpace(sizeof(Vector3) * 2))
                                 {
                                     return Result.Failure("Stack underflow");
@@ -982,8 +988,8 @@ public static partial class Instructions
                         {
                             case StyleVariableDataType.Float:
                             {
-                                WriteExpression(ref builder, binOp.Left);
-                                WriteExpression(ref builder, binOp.Right);
+                                if (!(nested = WriteExpression(ref builder, binOp.Left)).Succeeded) return nested;
+                                if (!(nested = WriteExpression(ref builder, binOp.Right)).Succeeded) return nested;
                                 if (!builder.PopStackSpace(sizeof(Vector4) + 4))
                                 {
                                     return Result.Failure("Stack underflow");
@@ -1026,8 +1032,8 @@ public static partial class Instructions
                             }
                             case StyleVariableDataType.Vector4:
                             {
-                                WriteExpression(ref builder, binOp.Left);
-                                WriteExpression(ref builder, binOp.Right);
+                                if (!(nested = WriteExpression(ref builder, binOp.Left)).Succeeded) return nested;
+                                if (!(nested = WriteExpression(ref builder, binOp.Right)).Succeeded) return nested;
                                 if (!builder.PopStackSpace(sizeof(Vector4) * 2))
                                 {
                                     return Result.Failure("Stack underflow");
@@ -1063,7 +1069,7 @@ public static partial class Instructions
 
             case StyleSheet.Parser.ExpressionType.UnaryOp:
             {
-                WriteExpression(ref builder, expression->UnaryOp.Operand);
+                if (!(nested = WriteExpression(ref builder, expression->UnaryOp.Operand)).Succeeded) return nested;
                 switch (expression->ValueType)
                 {
                     case StyleVariableDataType.Float:
@@ -1172,7 +1178,7 @@ public static partial class Instructions
                 {
                     case StyleVariableDataType.Float:
                     {
-                        WriteExpression(ref builder, expression->Cast.Operand);
+                        if (!(nested = WriteExpression(ref builder, expression->Cast.Operand)).Succeeded) return nested;
                         switch (expression->Cast.Operand->ValueType)
                         {
                             case StyleVariableDataType.Float: break; // no op
@@ -1224,40 +1230,40 @@ public static partial class Instructions
 
             case StyleSheet.Parser.ExpressionType.MakeVec2:
             {
-                WriteExpression(ref builder, expression->MakeVec2.X);
-                WriteExpression(ref builder, expression->MakeVec2.Y);
+                if (!(nested = WriteExpression(ref builder, expression->MakeVec2.X)).Succeeded) return nested;
+                if (!(nested = WriteExpression(ref builder, expression->MakeVec2.Y)).Succeeded) return nested;
             } break;
             case StyleSheet.Parser.ExpressionType.MakeVec3:
             {
-                WriteExpression(ref builder, expression->MakeVec3.X);
-                WriteExpression(ref builder, expression->MakeVec3.Y);
-                WriteExpression(ref builder, expression->MakeVec3.Z);
+                if (!(nested = WriteExpression(ref builder, expression->MakeVec3.X)).Succeeded) return nested;
+                if (!(nested = WriteExpression(ref builder, expression->MakeVec3.Y)).Succeeded) return nested;
+                if (!(nested = WriteExpression(ref builder, expression->MakeVec3.Z)).Succeeded) return nested;
             } break;
             case StyleSheet.Parser.ExpressionType.MakeVec4:
             {
-                WriteExpression(ref builder, expression->MakeVec4.X);
-                WriteExpression(ref builder, expression->MakeVec4.Y);
-                WriteExpression(ref builder, expression->MakeVec4.Z);
-                WriteExpression(ref builder, expression->MakeVec4.W);
+                if (!(nested = WriteExpression(ref builder, expression->MakeVec4.X)).Succeeded) return nested;
+                if (!(nested = WriteExpression(ref builder, expression->MakeVec4.Y)).Succeeded) return nested;
+                if (!(nested = WriteExpression(ref builder, expression->MakeVec4.Z)).Succeeded) return nested;
+                if (!(nested = WriteExpression(ref builder, expression->MakeVec4.W)).Succeeded) return nested;
             } break;
             case StyleSheet.Parser.ExpressionType.MakeColor:
             {
-                WriteExpression(ref builder, expression->MakeColor.R);
-                WriteExpression(ref builder, expression->MakeColor.G);
-                WriteExpression(ref builder, expression->MakeColor.B);
-                WriteExpression(ref builder, expression->MakeColor.A);
+                if (!(nested = WriteExpression(ref builder, expression->MakeColor.R)).Succeeded) return nested;
+                if (!(nested = WriteExpression(ref builder, expression->MakeColor.G)).Succeeded) return nested;
+                if (!(nested = WriteExpression(ref builder, expression->MakeColor.B)).Succeeded) return nested;
+                if (!(nested = WriteExpression(ref builder, expression->MakeColor.A)).Succeeded) return nested;
             } break;
 
             case StyleSheet.Parser.ExpressionType.MakeVec4FromSingleFloat:
             {
-                WriteExpression(ref builder, expression->MakeVecFromSingleFloat.Value);
+                if (!(nested = WriteExpression(ref builder, expression->MakeVecFromSingleFloat.Value)).Succeeded) return nested;
                 builder.Write(OpCode.MakeVec4FromSingleFloat);
                 builder.PushStackSpace(sizeof(Vector4) - 4);
             } break;
 
             case StyleSheet.Parser.ExpressionType.Swizzle:
             {
-                WriteExpression(ref builder, expression->Swizzle.Value);
+                if (!(nested = WriteExpression(ref builder, expression->Swizzle.Value)).Succeeded) return nested;
                 builder.Write(OpCode.Swizzle);
                 builder.Write(expression->Swizzle.SourceComponentCount);
                 builder.Write(expression->Swizzle.ComponentCount);
@@ -1272,7 +1278,7 @@ public static partial class Instructions
 
             case StyleSheet.Parser.ExpressionType.ColorPack4To1:
             {
-                WriteExpression(ref builder, expression->ColorPack4To1.Value);
+                if (!(nested = WriteExpression(ref builder, expression->ColorPack4To1.Value)).Succeeded) return nested;
                 switch (expression->ColorPack4To1.Value->ValueType)
                 {
                     case StyleVariableDataType.Float:
@@ -1318,7 +1324,7 @@ public static partial class Instructions
                 {
                     case StyleSheet.Parser.ExpressionNode.Data_MathFunction.MathFunctionType.Cos:
                     {
-                        WriteExpression(ref builder, expression->MathFunction.Arg1);
+                        if (!(nested = WriteExpression(ref builder, expression->MathFunction.Arg1)).Succeeded) return nested;
                         if (expression->MathFunction.Arg1->ValueType == StyleVariableDataType.Int)
                         {
                             builder.Write(OpCode.Cast_Int_To_Float);
@@ -1327,7 +1333,7 @@ public static partial class Instructions
                     } break;
                     case StyleSheet.Parser.ExpressionNode.Data_MathFunction.MathFunctionType.Sin:
                     {
-                        WriteExpression(ref builder, expression->MathFunction.Arg1);
+                        if (!(nested = WriteExpression(ref builder, expression->MathFunction.Arg1)).Succeeded) return nested;
                         if (expression->MathFunction.Arg1->ValueType == StyleVariableDataType.Int)
                         {
                             builder.Write(OpCode.Cast_Int_To_Float);
@@ -1336,12 +1342,12 @@ public static partial class Instructions
                     } break;
                     case StyleSheet.Parser.ExpressionNode.Data_MathFunction.MathFunctionType.Max:
                     {
-                        WriteExpression(ref builder, expression->MathFunction.Arg1);
+                        if (!(nested = WriteExpression(ref builder, expression->MathFunction.Arg1)).Succeeded) return nested;
                         if (expression->MathFunction.Arg1->ValueType == StyleVariableDataType.Int)
                         {
                             builder.Write(OpCode.Cast_Int_To_Float);
                         }
-                        WriteExpression(ref builder, expression->MathFunction.Arg2);
+                        if (!(nested = WriteExpression(ref builder, expression->MathFunction.Arg2)).Succeeded) return nested;
                         if (expression->MathFunction.Arg2->ValueType == StyleVariableDataType.Int)
                         {
                             builder.Write(OpCode.Cast_Int_To_Float);
@@ -1351,12 +1357,12 @@ public static partial class Instructions
                     } break;
                     case StyleSheet.Parser.ExpressionNode.Data_MathFunction.MathFunctionType.Min:
                     {
-                        WriteExpression(ref builder, expression->MathFunction.Arg1);
+                        if (!(nested = WriteExpression(ref builder, expression->MathFunction.Arg1)).Succeeded) return nested;
                         if (expression->MathFunction.Arg1->ValueType == StyleVariableDataType.Int)
                         {
                             builder.Write(OpCode.Cast_Int_To_Float);
                         }
-                        WriteExpression(ref builder, expression->MathFunction.Arg2);
+                        if (!(nested = WriteExpression(ref builder, expression->MathFunction.Arg2)).Succeeded) return nested;
                         if (expression->MathFunction.Arg2->ValueType == StyleVariableDataType.Int)
                         {
                             builder.Write(OpCode.Cast_Int_To_Float);
@@ -1366,19 +1372,19 @@ public static partial class Instructions
                     } break;
                     case StyleSheet.Parser.ExpressionNode.Data_MathFunction.MathFunctionType.Lerp:
                     {
-                        WriteExpression(ref builder, expression->MathFunction.Arg1);
+                        if (!(nested = WriteExpression(ref builder, expression->MathFunction.Arg1)).Succeeded) return nested;
                         if (expression->ValueType == StyleVariableDataType.Float && 
                             expression->MathFunction.Arg1->ValueType == StyleVariableDataType.Int)
                         {
                             builder.Write(OpCode.Cast_Int_To_Float);
                         }
-                        WriteExpression(ref builder, expression->MathFunction.Arg2);
+                        if (!(nested = WriteExpression(ref builder, expression->MathFunction.Arg2)).Succeeded) return nested;
                         if (expression->ValueType == StyleVariableDataType.Float && 
                             expression->MathFunction.Arg2->ValueType == StyleVariableDataType.Int)
                         {
                             builder.Write(OpCode.Cast_Int_To_Float);
                         }
-                        WriteExpression(ref builder, expression->MathFunction.Arg3);
+                        if (!(nested = WriteExpression(ref builder, expression->MathFunction.Arg3)).Succeeded) return nested;
                         if (expression->MathFunction.Arg3->ValueType == StyleVariableDataType.Int)
                         {
                             builder.Write(OpCode.Cast_Int_To_Float);
@@ -1417,9 +1423,9 @@ public static partial class Instructions
                     case StyleSheet.Parser.ExpressionNode.Data_MathFunction.MathFunctionType.LerpColorHsl:
                     case StyleSheet.Parser.ExpressionNode.Data_MathFunction.MathFunctionType.LerpColorHcl:
                     {
-                        WriteExpression(ref builder, expression->MathFunction.Arg1);
-                        WriteExpression(ref builder, expression->MathFunction.Arg2);
-                        WriteExpression(ref builder, expression->MathFunction.Arg3);
+                        if (!(nested = WriteExpression(ref builder, expression->MathFunction.Arg1)).Succeeded) return nested;
+                        if (!(nested = WriteExpression(ref builder, expression->MathFunction.Arg2)).Succeeded) return nested;
+                        if (!(nested = WriteExpression(ref builder, expression->MathFunction.Arg3)).Succeeded) return nested;
                         if (expression->MathFunction.Arg3->ValueType == StyleVariableDataType.Int)
                         {
                             builder.Write(OpCode.Cast_Int_To_Float);
@@ -1455,13 +1461,14 @@ public static partial class Instructions
     /// <summary>float / vector: the float is spread over every component first, as FoldBinary does for constants.</summary>
     static unsafe Result WriteFloatDividedByVector(ref ProgramBuilder builder, StyleSheet.Parser.ExpressionNode* left, StyleSheet.Parser.ExpressionNode* right, int componentCount, OpCode divide)
     {
-        WriteExpression(ref builder, left);
+        Result nested;
+        if (!(nested = WriteExpression(ref builder, left)).Succeeded) return nested;
         builder.Write(OpCode.Swizzle);
         builder.Write(1);
         builder.Write(componentCount);
         builder.Write(0);
         builder.PushStackSpace(SizeOfComponentCount(componentCount) - 4);
-        WriteExpression(ref builder, right);
+        if (!(nested = WriteExpression(ref builder, right)).Succeeded) return nested;
         if (!builder.PopStackSpace(SizeOfComponentCount(componentCount) * 2))
             return Result.Failure("Stack underflow");
         builder.Write(divide);

@@ -354,6 +354,9 @@ public ref partial struct TextLayoutCursor
 		reader.UpdateProperties(propertyIndex);
 		var fallbackMetrics = reader.Properties.GetVerticalMetrics();
 
+		// Read before the add, which may move the lines and leave CurrLine pointing at freed memory.
+		if (Internal.CurrLine != null)
+			Internal.MaxLineWidth = PgMath.Max<float>(Internal.CurrLine->RightMostRenderedPos, Internal.MaxLineWidth);
 		var line = Output->AllLines.AddZeroed();
 		line->FirstPropertyStateIndex = propertyIndex;
 		line->FirstGlyphIndex         = finalCharOffset;
@@ -368,8 +371,6 @@ public ref partial struct TextLayoutCursor
 		line->LineCrossSize           = reader.Properties.LineCrossSize;
 		line->CrossAxisStart          = crossAxisPosition;
 
-		if (Internal.CurrLine != null)
-			Internal.MaxLineWidth = PgMath.Max<float>(Internal.CurrLine->RightMostRenderedPos, Internal.MaxLineWidth);
 		Internal.CurrLine = line;
 
 		var band                          = Output->Bands.Add();

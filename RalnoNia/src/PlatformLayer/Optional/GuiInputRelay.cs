@@ -127,7 +127,7 @@ public unsafe partial struct GuiInputRelay : IDisposable
 
 		if (Ptr->FocusedGuiIndex < 0 && Ptr->RegisteredGuis.Count > 0)
 		{
-			Ptr->FocusedGuiIndex = Ptr->RegisteredGuis.Count - 1;
+			Ptr->FocusedGuiIndex = 0;
 		}
 
 		if (e.Type == InputEvent.InputEventType.SetCursorPosition || e.Type == InputEvent.InputEventType.JoystickInputCleared)
