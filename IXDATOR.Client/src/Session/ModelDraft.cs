@@ -391,16 +391,16 @@ internal sealed class ModelDraft
     /// Whether <paramref name="candidate" /> is already a field or endpoint key on the entity, leaving
     /// alone the field or endpoint being renamed — which is allowed to keep its own key.
     /// </summary>
-    bool EndpointKeyTaken(string entityFullKey, string candidate, Guid ignoredEndpointId = default)
+    bool EndpointKeyTaken(string entityFullKey, string candidate, Guid ignoredId = default)
     {
         foreach (FieldData field in _draft.FieldDefinitions)
-            if (field.Id != ignoredEndpointId && field.OwningEntityRef.Key == entityFullKey && string.Equals(field.Key, candidate, StringComparison.Ordinal))
+            if (field.Id != ignoredId && field.OwningEntityRef.Key == entityFullKey && string.Equals(field.Key, candidate, StringComparison.Ordinal))
                 return true;
         foreach (ReferenceData reference in _draft.References)
         {
-            if (reference.Source.Id != ignoredEndpointId && reference.Source.EntityRef.Key == entityFullKey && string.Equals(reference.Source.Key, candidate, StringComparison.Ordinal))
+            if (reference.Source.Id != ignoredId && reference.Source.EntityRef.Key == entityFullKey && string.Equals(reference.Source.Key, candidate, StringComparison.Ordinal))
                 return true;
-            if (reference.Target.Id != ignoredEndpointId && reference.Target.EntityRef.Key == entityFullKey && string.Equals(reference.Target.Key, candidate, StringComparison.Ordinal))
+            if (reference.Target.Id != ignoredId && reference.Target.EntityRef.Key == entityFullKey && string.Equals(reference.Target.Key, candidate, StringComparison.Ordinal))
                 return true;
         }
         return false;

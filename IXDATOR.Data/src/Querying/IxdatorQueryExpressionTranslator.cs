@@ -43,8 +43,8 @@ static class IxdatorQueryExpressionTranslator
                 string op = BinaryOperator(binary.NodeType);
                 string right = Predicate(binary.Right);
                 return left + " " + op + " " + right;
-            case MemberExpression member when IsParameterPath(member):
-                return MemberAccess(member);
+            case MemberExpression member when MemberAccess(member) is { } path:
+                return path;
             case MemberExpression member:
                 return Value(Evaluate(member));
             case ConstantExpression constant:
@@ -92,7 +92,8 @@ static class IxdatorQueryExpressionTranslator
         return name == "Any" || name == "Contains";
     }
 
-    private static string MemberAccess(MemberExpression member)
+    /// <summary>The member's path from the lambda's parameter, or null when the chain ends elsewhere (a captured value).</summary>
+    private static string? MemberAccess(MemberExpression member)
     {
         var parts = new Stack<string>();
         Expression? current = member;
@@ -102,17 +103,10 @@ static class IxdatorQueryExpressionTranslator
             current = nested.Expression;
         }
 
-        if (current is ParameterExpression parameter)
-            parts.Push(parameter.Name ?? "x");
+        if (current is not ParameterExpression parameter)
+            return null;
+        parts.Push(parameter.Name ?? "x");
         return string.Join(".", parts);
-    }
-
-    private static bool IsParameterPath(MemberExpression member)
-    {
-        Expression? current = member;
-        while (current is MemberExpression nested)
-            current = nested.Expression;
-        return current is ParameterExpression;
     }
 
     private static string BinaryOperator(ExpressionType nodeType)

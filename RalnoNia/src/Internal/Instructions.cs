@@ -575,8 +575,7 @@ public static partial class Instructions
                             {
                                 if (binOp.Op == StyleSheet.Parser.BinaryOp.Divide)
                                 {
-                                    var divided = WriteFloatDividedByVector(ref builder, binOp.Left, binOp.Right, 2, OpCode.BinaryOp_Divide_Vector2);
-                                    if (!divided.Succeeded) return divided;
+                                    if (!(nested = WriteFloatDividedByVector(ref builder, binOp.Left, binOp.Right, 2, OpCode.BinaryOp_Divide_Vector2)).Succeeded) return nested;
                                     break;
                                 }
                                 if (!(nested = WriteExpression(ref builder, binOp.Right)).Succeeded) return nested;
@@ -602,8 +601,7 @@ public static partial class Instructions
                             {
                                 if (binOp.Op == StyleSheet.Parser.BinaryOp.Divide)
                                 {
-                                    var divided = WriteFloatDividedByVector(ref builder, binOp.Left, binOp.Right, 3, OpCode.BinaryOp_Divide_Vector3);
-                                    if (!divided.Succeeded) return divided;
+                                    if (!(nested = WriteFloatDividedByVector(ref builder, binOp.Left, binOp.Right, 3, OpCode.BinaryOp_Divide_Vector3)).Succeeded) return nested;
                                     break;
                                 }
                                 if (!(nested = WriteExpression(ref builder, binOp.Right)).Succeeded) return nested;
@@ -629,8 +627,7 @@ public static partial class Instructions
                             {
                                 if (binOp.Op == StyleSheet.Parser.BinaryOp.Divide)
                                 {
-                                    var divided = WriteFloatDividedByVector(ref builder, binOp.Left, binOp.Right, 4, OpCode.BinaryOp_Divide_Vector4);
-                                    if (!divided.Succeeded) return divided;
+                                    if (!(nested = WriteFloatDividedByVector(ref builder, binOp.Left, binOp.Right, 4, OpCode.BinaryOp_Divide_Vector4)).Succeeded) return nested;
                                     break;
                                 }
                                 if (!(nested = WriteExpression(ref builder, binOp.Right)).Succeeded) return nested;
@@ -656,8 +653,7 @@ public static partial class Instructions
                             {
                                 if (binOp.Op == StyleSheet.Parser.BinaryOp.Divide)
                                 {
-                                    var divided = WriteFloatDividedByVector(ref builder, binOp.Left, binOp.Right, 4, OpCode.BinaryOp_Divide_Color);
-                                    if (!divided.Succeeded) return divided;
+                                    if (!(nested = WriteFloatDividedByVector(ref builder, binOp.Left, binOp.Right, 4, OpCode.BinaryOp_Divide_Color)).Succeeded) return nested;
                                     break;
                                 }
                                 if (!(nested = WriteExpression(ref builder, binOp.Right)).Succeeded) return nested;
